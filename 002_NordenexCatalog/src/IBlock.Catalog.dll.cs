@@ -1,0 +1,710 @@
+namespace Nordenex.Catalog
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Text;
+    using System.Xml;
+
+    public static class BXDiscountGUIHelper
+    {
+        /// <summary>
+        /// Maps an operator or condition name to the value key it is stored under in the editor.
+        /// Group operators go to "All", truth values to "True", and comparisons to "Input_decimal".
+        /// </summary>
+        private static Dictionary<string, string> OperatorsToType = new Dictionary<string, string>() {
+            { 
+                "All",
+                "All"
+            },
+            { 
+                "Any",
+                "All"
+            },
+            { 
+                "Equal",
+                "Input_decimal"
+            },
+            { 
+                "True",
+                "True"
+            },
+            { 
+                "False",
+                "True"
+            },
+            { 
+                "NotEqual",
+                "Input_decimal"
+            },
+            { 
+                "GreaterThan",
+                "Input_decimal"
+            },
+            { 
+                "LessThan",
+                "Input_decimal"
+            },
+            { 
+                "LessThanOrEqual",
+                "Input_decimal"
+            },
+            { 
+                "GreaterThanOrEqual",
+                "Input_decimal"
+            }
+        };
+        /// <summary>
+        /// Maps stored tag names to editor type ids. A type id ending in "Group" makes
+        /// ParseTypeEntity treat the node as a group.
+        /// </summary>
+        private static Dictionary<string, string> TagToTypeId = new Dictionary<string, string>() {
+            { 
+                "All",
+                "ConditionGroup"
+            },
+            { 
+                "Any",
+                "ConditionGroup"
+            },
+            { 
+                "TotalSum",
+                "SumGroup"
+            },
+            { 
+                "ProductElementId",
+                "ProductElementId"
+            },
+            { 
+                "ProductSectionId",
+                "ProductSectionId"
+            },
+            { 
+                "TotalQuantity",
+                "QuantityGroup"
+            },
+            { 
+                "ProductCatalogId",
+                "ProductCatalogId"
+            }
+        };
+
+        public static string DefaultRuleJSON(bool isCatalog)
+        {
+            return DefaultRuleJSON(isCatalog, false);
+        }
+
+        public static string DefaultRuleJSON(bool isCatalog, bool isAny)
+        {
+            // With isAny true, values are {All:'Any', True :'True'}, with no children and no
+            // delete button on the root.
+            return string.Format("{{ typeId: 'ConditionGroup', values : {{All:'{0}', True :'True'}}, children:[], showDeleteButton:false }}", isAny ? "Any" : "All");
+        }
+
+        public static string DiscountTreeToJSON(string ruleXml, bool isCatalog)
+        {
+            XmlDocument document = new XmlDocument();
+            // With no resolver, DTDs and external entities in stored XML are not fetched.
+            document.XmlResolver = null;
+            try
+            {
+                document.LoadXml(ruleXml);
+            }
+            catch (Exception exception)
+            {
+                // Unparseable XML is logged and replaced by an empty root group, so the editor
+                // still opens.
+                Nordenex.Services.BXLogService.LogAll(new Nordenex.Services.BXLogMessage(BXCatalogModule.GetMessage("Error.DiscountRuleXmlParsing"), exception.Message, Nordenex.Services.BXLogMessageType.Error));
+                return DefaultRuleJSON(isCatalog);
+            }
+            return RuleNodeToJSON(document.DocumentElement, true, null);
+        }
+
+        public static string DiscountTreeToJSON2(string ruleXml, bool isCatalog)
+        {
+            XmlDocument document = new XmlDocument();
+            document.XmlResolver = null;
+            try
+            {
+                document.LoadXml(ruleXml);
+            }
+            catch (Exception exception)
+            {
+                Nordenex.Services.BXLogService.LogAll(new Nordenex.Services.BXLogMessage(BXCatalogModule.GetMessage("Error.DiscountRuleXmlParsing"), exception.Message, Nordenex.Services.BXLogMessageType.Error));
+                return DefaultRuleJSON(isCatalog);
+            }
+            return RuleNodeToJSON2(document.DocumentElement, true, null);
+        }
+
+        public static string GUITreeToDiscountTree(DiscountGUITreeElement root)
+        {
+            StringBuilder output = new StringBuilder();
+            // With default settings, an XmlWriter over a StringBuilder emits an XML declaration
+            // with encoding utf-16.
+            XmlWriter writer = XmlWriter.Create(output);
+            WriteNode(writer, root, false);
+            // The writer is never disposed, so Flush is what moves buffered output into the
+            // builder.
+            writer.Flush();
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// Builds the editor tree from the XML fragment the browser posts. Each op element has id
+        /// and parentId, with optional typeId and group attributes, and is followed by a values
+        /// element holding typed value elements. Returns null when langId has no condition
+        /// variants.
+        /// </summary>
+        public static DiscountGUITreeElement ParseRuleFromClient(string rule, string langId, bool isCatalogRule)
+        {
+            DiscountGUITreeElement element;
+            Dictionary<string, List<BXDicountConditionVariant>> dictionary;
+            List<BXDicountConditionVariant> list;
+            DiscountGUITreeElement element2;
+            List<DiscountGUITreeElement> list2;
+            int num;
+            XmlReaderSettings settings;
+            int num2;
+            decimal num3;
+            XmlReader reader;
+            string str;
+            string str2;
+            string str3;
+            List<DiscountGUITreeElement> list3;
+            BXDicountConditionVariant variant;
+            int num4;
+            Predicate<DiscountGUITreeElement> match = null;
+            Predicate<DiscountGUITreeElement> predicate2 = null;
+            if (isCatalogRule)
+            {
+                dictionary = BXDiscountConfiguration.CatalogConditionVariants;
+            }
+            else
+            {
+                dictionary = BXDiscountConfiguration.SaleConditionVariants;
+            }
+            if (!dictionary.ContainsKey(langId))
+            {
+                return null;
+            }
+            list = dictionary[langId];
+            element2 = null;
+            element = null;
+            list2 = new List<DiscountGUITreeElement>();
+            num = 0;
+            // Fragment conformance lets the post hold several top-level elements.
+            settings = new XmlReaderSettings {
+                ConformanceLevel = ConformanceLevel.Fragment,
+                ValidationType = ValidationType.None,
+                ValidationFlags = System.Xml.Schema.XmlSchemaValidationFlags.None,
+                IgnoreWhitespace = true
+            };
+            using (reader = XmlReader.Create(new StringReader(rule), settings))
+            {
+                reader.MoveToContent();
+                while (reader.Read())
+                {
+                    if (reader.NodeType == XmlNodeType.Element)
+                    {
+                        string key = reader.Name;
+                        if (key == "op")
+                        {
+                            element = new DiscountGUITreeElement();
+                            if (reader.MoveToAttribute("typeId"))
+                            {
+                                element.TypeId = reader.Value;
+                                reader.MoveToElement();
+                            }
+                            if (element2 == null)
+                            {
+                                element2 = element;
+                            }
+                            // GetAttribute returns null for a missing attribute, so ToString
+                            // throws. This makes parentId and id required on every op, and type
+                            // required on every value.
+                            element.ParentId = reader.GetAttribute("parentId").ToString();
+                            element.Id = reader.GetAttribute("id").ToString();
+                            str3 = reader.GetAttribute("group");
+                            // A missing group attribute counts as false. The comparison ignores
+                            // case, so "TRUE" also counts as true.
+                            element.IsGroup = string.Equals(str3 ?? "false", "true", StringComparison.OrdinalIgnoreCase);
+                        }
+                        else if (key == "value")
+                        {
+                            str = reader.GetAttribute("type").ToString();
+                            str2 = reader.ReadString();
+                            // Values that fail int or decimal parsing are skipped rather than
+                            // stored. The control count check during pruning then removes the
+                            // condition.
+                            if ((str == "ProductElementId") || (str == "ProductSectionId") || (str == "ProductCatalogId"))
+                            {
+                                if (!int.TryParse(str2, out num2))
+                                {
+                                    continue;
+                                }
+                            }
+                            else if (str == "Input_decimal")
+                            {
+                                if (!decimal.TryParse(str2, out num3))
+                                {
+                                    continue;
+                                }
+                            }
+                            element.Values.Add(str, str2);
+                        }
+                    }
+                    // An op is accepted only when its values block closes holding at least one
+                    // value that passed parsing. An op with no values never enters the list, and
+                    // its children cannot find it. A values end tag before any op throws, because
+                    // element is still null.
+                    if (((reader.NodeType == XmlNodeType.EndElement) && (reader.Name == "values")) && (element.Values.Count > 0))
+                    {
+                        // The cached predicate reads element when it is called, so it always looks
+                        // up the current element's parent. A parent is found only if it was
+                        // accepted earlier in the post; otherwise Parent stays null and the
+                        // element is kept with no parent.
+                        DiscountGUITreeElement element4 = list2.Find(match ?? (match = x => x.Id == element.ParentId));
+                        element.Parent = element4;
+                        if (element4 != null)
+                        {
+                            element4.Children.Add(element);
+                        }
+                        if (element.Level > num)
+                        {
+                            num = element.Level;
+                        }
+                        list2.Add(element);
+                    }
+                }
+            }
+            // Prune from the deepest level up. A group whose children were all removed at a deeper
+            // level is then already empty when its own level is reached, so it is removed too.
+            for (int i = num; i >= 0; i--)
+            {
+                // The cached predicate reads i when it is called. A for loop has one i shared by
+                // all iterations, so reusing the predicate still matches the current level.
+                list3 = list2.FindAll(predicate2 ?? (predicate2 = x => x.Level == i));
+                foreach (DiscountGUITreeElement element5 in list3)
+                {
+                    if (element5.IsGroup && (element5.Children.Count == 0))
+                    {
+                        if (element5.Parent != null)
+                        {
+                            element5.Parent.Children.Remove(element5);
+                        }
+                        list2.Remove(element5);
+                    }
+                    // Variants are matched by TypeId ignoring case.
+                    variant = list.Find(x => x.TypeId.Equals(element5.TypeId, StringComparison.OrdinalIgnoreCase));
+                    num4 = 0;
+                    if ((variant != null) && !element5.IsGroup)
+                    {
+                        foreach (BXDiscountControl control in variant.Control)
+                        {
+                            if (!control.TypeId.Equals("String", StringComparison.OrdinalIgnoreCase))
+                            {
+                                num4++;
+                            }
+                        }
+                        // Remove a condition that has fewer values than its variant has non-String
+                        // controls. For example, three controls with one String need two values,
+                        // so a single value dropped by a failed number parse is enough to remove
+                        // it.
+                        if (num4 > element5.Values.Count)
+                        {
+                            if (element5.Parent != null)
+                            {
+                                element5.Parent.Children.Remove(element5);
+                            }
+                            list2.Remove(element5);
+                        }
+                    }
+                }
+            }
+            if (list2.Count == 0)
+            {
+                return null;
+            }
+            // Returns the first accepted element still in the list. Returns null when everything
+            // was pruned.
+            return list2[0];
+        }
+
+        /// <summary>
+        /// Reads a comparison whose first child is the compared entity and whose second child is
+        /// the constant. For example, GreaterThan over a TotalSum and an Entity holding 100 starts
+        /// with NumberOperators:'GreaterThan' and Input_decimal:'100'.
+        /// </summary>
+        private static string ParseDoubleOperator(XmlNode node)
+        {
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            string str;
+            XmlNode node2 = node.ChildNodes[0];
+            string str2 = "";
+            string str3 = "";
+            XmlAttribute attribute = node2.Attributes["kind"];
+            // A left operand of kind paramProp stores its operator under LogicalIs; all others use
+            // NumberOperators. These are the keys WriteNode reads.
+            if ((attribute != null) && (attribute.Value == "paramProp"))
+            {
+                str3 = "LogicalIs";
+            }
+            if (string.IsNullOrEmpty(str3))
+            {
+                str3 = "NumberOperators";
+            }
+            values.Add(str3, node.Name);
+            // Product id properties key their constant by their own name. Otherwise the key comes
+            // from the operator, then from the operand's text, and it stays "" when neither is
+            // listed.
+            if (node2.InnerText == "ProductElementId" || node2.InnerText == "ProductSectionId" || node2.InnerText == "ProductCatalogId")
+                str2 = node2.InnerText;
+            else if (OperatorsToType.ContainsKey(node.Name))
+                str2 = OperatorsToType[node.Name];
+            else if (OperatorsToType.ContainsKey(node2.InnerText))
+                str2 = OperatorsToType[node2.InnerText];
+            ParseConstantEntity(node.ChildNodes[1], values, str2);
+            return ParseTypeEntity(node.ChildNodes[0], false, values, str2, out str);
+        }
+
+        /// <summary>
+        /// Renders one stored rule node as an editor JSON object; children receives the
+        /// comma-joined child objects. A node whose tag maps to a type id ending in "Group" is a
+        /// group: its child elements with listed tags recurse as groups, and all others are read as
+        /// comparisons. For other nodes the type id comes from the node's text, so an Entity with
+        /// text ProductSectionId gives typeId 'ProductSectionId'.
+        /// </summary>
+        private static string ParseTypeEntity(XmlNode node, bool isRoot, Dictionary<string, string> values, string key, out string children)
+        {
+            StringBuilder builder = new StringBuilder();
+            bool flag = false;
+            if (node.ChildNodes.Count > 0)
+            {
+                if (TagToTypeId.TryGetValue(node.Name, out children))
+                {
+                    flag = children.EndsWith("Group");
+                }
+                foreach (XmlNode node2 in node.ChildNodes)
+                {
+                    if (node2.NodeType == XmlNodeType.Element)
+                    {
+                        string str;
+                        if (TagToTypeId.TryGetValue(node2.Name, out str))
+                        {
+                            builder.Append(flag ? ParseTypeEntity(node2, false, new Dictionary<string, string>(), "", out children) : ParseDoubleOperator(node2)).Append(",");
+                        }
+                        else
+                        {
+                            builder.Append(ParseDoubleOperator(node2)).Append(",");
+                        }
+                    }
+                }
+                if (builder.Length > 0)
+                {
+                    builder.Remove(builder.Length - 1, 1);
+                }
+            }
+            XmlAttribute attribute = node.Attributes["name"];
+            if (attribute != null)
+            {
+                // Stored under the value key plus "Name". For example, the ProductSectionId name
+                // goes to "ProductSectionIdName", the key WriteNode reads back.
+                values.Add(key + "Name", attribute.Value);
+            }
+            XmlAttribute attribute2 = node.Attributes["condition"];
+            if (attribute2 != null)
+            {
+                // The condition must be a key of OperatorsToType or the lookup throws. "All" or
+                // "Any" lands under "All", and "True" or "False" under "True". Dictionary.Add
+                // throws if that key is already present.
+                values.Add(OperatorsToType[attribute2.Value], attribute2.Value);
+            }
+            if (OperatorsToType.ContainsKey(node.Name))
+            {
+                if (flag)
+                {
+                    values.Add(OperatorsToType[node.Name], node.Name);
+                }
+                else
+                {
+                    values.Add(OperatorsToType[node.Name], node.InnerText);
+                }
+            }
+            children = builder.ToString();
+            // The TagToTypeId indexer throws for a tag or text it does not list.
+            return string.Format("{{ typeId:'{0}', values:{1}, children:[{2}], showDeleteButton:{3}}}", new object[] { TagToTypeId[flag ? node.Name : node.InnerText], ValuesToJSON(values), children, isRoot ? "false" : "true" });
+        }
+
+        private static void ParseConstantEntity(XmlNode node, Dictionary<string, string> values, string key)
+        {
+            values.Add(key, node.InnerText);
+        }
+
+        private static string RuleNodeToJSON(XmlNode node, bool isRoot, Dictionary<string, string> values)
+        {
+            if (node == null)
+            {
+                return string.Empty;
+            }
+            StringBuilder builder = new StringBuilder();
+            StringBuilder builder2 = new StringBuilder();
+            string name = node.Name;
+            switch (name)
+            {
+                case "All":
+                case "Any":
+                    foreach (XmlNode node2 in node.ChildNodes)
+                    {
+                        builder2.Append(RuleNodeToJSON(node2, false, null)).Append(",");
+                    }
+                    if (builder2.Length > 0)
+                    {
+                        builder2.Remove(builder2.Length - 1, 1);
+                    }
+                    // The first attribute is taken as the group's condition, so a group element
+                    // needs at least one attribute.
+                    builder.AppendFormat("{{ typeId:'ConditionGroup', values:{0}, children:[{1}], showDeleteButton:{2}}}", string.Format("{{All:'{0}', True:'{2}'}}", EncodeJsString(node.Name), node.Attributes[0].Name, EncodeJsString(node.Attributes[0].Value)), builder2.ToString(), isRoot ? "false" : "true");
+                    break;
+                case "Equal":
+                case "NotEqual":
+                case "IsInSection":
+                case "IsNotInSection":
+                    values = values ?? new Dictionary<string, string>();
+                    values.Add("LogicalInt", node.Name);
+                    // These operators need two children: the property entity first, then the
+                    // constant.
+                    XmlNode node3 = node.ChildNodes[0];
+                    XmlNode namedItem = node3.Attributes.GetNamedItem("name");
+                    XmlNode node5 = node.ChildNodes[1];
+                    builder.AppendFormat("{{ typeId:'{0}', values: {{{1}}}, children:[] }}", EncodeJsString(node3.InnerText), string.Format("LogicalIs:'{0}', '{1}':'{2}' {3}", new object[] { EncodeJsString(node.Name), EncodeJsString(node3.InnerText), EncodeJsString(node5.InnerText), (namedItem != null) ? (",'" + EncodeJsString(node3.InnerText) + "Name':'" + EncodeJsString(namedItem.InnerText) + "'") : "" }));
+                    break;
+            }
+            return builder.ToString();
+        }
+
+        private static string RuleNodeToJSON2(XmlNode node, bool isRoot, Dictionary<string, string> values)
+        {
+            if (node == null)
+            {
+                return string.Empty;
+            }
+            string str;
+            string str2 = ParseTypeEntity(node, true, new Dictionary<string, string>(), "", out str);
+            return str2;
+        }
+
+        /// <summary>
+        /// Keys are written unquoted and unescaped; only values are escaped. Output looks like
+        /// {All:'Any',True:'True'}. An empty dictionary gives "{}" and null gives "".
+        /// </summary>
+        private static string ValuesToJSON(Dictionary<string, string> values)
+        {
+            if (values == null)
+            {
+                return string.Empty;
+            }
+            StringBuilder builder = new StringBuilder();
+            builder.Append("{");
+            foreach (string text in values.Keys)
+            {
+                builder.AppendFormat("{0}:'{1}',", text, EncodeJsString(values[text]));
+            }
+            if (builder.Length > 1)
+            {
+                builder.Remove(builder.Length - 1, 1);
+            }
+            builder.Append("}");
+            return builder.ToString();
+        }
+
+        private static string EncodeJsString(string value)
+        {
+            if (value == null)
+            {
+                return string.Empty;
+            }
+            StringBuilder builder = new StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (c == '\\' || c == '\'' || c == '"')
+                {
+                    builder.Append('\\').Append(c);
+                }
+                else if (c < 0x20 || c == '<' || c == '>' || c == '&' || c == '\u2028' || c == '\u2029')
+                {
+                    builder.AppendFormat("\\u{0:x4}", (int)c);
+                }
+                else
+                {
+                    builder.Append(c);
+                }
+            }
+            return builder.ToString();
+        }
+
+        /// <summary>
+        /// Writes the XML that ParseTypeEntity reads back. Each case reads fixed Values keys and
+        /// throws KeyNotFoundException if one is absent. An unknown TypeId writes nothing.
+        /// </summary>
+        private static void WriteNode(XmlWriter writer, DiscountGUITreeElement node, bool isInGroup)
+        {
+            string typeId = node.TypeId;
+            switch (typeId)
+            {
+                case "ConditionGroup":
+                    writer.WriteStartElement(node.Values["All"]);
+                    writer.WriteAttributeString("condition", node.Values["True"]);
+                    foreach (DiscountGUITreeElement element2 in node.Children)
+                    {
+                        WriteNode(writer, element2, false);
+                    }
+                    writer.WriteEndElement();
+                    break;
+                case "SumGroup":
+                    // The comparison operator is the outer element, wrapping the TotalSum entity
+                    // and then the constant. This is the two-child shape ParseDoubleOperator
+                    // expects.
+                    writer.WriteStartElement(node.Values["NumberOperators"]);
+                    writer.WriteStartElement("TotalSum");
+                    writer.WriteAttributeString("condition", node.Values["All"]);
+                    foreach (DiscountGUITreeElement element3 in node.Children)
+                    {
+                        // Conditions inside a sum or quantity group are written with kind
+                        // paramGroupProp instead of paramProp.
+                        WriteNode(writer, element3, true);
+                    }
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", "constant");
+                    writer.WriteAttributeString("type", "decimal");
+                    writer.WriteString(node.Values["Input_decimal"]);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    break;
+                case "QuantityGroup":
+                    writer.WriteStartElement(node.Values["NumberOperators"]);
+                    writer.WriteStartElement("TotalQuantity");
+                    writer.WriteAttributeString("condition", node.Values["All"]);
+                    foreach (DiscountGUITreeElement element in node.Children)
+                        WriteNode(writer, element, true);
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", "constant");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteString(node.Values["Input_decimal"]);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    break;
+                case "ProductSectionId":
+                    writer.WriteStartElement(node.Values["LogicalIs"]);
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", isInGroup ? "paramGroupProp" : "paramProp");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteAttributeString("name", node.Values["ProductSectionIdName"]);
+                    writer.WriteString("ProductSectionId");
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", "constant");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteString(node.Values["ProductSectionId"]);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    break;
+                case "ProductElementId":
+                    writer.WriteStartElement(node.Values["LogicalIs"]);
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", isInGroup ? "paramGroupProp" : "paramProp");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteAttributeString("name", node.Values["ProductElementIdName"]);
+                    writer.WriteString("ProductElementId");
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", "constant");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteString(node.Values["ProductElementId"]);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    break;
+                case "ProductCatalogId":
+                    writer.WriteStartElement(node.Values["LogicalIs"]);
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", isInGroup ? "paramGroupProp" : "paramProp");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteAttributeString("name", node.Values["ProductCatalogIdName"]);
+                    writer.WriteString("ProductCatalogId");
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("Entity");
+                    writer.WriteAttributeString("kind", "constant");
+                    writer.WriteAttributeString("type", "int");
+                    writer.WriteString(node.Values["ProductCatalogId"]);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    break;
+            }
+        }
+    }
+}
+
+ 
+
+
+
+namespace Nordenex.Catalog
+{
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// A node of the editor tree. Children and Values are created on first access, so they are
+    /// never null.
+    /// </summary>
+    public class DiscountGUITreeElement
+    {
+        /// <summary>
+        /// -1 marks the level as not yet computed.
+        /// </summary>
+        private int level = -1;
+        private Dictionary<string, string> values;
+        private List<DiscountGUITreeElement> children;
+
+        public List<DiscountGUITreeElement> Children
+        {
+            get
+            {
+                return (this.children ?? (this.children = new List<DiscountGUITreeElement>()));
+            }
+        }
+
+        public string Id { get; set; }
+
+        public bool IsGroup { get; set; }
+
+        public int Level
+        {
+            get
+            {
+                if (this.level != -1)
+                {
+                    return this.level;
+                }
+                // Depth is the number of underscores in ParentId, so "0_2_5" gives 2. The result
+                // is cached on first read, so ParentId must be set before Level is used.
+                return (this.level = this.ParentId.Length - this.ParentId.Replace("_", "").Length);
+            }
+        }
+
+        public DiscountGUITreeElement Parent { get; set; }
+
+        public string ParentId { get; set; }
+
+        public string TypeId { get; set; }
+
+        public Dictionary<string, string> Values
+        {
+            get
+            {
+                return (this.values ?? (this.values = new Dictionary<string, string>()));
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Nordenex.DataLayer;
+
+namespace Nordenex.Sale
+{
+	/// <summary>
+	/// A collection of order products.
+	/// </summary>
+	public class BXSaleProductCollection : BXEntityCollection<BXSaleProduct, BXSaleProductCollection, BXSaleProduct.Scheme>
+	{
+	}
+}

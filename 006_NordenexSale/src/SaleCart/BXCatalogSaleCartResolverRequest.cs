@@ -1,0 +1,10 @@
+namespace Nordenex.Sale.SaleCart
+{
+  public class BXCatalogSaleCartResolverRequest : BXSaleCartResolverRequest
+  {
+    /// <summary>
+    /// Operation name on page
+    /// </summary>
+    public string OperationName { get; set; }
+  }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Nordenex.Configuration
+{
+	/// <summary>
+	/// Flags enum. All is 7 (View|Editor|Configurator) and NonView is 6 (Editor|Configurator).
+	/// </summary>
+	[Flags]
+	public enum BXShowMode
+	{
+		None = 0,
+		View = 1,
+		Editor = 2,
+		Configurator = 4,
+		All = 7,
+		NonView = 6
+	}
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+
+namespace Nordenex.Modules
+{
+	public delegate bool BXMailerEventTypeParamConverter(BXCommand command, NameValueCollection mailParams);
+
+	public delegate void BXMessageReceiver(BXCommand command);
+
+	public enum BXCommandResultType
+	{
+		Undefined = 0,
+		Ok = 1,
+		Cancel = 2,
+		Error = 3,
+		Ignored = 4
+	}
+
+	/// <summary>
+	/// Install parts combine as bits; All is the union of the five parts.
+	/// </summary>
+	[Flags]
+	public enum BXModuleInstallOptions
+	{
+		None = 0,
+		Files = 1,
+		Database = 2,
+		Events = 4,
+		Data = 8,
+		AppConfiguration = 16,
+		/// <summary>
+		/// A new part must also be added to All, or All will leave it out.
+		/// </summary>
+		All = Files | Database | Events | Data | AppConfiguration
+	}
+
+	/// <summary>
+	/// Start and End bound a run, with Info, Warning and Failure items between them.
+	/// </summary>
+	public enum BXModuleInstallerInfoItemType
+	{
+		Start = 0,
+		Info = 1,
+		Warning = 2,
+		Failure = 3,
+		End = 4
+	}
+
+	public interface IBXAdminMenu
+	{
+		BXAdminMenuItemCollection GetAdminMenu(List<string> arOpenSections);
+	}
+
+	public interface IBXMessageReceiver
+	{
+		void ReceiveMessage(BXCommand command);
+	}
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using System.Linq;
+using System.Web.UI;
+using System.Web.Script.Serialization;
+using Nordenex.Services.Xml;
+
+namespace Nordenex.Services.TypeInfo
+{
+	/// <summary>
+	/// Represents an abstract configuration of an arbitrary type.
+	/// </summary>
+	public abstract class BXNestedTypeConfig : IBXXmlExternalizable
+	{
+		/// <summary>
+		/// Gets a type of corresponding type configuration is associated with.
+		/// </summary>
+		public abstract Type Type
+		{
+			// Concrete configs return the runtime type they configure, which lets a config be
+			// matched to its action or condition class.
+			get;
+		}
+
+		/// <summary>
+		/// Gets a value, determining whether specified type configuration equals to the current instance.
+		/// </summary>
+		/// <param name="item">Medium object to compare with the current instance.</param>
+		/// <returns>Value, determining whether specified type configuration equals to the current instance.</returns>
+		public abstract bool Equals(BXNestedTypeConfig item);
+
+		/// <summary>
+		/// Copies the properties of the specified type configuration to the current instance.
+		/// </summary>
+		/// <param name="item">Source type configuration to copy the properties from.</param>
+		public abstract void Assign(BXNestedTypeConfig item);
+
+		/// <summary>
+		/// Creates an array of classes, derived from the <see cref="JavaScriptConverter"/> and used for type serialization.
+		/// </summary>
+		/// <returns>An array of classes, derived from the <see cref="JavaScriptConverter"/> and used for type serialization.</returns>
+		public abstract JavaScriptConverter[] CreateJsonConverters();
+
+		/// <summary>
+		/// Describes an object as name-value collection.
+		/// </summary>
+		/// <param name="serializer">Serializer, serializing the object.</param>
+		/// <returns>Name-value collection, describing the object.</returns>
+		public abstract IDictionary<string, object> Serialize(JavaScriptSerializer serializer);
+
+		/// <summary>
+		/// Describes an object as name-value collection.
+		/// </summary>
+		/// <param name="dictionary">Name-value collection, restoring an object's state.</param>
+		/// <param name="serializer">Serializer, serializing the object.</param>
+		public abstract void Deserialize(IDictionary<string, object> dictionary, JavaScriptSerializer serializer);
+
+		/// <summary>
+		/// Saves an object state in XML.
+		/// </summary>
+		/// <param name="writer">XML writer, used to write the object.</param>
+		/// <param name="context">Serialization and deserialization context.</param>
+		public abstract void SaveToXml(XmlWriter writer, BXXmlExternalizationContext context);
+
+		/// <summary>
+		/// Restores the state of the object.
+		/// </summary>
+		/// <param name="reader">XML reader, is used to read the object's XML representation.</param>
+		/// <param name="context">Serialization and deserialization context.</param>
+		public abstract void ReadFromXml(XmlReader reader, BXXmlExternalizationContext context);
+	}
+}
