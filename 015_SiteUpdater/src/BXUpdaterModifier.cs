@@ -115,7 +115,7 @@ namespace SiteUpdater
 			try
 			{
 				// Validate
-				if (updater.manifest.State.Phase == BXUpdaterPhases.Ready)
+				if (updater.manifest.State.Phase == BXUpdaterPhases.Complete)
 				{
 					// Refuses to install site updates while an update of the updater itself is
 					// pending.

@@ -77,7 +77,7 @@ namespace SiteUpdater
             this.updater.Log.AddMessage("BXUpdaterRegister.RunThread, Thread.Name=" + System.Threading.Thread.CurrentThread.Name + ", Thread.ThreadState=" + System.Threading.Thread.CurrentThread.ThreadState.ToString() + ", updater.manifest.State.Phase=" + this.updater.manifest.State.Phase.ToString());
             try
             {
-                if (this.updater.manifest.State.Phase == BXUpdaterPhases.Idle)
+                if (this.updater.manifest.State.Phase == BXUpdaterPhases.Complete)
                 {
                     BXUpdaterServerManifest serverManifest = new BXUpdaterServerManifest(this.updater);
                     //Загружаем инфу с сервера

@@ -529,7 +529,7 @@ namespace SiteUpdater
 
 			try
 			{
-				if (updater.manifest.State.Phase == BXUpdaterPhases.Querying)
+				if (updater.manifest.State.Phase == BXUpdaterPhases.Complete)
 				{
 					BXUpdaterServerManifest serverManifest = new BXUpdaterServerManifest(this.updater);
 					serverManifest.Load(

@@ -91,6 +91,7 @@ namespace Nordenex.DataLayer
 		Discrete = 2
 	}
 
+#if false // Duplicate of BXSchemeFieldUsing in Fields.cs, the documented copy, which is built.
 	/// <summary>
 	/// Backed by short, so all flags must fit in 16 bits; values are bits meant to be combined, and
 	/// None means the field is usable nowhere.
@@ -103,6 +104,7 @@ namespace Nordenex.DataLayer
 		UsableInWhere = 2,
 		UsableInOrderBy = 4
 	}
+#endif
 
 	public enum BXSchemeJoinType
 	{

@@ -43,6 +43,7 @@ namespace Nordenex.IO
 		InvalidImage = 32
 	}
 
+#if false // Duplicate of BXPathType in BXPathType.cs, the documented copy, which is built.
 	public enum BXPathType
 	{
 		Unknown = 0,
@@ -50,6 +51,7 @@ namespace Nordenex.IO
 		VirtualAbsolute = 2,
 		VirtualRelative = 3
 	}
+#endif
 
 	/// <summary>
 	/// Errors are negative and None is zero.

@@ -5,7 +5,6 @@ using Nordenex.Components;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.DataTypes.Collection;
 using Nordenex.Modules;
 
 namespace Nordenex.Services

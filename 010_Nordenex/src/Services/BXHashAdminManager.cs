@@ -211,7 +211,7 @@ namespace Nordenex.Services
 
             // A request with no path cannot be matched against the allowed list, so it is blocked.
             if (string.IsNullOrEmpty(HttpContext.Current.Request.AppRelativeCurrentExecutionFilePath))
-                throw new BXTrialException("Trial period has expired!");
+                throw new Nordenex.Activation.TrialException("Trial period has expired!");
 
             // Only in the Error state: resource handlers, theme and script files, captcha, login,
             // password recovery, settings and update pages stay reachable. Everything else throws.
@@ -230,7 +230,7 @@ namespace Nordenex.Services
                 !string.Equals(@"~/nordenex/admin/UpdateSystem.aspx", HttpContext.Current.Request.AppRelativeCurrentExecutionFilePath, StringComparison.InvariantCultureIgnoreCase) &&
                 !string.Equals(@"~/nordenex/admin/UpdateSystemSettings.aspx", HttpContext.Current.Request.AppRelativeCurrentExecutionFilePath, StringComparison.InvariantCultureIgnoreCase) &&
                 !string.Equals(@"~/nordenex/admin/UpdateSystemUpdateFramework.aspx", HttpContext.Current.Request.AppRelativeCurrentExecutionFilePath, StringComparison.InvariantCultureIgnoreCase))
-                throw new BXTrialException("Trial period has expired!");
+                throw new Nordenex.Activation.TrialException("Trial period has expired!");
         }
 
         /// <summary>

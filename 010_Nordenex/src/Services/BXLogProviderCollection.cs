@@ -3,8 +3,6 @@ namespace Nordenex.Services
     using System;
     using System.Configuration.Provider;
 
-    using Nordenex.Services.Logging;
-
     /// <summary>
     /// Accepts only BXLogProvider instances, so the typed indexer can cast without failing.
     /// </summary>

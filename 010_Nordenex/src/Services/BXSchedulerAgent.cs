@@ -10,7 +10,6 @@ using Nordenex.IO;
 using Nordenex;
 using Nordenex.DataTypes;
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.Services;
 using Nordenex.Services.Js;
 using Nordenex.Modules;
 

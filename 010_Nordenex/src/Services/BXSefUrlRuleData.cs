@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using Nordenex.Collections;
 using Nordenex.IO;
 using Nordenex.DataLayer;
 using System.Collections.Generic;

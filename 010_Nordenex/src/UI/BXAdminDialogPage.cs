@@ -8,13 +8,9 @@ using System.Diagnostics.CodeAnalysis;
 using Nordenex;
 using Nordenex.IO;
 using Nordenex.UI;
-using Nordenex.UI.Controls;
-using Nordenex.AppLayer;
 using Nordenex.Services;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
-using Nordenex.Services.SiteTemplate;
-using Nordenex.Services.Configuration;
 using Nordenex.Security;
 
 namespace Nordenex.UI

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using Nordenex.App;
 using Nordenex.DataLayer;
 using Nordenex.Services;
 

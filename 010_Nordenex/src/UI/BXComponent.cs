@@ -21,7 +21,6 @@ using Nordenex.Services;
 using Nordenex.IO;
 using Nordenex.Security;
 using Nordenex.UI;
-using Nordenex.Logger;
 using Nordenex.DataLayer;
 using Nordenex.Modules;
 using Nordenex.UI.Hermitage;

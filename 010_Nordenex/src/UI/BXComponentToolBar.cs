@@ -15,7 +15,6 @@ using Nordenex.Components;
 using Nordenex.UI.Popup;
 using Nordenex.Configuration;
 using Nordenex.IO;
-using SC = Nordenex.Services.BXSecurityClientCode;
 
 namespace Nordenex.UI
 {

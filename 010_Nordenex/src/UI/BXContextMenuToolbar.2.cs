@@ -1,7 +1,5 @@
 using System;
-using Nordenex.Localization;
 using Nordenex.Main;
-using Nordenex.UI.Resources;
 using System.Web.UI;
 using System.Xml.XPath;
 using System.Xml.Xsl;
@@ -11,7 +9,6 @@ using System.Drawing.Design;
 using Nordenex.Security;
 using System.ComponentModel;
 using System.Collections.Generic;
-using Nordenex.DataTypes.Collections;
 using System.Diagnostics;
 namespace Nordenex.UI
 {

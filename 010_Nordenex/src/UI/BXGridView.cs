@@ -18,7 +18,6 @@ using Nordenex.DataLayer;
 using Nordenex.Services;
 using Nordenex.UI;
 using Nordenex.Security;
-using Nordenex.Controls;
 
 using Nordenex.Services.Js;
 

@@ -12,14 +12,10 @@ using Nordenex.Configuration;
 using Nordenex.Modules;
 using Nordenex.UI.Hermitage;
 using Nordenex.Services.Text;
-using Nordenex.Main.Menu;
 using Nordenex.Main;
 using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.Services.Js;
-using Nordenex.Security.Authentication;
-using Nordenex.Data;
-using Nordenex.Settings;
 using Nordenex.Activation;
 
 namespace Nordenex.UI

@@ -273,7 +273,7 @@ namespace Nordenex.UI
         protected override bool IsButtonSetLayoutSupported(BXPageAsDialogButtonSetLayout layout)
         {
             return
-                (layout == BXPageAsDialogButtonSetLayout.none)
+                (layout == BXPageAsDialogButtonSetLayout.None)
                 || (layout == BXPageAsDialogButtonSetLayout.SaveCancel)
                 || (layout == BXPageAsDialogButtonSetLayout.YesNo)
                 || (layout == BXPageAsDialogButtonSetLayout.Continue)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 
-using Nordenex.UI.Resources;
 using Nordenex.Services;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
@@ -13,9 +12,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
 using Nordenex.IO;
-using Nordenex.UI.Components;
-using Nordenex.Data;
-using Nordenex.Xml;
 using Nordenex;
 using Nordenex.DataTypes;
 using Nordenex.Modules;

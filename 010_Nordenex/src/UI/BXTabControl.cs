@@ -12,8 +12,6 @@ using Nordenex;
 using Nordenex.Services;
 using Nordenex.Services.Text;
 using Nordenex.Services.Js;
-using Nordenex.Services.Imaging;
-using Nordenex.Services.Cryptography;
 
 namespace Nordenex.UI
 {

@@ -8,7 +8,6 @@ using Nordenex;
 using Nordenex.UI;
 using Nordenex.Security;
 using Nordenex.Services.Js;
-using Nordenex.Security.Authentication;
 using System.Web.UI.WebControls;
 
 namespace Nordenex.UI

@@ -9,6 +9,8 @@ using Nordenex.IO;
 
 namespace Nordenex.Services.Image
 {
+	using Image = System.Drawing.Image;
+
 	/// <summary>
 	/// Contains utility functions for image-files processing.
 	/// </summary>

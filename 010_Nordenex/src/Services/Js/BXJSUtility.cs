@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Nordenex.Services.IO;
 
 using System.Text;
 using System.Web.UI;

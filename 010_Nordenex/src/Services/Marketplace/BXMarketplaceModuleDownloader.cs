@@ -12,7 +12,6 @@ namespace Nordenex.Services.Marketplace
 	using Nordenex.IO;
 	using Nordenex.Main;
 	using Nordenex.Security;
-	using Nordenex.Services.Ajax;
 	using Nordenex.Services.Text;
 	using Nordenex.UI;
 

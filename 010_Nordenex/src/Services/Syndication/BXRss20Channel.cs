@@ -479,12 +479,12 @@ namespace Nordenex.Services.Syndication
 						{
 							// PubDateString keeps the raw text of the element and is set only
 							// here. Assigning PubDate later does not update it.
-							_pubDate = ReadXmlElementDateTime(subreader, BXSyndicationDateTimeFormat.All, out _pubDateString);
+							_pubDate = ReadXmlElementDateTime(subreader, BXSyndicationDateTimeFormat.All, out _pubDateString, null);
 							readedElements |= 128;
 						}
 						else if (((readedElements & 256) == 0) && string.Equals(subreader.Name, "lastBuildDate", StringComparison.Ordinal))
 						{
-							_lastBuildDate = ReadXmlElementDateTime(subreader, BXSyndicationDateTimeFormat.All, out _lastBuildDateString);
+							_lastBuildDate = ReadXmlElementDateTime(subreader, BXSyndicationDateTimeFormat.All, out _lastBuildDateString, null);
 							readedElements |= 256;
 						}
 						else if (((readedElements & 512) == 0) && string.Equals(subreader.Name, "generator", StringComparison.Ordinal))

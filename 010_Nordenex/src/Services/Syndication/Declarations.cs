@@ -3,6 +3,7 @@ using System.Xml;
 
 namespace Nordenex.Services.Syndication
 {
+#if false // Duplicate of BXAtom10LinkRelationType in Atom10Link.cs, the fuller copy, which is built.
 	public enum BXAtom10LinkRelationType
 	{
 		Alternate = 0,
@@ -11,6 +12,7 @@ namespace Nordenex.Services.Syndication
 		Enclosure = 3,
 		Via = 4
 	}
+#endif
 
 	/// <summary>
 	/// Flags combine; All accepts any of the three formats.

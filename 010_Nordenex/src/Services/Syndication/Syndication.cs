@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 using System.Web;
-using Nordenex.Xml;
 
 namespace Nordenex.Services.Syndication
 {
@@ -11,7 +10,7 @@ namespace Nordenex.Services.Syndication
 	{
 		protected IBXSyndicationElementFactory _producer = null;
 
-		protected Nordenex.Xml.BXXmlUniversalName du = null;
+		protected BXXmlUniversalName du = null;
 		System.String _prefix = String.Empty;
 		String _innerXml = String.Empty;
 		private BXXmlNamespaceCollection _namespaces = null;
@@ -34,7 +33,7 @@ namespace Nordenex.Services.Syndication
 			get { return _producer; }
 		}
 
-		public virtual IBXSyndicationElement CreateElement(Nordenex.Xml.BXXmlUniversalName name)
+		public virtual IBXSyndicationElement CreateElement(BXXmlUniversalName name)
 		{
 			if (name == null)
 				return null;
@@ -60,7 +59,7 @@ namespace Nordenex.Services.Syndication
 
 			// When no factory recognises the name, a plain element is used so the unknown
 			// extension is still read and kept rather than dropped.
-			IBXSyndicationElement el = CreateElement(new Nordenex.Xml.BXXmlUniversalName(reader)) ?? (new BXSyndicationElement());
+			IBXSyndicationElement el = CreateElement(new BXXmlUniversalName(reader)) ?? (new BXSyndicationElement());
 
 			el.ReadFromXml(reader);
 			ElementExtensions.Add(el);
@@ -96,7 +95,7 @@ namespace Nordenex.Services.Syndication
 			return BXSyndicationXmlHelpler.ReadXmlElementDateTime(reader, format, out source, defaultValue);
 		}
 
-		public virtual Nordenex.Xml.BXXmlUniversalName XmlUniversalName
+		public virtual BXXmlUniversalName XmlUniversalName
 		{
 			get
 			{
@@ -260,7 +259,7 @@ namespace Nordenex.Services.Syndication
 			get { return (_innerXml); }
 		}
 
-		protected void ReadAttributeExtensionsFromXml(XmlReader reader, String[] ignoredNames)
+		protected void ReadAttributeExtensionsFromXml(XmlReader reader, params String[] ignoredNames)
 		{
 			if (reader == null)
 				throw new ArgumentNullException("reader");
@@ -310,7 +309,7 @@ namespace Nordenex.Services.Syndication
 			
 			reader.MoveToContent();
 
-			this.du = new Nordenex.Xml.BXXmlUniversalName(reader);
+			this.du = new BXXmlUniversalName(reader);
 			this._prefix = reader.Prefix;
 
 			if (this.AttributeExtensions.Count > 0)
@@ -338,7 +337,7 @@ namespace Nordenex.Services.Syndication
 	
 	public class BXSyndicationElementText : BXSyndicationElement
 	{
-		Nordenex.Xml.BXXmlUniversalName _xmlUniversalName = null;
+		BXXmlUniversalName _xmlUniversalName = null;
 		string _xmlContents = String.Empty;
 
 		public BXSyndicationElementText()
@@ -356,7 +355,7 @@ namespace Nordenex.Services.Syndication
 			set { this._xmlContents = value ?? String.Empty; }
 		}
 
-		public override Nordenex.Xml.BXXmlUniversalName XmlUniversalName
+		public override BXXmlUniversalName XmlUniversalName
 		{
 			get
 			{
@@ -412,7 +411,7 @@ namespace Nordenex.Services.Syndication
 			get { return (((this.Producer) ?? BXRss20ElementFactory.Current)); }
 		}
 
-		public override IBXSyndicationElement CreateElement(Nordenex.Xml.BXXmlUniversalName name)
+		public override IBXSyndicationElement CreateElement(BXXmlUniversalName name)
 		{
 			if (name == null)
 				return null;
@@ -438,7 +437,7 @@ namespace Nordenex.Services.Syndication
 	
 	public class BXRss20ChannelTextInput : BXRss20Element
 	{
-		private static readonly Nordenex.Xml.BXXmlUniversalName _universalName = new BXXmlUniversalName("textinput");
+		private static readonly BXXmlUniversalName _universalName = new BXXmlUniversalName("textinput");
 		string _title = String.Empty;
 		string _description = String.Empty;
 		string _name = String.Empty;
@@ -463,7 +462,7 @@ namespace Nordenex.Services.Syndication
 			get { return _universalName; }
 		}
 
-		public override Nordenex.Xml.BXXmlUniversalName XmlUniversalName
+		public override BXXmlUniversalName XmlUniversalName
 		{
 			get
 			{
@@ -531,7 +530,7 @@ namespace Nordenex.Services.Syndication
 
 			// Returns false without changing any state when the current node is not a textinput
 			// element.
-			if ((reader.MoveToContent() != XmlNodeType.Element) || !Nordenex.Xml.BXXmlUniversalName.IsBelongsTo(Rss20ElementUniversalName, reader))
+			if ((reader.MoveToContent() != XmlNodeType.Element) || !BXXmlUniversalName.IsBelongsTo(Rss20ElementUniversalName, reader))
 				return (false);
 
 			this.ElementExtensions.Clear();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Xml;
-using Nordenex.Xml.Serialization;
 
 using Nordenex;
 using Nordenex.Configuration;

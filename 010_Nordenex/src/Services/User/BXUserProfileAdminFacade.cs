@@ -5,7 +5,6 @@ using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 using Nordenex.UI;
-using Nordenex.UI.Controls;
 using System.Web.UI;
 
 namespace Nordenex.Services.User

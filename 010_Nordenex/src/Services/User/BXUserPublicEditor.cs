@@ -7,7 +7,6 @@ namespace Nordenex.Services.User
 	using Nordenex.DataTypes;
 	using Nordenex.Services;
 	using Nordenex.UI;
-	using Nordenex.UI.Utils;
 
 	/// <summary>
 	/// Contains information about user profile fields.

@@ -8,7 +8,7 @@ using Nordenex.Services.Undo;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 using Nordenex.Services.Js;
-using BXUri = Nordenex.Services.BXUri;
+using BXUri = Nordenex.BXUri;
 
 namespace Nordenex.UI.Handlers
 {

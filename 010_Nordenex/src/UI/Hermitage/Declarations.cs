@@ -6,7 +6,8 @@ namespace Nordenex.UI.Hermitage
 	public enum BXHermitagePopupMenuLayoutFlag
 	{
 		Auxiliary = 1,
-		DeveloperOnly = 2
+		DeveloperOnly = 2,
+		Main = 4
 	}
 
 	public enum BXHermitagePublicPanelMenuSize

@@ -533,6 +533,8 @@ namespace Nordenex.UI.Wizards
 		}
 		private class StartSequenceResult : BXWizardResult
 		{
+			public StartSequenceResult() : base(BXWizardResultType.Callback) { }
+
 			public string Id;
 			public string Step;
 			public string Action;

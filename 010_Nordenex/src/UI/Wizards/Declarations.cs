@@ -23,7 +23,8 @@ namespace Nordenex.UI.Wizards
 		Navigate = 3,
 		Finish = 4,
 		Cancel = 5,
-		Error = 6
+		Error = 6,
+		Callback = 7
 	}
 
 	public interface IBXWizardStepProvider

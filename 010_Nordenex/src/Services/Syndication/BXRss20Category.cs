@@ -1,0 +1,104 @@
+using System;
+using System.Xml;
+
+namespace Nordenex.Services.Syndication
+{
+	/// <summary>
+	/// The RSS 2.0 category element: the category as its text and an optional domain attribute.
+	/// </summary>
+	public class BXRss20Category : BXRss20Element
+	{
+		private static readonly BXXmlUniversalName _universalName = new BXXmlUniversalName(
+			"category"
+			);
+
+		private string _domain = String.Empty;
+		private string _value = String.Empty;
+
+		public BXRss20Category()
+			: base()
+		{}
+
+		public BXRss20Category(IBXSyndicationElementFactory producer)
+			: base(producer)
+		{}
+
+		public BXRss20Category(XmlReader reader)
+		{
+			this.ReadFromXml(reader);
+		}
+
+		public static BXXmlUniversalName Rss20ElementUniversalName
+		{
+			get
+			{
+				return BXRss20Category._universalName;
+			}
+		}
+
+		public override BXXmlUniversalName XmlUniversalName
+		{
+			get
+			{
+				return BXRss20Category._universalName;
+			}
+			set
+			{
+				throw new NotSupportedException();
+			}
+		}
+
+		public string Domain
+		{
+			get
+			{
+				return _domain;
+			}
+			set
+			{
+				_domain = value != null ? value : String.Empty;
+			}
+		}
+
+		public string Value
+		{
+			get
+			{
+				return _value;
+			}
+			set
+			{
+				_value = value != null ? value : String.Empty;
+			}
+		}
+
+		public override void SaveToXml(XmlWriter writer, BXSyndicationElementXmlSavingOptions options)
+		{
+			if (writer == null)
+				throw new ArgumentNullException("writer");
+
+			writer.WriteStartElement("category");
+			if (!String.IsNullOrEmpty(_domain))
+				writer.WriteAttributeString("domain", _domain);
+			this.SaveElementContent(_value, writer, options);
+			writer.WriteEndElement();
+		}
+
+		public override bool ReadFromXml(XmlReader reader)
+		{
+			if (reader == null)
+				throw new ArgumentNullException("reader");
+
+			if (reader.MoveToContent() != XmlNodeType.Element || !BXXmlUniversalName.IsBelongsTo(Rss20ElementUniversalName, reader))
+				return false;
+
+			this.ElementExtensions.Clear();
+			this.AttributeExtensions.Clear();
+
+			_domain = ReadXmlAttributeString(reader, "domain", String.Empty);
+			_value = ReadXmlElementString(reader, String.Empty);
+
+			return true;
+		}
+	}
+}
