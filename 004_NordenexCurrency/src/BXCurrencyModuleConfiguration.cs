@@ -1,4 +1,3 @@
-using Nordenex.Traffic;
 using Nordenex.Configuration;
 using System;
 

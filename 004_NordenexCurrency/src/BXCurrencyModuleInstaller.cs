@@ -1,12 +1,10 @@
 using Nordenex.Security;
-using Nordenex.CurrencyModuleInternals;
 using Nordenex.Modules;
 using Nordenex.DataLayer;
 using System;
 using System.Collections.Generic;
 using Nordenex.Services;
 using Nordenex.Services.Text;
-using Nordenex.Services.ImportExport;
 
 namespace Nordenex.Currency
 {

@@ -252,6 +252,7 @@ namespace Nordenex.GDProxy {
 			// Copies exactly size bytes from the native JPEG buffer before writing to the stream.
 			byte[] buf = new byte[size];
 			Marshal.Copy (image, buf, 0, size);
+			BXGDImport.gdFree (image);
 			stream.Write(buf, 0, size);
 		}
 		

@@ -1,9 +1,7 @@
 using System.Data.SqlClient;
 using Nordenex.Modules;
-using Nordenex.NetTools;
 using Nordenex.DataLayer;
 using System.Xml;
-using Nordenex.XmlTools;
 using Nordenex.Services.Text;
 
 namespace Nordenex.Security

@@ -9,7 +9,6 @@ using Nordenex.Configuration;
 using Nordenex.DataLayer;
 using Nordenex.Modules;
 using Nordenex.Security;
-using Nordenex.Security.Web;
 using Nordenex.Services;
 using Nordenex.UI;
 
@@ -158,7 +157,7 @@ namespace Nordenex.Security
             // GetMessageRaw is used because the log text is stored as it is, not HTML-encoded.
             message.Source = BXSecurityModule.GetMessageRaw("LogAttackSource");
             message.Title = title;
-            message.MessageType = BXLogMessageType.SecurityAttack;
+            message.MessageType = BXLogMessageType.Security;
             message.Code = (int)type;
 
             HttpRequest request = context.Request;

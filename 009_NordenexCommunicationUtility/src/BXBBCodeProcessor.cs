@@ -423,7 +423,7 @@ namespace Nordenex.CommunicationUtility {
 
 								// Open the tag.
 								t.Mode = this.writer.Open(t);
-								if(t.Mode == BXBBCodeContentMode.DisableProcessing) {
+								if(t.Mode == BXBBCodeContentMode.Single) {
 									// We don't need this tag: just check the others.
 									break;
 								}

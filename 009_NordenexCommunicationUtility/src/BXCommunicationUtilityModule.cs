@@ -21,7 +21,7 @@ namespace Nordenex.CommunicationUtility
 		public static string Name { get { return BXCommunicationUtilityModule.GetMessage("Module.Name"); } }
 		public static string Description { get { return BXCommunicationUtilityModule.GetMessage("Module.Description"); } }
 
-		public static IEnumerable<string> GetEventTypes()
+		public static string[] GetEventTypes()
 		{
 			return new string[]
 			{
@@ -67,7 +67,7 @@ namespace Nordenex.CommunicationUtility
 				case "nordenex.main.user.getprofileextensionproviders":
 					command.AddCommandResult(
 						this.GetType().FullName,
-						new BXCommandResult(BXCommandResultType.Success, Rating.BXUserProfileRatingVotingProvider.Instance));
+						new BXCommandResult(BXCommandResultType.Ok, Rating.BXUserProfileRatingVotingProvider.Instance));
 					break;
 				case "nordenex.modules.bxadminmenumanager.onbuildadminmenu":
 					this.OnBuildAdminMenu(command);
@@ -114,7 +114,7 @@ namespace Nordenex.CommunicationUtility
 				items.Add(votingVoteListItem);
 			}
 
-			command.AddCommandResult(this.GetType().FullName, new BXCommandResult(BXCommandResultType.Success, items));
+			command.AddCommandResult(this.GetType().FullName, new BXCommandResult(BXCommandResultType.Ok, items));
 		}
 
 		private void OnBeforeDeleteUser(BXCommand command)
@@ -144,7 +144,7 @@ namespace Nordenex.CommunicationUtility
 				});
 			}
 
-			command.AddCommandResult(this.GetType().FullName, new BXCommandResult(BXCommandResultType.Success));
+			command.AddCommandResult(this.GetType().FullName, new BXCommandResult(BXCommandResultType.Ok));
 		}
 
 		public override BXModuleInstaller GetInstaller()

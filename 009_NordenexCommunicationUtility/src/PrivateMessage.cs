@@ -7,11 +7,8 @@ using System.Diagnostics.CodeAnalysis;
 using Nordenex;
 using Nordenex.IO;
 using Nordenex.Security;
-using Nordenex.Security.Authorization;
-using Nordenex.Security.Authentication;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
-using Nordenex.Data;
 
 namespace Nordenex.CommunicationUtility
 {

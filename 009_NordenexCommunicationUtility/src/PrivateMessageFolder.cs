@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using System.Data;
 using Nordenex.DataLayer;
-using Nordenex.Xml;
 using Nordenex.Services;
 using Nordenex.Security;
 using Nordenex.Services.Text;
@@ -30,7 +29,7 @@ namespace Nordenex.CommunicationUtility
                 AddField("Sort", new BXTableField("Sort", SqlDbType.Int,false,0));
                 // Joined user record, matched on UserId against ID under the alias PMU, so queries
                 // can filter or sort folders by owner fields.
-                AddField("User", new BXSchemeField("User", typeof(BXPrivateMessageUser), new BXAssignField(SelectField("UserId"), "ID", "PMU",false)));
+                AddField("User", new BXSchemeField("User", typeof(BXPrivateMessageUser), new BXSchemeFieldBase.BXAssignField(SelectField("UserId"), "ID", "PMU",false)));
             }
 
             public BXSchemeFieldBase Id { get { return GetField("ID"); } }

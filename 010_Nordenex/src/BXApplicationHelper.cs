@@ -61,8 +61,25 @@ namespace Nordenex
 			return stringBuilder.ToString();
 		}
 
+		/// <summary>
+		/// Hands the licence part what it reads from the core. The site keeps no licence data of
+		/// its own store, so the data hook returns null and the licence checks treat the site as
+		/// holding none. The flag is whether the updater runs on this site.
+		/// </summary>
+		private static void SetLicenseDelegates()
+		{
+			LicenseDelegates.al = () => null;
+			LicenseDelegates.am = (moduleId, name) => BXLoc.GetModuleMessage(moduleId, name);
+			LicenseDelegates.an = () => BXModuleManager.GetInstalledModules();
+			LicenseDelegates.ao = () => UpdaterEnabled;
+		}
+
 		public static void ApplicationStart(HttpApplication app)
 		{
+			// The licence hooks come first, since the start steps below may already ask
+			// LicenseManager.
+			SetLicenseDelegates();
+
 			BXLogService.LogAll("Application Start", "", BXLogMessageType.Debug);
 
 			if (UpdaterEnabled)

@@ -8,7 +8,6 @@ using Nordenex.DataLayer;
 using Nordenex.IO;
 using Nordenex.Services;
 using Nordenex.UI;
-using Nordenex.DataLayer.Expressions;
 using System.Linq.Expressions;
 
 namespace Nordenex
@@ -234,7 +233,7 @@ namespace Nordenex
 			if (cache != null)
 			{
 				scheme = (cache != DBNull.Value) ? (BXSchemeBase)cache : null;
-				return (scheme != null) ? scheme.Clone(joinInfo) : null;
+				return (scheme != null) ? scheme.Clone(new BXSchemeFieldBase.BXAssignField[] { joinInfo }) : null;
 			}
 
 			lock (lockSchemeObject)
@@ -244,7 +243,7 @@ namespace Nordenex
 				if (cache != null)
 				{
 					scheme = (cache != DBNull.Value) ? (BXSchemeBase)cache : null;
-					return (scheme != null) ? scheme.Clone(joinInfo) : null;
+					return (scheme != null) ? scheme.Clone(new BXSchemeFieldBase.BXAssignField[] { joinInfo }) : null;
 				}
 
 				// First build the scheme
@@ -278,7 +277,7 @@ namespace Nordenex
 				// miss; entries expire after 10 minutes.
 				BXDataCache.SetCache(key, (object)scheme ?? DBNull.Value, DateTime.Now.AddMinutes(10));
 
-				return (scheme != null) ? scheme.Clone(joinInfo) : null;
+				return (scheme != null) ? scheme.Clone(new BXSchemeFieldBase.BXAssignField[] { joinInfo }) : null;
 			}
 		}
 

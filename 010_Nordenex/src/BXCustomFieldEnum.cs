@@ -5,7 +5,6 @@ using System.Web.Caching;
 using Nordenex.DataLayer;
 using Nordenex.Services;
 using Nordenex.Modules;
-using Nordenex.Modules.Message;
 using Nordenex.Services.Text;
 using DbExecutor = Nordenex.DataLayer.BXEntity<Nordenex.BXCustomFieldEnum, Nordenex.BXCustomFieldEnumCollection, Nordenex.BXCustomFieldEnum.Scheme>;
 

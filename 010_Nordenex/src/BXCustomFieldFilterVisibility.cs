@@ -8,6 +8,10 @@ namespace Nordenex
 		Hidden = 0,
 		CompleteMatch = 1,
 		MaskMatch = 2,
-		SubstringMatch = 3
+		SubstringMatch = 3,
+		/// <summary>
+		/// Shown in the collapsed (short) form of the filter.
+		/// </summary>
+		ShowInCollapsedForm = 4
 	}
 }

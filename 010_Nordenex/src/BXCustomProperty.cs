@@ -155,7 +155,7 @@ namespace Nordenex
 			set {
 				if(fieldId == value) return;
 				fieldId = value;
-				field = null;
+				this.field = null;
 			}
 		}
 
@@ -165,7 +165,7 @@ namespace Nordenex
 		///     Получает описание поля данным тимплейта поля.
 		/// </summary>
 		public BXCustomField Field {
-			get { return field ?? (fieldId <= 0 ? null : (field = BXCustomField.GetById(fieldId))); }
+			get { return this.field ?? (fieldId <= 0 ? null : (this.field = BXCustomField.GetById(fieldId))); }
 		}
 
 		public string ToHtml(string substituteForEmptyHtml, string separatorHtml) {

@@ -331,7 +331,7 @@ namespace Nordenex
 						);
 				// Only the Id column is loaded; the files are deleted in the same transaction as
 				// the row update that follows.
-				foreach(BXFile existedFile in BXFile.GetList(filter, (BXOrderBy)null, new BXSelect(BXSelectFieldPreparationMode.Unprepared, BXFile.Fields.Id), (BXQueryParams)null))
+				foreach(BXFile existedFile in BXFile.GetList(filter, (BXOrderBy)null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXFile.Fields.Id), (BXQueryParams)null))
 				{
 					existedFile.Delete(con, tran);
 				}
@@ -384,7 +384,7 @@ namespace Nordenex
 				BXFilter filter = new BXFilter(
 						new BXFilterItem(BXFile.Fields.Id, BXSqlFilterOperators.In, filesIdToDelete)
 						);
-				foreach(BXFile existedFile in BXFile.GetList(filter, (BXOrderBy)null, new BXSelect(BXSelectFieldPreparationMode.Unprepared, BXFile.Fields.Id), (BXQueryParams)null))
+				foreach(BXFile existedFile in BXFile.GetList(filter, (BXOrderBy)null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXFile.Fields.Id), (BXQueryParams)null))
 				{
 					existedFile.Delete(con, tran);
 				}

@@ -12,7 +12,7 @@ namespace Nordenex
     /// Menu items kept in an XML file, sorted by Sort after loading.
     /// </summary>
     [Obsolete("use BXPublicMenu")]
-    public class BXMenuFile : List<BXMenuItem>
+    public class BXMenuFile : List<BXPublicMenuItem>
     {
         private const string MenuElement = "menu";
         private const string MenuItemElement = "menuitem";
@@ -62,7 +62,7 @@ namespace Nordenex
                 // External entities are not resolved.
                 reader.XmlResolver = null;
                 this.Clear();
-                BXMenuItem menuItem = null;
+                BXPublicMenuItem menuItem = null;
 
                 //read menu element && menuitems
                 if (reader.Read() && reader.Read())
@@ -81,7 +81,7 @@ namespace Nordenex
                                     {
                                         this.Add(menuItem);
                                     }
-                                    menuItem = new BXMenuItem();
+                                    menuItem = new BXPublicMenuItem();
                                     break;
                                 case BXMenuFile.TitleElement:
                                     // A child element that comes before any menuitem throws a
@@ -114,7 +114,7 @@ namespace Nordenex
                     this.Add(menuItem);
                 }
 
-                this.Sort(new MenuItemComparer());
+                this.Sort(new BXPublicMenuItemSortComparer());
             }
         }
         public void Save()
@@ -137,7 +137,7 @@ namespace Nordenex
                 {
                     if (this[i].Sort >= this[j].Sort)
                     {
-                        BXMenuItem temp = this[i];
+                        BXPublicMenuItem temp = this[i];
                         this[i] = this[j];
                         this[j] = temp;
                     }
@@ -150,7 +150,7 @@ namespace Nordenex
                 writer.WriteStartDocument();
                 writer.WriteStartElement(BXMenuFile.MenuElement);
 
-                foreach (BXMenuItem menuItem in this)
+                foreach (BXPublicMenuItem menuItem in this)
                 {
                     writer.WriteStartElement(BXMenuFile.MenuItemElement);
 

@@ -5,20 +5,14 @@ using System.IO;
 
 using Nordenex.IO;
 using Nordenex.UI;
-using Nordenex.UI.Components;
 using Nordenex.Modules;
 using Nordenex.Services;
-using Nordenex.Services.Serialization;
 using Nordenex.Security;
 using Nordenex.DataLayer;
-using Nordenex.Modules.Management;
 using Nordenex.Configuration;
 using Nordenex.Components;
-using Nordenex.Controls;
-using Nordenex.Services.Administration;
 using Nordenex.Services.Text;
 using Nordenex.DataTypes;
-using Nordenex.UI.OpenSocial;
 
 namespace Nordenex
 {

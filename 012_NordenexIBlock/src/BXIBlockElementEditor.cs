@@ -1,4 +1,3 @@
-using Nordenex.Render;
 using Nordenex.UI;
 
 namespace Nordenex.IBlock

@@ -1,7 +1,7 @@
 namespace Nordenex.IBlock
 {
     using Nordenex.DataLayer;
-    using Nordenex.DataLayer.BXEntity;
+    using static Nordenex.DataLayer.BXEntity;
     using Nordenex.IO;
     using Nordenex.Modules;
     using Nordenex.Security;

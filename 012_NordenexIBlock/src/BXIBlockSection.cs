@@ -623,10 +623,10 @@ namespace Nordenex.IBlock
             {
                 get
                 {
-                    var field = ((BXSchemeField)GetField("IBlock"));
+                    var @field = ((BXSchemeField)GetField("IBlock"));
                     // Returns null when the joined scheme is not an infoblock scheme, so callers
                     // have to check for null.
-                    if (field.Scheme != null && field.Scheme is BXIBlock.Scheme) return (BXIBlock.Scheme)field.Scheme;
+                    if (@field.Scheme != null && @field.Scheme is BXIBlock.Scheme) return (BXIBlock.Scheme)@field.Scheme;
                     return null;
                 }
             }
@@ -771,7 +771,7 @@ namespace Nordenex.IBlock
             if (iblockId <= 0) throw new ArgumentOutOfRangeException("iblockId");
             var filter = new BXFilter(new BXFilterItem(Fields.IBlock.ID, BXSqlFilterOperators.Equal, iblockId));
             // A depthLevel of 0 or below puts no depth limit on the result.
-            if (depthLevel > 0) filter.Add(new BXFilterItem(Fields.DepthLevel, BXSqlFilterOperators.LessOrEqualThan, depthLevel));
+            if (depthLevel > 0) filter.Add(new BXFilterItem(Fields.DepthLevel, BXSqlFilterOperators.LessOrEqual, depthLevel));
             if (activeGlobalOnly) filter.Add(new BXFilterItem(Fields.ActiveGlobal, BXSqlFilterOperators.Equal, "Y"));
             // Ordering by LeftMargin gives a depth-first, pre-order listing, so each parent comes
             // right before its subsections.

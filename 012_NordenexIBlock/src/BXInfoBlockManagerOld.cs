@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Web;
 using Nordenex;
 using Nordenex.Components;
-using Nordenex.Data;
 using Nordenex.DataLayer;
 using Nordenex.Modules;
 using Nordenex.Security;
@@ -13,7 +12,6 @@ using Nordenex.Services.Js;
 using Nordenex.UI;
 using System.Collections.Generic;
 using Nordenex.Services.Text;
-using Nordenex.Security.Integration;
 
 namespace Nordenex.IBlock
 {
@@ -69,7 +67,7 @@ namespace Nordenex.IBlock
 			string description = reader.ValueRaw<string>(9);
 			// Only "T" maps to plain text; every other stored value, including null, is treated as
 			// HTML.
-			BXTextType descriptionType = ("T".Equals(reader.ValueRaw<string>(10), StringComparison.InvariantCultureIgnoreCase)) ? BXTextType.Text : BXTextType.HTML;
+			BXTextType descriptionType = ("T".Equals(reader.ValueRaw<string>(10), StringComparison.InvariantCultureIgnoreCase)) ? BXTextType.Text : BXTextType.Html;
 			string xmlId = reader.ValueRaw<string>(11);
 			string sectionsName = reader.ValueRaw<string>(12);
 			string sectionName = reader.ValueRaw<string>(13);

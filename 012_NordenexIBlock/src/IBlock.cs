@@ -7,7 +7,6 @@ using Nordenex.Services;
 using Nordenex.DataLayer;
 using Nordenex.Services.Text;
 using Nordenex.UI;
-using Nordenex.Entity;
 using System.Data.Common;
 #endregion
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Nordenex.DataTypes;
-using Nordenex.Tasks;
 
 namespace Nordenex.Search
 {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using System.Data.SqlClient;
 
-using Nordenex.DataBase;
 using Nordenex.Services;
 using Nordenex.DataTypes;
 using Nordenex.UI;

@@ -8,12 +8,10 @@ using System.Text;
 using Nordenex.Modules;
 using Nordenex.Configuration;
 using Nordenex.DataTypes;
-using Nordenex.Data;
 using Nordenex.IO;
 using Nordenex.UI;
 using Nordenex.Services.Text;
 using Nordenex.Services;
-using Nordenex.Tasks;
 
 namespace Nordenex.Search
 {

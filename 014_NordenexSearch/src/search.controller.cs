@@ -6,7 +6,6 @@ using System.Text;
 using Nordenex.Components;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.DataTypes.Caching;
 using Nordenex.Diagnostics;
 using Nordenex.IO;
 using Nordenex.Modules;

@@ -65,7 +65,7 @@ namespace Nordenex.Sale.SaleCart
 				return null;
 			}
 
-			BXRoleWorkCollection userRoles = BXRoleManager.GetAllRolesForUser(userId);
+			BXRoleCollection userRoles = BXRoleManager.GetAllRolesForUser(userId);
 
 			// Unlike the list overload, roles are looked up even for userId 0, with no fallback
 			// role.

@@ -12,7 +12,6 @@ using Nordenex.Services.Js;
 using Nordenex.Services.Text;
 using Nordenex.Services.Rating;
 using Nordenex.CommunicationUtility.Rating;
-using Nordenex.Collections;
 using Nordenex.Security;
 using Nordenex.DataLayer;
 

@@ -54,7 +54,7 @@ namespace Nordenex.CommunicationUtility.Rating
 		public static void GetRatingComponentFactories(BXCommand command)
 		{
 			if (command != null)
-				command.AddCommandResult(typeof(BXComUtilityRatingComponentFactory).FullName, new BXCommandResult(BXCommandResultType.Object, BXComUtilityRatingComponentFactory.Instance));
+				command.AddCommandResult(typeof(BXComUtilityRatingComponentFactory).FullName, new BXCommandResult(BXCommandResultType.Ok, BXComUtilityRatingComponentFactory.Instance));
 		}
 
 		public bool IsTypeSupported(string typeName)

@@ -7,7 +7,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.UI;
-using Nordenex.Cluster;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 using Nordenex.Services;

@@ -89,14 +89,14 @@ namespace Nordenex.CommunicationUtility.Rating
 				{
 					// The custom entity is keyed by an int value id, so an identity that does not
 					// parse as an int throws instead of saving under a wrong id.
-					if (!this.RatedItem.TryGetIdentityAsInt32(ref entityValueId))
+					if (!this.RatedItem.TryGetIdentityAsInt32(out entityValueId))
 					{
 						throw new InvalidOperationException(
 							String.Format("Could not convert '{0}' to int CustomProperty ValueId.", this.RatedItem.Identity)
 						);
 					}
 
-					BXCustomPropertyCollection properties = new BXCustomPropertyCollection(entityId, BXCustomPropertyBehaviourPreset.UserFieldsPreset);
+					BXCustomPropertyCollection properties = new BXCustomPropertyCollection(entityId, 0);
 
 					// total value
 					properties.Add(
@@ -113,7 +113,7 @@ namespace Nordenex.CommunicationUtility.Rating
 					BXCustomEntityManager.SaveEntity(entityId, entityValueId, properties, tran);
 				}
 
-				BXRatingSynchronizer.StartMode(BXRatingSynchronizerMode.ScriptPreset);
+				BXRatingSynchronizer.StartMode(BXRatingSynchronizerMode.CalculateAllRatings);
 			}
 		}
 
@@ -240,7 +240,7 @@ namespace Nordenex.CommunicationUtility.Rating
 				{
 					if (
 						String.Equals(item.Key, "RatingVotingBindingInfo", StringComparison.OrdinalIgnoreCase)
-						&& item.Value.CommandResult == BXCommandResultType.Success
+						&& item.Value.CommandResult == BXCommandResultType.Ok
 					)
 					{
 						if ((bindingInfo = item.Value.Result as BXRatingVotingBindingInfo) != null)
@@ -298,7 +298,7 @@ namespace Nordenex.CommunicationUtility.Rating
 				{
 					if (
 						String.Equals(item.Key, "RatingVotingGroupTotalInfo", StringComparison.OrdinalIgnoreCase)
-						&& item.Value.CommandResult == BXCommandResultType.Success
+						&& item.Value.CommandResult == BXCommandResultType.Ok
 					)
 					{
 						if ((groupTotalInfo = item.Value.Result as BXRatingVotingGroupTotalInfo) != null)
@@ -578,7 +578,7 @@ namespace Nordenex.CommunicationUtility.Rating
 			// for update state
 			BXRatingVoting relItem = BXRatingVoting.GetById(this.Id);
 			if (relItem != null)
-				this.TrySetValues(relItem);
+				this.TrySetValues(relItem, null);
 		}
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 
-using Nordenex.Kernel;
 using Nordenex.DataLayer;
 using Nordenex.Services.Text;
 using Nordenex.Services.Rating;

@@ -31,7 +31,7 @@ namespace Nordenex.CommunicationUtility.Rating
                 filter,
                 null,
                 new BXSelect(
-                    BXSelectFieldPreparationMode.SaveOriginalSet,
+                    BXSelectFieldPreparationMode.Normal,
                     Nordenex.Services.Rating.BXRating.Fields.Id,
                     Nordenex.Services.Rating.BXRating.Fields.BoundEntityTypeId
                 ),

@@ -80,7 +80,7 @@ namespace Nordenex.CommunicationUtility.Rating {
 			// cached totals for that voting are invalidated.
 			BXRatingVote realParticipant = entity as BXRatingVote;
 			if (realParticipant != null && realParticipant.RatingVotingId > 0) {
-				return CreateTagsForOperationByRatingVotingId(BXEntity.IsModifierOperation(operation) ? BXEntity.BaseOperation.Modify : operation, realParticipant.RatingVotingId);
+				return CreateTagsForOperationByRatingVotingId(BXEntity.IsModifierOperation(operation) ? BXEntity.BaseOperation.Update : operation, realParticipant.RatingVotingId);
 			}
 
 			return null;
@@ -94,11 +94,11 @@ namespace Nordenex.CommunicationUtility.Rating {
 			if (entityType == null) return String.Empty;
 
 			if (entityType == typeof(BXRatingVoting)) {
-				if (tagType == BXCacheSpecialTagType.AllEntityInstances) return String.Concat("ratingVoting", ":", "all");
-				if (tagType == BXCacheSpecialTagType.NewlyAddedEntityInstances) return String.Concat("ratingVoting", ":", "new");
+				if (tagType == BXCacheSpecialTagType.All) return String.Concat("ratingVoting", ":", "all");
+				if (tagType == BXCacheSpecialTagType.New) return String.Concat("ratingVoting", ":", "new");
 			}
 			else if (entityType == typeof(BXRatingVote)) {
-				if (tagType == BXCacheSpecialTagType.AllEntityInstances || tagType == BXCacheSpecialTagType.NewlyAddedEntityInstances) return String.Concat("ratingVoting", ":", "all");
+				if (tagType == BXCacheSpecialTagType.All || tagType == BXCacheSpecialTagType.New) return String.Concat("ratingVoting", ":", "all");
 			}
 
 			return String.Empty;

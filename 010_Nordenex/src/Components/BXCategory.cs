@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 
 using Nordenex;
 using Nordenex.UI;
-using Nordenex.UI.Controls;
 using Nordenex.DataTypes;
 using Nordenex.Services.Text;
 using Nordenex.Services;

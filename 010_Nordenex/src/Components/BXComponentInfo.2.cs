@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using Nordenex.IO;
 using Nordenex.Services;
 using Nordenex.DataTypes;
-using Nordenex.ComponentUtility;
 
 namespace Nordenex.Components
 {

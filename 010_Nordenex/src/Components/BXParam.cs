@@ -44,6 +44,11 @@ namespace Nordenex.Components
             isDirty = false;
 		}
 
+        public BXParam(String title, BXParamType type, String value, BXCategory category)
+            : this(title, type, value, category, null)
+        {
+        }
+
         #endregion
 
         #region IBXChangeable Members

@@ -2,7 +2,6 @@ namespace Nordenex.Components
 {
 	#region using
 
-	using Nordenex.Xml;
 	#endregion
 
 	/// <summary>

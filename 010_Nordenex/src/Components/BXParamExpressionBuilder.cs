@@ -15,8 +15,6 @@ using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 using Nordenex.UI;
-using Nordenex.UI.Controls;
-using Nordenex.Services.Css;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
 using Nordenex.Services;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Nordenex.Configuration;
 
-using Nordenex.NodeAttributes;
 using Nordenex.Components.Editor;
 
 namespace Nordenex.Components

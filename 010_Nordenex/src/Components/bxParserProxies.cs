@@ -435,9 +435,9 @@ namespace Nordenex.Components
 					InnerHtml = InnerHtml.Replace(proxy.InnerHtml, proxy.Render());
 
 			if (System.IO.Path.GetExtension(path).Equals(".aspx", StringComparison.InvariantCultureIgnoreCase))
-				BXSecureIO.SaveAspx(BXUrlPath.ToVirtual(path), this, null);
+				BXSecureIO.SaveAspx(BXPath.ToVirtualRelativePath(path), this, null);
 			else
-				BXSecureIO.FileWriteAllText(BXUrlPath.ToVirtual(path), InnerHtml);
+				BXSecureIO.FileWriteAllText(BXPath.ToVirtualRelativePath(path), InnerHtml);
 		}
 	}
 }

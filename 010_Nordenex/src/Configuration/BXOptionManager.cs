@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;
-using Nordenex.App;
 using Nordenex.DataLayer;
 using Nordenex.Modules;
 using Nordenex.Services;

@@ -48,7 +48,7 @@ namespace Nordenex.DataLayer
             }
             this.joinScheme = joinScheme;
             // Only None is rejected here; this constructor accepts any other relationship value.
-            if (joinRelationship == BXSchemeRelationship.None)
+            if (joinRelationship == BXSchemeRelationship.Undefined)
             {
                 throw new ArgumentException("Is not specified", "joinRelationship");
             }
@@ -98,7 +98,7 @@ namespace Nordenex.DataLayer
             BXSchemeFieldBase.BXAssignField assignField = new BXSchemeFieldBase.BXAssignField(originField, this.joinFieldName, this.joinAlias, false, BXSchemeJoinType.Left);
             // The joined scheme is cloned with the assign field added, so the scheme instance that
             // was passed in is left unchanged.
-            this.joinScheme = this.joinScheme.Clone(assignField);
+            this.joinScheme = (JoinedEntityScheme)this.joinScheme.Clone(new BXSchemeFieldBase.BXAssignField[] { assignField });
             // These two calls run after the clone, so they act on the copy that this adapter
             // exposes through JoinScheme.
             assignField.SetOriginFieldKey(originField.Key);

@@ -442,6 +442,54 @@ namespace Nordenex.DataLayer
 			return clone;
 		}
 
+		/// <summary>
+		/// Builds the one joined entity from the parent's values: each mapped child key takes the
+		/// parent value stored under its query alias. With IgnoreNulls a row of nulls (an outer
+		/// join that found nothing) gives no entity, and so does a row that breaks the join
+		/// constraints.
+		/// </summary>
+		public override BXEntity[] Map<EntityType, EntityCollectionType, EntryScheme>()
+		{
+			if (Parent == null)
+			{
+				throw new InvalidOperationException("Parent entity is not found!");
+			}
+
+			IDictionary<string, object> parentData = Parent.GetValues();
+			EntityType child = new EntityType();
+			IDictionary<string, object> childData = child.GetValues();
+
+			_mappedValueCount = 0;
+			foreach (KeyValuePair<string, string> item in Items)
+			{
+				object val;
+				if (parentData.TryGetValue(item.Value, out val))
+				{
+					if (val == DBNull.Value)
+					{
+						val = null;
+					}
+					childData[item.Key] = val;
+					if (val != null)
+					{
+						_mappedValueCount++;
+					}
+				}
+			}
+
+			if (IgnoreNulls && _mappedValueCount == 0)
+			{
+				return new BXEntity[0];
+			}
+			if (!CheckConstraints(Parent, child))
+			{
+				return new BXEntity[0];
+			}
+
+			child.MarkAsLoaded(BXEntityOriginContext.StateInjection, Parent.TextEncoder);
+			return new BXEntity[] { child };
+		}
+
 		#region Maping schemes
 
 		public override void RegisterField(BXSchemeFieldBase field, string fieldPath)

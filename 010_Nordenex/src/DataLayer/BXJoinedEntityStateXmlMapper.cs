@@ -163,6 +163,74 @@ namespace Nordenex.DataLayer
 			}
 		}
 
+		/// <summary>
+		/// Reads the joined entities from the XML the parent holds under the mapped alias (the
+		/// FOR XML column, or the text gathered by ReadEntityChildrenFromXml): one entity per
+		/// element named after the path, its child elements kept for the nested mappers.
+		/// </summary>
+		public override BXEntity[] Map<EntityType, EntityCollectionType, EntryScheme>()
+		{
+			if (Parent == null)
+				throw new InvalidOperationException("Parent entity is not found!");
+
+			IDictionary<string, object> parentData = Parent.GetValues();
+			object raw = null;
+			foreach (KeyValuePair<string, string> item in Items)
+				if (parentData.TryGetValue(item.Value, out raw) && raw != null)
+					break;
+			if (raw == null || raw == DBNull.Value)
+				return new BXEntity[0];
+
+			string xml = raw is StringBuilder ? raw.ToString() : Convert.ToString(raw);
+			if (String.IsNullOrEmpty(xml))
+				return new BXEntity[0];
+
+			BXSchemeBase scheme = RootScheme != null ? GetScheme() : BXEntity<EntityType, EntityCollectionType, EntryScheme>.Fields;
+			List<BXEntity> result = new List<BXEntity>();
+
+			XmlReaderSettings settings = new XmlReaderSettings();
+			settings.ConformanceLevel = ConformanceLevel.Fragment;
+			settings.IgnoreWhitespace = true;
+			using (XmlReader xr = XmlReader.Create(new System.IO.StringReader(xml), settings))
+			{
+				xr.MoveToContent();
+				while (!xr.EOF)
+				{
+					if (xr.NodeType != XmlNodeType.Element)
+					{
+						xr.Read();
+						continue;
+					}
+
+					EntityType entity = new EntityType();
+					if (!TryReadEntityFromXml(xr, entity, scheme))
+					{
+						xr.Skip();
+						continue;
+					}
+
+					if (xr.IsEmptyElement)
+						xr.Read();
+					else
+					{
+						int depth = xr.Depth;
+						xr.Read();
+						while (!xr.EOF && !(xr.Depth == depth && xr.NodeType == XmlNodeType.EndElement))
+						{
+							if (xr.NodeType == XmlNodeType.Element)
+								ReadEntityChildrenFromXml(xr, entity);
+							xr.Read();
+						}
+						xr.Read();
+					}
+
+					entity.MarkAsLoaded(BXEntityOriginContext.StateInjection, Parent.TextEncoder);
+					result.Add(entity);
+				}
+			}
+			return result.ToArray();
+		}
+
 		private BXSelectForXmlQuery _query = null;
 		public string GetQueryAlias()
 		{

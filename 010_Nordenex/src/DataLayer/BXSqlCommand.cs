@@ -10,7 +10,6 @@ using Nordenex;
 using Nordenex.Configuration;
 using Nordenex.UI;
 using Nordenex.Security;
-using Nordenex.Services.Configuration;
 using Nordenex.Services;
 
 namespace Nordenex.DataLayer

@@ -75,7 +75,11 @@ namespace Nordenex.DataLayer
 		Success = 0,
 		Error = 1,
 		Warning = 2,
-		Undefined = 3
+		Undefined = 3,
+		// Values the modules use for failed checks of an entry; like Error, they make
+		// TryThrowException throw.
+		ValidationError = 4,
+		ErrorInVerification = 5
 	}
 
 	public enum BXOrderByDirection
@@ -135,6 +139,10 @@ namespace Nordenex.DataLayer
 	{
 		Subtract = -1,
 		Normal = 0,
+		/// <summary>
+		/// The name BXSelect.Prepare uses for the normal mode.
+		/// </summary>
+		None = Normal,
 		Add = 1
 	}
 

@@ -58,7 +58,7 @@ namespace Nordenex.DataLayer
 			private string originFieldKey = string.Empty;
 			private bool isDynamic = false;
 			private BXSchemeBase joinScheme = null;
-			private BXSchemeRelationship joinRelationship = null;
+			private BXSchemeRelationship joinRelationship = BXSchemeRelationship.Undefined;
 			private string joinPath = string.Empty;
 
 			public BXSchemeFieldBase AssignTo
@@ -118,6 +118,10 @@ namespace Nordenex.DataLayer
 				set { this.separateQuery = value; }
 			}
 
+			public BXAssignField(BXSchemeFieldBase assignTo, string joinField, string assignAlias)
+				: this(assignTo, joinField, assignAlias, false)
+			{
+			}
 			public BXAssignField(BXSchemeFieldBase assignTo, string joinField, string assignAlias, bool separateQuery)
 			{
 				this.assignTo = assignTo;

@@ -3,19 +3,12 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
-using Nordenex.MetaData;
 using Nordenex.Services;
 using Nordenex.Security;
 using Nordenex.Services.Text;
 using System.Collections;
 using Nordenex.Services.Xml;
 
-using Nordenex.Services.Sitemap;
-using Nordenex.Services.Rss;
-using Nordenex.Services.Reporting;
-using Nordenex.Services.Messages;
-using Nordenex.Services.Configuration;
-using Nordenex.Services.Notification;
 using Nordenex.Activation;
 
 using System.Data;
@@ -180,6 +173,11 @@ namespace Nordenex.DataLayer
         public string filterName;
         public object filterValue;
         public BXSqlFilterOperators filterOperator;
+
+        public BXFormFilterItem(string filterName, object filterValue)
+            : this(filterName, filterValue, BXSqlFilterOperators.Equal)
+        {
+        }
 
         public BXFormFilterItem(string filterName, object filterValue, BXSqlFilterOperators filterOperator)
         {

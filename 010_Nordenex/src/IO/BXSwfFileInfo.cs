@@ -85,7 +85,7 @@ namespace Nordenex.IO
 			{
 				// read header
 				ReadHeader(s);
-				if ( this.Error == BXSwfFileInfoError.NoError )
+				if ( this.Error == BXSwfFileInfoError.None )
 				{
 					// read rect structure
 					if ( !_isCompressed )

@@ -35,6 +35,8 @@ namespace Nordenex.IO
 	public enum BXFileValidationResult
 	{
 		Valid = 0,
+		None = Valid,
+		Success = Valid,
 		InvalidExtension = 1,
 		InvalidSize = 2,
 		InvalidContentType = 4,

@@ -22,10 +22,8 @@ using Nordenex.UI.Handlers;
 using System.Web;
 using Nordenex.DataLayer;
 using Nordenex.UI.Hermitage;
-using Nordenex.UI.Panel;
 using Nordenex.Services.Js;
 using System.Web.UI.WebControls;
-using Nordenex.Timezone;
 
 namespace Nordenex.Main
 {

@@ -9,7 +9,6 @@ using Nordenex.IO;
 using Nordenex.Security;
 using System.Web.UI;
 using Nordenex.UI;
-using Nordenex.Configuration.Options;
 using System.Web;
 using Nordenex.Modules;
 using Nordenex.Services;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml;
-using Nordenex.Localization;
 using Nordenex.Main;
 
 namespace Nordenex.Modules

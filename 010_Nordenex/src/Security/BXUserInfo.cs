@@ -4,7 +4,6 @@ using Nordenex.DataLayer;
 using System.Web;
 using System.IO;
 using System.Xml;
-using Nordenex.Security.Authentication;
 using System.Data;
 
 namespace Nordenex.Security

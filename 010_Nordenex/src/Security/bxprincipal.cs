@@ -660,7 +660,7 @@ namespace Nordenex.Security
 			// Reads the request type from HttpContext.Current, so this needs an active HTTP
 			// request.
 			bool isCanOperateFile = string.IsNullOrEmpty(operation) ? false :
-				BXAuthorizationManager.IsUserCanOperateFile(fileName, this, System.Web.HttpContext.Current.Request.RequestType, operation);
+				BXFileAuthorizationManager.IsUserCanOperateFile(fileName, this, System.Web.HttpContext.Current.Request.RequestType, operation);
 
 			if (!isCanOperateFile && throwOnFail)
 				throw new BXFilePermissionException(fileName, operation);

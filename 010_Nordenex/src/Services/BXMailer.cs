@@ -400,12 +400,12 @@ namespace Nordenex.Services
 				// and no failures gives Sent; both gives SentWithErrors. For example, 2 sent and 1
 				// failed gives SentWithErrors.
 				lock (lockObject)
-					MarkEvent(e.id, successCount == 0 ? BXMailerEventStatus.Failed : failCount == 0 ? BXMailerEventStatus.Sent : BXMailerEventStatus.SentWithErrors);
+					MarkEvent(e.id, successCount == 0 ? BXMailerEventStatus.NoneSent : failCount == 0 ? BXMailerEventStatus.AllSent : BXMailerEventStatus.SomeSent);
 			}
 			catch (ThreadAbortException)
 			{
 				lock (lockObject)
-					MarkEvent(e.id, successCount == 0 ? BXMailerEventStatus.Failed : failCount == 0 ? BXMailerEventStatus.Sent : BXMailerEventStatus.SentWithErrors);
+					MarkEvent(e.id, successCount == 0 ? BXMailerEventStatus.NoneSent : failCount == 0 ? BXMailerEventStatus.AllSent : BXMailerEventStatus.SomeSent);
 			}
 			try
 			{

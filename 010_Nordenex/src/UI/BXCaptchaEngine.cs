@@ -292,7 +292,7 @@ namespace Nordenex.UI
 
 			switch (storage)
 			{
-				case BXCaptchaEngineStorage.Cache:
+				case BXCaptchaEngineStorage.HttpRuntime:
 					// Any storage value other than Cache uses the session, which matches the
 					// fallback in Store and Get.
 					HttpRuntime.Cache.Remove(loadedImage.UniqueId);
@@ -347,7 +347,7 @@ namespace Nordenex.UI
 
 			switch (this.storage)
 			{
-				case BXCaptchaEngineStorage.Cache:
+				case BXCaptchaEngineStorage.HttpRuntime:
 					// The absolute expiry is MaxTimeout seconds from now (90 when it is 0); for
 					// example, MaxTimeout 30 gives now + 30 s. NotRemovable keeps the entry from
 					// being evicted before it expires.
@@ -384,7 +384,7 @@ namespace Nordenex.UI
 			{
 				switch (storage)
 				{
-					case BXCaptchaEngineStorage.Cache:
+					case BXCaptchaEngineStorage.HttpRuntime:
 						image = (BXCaptchaImage)HttpRuntime.Cache[id];
 						break;
 

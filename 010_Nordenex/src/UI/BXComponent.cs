@@ -789,10 +789,10 @@ namespace Nordenex.UI
 
             foreach (KeyValuePair<string, string> item in Component.Parameters)
             {
-                // NonParametrized copies only keys this component lacks. All overwrites every key
+                // Default copies only keys this component lacks. All overwrites every key
                 // with the parent's value.
                 if (
-                    (overrideMode == BXOverrideMode.NonParametrized && !Parameters.ContainsKey(item.Key)) || 
+                    (overrideMode == BXOverrideMode.Default && !Parameters.ContainsKey(item.Key)) || 
                     overrideMode == BXOverrideMode.All)
                 {
                     Parameters[item.Key] = item.Value;
@@ -979,10 +979,8 @@ namespace Nordenex.UI
 				if (pagingParams.RecordsPerPage <= 0)
 					return null;
 
-				queryParams = new BXQueryParams();
-				queryParams.AllowPaging = true;
-				queryParams.PagingStartIndex = 0;
-				queryParams.PagingRecordCount = pagingParams.RecordsPerPage;
+				// Paging is on through options with a positive row count, starting at row 0.
+				queryParams = new BXQueryParams(new BXPagingOptions(0, pagingParams.RecordsPerPage));
 				return queryParams;
 			}
 
@@ -1787,6 +1785,11 @@ namespace Nordenex.UI
 			}
 
 			Response.Redirect(result);
+		}
+
+		internal static string GetCacheResetUrl()
+		{
+			return GetCacheResetUrl(null);
 		}
 
 		internal static string GetCacheResetUrl(string componentID)

@@ -26,7 +26,7 @@ namespace Nordenex.UI
 	internal class BXComponentToolbar : Control
 	{
 		private BXComponent component;
-		private BXComponentPanel mPanel;
+		private BXHermitageComponentPanel mPanel;
 		private BXPopupMenuV2 mPopupMenu;
 		private BXHint mHint;
 		private BXComponentPopupMenuInfo mPopupMenuInfo;
@@ -37,7 +37,7 @@ namespace Nordenex.UI
 		/// All three arguments are required. The popup menu and hint are added as children so they
 		/// render after the toolbar markup.
 		/// </summary>
-		public BXComponentToolbar( BXComponent component, BXComponentPanel panel, IncludeComponent includeComponent )
+		public BXComponentToolbar( BXComponent component, BXHermitageComponentPanel panel, IncludeComponent includeComponent )
 		{
 			if ( component == null )
 				throw new ArgumentNullException( "component" );
@@ -75,7 +75,7 @@ namespace Nordenex.UI
 			List<BXPopupMenuBaseItem> items = new List<BXPopupMenuBaseItem>();
 			// Standard items appear only in configurator mode. Custom items below are added in
 			// every mode and receive the current mode.
-			if ( ShowMode == BXShowMode.Configurator && mPopupMenuInfo.SupportedOperations != BXComponentPopupMenuSupportedOperation.None )
+			if ( ShowMode == BXShowMode.Configurator && mPopupMenuInfo.SupportedOperations != BXComponentPopupMenuStandardOperation.None )
 			{
 				// Edit component parameters item
 				if ( mPopupMenuInfo.IsOperationSupported( BXComponentPopupMenuStandardOperation.EditParameters ) )

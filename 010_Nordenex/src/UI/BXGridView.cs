@@ -2924,7 +2924,7 @@ namespace Nordenex.UI
                }
                foreach (CommandItem item in r.PopupMenu.Commands)
                {
-                  if (item.ItemCommandType != CommandItem.CommandType.Command)
+                  if (item.ItemCommandType != CommandItem.CommandType.User)
                   {
                      continue;
                   }
@@ -2938,7 +2938,7 @@ namespace Nordenex.UI
          {
             foreach(CommandItem item in r.PopupMenu.Commands)
             {
-               if(item.ItemCommandType != CommandItem.CommandType.Command)
+               if(item.ItemCommandType != CommandItem.CommandType.User)
                {
                   continue;
                }

@@ -290,7 +290,7 @@ namespace Nordenex.UI
 			writer.Write("</span>");
 			writer.Write("</a>");
 
-			string licenseMessage = LicenseManager.SmallMessage();
+			string licenseMessage = Nordenex.Activation.LicenseManager.SmallMessage();
 			if (!string.IsNullOrEmpty(licenseMessage))
 			{
 				writer.Write("<a href=\"{0}\" id=\"bx-panel-license-error\"><span id=\"bx-panel-license-error-text\">", VirtualPathUtility.ToAbsolute("~/nordenex/admin/UpdateSystem.aspx"));
@@ -437,7 +437,7 @@ namespace Nordenex.UI
 
 			// A section may be split into several groups by layout. Each group is sorted and
 			// rendered separately, and a break is inserted between menus only in vertical groups.
-			List<BXHermitagePublicPanelSectionInfo> menuGroups = secInfo.SplitByLayout();
+			BXHermitagePublicPanelSectionInfo[] menuGroups = secInfo.SplitByLayout();
 			foreach (BXHermitagePublicPanelSectionInfo menus in menuGroups)
 			{
 				menus.SortMenus();

@@ -71,6 +71,7 @@ namespace Nordenex.UI
 		private bool headerReadyRaised;
 		private bool insideFormTag;
 		private System.Collections.Generic.Stack<string> openTags = new System.Collections.Generic.Stack<string>();
+		private bool tagPushed;
 
 		public event EventHandler HeaderReady;
 		public event EventHandler FormAttributeWriting;
@@ -110,13 +111,25 @@ namespace Nordenex.UI
 
 		public override void RenderBeginTag(string tagName)
 		{
+			// The base may pass the call on to the HtmlTextWriterTag overload; the tag is
+			// counted once.
 			this.openTags.Push(tagName ?? string.Empty);
-			base.RenderBeginTag(tagName);
+			this.tagPushed = true;
+			try
+			{
+				base.RenderBeginTag(tagName);
+			}
+			finally
+			{
+				this.tagPushed = false;
+			}
 		}
 
 		public override void RenderBeginTag(HtmlTextWriterTag tagKey)
 		{
-			this.openTags.Push(tagKey.ToString());
+			if (!this.tagPushed)
+				this.openTags.Push(tagKey.ToString());
+			this.tagPushed = false;
 			base.RenderBeginTag(tagKey);
 		}
 

@@ -5,11 +5,8 @@ using _System = System;
 
 using Nordenex.IBlock;
 using Nordenex.Services.Text;
-using Nordenex.Services.Text.XPath;
 using Nordenex.Services.Js;
-using Nordenex.Xml.Xsl;
 using Nordenex.Security;
-using Nordenex.UI.Components;
 using Nordenex.UI;
 using Nordenex.UI.Hermitage;
 

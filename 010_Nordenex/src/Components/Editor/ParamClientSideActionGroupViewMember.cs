@@ -22,7 +22,7 @@ namespace Nordenex.Components.Editor
 		private string
 			_memberControlClientID = string.Empty;
 
-		public ParamClientSideActionGroupViewMember(string viewId, string parameterId, string[] groupNames)
+		public ParamClientSideActionGroupViewMember(string viewId, string parameterId, params string[] groupNames)
 			: base(ParamClientSideActionType.GroupViewMember, viewId)
 		{
 			if (string.IsNullOrEmpty(parameterId))

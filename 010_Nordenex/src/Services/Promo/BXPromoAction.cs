@@ -2,8 +2,6 @@ using System;
 
 using Nordenex;
 using Nordenex.Security;
-using Nordenex.Security.Authorization;
-using Nordenex.Expressions;
 using Nordenex.Services;
 
 namespace Nordenex.Services.Promo

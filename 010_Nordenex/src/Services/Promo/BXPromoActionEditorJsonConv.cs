@@ -1,6 +1,5 @@
 using System.Web.Script.Serialization;
 
-using Nordenex.Data;
 using Nordenex.Services.TypeInfo;
 
 namespace Nordenex.Services.Promo

@@ -1,7 +1,5 @@
 using Nordenex;
-using Nordenex.Xml;
 using Nordenex.IO;
-using Nordenex.Expressions;
 using Nordenex.DataTypes;
 using Nordenex.Security;
 using Nordenex.Services;

@@ -4,7 +4,6 @@ using System.Web.Configuration;
 using System.Web.Hosting;
 using Nordenex;
 using Nordenex.Services.Text;
-using Nordenex.Services.Serialization;
 using Nordenex.Services.TypeInfo;
 using System.Web.Script.Serialization;
 using Nordenex.Configuration;

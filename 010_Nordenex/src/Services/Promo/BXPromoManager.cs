@@ -7,12 +7,9 @@ using Nordenex.Modules;
 using Nordenex.Services.Xml;
 using Nordenex.Services.Text;
 using System.Data.SqlClient;
-using Nordenex.Services.Serialization;
 using Nordenex.DataLayer;
-using Nordenex.Data;
 using System.Web.Script.Serialization;
 using Nordenex.Services.TypeInfo;
-using Nordenex.ConditionalExpressionCompiler;
 using System.Xml.Serialization;
 
 #endregion

@@ -9,7 +9,6 @@ using Nordenex.DataTypes;
 using Nordenex.Services;
 using Nordenex.Modules;
 using Nordenex.DataLayer;
-using Nordenex.Services.Logging;
 
 namespace Nordenex.Services.Promo
 {

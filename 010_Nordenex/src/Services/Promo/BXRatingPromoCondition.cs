@@ -2,7 +2,6 @@ namespace Nordenex.Services.Promo
 {
     using System;
     using Nordenex.Main;
-    using Nordenex.Main.Data;
     using Nordenex.Services.Rating;
     using Nordenex.UI;
 

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Web.Script.Serialization;
-using Nordenex.ConditionalExpressionCompiler;
 using Nordenex.Services.TypeInfo;
 using Nordenex.Services.Xml;
-using Nordenex.Services.Serialization;
 using Nordenex.DataLayer;
 using Nordenex.Services.Rating;
 

@@ -2,9 +2,7 @@ using System;
 
 using Nordenex;
 using Nordenex.DataTypes;
-using Nordenex.DataTypes.Collections;
 using Nordenex.Security;
-using Nordenex.Security.Authorization;
 using Nordenex.Services;
 
 namespace Nordenex.Services.Rating

@@ -422,7 +422,7 @@ namespace Nordenex.Services.Rating
             return GetByRatedItem(ratedItem, ratingId, null);
         }
 
-        internal static BXRatingCounter GetByRatedItem(BXRatedItem ratedItem, int ratingId, BXSchemeFieldBase[] selectList)
+        internal static BXRatingCounter GetByRatedItem(BXRatedItem ratedItem, int ratingId, params BXSchemeFieldBase[] selectList)
         {
             if (ratedItem == null)
             {

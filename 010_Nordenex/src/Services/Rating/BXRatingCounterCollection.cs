@@ -6,7 +6,6 @@ using Nordenex.Security;
 using Nordenex.Configuration;
 using Nordenex.Modules;
 using Nordenex.Components;
-using Nordenex.TimeZones;
 
 namespace Nordenex.Services.Rating
 {

@@ -12,7 +12,6 @@ using Nordenex.Main;
 using Nordenex.Modules;
 using Nordenex.Services.Text;
 using Nordenex.UI;
-using Nordenex.Errors;
 using Nordenex.Services;
 
 namespace Nordenex.Services.Rating

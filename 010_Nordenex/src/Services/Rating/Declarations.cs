@@ -38,6 +38,7 @@ namespace Nordenex.Services.Rating
 	[Flags]
 	public enum BXRatingSynchronizerMode
 	{
+		None = 0,
 		DisengageComponents = 1,
 		/// <summary>
 		/// The member name is spelled EngageComponets; callers must use that exact name.

@@ -4,7 +4,7 @@ using System.Xml;
 namespace Nordenex.Services.Syndication
 {
 	/// <summary>
-	/// The RSS 2.0 category element: the category as its text and an optional domain attribute.
+	/// The RSS 2.0 category element: the category name as its text and an optional domain attribute.
 	/// </summary>
 	public class BXRss20Category : BXRss20Element
 	{
@@ -13,7 +13,7 @@ namespace Nordenex.Services.Syndication
 			);
 
 		private string _domain = String.Empty;
-		private string _value = String.Empty;
+		private string _name = String.Empty;
 
 		public BXRss20Category()
 			: base()
@@ -60,16 +60,24 @@ namespace Nordenex.Services.Syndication
 			}
 		}
 
-		public string Value
+		public string Name
 		{
 			get
 			{
-				return _value;
+				return _name;
 			}
 			set
 			{
-				_value = value != null ? value : String.Empty;
+				_name = value != null ? value : String.Empty;
 			}
+		}
+
+		/// <summary>
+		/// The name without leading and trailing white space.
+		/// </summary>
+		public string GetTrimmedName()
+		{
+			return _name.Trim();
 		}
 
 		public override void SaveToXml(XmlWriter writer, BXSyndicationElementXmlSavingOptions options)
@@ -80,7 +88,7 @@ namespace Nordenex.Services.Syndication
 			writer.WriteStartElement("category");
 			if (!String.IsNullOrEmpty(_domain))
 				writer.WriteAttributeString("domain", _domain);
-			this.SaveElementContent(_value, writer, options);
+			this.SaveElementContent(_name, writer, options);
 			writer.WriteEndElement();
 		}
 
@@ -96,7 +104,7 @@ namespace Nordenex.Services.Syndication
 			this.AttributeExtensions.Clear();
 
 			_domain = ReadXmlAttributeString(reader, "domain", String.Empty);
-			_value = ReadXmlElementString(reader, String.Empty);
+			_name = ReadXmlElementString(reader, String.Empty);
 
 			return true;
 		}

@@ -10,7 +10,6 @@ using Nordenex.Services;
 using Nordenex.Modules;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
-using Nordenex.Limitation;
 using Nordenex.UI;
 
 namespace Nordenex.UI.Hermitage

@@ -11,10 +11,8 @@ using Nordenex.Services;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
 using Nordenex.UI;
-using Nordenex.IBlock;
-using BXConfigurationUtility = Nordenex.Services.Configuration.BXConfigurationUtility;
+using BXConfigurationUtility = Nordenex.Configuration.BXConfigurationUtility;
 
-using NordenexManagement = Nordenex.Management.NordenexManagement;
 	
 namespace Nordenex.UI.Hermitage
 {

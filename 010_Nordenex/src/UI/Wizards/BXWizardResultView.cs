@@ -4,7 +4,6 @@ using System.Security;
 using System.Web.UI;
 using Nordenex.UI.Wizards;
 using Nordenex.Security;
-using Nordenex.File;
 using Nordenex.IO;
 using Nordenex.Services.Text;
 using Nordenex.Install;

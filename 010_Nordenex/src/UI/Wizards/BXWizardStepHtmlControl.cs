@@ -111,7 +111,7 @@ namespace Nordenex.UI.Wizards
 			{
 				base.Init(context);
 
-				this.parent.helper = new BXWizardStepHtmlControlUIHelper(context);
+				this.parent.ui = new BXWizardStepHtmlControlUIHelper(context);
 			}
 
 			public override void OnWizardInit()

@@ -102,7 +102,7 @@ namespace Nordenex.UI.Wizards
 			}
 			else
 			{
-				container = context.State[key] = new BXParamsBag<object>();
+				context.State[key] = container = new BXParamsBag<object>();
 			}
 
 			// Posted files are never copied into the persistent container, so they exist only in
@@ -135,7 +135,7 @@ namespace Nordenex.UI.Wizards
 			}
 			else
 			{
-				container = context.State[key] = new BXParamsBag<object>();
+				context.State[key] = container = new BXParamsBag<object>();
 			}
 
 			// The container is emptied first, so any key this step did not set again is lost.

@@ -1,0 +1,23 @@
+using System;
+
+namespace Nordenex.Services.Rating
+{
+	/// <summary>
+	/// Binds a class (for example a config editor) to the rating component type it serves.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
+	public class BXBoundRatingComponentClassAttribute : Attribute
+	{
+		private Type componentType;
+
+		public BXBoundRatingComponentClassAttribute(Type componentType)
+		{
+			this.componentType = componentType;
+		}
+
+		public Type ComponentType
+		{
+			get { return componentType; }
+		}
+	}
+}

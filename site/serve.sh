@@ -1,0 +1,51 @@
+#!/usr/bin/env bash
+# Builds the solution, copies the assemblies into site/Bin and serves site/ through nginx in front of
+# fastcgi-mono-server4, both on 127.0.0.1 (FastCGI on port+1000). Usage: bash site/serve.sh [port] (default 8080); stop: bash site/serve.sh stop
+set -euo pipefail
+root="$(cd "$(dirname "$0")/.." && pwd)"
+site="$root/site"
+run="${TMPDIR:-/tmp}/nordenex-site"
+port="${1:-8080}"
+fcgi=$((port + 1000))
+stop() {
+	[ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" 2>/dev/null || true
+	[ -f "$run/fastcgi.pid" ] && kill "$(cat "$run/fastcgi.pid")" 2>/dev/null || true
+	rm -f "$run/nginx.pid" "$run/fastcgi.pid"
+}
+if [ "$port" = stop ]; then stop; exit 0; fi
+stop
+mkdir -p "$run" "$site/Bin"
+dotnet build "$root/Nordenex.sln" -nologo -v q
+for dir in "$root"/0*/bin/Debug; do
+	cp -f "$dir"/*.dll "$site/Bin/" 2>/dev/null || true
+done
+cat > "$run/nginx.conf" <<CONF
+worker_processes 1;
+pid $run/nginx.pid;
+error_log $run/nginx-error.log;
+events { worker_connections 64; }
+http {
+	access_log $run/nginx-access.log;
+	client_body_temp_path $run/body;
+	fastcgi_temp_path $run/fastcgi;
+	proxy_temp_path $run/proxy;
+	uwsgi_temp_path $run/uwsgi;
+	scgi_temp_path $run/scgi;
+	server {
+		listen 127.0.0.1:$port;
+		root $site;
+		location / {
+			fastcgi_pass 127.0.0.1:$fcgi;
+			include /etc/nginx/fastcgi_params;
+			fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+			fastcgi_param PATH_INFO "";
+		}
+	}
+}
+CONF
+MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi \
+	/logfile="$run/fastcgi.log" > "$run/fastcgi.out" 2>&1 &
+echo $! > "$run/fastcgi.pid"
+sleep 2
+nginx -c "$run/nginx.conf"
+echo "serving $site on http://127.0.0.1:$port/"
