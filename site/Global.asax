@@ -1,9 +1,19 @@
 <%@ Application Language="C#" %>
 <%@ Import Namespace="Nordenex" %>
+<%@ Import Namespace="Nordenex.Services" %>
 <script runat="server">
 	void Application_Start(object sender, EventArgs e)
 	{
-		BXApplicationHelper.ApplicationStart((HttpApplication)sender);
+		// IIS runs Application_Start once and keeps the application when it throws (BXApplicationHelper.Started
+		// stays false); Mono's host would run it again on every request, so here its error is logged instead.
+		try
+		{
+			BXApplicationHelper.ApplicationStart((HttpApplication)sender);
+		}
+		catch (Exception ex)
+		{
+			BXLogService.LogAll(ex, BXLogMessageType.Error, "Application_Start");
+		}
 	}
 
 	void Application_End(object sender, EventArgs e)

@@ -1,24 +1,24 @@
 #!/usr/bin/env bash
-# Builds the solution, copies the assemblies into site/Bin and serves site/ through nginx in front of
+# Builds the solution's parts, copies the assemblies into site/Bin and serves site/ through nginx in front of
 # fastcgi-mono-server4, both on 127.0.0.1 (FastCGI on port+1000). Usage: bash site/serve.sh [port] (default 8080); stop: bash site/serve.sh stop
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 site="$root/site"
 run="${TMPDIR:-/tmp}/nordenex-site"
 port="${1:-8080}"
-fcgi=$((port + 1000))
 stop() {
 	[ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" 2>/dev/null || true
 	[ -f "$run/fastcgi.pid" ] && kill "$(cat "$run/fastcgi.pid")" 2>/dev/null || true
 	rm -f "$run/nginx.pid" "$run/fastcgi.pid"
 }
 if [ "$port" = stop ]; then stop; exit 0; fi
+fcgi=$((port + 1000))
 stop
-mkdir -p "$run" "$site/Bin"
-dotnet build "$root/Nordenex.sln" -nologo -v q
-for dir in "$root"/0*/bin/Debug; do
-	cp -f "$dir"/*.dll "$site/Bin/" 2>/dev/null || true
+mkdir -p "$run" "$site/Bin" "$site/App_Data"
+for proj in $(cd "$root" && dotnet sln list | grep "^0"); do
+	NX_OBJ="$run/build" dotnet build "$root/$proj" -nologo -v q
 done
+for dll in "$run"/build/*/bin/Debug/*.dll "$run"/build/*/bin/Debug/*.dll.config; do cp -f "$dll" "$site/Bin/"; done
 cat > "$run/nginx.conf" <<CONF
 worker_processes 1;
 pid $run/nginx.pid;

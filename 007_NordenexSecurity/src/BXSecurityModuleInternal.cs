@@ -374,8 +374,10 @@ namespace Nordenex.Security
 				if(equalOffset != start)
 				{
 					// Get Key=Value
-					string mkey = HttpUtility.UrlDecode(buffer.Buffer, fieldStart, equalOffset - 1 - fieldStart, this.encoding);
-					string mvalue = HttpUtility.UrlDecode(buffer.Buffer, equalOffset, start - equalOffset, this.encoding);
+					// Decoded from the field's own text: Mono's UrlDecode(byte[], offset, count, ...)
+					// leaves the %XX escapes that lie past index count undecoded.
+					string mkey = HttpUtility.UrlDecode(this.encoding.GetString(buffer.Buffer, fieldStart, equalOffset - 1 - fieldStart), this.encoding);
+					string mvalue = HttpUtility.UrlDecode(this.encoding.GetString(buffer.Buffer, equalOffset, start - equalOffset), this.encoding);
 
 					if(postFilter(mkey, mvalue, out string result))
 					{
@@ -401,7 +403,7 @@ namespace Nordenex.Security
 			else if (fieldStart != start)
 			{
 				// Get KEY
-				string value = HttpUtility.UrlDecode(buffer.Buffer, fieldStart, start - fieldStart, this.encoding);
+				string value = HttpUtility.UrlDecode(this.encoding.GetString(buffer.Buffer, fieldStart, start - fieldStart), this.encoding);
 
 				// A field without '=' is filtered as a whole with a null key.
 				if(postFilter(null, value, out string result))

@@ -161,6 +161,26 @@ namespace Nordenex
 			get { return VirtualPathUtility.ToAbsolute(DirectoryVirtualPath); }
 		}
 
+		/// <summary>
+		/// The public address of a file of the site, e.g. "http://www.example.com/en/news/" for
+		/// "~/en/news/". A path in the site's folder is moved to the site's public folder; the host
+		/// is the site's ServerName, else the one of requestUri, else none (the address then starts
+		/// with the application path).
+		/// </summary>
+		public string GetAbsoluteUrl(string virtualPath, Uri requestUri)
+		{
+			string path = virtualPath;
+			string directory = DirectoryVirtualPath;
+			if (BXPath.StartsWithPath(path, directory) && path.Length >= directory.Length)
+				path = UrlVirtualPath + path.Substring(directory.Length);
+			string absolute = VirtualPathUtility.ToAbsolute(path);
+
+			string host = !String.IsNullOrEmpty(ServerName) ? ServerName.Trim(DomainTrim) : (requestUri != null ? requestUri.Authority : null);
+			if (String.IsNullOrEmpty(host))
+				return absolute;
+			return (requestUri != null ? requestUri.Scheme : Uri.UriSchemeHttp) + "://" + host + absolute;
+		}
+
 		private CultureInfo cultureInfo = null;
 		/// <summary>
 		/// The culture of the site; an empty or unknown name gives en-US.

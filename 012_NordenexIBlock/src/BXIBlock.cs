@@ -1163,7 +1163,7 @@ namespace Nordenex.IBlock
 					// Only Active and IndexContent are selected, so other properties of this
 					// instance are not loaded and should not be read here.
 					BXIBlockCollection blocks = GetList(new BXFilter(new BXFilterItem(Fields.ID, BXSqlFilterOperators.Equal, BlockId)), null,
-						new BXSelect(BXSelectFieldPreparationMode.Soft, Fields.Active, Fields.IndexContent),
+						new BXSelect(BXSelectFieldPreparationMode.Normal, Fields.Active, Fields.IndexContent),
 						new BXQueryParams(new BXPagingOptions(0, 1)));
 					_blockIsGot = true;
 					return _block = blocks.Count > 0 ? blocks[0] : null;

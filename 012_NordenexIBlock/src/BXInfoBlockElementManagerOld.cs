@@ -732,7 +732,7 @@ namespace Nordenex.IBlock
         /// </summary>
         internal static BXCommandResult IndexContent(BXInfoBlockElementOld e, Dictionary<int, BXInfoBlockOld> iblockCache)
         {
-            BXCommandResult result = new BXCommandResult(BXCommandResultType.SuccessfulyCompleted);
+            BXCommandResult result = new BXCommandResult(BXCommandResultType.Success);
             try
             {
                 BXInfoBlockOld iblock;
@@ -755,7 +755,7 @@ namespace Nordenex.IBlock
                 // result type Ignore, and nothing is sent.
                 if (iblock == null || !iblock.IndexContent)
                 {
-                    result.CommandResult = BXCommandResultType.Ignore;
+                    result.CommandResult = BXCommandResultType.Ignored;
                     return result;
                 }
 
@@ -814,7 +814,7 @@ namespace Nordenex.IBlock
             }
             catch(Exception exc)
             {
-                result.CommandResult = BXCommandResultType.Exception;
+                result.CommandResult = BXCommandResultType.Error;
                 result.Exception = exc;
                 result.Result = exc.Message;
             }
@@ -954,7 +954,7 @@ namespace Nordenex.IBlock
                 command.Send();
                 foreach (KeyValuePair<string, BXCommandResult> item in command.CommandResultDictionary)
                 {
-                    if (item.Value.CommandResult == BXCommandResultType.Exception)
+                    if (item.Value.CommandResult == BXCommandResultType.Error)
                         messages.Add(item.Value.Result.ToString());
                 }
                 if (messages.Count > 0)
@@ -1005,7 +1005,7 @@ namespace Nordenex.IBlock
             command.Send();
             foreach (KeyValuePair<string, BXCommandResult> item in command.CommandResultDictionary)
             {
-                if (item.Value.CommandResult == BXCommandResultType.Failed)
+                if (item.Value.CommandResult == BXCommandResultType.Error)
                     messages.Add(item.Value.Result.ToString());
             }
             if (messages.Count > 0)
@@ -1122,7 +1122,7 @@ namespace Nordenex.IBlock
             command.Send();
             foreach (KeyValuePair<string, BXCommandResult> item in command.CommandResultDictionary)
             {
-                if (item.Value.CommandResult == BXCommandResultType.Exception)
+                if (item.Value.CommandResult == BXCommandResultType.Error)
                     messages.Add(item.Value.Result.ToString());
             }
             if (messages.Count > 0)
@@ -1145,7 +1145,7 @@ namespace Nordenex.IBlock
             command.Send();
             foreach (KeyValuePair<string, BXCommandResult> item in command.CommandResultDictionary)
             {
-                if (item.Value.CommandResult == BXCommandResultType.Failed)
+                if (item.Value.CommandResult == BXCommandResultType.Error)
                     messages.Add(item.Value.Result.ToString());
             }
             if (messages.Count > 0)
@@ -1212,7 +1212,7 @@ namespace Nordenex.IBlock
             command.Send();
             foreach (KeyValuePair<string, BXCommandResult> item in command.CommandResultDictionary)
             {
-                if (item.Value.CommandResult == BXCommandResultType.Exception)
+                if (item.Value.CommandResult == BXCommandResultType.Error)
                     messages.Add(item.Value.Result.ToString());
             }
             if (messages.Count > 0)

@@ -32,6 +32,22 @@ namespace Nordenex.Search
 	{
 		private const string IndexerId = "nordenex_staticfiles";
 
+		/// <summary>
+		/// Phases of a reindex run (the "state" value of the indexer's status). They rise in run
+		/// order, so a resumed run skips every phase not above the saved one.
+		/// </summary>
+		private enum State
+		{
+			NotStarted = 0,
+			Deleting = 1,
+			Reindexing = 2,
+			IndexingSqlData = 3,
+			DeleteMissing = 4,
+			Final = 5,
+			Suspended = 6,
+			Error = 7
+		}
+
 		private static void ProvideUrl(BXCommand cmd)
 		{
 			// Only entries of module "main" with no item group come from this controller. Other
@@ -296,7 +312,7 @@ namespace Nordenex.Search
 							deleteCmd.Parameters["moduleId"] = "main";
 							// The trailing "/" restricts the LeftChild match to entries inside the
 							// folder. Without it, "~/doc" would also match "~/docs".
-							deleteCmd.Parameters["filter"] = new BXFormFilter( new BXFormFilterItem("itemId", dir + "/", BXSqlFilterOperators.LeftChild) );
+							deleteCmd.Parameters["filter"] = new BXFormFilter( new BXFormFilterItem("itemId", dir + "/", BXSqlFilterOperators.StartsLike) );
 							if (sites != null)
 								deleteCmd.Parameters["sites"] = sites;
 							deleteCmd.Send();
@@ -357,7 +373,7 @@ namespace Nordenex.Search
 							// files no longer exist.
 							deleteCmd.Parameters["filter"] = new BXFormFilter(
 								new BXFormFilterItem("moduleId", "main", BXSqlFilterOperators.Equal),
-								new BXFormFilterItem("itemId", dir + "/", BXSqlFilterOperators.LeftChild),
+								new BXFormFilterItem("itemId", dir + "/", BXSqlFilterOperators.StartsLike),
 								new BXFormFilterItem("updateSessionId", updateSessionId.Value, BXSqlFilterOperators.NotEqual)
 							);
 							if (sites != null)

@@ -5,6 +5,7 @@ using System.Linq;
 using Nordenex.Modules;
 using Nordenex.DataTypes;
 using Nordenex.DataLayer;
+using Nordenex.Services.Text;
 using System.Data.SqlTypes;
 using System.Collections.ObjectModel;
 

@@ -786,9 +786,11 @@ namespace Nordenex.Search
 				{
 					if (c.IsNot)
 						return false;
+					// Only stems, phrases under AND and groups of the same kind merge into one stem
+					// list; a group of the other kind or a phrase under OR keeps its own clause.
 					if (c.Type != NodeType.Stem)
 						if (c.Type != NodeType.Phrase || (n.Type != NodeType.And))
-							if (c.Type == n.Type && !this.CheckFlat((GroupNode)c))
+							if (c.Type != n.Type || !this.CheckFlat((GroupNode)c))
 								return false;
 				}
 				return true;

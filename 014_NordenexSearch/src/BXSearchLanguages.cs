@@ -34,6 +34,14 @@ namespace Nordenex.Search
 		}
 
 		/// <summary>
+		/// Codes of the languages that have a provider; content is stemmed once in each.
+		/// </summary>
+		internal static IEnumerable<string> Languages
+		{
+			get { return languages.Keys; }
+		}
+
+		/// <summary>
 		/// Maps each word to the start offsets of its occurrences. Characters outside the alphabet,
 		/// including lower-case letters, split words, and words are not stemmed. For example, "AB,
 		/// CD" gives AB → [0] and CD → [4].

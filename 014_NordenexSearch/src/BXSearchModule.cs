@@ -70,6 +70,14 @@ namespace Nordenex.Search
 		}
 
 		/// <summary>
+		/// Возвращает инсталлятор модуля, который при удалении стирает и временные файлы индексатора.
+		/// </summary>
+		public override BXModuleInstaller GetInstaller()
+		{
+			return new BXSearchModuleInstaller(this);
+		}
+
+		/// <summary>
 		/// Отвечает на указанную команду и, необязательно, аргументы для неё.
 		/// </summary>
 		/// <param name="command">Команда, на которую требуется ответ.</param>

@@ -321,7 +321,7 @@ namespace Nordenex.Search
 			BXParamsBag<object> prms = cmd.Parameters;
 			try
 			{
-				BXSearchContentGroupFilter filterGroup = new BXSearchContentGroupFilter(BXFilterExpressionCombiningLogic.AND);
+				BXSearchContentGroupFilter filterGroup = new BXSearchContentGroupFilter(BXFilterExpressionCombiningLogic.And);
 				BXFormFilter baseFilter = prms.Get<BXFormFilter>("filter");
 				if (baseFilter != null)
 					filterGroup.Add((BXSearchContentFilter)baseFilter);
@@ -457,7 +457,7 @@ namespace Nordenex.Search
 				}
 
 				BXFormFilter filter = new BXFormFilter(
-					new BXFormFilterItem("filePermission", null, BXSqlFilterOperators.IsNotNull)
+					new BXFormFilterItem("filePermission", null, BXSqlFilterOperators.NotEqual)
 				);
 				foreach (BXSearchContent record in BXSearchContentManager.Enumerate(filter, null, new string[] { "id", "filePermission" }, null))
 				{

@@ -279,7 +279,7 @@ namespace SiteUpdater
 				{
 					if (siteUpdater == null)
 					{
-						BXSiteUpdater su = new BXSiteUpdater(new BXUpdaterContext() { Id = "nordenex", Path = "~\\nordenex\\updates\\nordenex\\", UpdatePath = "/nordenex/updates.net/net_updater_list.php" });
+						BXSiteUpdater su = new BXSiteUpdater(new BXUpdaterContext() { Id = "nordenex", Path = "~/nordenex/updates/nordenex/", UpdatePath = "/nordenex/updates.net/net_updater_list.php" });
 						su.Config.Refresh += new EventHandler(su.OnConfigRefresh);
 						su.Config.Error += new EventHandler<BXUpdaterConfigErrorEventArgs>(su.OnConfigError);
 						su.Config.Report += new EventHandler<BXUpdaterConfigGetUpdatersEventArgs>(su.OnConfigGetUpdaters);
@@ -297,7 +297,7 @@ namespace SiteUpdater
 				{
 					if (siteUpdaterPartner == null)
 					{
-						BXSiteUpdater su = new BXSiteUpdater(new BXUpdaterContext() { Id = "partner", Path = "~\\nordenex\\updates\\partner\\", UpdatePath = "/nordenex/updates_partners.net/net_updater_list.php" });
+						BXSiteUpdater su = new BXSiteUpdater(new BXUpdaterContext() { Id = "partner", Path = "~/nordenex/updates/partner/", UpdatePath = "/nordenex/updates_partners.net/net_updater_list.php" });
 						su.Config.Refresh += new EventHandler(su.OnConfigRefresh);
 						siteUpdaterPartner = su;
 					}

@@ -128,12 +128,12 @@ namespace SiteUpdater
 		#region Static fields
 
 		private const string rootPath = "~";
-		private const string nordenexPath = "~\\nordenex";
-		private const string modulesPath = "~\\nordenex\\modules";
+		private const string nordenexPath = "~/nordenex";
+		private const string modulesPath = "~/nordenex/modules";
 		private const string moduleConfigFile = "module.config";
 		private const string licenseFile = "license.dat";
 
-		private const string langsPath = "~\\nordenex\\lang";
+		private const string langsPath = "~/nordenex/lang";
 		private const string langConfigFile = "language.config";
 
 		#endregion
@@ -382,7 +382,7 @@ namespace SiteUpdater
 		{
 			try
 			{
-				string fileName = HostingEnvironment.MapPath("~\\_test.tmp");
+				string fileName = HostingEnvironment.MapPath("~/_test.tmp");
 
 				FileStream fs = null;
 				FileInfo myFile = new FileInfo(fileName);

@@ -10,6 +10,8 @@ namespace Nordenex.Configuration
 	{
 		None = 0,
 		View = 1,
+		// The commerce-site module asks for the standard (viewing) mode, the default one.
+		Standard = View,
 		Editor = 2,
 		Configurator = 4,
 		All = 7,

@@ -17,7 +17,9 @@ namespace Nordenex.DataLayer
 		public enum BaseOperation
 		{
 			Undefined,
-			Create, Read, Update, Delete
+			Create, Read, Update, Delete,
+			// Any change of a dependent entity (Modify) and a re-read of the current state (Refresh).
+			Modify, Refresh
 		}
 
 		#region Public Members

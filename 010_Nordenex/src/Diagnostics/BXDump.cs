@@ -39,7 +39,7 @@ namespace Nordenex.Diagnostics
 		{
 			try
 			{
-				string path = HostingEnvironment.MapPath("~\\_test.tmp");
+				string path = HostingEnvironment.MapPath("~/_test.tmp");
 
 				FileStream file = null;
 				FileInfo info = new FileInfo(path);

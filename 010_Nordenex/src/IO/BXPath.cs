@@ -1004,7 +1004,7 @@ namespace Nordenex.IO
 			}
 
 			// if first path ends or second path starts with directory separator charachter
-			if (path1[length1 - 1] == BXPath.directorySeparatorChar || path1[length1 - 1] == BXPath.altDirectorySeparatorChar
+			if (path1[start1 + length1 - 1] == BXPath.directorySeparatorChar || path1[start1 + length1 - 1] == BXPath.altDirectorySeparatorChar
 				|| path2[start2] == BXPath.directorySeparatorChar || path2[start2] == BXPath.altDirectorySeparatorChar)
 			{
 				// just concanate those paths

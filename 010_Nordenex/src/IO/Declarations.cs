@@ -24,7 +24,12 @@ namespace Nordenex.IO
 		/// Composite mask; a test such as (type &amp; TextFormat) != 0 matches any of the seven
 		/// text kinds.
 		/// </summary>
-		TextFormat = Page | Menu | Config | Text | AspxPage | Template | ServerText
+		TextFormat = Page | Menu | Config | Text | AspxPage | Template | ServerText,
+		/// <summary>
+		/// Composite mask of the files the server sends out as markup (pages and templates),
+		/// whose tags the search strips before indexing.
+		/// </summary>
+		Server = Page | AspxPage | Template
 	}
 
 	/// <summary>

@@ -14,7 +14,19 @@ namespace Nordenex.Modules
 		Ok = 1,
 		Cancel = 2,
 		Error = 3,
-		Ignored = 4
+		Ignored = 4,
+		// Success is the name most modules set; readers test Ok, so both are one value.
+		Success = Ok,
+		// The currency module hands its admin menu back as PublicObject; the menu reads Ok.
+		PublicObject = Ok,
+		// Set by the search controller for index entries: new, rewritten, left as they were.
+		Added = 5,
+		Changed = 6,
+		Unchanged = 7,
+		// Info blocks: a warning for the caller to show, an indexer's answer, an item left unindexed.
+		Warning = 8,
+		Ready = 9,
+		Stop = 10
 	}
 
 	/// <summary>

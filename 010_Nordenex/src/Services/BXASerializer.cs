@@ -217,7 +217,7 @@ namespace Nordenex.Services {
 						return value;
 					}
 
-					int opType = (int)ourList[0];
+					int opType = ourList[0] is int ? (int)ourList[0] : 0;
 
 					if (opType != DTM_IArray && opType != DTM_IDic && opType != DTM_IList && opType != DTM_ISer) {
 						return value;

@@ -22,7 +22,8 @@ namespace Nordenex.UI
 			srSectionIdComponentGeneral	= "ComponentGeneralPublicMenuSection",
 			srSectionIdUser = "MainUserPublicMenuSection",
 			srSectionIdMenuGeneral = "MenuGeneralPublicMenuSection",
-			srSectionIdCacheGeneral = "MenuCacheGereralPublicMenuSection";
+			srSectionIdCacheGeneral = "MenuCacheGereralPublicMenuSection",
+			srSectionIdSale = "SalePublicMenuSection";
 
 		private static readonly string
 			srMenuEditCreate = "MainEditCreateMenu",
@@ -73,6 +74,11 @@ namespace Nordenex.UI
 				case BXPublicPanelMenuSectionEntry.CacheGeneral:
 					{
 						return new BXPublicPanelMenuSectionInfo(srSectionIdCacheGeneral, 0x100);
+					}
+
+				case BXPublicPanelMenuSectionEntry.Sale:
+					{
+						return new BXPublicPanelMenuSectionInfo(srSectionIdSale, 0x200);
 					}
 
 				default:

@@ -206,7 +206,9 @@ namespace Nordenex.UI
 		MenuGeneral = 2,
 		ComponentGenaral = 3,
 		CacheGeneral = 4,
-		User = 5
+		User = 5,
+		// The shop's section, where the commerce-site module adds its commands to the Wizards menu.
+		Sale = 6
 	}
 
 	/// <summary>

@@ -437,7 +437,7 @@ namespace Nordenex.Services.Syndication
 	
 	public class BXRss20ChannelTextInput : BXRss20Element
 	{
-		private static readonly BXXmlUniversalName _universalName = new BXXmlUniversalName("textinput");
+		private static readonly BXXmlUniversalName _universalName = new BXXmlUniversalName("textInput");
 		string _title = String.Empty;
 		string _description = String.Empty;
 		string _name = String.Empty;
@@ -503,7 +503,7 @@ namespace Nordenex.Services.Syndication
 			if (writer == null)
 				throw new ArgumentNullException("writer");
 
-			writer.WriteStartElement("textinput");
+			writer.WriteStartElement("textInput");
 
 			writer.WriteStartElement("description");
 			this.SaveElementContent(_description, writer, options);

@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Web;
+using System.Xml;
+using Nordenex.CommunicationUtility;
+using Nordenex.CommunicationUtility.Handlers;
+using Nordenex.CommunicationUtility.Rating;
+using Nordenex.Modules;
+using Nordenex.Services.Rating;
+using Xunit;
+
+namespace Nordenex.Tests
+{
+	public class CommunicationUtilityTests
+	{
+		// The tag set of a forum post, built from the part's tag processors (the standard set reads
+		// its headers from the site's language files, which only a hosted site has).
+		private class PostSet : BXBBCodeSet
+		{
+			private readonly Dictionary<string, IBXBBCodeTagProcessorFactory> tags = new Dictionary<string, IBXBBCodeTagProcessorFactory>();
+
+			public PostSet()
+			{
+				BXBBCodeTextAttributeTagsProcessor text = new BXBBCodeTextAttributeTagsProcessor();
+				foreach (string tag in BXBBCodeTextAttributeTagsProcessor.AllowedTags)
+					tags.Add(tag, text);
+				tags.Add("quote", new BXBBCodeSimpleTagProcessor("quote", true, "<blockquote>", "</blockquote>", false, false));
+				tags.Add("code", new BXBBCodeCodeBlockTagProcessor("code", "<pre>", "</pre>"));
+				tags.Add("list", new BXBBCodeListTagProcessor("list"));
+				tags.Add("img", new BXBBCodeImageTagProcessor("img"));
+				tags.Add("url", new BXBBCodeUrlTagProcessor("url", new BXBBCodeTagAllowFilter("b", "i")));
+			}
+
+			public void Set(string tag, IBXBBCodeTagProcessorFactory factory) { tags[tag] = factory; }
+			protected override bool CheckTag(string tagNameLowerCase) { return tags.ContainsKey(tagNameLowerCase); }
+			public override BXBBCodeTagProcessor GetProcessor(string tagNameLowerCase) { return tags[tagNameLowerCase].Produce(); }
+			public override string[] GetTagNames() { return new List<string>(tags.Keys).ToArray(); }
+		}
+
+		private static string Run(BXMessageProcessor chain, string input)
+		{
+			using (StringWriter output = new StringWriter())
+			{
+				chain.Process(input, output);
+				return output.ToString();
+			}
+		}
+
+		// BBCode, then HTML encoding of the text between tags, then line breaks: a forum post chain.
+		private static string Post(string bbCode, BXBBCodeSet set = null)
+		{
+			BXBBCodeProcessor bbCodeProcessor = new BXBBCodeProcessor(set ?? new PostSet());
+			BXHtmlEncodingProcessor encoding = new BXHtmlEncodingProcessor();
+			bbCodeProcessor.Next = encoding;
+			encoding.Next = new BXLineBreakingProcessor();
+			return Run(bbCodeProcessor, bbCode);
+		}
+
+		#region BBCode
+
+		[Fact]
+		public void BBCodeBecomesSafeHtml()
+		{
+			string html = Post("[b]bold[/b] <script>x</script>" + Environment.NewLine
+				+ "[url=http://example.org/a]link [i]it[/i][/url] [img]/upload/a.png[/img] [list][*]one[*]two[/list] [quote]q[/quote] [code]<b>\tc[/code]");
+
+			Assert.Equal("<b>bold</b> &lt;script&gt;x&lt;/script&gt;<br />" + Environment.NewLine
+				+ "<!--noindex--><a href=\"http://example.org/a\" rel=\"nofollow\">link <i>it</i></a><!--/noindex--> "
+				+ "<img src=\"/upload/a.png\" alt=\"\" style=\"border: none;\"/> <ul><li>one</li><li>two</li></ul> "
+				+ "<blockquote>q</blockquote> <pre>&lt;b&gt;&nbsp;&nbsp;&nbsp;&nbsp;c</pre>", html);
+		}
+
+		[Fact]
+		public void ScriptLinksAndNonImagesAreDefused()
+		{
+			Assert.Equal("<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex-->", Post("[url=javascript:alert(1)]x[/url]"));
+			Assert.Equal("[img]/a.php?x=1[/img]", Post("[img]/a.php?x=1[/img]"));
+			Assert.Equal("<span style=\"color: Red\">r</span>", Post("[color=red]r[/color]"));
+		}
+
+		[Fact]
+		public void UnclosedTagsAreClosedAndUnknownTagsStayText()
+		{
+			Assert.Equal("<b><i>x</i></b>", Post("[b][i]x"));
+			Assert.Equal("[blink]x[/blink]", Post("[blink]x[/blink]"));
+			Assert.Equal("[b]x[/b]", new BXBBCodeProcessor(new PostSet()).Correct("[b]x"));
+		}
+
+		[Fact]
+		public void TagFiltersDenyOrAllowTags()
+		{
+			PostSet set = new PostSet();
+			set.Filters.Add(new BXBBCodeTagDenyFilter("b"));
+			Assert.Equal("[b]x[/b] <i>y</i>", Post("[b]x[/b] [i]y[/i]", set));
+
+			// Inside a link only the filter's tags are processed.
+			Assert.Equal("<!--noindex--><a href=\"http://a.b\" rel=\"nofollow\">[u]u[/u]</a><!--/noindex-->", Post("[url=http://a.b][u]u[/u][/url]"));
+			Assert.False(new BXBBCodeTagAllowFilter("b").CheckTag("u"));
+			Assert.True(new BXBBCodeTagDenyFilter().CheckTag("u"));
+		}
+
+		[Fact]
+		public void EmailOutputIsPlainText()
+		{
+			PostSet set = new PostSet();
+			foreach (string tag in BXBBCodeTextAttributeTagsProcessor.AllowedTags)
+				set.Set(tag, new BXEmailSimpleTagsProcessor());
+			set.Set("quote", new BXEmailBlockTagProcessor("Quote"));
+			set.Set("list", new BXEmailListTagProcessor());
+			set.Set("url", new BXEmailUrlTagProcessor());
+
+			string text = Run(new BXBBCodeProcessor(set), "[b]hi[/b] [url=http://a.b/c]site[/url] [list][*]one[*]two[/list] [quote]q[/quote]");
+
+			Assert.StartsWith("hi site (http://a.b/c) 1.one", text);
+			Assert.Contains("q", text);
+			Assert.DoesNotContain("<", text);
+		}
+
+		#endregion
+
+		#region HTML and CSS sanitizing
+
+		private static BXHtmlSanitizer Sanitizer()
+		{
+			BXHtmlSanitizerConfiguration config = new BXHtmlSanitizerConfiguration();
+			config.Tags["b"] = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed);
+			BXHtmlSanitizerTagInfo a = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed);
+			a.Parameters.Add("href", BXHtmlSanitizerLinkValidator.Default);
+			config.Tags["a"] = a;
+			BXHtmlSanitizerTagInfo span = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed);
+			span.Parameters.Add("style", new BXHtmlSanitizerStyleValidator(new string[] { "color", "font-weight" }));
+			config.Tags["span"] = span;
+			return new BXHtmlSanitizer(config);
+		}
+
+		[Fact]
+		public void HtmlAndCssAreSanitized()
+		{
+			List<string> errors = new List<string>();
+			string html = Sanitizer().Process("<b onclick=\"x()\">b</b><script>alert(1)</script><a href=\"http://a.b/\">a</a><span style=\"color: red; position: absolute\">s</span>", errors);
+
+			// The script element goes, its text stays as text; the handler attribute and the
+			// position rule are dropped.
+			Assert.Equal("<b>b</b>alert(1)<a href=\"http://a.b/\">a</a><span style=\"color: red\">s</span>", html);
+		}
+
+		#endregion
+
+		#region URL, line, word and highlighting processing
+
+		[Fact]
+		public void TextUrlsLinesAndLongWordsAreProcessed()
+		{
+			BXTextUrlProcessor urls = new BXTextUrlProcessor();
+			BXWordBreakingProcessor words = new BXWordBreakingProcessor(10);
+			BXHtmlEncodingProcessor encoding = new BXHtmlEncodingProcessor();
+			urls.Next = words;
+			words.Next = encoding;
+			encoding.Next = new BXLineBreakingProcessor();
+
+			string html = Run(urls, "see http://example.org/x and" + Environment.NewLine + "aaaaaaaaaaaaaaa <b>");
+
+			Assert.Equal("see <!--noindex--><a href=\"http://example.org/x\" rel=\"nofollow\">http://example.org/x</a><!--/noindex--> and<br />"
+				+ Environment.NewLine + "aaaaaaaaaa<wbr/>&shy;aaaaa &lt;b&gt;", html);
+		}
+
+		[Fact]
+		public void WordBreakEncodesEachPart()
+		{
+			Assert.Equal("&lt;abc<wbr/>&shy;def", BXWordBreakingProcessor.Break("<abcdef", 4, true));
+			Assert.Equal("short", BXWordBreakingProcessor.Break("short", 10, true));
+		}
+
+		#endregion
+
+		#region XML-RPC
+
+		private const string Call = "<?xml version=\"1.0\"?><methodCall><methodName>blogger.getUsersBlogs</methodName>"
+			+ "<params><param><value><int>7</int></value></param><param><value><string>k</string></value></param></params></methodCall>";
+
+		[Fact]
+		public void XmlRpcCallThroughTheHandler()
+		{
+			BXXmlRpcHandler handler = new BXXmlRpcHandler();
+			using (MemoryStream output = new MemoryStream())
+			{
+				handler.ProcessStream(new MemoryStream(Encoding.UTF8.GetBytes(Call)), output, Encoding.UTF8);
+				XmlDocument response = new XmlDocument();
+				response.LoadXml(Encoding.UTF8.GetString(output.ToArray()).TrimStart('\uFEFF'));
+				Assert.Equal("blogger.getUsersBlogs", response.SelectSingleNode("/methodResponse/params/param/value/string").InnerText);
+			}
+		}
+
+		private class FailingServer : BXXmlRpcServer
+		{
+			protected override BXXmlRpcValue ProcessMethod(string methodName, BXXmlRpcValue[] parameters)
+			{
+				if (!ValidateParameters(parameters, BXXmlRpcValueType.Integer, BXXmlRpcValueType.String))
+					throw new ArgumentException("bad parameters");
+				throw new InvalidOperationException("no blog " + (int)(BXXmlRpcIntegerValue)parameters[0]);
+			}
+		}
+
+		[Fact]
+		public void XmlRpcFailuresBecomeFaultsAndBadEnvelopesThrow()
+		{
+			string fault = new FailingServer().ProcessString(Call);
+			Assert.Contains("<name>faultString</name><value><string>no blog 7</string></value>", fault);
+
+			Assert.Throws<InvalidDataException>(() => new BXXmlRpcHandler().ProcessString("<methodCall><methodName>a b</methodName></methodCall>"));
+			Assert.Throws<InvalidDataException>(() => new BXXmlRpcHandler().ProcessString("<call><methodName>a</methodName></call>"));
+
+			HttpRequest get = new HttpRequest("x", "http://localhost/xmlrpc", "");
+			Assert.Throws<InvalidOperationException>(() => BXXmlRpcServer.ValidateRequest(get));
+		}
+
+		#endregion
+
+		#region Private messages
+
+		[Fact]
+		public void PrivateMessagesAndFolders()
+		{
+			Assert.Equal(9, BXPrivateMessage.Operations.GetNames().Length);
+
+			// Moving topics into a folder goes to the given SQL; with no topics nothing is sent.
+			BXPrivateMessageMapping.Move(1, 2, new int[0]);
+			Assert.Throws<ArgumentOutOfRangeException>(() => BXPrivateMessageMapping.Move(1, -1, new int[] { 5 }));
+		}
+
+		[Fact]
+		public void NoPrincipalMayDoNothingWithPrivateMessages()
+		{
+			HttpContext.Current = new HttpContext(new HttpRequest("x", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+			try
+			{
+				BXPrivateMessage message = new BXPrivateMessage { FromId = 3 };
+				BXPrivateMessageAuthorization auth = new BXPrivateMessageAuthorization(message, null, 3);
+				Assert.False(auth.CanRead);
+				Assert.False(auth.CanReadThisMessage);
+				Assert.False(auth.CanEditThisMessage);
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+		}
+
+		#endregion
+
+		#region Rating votings
+
+		[Fact]
+		public void RatingVotingComponentsComeFromTheFactory()
+		{
+			BXCommand command = new BXCommand("Nordenex.Main.OnBuildRatingComponentFactories");
+			BXComUtilityRatingComponentFactory.GetRatingComponentFactories(command);
+			BXComUtilityRatingComponentFactory factory = BXComUtilityRatingComponentFactory.Instance;
+
+			BXRatingComponent component = factory.Create(typeof(BXRatingVotingComponent).FullName, 0, new BXRatedItem("BLOGPOST", "5"));
+			Assert.IsType<BXRatingVotingComponent>(component);
+			Assert.IsType<BXRatingVotingConfig>(factory.CreateConfigByXmlTagName("ratingVotingConfig"));
+			Assert.Null(factory.Create("Other", 0, null));
+
+			BXRatingComponentDependency dependency = factory.CreateDependency(BXRatingVotingDependency.GetDependencyTypeName());
+			Assert.Equal(typeof(BXRatingVotingComponent).FullName, dependency.TargetComponentTypeName);
+		}
+
+		[Fact]
+		public void RatingVoteHandlerNeedsASession()
+		{
+			HttpContext context = new HttpContext(new HttpRequest("x", "http://localhost/vote.ashx", "votingId=1"), new HttpResponse(TextWriter.Null));
+			Assert.Throws<InvalidOperationException>(() => new BXRatingVotingHandler().ProcessRequest(context));
+			Assert.Throws<ArgumentNullException>(() => new BXRatingVotingHandler().ProcessRequest(null));
+		}
+
+		#endregion
+
+		#region Module
+
+		// tests/Nordenex.Tests/ lies two folders below the repository root.
+		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
+		{
+			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
+		}
+
+		[Fact]
+		public void ModuleConfigNamesTheModuleAndItsAssembly()
+		{
+			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/CommunicationUtility/module.config"));
+
+			BXCommunicationUtilityModule module = new BXCommunicationUtilityModule();
+			Assert.True(config.Loaded);
+			Assert.Equal(module.ModuleId, config.ModuleId);
+			Assert.Equal(typeof(BXCommunicationUtilityModule).Assembly.GetName().Name, config.ModuleAssembly);
+		}
+
+		#endregion
+	}
+}

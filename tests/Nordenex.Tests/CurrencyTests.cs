@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Web;
+using Nordenex.Currency;
+using Nordenex.DataLayer;
+using Nordenex.Modules;
+using Nordenex.Services;
+using Xunit;
+
+namespace Nordenex.Tests
+{
+	// Currencies without SQL Server: conversions that need no stored rate, the SQL the lookups
+	// filter with, currencies as read back from their localization XML, and the module up to the
+	// point where a query would start.
+	public class CurrencyTests
+	{
+		// tests/Nordenex.Tests/ lies two folders below the repository root.
+		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
+		{
+			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
+		}
+
+		#region Currencies and exchange rates
+
+		[Fact]
+		public void MoneyConvertsWithoutLookupWithinOneCurrencyAndTheBaseRateIsOne()
+		{
+			Assert.Equal(100m, BXCurrency.ConvertMoney(100m, 0, 0));
+			Assert.Equal(12.5m, BXCurrency.ConvertMoney(12.5m, 7, 7));
+
+			BXCurrency euro = new BXCurrency();
+			euro.Id = 3;
+			Assert.Equal(10m, euro.ConvertMoney(10m, 3));
+			Assert.Equal(4m, BXCurrency.ConvertMoney(4m, euro, euro));
+
+			BXExchangeRate baseRate = BXExchangeRate.GetCurrentExchangeRate(0);
+			Assert.Equal(0, baseRate.CurrencyId);
+			Assert.Equal(1m, baseRate.Value);
+			Assert.Equal(1m, BXExchangeRate.GetCrossRate(0, 0));
+
+			Assert.Throws<ArgumentException>(() => BXExchangeRate.GetCurrentExchangeRate(-1));
+		}
+
+		[Fact]
+		public void LookupsFilterTheCurrencyTableAndRatesJoinIt()
+		{
+			Assert.Equal("b_Currency", BXCurrency.Fields.FieldsTable);
+
+			BXFilter national = new BXFilter(new BXFilterItem(BXCurrency.Fields.IsNational, BXSqlFilterOperators.Equal, true));
+			Assert.Matches(@"^\(Cur\.\[IsNational\] = @f_Cur__IsNational__\d+\)$", national.GetConditionString());
+
+			BXFilter byCode = new BXFilter(new BXFilterItem(BXCurrency.Fields.Iso4217AlphaCode, BXSqlFilterOperators.Equal, "USD"));
+			Assert.Equal(new object[] { "USD" }, Array.ConvertAll(byCode.FilterParameter, p => p.Value));
+
+			// A rate's currency is joined under the alias RC on the currency's ID.
+			BXFilter rateOfCode = new BXFilter(new BXFilterItem(BXExchangeRate.Fields.Currency.Iso4217AlphaCode, BXSqlFilterOperators.Equal, "USD"));
+			Assert.StartsWith("(RC_Cur.[Iso4217AlphaCode] = @", rateOfCode.GetConditionString());
+		}
+
+		[Fact]
+		public void CurrencyIsShownInTheLocalizationOfTheCurrentLocale()
+		{
+			// As read from the database: a later entry of a locale replaces an earlier one, and an
+			// entry with neither name, symbol nor format is dropped.
+			BXCurrency rouble = new BXCurrency();
+			rouble.Iso4217AlphaCode = "RUB";
+			rouble.SetValue("LocalizationXml",
+				"<localization localeName=\"ru\" name=\"Old\" symbol=\"R\"><format>0 ¤</format></localization>" +
+				"<localization localeName=\"de\" />" +
+				"<localization localeName=\"en\" name=\"Rouble\" symbol=\"RUB\"><format>¤ 0.0</format></localization>" +
+				"<localization localeName=\"ru\" name=\"Рубль\" symbol=\"руб.\"><format><![CDATA[#,##0.00 \\u00A4]]></format></localization>");
+			Assert.Equal(new[] { "ru", "en" }, Array.ConvertAll(rouble.LocalizationInfos, li => li.LocaleName));
+
+			BXCurrency euro = new BXCurrency();
+			euro.Iso4217AlphaCode = "EUR";
+
+			HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/nordenex/admin/CurrencyList.aspx", ""), new HttpResponse(TextWriter.Null));
+			try
+			{
+				BXLoc.CurrentLocale = "ru";
+				Assert.Equal("руб.", rouble.GetSymbol());
+				Assert.Equal("1,234.50 руб.", rouble.MoneyToString(1234.5m));
+
+				BXLoc.CurrentLocale = "en";
+				Assert.Equal("RUB 1234.5", rouble.MoneyToString(1234.5m));
+
+				// Without a localization the code stands for the symbol in the culture's currency
+				// format.
+				Assert.Equal("EUR", euro.GetSymbol());
+				Assert.Equal("EUR7.00", euro.MoneyToString(7m));
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+		}
+
+		#endregion
+
+		#region Module, installer, menu
+
+		[Fact]
+		public void ModuleIsFoundFromItsConfigAndNamesItsOperations()
+		{
+			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/currency/module.config"));
+			BXCurrencyModule module = new BXCurrencyModule();
+			Assert.True(config.Loaded);
+			Assert.Equal(module.ModuleId, config.ModuleId);
+			Assert.Equal(typeof(BXCurrencyModule).Assembly.GetName().Name, config.ModuleAssembly);
+			Assert.Contains(typeof(BXCurrencyModule), BXReflector.FindChildTypes(typeof(BXModule)));
+
+			Assert.Equal(new[] { "CurrencyAdminManagement" }, BXCurrency.Operations.GetNames());
+		}
+
+		[Fact]
+		public void ModuleAnswersOnlyTheAdminMenuAndNeedsAMessageKey()
+		{
+			BXCurrencyModule module = new BXCurrencyModule();
+			BXCommand other = new BXCommand("Nordenex.Modules.BXAdminMenuManager.OnBuildAdminSubMenu");
+			module.ReceiveMessage(other);
+			Assert.Empty(other.CommandResultDictionary);
+
+			Assert.Throws<ArgumentNullException>(() => BXCurrencyModule.GetMessage(""));
+			Assert.Throws<ArgumentNullException>(() => BXCurrencyModule.GetMessage("Currencies", null, true));
+		}
+
+		#endregion
+	}
+}
