@@ -8,7 +8,7 @@ namespace Nordenex.Blog.Rating
 	/// Config editor for blog voting; its resources are looked up under "blog"/"Blog".
 	/// </summary>
 	[BXResourcesClass("blog", "Blog")]
-	public class BXBlogVotingConfigEditor : BXRatingVotingConfigEditor<BXBlogVotingComponent, BXBlogVotingConfig>
+	public partial class BXBlogVotingConfigEditor : BXRatingVotingConfigEditor<BXBlogVotingComponent, BXBlogVotingConfig>
 	{
 	}
 }

@@ -8,7 +8,7 @@ namespace Nordenex.Blog.Rating
 	/// <summary>
 	/// Voting settings editor for blogs; all behaviour comes from the generic base.
 	/// </summary>
-	public class BXBlogVotingConfigEditor : BXRatingVotingConfigEditor<BXBlogVotingComponent, BXBlogVotingConfig>
+	public partial class BXBlogVotingConfigEditor : BXRatingVotingConfigEditor<BXBlogVotingComponent, BXBlogVotingConfig>
 	{	
 	}
 }

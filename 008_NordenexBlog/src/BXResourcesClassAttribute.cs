@@ -1,0 +1,21 @@
+using System;
+
+namespace Nordenex
+{
+	/// <summary>
+	/// Names the resources (module and class) that a class's texts are taken from.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
+	public class BXResourcesClassAttribute : Attribute
+	{
+		public BXResourcesClassAttribute(string moduleId, string className)
+		{
+			ModuleId = moduleId;
+			ClassName = className;
+		}
+
+		public string ModuleId { get; private set; }
+
+		public string ClassName { get; private set; }
+	}
+}
