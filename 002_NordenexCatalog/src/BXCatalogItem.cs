@@ -357,7 +357,7 @@ namespace Nordenex.Catalog
                 AddField("IBlockElement", new BXSchemeField("IBlockElement", typeof(BXIBlockElement),
                     new BXSchemeFieldBase.BXAssignField(SelectField("Id"), "ID", "IE", false)));
                 AddField("Product", new BXSchemeField("Product", typeof(BXCatalogItem),
-                    new BXSchemeFieldBase.BXAssignField(SelectField("ProductId"), "ID", "IT", false, BXSchemeJoinType.LeftJoin)));
+                    new BXSchemeFieldBase.BXAssignField(SelectField("ProductId"), "ID", "IT", false, BXSchemeJoinType.Left)));
             }
 
             public BXSchemeFieldBase Id

@@ -34,7 +34,7 @@ namespace Nordenex.Catalog
             }
             catch (Exception ex)
             {
-                BXLogService.LogAll("Catalog module installation error", ex.Message, BXLogMessageType.ERROR, "BXCatalogModuleInstaller");
+                BXLogService.LogAll("Catalog module installation error", ex.Message, BXLogMessageType.Error, "BXCatalogModuleInstaller");
             }
             #endregion
         }
@@ -103,7 +103,7 @@ namespace Nordenex.Catalog
 
                 // Fetches at most one Id, enough to test whether a zero rate exists.
                 BXCatalogVATRateCollection vatRates = BXCatalogVATRate.GetList(vatRateFilter, null,
-                	new BXSelect(BXSelectFieldPreparationMode.ForceAll, BXCatalogVATRate.Fields.Id), new BXQueryParams(new BXPagingOptions(0, 1)));
+                	new BXSelect(BXSelectFieldPreparationMode.Normal, BXCatalogVATRate.Fields.Id), new BXQueryParams(new BXPagingOptions(0, 1)));
                 if (vatRates.Count == 0)
                 {
 					var vatRate = new BXCatalogVATRate
@@ -118,7 +118,7 @@ namespace Nordenex.Catalog
             }
             catch (Exception ex)
             {
-                BXLogService.LogAll("Catalog module installation error", ex.Message, BXLogMessageType.ERROR, "BXCatalogModuleInstaller");
+                BXLogService.LogAll("Catalog module installation error", ex.Message, BXLogMessageType.Error, "BXCatalogModuleInstaller");
             }
             base.InstallData();
         }

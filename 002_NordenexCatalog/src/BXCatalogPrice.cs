@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using Nordenex;
 using Nordenex.Services.Text;
-using Nordenex.Data;
 using Nordenex.UI;
 using Nordenex.Configuration;
 using Nordenex.Components;

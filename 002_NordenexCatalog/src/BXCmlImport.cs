@@ -23,6 +23,7 @@ using Nordenex.Services.Xml;
 using Nordenex.IBlock;
 using Nordenex.IO;
 using Nordenex.Security;
+using BXXmlHelper = Nordenex.Services.Xml.BXXmlHelper;
 
 namespace Nordenex.Catalog
 {
@@ -854,7 +855,7 @@ namespace Nordenex.Catalog
 						priceCurrency = BXCurrency.NationalCurrency;
 					if (null == priceCurrency)
 					{
-						Log(string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceTypeImportFailed"), name), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCurrency"), currencyCode), BXLogMessageType.WARNING);
+						Log(string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceTypeImportFailed"), name), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCurrency"), currencyCode), BXLogMessageType.Warning);
 						continue;
 					}
 
@@ -937,7 +938,7 @@ namespace Nordenex.Catalog
 				{
 					if (reader.MoveToContent() != XmlNodeType.Element && string.Equals(reader.Name, "КоммерческаяИнформация", StringComparison.InvariantCulture))
 					{
-						Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCommerceInfoElement"), BXLogMessageType.FAILURE_AUDIT);
+						Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCommerceInfoElement"), BXLogMessageType.Error);
 						context.Progress.IsSuccessful = false;
 						context.Progress.Status = BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCommerceInfoElement");
 						context.Progress.IsStageCompleted = true;
@@ -946,7 +947,7 @@ namespace Nordenex.Catalog
 
 					if (!reader.ReadToDescendant("ПакетПредложений"))
 					{
-						Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindOfferPackElement"), BXLogMessageType.FAILURE_AUDIT);
+						Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindOfferPackElement"), BXLogMessageType.Error);
 						context.Progress.IsSuccessful = false;
 						context.Progress.Status = BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindOfferPackElement");
 						context.Progress.IsStageCompleted = true;
@@ -1035,7 +1036,7 @@ namespace Nordenex.Catalog
 				if (null == catalog)
 				{
 					string msg = string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailedCouldNotFindCatalog"), context.OfferPack.Name, context.BlockId.ToString());
-					Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), msg, BXLogMessageType.FAILURE_AUDIT);
+					Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), msg, BXLogMessageType.Error);
 					context.Progress.IsSuccessful = false;
 					context.Progress.Status = msg;
 					context.Progress.IsStageCompleted = true;
@@ -1056,7 +1057,7 @@ namespace Nordenex.Catalog
 					if (null == skuBlock)
 					{
 						string msg = string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailedCouldNotFindIBlock"), context.OfferPack.Name, skuCatalog.IBlockId.ToString());
-						Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), msg, BXLogMessageType.FAILURE_AUDIT);
+						Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), msg, BXLogMessageType.Error);
 						context.Progress.IsSuccessful = false;
 						context.Progress.Status = msg;
 						context.Progress.IsStageCompleted = true;
@@ -1143,7 +1144,7 @@ namespace Nordenex.Catalog
 			{
 				if (reader.MoveToContent() != XmlNodeType.Element || !string.Equals(reader.Name, "КоммерческаяИнформация", StringComparison.InvariantCulture))
 				{
-					Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCommerceInfoElement"), BXLogMessageType.FAILURE_AUDIT);
+					Log(BXCatalogModule.GetMessageRaw("CMLImport.OffersImportFailed"), BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCommerceInfoElement"), BXLogMessageType.Error);
 					context.Progress.IsSuccessful = false;
 					context.Progress.Status = BXCatalogModule.GetMessageRaw("CMLImport.CouldNotFindCommerceInfoElement");
 					context.Progress.IsStageCompleted = true;
@@ -1240,7 +1241,7 @@ namespace Nordenex.Catalog
 			string lGuid;
 			if (!xElement.TryGetElementValueAsString("Ид", out lGuid) || string.IsNullOrEmpty(lGuid))
 			{
-				Log(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailedCouldNotFindId"), name), BXLogMessageType.WARNING);
+				Log(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailedCouldNotFindId"), name), BXLogMessageType.Warning);
 				return;
 			}
 
@@ -1258,7 +1259,7 @@ namespace Nordenex.Catalog
 			// An Ид that begins with '#' has an empty product part and is rejected.
 			if (productGuid.Length == 0)
 			{
-				Log(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailedInvalidId"), name, lGuid), BXLogMessageType.WARNING);
+				Log(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailedInvalidId"), name, lGuid), BXLogMessageType.Warning);
 				return;
 			}
 
@@ -1295,7 +1296,7 @@ namespace Nordenex.Catalog
 			BXIBlockElement productElement = ResolveBlockElement(productGuid, context.BlockId, false);
 			if (null == productElement)
 			{
-				Log(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailedCouldNotFindIBlockElement"), name, productGuid), BXLogMessageType.WARNING);
+				Log(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.OfferImportFailedCouldNotFindIBlockElement"), name, productGuid), BXLogMessageType.Warning);
 				return;
 			}
 
@@ -1352,7 +1353,7 @@ namespace Nordenex.Catalog
 
 			// Links the offer's catalog item to its product.
 			if (element == skuElement)
-				item.SetProductId(productElement.Id);
+				item.SetProductId(productElement.Id, null);
 
 			foreach (BXXmlElement xPrice in xElement.GetElements("Цены/Цена"))
 			{
@@ -1367,13 +1368,13 @@ namespace Nordenex.Catalog
 
 				if (priceTypeGuid.Length == 0)
 				{
-					Log(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailedCouldNotFindTypeId"), priceName, lGuid), BXLogMessageType.WARNING);
+					Log(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailedCouldNotFindTypeId"), priceName, lGuid), BXLogMessageType.Warning);
 					continue;
 				}
 				priceType = BXCatalogPriceType.GetByXmlId(priceTypeGuid);
 				if (null == priceType)
 				{
-					Log(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailedCouldNotFindType"), priceName, priceTypeGuid), BXLogMessageType.WARNING);
+					Log(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailedCouldNotFindType"), priceName, priceTypeGuid), BXLogMessageType.Warning);
 					continue;
 				}
 
@@ -1382,7 +1383,7 @@ namespace Nordenex.Catalog
 					priceCurrency = BXCurrency.NationalCurrency;
 				if (null == priceCurrency)
 				{
-					Log(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailedCouldNotFindCurrency"), priceName, priceCurrencyAlphaCode), BXLogMessageType.WARNING);
+					Log(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailed"), string.Format(BXCatalogModule.GetMessageRaw("CMLImport.PriceImportFailedCouldNotFindCurrency"), priceName, priceCurrencyAlphaCode), BXLogMessageType.Warning);
 					continue;
 				}
 
@@ -1919,7 +1920,7 @@ namespace Nordenex.Catalog
 			if (settings.SectionOmissionProcessing == BXCmlOmissionProcessing.None)
 				return;
 
-			using (BXSqlTransactionHelper dbHelper = new BXSqlTransactionHelper())
+			using (BXSqlTransactionHelper dbHelper = new BXSqlTransactionHelper(null, null))
 			{
 				bool delete = settings.SectionOmissionProcessing == BXCmlOmissionProcessing.Delete;
 				using (BXSqlCommand dbCommand = new BXSqlCommand("Catalog_CmlImportGetOmittedSectionIds", CommandType.StoredProcedure).InTransaction(dbHelper.Transaction))
@@ -2499,7 +2500,7 @@ namespace Nordenex.Catalog
 			if (settings.ElementOmissionProcessing == BXCmlOmissionProcessing.None)
 				return;
 
-			using (BXSqlTransactionHelper dbHelper = new BXSqlTransactionHelper())
+			using (BXSqlTransactionHelper dbHelper = new BXSqlTransactionHelper(null, null))
 			{
 				bool delete = settings.ElementOmissionProcessing == BXCmlOmissionProcessing.Delete;
 				using (BXSqlCommand dbCommand = new BXSqlCommand("Catalog_CmlImportGetOmittedElementIds", CommandType.StoredProcedure).InTransaction(dbHelper.Transaction))

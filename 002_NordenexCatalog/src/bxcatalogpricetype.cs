@@ -2,7 +2,6 @@ namespace Nordenex.Catalog
 {
 	using Nordenex;
 	using Nordenex.DataLayer;
-	using Nordenex.DataLayer.Models;
 	using Nordenex.Services.Text;
 	using Nordenex.Services;
 	using Nordenex.Security;

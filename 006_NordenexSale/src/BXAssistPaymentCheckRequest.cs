@@ -31,7 +31,7 @@ namespace Nordenex.Sale
 			if (this.context == null)
 				throw new System.InvalidOperationException("Could not find context");
 			// Skips the query when an earlier step has already recorded an error.
-			if (this.context.Error != BXSalePaymentCheckError.NoError)
+			if (this.context.Error != BXSalePaymentCheckError.None)
 				return;
 
 			BXSalePaymentSystemConfig config = this.context.Config;

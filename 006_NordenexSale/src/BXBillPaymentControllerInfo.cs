@@ -1,7 +1,6 @@
 using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.DataTypes.Helpers;
 using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.UI;

@@ -67,7 +67,7 @@ namespace Nordenex.Sale
 				);
 
 			BXSaleOrderCollection items = BXSaleOrder.GetList(filter, null,
-				new BXSelect(BXSelectFieldPreparationMode.Plain, BXSaleOrder.Fields.Id), null);
+				new BXSelect(BXSelectFieldPreparationMode.Normal, BXSaleOrder.Fields.Id), null);
 
 			if (items.Count > 0)
 				throw new InvalidOperationException(string.Format(BXSaleModule.GetMessage("Exception.CustomDeliveryServiceDeletionButOrdersExists", false), GetValue<string>("DisplayName")));
@@ -215,13 +215,13 @@ namespace Nordenex.Sale
 		private DateTime? сreatedUtc = null;
 		public DateTime CreatedUtc
 		{
-			get { return (сreatedUtc == null) ? (сreatedUtc = GetDateTime(Fields.CreatedUtc, DateTimeKind.Utc)).Value : сreatedUtc.Value; }
+			get { return (сreatedUtc == null) ? (сreatedUtc = GetDateTime("CreatedUtc", DateTimeKind.Utc)).Value : сreatedUtc.Value; }
 			private set { this.SetValue(Fields.CreatedUtc, (сreatedUtc = value).Value); }
 		}
 		private DateTime? lastUpdatedUtc = null;
 		public DateTime LastUpdatedUtc
 		{
-			get { return (lastUpdatedUtc == null) ? (lastUpdatedUtc = GetDateTime(Fields.LastUpdatedUtc, DateTimeKind.Utc)).Value : lastUpdatedUtc.Value; }
+			get { return (lastUpdatedUtc == null) ? (lastUpdatedUtc = GetDateTime("LastUpdatedUtc", DateTimeKind.Utc)).Value : lastUpdatedUtc.Value; }
 			private set { this.SetValue(Fields.LastUpdatedUtc, (lastUpdatedUtc = value).Value); }
 		}
 		public string XmlId

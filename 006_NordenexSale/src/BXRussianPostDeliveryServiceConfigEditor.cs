@@ -3,7 +3,6 @@ using System.Xml.Serialization;
 using System.Web.Script.Serialization;
 using Nordenex.DataTypes;
 using Nordenex.Services.Js;
-using Nordenex.Web.UI;
 using WebControl = System.Web.UI.WebControls.WebControl;
 using Compilation = System.Web.Compilation.BuildManager;
 using HiddenInputField = System.Web.UI.WebControls.HiddenField;

@@ -158,7 +158,7 @@ namespace Nordenex.Sale
                 new BXOrderBy(
                     new BXOrderByPair(
                         BXSaleDeliveryServiceConfigEntity.Fields.Sort,
-                        BXOrderByDirection.ASC)
+                        BXOrderByDirection.Asc)
                 )
             );
 

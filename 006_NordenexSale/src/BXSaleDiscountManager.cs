@@ -135,7 +135,7 @@ namespace Nordenex.Sale
         BXSaleDiscountContext context = new BXSaleDiscountContext()
         {
           Products = info.DiscountItems.ToArray(),
-          SectionIds = product.SectionIds,
+          SectionIds = product.SectionIds.ToList(),
           Product = product,
         };
 

@@ -9,11 +9,11 @@ namespace Nordenex.Sale
   /// <summary>
   /// Описывает модуль Интернет-магазин.
   /// </summary> 
-  [BXModuleAsEventListener("Nordenex.Modules.BXSystemEvents.RegisterMailEventTypes", BXSaleModuleConfiguration.Id)]
-  [BXModuleAsEventListener("Nordenex.Main.OnGlobalOptionsSubscribe", BXSaleModuleConfiguration.Id)]
-  [BXModuleAsEventListener("Nordenex.Main.OnGlobalOptionsEdit", BXSaleModuleConfiguration.Id)]
-  [BXModuleAsEventListener("Nordenex.Modules.BXAdminMenuManager.OnBuildAdminMenu", BXSaleModuleConfiguration.Id)]
-  [BXModuleAsEventListener("Nordenex.Modules.Sale.SaleCart.ProvideResolvers", BXSaleModuleConfiguration.Id)]
+  [BXModuleAsEventListener("Nordenex.Modules.BXSystemEvents.RegisterMailEventTypes", BXSaleModuleConfiguration.ConstantId)]
+  [BXModuleAsEventListener("Nordenex.Main.OnGlobalOptionsSubscribe", BXSaleModuleConfiguration.ConstantId)]
+  [BXModuleAsEventListener("Nordenex.Main.OnGlobalOptionsEdit", BXSaleModuleConfiguration.ConstantId)]
+  [BXModuleAsEventListener("Nordenex.Modules.BXAdminMenuManager.OnBuildAdminMenu", BXSaleModuleConfiguration.ConstantId)]
+  [BXModuleAsEventListener("Nordenex.Modules.Sale.SaleCart.ProvideResolvers", BXSaleModuleConfiguration.ConstantId)]
   public class BXSaleModule : BXModule
   {
     /// <summary>

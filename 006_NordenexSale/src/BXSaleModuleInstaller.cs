@@ -9,19 +9,14 @@ using Nordenex.IO;
 using Nordenex.Modules;
 using Nordenex.Services.Js;
 using Nordenex.Security;
-using Nordenex.Data;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.Xml;
 using Nordenex.UI;
-using Nordenex.DataLayer.Processing;
-using Nordenex.DataLayer.Paging;
 using Nordenex.Services.Text;
 using Nordenex.Sale;
-using Nordenex.Services.Mail;
 using DataView = System.Data.DataView;
 using Page = System.Web.UI.Page;
-using Uri = Nordenex.IO.BXUri;
+using Uri = Nordenex.BXUri;
 
 namespace Nordenex.Sale
 {

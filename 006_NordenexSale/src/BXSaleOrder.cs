@@ -70,14 +70,14 @@ namespace Nordenex.Sale
 				AddField("DiscountValue", new BXTableField("DiscountValue", SqlDbType.Decimal, true));
 				// Optional references use left joins, so an order with no user, discount, payment
 				// system or employee still loads.
-				AddField("User", new BXSchemeField("User", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("UserId"), "ID", "UU", false, BXSchemeJoinType.LeftJoin)));
-				AddField("Discount", new BXSchemeField("Discount", typeof(BXSaleDiscount), new BXSchemeFieldBase.BXAssignField(SelectField("DiscountId"), "ID", "D", false, BXSchemeJoinType.LeftJoin)));
-				AddField("PaymentSystem", new BXSchemeField("PaymentSystem", typeof(BXSalePaymentSystem), new BXSchemeFieldBase.BXAssignField(SelectField("PaymentSystemId"), "ID", "PS", false, BXSchemeJoinType.LeftJoin)));
-				AddField("Site", new BXSchemeField("Site", typeof(BXSite), new BXSchemeFieldBase.BXAssignField(SelectField("SiteId"), "ID", "ST", false, BXSchemeJoinType.LeftJoin)));
-				AddField("PaidEmployee", new BXSchemeField("PaidEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("PaidEmployeeId"), "ID", "PUU", false, BXSchemeJoinType.LeftJoin)));
-				AddField("CancelledEmployee", new BXSchemeField("CancelledEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("CancelledEmployeeId"), "ID", "CUU", false, BXSchemeJoinType.LeftJoin)));
-				AddField("StatusSetEmployee", new BXSchemeField("StatusSetEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("StatusSetEmployeeId"), "ID", "SSUU", false, BXSchemeJoinType.LeftJoin)));
-				AddField("AllowShippingEmployee", new BXSchemeField("AllowShippingEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("AllowShippingEmployeeId"), "ID", "SHUU", false, BXSchemeJoinType.LeftJoin)));
+				AddField("User", new BXSchemeField("User", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("UserId"), "ID", "UU", false, BXSchemeJoinType.Left)));
+				AddField("Discount", new BXSchemeField("Discount", typeof(BXSaleDiscount), new BXSchemeFieldBase.BXAssignField(SelectField("DiscountId"), "ID", "D", false, BXSchemeJoinType.Left)));
+				AddField("PaymentSystem", new BXSchemeField("PaymentSystem", typeof(BXSalePaymentSystem), new BXSchemeFieldBase.BXAssignField(SelectField("PaymentSystemId"), "ID", "PS", false, BXSchemeJoinType.Left)));
+				AddField("Site", new BXSchemeField("Site", typeof(BXSite), new BXSchemeFieldBase.BXAssignField(SelectField("SiteId"), "ID", "ST", false, BXSchemeJoinType.Left)));
+				AddField("PaidEmployee", new BXSchemeField("PaidEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("PaidEmployeeId"), "ID", "PUU", false, BXSchemeJoinType.Left)));
+				AddField("CancelledEmployee", new BXSchemeField("CancelledEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("CancelledEmployeeId"), "ID", "CUU", false, BXSchemeJoinType.Left)));
+				AddField("StatusSetEmployee", new BXSchemeField("StatusSetEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("StatusSetEmployeeId"), "ID", "SSUU", false, BXSchemeJoinType.Left)));
+				AddField("AllowShippingEmployee", new BXSchemeField("AllowShippingEmployee", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("AllowShippingEmployeeId"), "ID", "SHUU", false, BXSchemeJoinType.Left)));
 				// Currency, status and customer type are given no join type, unlike the optional
 				// references above.
 				AddField("Currency", new BXSchemeField("Currency", typeof(BXCurrency), new BXSchemeFieldBase.BXAssignField(SelectField("CurrencyId"), "ID", "CUR", false)));

@@ -125,7 +125,7 @@ namespace Nordenex.Sale
                 // Without a user, UserProperties is null, so the mapping gets no user custom
                 // fields.
                 context.UserProperties = user == null ? null : BXCustomEntityManager.GetProperties(BXUser.GetCustomFieldsKey(), user.UserId);
-                context.OrderProperties = BXSaleOrderValueManager.GetValues(order.Id, BXSaleOrderField.GetCustomerFields(order.CustomerTypeId));
+                context.OrderProperties = BXSaleOrderValueManager.GetValues(order.Id, BXSaleOrderField.GetCustomerFields(order.CustomerTypeId), null);
 
                 // A fresh bag is created for each order so that values mapped for one order never
                 // carry over to the next.
@@ -175,7 +175,7 @@ namespace Nordenex.Sale
                             Agent("Наименование", "AGENT_NAME");
 
                             // A missing mapping is treated as a natural person.
-                            if (mapping == null || mapping.ExportType == BXSaleExportType.Natural)
+                            if (mapping == null || mapping.ExportType == BXSaleExportMappingExportType.Physical)
                                 WriteNaturalPerson();
                             else
                                 WriteLegalPerson();
@@ -291,7 +291,7 @@ namespace Nordenex.Sale
 
                         PropertyValue("Заказ оплачен", order.Paid ? "true" : "false");
                         PropertyValue("Доставка разрешена", order.AllowShipping ? "true" : "false");
-                        PropertyValue("Отменен", order.Paid ? "true" : "false");
+                        PropertyValue("Отменен", order.Cancelled ? "true" : "false");
 
                         var status = order.Status;
                         

@@ -218,12 +218,12 @@ namespace Nordenex.Sale
 			}
 			public override string Key
 			{
-				get { return field.Name; }
+				get { return this.field.Name; }
 			}
 
 			public override string Title
 			{
-				get { return field.EditFormLabel; }
+				get { return this.field.EditFormLabel; }
 			}
 
 			public override string Map(BXSaleOrderMappingContext context)
@@ -255,12 +255,12 @@ namespace Nordenex.Sale
 			}
 			public override string Key
 			{
-				get { return field.Code; }
+				get { return this.field.Code; }
 			}
 
 			public override string Title
 			{
-				get { return field.Name; }
+				get { return this.field.Name; }
 			}
 
 			public override string Map(BXSaleOrderMappingContext context)

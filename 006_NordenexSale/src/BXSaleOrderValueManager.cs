@@ -5,7 +5,6 @@ using Nordenex.DataLayer;
 using System.Data;
 using System.Text;
 using System.Collections.Generic;
-using Nordenex.Utils;
 using Nordenex.DataTypes;
 using System.Globalization;
 using System.Data.SqlTypes;
@@ -113,7 +112,7 @@ namespace Nordenex.Sale
 						// repeated code marks the property as multiple. A described single-valued
 						// field keeps only its first row and skips the rest.
 						if (!result.TryGetValue(itemCode, out item))
-							result[itemCode] = item = new BXCustomProperty(itemCode, id, field != null ? field.CustomType.DbType : SqlDbType.NVarChar, field != null ? field.Multiple : false) { UserLikeName = userLikeName };
+							result[itemCode] = item = new BXCustomProperty(itemCode, id, field != null ? field.CustomType.DbType : SqlDbType.NVarChar, field != null ? field.Multiple : false, null) { UserLikeName = userLikeName };
 						else if (field == null)
 							item.IsMultiple = true;
 						else if (!item.IsMultiple)

@@ -4,7 +4,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Linq;
-using IBlock;
 using System.Web.Script.Serialization;
 using System.Web;
 using Nordenex.DataLayer;
@@ -165,7 +164,7 @@ public class BXSalePaymentControllerSettings : IXmlSerializable
 				// The values are fetched again on every read and the field is only overwritten.
 				// Each "P" lookup in GetString and the others reads this property twice, so it
 				// costs two fetches.
-				return (this.customProperties = BXSaleOrderValueManager.GetValues(this.order.Id, InternalCustomerFields));
+				return (this.customProperties = BXSaleOrderValueManager.GetValues(this.order.Id, InternalCustomerFields, null));
 			}
 		}
 		
@@ -271,7 +270,7 @@ public class BXSalePaymentControllerSettings : IXmlSerializable
 
 			if (string.Equals(keyPart, "O", StringComparison.Ordinal))
 			{
-				return this.order.GetDateTimeOrDefault(idPart, defaultValue);
+				return this.order.GetValueOrDefault<DateTime>(idPart, defaultValue);
 			}
 			else if (string.Equals(keyPart, "P", StringComparison.Ordinal))
 			{

@@ -280,7 +280,7 @@ namespace Nordenex.Sale
       BXSalePaymentCheckContext context = new BXSalePaymentCheckContext(order);
       context.ProcessRequest();
 
-      if (context.Error == BXSalePaymentCheckError.Success)
+      if (context.Error == BXSalePaymentCheckError.None)
       {
         // The amount reported in the response's currency is converted into the order's currency.
         // SumPaid is then overwritten with it, not added to it.

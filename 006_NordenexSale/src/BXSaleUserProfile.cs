@@ -10,7 +10,6 @@ using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 using Nordenex.Services.Text;
-using Nordenex.DataTypes.Helpers;
 using Nordenex.DataTypes;
 
 namespace Nordenex.Sale

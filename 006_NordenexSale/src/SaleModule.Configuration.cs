@@ -103,7 +103,7 @@ namespace Nordenex.Sale
 		/// Mail event type names registered by the module, used with
 		/// RegisterMailEventTypesEventName.
 		/// </summary>
-		public static IEnumerable<string> GetEventTypes()
+		public static string[] GetEventTypes()
 		{
 			return new string[] { "SaleAutoRegisterMessage", "SaleNewOrderMessage" };
 		}

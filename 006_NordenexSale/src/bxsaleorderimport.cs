@@ -311,8 +311,8 @@ namespace Nordenex.Sale
 					var catalogItem = BXCatalogItem.GetList(new BXFilter(
 						new BXFilterItem(BXCatalogItem.Fields.IBlockElement.XmlId, BXSqlFilterOperators.Equal, info.Id),
 						new BXFilterItem(BXCatalogItem.Fields.IBlockElement.Active, BXSqlFilterOperators.Equal, "Y"),
-						new BXFilterOr(new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveFromDate, BXSqlFilterOperators.LessEq, DateTime.Now), new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveFromDate, BXSqlFilterOperators.Equal, null)),
-						new BXFilterOr(new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveToDate, BXSqlFilterOperators.GreaterEq, DateTime.Now), new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveToDate, BXSqlFilterOperators.Equal, null))),
+						new BXFilterOr(new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveFromDate, BXSqlFilterOperators.LessOrEqual, DateTime.Now), new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveFromDate, BXSqlFilterOperators.Equal, null)),
+						new BXFilterOr(new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveToDate, BXSqlFilterOperators.GreaterOrEqual, DateTime.Now), new BXFilterItem(BXCatalogItem.Fields.IBlockElement.ActiveToDate, BXSqlFilterOperators.Equal, null))),
 						null,
 						new BXSelectAdd(BXCatalogItem.Fields.IBlockElement.Name, BXCatalogItem.Fields.IBlockElement.IBlock.ID, BXCatalogItem.Fields.IBlockElement.IBlock.XmlId),
 						null).FirstOrDefault();

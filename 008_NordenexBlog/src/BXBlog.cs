@@ -150,7 +150,7 @@ namespace Nordenex.Blog
 		public override void PrepareForTagCaching(BXTagCachingScope scope)
 		{
 			if (scope != null)
-				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(BaseOperation.Save, this));
+				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(BaseOperation.Update, this));
 		}
 
 		protected override IEnumerable<string> CreateTagsForOperation(BXEntity.BaseOperation operation)
@@ -795,7 +795,7 @@ namespace Nordenex.Blog
 				BXBlog blog = BXBlog.GetById(blogId);
 				// Posts are indexed only for a blog that exists, is active and has indexing
 				// enabled.
-				if (blog != null && blog.Active && blog.IndexContent != BXBlogIndexContentMode.None)
+				if (blog != null && blog.Active && blog.IndexContent != BXBlogIndexContentMode.Nothing)
 				{
 					bool? hasContent = this.HasContent(blog.Id);
 					// A null result means no search handler reported success. It is handled like
@@ -833,7 +833,7 @@ namespace Nordenex.Blog
 				{
 					// The comparison is strict, so the post used as the cursor is not indexed
 					// twice. A postId of 0 skips this filter and starts from the first post.
-					filter.Add(new BXFilterItem(BXBlogPost.Fields.Id, BXSqlFilterOperators.GreaterThen, postId));
+					filter.Add(new BXFilterItem(BXBlogPost.Fields.Id, BXSqlFilterOperators.Greater, postId));
 				}
 				filter.Add(new BXFilterItem(BXBlogPost.Fields.IsPublished, BXSqlFilterOperators.Equal, true));
 
@@ -846,10 +846,10 @@ namespace Nordenex.Blog
 				);
 
 				// One indexing cache is shared by every post in the batch.
-				BXBlogPost.IndexingCache cache = new BXBlogPost.IndexingCache();
+				BXBlogPost.IndexingCache cache = new BXBlogPost.IndexingCache(null);
 				foreach (BXBlogPost entity in posts)
 				{
-					BXBlogPost.IndexContent(entity, cache);
+					BXBlogPost.IndexContent(entity, cache, null);
 				}
 
 				// A full batch means more posts may remain. The last post's Id becomes the cursor

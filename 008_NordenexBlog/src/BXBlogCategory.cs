@@ -43,7 +43,7 @@ namespace Nordenex.Blog
 		public override void PrepareForTagCaching(Nordenex.Services.BXTagCachingScope scope)
 		{
 			if (scope != null)
-				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(Nordenex.DataLayer.BXEntity.BaseOperation.Select, this));
+				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(Nordenex.DataLayer.BXEntity.BaseOperation.Read, this));
 		}
 
 		protected override IEnumerable<string> CreateTagsForOperation(Nordenex.DataLayer.BXEntity.BaseOperation operation)

@@ -61,7 +61,7 @@ namespace Nordenex.Blog
 		public override void PrepareForTagCaching(BXTagCachingScope scope)
 		{
 			if (scope != null)
-				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(BaseOperation.Select, this));
+				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(BaseOperation.Read, this));
 		}
 
 		protected override IEnumerable<string> CreateTagsForOperation(BaseOperation operation)

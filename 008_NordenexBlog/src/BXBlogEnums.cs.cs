@@ -1,6 +1,5 @@
 using System;
 using Nordenex.DataLayer;
-using Nordenex.Services.Serialization;
 
 namespace Nordenex.Blog
 {

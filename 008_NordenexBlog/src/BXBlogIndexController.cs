@@ -30,7 +30,7 @@ namespace Nordenex.Blog
 			data["createOptionsControl"] = new CreateOptionsControlDelegate(IndexerOptions.Create);
 			data["getOptions"] = new GetOptionsDelegate(IndexerOptions.GetOptions);
 			data["icon"] = BXThemeHelper.AddAbsoluteThemePath("icons/blog/note.gif");
-			command.CommandResultDictionary.Add(IndexerId, new BXCommandResult(BXCommandResultType.Html, data));
+			command.CommandResultDictionary.Add(IndexerId, new BXCommandResult(BXCommandResultType.Ready, data));
 		}
 
 		#endregion
@@ -214,7 +214,7 @@ namespace Nordenex.Blog
 					if (sites != null) filter.Add(new BXFilterItem(BXBlogPost.Fields.Blog.Categories.Category.Sites.SiteId, BXSqlFilterOperators.In, sites));
 					settings["_totalCount"] = totalCount = BXBlogPost.Count(filter);
 				}
-				BXCommandResult result = new BXCommandResult(BXCommandResultType.Html);
+				BXCommandResult result = new BXCommandResult(BXCommandResultType.Ready);
 				// On resume, _oldStatusState holds the state reached before suspension or error;
 				// steps at or below it run again, and steps already passed are skipped. A fresh
 				// run reads 0 and runs every step.
@@ -231,7 +231,7 @@ namespace Nordenex.Blog
 						BXFilter filter = new BXFilter();
 						if (blogPostId > 0)
 						{
-							filter.Add(new BXFilterItem(BXBlogPost.Fields.Id, BXSqlFilterOperators.MoreThan, blogPostId));
+							filter.Add(new BXFilterItem(BXBlogPost.Fields.Id, BXSqlFilterOperators.Greater, blogPostId));
 						}
 						filter.Add(new BXFilterItem(BXBlogPost.Fields.Blog.Active, BXSqlFilterOperators.Equal, true));
 						filter.Add(new BXFilterItem(BXBlogPost.Fields.Blog.IndexContent, BXSqlFilterOperators.NotEqual, BXBlogIndexContentMode.Nothing));
@@ -411,7 +411,7 @@ namespace Nordenex.Blog
 				default:
 					return;
 			}
-			command.CommandResultDictionary[IndexerId] = new BXCommandResult(BXCommandResultType.Html, statusData);
+			command.CommandResultDictionary[IndexerId] = new BXCommandResult(BXCommandResultType.Ready, statusData);
 		}
 		#endregion
 	}

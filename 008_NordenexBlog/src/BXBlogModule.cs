@@ -359,7 +359,7 @@ namespace Nordenex.Blog
 			}
 			catch
 			{
-				command.AddCommandResult("BXBlogUser", BXCommandResultType.Completed);
+				command.AddCommandResult("BXBlogUser", BXCommandResultType.Ignored);
 			}
 		}
 

@@ -235,7 +235,7 @@ namespace Nordenex.Blog
 		public override void PrepareForTagCaching(BXTagCachingScope scope)
 		{
 			if (scope != null)
-				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(BaseOperation.Select, this));
+				scope.AddTags(BXTagCachingHelper.CreateTagsForOperation(BaseOperation.Read, this));
 		}
 
 		protected override IEnumerable<string> CreateTagsForOperation(BaseOperation operation)
@@ -365,7 +365,7 @@ namespace Nordenex.Blog
 			{
 				if (!p.IsPublished)
 				{
-					result.CommandResult = BXCommandResultType.Skipped;
+					result.CommandResult = BXCommandResultType.Stop;
 					return result;
 				}
 
@@ -392,7 +392,7 @@ namespace Nordenex.Blog
 
 				if (blog == null || !blog.Active || blog.IndexContent == BXBlogIndexContentMode.Nothing)
 				{
-					result.CommandResult = BXCommandResultType.Skipped;
+					result.CommandResult = BXCommandResultType.Stop;
 					return result;
 				}
 

@@ -4,7 +4,6 @@ using Nordenex.CommunicationUtility;
 using Nordenex.DataLayer;
 using Nordenex.Security;
 using Nordenex.Services.Text;
-using Nordenex.Services.Html;
 using Nordenex.Services.Js;
 using Nordenex.UI;
 using Nordenex.IO;

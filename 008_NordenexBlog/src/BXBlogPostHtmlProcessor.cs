@@ -266,47 +266,47 @@ namespace Nordenex.Blog
 				{
 					"link", "meta", //allow singletons only tags
 				})
-				config.Tags[tag] = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Singleton);
+				config.Tags[tag] = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Short);
 
 			foreach (var tag in new[]
 				{
 					"script", "iframe", "style", "form", "input", "object", "embed", "param",
 				})
-				config.Tags[tag] = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Forbidden);
+				config.Tags[tag] = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.CutWithContent);
 
 			// These lookups need the tags registered above. Input was registered as forbidden, and
 			// col as allowed.
-			config.Tags["br"].Flags |= BXHtmlSanitizerTagFlags.Singleton;
-			config.Tags["img"].Flags |= BXHtmlSanitizerTagFlags.Singleton;
-			config.Tags["hr"].Flags |= BXHtmlSanitizerTagFlags.Singleton;
-			config.Tags["input"].Flags |= BXHtmlSanitizerTagFlags.Singleton;
-			config.Tags["col"].Flags |= BXHtmlSanitizerTagFlags.Singleton;
+			config.Tags["br"].Flags |= BXHtmlSanitizerTagFlags.Short;
+			config.Tags["img"].Flags |= BXHtmlSanitizerTagFlags.Short;
+			config.Tags["hr"].Flags |= BXHtmlSanitizerTagFlags.Short;
+			config.Tags["input"].Flags |= BXHtmlSanitizerTagFlags.Short;
+			config.Tags["col"].Flags |= BXHtmlSanitizerTagFlags.Short;
 
 			// Raw tags keep their inner text unparsed.
 			foreach (var tag in new[]
 				{
 					"pre", "script", "style",
 				})
-				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.Raw;
+				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.Preformatted;
 
 			foreach (var tag in new[]
 				{
 					"p", "div", "ul", "ol", "li", "input", "h1", "h2", "h3", "h4", "h5", "h6", "pre",
 					"table", "tbody", "tfoot", "thead", "tr", "td", "th", "dl", "dt", "dd", 
 				})
-				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.AutoStripBreaks;
+				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.Block;
 
 			foreach (var tag in new[]
 				{
 					"p", "tr", "td", "th", "dt", "dd", "colgroup", 
 				})
-				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.AutoCloseStartTag;
+				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.ClosedByOpenTag;
 
 			foreach (var tag in new[]
 				{
 					"li", "tr", "td", "th", "dt", "dd", "colgroup", 
 				})
-				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.AutoCloseEndTag;
+				config.Tags[tag].Flags |= BXHtmlSanitizerTagFlags.ClosedByParent;
 
 			BXHtmlSanitizerTagInfo info;
 
@@ -325,18 +325,18 @@ namespace Nordenex.Blog
 
 			info = config.Tags["a"];
 			// PreserveParent is set on links, which ProcessLink also handles on its own.
-			info.Flags |= BXHtmlSanitizerTagFlags.PreserveParent;
+			info.Flags |= BXHtmlSanitizerTagFlags.CanBeEmpty;
 			info.CustomProcessor = ProcessLink;
 			info.Parameters.Add("title");
 			info.Parameters.Add("name", BXHtmlSanitizerTextValidator.Default);
 			info.Parameters.Add("href");
-			info.Parameters.Add("rel", BXHtmlSanitizerTextValidator.Default, "nofollow", BXHtmlSanitizerTagParameterFlags.Hidden);
+			info.Parameters.Add("rel", BXHtmlSanitizerTextValidator.Default, "nofollow", BXHtmlSanitizerTagParameterFlags.Forced);
 
 			info = config.Tags["p"];
-			info.Flags |= BXHtmlSanitizerTagFlags.Meaningful | BXHtmlSanitizerTagFlags.AutoPreventEndTag;
+			info.Flags |= BXHtmlSanitizerTagFlags.CanBeEmpty | BXHtmlSanitizerTagFlags.ClosedByParent;
 
 			info = config.Tags["li"];
-			info.Flags |= BXHtmlSanitizerTagFlags.AutoCloseStartTag;
+			info.Flags |= BXHtmlSanitizerTagFlags.ClosedByOpenTag;
 			info.AllowedParentTags.Add("ul");
 			info.AllowedParentTags.Add("ol");
 
@@ -398,7 +398,7 @@ namespace Nordenex.Blog
 			info.Parameters.Add("height");
 
 			info = config.Tags["colgroup"];
-			info.Flags |= BXHtmlSanitizerTagFlags.AutoPreventEndTag;
+			info.Flags |= BXHtmlSanitizerTagFlags.ClosedByParent;
 			info.AllowedChildTags.Add("col");
 			info.AllowedParentTags.Add("table");
 			info.AllowedParentTags.Add("tfoot");
@@ -457,12 +457,12 @@ namespace Nordenex.Blog
 			// pass below walks only tags that exist at that point, so new tags must be added
 			// before it.
 			config.Tags["code"] = info = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed
-				| BXHtmlSanitizerTagFlags.Raw);
+				| BXHtmlSanitizerTagFlags.Preformatted);
 			info.Parameters.Add("language", BXHtmlSanitizerTextValidator.Default);
 			info.CustomProcessor = ProcessCode;
 
 			config.Tags["cut"] = info = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed
-				| BXHtmlSanitizerTagFlags.AutoStripBreaks);
+				| BXHtmlSanitizerTagFlags.Block);
 			info.Parameters.Add("title");
 			info.CustomProcessor = ProcessCut;
 
@@ -476,7 +476,7 @@ namespace Nordenex.Blog
 			info.CustomProcessor = ProcessVideo;
 
 			config.Tags["blockquote"] = info = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed
-				| BXHtmlSanitizerTagFlags.AutoStripBreaks);
+				| BXHtmlSanitizerTagFlags.Block);
 			info.CustomProcessor = ProcessQuote;
 
 			config.Tags["preview"] = info = new BXHtmlSanitizerTagInfo(BXHtmlSanitizerTagFlags.Allowed);

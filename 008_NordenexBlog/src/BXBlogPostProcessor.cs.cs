@@ -6,7 +6,6 @@ using Nordenex.DataLayer;
 using Nordenex.Diagnostics;
 using Nordenex.IO;
 using Nordenex.Services;
-using Nordenex.Services.Serialization;
 using Nordenex.Services.Text;
 using System.Web.UI;
 

@@ -199,8 +199,8 @@ namespace Nordenex.Blog
         AddField("CommentsUrl", new BXTableField("CommentsUrl", SqlDbType.NChar, 2083, false));
         // "SP" and "SB" are the aliases of the joined post and blog tables; the property getters
         // above join on these same field names.
-        AddField("Post", new BXSchemeField("Post", typeof(BXBlogPost), new BXAssignField(SelectField("PostId"), "ID", "SP", false)));
-        AddField("Blog", new BXSchemeField("Blog", typeof(BXBlog), new BXAssignField(SelectField("BlogId"), "ID", "SB", false)));
+        AddField("Post", new BXSchemeField("Post", typeof(BXBlogPost), new BXSchemeFieldBase.BXAssignField(SelectField("PostId"), "ID", "SP", false)));
+        AddField("Blog", new BXSchemeField("Blog", typeof(BXBlog), new BXSchemeFieldBase.BXAssignField(SelectField("BlogId"), "ID", "SB", false)));
       }
 
       internal BXSchemeFieldBase PostId { get { return GetField("PostId"); } }

@@ -135,7 +135,7 @@ namespace Nordenex.Blog
 				{
 					if (BlogId <= 0)
 						return null;
-					return (_blogSyndication = BXBlogSyndication.Find(BlogId));
+					return (_blogSyndication = BXBlogSyndication.Find(BlogId, null));
 				}
 				return _blogSyndication;
 			}
@@ -333,7 +333,7 @@ namespace Nordenex.Blog
 
 						BXBlogPost post = null;
 
-						BXBlogPostSyndication postSyndication = BXBlogPostSyndication.Find(BlogId, syndic);
+						BXBlogPostSyndication postSyndication = BXBlogPostSyndication.Find(BlogId, syndic, null);
 
 						bool isNewPost = true;
 

@@ -122,7 +122,7 @@ namespace Nordenex.Blog
                 BXUser user = null;
                 // Joined data is trusted only for a clean saved entity; otherwise the user is
                 // loaded by Id when positive.
-                if (IsNew || IsDirty || !TryResolveSingleJoin<BXUser, BXUserCollection, BXUser.Scheme>("User", out user))
+                if (IsNew || IsDirty || !TryResolveSingleJoin<BXUser, BXUserCollection, BXUser.Scheme>("User", ref user))
                 {
                     if (Id > 0)
                     {

@@ -256,11 +256,11 @@ namespace Nordenex.Blog
 			string categoryTag = CreateTagByCategoryId(categoryId);
 			// Delete and Select touch only the item's own tag; insert also invalidates "new" and
 			// "all" lists, any other operation the "all" list.
-			if (operation == BXEntity.BaseOperation.Delete || operation == BXEntity.BaseOperation.Select)
+			if (operation == BXEntity.BaseOperation.Delete || operation == BXEntity.BaseOperation.Read)
 			{
 				return new string[] { categoryTag };
 			}
-			if (operation == BXEntity.BaseOperation.Insert)
+			if (operation == BXEntity.BaseOperation.Create)
 			{
 				return new string[] { "blogCategory:new", "blogCategory:all", categoryTag };
 			}
@@ -283,14 +283,14 @@ namespace Nordenex.Blog
 				return null;
 			}
 			string blogTag = CreateTagByBlogId(blogId);
-			if (operation == BXEntity.BaseOperation.Delete || operation == BXEntity.BaseOperation.Select)
+			if (operation == BXEntity.BaseOperation.Delete || operation == BXEntity.BaseOperation.Read)
 			{
 				return new string[] { blogTag };
 			}
 			List<string> tags = new List<string>(3);
 			tags.Add(blogTag);
 			tags.Add("blog:all");
-			if (operation == BXEntity.BaseOperation.Insert)
+			if (operation == BXEntity.BaseOperation.Create)
 			{
 				tags.Add("blog:new");
 			}

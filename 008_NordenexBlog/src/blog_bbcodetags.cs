@@ -127,7 +127,7 @@ namespace Nordenex.Blog
             // The option is kept per instance until Close, which is why each tag needs its own
             // produced processor.
             this.option = option;
-            return BXBBCodeContentMode.ModeOpenTagHideCloseTag;
+            return BXBBCodeContentMode.Special;
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace Nordenex.Blog
         public override BXBBCodeContentMode Open(string tagNameLowerCase, Int32 level, String option)
         {
             // Скрываем содержимое. Закрывающий тег также скрывается.
-            return BXBBCodeContentMode.ModeOpenTagHideCloseTag;
+            return BXBBCodeContentMode.Special;
         }
 
         /// <summary>

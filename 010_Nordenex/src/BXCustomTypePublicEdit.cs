@@ -14,7 +14,7 @@ namespace Nordenex
 
 		public BXCustomField Field
 		{
-			get { return field; }
+			get { return this.field; }
 		}
 
 		public virtual void Init(BXCustomField field)

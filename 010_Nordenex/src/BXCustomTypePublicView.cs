@@ -17,7 +17,7 @@ namespace Nordenex
 
 		public BXCustomField Field
 		{
-			get { return field; }
+			get { return this.field; }
 		}
 
 		public virtual void Init(BXCustomProperty property, BXCustomField field)

@@ -73,7 +73,7 @@ namespace Nordenex.Forum
 			indexer["createOptionsControl"] = new CreateOptionsControlDelegate(IndexerOptions.Create);
 			indexer["getOptions"] = new GetOptionsDelegate(IndexerOptions.GetOptions);
 			indexer["icon"] = BXThemeHelper.AddAbsoluteThemePath("icons/forum/note.gif");
-			command.CommandResultDictionary.Add(IndexerId, new BXCommandResult(BXCommandResultType.Normal, indexer));
+			command.CommandResultDictionary.Add(IndexerId, new BXCommandResult(BXCommandResultType.Ready, indexer));
 		}
 
 		/**
@@ -198,7 +198,7 @@ namespace Nordenex.Forum
 					// delete only forum's items
 					if (forumsToFilter != null)
 					{
-						delete.Parameters["filter"] = new BXFormFilter(new BXFormFilterItem("param1", forumsToFilter, BXSqlFilterOperators.IsIn));
+						delete.Parameters["filter"] = new BXFormFilter(new BXFormFilterItem("param1", forumsToFilter, BXSqlFilterOperators.In));
 					}
 					if (searchSites != null)
 					{
@@ -222,17 +222,17 @@ namespace Nordenex.Forum
 					filter.Add(new BXFilterItem(BXForumPost.Fields.Forum.IndexContent, BXSqlFilterOperators.Equal, true));
 					if (forumIds != null)
 					{
-						filter.Add(new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.IsIn, forumIds));
+						filter.Add(new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.In, forumIds));
 					}
 					if (searchSites != null)
 					{
-						filter.Add(new BXFilterItem(BXForumPost.Fields.Forum.Sites.SiteId, BXSqlFilterOperators.IsIn, searchSites));
+						filter.Add(new BXFilterItem(BXForumPost.Fields.Forum.Sites.SiteId, BXSqlFilterOperators.In, searchSites));
 					}
 					indexerState["_totalCount"] = total = BXForumPost.Count(filter);
 				}
 
 				// reindex posts
-				BXCommandResult result = new BXCommandResult(BXCommandResultType.Normal);
+				BXCommandResult result = new BXCommandResult(BXCommandResultType.Ready);
 				// "_oldStatusState" is set only when a previous run was aborted or failed; it is 0
 				// on a fresh state, so every phase whose state value is not lower than the saved
 				// one runs again and earlier phases are skipped on resume.
@@ -260,13 +260,13 @@ namespace Nordenex.Forum
 						filterPortion.Add(new BXFilterItem(BXForumPost.Fields.Forum.IndexContent, BXSqlFilterOperators.Equal, true));
 						if (forumIds != null)
 						{
-							filterPortion.Add(new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.IsIn, forumIds));
+							filterPortion.Add(new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.In, forumIds));
 						}
 						if (searchSites != null)
 						{
-							filterPortion.Add(new BXFilterItem(BXForumPost.Fields.Forum.Sites.SiteId, BXSqlFilterOperators.IsIn, searchSites));
+							filterPortion.Add(new BXFilterItem(BXForumPost.Fields.Forum.Sites.SiteId, BXSqlFilterOperators.In, searchSites));
 						}
-						BXForumPostCollection portion = BXForumPost.GetList(filterPortion, new BXOrderBy(new BXOrderByPair(BXForumPost.Fields.Id, BXOrderByDirection.Ascending))
+						BXForumPostCollection portion = BXForumPost.GetList(filterPortion, new BXOrderBy(new BXOrderByPair(BXForumPost.Fields.Id, BXOrderByDirection.Asc))
 							, null, new BXQueryParams(new BXPagingOptions(0, IndexingPortion)));
 
 						portionCount = portion.Count;
@@ -324,7 +324,7 @@ namespace Nordenex.Forum
 					// delete only forum's items
 					if (forumsToFilter != null)
 					{
-						deleteFilter.Add(new BXFormFilterItem("param1", forumsToFilter, BXSqlFilterOperators.IsIn));
+						deleteFilter.Add(new BXFormFilterItem("param1", forumsToFilter, BXSqlFilterOperators.In));
 					}
 					if (searchSites != null)
 					{
@@ -506,7 +506,7 @@ namespace Nordenex.Forum
 				default:
 					return;
 			}
-			command.CommandResultDictionary[IndexerId] = new BXCommandResult(BXCommandResultType.Normal, result);
+			command.CommandResultDictionary[IndexerId] = new BXCommandResult(BXCommandResultType.Ready, result);
 		}
 
 		/// <summary>
@@ -556,9 +556,9 @@ namespace Nordenex.Forum
 				BXFilter filter = new BXFilter(new BXFilterItem[] { new BXFilterItem(BXForum.Fields.IndexContent, BXSqlFilterOperators.Equal, true) });
 				// Forums are sorted by category first so Render can open one optgroup per run of
 				// equal CategoryId values.
-				BXOrderBy order = new BXOrderBy(new BXOrderByPair(BXForum.Fields.Category.Sort, BXOrderByDirection.Ascending),
-					new BXOrderByPair(BXForum.Fields.CategoryId, BXOrderByDirection.Ascending),
-					new BXOrderByPair(BXForum.Fields.Sort, BXOrderByDirection.Ascending));
+				BXOrderBy order = new BXOrderBy(new BXOrderByPair(BXForum.Fields.Category.Sort, BXOrderByDirection.Asc),
+					new BXOrderByPair(BXForum.Fields.CategoryId, BXOrderByDirection.Asc),
+					new BXOrderByPair(BXForum.Fields.Sort, BXOrderByDirection.Asc));
 				this.forums = BXForum.GetList(filter, order, new BXSelect(BXForum.Fields.Id, BXForum.Fields.Name, BXForum.Fields.CategoryId, BXForum.Fields.Category.Name), null);
 			}
 

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.ORM;
 using Nordenex.IO;
 using Nordenex.Security;
 using Nordenex.Services.Text;
 using Nordenex.Modules;
 using Nordenex.Services;
 using Nordenex.Services.Rating;
-using Nordenex.Services.Notification;
 
 namespace Nordenex.Forum
 {

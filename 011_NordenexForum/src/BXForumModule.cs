@@ -9,7 +9,6 @@ using Nordenex;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.Image;
 using Nordenex.Modules;
 using Nordenex.Security;
 using Nordenex.Services;
@@ -39,6 +38,7 @@ namespace Nordenex.Forum
 	[BXModuleAsEventListener("Nordenex.Modules.BXSystemEvents.RegisterMailEventTypes", "forum")]
 	[BXModuleAsEventListener("Nordenex.Main.User.GetProfileExtensionProviders", "forum")]
 	[BXModuleAsEventListener("Nordenex.Main.User.OnAfterCreate", "forum")]
+	[BXModuleAsEventListener(BXForumModuleConfiguration.ConstantEventNameSearchProvideFilter, "forum")]
 	public class BXForumModule : BXModule
 	{
 		#region Методы и свойства

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Web;
 
-using Nordenex.Services.Configuration;
 using Nordenex.Configuration;
 using Nordenex.Services;
 

@@ -6,11 +6,9 @@ using Nordenex.DataTypes;
 using Nordenex.Modules;
 
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.Models;
 using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.Services.Text;
-using Nordenex.UserField;
 
 namespace Nordenex.Forum
 {
@@ -77,7 +75,7 @@ namespace Nordenex.Forum
 								SelectField("AuthorId"),
 								"ID", "PA",
 								false,
-								BXSchemeJoinType.LeftOuter
+								BXSchemeJoinType.Left
 							)));
 
 				// Filter-only field with no select expression. It keeps rows whose ID is the
@@ -657,7 +655,7 @@ namespace Nordenex.Forum
 				BXForumCollection forumCollection = BXForum.GetList(
 					new BXFilter(new BXFilterItem(BXForum.Fields.Id, BXSqlFilterOperators.Equal, ForumId)),
 					null,
-					new BXSelect(BXSelectFieldPreparationMode.Enabled, BXForum.Fields.IndexContent),
+					new BXSelect(BXSelectFieldPreparationMode.Normal, BXForum.Fields.IndexContent),
 					authorParams
 				);
 
@@ -729,7 +727,7 @@ namespace Nordenex.Forum
 		/// </summary>
 		internal static BXCommandResult IndexContent(BXForumPost post, BXForumTopic topic, BXForumIndexingCache cache, int? updateSessionId, BXSqlTransaction tran)
 		{
-			BXCommandResult result = new BXCommandResult(BXCommandResultType.Complete);
+			BXCommandResult result = new BXCommandResult(BXCommandResultType.Ok);
 			try
 			{
 				if (cache == null)
@@ -741,7 +739,7 @@ namespace Nordenex.Forum
 
 				if (forum == null || forum.IndexContent == false || forum.Active == false || post.Approved == false)
 				{
-					result.CommandResult = BXCommandResultType.Skipped;
+					result.CommandResult = BXCommandResultType.Stop;
 					return result;
 				}
 
@@ -750,7 +748,7 @@ namespace Nordenex.Forum
 					topic = cache.GetTopic(post.TopicId);
 					if (topic == null)
 					{
-						result.CommandResult = BXCommandResultType.Skipped;
+						result.CommandResult = BXCommandResultType.Stop;
 						return result;
 					}
 				}

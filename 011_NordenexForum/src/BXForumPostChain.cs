@@ -15,12 +15,9 @@ using Nordenex.IO;
 using Nordenex.Modules;
 using Nordenex.Security;
 using Nordenex.Services;
-using Nordenex.Services.Notification;
 using Nordenex.Services.Rating;
-using Nordenex.Services.Search;
 using Nordenex.Services.Text;
 using Nordenex.UI;
-using Nordenex.UI.Components;
 
 namespace Nordenex.Forum
 {

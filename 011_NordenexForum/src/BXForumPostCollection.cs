@@ -6,7 +6,6 @@ using Nordenex.Services;
 using Nordenex.Services.Js;
 using Nordenex.Services.Text;
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.ORM;
 
 namespace Nordenex.Forum
 {

@@ -5,6 +5,7 @@ using Nordenex.Services;
 using Nordenex.DataTypes;
 using System.Web.UI;
 using Nordenex.UI;
+using Nordenex.UI.Editors;
 using Nordenex.Services.Text;
 
 namespace Nordenex.Forum

@@ -53,9 +53,9 @@ namespace Nordenex.Forum
 			public BXSchemeFieldBase DateStart { get { return GetField("DateStart"); } }
 			public BXSchemeFieldBase OnlyTopic { get { return GetField("OnlyTopic"); } }
 			public BXSchemeFieldBase SiteId { get { return GetField("SiteId"); } }
-			public BXForumTopic.Scheme Topic { get { return GetField("Topic").Scheme as BXForumTopic.Scheme; } }
-			public BXForumUser.Scheme Subscriber { get { return GetField("Subscriber").Scheme as BXForumUser.Scheme; } }
-			public BXForum.Scheme Forum { get { return GetField("Forum").Scheme as BXForum.Scheme; } }
+			public BXForumTopic.Scheme Topic { get { return ((BXSchemeField)GetField("Topic")).Scheme as BXForumTopic.Scheme; } }
+			public BXForumUser.Scheme Subscriber { get { return ((BXSchemeField)GetField("Subscriber")).Scheme as BXForumUser.Scheme; } }
+			public BXForum.Scheme Forum { get { return ((BXSchemeField)GetField("Forum")).Scheme as BXForum.Scheme; } }
 			#endregion
 		}
 		#endregion

@@ -10,7 +10,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Text;
 using Nordenex.DataLayer;
-using Nordenex.CustomFields;
+using Nordenex;
 using Nordenex.Services.Text;
 using System.Security.Cryptography;
 using Nordenex.Modules;

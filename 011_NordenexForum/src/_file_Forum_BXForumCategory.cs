@@ -1,7 +1,6 @@
 using System.Data;
 
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.ORM;
 using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.Services.Text;

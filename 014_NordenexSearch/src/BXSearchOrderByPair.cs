@@ -16,7 +16,7 @@ namespace Nordenex.Search
 		{
 			get
 			{
-				return field;
+				return this.field;
 			}
 		}
 

@@ -146,7 +146,8 @@ namespace Nordenex.Tests
 				case "Trim": f = BXPath.Trim; break;
 				default: f = BXPath.NormalizePathPart; break;
 			}
-			Assert.Equal(expected, f(path));
+			// Prepared paths use the platform's separator (~\a\b on Windows, ~/a/b on Linux).
+			Assert.Equal(expected.Replace('\\', Path.DirectorySeparatorChar), f(path));
 		}
 
 		[Theory]
@@ -173,7 +174,7 @@ namespace Nordenex.Tests
 		{
 			Assert.Equal("~/a/b.aspx", BXPath.Combine("~/a", "b.aspx"));
 			Assert.Equal("~/a/b", BXPath.Combine(" ~/a/ ", "b"));
-			Assert.Equal(@"x\y\z", BXPath.Combine(@"x\y", "z"));
+			Assert.Equal(@"x\y" + Path.DirectorySeparatorChar + "z", BXPath.Combine(@"x\y", "z"));
 			Assert.Equal("gz", BXPath.GetExtension("a.tar.gz"));
 			Assert.Equal("", BXPath.GetExtension("a"));
 			Assert.True(BXPath.IsPage(" x.ASPX "));

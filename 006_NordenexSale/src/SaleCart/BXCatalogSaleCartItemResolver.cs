@@ -6,7 +6,6 @@ using Nordenex.Catalog;
 using Nordenex.DataLayer;
 using Nordenex.IBlock;
 using Nordenex.Security;
-using Actions = Nordenex.DataLayer.Actions;
 using Nordenex.Services.Text;
 using Nordenex.UI;
 using Nordenex.Currency;
@@ -59,7 +58,7 @@ namespace Nordenex.Sale.SaleCart
 					)
 				);
 
-			BXCatalogItemCollection products = BXCatalogItem.GetList(filter: filter, select: new BXSelectAdd(BXCatalogItem.Fields.VATRate, BXCatalogItem.Fields.Product));
+			BXCatalogItemCollection products = BXCatalogItem.GetList(filter, null, new BXSelectAdd(BXCatalogItem.Fields.VATRate, BXCatalogItem.Fields.Product));
 			if (products.Count == 0)
 			{
 				return null;
@@ -113,7 +112,7 @@ namespace Nordenex.Sale.SaleCart
 			result.CartItemId = cartItem.Id;
 			result.QuantityInCart = cartItem.Quantity;
 
-			foreach (BXInfoBlockElementSection section in catalogChild.IBlockElement.Sections)
+			foreach (BXIBlockElement.BXInfoBlockElementSection section in catalogChild.IBlockElement.Sections)
 			{
 				result.SectionIds.Add(section.SectionId);
 			}
@@ -318,9 +317,9 @@ namespace Nordenex.Sale.SaleCart
 
 			// EmptyTextEncoder leaves text raw; ItemName decodes and HTML-encodes it itself.
 			BXCatalogItemCollection products = BXCatalogItem.GetList(
-				filter: filter 
-				, order: orderBy 
-				, select: new BXSelectAdd(
+				filter 
+				, orderBy 
+				, new BXSelectAdd(
 					BXCatalogItem.Fields.IBlockElement
 					, BXCatalogItem.Fields.IBlockElement.CustomFields.DefaultFields
 					, BXCatalogItem.Fields.IBlockElement.Sections
@@ -329,7 +328,7 @@ namespace Nordenex.Sale.SaleCart
 					, BXCatalogItem.Fields.Product
 					, BXCatalogItem.Fields.Product.Catalog
 					)
-				, encoder: BXTextEncoder.EmptyTextEncoder
+				, null, BXTextEncoder.EmptyTextEncoder
 				);
 
 			List<BXSaleCartProduct> result = new List<BXSaleCartProduct>();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.SqlAccess;
 
 namespace Nordenex.Sale.SaleCart
 {

@@ -1,5 +1,4 @@
 using Nordenex.DataLayer;
-using Nordenex.DataLayer.SqlAccess;
 
 namespace Nordenex.Sale.SaleCart
 {

@@ -10,9 +10,7 @@ using Nordenex.Services.Js;
 using Nordenex.Currency;
 using Nordenex.DataLayer;
 using Nordenex.Components;
-using Nordenex.UI.Components;
 using Nordenex.Sale.SaleCart;
-using Nordenex.DataTypes.Collections;
 
 namespace Nordenex.Sale.SaleCart
 {

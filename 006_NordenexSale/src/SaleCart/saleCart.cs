@@ -310,8 +310,8 @@ namespace Nordenex.Sale.SaleCart
 				// UniqueId is stored as fixed-width char(38); shorter values are padded by the
 				// database, so equality lookups must match that form.
 				AddField("UniqueId", new BXTableField("UniqueId", SqlDbType.Char, 38, false));
-				AddField("User", new BXSchemeField("User", typeof(BXUser), new BXAssignField(SelectField("UserId"), "ID", "U")));
-				AddField("Coupons", new BXLinkedField<BXCouponToCart, BXCouponToCartCollection, BXCouponToCart.Scheme>("Coupons", BXCouponToCart.Fields.CartId, "ID", new BXAssignField(SelectField("CartId"), "CartId", "CC")));
+				AddField("User", new BXSchemeField("User", typeof(BXUser), new BXSchemeFieldBase.BXAssignField(SelectField("UserId"), "ID", "U")));
+				AddField("Coupons", new BXLinkedField<BXCouponToCart, BXCouponToCartCollection, BXCouponToCart.Scheme>("Coupons", BXCouponToCart.Fields.CartId, "ID", new BXSchemeFieldBase.BXAssignField(SelectField("CartId"), "CartId", "CC")));
 			}
 
 			public BXSchemeFieldBase Id { get { return this.GetField("Id"); } }
@@ -399,7 +399,7 @@ namespace Nordenex.Sale.SaleCart
 				AddField("Active", new BXTableField("Active", SqlDbType.Bit, false));
 				// Links each coupon row back to its cart through CartId matched to the cart's ID
 				// column.
-				AddField("Cart", new BXSchemeField("Cart", typeof(BXSaleCart), new BXAssignField(SelectField("CartId"), "ID", "CouponInCart_Cart", true)));
+				AddField("Cart", new BXSchemeField("Cart", typeof(BXSaleCart), new BXSchemeFieldBase.BXAssignField(SelectField("CartId"), "ID", "CouponInCart_Cart", true)));
 			}
 
 			public BXSchemeFieldBase CouponString { get { return this.GetField("CouponString"); } }

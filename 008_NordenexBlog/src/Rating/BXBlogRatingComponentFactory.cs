@@ -49,7 +49,7 @@ namespace Nordenex.Blog.Rating
 		{
 			if (command != null)
 			{
-				command.AddCommandResult(typeof(BXBlogRatingComponentFactory).FullName, new BXCommandResult(BXCommandResultType.Instance, BXBlogRatingComponentFactory.Instance));
+				command.AddCommandResult(typeof(BXBlogRatingComponentFactory).FullName, new BXCommandResult(BXCommandResultType.Ok, BXBlogRatingComponentFactory.Instance));
 			}
 		}
 

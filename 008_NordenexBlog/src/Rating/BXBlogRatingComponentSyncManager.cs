@@ -12,9 +12,7 @@ using Nordenex.CommunicationUtility;
 using Nordenex.CommunicationUtility.Rating;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
-using Nordenex.UI.Components;
 using Nordenex.Services.Rating;
-using Nordenex.Services.Search;
 
 
 namespace Nordenex.Blog.Rating
@@ -79,7 +77,7 @@ namespace Nordenex.Blog.Rating
 			if (command == null || !command.Parameters.TryGetValue("Entity", out blogPost) || blogPost == null || blogPost.BlogId <= 0 || blogPost.AuthorId <= 0)
 				return;
 
-			BXRatingSynchronizerSettings settings = new BXRatingSynchronizerSettings(BXRatingSynchronizerMode.Full | BXRatingSynchronizerMode.Custom);
+			BXRatingSynchronizerSettings settings = new BXRatingSynchronizerSettings(BXRatingSynchronizerMode.CalculateAllRatings | BXRatingSynchronizerMode.ComponentCustomAction);
 			BXRatingComponentAction action = null;
 
 			if (bloggingActivityEngagingInfo.IsEngaged)
@@ -137,7 +135,7 @@ namespace Nordenex.Blog.Rating
 			BXRatingComponentAction action = null;
 
 			settings.Name = "RatingSync:{Act:BlogSync.SynchronizeCommentByUser}";
-			settings.Mode = BXRatingSynchronizerMode.Full | BXRatingSynchronizerMode.Custom;
+			settings.Mode = BXRatingSynchronizerMode.CalculateAllRatings | BXRatingSynchronizerMode.ComponentCustomAction;
 
 			action = new BXRatingComponentAction(typeof(BXBloggingActivityComponent).FullName, "SyncCommentByUser");
 			action.Parameters["UserId"] = Convert.ToString(blogComment.AuthorId);
@@ -166,7 +164,7 @@ namespace Nordenex.Blog.Rating
 				BXRatingComponentAction engageAction = null;
 
 				engageSettings.Name = "RatingSync:{Act:BlogSync.EngageForUser}";
-				engageSettings.Mode = BXRatingSynchronizerMode.Custom;
+				engageSettings.Mode = BXRatingSynchronizerMode.ComponentCustomAction;
 
 				engageAction = new BXRatingComponentAction(typeof(BXBloggingActivityComponent).FullName, "EngageForUser");
 				engageAction.Parameters["UserId"] = Convert.ToString(blogUser.Id);
@@ -180,7 +178,7 @@ namespace Nordenex.Blog.Rating
 				BXRatingComponentAction disengageAction = null;
 
 				disengageSettings.Name = "RatingSync:{Act:BlogSync.DisengageForUser}";
-				disengageSettings.Mode = BXRatingSynchronizerMode.Custom;
+				disengageSettings.Mode = BXRatingSynchronizerMode.ComponentCustomAction;
 
 				disengageAction = new BXRatingComponentAction(typeof(BXBloggingActivityComponent).FullName, "DisengageForUser");
 				disengageAction.Parameters["UserId"] = Convert.ToString(blogUser.Id);

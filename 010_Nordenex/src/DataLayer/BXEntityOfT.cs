@@ -155,6 +155,14 @@ namespace Nordenex.DataLayer
 			EntityOriginContext = context;
 			if (encoder != null)
 				textEncoder = encoder;
+			OnInit();
+		}
+
+		/// <summary>
+		/// Runs after an entity is built from stored data; an entity fills derived values here.
+		/// </summary>
+		protected virtual void OnInit()
+		{
 		}
 
 		#endregion
@@ -206,6 +214,27 @@ namespace Nordenex.DataLayer
 				throw new ArgumentException("Is not defined!", "key");
 			values[key] = value;
 			modifiedKeys.Add(key);
+		}
+
+		// Field overloads: a scheme field stands for the key it was added under (its Key).
+		public object GetValue(BXSchemeFieldBase field)
+		{
+			return GetValue(field.Key);
+		}
+
+		public T GetValue<T>(BXSchemeFieldBase field)
+		{
+			return GetValue<T>(field.Key);
+		}
+
+		public T GetValueOrDefault<T>(BXSchemeFieldBase field, T defaultValue)
+		{
+			return GetValueOrDefault<T>(field.Key, defaultValue);
+		}
+
+		public void SetValue(BXSchemeFieldBase field, object value)
+		{
+			SetValue(field.Key, value);
 		}
 
 		/// <summary>
@@ -384,6 +413,7 @@ namespace Nordenex.DataLayer
 			isDirty = false;
 			modifiedKeys.Clear();
 			EntityOriginContext = BXEntityOriginContext.Database;
+			OnInit();
 		}
 
 		#endregion
@@ -1005,6 +1035,7 @@ namespace Nordenex.DataLayer
 					e.valueMap = valueMap;
 					e.joinedEntityMap = joinedEntityMap;
 					e.EntityOriginContext = BXEntityOriginContext.Database;
+					e.OnInit();
 					result.Add(entity);
 				}
 			}

@@ -27,7 +27,7 @@ namespace Nordenex.DataLayer
 
 		public BXSchemeFieldBase Field
 		{
-			get { return field; }
+			get { return this.field; }
 		}
 
 		public BXOrderByDirection Direction

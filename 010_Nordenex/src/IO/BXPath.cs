@@ -81,17 +81,18 @@ namespace Nordenex.IO
 			srNameValidationRegexString = @"^[a-zA-Z0-9\s\!\(\)\[\]\{\}\-\._\~]+$";
 			srPathValidationRegexString = @"^[a-zA-Z0-9\s\!\(\)\[\]\{\}\-\._\~\\/]+$";
 
-			// Separators are fixed to backslash and slash rather than read from Path. They must be
-			// set before the regexes and the application path below are built, because those use
-			// them.
-			directorySeparatorChar = '\\';
+			// The physical separator is the platform's (backslash on Windows, slash elsewhere); the
+			// alternative one is the slash of virtual paths. They must be set before the regexes and
+			// the application path below are built, because those use them.
+			directorySeparatorChar = Path.DirectorySeparatorChar;
 			directorySeparatorString = string.Format("{0}", directorySeparatorChar);
 
 			altDirectorySeparatorChar = '/';
 			altDirectorySeparatorString = string.Format("{0}", altDirectorySeparatorChar);
 
 			// Matches runs of either separator so PreparePath can collapse each run to one
-			// backslash. A backslash has to be escaped inside the character class, so the pattern
+			// directorySeparatorChar. Backslash counts on every platform, since the code writes
+			// paths with it (SystemDirectoryPath); escaped inside the character class, the pattern
 			// is [/\\]+.
 			directorySeparatorRegex = new Regex
 				(
@@ -99,7 +100,7 @@ namespace Nordenex.IO
 						(
 							@"[{0}{1}]+",
 							Path.AltDirectorySeparatorChar == '\\' ? @"\\" : string.Format("{0}", Path.AltDirectorySeparatorChar),
-							Path.DirectorySeparatorChar == '\\' ? @"\\" : string.Format("{0}", Path.DirectorySeparatorChar)
+							@"\\"
 						),
 					RegexOptions.Compiled | RegexOptions.IgnoreCase
 				);
@@ -408,6 +409,13 @@ namespace Nordenex.IO
 				return BXPathType.VirtualRelative;
 			}
 
+			// Where the physical separator is the slash, a disk path under the application folder
+			// (/srv/site/a.aspx) is physical; any other slash-rooted path stays domain-relative.
+			if (directorySeparatorChar == altDirectorySeparatorChar && applicationPhysicalPath != null && StartsWithPath(p, applicationPhysicalPath))
+			{
+				return BXPathType.Physical;
+			}
+
 			// Any leading backslash, including a UNC prefix like \\server, is classed as
 			// domain-relative.
 			if (p.StartsWith(string.Format("{0}", directorySeparatorChar), StringComparison.InvariantCultureIgnoreCase))
@@ -465,7 +473,7 @@ namespace Nordenex.IO
 			for (; length > 0; length--)
 			{
 				// if this char is not a space or directory separator then 
-				if (!char.IsWhiteSpace(path, i) && path[i] != directorySeparatorChar && path[i] != altDirectorySeparatorChar)
+				if (!char.IsWhiteSpace(path, i) && path[i] != directorySeparatorChar && path[i] != altDirectorySeparatorChar && path[i] != '\\')
 				{
 					// we found what we need
 					break;
@@ -506,7 +514,7 @@ namespace Nordenex.IO
 			for (; length > 0; length--)
 			{
 				// if this char is not a space or directory separator then 
-				if (!char.IsWhiteSpace(path, start) && path[start] != directorySeparatorChar && path[start] != altDirectorySeparatorChar)
+				if (!char.IsWhiteSpace(path, start) && path[start] != directorySeparatorChar && path[start] != altDirectorySeparatorChar && path[start] != '\\')
 				{
 					// we found what we need
 					break;
@@ -545,7 +553,7 @@ namespace Nordenex.IO
 			for (; length > 0; length--)
 			{
 				// if this char is not a space or directory separator then 
-				if (!char.IsWhiteSpace(path, start) && path[start] != directorySeparatorChar && path[start] != altDirectorySeparatorChar)
+				if (!char.IsWhiteSpace(path, start) && path[start] != directorySeparatorChar && path[start] != altDirectorySeparatorChar && path[start] != '\\')
 				{
 					// we found what we need
 					break;
@@ -561,7 +569,7 @@ namespace Nordenex.IO
 			for (; length > 0; length--)
 			{
 				// if this char is not a space or directory separator then 
-				if (!char.IsWhiteSpace(path, i) && path[i] != directorySeparatorChar && path[i] != altDirectorySeparatorChar)
+				if (!char.IsWhiteSpace(path, i) && path[i] != directorySeparatorChar && path[i] != altDirectorySeparatorChar && path[i] != '\\')
 				{
 					// we found what we need
 					break;

@@ -19,6 +19,13 @@ namespace Nordenex.Modules
 		Success = Ok,
 		// The currency module hands its admin menu back as PublicObject; the menu reads Ok.
 		PublicObject = Ok,
+		// The sale module answers with Return, and its delivery services register as Boolean,
+		// Clone or Object while the delivery manager reads Response: all are Ok.
+		Return = Ok,
+		Response = Ok,
+		Boolean = Ok,
+		Clone = Ok,
+		Object = Ok,
 		// Set by the search controller for index entries: new, rewritten, left as they were.
 		Added = 5,
 		Changed = 6,

@@ -173,9 +173,8 @@ namespace Nordenex.Security
 				if (i > 0)
 				{
 					vPath += "/" + currentDir;
-					// The physical path is built with backslashes, so the rule-file location
-					// assumes Windows path separators.
-					physPath += "\\" + currentDir;
+					// The physical path is built with the platform's separator.
+					physPath += BXPath.DirectorySeparatorChar + currentDir;
 				}
 
 				// LoadFile must run first: it fills rules[vPath], and the indexer below throws
@@ -248,7 +247,7 @@ namespace Nordenex.Security
 				if (i > 0)
 				{
 					vPath += "/" + currentDir;
-					physPath += "\\" + currentDir;
+					physPath += BXPath.DirectorySeparatorChar + currentDir;
 				}
 
 				LoadFile(vPath, physPath);
@@ -373,7 +372,7 @@ namespace Nordenex.Security
 		/// <param name="path">The path.</param>
 		private static void LoadFile(string path, string physicalPath)
 		{
-			string authConfigPath = physicalPath + "\\authorization.config";
+			string authConfigPath = physicalPath + BXPath.DirectorySeparatorChar + "authorization.config";
 			//это кеширование - чтобы не делать Monitor.Enter при проверке прав
 			BXPathWatcher depFile = null;
 			// These reads happen without the lock, so concurrent callers may both reload; each

@@ -201,6 +201,21 @@ namespace Nordenex.Security
 			return BXRoleManager.GetRolesForUser(UserId, false);
 		}
 
+		/// <summary>
+		/// True when the user holds one of the roles, given to him or contained in those he holds;
+		/// names compare without regard to case.
+		/// </summary>
+		public bool IsInRole(string[] roleNames)
+		{
+			if (roleNames == null || roleNames.Length == 0)
+				return false;
+			foreach (BXRole role in BXRoleManager.GetRolesForUser(UserId, true))
+				foreach (string roleName in roleNames)
+					if (string.Equals(role.RoleName, roleName, StringComparison.OrdinalIgnoreCase))
+						return true;
+			return false;
+		}
+
 		public void AddToRole(string roleName)
 		{
 			AddToRole(roleName, null, null);

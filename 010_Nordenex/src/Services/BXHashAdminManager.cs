@@ -121,9 +121,9 @@ namespace Nordenex.Services
                 // existing install date is never overwritten.
                 if (!File.Exists(path) && string.IsNullOrEmpty(BXOptionManager.GetOption<string>("main", "hadmin_password", string.Empty)))
                 {
-                    // The directory is cut at the last backslash, so path must contain one.
+                    // The directory is cut at the last separator, so path must contain one.
                     // ToPhysicalPath output does.
-                    string directoryName = path.Substring(0, path.LastIndexOf("\\"));
+                    string directoryName = path.Substring(0, path.LastIndexOf(BXPath.DirectorySeparatorChar));
                     Directory.CreateDirectory(directoryName);
                     File.WriteAllText(path, PrepareFileDate(str), Encoding.ASCII);
                     BXOptionManager.SetOption<string>("main", "hadmin_password", PrepareDBDate(str));

@@ -59,7 +59,7 @@ namespace Nordenex.Forum.Rating
 		{
 			if (command != null)
 			{
-				command.AddCommandResult(typeof(BXForumRatingComponentFactory).FullName, new Nordenex.Modules.BXCommandResult(Nordenex.Modules.BXCommandResultType.Value, Instance));
+				command.AddCommandResult(typeof(BXForumRatingComponentFactory).FullName, new Nordenex.Modules.BXCommandResult(Nordenex.Modules.BXCommandResultType.Ok, Instance));
 			}
 		}
 

@@ -476,10 +476,10 @@ namespace Nordenex.Forum.Rating
 			BXRatingSynchronizerSettings synchronizerSettings = new BXRatingSynchronizerSettings();
 			// The name carries the action, so each kind of sync is told apart by the synchronizer.
 			synchronizerSettings.Name = "RatingSync:{Act:ForumSync." + actionName + "}";
-			// Runs in the background, right away, and only in the calculation stage.
-			synchronizerSettings.Mode = BXRatingSynchronizerMode.Asynchronous
-				| BXRatingSynchronizerMode.Immediate
-				| BXRatingSynchronizerMode.Calculation;
+			// The synchronizer always runs in the background (a scheduler agent): the custom
+			// action recounts the user, then the ratings are recalculated.
+			synchronizerSettings.Mode = BXRatingSynchronizerMode.ComponentCustomAction
+				| BXRatingSynchronizerMode.CalculateAllRatings;
 
 			BXRatingComponentAction computeForUserAction = new BXRatingComponentAction(typeof(BXForumActivityComponent).FullName, actionName);
 			// Action parameters are strings; RunCustomAction parses UserId back to an int.
@@ -509,9 +509,8 @@ namespace Nordenex.Forum.Rating
 
 			BXRatingSynchronizerSettings synchronizerSettings = new BXRatingSynchronizerSettings();
 			synchronizerSettings.Name = "RatingSync:{Act:ForumSync.SyncPostByUser}";
-			synchronizerSettings.Mode = BXRatingSynchronizerMode.Asynchronous
-				| BXRatingSynchronizerMode.Immediate
-				| BXRatingSynchronizerMode.Calculation;
+			synchronizerSettings.Mode = BXRatingSynchronizerMode.ComponentCustomAction
+				| BXRatingSynchronizerMode.CalculateAllRatings;
 
 			BXRatingComponentAction computeForUserAction = new BXRatingComponentAction(typeof(BXForumActivityComponent).FullName, "SyncPostByUser");
 			computeForUserAction.Parameters["UserId"] = post.AuthorId.ToString();
@@ -538,9 +537,9 @@ namespace Nordenex.Forum.Rating
 			{
 				BXRatingSynchronizerSettings synchronizerSettings = new BXRatingSynchronizerSettings();
 				synchronizerSettings.Name = "RatingSync:{Act:ForumSync.EngageForUser}";
-				// Calculation mode only, without the Asynchronous and Immediate flags used for
-				// topic and post syncs.
-				synchronizerSettings.Mode = BXRatingSynchronizerMode.Calculation;
+				// The custom action only, without the rating recalculation of topic and post
+				// syncs.
+				synchronizerSettings.Mode = BXRatingSynchronizerMode.ComponentCustomAction;
 
 				BXRatingComponentAction computeForUserAction = new BXRatingComponentAction(typeof(BXForumActivityComponent).FullName, "EngageForUser");
 				computeForUserAction.Parameters["UserId"] = forumUser.Id.ToString();
@@ -553,7 +552,7 @@ namespace Nordenex.Forum.Rating
 			{
 				BXRatingSynchronizerSettings synchronizerSettings = new BXRatingSynchronizerSettings();
 				synchronizerSettings.Name = "RatingSync:{Act:ForumSync.DisengageForUser}";
-				synchronizerSettings.Mode = BXRatingSynchronizerMode.Calculation;
+				synchronizerSettings.Mode = BXRatingSynchronizerMode.ComponentCustomAction;
 
 				BXRatingComponentAction computeForUserAction = new BXRatingComponentAction(typeof(BXForumActivityComponent).FullName, "DisengageForUser");
 				computeForUserAction.Parameters["UserId"] = forumUser.Id.ToString();

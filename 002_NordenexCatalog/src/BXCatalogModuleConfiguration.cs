@@ -1,0 +1,37 @@
+using System;
+using Nordenex.Configuration;
+
+namespace Nordenex.Catalog
+{
+	/// <summary>
+	/// Constants and settings of the catalog module.
+	/// </summary>
+	public static class BXCatalogModuleConfiguration
+	{
+		/// <summary>
+		/// Module id: the folder nordenex/modules/catalog/ and the key of its messages.
+		/// </summary>
+		public static readonly String Id = "catalog";
+
+		/// <summary>
+		/// Virtual path of the module folder.
+		/// </summary>
+		public static readonly String Path = BXConfigurationUtility.GetModulePath(BXCatalogModuleConfiguration.Id);
+
+		/// <summary>
+		/// Module name, from the module messages of the current locale.
+		/// </summary>
+		public static String Name
+		{
+			get { return BXCatalogModule.GetMessage("Module.Name"); }
+		}
+
+		/// <summary>
+		/// Module description, from the module messages of the current locale.
+		/// </summary>
+		public static String Description
+		{
+			get { return BXCatalogModule.GetMessage("Module.Description"); }
+		}
+	}
+}

@@ -1,0 +1,1 @@
+<%@ WebHandler Class="Nordenex.UI.Handlers.BXHermitageEventHandler" %>

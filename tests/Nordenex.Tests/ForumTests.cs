@@ -1,0 +1,571 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.Script.Serialization;
+using System.Xml;
+using Nordenex.DataLayer;
+using Nordenex.DataTypes;
+using Nordenex.Forum;
+using Nordenex.Forum.Rating;
+using Nordenex.Modules;
+using Nordenex.Services;
+using Nordenex.Services.Rating;
+using Nordenex.Services.User;
+using Nordenex.Services.Xml;
+using Xunit;
+
+namespace Nordenex.Tests
+{
+	/// <summary>
+	/// An ASP.NET application domain whose root holds the forum's module folder and an English
+	/// language folder, so BXLoc reads the forum's language files (without SQL Server it finds its
+	/// languages from the folders).
+	/// </summary>
+	public sealed class ForumHostedSite : IDisposable
+	{
+		private readonly string root;
+
+		public ForumHostedSite()
+		{
+			root = Path.Combine(Path.GetTempPath(), "nordenex-forum-site-" + Guid.NewGuid().ToString("N"));
+			string bin = Path.Combine(root, "bin");
+			Directory.CreateDirectory(bin);
+			string output = Path.GetDirectoryName(new Uri(typeof(ForumHostedSite).Assembly.CodeBase).LocalPath);
+			foreach (string dll in Directory.GetFiles(output, "*.dll"))
+				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
+			foreach (string module in new[] { "forum", "CommunicationUtility" })
+			{
+				string source = Path.Combine(ForumTests.RepositoryRoot(), "site/nordenex/modules", module);
+				foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+				{
+					string target = Path.Combine(root, "nordenex/modules", module, file.Substring(source.Length + 1));
+					Directory.CreateDirectory(Path.GetDirectoryName(target));
+					File.Copy(file, target);
+				}
+			}
+			Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
+			File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
+			// The site's connection string: no SQL Server answers there, so database work fails as
+			// it would on a site whose server is down.
+			XmlDocument siteConfig = new XmlDocument();
+			siteConfig.Load(Path.Combine(ForumTests.RepositoryRoot(), "site/web.config"));
+			File.WriteAllText(Path.Combine(root, "web.config"), "<?xml version=\"1.0\"?><configuration>"
+				+ siteConfig.SelectSingleNode("/configuration/connectionStrings").OuterXml
+				+ "<system.web><compilation debug=\"false\" /></system.web></configuration>");
+			Host = (ForumSiteHost)ApplicationHost.CreateApplicationHost(typeof(ForumSiteHost), "/", root);
+		}
+
+		public ForumSiteHost Host { get; private set; }
+
+		public void Dispose()
+		{
+			Host.Unload();
+			try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+		}
+	}
+
+	/// <summary>
+	/// Runs the forum's code inside the site's application domain and hands back what it made.
+	/// </summary>
+	public class ForumSiteHost : MarshalByRefObject
+	{
+		// Paths are mapped through the worker request of the current request, as in a page of the
+		// admin area.
+		private static void AdminRequest()
+		{
+			HttpContext.Current = new HttpContext(new SimpleWorkerRequest("nordenex/admin/ForumList.aspx", "", TextWriter.Null));
+		}
+
+		public string[] PostChain(string input)
+		{
+			AdminRequest();
+			BXForumPostChain chain = new BXForumPostChain();
+			string html = chain.Process(input);
+			string stripped = chain.StripBBCode(input);
+			chain.EnableImages = false;
+			string withoutImages = chain.Process(input);
+			chain.EnableBBCode = false;
+			string corrected = chain.CorrectBBCode(input);
+			return new[] { html, stripped, withoutImages, corrected, new BXForumSignatureChain().Process(input) };
+		}
+
+		public string[] ModuleAnswers()
+		{
+			AdminRequest();
+			BXForumModule module = new BXForumModule();
+			BXCommand filter = new BXCommand("Nordenex.Search.ProvideFilter");
+			module.ReceiveMessage(filter);
+			BXParamsBag<string> bag = (BXParamsBag<string>)filter.CommandResultDictionary["0"].Result;
+
+			BXCommand providers = new BXCommand("Nordenex.Main.User.GetProfileExtensionProviders");
+			module.ReceiveMessage(providers);
+			BXUserProfileExtensionProvider provider = (BXUserProfileExtensionProvider)providers.CommandResultDictionary[typeof(BXForumModule).FullName].Result;
+			BXUserProfileFieldInfo[] fields = provider.GetAvailableFields();
+
+			return new[] { module.Name, bag["id"], bag["name"], bag["moduleId"], provider.ShortTitle, fields.Length.ToString(), fields[0].Title, fields[1].Title };
+		}
+
+		public string[] IndexerDescriptions()
+		{
+			AdminRequest();
+			List<string> result = new List<string>();
+			foreach (object[] state in new[] {
+				new object[] { 5 },
+				new object[] { 3, 0, 0 },
+				new object[] { 7, "System.InvalidOperationException", "Timeout <expired>" } })
+			{
+				BXParamsBag<object> own = new BXParamsBag<object>();
+				own["state"] = state[0];
+				if (state.Length > 2 && state[1] is int)
+				{
+					own["topicId"] = state[1];
+					own["id"] = state[2];
+				}
+				else if (state.Length > 2)
+				{
+					own["errorType"] = state[1];
+					own["errorMessage"] = state[2];
+				}
+				BXParamsBag<object> status = new BXParamsBag<object>();
+				status["nordenex_forum"] = own;
+				BXCommand describe = new BXCommand("Nordenex.Search.DescribeIndexers");
+				describe.Parameters["status"] = status;
+				BXForumIndexController.DescribeIndexers(describe);
+				result.Add(((BXParamsBag<object>)describe.CommandResultDictionary["nordenex_forum"].Result).GetString("htmlMessage"));
+			}
+			return result.ToArray();
+		}
+
+		public string[] Installer()
+		{
+			AdminRequest();
+			BXModuleInstaller installer = new BXForumModule().GetInstaller();
+			string error = "none", failedIn = "";
+			try
+			{
+				installer.InstallDB();
+			}
+			catch (Exception e)
+			{
+				error = e.GetType().FullName;
+				failedIn = e.StackTrace;
+			}
+			return new[] { installer.GetType().FullName, installer.ModuleId, installer.ModulePath, error, failedIn };
+		}
+
+		public void Unload()
+		{
+			HttpRuntime.UnloadAppDomain();
+		}
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+	}
+
+	// The forum without SQL Server: entities as the code keeps them before any query, the SQL that
+	// their filters become, the rules checked before a query starts, the post and signature chains
+	// and the module's messages in a hosted site, the rating components and the search indexer.
+	public class ForumTests : IClassFixture<ForumHostedSite>
+	{
+		private readonly ForumHostedSite site;
+
+		public ForumTests(ForumHostedSite site)
+		{
+			this.site = site;
+		}
+
+		// tests/Nordenex.Tests/ lies two folders below the repository root.
+		internal static string RepositoryRoot([CallerFilePath] string thisFile = null)
+		{
+			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
+		}
+
+		private static BXUserProfileExtensionProvider ProfileProvider()
+		{
+			BXCommand command = new BXCommand("Nordenex.Main.User.GetProfileExtensionProviders");
+			new BXForumModule().ReceiveMessage(command);
+			BXCommandResult result = Assert.Single(command.CommandResultDictionary).Value;
+			Assert.Equal(BXCommandResultType.Ok, result.CommandResult);
+			return (BXUserProfileExtensionProvider)result.Result;
+		}
+
+		#region Forums, categories, authorization
+
+		[Fact]
+		public void ForumListFiltersBecomeSqlAndItsSitesListTheirIds()
+		{
+			BXFilter filter = new BXFilter(
+				new BXFilterItem(BXForum.Fields.CategoryId, BXSqlFilterOperators.Equal, 3),
+				new BXFilterItem(BXForum.Fields.Active, BXSqlFilterOperators.Equal, true));
+			Assert.Matches(@"^\(F\.\[CategoryId\] = @\S+ AND F\.\[Active\] = @\S+\)$", filter.GetConditionString());
+			Assert.Equal(new object[] { 3, true }, Array.ConvertAll(filter.FilterParameter, p => p.Value));
+
+			// The indexer's posts: those of boards on the given sites.
+			BXFilter posts = new BXFilter(new BXFilterItem(BXForumPost.Fields.Forum.Sites.SiteId, BXSqlFilterOperators.In, new[] { "s1", "s2" }));
+			Assert.Matches(@"^\(\w+\.\[SiteId\] IN \(@\S+, @\S+\)\)$", posts.GetConditionString());
+
+			BXForum forum = new BXForum();
+			forum.Name = "News & <views>";
+			forum.Sites.Add(new BXForum.BXForumSite("s1"));
+			forum.Sites.Add(new BXForum.BXForumSite("s2"));
+			Assert.Equal(new List<string> { "s1", "s2" }, forum.Sites.ToList());
+			Assert.Equal("News &amp; &lt;views&gt;", forum.Name);
+			// A board without a category reads none, without a query.
+			forum.CategoryId = 0;
+			Assert.Null(forum.Category);
+
+			Assert.Equal("&lt;b&gt;General&lt;/b&gt;", new BXForumCategory("<b>General</b>").Name);
+		}
+
+		[Fact]
+		public void WithoutAUserNoBoardIsShownAndNothingIsAllowed()
+		{
+			// The admin menu counts the boards a user manages; no user, no board.
+			BXFilter managed = new BXFilter(new BXFilterItem(BXForum.Fields.CheckPermissions, BXSqlFilterOperators.Equal, new[] { "ForumAdminManage" }));
+			Assert.Equal("(1 = 2)", managed.GetConditionString());
+
+			HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/forum/", ""), new HttpResponse(TextWriter.Null));
+			try
+			{
+				Assert.False(BXForum.IsUserCanOperate(4, "ForumPublicRead"));
+				BXForumTopic topic = new BXForumTopic("Topic", 4, "Guest");
+				BXForumAuthorization authorization = new BXForumAuthorization(4, 0, topic);
+				Assert.False(authorization.CanRead);
+				Assert.False(authorization.CanAdminManage);
+				Assert.False(authorization.CanEditThisTopic);
+				Assert.False(authorization.CanVoteForThisTopic);
+				Assert.Equal(0, authorization.UserId);
+				Assert.False(BXForumAuthorization.CanReadAll());
+			}
+			finally
+			{
+				HttpContext.Current = null;
+			}
+		}
+
+		[Fact]
+		public void AuthorsOfRemovedPostsAreReadOnceAndNoAuthorsNeedNoQuery()
+		{
+			DataTable authors = new DataTable();
+			authors.Columns.Add("AuthorId", typeof(int));
+			authors.Rows.Add(7);
+			authors.Rows.Add(DBNull.Value);
+			authors.Rows.Add(12);
+			authors.Rows.Add(7);
+			using (DataTableReader reader = authors.CreateDataReader())
+				Assert.Equal(new[] { "7", "12" }, BXForum.GetSynchronizedUsers(reader));
+
+			BXForum.SynchronizeUsers(new string[0], null, null);
+			Assert.Throws<ArgumentNullException>(() => BXForum.SynchronizeUsers(null, null, null));
+			Assert.Throws<ArgumentNullException>(() => BXForum.GetSynchronizedUsers(null));
+		}
+
+		#endregion
+
+		#region Topics and posts
+
+		[Fact]
+		public void MovedTopicLeavesALinkThatKeepsItsFields()
+		{
+			BXForumTopic topic = new BXForumTopic("Q & A", 3, "Bob");
+			topic.Id = 9;
+			topic.Description = "<about>";
+			topic.Closed = true;
+			topic.StickyIndex = 2;
+			topic.FirstPostId = 40;
+			topic.LastPostId = 44;
+
+			BXForumTopic link = topic.CreateLink(4);
+
+			Assert.True(link.IsNew);
+			Assert.Equal(9, link.MovedTo);
+			Assert.Equal(4, link.ForumId);
+			// Names are stored raw and encoded on reading, so the link reads as the topic does.
+			Assert.Equal(topic.Name, link.Name);
+			Assert.Equal("&lt;about&gt;", link.Description);
+			Assert.Equal("Bob", link.AuthorName);
+			Assert.True(link.Closed);
+			Assert.Equal(2, link.StickyIndex);
+			Assert.Equal(40L, link.FirstPostId);
+			Assert.Equal(44L, link.LastPostId);
+		}
+
+		[Fact]
+		public void TopicsAndPostsRefuseIdsBelowOneBeforeAnyQuery()
+		{
+			Assert.Throws<ArgumentException>(() => BXForumTopic.IncrementViews(0));
+			Assert.Throws<ArgumentOutOfRangeException>(() => BXForumTopic.DeleteSearchIndex(0, 3));
+			Assert.Throws<ArgumentOutOfRangeException>(() => BXForumPost.DeleteSearchIndex(0));
+
+			BXForumTopic topic;
+			Assert.Throws<ArgumentNullException>(() => BXForumTopic.CreateIfNeed(null, null, out topic));
+			Assert.Throws<ArgumentException>(() => BXForumTopic.CreateIfNeed(new Dictionary<string, object> { { "forumId", 3 }, { "customPropertyName", "Ext" } }, null, out topic));
+			Assert.Throws<InvalidCastException>(() => BXForumTopic.CreateIfNeed(new Dictionary<string, object> { { "forumId", "3" } }, null, out topic));
+		}
+
+		[Fact]
+		public void PostKeepsItsStampAndFindsItsAuthorsLatestPosts()
+		{
+			BXForumPost post = new BXForumPost();
+			DateTime updated = new DateTime(2024, 5, 3, 14, 7, 0);
+			post.DateUpdate = updated;
+			// MinValue only turns the automatic stamp off.
+			post.DateUpdate = DateTime.MinValue;
+			Assert.Equal(updated, post.DateUpdate);
+			Assert.Null(post.Author);
+
+			BXFilter latest = new BXFilter(
+				new BXFilterItem(BXForumPost.Fields.LastPostInTopicByAuthor, BXSqlFilterOperators.Equal, 5),
+				new BXFilterItem(BXForumPost.Fields.Approved, BXSqlFilterOperators.Equal, true));
+			Assert.Matches(@"^\(\s*FP\.ID IN \( select MAX\(ID\) as \[ID\] from b_ForumPost where AuthorId = @AuthorId group by topicId \)\s+AND FP\.\[Approved\] = @\S+\)$", latest.GetConditionString());
+			Assert.Contains(5, Array.ConvertAll(latest.FilterParameter, p => p.Value));
+		}
+
+		#endregion
+
+		#region Post BBCode
+
+		[Fact]
+		public void PostBBCodeBecomesForumHtml()
+		{
+			string[] results = site.Host.PostChain("[b]bold[/b] <i>x</i> [quote]q[/quote] [img]/upload/a.png[/img]");
+			string html = results[0];
+			Assert.StartsWith("<b>bold</b> &lt;i&gt;x&lt;/i&gt; <table class=\"forum-quote\" cellspacing=\"0\"><tr><th>Quote</th></tr><tr><td>q</td></tr></table>", html);
+			Assert.Contains("<img src=\"/upload/a.png\"", html);
+
+			Assert.Equal("bold <i>x</i> q /upload/a.png", results[1]);
+			// With images off the tag stays as text (broken after 20 characters, as long words are).
+			Assert.Contains("[img]/upload/a.png[/<wbr/>&shy;img]", results[2]);
+			// With BBCode off nothing is corrected.
+			Assert.Equal("[b]bold[/b] <i>x</i> [quote]q[/quote] [img]/upload/a.png[/img]", results[3]);
+			// Signatures allow text markup but no quotes or images.
+			Assert.Equal("<b>bold</b> &lt;i&gt;x&lt;/i&gt; [quote]q[/quote] [img]/upload/a.png[/<wbr/>&shy;img]", results[4]);
+		}
+
+		#endregion
+
+		#region Subscriptions and the new post e-mail
+
+		[Fact]
+		public void BoardSubscriptionHasNoTopicAndTheEmailNeedsAPost()
+		{
+			BXForumSubscription subscription = new BXForumSubscription();
+			subscription.ForumId = 3;
+			subscription.TopicId = 0;
+			Assert.Null(subscription.Topic);
+
+			Assert.Throws<ArgumentNullException>(() => new BXForumNewPostEmail((BXForumPost)null));
+			BXForumNewPostEmail email = new BXForumNewPostEmail(new BXForumPost());
+			// Every step sends at least one e-mail.
+			email.MaxEmailsPerStep = 0;
+			Assert.Equal(1, email.MaxEmailsPerStep);
+			Assert.Equal(0, email.LastSubscriptionId);
+			Assert.Contains(typeof(IBXAgentExecutor), typeof(BXForumNewPostEmail.SendEmailExecutor).GetInterfaces());
+		}
+
+		#endregion
+
+		#region Forum users and the profile provider
+
+		[Fact]
+		public void ProfileProviderEditsTheSignatureAndShowsThePostCount()
+		{
+			BXUserProfileExtensionProvider provider = ProfileProvider();
+			Assert.Equal("NordenexForum", provider.UniqueKey);
+
+			BXForumUser.PublicFacade profile = (BXForumUser.PublicFacade)provider.CreatePublicFacade();
+			// A user not yet saved gets a new forum profile.
+			profile.Init();
+			Assert.True(profile.ForumUser.IsNew);
+			profile.ForumUser.Signature = "Hi <b>";
+			profile.ForumUser.Posts = 12;
+
+			BXParamsBag<object> settings = new BXParamsBag<object>();
+			provider.FillPublicEditorSettings("Signature", settings);
+			Assert.True((bool)settings["multiLine"]);
+			BXUserProfileFieldPublicEditor editor = provider.CreateDefaultPublicEditor("Signature");
+			editor.Load(profile, settings);
+			Assert.Equal("<textarea name=\"sig\" id=\"sig\" cols=\"30\" rows=\"10\">Hi &lt;b&gt;</textarea>", editor.Render("sig", "sig"));
+
+			BXUserProfileFieldPublicView posts = provider.ProvideDefaultPublicView("Posts");
+			posts.Init(profile, new BXParamsBag<object>());
+			Assert.Equal("12", posts.Render("posts"));
+		}
+
+		[Fact]
+		public void PostCountIsReadOnlyAndAProfileNeedsASavedUser()
+		{
+			BXUserProfileExtensionProvider provider = ProfileProvider();
+			Assert.Throws<InvalidOperationException>(() => provider.CreateDefaultPublicEditor("Posts"));
+			Assert.Throws<InvalidOperationException>(() => provider.ProvideDefaultPublicView("Email"));
+
+			BXForumUser.PublicFacade profile = new BXForumUser.PublicFacade();
+			profile.Init();
+			Assert.Throws<InvalidOperationException>(() => profile.Save(null));
+
+			// The key of a new forum user is the user's id.
+			BXForumUser user = new BXForumUser();
+			user.Id = 5;
+			Assert.Equal(5, user.Id);
+		}
+
+		#endregion
+
+		#region Ratings and activity
+
+		[Fact]
+		public void RatingFactoryIsRegisteredAndMakesTheForumComponents()
+		{
+			BXCommand command = new BXCommand("Nordenex.Main.OnBuildRatingComponentFactories");
+			BXForumRatingComponentFactory.GetRatingComponentFactories(command);
+			BXCommandResult result = Assert.Single(command.CommandResultDictionary).Value;
+			Assert.Equal(BXCommandResultType.Ok, result.CommandResult);
+			BXForumRatingComponentFactory factory = Assert.IsType<BXForumRatingComponentFactory>(result.Result);
+
+			Assert.True(factory.IsTypeSupported(typeof(BXForumPostVotingComponent).FullName.ToUpperInvariant()));
+			Assert.False(factory.IsTypeSupported("Nordenex.Blog.Rating.BXBlogVotingComponent"));
+			Assert.IsType<BXForumTopicVotingComponent>(factory.Create(typeof(BXForumTopicVotingComponent).FullName, 1, new BXRatedItem("USER", "42")));
+			Assert.IsType<BXForumActivityConfig>(factory.CreateConfigByXmlTagName(BXForumActivityConfig.GetXmlTagName()));
+			Assert.Null(factory.CreateConfigByXmlTagName(BXForumActivityConfig.GetXmlTagName().ToUpperInvariant()));
+			Assert.IsType<BXForumActivitySynchronizer>(factory.CreateSynchronizer(typeof(BXForumActivityComponent).FullName));
+			Assert.Null(factory.Create(null, 1, null));
+		}
+
+		[Fact]
+		public void ActivityWeightsSurviveXmlAndJsonAndMissingOnesFallBack()
+		{
+			BXForumActivityConfig config = new BXForumActivityConfig();
+			config.TodayTopicCoef = 30;
+			config.MonthPostCoef = 0.05;
+
+			XmlDocument xml = new XmlDocument();
+			using (XmlWriter writer = xml.CreateNavigator().AppendChild())
+				config.SaveToXml(writer, new BXXmlExternalizationContext());
+			BXForumActivityConfig read = new BXForumActivityConfig();
+			read.ReadFromXml(new XmlNodeReader(xml.DocumentElement), new BXXmlExternalizationContext());
+			Assert.True(read.Equals((BXRatingComponentConfig)config));
+
+			BXForumActivityConfig partial = new BXForumActivityConfig();
+			partial.WeekTopicCoef = 99;
+			partial.ReadFromXml(XmlReader.Create(new StringReader("<forumActivityConfig todayTopicCoef=\"7.5\" weekPostCoef=\"x\" />")), new BXXmlExternalizationContext());
+			Assert.Equal(new[] { 7.5, 10, 5, 0.4, 0.2, 0.1 }, new[] { partial.TodayTopicCoef, partial.WeekTopicCoef, partial.MonthTopicCoef, partial.TodayPostCoef, partial.WeekPostCoef, partial.MonthPostCoef });
+
+			JavaScriptSerializer serializer = new JavaScriptSerializer();
+			serializer.RegisterConverters(config.CreateJsonConverters());
+			BXForumActivityConfig fromJson = serializer.Deserialize<BXForumActivityConfig>(serializer.Serialize(config));
+			Assert.True(fromJson.Equals((BXRatingComponentConfig)config));
+
+			Assert.Throws<ArgumentException>(() => config.Assign(new BXForumPostVotingConfig()));
+			Assert.Throws<ArgumentNullException>(() => config.Assign(null));
+		}
+
+		[Fact]
+		public void ActivityRatesUsersOnlyAndVotesNeedANumericItem()
+		{
+			Assert.Equal(42, new BXForumActivityComponent(1, new BXRatedItem("USER", "42")).UserId);
+			Assert.Throws<InvalidOperationException>(() => new BXForumActivityComponent(1, new BXRatedItem("FORUMTOPIC", "42")));
+			Assert.Throws<InvalidOperationException>(() => new BXForumActivityComponent(1, new BXRatedItem("USER", "guest")));
+
+			BXForumModule module = new BXForumModule();
+			foreach (BXRatedItem item in new[] { new BXRatedItem("FORUMPOST", "x"), new BXRatedItem("FORUMTOPIC", "0"), null })
+			{
+				BXCommand voting = new BXCommand("Nordenex.CommunicationUtility.OnCreateRatingVoting");
+				voting.Parameters["RatedItem"] = item;
+				module.ReceiveMessage(voting);
+				Assert.Empty(voting.CommandResultDictionary);
+			}
+		}
+
+		#endregion
+
+		#region Search index controller
+
+		[Fact]
+		public void IndexerRunsOnlyWhenAskedAndNotFinished()
+		{
+			BXCommand other = new BXCommand("Nordenex.Search.RunIndexers");
+			other.Parameters["indexers"] = new string[] { "nordenex_iblock" };
+			BXForumIndexController.RunIndexers(other);
+			Assert.Empty(other.CommandResultDictionary);
+
+			BXParamsBag<object> state = new BXParamsBag<object>();
+			BXParamsBag<object> own = new BXParamsBag<object>();
+			own["finished"] = true;
+			state["nordenex_forum"] = own;
+			BXCommand finished = new BXCommand("Nordenex.Search.RunIndexers");
+			finished.Parameters["state"] = state;
+			BXForumIndexController.RunIndexers(finished);
+			Assert.Empty(finished.CommandResultDictionary);
+			Assert.False(own.ContainsKey("started"));
+
+			BXParamsBag<object> status = new BXParamsBag<object>();
+			BXParamsBag<object> unknown = new BXParamsBag<object>();
+			unknown["state"] = 42;
+			status["nordenex_forum"] = unknown;
+			BXCommand describe = new BXCommand("Nordenex.Search.DescribeIndexers");
+			describe.Parameters["status"] = status;
+			BXForumIndexController.DescribeIndexers(describe);
+			Assert.Empty(describe.CommandResultDictionary);
+		}
+
+		[Fact]
+		public void IndexerDescribesItsPhasesInTheSiteLanguage()
+		{
+			string[] messages = site.Host.IndexerDescriptions();
+			Assert.Equal("Finished.", messages[0]);
+			// No topic named: its placeholders stand.
+			Assert.Equal("Reindexing the topic \"???\" of the forum \"???\" (post #0)...", messages[1]);
+			Assert.Equal("Error: System.InvalidOperationException: Timeout &lt;expired&gt;", messages[2]);
+		}
+
+		#endregion
+
+		#region Module and installer
+
+		[Fact]
+		public void ModuleIsFoundFromItsConfigAndNamesEveryOperationItChecks()
+		{
+			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/forum/module.config"));
+			BXForumModule module = new BXForumModule();
+			Assert.True(config.Loaded);
+			Assert.Equal(module.ModuleId, config.ModuleId);
+			Assert.Equal(typeof(BXForumModule).Assembly.GetName().Name, config.ModuleAssembly);
+			Assert.Contains(typeof(BXForumModule), BXReflector.FindChildTypes(typeof(BXModule)));
+
+			string[] operations = BXForum.Operations.GetNames();
+			Assert.Equal(22, new HashSet<string>(operations).Count);
+			foreach (string checkedOperation in new[] { "ForumAdminManage", "ForumPublicRead", "ForumTopicVote", "ForumPostVote", "ForumOwnTopicOpenClose", "ForumSubscriptionManage", "ForumUserIpView" })
+				Assert.Contains(checkedOperation, operations);
+
+			Assert.Throws<ArgumentNullException>(() => BXForumModule.GetMessage(""));
+		}
+
+		[Fact]
+		public void ModuleAnswersSearchAndProfilesInTheSiteLanguage()
+		{
+			string[] answers = site.Host.ModuleAnswers();
+			Assert.Equal(new[] { "Forum", "forum", "Forums", "forum", "Forum", "3", "Posts", "Signature" }, answers);
+		}
+
+		[Fact]
+		public void InstallerIsTheModulesOwnAndStopsWhereTheDatabaseIsNeeded()
+		{
+			string[] installer = site.Host.Installer();
+			Assert.Equal(typeof(BXForumModuleInstaller).FullName, installer[0]);
+			Assert.Equal("forum", installer[1]);
+			Assert.EndsWith(Path.Combine("nordenex", "modules", "forum"), installer[2].TrimEnd(Path.DirectorySeparatorChar));
+			// The licence lets the module in; registering its operations is the first database work.
+			Assert.Equal("System.Data.SqlClient.SqlException", installer[3]);
+			Assert.Contains("Nordenex.Security.BXRoleOperationManager.GetByName", installer[4]);
+			Assert.Contains("Nordenex.Forum.BXForumModuleInstaller.InstallDB", installer[4]);
+		}
+
+		#endregion
+	}
+}
