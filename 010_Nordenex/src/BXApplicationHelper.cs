@@ -68,7 +68,12 @@ namespace Nordenex
 		/// </summary>
 		private static void SetLicenseDelegates()
 		{
-			LicenseDelegates.al = () => null;
+			// The licence file lies where the site updater looks for it (SiteUpdater.IsTrialVersion).
+			LicenseDelegates.al = () =>
+			{
+				string path = BXPath.MapPath("~/nordenex/modules/main/license.dat");
+				return File.Exists(path) ? File.ReadAllBytes(path) : null;
+			};
 			LicenseDelegates.am = (moduleId, name) => BXLoc.GetModuleMessage(moduleId, name);
 			LicenseDelegates.an = () => BXModuleManager.GetInstalledModules();
 			LicenseDelegates.ao = () => UpdaterEnabled;
