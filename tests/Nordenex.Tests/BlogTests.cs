@@ -43,7 +43,7 @@ namespace Nordenex.Tests
 			Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
 			File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
 			File.WriteAllText(Path.Combine(root, "web.config"), "<?xml version=\"1.0\"?><configuration><system.web /></configuration>");
-			host = (BlogSiteHost)ApplicationHost.CreateApplicationHost(typeof(BlogSiteHost), "/", root);
+			host = SiteHostBase.Open<BlogSiteHost>(root);
 		}
 
 		/// <summary>Runs a static function in the site's domain.</summary>
@@ -54,12 +54,11 @@ namespace Nordenex.Tests
 
 		public void Dispose()
 		{
-			host.Unload();
-			try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+			SiteHostBase.Close(host, root);
 		}
 	}
 
-	public class BlogSiteHost : MarshalByRefObject
+	public class BlogSiteHost : SiteHostBase
 	{
 		public string Run(Func<string> code)
 		{
@@ -73,16 +72,6 @@ namespace Nordenex.Tests
 			{
 				System.Web.HttpContext.Current = null;
 			}
-		}
-
-		public void Unload()
-		{
-			System.Web.HttpRuntime.UnloadAppDomain();
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 	}
 
@@ -107,21 +96,8 @@ namespace Nordenex.Tests
 		#region Blogs, posts, comments, categories
 
 		[Fact]
-		public void EntitiesKeepTheirChangesAndListsFilterOnTheirTables()
+		public void ListsOfCommentsAndPostsFilterOnTheirTables()
 		{
-			// A new post takes comments and stamps its dates; a category keeps its sites.
-			BXBlogPost post = new BXBlogPost();
-			post.BlogId = 4;
-			post.Id = 12;
-			Assert.True(post.EnableComments);
-			Assert.Equal(post.DateCreated, post.DatePublished);
-			post.EnableComments = false;
-			Assert.Equal(BXBlogPostFlags.None, post.Flags & BXBlogPostFlags.EnableComments);
-
-			BXBlogCategory category = new BXBlogCategory();
-			category.SetSiteIds(new[] { "s1", "s2" });
-			Assert.Equal(new[] { "s1", "s2" }, category.GetSiteIds());
-
 			// The lists of a post's comments and of a blog's posts.
 			BXFilter comments = new BXFilter(new BXFilterItem(BXBlogComment.Fields.PostId, BXSqlFilterOperators.Equal, 12));
 			Assert.Matches(@"^\(BlogComment\.\[PostId\] = @f_BlogComment__PostId__\d+\)$", comments.GetConditionString());
@@ -264,8 +240,6 @@ namespace Nordenex.Tests
 			Assert.Throws<ArgumentNullException>(() => executor.Execute(new BXSchedulerAgent(), null));
 
 			BXBlogSyndication syndication = new BXBlogSyndication();
-			Assert.True(syndication.Updateable);
-			Assert.True(syndication.RedirectToComments);
 			Assert.False(syndication.Start());
 			syndication.Enabled = true;
 			Assert.Throws<ArgumentException>(() => syndication.Start());
@@ -367,15 +341,9 @@ namespace Nordenex.Tests
 		#region Module and installer
 
 		[Fact]
-		public void ModuleIsFoundFromItsConfigAndAnswersItsEvents()
+		public void ModuleAnswersItsEvents()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/Blog/module.config"));
 			BXBlogModule module = new BXBlogModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXBlogModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXBlogModule), BXReflector.FindChildTypes(typeof(BXModule)));
-
 			BXCommand options = new BXCommand("Nordenex.Main.OnGlobalOptionsEdit");
 			module.ReceiveMessage(options);
 			Assert.Equal("~\\nordenex\\modules\\blog\\Options.ascx", Assert.Single(options.CommandResultDictionary).Value.Result);

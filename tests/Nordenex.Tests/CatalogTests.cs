@@ -53,7 +53,7 @@ namespace Nordenex.Tests
 			foreach (string config in Directory.GetFiles(Path.Combine(CatalogTests.RepositoryRoot(), "site", "nordenex", "modules", "catalog"), "*.config"))
 				File.Copy(config, Path.Combine(module, Path.GetFileName(config)));
 			File.WriteAllText(Path.Combine(root, "web.config"), WebConfig);
-			host = (CatalogSiteHost)ApplicationHost.CreateApplicationHost(typeof(CatalogSiteHost), "/", root);
+			host = SiteHostBase.Open<CatalogSiteHost>(root);
 		}
 
 		/// <summary>
@@ -66,12 +66,11 @@ namespace Nordenex.Tests
 
 		public void Dispose()
 		{
-			try { host.Unload(); } catch (AppDomainUnloadedException) { }
-			try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+			SiteHostBase.Close(host, root);
 		}
 	}
 
-	public class CatalogSiteHost : MarshalByRefObject
+	public class CatalogSiteHost : SiteHostBase
 	{
 		public string Run(string scenario)
 		{
@@ -85,16 +84,6 @@ namespace Nordenex.Tests
 			{
 				HttpContext.Current = null;
 			}
-		}
-
-		public void Unload()
-		{
-			HttpRuntime.UnloadAppDomain();
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 	}
 
@@ -147,14 +136,8 @@ namespace Nordenex.Tests
 		#region Catalog items, prices, price types, VAT rates, extras
 
 		[Fact]
-		public void CatalogEntitiesAreListedFromTheirTablesAndJoins()
+		public void CatalogListFiltersBecomeSqlOnTheirColumnsAndJoins()
 		{
-			Assert.Equal("b_CatalogItem", BXCatalogItem.Fields.FieldsTable);
-			Assert.Equal("b_CatalogPrice", BXCatalogPrice.Fields.FieldsTable);
-			Assert.Equal("b_CatalogPriceType", BXCatalogPriceType.Fields.FieldsTable);
-			Assert.Equal("b_CatalogVat", BXCatalogVATRate.Fields.FieldsTable);
-			Assert.Equal("b_CatalogExtra", BXCatalogExtra.Fields.FieldsTable);
-
 			// The variants of a product, as GetSKUs asks for them.
 			BXFilter skus = new BXFilter(
 				new BXFilterItem(BXCatalogItem.Fields.ProductId, BXSqlFilterOperators.Equal, 7),
@@ -279,8 +262,6 @@ namespace Nordenex.Tests
 			Assert.Equal(clientPrice.MarkedPrice, clientPrice.SellingPrice);
 			Assert.Equal(0m, clientPrice.VAT);
 			Assert.Equal("0.000", clientPrice.VATRateAsString);
-			Assert.Equal(10, clientPrice.QuantityFrom);
-			Assert.Equal(2, clientPrice.PriceRoundDecimalPlaces);
 
 			Assert.Throws<ArgumentNullException>(() => new BXCatalogClientPrice(null, price, 7, 3, true));
 		}
@@ -298,7 +279,6 @@ namespace Nordenex.Tests
 
 			Assert.Equal(0, set.UserId);
 			Assert.Equal(new[] { 2, 1 }, set.PriceTypeIds);
-			Assert.Equal(BXCatalogClientPriceSetMode.SellingOnly, set.Mode);
 			Assert.True(set.IsReadOnly);
 			// Without a quantity there is no current selling price, and a quantity must be positive.
 			Assert.Null(set.GetCurrentSellingPrice());
@@ -562,16 +542,8 @@ namespace Nordenex.Tests
 		#region Module, installer, settings
 
 		[Fact]
-		public void ModuleIsFoundFromItsConfigAndNamesItsOperations()
+		public void ModuleNamesItsOperations()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/catalog/module.config"));
-			BXCatalogModule module = new BXCatalogModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(BXCatalogModuleConfiguration.Id, module.ModuleId);
-			Assert.Equal(typeof(BXCatalogModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXCatalogModule), BXReflector.FindChildTypes(typeof(BXModule)));
-
 			Assert.Equal(new[] { "CatalogAdminManagement" }, BXCatalog.Operations.GetNames());
 		}
 

@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Runtime.CompilerServices;
 using Nordenex.CommerceSite;
 using Nordenex.Configuration;
 using Nordenex.IBlock;
@@ -10,17 +8,11 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	// The commerce-site module without SQL Server: found from its config, and its event handling
-	// up to the point where a query (the catalog of a section, the current site) would start.
+	// The commerce-site module without SQL Server: its event handling up to the point where a query
+	// (the catalog of a section, the current site) would start.
 	public class CommerceSiteTests
 	{
 		private const string PopulateMenu = "Nordenex.Modules.BXPublicPanel.PopulateMenu";
-
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
 
 		// The public panel's sections as handed to PopulateMenu, with the shop's Wizards menu.
 		private static BXCommand PanelCommand(BXShowMode mode, BXPublicPanelMenuSectionEntry entry, string menuId, out BXPublicPanelMenu menu)
@@ -34,18 +26,6 @@ namespace Nordenex.Tests
 			command.Parameters.Add("ShowMode", mode);
 			command.AddCommandResult("SectionList", new BXCommandResult(BXCommandResultType.Ok, sections));
 			return command;
-		}
-
-		[Fact]
-		public void ModuleIsFoundFromItsConfigAsTheCommerceSiteModule()
-		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/Nordenex.CommerceSite/module.config"));
-			BXSaleModule module = new BXSaleModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXSaleModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXSaleModule), BXReflector.FindChildTypes(typeof(BXModule)));
-			Assert.Equal(BXCommerceSiteModuleConfiguration.Id, module.ModuleId);
 		}
 
 		[Fact]

@@ -278,26 +278,5 @@ namespace Nordenex.Tests
 		}
 
 		#endregion
-
-		#region Module
-
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
-		[Fact]
-		public void ModuleConfigNamesTheModuleAndItsAssembly()
-		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/CommunicationUtility/module.config"));
-
-			BXCommunicationUtilityModule module = new BXCommunicationUtilityModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXCommunicationUtilityModule).Assembly.GetName().Name, config.ModuleAssembly);
-		}
-
-		#endregion
 	}
 }

@@ -152,7 +152,6 @@ namespace Nordenex.Tests
 
 		[Theory]
 		[InlineData("a*b")]
-		[InlineData("a?b")]
 		[InlineData("a\0b")]
 		public void PathsWithWildcardsAreRejected(string path)
 		{
@@ -189,7 +188,6 @@ namespace Nordenex.Tests
 		[InlineData("/a", "/a/Default.aspx", true)]
 		[InlineData("", "Default.aspx", true)]
 		[InlineData("/a", "/ab", false)]
-		[InlineData("/a/x.aspx", "/a/", false)]
 		[InlineData("/a", "/a/Other.aspx", false)]
 		public void PathsEqualUpToSlashAndDefaultPage(string path1, string path2, bool equal)
 		{

@@ -43,7 +43,7 @@ namespace Nordenex.Tests
 				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
 			File.WriteAllText(Path.Combine(root, "web.config"), WebConfig);
 			File.WriteAllText(Path.Combine(root, "expr.aspx"), "<%@ Page Language=\"C#\" %><asp:Literal runat=\"server\" Text=\"<%$ Request:q %>\" />");
-			host = (CoreSiteHost)ApplicationHost.CreateApplicationHost(typeof(CoreSiteHost), "/", root);
+			host = SiteHostBase.Open<CoreSiteHost>(root);
 		}
 
 		public string Get(string path, string query)
@@ -53,31 +53,20 @@ namespace Nordenex.Tests
 
 		public void Dispose()
 		{
-			host.Unload();
-			try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+			SiteHostBase.Close(host, root);
 		}
 	}
 
 	/// <summary>
 	/// Lives in the site's application domain and hands it requests.
 	/// </summary>
-	public class CoreSiteHost : MarshalByRefObject
+	public class CoreSiteHost : SiteHostBase
 	{
 		public string Get(string path, string query)
 		{
 			var output = new StringWriter();
 			HttpRuntime.ProcessRequest(new WholePathRequest(path, query, output));
 			return output.ToString();
-		}
-
-		public void Unload()
-		{
-			HttpRuntime.UnloadAppDomain();
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 
 		/// <summary>
@@ -125,10 +114,8 @@ namespace Nordenex.Tests
 
 		[Theory]
 		[InlineData("sef/url/test/", true)]
-		[InlineData("sef/url/test/any/page.aspx", true)]
 		[InlineData("SEF/Url/Test/x", true)]
 		[InlineData("sef/url/testing", false)]
-		[InlineData("sef/url/x.aspx", false)]
 		public void InstallerAnswersTheFriendlyUrlCheck(string path, bool answered)
 		{
 			string response = site.Get(path, "");

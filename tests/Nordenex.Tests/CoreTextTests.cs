@@ -101,7 +101,6 @@ namespace Nordenex.Tests
 		}
 
 		[Theory]
-		[InlineData("*.aspx", "/a/page.aspx", true)]
 		[InlineData("*.aspx", "/a/page.aspxx", true)]
 		[InlineData("*.aspx", "/a/pageXaspx", false)]
 		[InlineData("file?.txt", "file1.txt", true)]

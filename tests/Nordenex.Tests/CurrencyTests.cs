@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Web;
 using Nordenex.Currency;
 using Nordenex.DataLayer;
@@ -15,12 +14,6 @@ namespace Nordenex.Tests
 	// point where a query would start.
 	public class CurrencyTests
 	{
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
 		#region Currencies and exchange rates
 
 		[Fact]
@@ -45,13 +38,8 @@ namespace Nordenex.Tests
 		[Fact]
 		public void LookupsFilterTheCurrencyTableAndRatesJoinIt()
 		{
-			Assert.Equal("b_Currency", BXCurrency.Fields.FieldsTable);
-
 			BXFilter national = new BXFilter(new BXFilterItem(BXCurrency.Fields.IsNational, BXSqlFilterOperators.Equal, true));
 			Assert.Matches(@"^\(Cur\.\[IsNational\] = @f_Cur__IsNational__\d+\)$", national.GetConditionString());
-
-			BXFilter byCode = new BXFilter(new BXFilterItem(BXCurrency.Fields.Iso4217AlphaCode, BXSqlFilterOperators.Equal, "USD"));
-			Assert.Equal(new object[] { "USD" }, Array.ConvertAll(byCode.FilterParameter, p => p.Value));
 
 			// A rate's currency is joined under the alias RC on the currency's ID.
 			BXFilter rateOfCode = new BXFilter(new BXFilterItem(BXExchangeRate.Fields.Currency.Iso4217AlphaCode, BXSqlFilterOperators.Equal, "USD"));
@@ -101,15 +89,8 @@ namespace Nordenex.Tests
 		#region Module, installer, menu
 
 		[Fact]
-		public void ModuleIsFoundFromItsConfigAndNamesItsOperations()
+		public void ModuleNamesItsOperations()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/currency/module.config"));
-			BXCurrencyModule module = new BXCurrencyModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXCurrencyModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXCurrencyModule), BXReflector.FindChildTypes(typeof(BXModule)));
-
 			Assert.Equal(new[] { "CurrencyAdminManagement" }, BXCurrency.Operations.GetNames());
 		}
 

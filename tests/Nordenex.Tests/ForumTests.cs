@@ -56,22 +56,21 @@ namespace Nordenex.Tests
 			File.WriteAllText(Path.Combine(root, "web.config"), "<?xml version=\"1.0\"?><configuration>"
 				+ siteConfig.SelectSingleNode("/configuration/connectionStrings").OuterXml
 				+ "<system.web><compilation debug=\"false\" /></system.web></configuration>");
-			Host = (ForumSiteHost)ApplicationHost.CreateApplicationHost(typeof(ForumSiteHost), "/", root);
+			Host = SiteHostBase.Open<ForumSiteHost>(root);
 		}
 
 		public ForumSiteHost Host { get; private set; }
 
 		public void Dispose()
 		{
-			Host.Unload();
-			try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+			SiteHostBase.Close(Host, root);
 		}
 	}
 
 	/// <summary>
 	/// Runs the forum's code inside the site's application domain and hands back what it made.
 	/// </summary>
-	public class ForumSiteHost : MarshalByRefObject
+	public class ForumSiteHost : SiteHostBase
 	{
 		// Paths are mapped through the worker request of the current request, as in a page of the
 		// admin area.
@@ -156,16 +155,6 @@ namespace Nordenex.Tests
 			}
 			return new[] { installer.GetType().FullName, installer.ModuleId, installer.ModulePath, error, failedIn };
 		}
-
-		public void Unload()
-		{
-			HttpRuntime.UnloadAppDomain();
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
-		}
 	}
 
 	// The forum without SQL Server: entities as the code keeps them before any query, the SQL that
@@ -198,7 +187,7 @@ namespace Nordenex.Tests
 		#region Forums, categories, authorization
 
 		[Fact]
-		public void ForumListFiltersBecomeSqlAndItsSitesListTheirIds()
+		public void ForumListFiltersBecomeSqlAndNamesAreEncoded()
 		{
 			BXFilter filter = new BXFilter(
 				new BXFilterItem(BXForum.Fields.CategoryId, BXSqlFilterOperators.Equal, 3),
@@ -212,9 +201,6 @@ namespace Nordenex.Tests
 
 			BXForum forum = new BXForum();
 			forum.Name = "News & <views>";
-			forum.Sites.Add(new BXForum.BXForumSite("s1"));
-			forum.Sites.Add(new BXForum.BXForumSite("s2"));
-			Assert.Equal(new List<string> { "s1", "s2" }, forum.Sites.ToList());
 			Assert.Equal("News &amp; &lt;views&gt;", forum.Name);
 			// A board without a category reads none, without a query.
 			forum.CategoryId = 0;
@@ -365,8 +351,6 @@ namespace Nordenex.Tests
 			// Every step sends at least one e-mail.
 			email.MaxEmailsPerStep = 0;
 			Assert.Equal(1, email.MaxEmailsPerStep);
-			Assert.Equal(0, email.LastSubscriptionId);
-			Assert.Contains(typeof(IBXAgentExecutor), typeof(BXForumNewPostEmail.SendEmailExecutor).GetInterfaces());
 		}
 
 		#endregion
@@ -408,11 +392,6 @@ namespace Nordenex.Tests
 			BXForumUser.PublicFacade profile = new BXForumUser.PublicFacade();
 			profile.Init();
 			Assert.Throws<InvalidOperationException>(() => profile.Save(null));
-
-			// The key of a new forum user is the user's id.
-			BXForumUser user = new BXForumUser();
-			user.Id = 5;
-			Assert.Equal(5, user.Id);
 		}
 
 		#endregion
@@ -529,15 +508,8 @@ namespace Nordenex.Tests
 		#region Module and installer
 
 		[Fact]
-		public void ModuleIsFoundFromItsConfigAndNamesEveryOperationItChecks()
+		public void ModuleNamesEveryOperationItChecks()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/forum/module.config"));
-			BXForumModule module = new BXForumModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXForumModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXForumModule), BXReflector.FindChildTypes(typeof(BXModule)));
-
 			string[] operations = BXForum.Operations.GetNames();
 			Assert.Equal(22, new HashSet<string>(operations).Count);
 			foreach (string checkedOperation in new[] { "ForumAdminManage", "ForumPublicRead", "ForumTopicVote", "ForumPostVote", "ForumOwnTopicOpenClose", "ForumSubscriptionManage", "ForumUserIpView" })

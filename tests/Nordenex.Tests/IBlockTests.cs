@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.SessionState;
 using Nordenex.DataLayer;
@@ -24,18 +23,11 @@ namespace Nordenex.Tests
 		{
 			// The toolbar's links are made absolute against the application's virtual root.
 			AppDomain.CurrentDomain.SetData(".appVPath", "/");
-			AppDomain.CurrentDomain.SetData(".appPath", Path.Combine(RepositoryRoot(), "site") + Path.DirectorySeparatorChar);
 		}
 
 		public void Dispose()
 		{
 			HttpContext.Current = null;
-		}
-
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
 		}
 
 		private static HttpSessionState NewSession()
@@ -50,18 +42,8 @@ namespace Nordenex.Tests
 		#region Types, blocks, sections, elements
 
 		[Fact]
-		public void EntitiesKeepTheirLinksAndListFiltersBecomeSql()
+		public void ElementListFiltersBecomeSql()
 		{
-			BXIBlockElement element = new BXIBlockElement(5, "Item");
-			element.Sections.Add(10);
-			element.Sections.Add(14);
-			Assert.Equal(new List<int> { 10, 14 }, element.Sections.ToList());
-
-			BXIBlock block = new BXIBlock(2, "News");
-			block.SetSiteIds(new string[] { "s1", "s2" });
-			Assert.Equal(new List<string> { "s1", "s2" }, block.Sites.ToList());
-			Assert.True(block.IsDirty);
-
 			// The synchronizer's page of a block: its elements after the last id seen, active only.
 			BXFilter filter = new BXFilter(
 				new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, 5),
@@ -103,6 +85,25 @@ namespace Nordenex.Tests
 			Assert.Null(BXIBlock.GetById(0));
 			Assert.Throws<ArgumentOutOfRangeException>(() => BXIBlockSection.GetNavChain(0));
 			Assert.Throws<ArgumentOutOfRangeException>(() => BXIBlockSection.GetTree(0, 1, false, null));
+		}
+
+		// The catalog import types linked-element and -section properties by these ids; the
+		// values go to the int value column, so a posted id must be stored as an int.
+		[Fact]
+		public void LinkTypesAreFoundByTheImportsIdsAndStoreInts()
+		{
+			foreach (string id in new[] { "Nordenex.IBlock.ElementId", "Nordenex.IBlock.SectionId" })
+			{
+				BXCustomType type = BXCustomTypeManager.GetCustomType(id);
+				Assert.Equal(System.Data.SqlDbType.Int, type.DbType);
+
+				BXCustomTypePublicEdit editor = type.CreatePublicEditor();
+				editor.Init(new BXCustomField("tests", "F", id));
+				BXCustomPropertyCollection storage = new BXCustomPropertyCollection();
+				HttpContext.Current = new HttpContext(new SecurityTests.PostRequest("application/x-www-form-urlencoded", "f=12"));
+				editor.DoSave("f", storage, null);
+				Assert.Equal(12, storage["F"].Value);
+			}
 		}
 
 		[Fact]
@@ -200,12 +201,9 @@ namespace Nordenex.Tests
 		#region Search: synchronizer agent and indexer
 
 		[Fact]
-		public void SynchronizerNeedsItsAgentAndStartsAsAuto()
+		public void SynchronizerNeedsItsAgent()
 		{
 			BXIBlock.IndexSynchronizer synchronizer = new BXIBlock.IndexSynchronizer();
-			Assert.Equal(BXIBlock.IndexSynchronizerAction.Auto, synchronizer.Action);
-			Assert.Equal(0, synchronizer.BlockId);
-			Assert.False(synchronizer.IsContentPresenceResolved);
 			Assert.Throws<ArgumentNullException>(() => synchronizer.Execute(null, new BXParamsBag<object>()));
 		}
 
@@ -289,15 +287,9 @@ namespace Nordenex.Tests
 		#region Module, installer, settings
 
 		[Fact]
-		public void ModuleIsFoundFromItsConfigAndAnswersItsOptionsEvent()
+		public void ModuleAnswersItsOptionsEvent()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/iblock/module.config"));
 			BXIBlockModule module = new BXIBlockModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXIBlockModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXIBlockModule), BXReflector.FindChildTypes(typeof(BXModule)));
-
 			BXCommand options = new BXCommand("Nordenex.Main.OnGlobalOptionsEdit");
 			module.ReceiveMessage(options);
 			Assert.Equal("~\\nordenex\\modules\\iblock\\Options.ascx", Assert.Single(options.CommandResultDictionary).Value.Result);

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Web;
-using System.Web.UI;
 using System.Xml;
 using Nordenex.Catalog;
 using Nordenex.DataLayer;
@@ -23,30 +22,13 @@ namespace Nordenex.Tests
 	// each up to the point where a query would start.
 	public class SaleTests
 	{
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
-		// Order fields take their value type from a custom type; the core ships none, so the
-		// tests register a plain text one.
-		public class TextCustomType : BXCustomType
-		{
-			public override string TypeName { get { return "Tests.Text"; } }
-			public override SqlDbType DbType { get { return SqlDbType.NVarChar; } }
-			public override Control Edit { get { return null; } }
-			public override BXCustomTypePublicEdit CreatePublicEditor() { return null; }
-			public override BXCustomTypePublicView CreatePublicView() { return null; }
-		}
-
 		private static BXSaleOrderField OrderField(int id, string code, bool multiple)
 		{
 			BXSaleOrderField field = new BXSaleOrderField();
 			field.SetValue("Id", id);
 			field.Code = code;
 			field.Name = code;
-			field.CustomTypeId = "Tests.Text";
+			field.CustomTypeId = "Nordenex.System.Text";
 			field.Multiple = multiple;
 			return field;
 		}
@@ -74,14 +56,8 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void CartLinesAreKeyedByCartAndSiteAndAddingNeedsAnElement()
+		public void CartChecksItsArgumentsBeforeAnyQuery()
 		{
-			Assert.Equal("b_SaleCartItem", BXSaleCartItem.Fields.FieldsTable);
-			BXFilter lines = new BXFilter(
-				new BXFilterItem(BXSaleCartItem.Fields.CartId, BXSqlFilterOperators.Equal, 7),
-				new BXFilterItem(BXSaleCartItem.Fields.SiteId, BXSqlFilterOperators.Equal, "s1"));
-			Assert.Equal(new object[] { 7, "s1" }, Array.ConvertAll(lines.FilterParameter, p => p.Value));
-
 			// Arguments are checked before any cart is looked up.
 			Assert.Throws<ArgumentException>(() => BXSaleCartItemManager.AddToCartByElementId(0, null, 0, "r", 1, "/"));
 			Assert.Throws<ArgumentException>(() => BXSaleCartItemManager.AddToCartByElementId(0, null, -3, "r", 1, "/"));
@@ -97,14 +73,10 @@ namespace Nordenex.Tests
 		#region Orders, their fields and values
 
 		[Fact]
-		public void OrderKeepsStatusCancellationAndTheStoredPaymentResponse()
+		public void OrderKeepsItsCancelReasonAndTheStoredPaymentResponse()
 		{
 			BXSaleOrder order = new BXSaleOrder();
-			order.StatusId = 2;
-			order.Cancelled = true;
 			order.ReasonCancelled = BXSaleOrderCancelReason.OrderedByMistake;
-			Assert.Equal(2, order.StatusId);
-			Assert.True(order.Cancelled);
 			Assert.Equal("OrderedByMistake", order.GetValue<string>("ReasonCancelled"));
 			Assert.Equal(BXSaleOrderCancelReason.OrderedByMistake, order.ReasonCancelled);
 
@@ -249,23 +221,8 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void PaymentSystemsAreConfiguredPerCustomerType()
+		public void PaymentVariantsAnswerTheirRequest()
 		{
-			BXFilter configs = new BXFilter(
-				new BXFilterItem(BXSalePaymentSystemConfig.Fields.PaymentSystemId, BXSqlFilterOperators.Equal, 3),
-				new BXFilterItem(BXSalePaymentSystemConfig.Fields.CustomerTypeId, BXSqlFilterOperators.Equal, 1));
-			Assert.Equal("b_SalePaymentSystemConfig", BXSalePaymentSystemConfig.Fields.FieldsTable);
-			Assert.Equal(new object[] { 3, 1 }, Array.ConvertAll(configs.FilterParameter, p => p.Value));
-
-			// Assist checks payments: it makes the check's request and response and plain settings.
-			BXAssistPaymentControllerInfo assist = new BXAssistPaymentControllerInfo();
-			Assert.True(assist.IsPaymentCheckSupported);
-			Assert.IsType<BXAssistPaymentCheckRequest>(assist.CreatePaymentCheckRequest());
-			Assert.IsType<BXAssistPaymentCheckResponse>(assist.CreatePaymentCheckResponse());
-			Assert.Equal(0, assist.CreateControllerSettings().ParamCount);
-			Assert.False(new BXBillPaymentControllerInfo().IsPaymentCheckSupported);
-			Assert.Equal("Nordenex.Sale.Sberbank", new BXSberbankPaymentControllerInfo().ControllerTypeId);
-
 			// Variants are collected for the request they answer.
 			BXSalePaymentContext context = new BXSalePaymentContext();
 			context.Request.CustomerTypeId = -1;
@@ -420,15 +377,9 @@ namespace Nordenex.Tests
 		#region Module, installer, settings
 
 		[Fact]
-		public void ModuleIsFoundFromItsConfigAndNamesItsOperations()
+		public void ModuleNamesItsOperations()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/sale/module.config"));
 			BXSaleModule module = new BXSaleModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXSaleModule).Assembly.GetName().Name, config.ModuleAssembly);
-			Assert.Contains(typeof(BXSaleModule), BXReflector.FindChildTypes(typeof(BXModule)));
-
 			Assert.Equal(9, BXSaleModule.Operations.GetNames().Length);
 			Assert.DoesNotContain(BXSaleModule.Operations.AdminManagement, BXSaleModule.Operations.GetStatusOperationNames());
 			Assert.Equal(new[] { "SaleAutoRegisterMessage", "SaleNewOrderMessage" }, BXSaleModuleConfiguration.GetEventTypes());

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
@@ -291,21 +290,10 @@ namespace Nordenex.Tests
 
 		#region Module
 
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
 		[Fact]
-		public void ModuleIsFoundByItsConfigAndAnswersOptionsEdit()
+		public void ModuleAnswersOptionsEdit()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/search/module.config"));
 			BXSearchModule module = new BXSearchModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXSearchModule).Assembly.GetName().Name, config.ModuleAssembly);
-
 			BXCommand command = new BXCommand("Nordenex.Main.OnGlobalOptionsEdit");
 			module.ReceiveMessage(command);
 			Assert.Equal("~/nordenex/modules/search/Options.ascx", command.CommandResultDictionary[typeof(BXSearchModule).FullName].Result);

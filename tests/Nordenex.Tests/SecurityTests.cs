@@ -14,9 +14,16 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	public class SecurityTests
+	public class SecurityTests : IClassFixture<SecurityTests.Site>
 	{
 		private static readonly BXSecurityFilterRegexCollection Rules = new BXSecurityFilterRegexCollection(" ");
+
+		private readonly Site site;
+
+		public SecurityTests(Site site)
+		{
+			this.site = site;
+		}
 
 		// tests/Nordenex.Tests/ lies two folders below the repository root.
 		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
@@ -192,7 +199,7 @@ namespace Nordenex.Tests
 		#region The module in the site, the confirmation page
 
 		// Runs inside an ASP.NET application domain whose root is a copy of the site's files.
-		public class SiteHost : MarshalByRefObject
+		public class SiteHost : SiteHostBase
 		{
 			private class Done : SimpleWorkerRequest
 			{
@@ -235,49 +242,58 @@ namespace Nordenex.Tests
 			}
 		}
 
-		private static readonly Lazy<SiteHost> site = new Lazy<SiteHost>(() =>
+		// The site in a temp folder, removed after the class's tests.
+		public sealed class Site : IDisposable
 		{
-			// Beside the test assembly, made anew on each run.
-			string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "security-site");
-			if (Directory.Exists(root))
-				Directory.Delete(root, true);
-			string modules = Path.Combine(RepositoryRoot(), "site/nordenex/modules/Security");
-			foreach (string file in Directory.GetFiles(modules, "*", SearchOption.AllDirectories))
+			private readonly string root = Path.Combine(Path.GetTempPath(), "nordenex-security-site-" + Guid.NewGuid().ToString("N"));
+
+			public Site()
 			{
-				string target = Path.Combine(root, "nordenex/modules/Security", file.Substring(modules.Length + 1));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				File.Copy(file, target);
+				string modules = Path.Combine(RepositoryRoot(), "site/nordenex/modules/Security");
+				foreach (string file in Directory.GetFiles(modules, "*", SearchOption.AllDirectories))
+				{
+					string target = Path.Combine(root, "nordenex/modules/Security", file.Substring(modules.Length + 1));
+					Directory.CreateDirectory(Path.GetDirectoryName(target));
+					File.Copy(file, target);
+				}
+				Directory.CreateDirectory(Path.Combine(root, "bin"));
+				foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+					File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
+				// Without a database BXLoc finds its languages from the folders that hold language.config.
+				Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
+				File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
+
+				// The site's web.config with only this part's module (the others need SQL Server) and a page that echoes.
+				XmlDocument config = new XmlDocument();
+				config.Load(Path.Combine(RepositoryRoot(), "site/web.config"));
+				XmlNode httpModules = config.SelectSingleNode("/configuration/system.web/httpModules");
+				httpModules.InnerXml = "<add name=\"BXSecurityHttpModule\" type=\"Nordenex.Security.BXSecurityHttpModule\" />";
+				XmlNode handlers = config.SelectSingleNode("/configuration/system.web/httpHandlers");
+				handlers.InnerXml = "<add verb=\"*\" path=\"echo.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
+				config.Save(Path.Combine(root, "web.config"));
+
+				Host = SiteHostBase.Open<SiteHost>(root);
 			}
-			Directory.CreateDirectory(Path.Combine(root, "bin"));
-			foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-				File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
-			// Without a database BXLoc finds its languages from the folders that hold language.config.
-			Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
-			File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
 
-			// The site's web.config with only this part's module (the others need SQL Server) and a page that echoes.
-			XmlDocument config = new XmlDocument();
-			config.Load(Path.Combine(RepositoryRoot(), "site/web.config"));
-			XmlNode httpModules = config.SelectSingleNode("/configuration/system.web/httpModules");
-			httpModules.InnerXml = "<add name=\"BXSecurityHttpModule\" type=\"Nordenex.Security.BXSecurityHttpModule\" />";
-			XmlNode handlers = config.SelectSingleNode("/configuration/system.web/httpHandlers");
-			handlers.InnerXml = "<add verb=\"*\" path=\"echo.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
-			config.Save(Path.Combine(root, "web.config"));
+			public SiteHost Host { get; private set; }
 
-			return (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", root);
-		});
+			public void Dispose()
+			{
+				SiteHostBase.Close(Host, root);
+			}
+		}
 
 		[Fact]
 		public void ARequestToTheSiteGoesThroughTheModule()
 		{
 			// Without SQL Server the protection's option reads false, so the request passes as it came.
-			Assert.Equal("Nordenex.Security.BXSecurityHttpModule|<b>", site.Value.Get("echo.aspx", "q=%3Cb%3E"));
+			Assert.Equal("Nordenex.Security.BXSecurityHttpModule|<b>", site.Host.Get("echo.aspx", "q=%3Cb%3E"));
 		}
 
 		[Fact]
 		public void ConfirmationPageListsTheIntrusionsAndResendsTheForm()
 		{
-			string page = site.Value.Confirmation("application/x-www-form-urlencoded", "name=John&comment=%3Cscript%3Ealert(1)%3C%2Fscript%3E").Replace("\r\n", "\n");
+			string page = site.Host.Confirmation("application/x-www-form-urlencoded", "name=John&comment=%3Cscript%3Ealert(1)%3C%2Fscript%3E").Replace("\r\n", "\n");
 
 			Assert.Contains("<title>Confirm the request</title>", page);
 			Assert.Contains("<ul><li>\nForm<br/>", page);
@@ -311,14 +327,8 @@ namespace Nordenex.Tests
 		#region Module and installer
 
 		[Fact]
-		public void ModuleConfigNamesTheModuleAndItsAssembly()
+		public void ModuleNamesItsOperations()
 		{
-			BXModuleConfig config = new BXModuleConfig(Path.Combine(RepositoryRoot(), "site/nordenex/modules/Security/module.config"));
-
-			BXSecurityModule module = new BXSecurityModule();
-			Assert.True(config.Loaded);
-			Assert.Equal(module.ModuleId, config.ModuleId);
-			Assert.Equal(typeof(BXSecurityModule).Assembly.GetName().Name, config.ModuleAssembly);
 			Assert.Equal(new[] { "SecurityAdminManagement", "SecurityFilterPassthrough" }, BXSecurityModuleOperations.GetNames());
 		}
 

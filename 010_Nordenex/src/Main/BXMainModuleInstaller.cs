@@ -324,16 +324,16 @@ namespace Nordenex.Main
                 .Set("tagPrefix", "asp").Set("namespace", "System.Web.UI.WebControls").Set("assembly", "System.Web, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
             controls.Node("add", "[@tagPrefix='asp' and @namespace='System.Web.UI.HtmlControls' and starts-with(@assembly, 'System.Web,')]")
                 .Set("tagPrefix", "asp").Set("namespace", "System.Web.UI.HtmlControls").Set("assembly", "System.Web, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-            controls.Node("add", "[@tagPrefix='bx' and @namespace='Nordenex.UI' and @assembly='Main']")
-                .Set("tagPrefix", "bx").Set("namespace", "Nordenex.UI").Set("assembly", "Main");
+            controls.Node("add", "[@tagPrefix='bx' and @namespace='Nordenex.UI' and @assembly='Nordenex']")
+                .Set("tagPrefix", "bx").Set("namespace", "Nordenex.UI").Set("assembly", "Nordenex");
         }
 
         private void SetPageControls4(XmlElement controls)
         {
             controls.Node("add", "[@tagPrefix='asp' and @namespace='System.Web.UI.HtmlControls' and starts-with(@assembly, 'System.Web,')]")
                 .Set("tagPrefix", "asp").Set("namespace", "System.Web.UI.HtmlControls").Set("assembly", "System.Web, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-            controls.Node("add", "[@tagPrefix='bx' and @namespace='Nordenex.UI' and @assembly='Main']")
-                .Set("tagPrefix", "bx").Set("namespace", "Nordenex.UI").Set("assembly", "Main");
+            controls.Node("add", "[@tagPrefix='bx' and @namespace='Nordenex.UI' and @assembly='Nordenex']")
+                .Set("tagPrefix", "bx").Set("namespace", "Nordenex.UI").Set("assembly", "Nordenex");
         }
 
         private void SetPageNamespaces(XmlElement namespaces)
