@@ -109,7 +109,7 @@ namespace Nordenex.Blog
 				// Post and comment filters on BlogId are tagged like a filter on the blog id
 				// itself, so their caches follow blog changes.
 				if ((string.Equals(filterItem.filterField.Table, "b_Blog", StringComparison.Ordinal)
-					&& string.Equals(filterItem.filterField.Key, "ID", StringComparison.Ordinal))
+					&& string.Equals(filterItem.filterField.Key, "Id", StringComparison.Ordinal))
 					|| ((string.Equals(filterItem.filterField.Table, "b_BlogPost", StringComparison.Ordinal)
 					|| string.Equals(filterItem.filterField.Table, "b_BlogComment", StringComparison.Ordinal))
 					&& string.Equals(filterItem.filterField.Key, "BlogId", StringComparison.Ordinal)))
@@ -123,7 +123,7 @@ namespace Nordenex.Blog
 				}
 
 				if (string.Equals(filterItem.filterField.Table, "b_BlogCategory", StringComparison.Ordinal)
-					&& string.Equals(filterItem.filterField.Key, "ID", StringComparison.Ordinal))
+					&& string.Equals(filterItem.filterField.Key, "Id", StringComparison.Ordinal))
 				{
 					int[] categoryIds = ParseIds(filterItem.filterValue);
 					foreach (int categoryId in categoryIds)

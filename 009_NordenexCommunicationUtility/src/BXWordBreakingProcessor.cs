@@ -72,7 +72,7 @@ namespace Nordenex.CommunicationUtility
 						if (wordMatch.Length > this.maxLen)
 						{			
 							// Break long words in parts
-							for (int i = 0; i < wordMatch.Length / this.maxLen; i++)
+							for (int i = 0; i < (wordMatch.Length - 1) / this.maxLen; i++)
 							{
 								int breakAfter = wordMatch.Index + (i + 1) * this.maxLen;
 								// Text since the last break, including any preceding words and
@@ -121,7 +121,7 @@ namespace Nordenex.CommunicationUtility
 				if (wordMatch.Length > maxLength)
 				{
 					// Break long words
-					for (int i = 0; i < wordMatch.Length / maxLength; i++)
+					for (int i = 0; i < (wordMatch.Length - 1) / maxLength; i++)
 					{				
 						int breakAfter = wordMatch.Index + (i + 1) * maxLength;
 						

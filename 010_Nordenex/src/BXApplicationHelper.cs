@@ -77,6 +77,13 @@ namespace Nordenex
 			LicenseDelegates.am = (moduleId, name) => BXLoc.GetModuleMessage(moduleId, name);
 			LicenseDelegates.an = () => BXModuleManager.GetInstalledModules();
 			LicenseDelegates.ao = () => UpdaterEnabled;
+
+			// While a trial licence is loaded, its steps are kept by BXHashAdminManager.
+			LicenseActions.TrialCheck = BXHashAdminManager.Check;
+			LicenseActions.TrialActive = BXHashAdminManager.Check2;
+			LicenseActions.TrialInstall = () => BXHashAdminManager.InitHash(null);
+			LicenseActions.TrialRequest = (request, response) => BXHashAdminManager.SetResponseFilter(response);
+			LicenseActions.TrialLeft = BXHashAdminManager.CalcLeft;
 		}
 
 		public static void ApplicationStart(HttpApplication app)

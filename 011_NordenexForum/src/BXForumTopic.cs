@@ -735,13 +735,13 @@ UPDATE b_ForumSubscription SET ForumId = @ForumId WHERE TopicId = @TopicId;
 				if (data != null && data.TryGetValue("firstPostText", out tvalue))
 					firstPostText = (string)tvalue;
 
-				// The first post's body is "-", not firstPostText. The topic is reloaded
-				// afterwards so that its post links and counters reflect the new post.
+				// The topic is reloaded after the first post so that its post links and
+				// counters reflect the new post.
 				if (firstPostText != null)
 				{
 					BXForumPost post = new BXForumPost()
 					{
-						Post = "-",
+						Post = firstPostText,
 						ForumId = topic.ForumId,
 						TopicId = topic.Id,
 						AuthorId = authorId,

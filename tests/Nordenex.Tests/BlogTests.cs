@@ -135,6 +135,26 @@ namespace Nordenex.Tests
 			Assert.Equal("blogCategory:new", BXBlogCategory.CreateSpecialTag(BXCacheSpecialTagType.New));
 		}
 
+		private class ListedCategory : BXBlogCategory
+		{
+			public void TagList(BXTagCachingScope scope, BXFilter filter) { PrepareForTagCaching(scope, filter); }
+		}
+
+		[Fact]
+		public void CategoryListFilteredByIdIsCachedUnderTheCategory()
+		{
+			BXTagCachingScope scope = BXTagCachingScope.Open("nx-test-category-" + Guid.NewGuid());
+			try
+			{
+				new ListedCategory().TagList(scope, new BXFilter(new BXFilterItem(BXBlogCategory.Fields.Id, BXSqlFilterOperators.Equal, 3)));
+				Assert.Equal(new[] { "blogCategory:3" }, scope.Tags);
+			}
+			finally
+			{
+				scope.Close();
+			}
+		}
+
 		[Fact]
 		public void PostAuthorsCommentIsNeverModerated()
 		{

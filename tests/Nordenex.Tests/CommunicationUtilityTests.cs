@@ -8,7 +8,9 @@ using System.Xml;
 using Nordenex.CommunicationUtility;
 using Nordenex.CommunicationUtility.Handlers;
 using Nordenex.CommunicationUtility.Rating;
+using Nordenex.DataLayer;
 using Nordenex.Modules;
+using Nordenex.Services;
 using Nordenex.Services.Rating;
 using Xunit;
 
@@ -172,6 +174,9 @@ namespace Nordenex.Tests
 		{
 			Assert.Equal("&lt;abc<wbr/>&shy;def", BXWordBreakingProcessor.Break("<abcdef", 4, true));
 			Assert.Equal("short", BXWordBreakingProcessor.Break("short", 10, true));
+			// A word of exactly twice the limit is broken once, with no separator after its end.
+			Assert.Equal("abcd<wbr/>&shy;efgh x", BXWordBreakingProcessor.Break("abcdefgh x", 4, false));
+			Assert.Equal("abcd<wbr/>&shy;efgh x", Run(new BXWordBreakingProcessor(4), "abcdefgh x"));
 		}
 
 		#endregion
@@ -267,6 +272,26 @@ namespace Nordenex.Tests
 
 			BXRatingComponentDependency dependency = factory.CreateDependency(BXRatingVotingDependency.GetDependencyTypeName());
 			Assert.Equal(typeof(BXRatingVotingComponent).FullName, dependency.TargetComponentTypeName);
+		}
+
+		private class ListedVoting : BXRatingVoting
+		{
+			public void TagList(BXTagCachingScope scope, BXFilter filter) { PrepareForTagCaching(scope, filter); }
+		}
+
+		[Fact]
+		public void VotingListFilteredByIdIsCachedUnderTheVoting()
+		{
+			BXTagCachingScope scope = BXTagCachingScope.Open("nx-test-voting-" + Guid.NewGuid());
+			try
+			{
+				new ListedVoting().TagList(scope, new BXFilter(new BXFilterItem(BXRatingVoting.Fields.Id, BXSqlFilterOperators.Equal, 6)));
+				Assert.Equal(new[] { "ratingVoting:6" }, scope.Tags);
+			}
+			finally
+			{
+				scope.Close();
+			}
 		}
 
 		[Fact]

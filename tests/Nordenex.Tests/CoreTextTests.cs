@@ -283,6 +283,37 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void SerializerReadsBackArraysAndListsOfLongTags()
+		{
+			// Element tags longer than one letter ("i64", "sqlGuid") come back whole.
+			var guid = new SqlGuid(new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"));
+			Assert.Equal(new[] { 1L, 5000000000L }, BXSerializer.Deserialize(BXSerializer.Serialize(new[] { 1L, 5000000000L })));
+			Assert.Equal(new[] { guid }, BXSerializer.Deserialize(BXSerializer.Serialize(new[] { guid })));
+			Assert.Equal(new List<long> { 7L }, BXSerializer.Deserialize(BXSerializer.Serialize(new List<long> { 7L })));
+		}
+
+		private class NamedDependency : Nordenex.Services.Rating.BXRatingComponentDependency
+		{
+			public override string TypeName { get { return ""; } }
+			public override string TargetComponentTypeName { get { return "T"; } }
+		}
+
+		[Fact]
+		public void RatingDependencyTypeIsReadFromTheAttributeItIsWrittenUnder()
+		{
+			var text = new StringWriter();
+			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				new NamedDependency().WriteXml(writer);
+			using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
+			{
+				reader.MoveToContent();
+				// The written (here empty) type name reaches the rating manager, which refuses it.
+				ArgumentException e = Assert.Throws<ArgumentException>(() => Nordenex.Services.Rating.BXRatingComponentDependency.Create(reader));
+				Assert.Equal("typeName", e.ParamName);
+			}
+		}
+
+		[Fact]
 		public void FileCacheSerializerSurvivesTheDiskFormat()
 		{
 			// BXFileCache serializes values into a SerializationResult, keeps it as XML on disk,

@@ -32,7 +32,7 @@ namespace Nordenex.CommunicationUtility.Rating {
 
 				if (
 					(String.Equals(item.filterField.Table, "b_RatingVoting", StringComparison.Ordinal)
-					&& String.Equals(item.filterField.Key, "ID", StringComparison.Ordinal))
+					&& String.Equals(item.filterField.Key, "Id", StringComparison.Ordinal))
 					||
 					(String.Equals(item.filterField.Table, "b_RatingVote", StringComparison.Ordinal)
 					&& String.Equals(item.filterField.Key, "RatingVotingId", StringComparison.Ordinal))

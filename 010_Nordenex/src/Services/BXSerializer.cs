@@ -331,12 +331,12 @@ namespace Nordenex.Services
 					while (true)
 					{
 						// Walks over nested generic letters two characters at a time. For example
-						// "a:l:i" stops at 'i', and the tag is taken up to and including it.
+						// "a:l:i64" stops at 'i', and the tag is taken up to the colon after it.
 						if (Generics.IndexOf(str[begin]) == -1)
 							break;
 						begin = begin + 2;
 					}
-					begin++;
+					begin = str.IndexOf(":", begin);
 					c = str.Substring(pos, begin - pos);
 					begin = str.IndexOf(":", begin) + 1;
 					strl = str.IndexOf(":", begin);
@@ -392,7 +392,7 @@ namespace Nordenex.Services
 							break;
 						begin = begin + 2;
 					}
-					begin++;
+					begin = str.IndexOf(":", begin);
 					c = str.Substring(pos, begin - pos);
 					begin = str.IndexOf(":", begin) + 1;
 					strl = str.IndexOf(":", begin);

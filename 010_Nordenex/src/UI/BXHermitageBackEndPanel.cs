@@ -345,7 +345,7 @@ namespace Nordenex.UI
 				string filePath = relativePath.Substring(pos + adminMarker.Length);
 				foreach (var module in Nordenex.Modules.BXModuleManager.InstalledModules)
 				{
-					if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.Combine(modulesPath, module.ModuleId), "\\install\\system\\admin\\"), filePath)))
+					if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.Combine(modulesPath, module.ModuleId), "install\\system\\admin\\"), filePath)))
 					{
 						moduleId = module.GetType().FullName;
 						break;

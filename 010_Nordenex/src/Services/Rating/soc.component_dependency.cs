@@ -120,10 +120,10 @@ namespace Nordenex.Services.Rating
 			if (reader == null)
 				throw new ArgumentNullException("reader");
 			BXRatingComponentDependency cd = null;
-			// The dependency type is chosen from the "componentName" attribute.
+			// The dependency type is chosen from the "typeName" attribute that WriteXml writes.
 			if (reader.NodeType == XmlNodeType.Element
 				&& String.Equals(reader.Name, GetXmlTagName(), StringComparison.Ordinal)
-				&& reader.MoveToAttribute("componentName"))
+				&& reader.MoveToAttribute("typeName"))
 			{
 				// A null result from the manager makes this method return null without reading
 				// anything more.

@@ -294,9 +294,9 @@ namespace Nordenex.Services.Syndication
 								// Letters other than J and Z, and codes missing from the table
 								// below, leave diff null, so the date resolves to the default.
 								if ((codeChar >= 65 && codeChar <= 73) || (codeChar >= 75 && codeChar <= 77))
-									diff = codeChar - 65;
+									diff = (codeChar - (codeChar <= 73 ? 64 : 65)) * 60;
 								else if (codeChar >= 78 && codeChar <= 89)
-									diff = -(codeChar - 77);
+									diff = -(codeChar - 77) * 60;
 							}
 							else
 							{
