@@ -169,21 +169,6 @@ namespace Nordenex.Catalog
 					new BXSchemeFieldBase.BXAssignField(SelectField("Id"), "ID", "CB", false)));
 			}
 
-			public BXSchemeFieldBase Id
-			{
-				get { return GetField("Id"); }
-			}
-
-			public BXSchemeFieldBase CheckStockAvailability
-			{
-				get { return GetField("CheckStockAvailability"); }
-			}
-
-			public BXSchemeFieldBase VATRateId
-			{
-				get { return GetField("VATRateId"); }
-			}
-
 			public BXIBlock.Scheme IBlock
 			{
 				get { return (BXIBlock.Scheme)((BXSchemeField)GetField("IBlock")).Scheme; }

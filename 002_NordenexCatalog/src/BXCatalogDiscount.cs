@@ -45,12 +45,6 @@ namespace Nordenex.Catalog
 			return base.VerifyEntry();
 		}
 
-		public int Id
-		{
-			get { return GetValueOrDefault<int>("Id", 0); }
-			set { SetValue("Id", value); }
-		}
-
 		/// <summary>
 		/// Shown with the discounted price, e.g. in the sale cart.
 		/// </summary>
@@ -201,7 +195,6 @@ namespace Nordenex.Catalog
 				AddField("PriceTypes", new BXTableField("PriceTypes", SqlDbType.VarChar, 1000, false, string.Empty));
 			}
 
-			public BXSchemeFieldBase Id { get { return GetField("Id"); } }
 			public BXSchemeFieldBase Active { get { return GetField("Active"); } }
 		}
 	}

@@ -1,5 +1,4 @@
 using System;
-using Nordenex.Configuration;
 
 namespace Nordenex.Catalog
 {
@@ -12,11 +11,6 @@ namespace Nordenex.Catalog
 		/// Module id: the folder nordenex/modules/catalog/ and the key of its messages.
 		/// </summary>
 		public static readonly String Id = "catalog";
-
-		/// <summary>
-		/// Virtual path of the module folder.
-		/// </summary>
-		public static readonly String Path = BXConfigurationUtility.GetModulePath(BXCatalogModuleConfiguration.Id);
 
 		/// <summary>
 		/// Module name, from the module messages of the current locale.

@@ -7,10 +7,6 @@ namespace Nordenex.Sale
 	{
 		#region Constructors
 
-		public BXEmsDeliveryServiceConfigEditor()
-		{
-		}
-
 		public BXEmsDeliveryServiceConfigEditor(BXEmsDeliveryServiceConfig config)
 		{
 			this.config = config;

@@ -8,17 +8,10 @@ namespace Nordenex.Sale
 	/// </summary>
 	public class BXSaleDeliveryResponse
 	{
-		private BXSaleDeliveryRequest request;
 		private List<BXSaleDeliveryVariant> variants = new List<BXSaleDeliveryVariant>();
 
 		public BXSaleDeliveryResponse(BXSaleDeliveryRequest request)
 		{
-			this.request = request;
-		}
-
-		public BXSaleDeliveryRequest Request
-		{
-			get { return this.request; }
 		}
 
 		public BXSaleDeliveryResponseError Error { get; set; }

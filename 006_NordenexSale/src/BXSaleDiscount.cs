@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Text;
 
 using Nordenex.DataLayer;
-using Nordenex.Services.Text;
 
 namespace Nordenex.Sale
 {
@@ -18,7 +17,6 @@ namespace Nordenex.Sale
 	{
 		#region Constructors
 		public BXSaleDiscount() : base() { }
-		public BXSaleDiscount(IBXTextEncoder textEncoder) : base(textEncoder) { }
 		#endregion
 
 		public override string ModuleId

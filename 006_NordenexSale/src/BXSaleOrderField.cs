@@ -3,7 +3,6 @@ using System.Data;
 
 using Nordenex;
 using Nordenex.DataLayer;
-using Nordenex.Services.Text;
 
 namespace Nordenex.Sale
 {
@@ -15,7 +14,6 @@ namespace Nordenex.Sale
 	{
 		#region Constructors
 		public BXSaleOrderField() : base() { }
-		public BXSaleOrderField(IBXTextEncoder textEncoder) : base(textEncoder) { }
 		#endregion
 
 		public override string ModuleId
@@ -32,12 +30,6 @@ namespace Nordenex.Sale
 		public int Id
 		{
 			get { return GetValue<int>("Id"); }
-		}
-
-		public int CustomerTypeId
-		{
-			get { return GetValue<int>("CustomerTypeId"); }
-			set { SetValue("CustomerTypeId", value); }
 		}
 
 		public string Code
@@ -113,9 +105,7 @@ namespace Nordenex.Sale
 				AddField("Settings", new BXTableField("Settings", SqlDbType.NVarChar, true));
 			}
 
-			public BXSchemeFieldBase Id { get { return GetField("Id"); } }
 			public BXSchemeFieldBase CustomerTypeId { get { return GetField("CustomerTypeId"); } }
-			public BXSchemeFieldBase Code { get { return GetField("Code"); } }
 			public BXSchemeFieldBase Sort { get { return GetField("Sort"); } }
 		}
 		#endregion

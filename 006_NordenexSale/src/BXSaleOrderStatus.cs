@@ -8,7 +8,6 @@ using System.Xml;
 using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.Services;
-using Nordenex.Services.Text;
 
 namespace Nordenex.Sale
 {
@@ -20,7 +19,6 @@ namespace Nordenex.Sale
 	{
 		#region Constructors
 		public BXSaleOrderStatus() : base() { }
-		public BXSaleOrderStatus(IBXTextEncoder textEncoder) : base(textEncoder) { }
 		#endregion
 
 		public override string ModuleId
@@ -34,11 +32,6 @@ namespace Nordenex.Sale
 		}
 
 		#region Properties
-		public int Id
-		{
-			get { return GetValue<int>("Id"); }
-		}
-
 		/// <summary>
 		/// External code; the initial status carries the code "Accepted".
 		/// </summary>
@@ -146,7 +139,6 @@ namespace Nordenex.Sale
 				AddField("LocalizationXml", new BXTableField("LocalizationXml", SqlDbType.Xml, true));
 			}
 
-			public BXSchemeFieldBase Id { get { return GetField("Id"); } }
 			public BXSchemeFieldBase XmlId { get { return GetField("XmlId"); } }
 			public BXSchemeFieldBase IsFinal { get { return GetField("IsFinal"); } }
 		}

@@ -8,17 +8,10 @@ namespace Nordenex.Sale
 	/// </summary>
 	public class BXSalePaymentResponse
 	{
-		private BXSalePaymentRequest request;
 		private List<BXSalePaymentVariant> variants = new List<BXSalePaymentVariant>();
 
 		public BXSalePaymentResponse(BXSalePaymentRequest request)
 		{
-			this.request = request;
-		}
-
-		public BXSalePaymentRequest Request
-		{
-			get { return this.request; }
 		}
 
 		public ReadOnlyCollection<BXSalePaymentVariant> Variants

@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 
 using Nordenex.DataLayer;
-using Nordenex.Services.Text;
 
 namespace Nordenex.Sale
 {
@@ -17,7 +16,6 @@ namespace Nordenex.Sale
 	{
 		#region Constructors
 		public BXSalePaymentSystemConfig() : base() { }
-		public BXSalePaymentSystemConfig(IBXTextEncoder textEncoder) : base(textEncoder) { }
 		#endregion
 
 		public override string ModuleId
@@ -31,11 +29,6 @@ namespace Nordenex.Sale
 		}
 
 		#region Properties
-		public int Id
-		{
-			get { return GetValueOrDefault<int>("Id", 0); }
-		}
-
 		public int PaymentSystemId
 		{
 			get { return GetValueOrDefault<int>("PaymentSystemId", 0); }
@@ -44,12 +37,6 @@ namespace Nordenex.Sale
 				SetValue("PaymentSystemId", value);
 				values.Remove("PaymentSystem");
 			}
-		}
-
-		public int CustomerTypeId
-		{
-			get { return GetValueOrDefault<int>("CustomerTypeId", 0); }
-			set { SetValue("CustomerTypeId", value); }
 		}
 
 		public string Name

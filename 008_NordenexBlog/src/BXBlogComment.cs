@@ -5,7 +5,6 @@ using System.Data;
 using Nordenex;
 using Nordenex.DataLayer;
 using Nordenex.Services;
-using Nordenex.Services.Text;
 
 namespace Nordenex.Blog
 {
@@ -17,10 +16,6 @@ namespace Nordenex.Blog
 		#region Constructors
 		public BXBlogComment()
 			: base()
-		{ }
-
-		public BXBlogComment(IBXTextEncoder textEncoder)
-			: base(textEncoder)
 		{ }
 		#endregion
 
@@ -134,22 +129,10 @@ namespace Nordenex.Blog
 
 
 		#region Entity Fields
-		public int Id
-		{
-			get { return this.GetValueOrDefault<int>("Id", 0); }
-			set { this.SetValue("Id", value); }
-		}
-
 		public int BlogId
 		{
 			get { return this.GetValueOrDefault<int>("BlogId", 0); }
 			set { this.SetValue("BlogId", value); }
-		}
-
-		public int PostId
-		{
-			get { return this.GetValueOrDefault<int>("PostId", 0); }
-			set { this.SetValue("PostId", value); }
 		}
 
 		public int AuthorId
@@ -187,20 +170,11 @@ namespace Nordenex.Blog
 				AddField("Content", new BXTableField("Contents", SqlDbType.NVarChar, true));
 			}
 
-			#region Constructors
-			public Scheme()
-				: base()
-			{ }
-			#endregion
-
-
 			#region Fields
 			public BXSchemeFieldBase Id { get { return GetField("Id"); } }
 			public BXSchemeFieldBase BlogId { get { return GetField("BlogId"); } }
 			public BXSchemeFieldBase PostId { get { return GetField("PostId"); } }
 			public BXSchemeFieldBase AuthorId { get { return GetField("AuthorId"); } }
-			public BXSchemeFieldBase AuthorIP { get { return GetField("AuthorIP"); } }
-			public BXSchemeFieldBase Content { get { return GetField("Content"); } }
 			#endregion
 		}
 		#endregion

@@ -10,12 +10,6 @@ namespace Nordenex
 	{
 		public BXResourcesClassAttribute(string moduleId, string className)
 		{
-			ModuleId = moduleId;
-			ClassName = className;
 		}
-
-		public string ModuleId { get; private set; }
-
-		public string ClassName { get; private set; }
 	}
 }

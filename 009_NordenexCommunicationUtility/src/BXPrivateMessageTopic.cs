@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using Nordenex.DataLayer;
-using Nordenex.Services.Text;
 
 namespace Nordenex.CommunicationUtility
 {
@@ -21,23 +20,12 @@ namespace Nordenex.CommunicationUtility
                 AddField("StarterId", new BXTableField("StarterId", SqlDbType.Int, false));
                 AddField("FirstMessageId", new BXTableField("FirstMessageId", SqlDbType.BigInt, false, 0L));
             }
-
-            public BXSchemeFieldBase Id { get { return GetField("ID"); } }
-            public BXSchemeFieldBase StarterId { get { return GetField("StarterId"); } }
-            public BXSchemeFieldBase FirstMessageId { get { return GetField("FirstMessageId"); } }
         }
 
         public BXPrivateMessageTopic() : base() { }
-        public BXPrivateMessageTopic(IBXTextEncoder encoder) : base(encoder) { }
 
         public override string ModuleId { get { return "CommunicationUtility"; } }
         public override string EntityId { get { return "PrivateMessageTopic"; } }
-
-        public int Id
-        {
-            get { return GetValue<int>("ID"); }
-            set { SetValue("ID", value); }
-        }
 
         /// <summary>
         /// Id of the user who started the topic.

@@ -6,7 +6,6 @@ using System.Text;
 using Nordenex.DataLayer;
 using Nordenex.DataTypes;
 using Nordenex.Services;
-using Nordenex.Services.Text;
 
 namespace Nordenex
 {
@@ -191,9 +190,6 @@ namespace Nordenex
 
 		public BXCustomField() { }
 
-		public BXCustomField(BXTextEncoder encoder)
-			: base(encoder) { }
-
 		public BXCustomField(string ownerEntityId, string name, string customTypeId)
 		{
 			OwnerEntityId = ownerEntityId;
@@ -286,29 +282,9 @@ namespace Nordenex
 		{
 			#region properties
 
-			public BXSchemeFieldBase Id { get { return GetField("Id"); } }
-
 			public BXSchemeFieldBase OwnerEntityId { get { return GetField("OwnerEntityId"); } }
 
-			public BXSchemeFieldBase Name { get { return GetField("Name"); } }
-
-			public BXSchemeFieldBase CustomTypeId { get { return GetField("CustomTypeId"); } }
-
-			public BXSchemeFieldBase XmlId { get { return GetField("XmlId"); } }
-
 			public BXSchemeFieldBase Sort { get { return GetField("Sort"); } }
-
-			public BXSchemeFieldBase Multiple { get { return GetField("Multiple"); } }
-
-			public BXSchemeFieldBase Mandatory { get { return GetField("Mandatory"); } }
-
-			public BXSchemeFieldBase ShowInFilter { get { return GetField("ShowInFilter"); } }
-
-			public BXSchemeFieldBase EditInList { get { return GetField("EditInList"); } }
-
-			public BXSchemeFieldBase IsSearchable { get { return GetField("IsSearchable"); } }
-
-			public BXSchemeFieldBase Settings { get { return GetField("Settings"); } }
 
 			public BXSchemeFieldBase Localization { get { return GetField("Localization"); } }
 

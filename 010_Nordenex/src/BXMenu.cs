@@ -10,19 +10,8 @@ namespace Nordenex
 	[Obsolete("use BXPublicMenu")]
 	public class BXMenu : BXMenuFile
 	{
-		private int depth;
-
 		public BXMenu(int depth)
 		{
-			this.depth = depth;
-		}
-
-		/// <summary>
-		/// Number of menu levels asked for when the menu was created.
-		/// </summary>
-		public int Depth
-		{
-			get { return depth; }
 		}
 
 		/// <summary>

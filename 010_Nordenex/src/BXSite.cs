@@ -210,16 +210,6 @@ namespace Nordenex
 		{
 		}
 
-		public BXSite(IBXTextEncoder textEncoder)
-			: base(textEncoder)
-		{
-		}
-
-		public BXSite(string siteId)
-		{
-			Id = siteId;
-		}
-
 		#endregion
 
 		#region Saving
@@ -645,14 +635,8 @@ namespace Nordenex
 			public BXSchemeFieldBase Name { get { return GetField("Name"); } }
 			public BXSchemeFieldBase SiteName { get { return GetField("SiteName"); } }
 			public BXSchemeFieldBase Sort { get { return GetField("Sort"); } }
-			public BXSchemeFieldBase Default { get { return GetField("Default"); } }
 			public BXSchemeFieldBase Active { get { return GetField("Active"); } }
-			public BXSchemeFieldBase LanguageId { get { return GetField("LanguageId"); } }
-			public BXSchemeFieldBase Culture { get { return GetField("Culture"); } }
 			public BXSchemeFieldBase Directory { get { return GetField("Directory"); } }
-			public BXSchemeFieldBase DocRoot { get { return GetField("DocRoot"); } }
-			public BXSchemeFieldBase ServerName { get { return GetField("ServerName"); } }
-			public BXSchemeFieldBase DomainLimited { get { return GetField("DomainLimited"); } }
 			public BXLanguage.Scheme Language { get { return (BXLanguage.Scheme)((BXSchemeField)GetField("Language")).Scheme; } }
 		}
 

@@ -3,7 +3,6 @@ using System.Data;
 
 using Nordenex.DataLayer;
 using Nordenex.Services;
-using Nordenex.Services.Text;
 
 namespace Nordenex
 {
@@ -14,11 +13,6 @@ namespace Nordenex
 	{
 		public override string ModuleId { get { return "main"; } }
 		public override string EntityId { get { return "SiteDomain"; } }
-
-		public int Id
-		{
-			get { return GetValue<int>("ID"); }
-		}
 
 		public string SiteId
 		{
@@ -36,17 +30,6 @@ namespace Nordenex
 
 		public BXSiteDomain()
 		{
-		}
-
-		public BXSiteDomain(IBXTextEncoder textEncoder)
-			: base(textEncoder)
-		{
-		}
-
-		public BXSiteDomain(string siteId, string domain)
-		{
-			SiteId = siteId;
-			Domain = domain;
 		}
 
 		#endregion
@@ -83,10 +66,6 @@ namespace Nordenex
 				AddField("SiteId", new BXTableField("SiteId", SqlDbType.VarChar, 50, false));
 				AddField("Domain", new BXTableField("Domain", SqlDbType.NVarChar, 255, false));
 			}
-
-			public BXSchemeFieldBase ID { get { return GetField("ID"); } }
-			public BXSchemeFieldBase SiteId { get { return GetField("SiteId"); } }
-			public BXSchemeFieldBase Domain { get { return GetField("Domain"); } }
 		}
 
 		#endregion

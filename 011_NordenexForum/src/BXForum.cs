@@ -122,12 +122,6 @@ namespace Nordenex.Forum
 			}
 		}
 
-		public int Sort
-		{
-			get { return this.GetValue<int>("Sort"); }
-			set { this.SetValue("Sort", value); }
-		}
-
 		public bool Active
 		{
 			get { return this.GetValue<bool>("Active"); }
@@ -378,13 +372,10 @@ namespace Nordenex.Forum
 			#region Database fields
 			public BXSchemeFieldBase Id { get { return GetField("ID"); } }
 			public BXSchemeFieldBase Name { get { return GetField("Name"); } }
-			public BXSchemeFieldBase Code { get { return GetField("Code"); } }
 			public BXSchemeFieldBase CategoryId { get { return GetField("CategoryId"); } }
 			public BXSchemeFieldBase Sort { get { return GetField("Sort"); } }
 			public BXSchemeFieldBase Active { get { return GetField("Active"); } }
 			public BXSchemeFieldBase IndexContent { get { return GetField("IndexContent"); } }
-			public BXSchemeFieldBase AllowBBCode { get { return GetField("AllowBBCode"); } }
-			public BXSchemeFieldBase AllowSmiles { get { return GetField("AllowSmiles"); } }
 			public BXSchemeFieldBase CheckPermissions { get { return GetField("CheckPermissions"); } }
 			#endregion
 
@@ -403,11 +394,6 @@ namespace Nordenex.Forum
 			{
 			}
 
-			public BXForumSite(string siteId)
-			{
-				this.SiteId = siteId;
-			}
-
 			public override string ModuleId
 			{
 				get { return BXForumModuleConfiguration.Id; }
@@ -416,11 +402,6 @@ namespace Nordenex.Forum
 			public override string EntityId
 			{
 				get { return "ForumSite"; }
-			}
-
-			public int ForumId
-			{
-				get { return this.GetValue<int>("ForumId"); }
 			}
 
 			public string SiteId

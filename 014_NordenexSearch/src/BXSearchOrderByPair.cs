@@ -20,14 +20,6 @@ namespace Nordenex.Search
 			}
 		}
 
-		public BXOrderByDirection Direction
-		{
-			get
-			{
-				return direction;
-			}
-		}
-
 		public BXSearchOrderByPair(BXSearchField field, BXOrderByDirection direction)
 		{
 			this.field = field;

@@ -5,10 +5,6 @@ namespace SiteUpdater
 	/// </summary>
 	public class BXUpdaterError
 	{
-		private BXUpdaterErrorType type;
-		private string moduleId;
-		private string requiredModuleId;
-
 		public BXUpdaterError(BXUpdaterErrorType type)
 			: this(type, null, null)
 		{
@@ -19,24 +15,6 @@ namespace SiteUpdater
 		/// <param name="requiredModuleId">Module that must be updated first.</param>
 		public BXUpdaterError(BXUpdaterErrorType type, string moduleId, string requiredModuleId)
 		{
-			this.type = type;
-			this.moduleId = moduleId;
-			this.requiredModuleId = requiredModuleId;
-		}
-
-		public BXUpdaterErrorType Type
-		{
-			get { return type; }
-		}
-
-		public string ModuleId
-		{
-			get { return moduleId; }
-		}
-
-		public string RequiredModuleId
-		{
-			get { return requiredModuleId; }
 		}
 	}
 }

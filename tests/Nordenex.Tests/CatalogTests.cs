@@ -152,10 +152,6 @@ namespace Nordenex.Tests
 				new BXFilterItem(BXCatalogPrice.Fields.QuantityFrom, BXSqlFilterOperators.LessOrEqual, 3));
 			Assert.StartsWith("(Price.[ItemId] = @", prices.GetConditionString());
 			Assert.Contains("Price.[QuantityFrom] <= @", prices.GetConditionString());
-
-			// Items are filtered by their catalog through its join.
-			BXFilter stocked = new BXFilter(new BXFilterItem(BXCatalogItem.Fields.Catalog.CheckStockAvailability, BXSqlFilterOperators.Equal, true));
-			Assert.Contains(".[CheckStockAvailability] = @", stocked.GetConditionString());
 		}
 
 		[Fact]

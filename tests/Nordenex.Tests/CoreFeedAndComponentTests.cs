@@ -49,13 +49,10 @@ namespace Nordenex.Tests
 			self.Rel = BXAtom10LinkRelationType.Self;
 			self.Type = "application/rss+xml";
 			channel.ElementExtensions.Add(self);
-			channel.Image = new BXRss20ChannelImage { Url = "http://example.com/logo.png", Title = "Logo", Link = "http://example.com/", Width = 88 };
 			channel.TextInput = new BXRss20ChannelTextInput { Title = "Search", Description = "Find", Name = "q", Link = "http://example.com/search" };
 			channel.SkipDays = new BXRss20ChannelSkipDays();
 			channel.SkipDays.AddDay(DayOfWeek.Sunday);
 			channel.SkipDays.AddDay(DayOfWeek.Sunday);
-			channel.SkipHours = new BXRss20ChannelSkipHours();
-			channel.SkipHours.AddHour(3);
 
 			BXRss20ChannelItem item = channel.Items.Create();
 			item.Title = "First";
@@ -66,7 +63,6 @@ namespace Nordenex.Tests
 			item.Enclosure = new BXRss20ChannelItemEnclosure { Url = "http://example.com/1.mp3", Length = 10, Type = "audio/mpeg" };
 			BXRss20Category category = item.Categories.Create();
 			category.Name = "Tech";
-			category.Domain = "site";
 			item.ElementExtensions.Add(new BXContentEncoded { Value = "<p>full</p>" });
 			channel.Items.Create().Title = "Second";
 
@@ -81,12 +77,9 @@ namespace Nordenex.Tests
 			Assert.Equal("en-US", c.Language);
 			Assert.Equal(60, c.Ttl);
 			Assert.Equal(published, c.PubDate);
-			Assert.Equal("Logo", c.Image.Title);
-			Assert.Equal(88, c.Image.Width);
 			Assert.Equal("q", c.TextInput.Name);
 			Assert.Equal("http://example.com/search", c.TextInput.Link);
 			Assert.Equal(new[] { DayOfWeek.Sunday }, c.SkipDays.Days);
-			Assert.Equal(new[] { 3 }, c.SkipHours.Hours);
 			var link = (BXAtom10Link)c.ElementExtensions.FindFirstByIniversalName(BXAtom10Link.Atom10ElementUniversalName);
 			Assert.Equal("http://example.com/rss", link.Href);
 			Assert.Equal(BXAtom10LinkRelationType.Self, link.Rel);
@@ -99,7 +92,6 @@ namespace Nordenex.Tests
 			Assert.False(first.Guid.IsPermaLink);
 			Assert.Equal(10, first.Enclosure.Length);
 			Assert.Equal("audio/mpeg", first.Enclosure.Type);
-			Assert.Equal("site", first.Categories.Single().Domain);
 			Assert.Equal("Tech", first.Categories.Single().Name);
 			var content = (BXContentEncoded)first.ElementExtensions.FindFirstByIniversalName(BXContentEncoded.ContentElementUniversalName);
 			Assert.Equal("<p>full</p>", content.Value);

@@ -228,7 +228,6 @@ namespace Nordenex.Tests
 			context.Request.CustomerTypeId = -1;
 			Assert.Equal(0, context.Request.CustomerTypeId);
 			context.Response.AddVariant(new BXSalePaymentVariant(3, "Card", null));
-			Assert.Same(context.Request, context.Response.Request);
 			Assert.Equal("", Assert.Single(context.Response.Variants).Description);
 			Assert.Throws<ArgumentNullException>(() => BXSalePaymentManager.PreparePaymentVariants(null));
 		}

@@ -3,6 +3,10 @@ using System.IO;
 using System.Web;
 using System.Web.Hosting;
 
+// The parts keep process-wide state (caches, the current request, the licence hooks, hosted sites in
+// one temp folder), so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Nordenex.Tests
 {
 	/// <summary>

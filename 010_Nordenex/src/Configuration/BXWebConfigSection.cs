@@ -69,14 +69,5 @@ namespace Nordenex.Configuration
 				throw new ArgumentException("Is not defined!", "key");
 			AddNode(key, value);
 		}
-
-		public bool Remove(string key)
-		{
-			XmlNode node = FindNodeByKey(key);
-			if (node == null)
-				return false;
-			sectionRoot.RemoveChild(node);
-			return true;
-		}
 	}
 }

@@ -757,21 +757,6 @@ namespace Nordenex.DataLayer
 			((BXEntity<EntityType, EntityCollectionType, EntryScheme>)new EntityType()).DeleteInternal(filter, con, tran);
 		}
 
-		/// <summary>
-		/// Reads the entity with the given id and deletes it; a missing entity is not an error.
-		/// </summary>
-		public static void Delete(object id)
-		{
-			Delete(id, null, null);
-		}
-
-		public static void Delete(object id, BXSqlConnection con, BXSqlTransaction tran)
-		{
-			EntityType entity = GetById(id);
-			if (entity != null)
-				entity.Delete(con, tran);
-		}
-
 		protected virtual EntityCollectionType GetListInternal(BXFilter filter, BXOrderBy orderBy, BXSelect select, BXQueryParams queryParams, IBXTextEncoder textEncoder)
 		{
 			PrepareSelectForGetList(ref select);

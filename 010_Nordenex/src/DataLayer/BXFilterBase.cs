@@ -74,11 +74,6 @@ namespace Nordenex.DataLayer
 				items.Add(item);
 		}
 
-		public int Count
-		{
-			get { return items.Count; }
-		}
-
 		public abstract BXFilterExpressionCombiningLogic GetFilterExpressionCombiningLogic();
 
 		private string CombiningString

@@ -12,10 +12,5 @@ namespace Nordenex.DataLayer
 		public BXFilterCollection()
 		{
 		}
-
-		public BXFilterCollection(IEnumerable<IBXFilterItem> items)
-			: base(items)
-		{
-		}
 	}
 }

@@ -19,11 +19,6 @@ namespace Nordenex.DataLayer
 			this.item = item;
 		}
 
-		public IBXFilterItem Item
-		{
-			get { return item; }
-		}
-
 		/// <summary>
 		/// Each keyed condition of the inner item is negated as a whole.
 		/// </summary>

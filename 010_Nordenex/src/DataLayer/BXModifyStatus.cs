@@ -26,11 +26,6 @@ namespace Nordenex.DataLayer
 			get { return result; }
 		}
 
-		public IList<Exception> Exceptions
-		{
-			get { return exceptions; }
-		}
-
 		/// <summary>
 		/// Adds the exception; the status keeps the result given with it.
 		/// </summary>

@@ -19,12 +19,6 @@ namespace Nordenex.DataLayer
 			this.pagingOptions = pagingOptions;
 		}
 
-		public BXPagingOptions PagingOptions
-		{
-			get { return pagingOptions; }
-			set { pagingOptions = value; }
-		}
-
 		/// <summary>
 		/// Paging applies only when options with a positive row count are set.
 		/// </summary>

@@ -37,11 +37,6 @@ namespace Nordenex.DataLayer
 			}
 		}
 
-		public IList<BXSqlStatisticsQuery> Queries
-		{
-			get { return queries.AsReadOnly(); }
-		}
-
 		public void Begin(BXSqlCommand command)
 		{
 			if (command == null)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace Nordenex.DataTypes
@@ -12,11 +11,6 @@ namespace Nordenex.DataTypes
 	public class BXCommonBag : BXParamsBag<object>
 	{
 		public BXCommonBag()
-		{
-		}
-
-		public BXCommonBag(IDictionary<string, object> source)
-			: base(source)
 		{
 		}
 

@@ -15,7 +15,6 @@ namespace Nordenex.OpenId
 		private List<IDiscovery> discoveryPlugIns = new List<IDiscovery>();
 		private List<IExtension> extensionPlugIns = new List<IExtension>();
 		private ErrorCondition errorState = ErrorCondition.NoErrors;
-		private AuthenticationMode authMode = AuthenticationMode.Stateless;
 		private Uri returnToUrl;
 		private Uri trustRoot;
 
@@ -47,12 +46,6 @@ namespace Nordenex.OpenId
 		{
 			get { return errorState; }
 			set { errorState = value; }
-		}
-
-		public AuthenticationMode AuthMode
-		{
-			get { return authMode; }
-			set { authMode = value; }
 		}
 
 		/// <summary>

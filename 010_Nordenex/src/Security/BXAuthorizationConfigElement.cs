@@ -37,11 +37,6 @@ namespace Nordenex.Security
 		{
 		}
 
-		public BXAuthorizationConfigElement(BXAuthorizationConfigAction action)
-		{
-			Action = action;
-		}
-
 		protected override ConfigurationPropertyCollection Properties
 		{
 			get { return _properties; }

@@ -26,16 +26,6 @@ namespace Nordenex.Security
 			operation = info.GetString("operation");
 		}
 
-		public string FileName
-		{
-			get { return fileName; }
-		}
-
-		public string Operation
-		{
-			get { return operation; }
-		}
-
 		public override void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			base.GetObjectData(info, context);

@@ -7,23 +7,8 @@ namespace Nordenex.Security
 	/// </summary>
 	public class BXRulePair
 	{
-		private string _Type;
-		private bool _Allow;
-
 		public BXRulePair(string type, bool allow)
 		{
-			_Type = type;
-			_Allow = allow;
-		}
-
-		public string Type
-		{
-			get { return _Type; }
-		}
-
-		public bool Allow
-		{
-			get { return _Allow; }
 		}
 	}
 }

@@ -5,7 +5,6 @@ using System.Web.Security;
 using Nordenex.DataLayer;
 using Nordenex.Main;
 using Nordenex.Services;
-using Nordenex.Services.Text;
 
 namespace Nordenex.Security
 {
@@ -155,11 +154,6 @@ namespace Nordenex.Security
 		{
 		}
 
-		public BXUser(IBXTextEncoder textEncoder)
-			: base(textEncoder)
-		{
-		}
-
 		/// <summary>
 		/// Builds the user from a membership user; the provider key is the user id.
 		/// </summary>
@@ -301,14 +295,8 @@ namespace Nordenex.Security
 			public BXSchemeFieldBase ProviderName { get { return GetField("ProviderName"); } }
 			public BXSchemeFieldBase Email { get { return GetField("Email"); } }
 			public BXSchemeFieldBase FirstName { get { return GetField("FirstName"); } }
-			public BXSchemeFieldBase SecondName { get { return GetField("SecondName"); } }
 			public BXSchemeFieldBase LastName { get { return GetField("LastName"); } }
 			public BXSchemeFieldBase DisplayName { get { return GetField("DisplayName"); } }
-			public BXSchemeFieldBase BirthdayDate { get { return GetField("BirthdayDate"); } }
-			public BXSchemeFieldBase Gender { get { return GetField("Gender"); } }
-			public BXSchemeFieldBase SiteId { get { return GetField("SiteId"); } }
-			public BXSchemeFieldBase IsApproved { get { return GetField("IsApproved"); } }
-			public BXSchemeFieldBase IsLockedOut { get { return GetField("IsLockedOut"); } }
 		}
 
 		#endregion

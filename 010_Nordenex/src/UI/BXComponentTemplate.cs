@@ -19,24 +19,6 @@ namespace Nordenex.UI
 		private bool requiresEpilogue;
 
 		/// <summary>
-		/// The component that included this template.
-		/// </summary>
-		public BXComponent Component
-		{
-			get { return parentComponent; }
-		}
-
-		public BXComponentResults Results
-		{
-			get { return results; }
-		}
-
-		public BXComponentParameters Parameters
-		{
-			get { return parameters; }
-		}
-
-		/// <summary>
 		/// Title shown in the template list of the component settings.
 		/// </summary>
 		public string Title
@@ -84,9 +66,5 @@ namespace Nordenex.UI
 	public class BXComponentTemplate<T> : BXComponentTemplate
 		where T : BXComponent
 	{
-		public new T Component
-		{
-			get { return (T)parentComponent; }
-		}
 	}
 }

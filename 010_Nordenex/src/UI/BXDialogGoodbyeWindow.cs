@@ -44,27 +44,6 @@ namespace Nordenex.UI
 			this.layout = layout;
 		}
 
-		public string Message
-		{
-			get { return this.message; }
-			set { this.message = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Time in ms before the window hides itself; -1 means no automatic hiding.
-		/// </summary>
-		public int Timeout
-		{
-			get { return this.timeout; }
-			set { this.timeout = value; }
-		}
-
-		public LayoutType Layout
-		{
-			get { return this.layout; }
-			set { this.layout = value; }
-		}
-
 		public BXPageAsDialogClientType ClientType
 		{
 			get { return this.clientType; }

@@ -35,18 +35,6 @@ namespace Nordenex.UI
 			set { this._clientType = value; }
 		}
 
-		public string IconClass
-		{
-			get { return this._iconClass; }
-			set { this._iconClass = value ?? string.Empty; }
-		}
-
-		public string IconImageUrl
-		{
-			get { return this._iconImageUrl; }
-			set { this._iconImageUrl = value ?? string.Empty; }
-		}
-
 		public string[] Paragraphs
 		{
 			get { return this._paragraphs; }

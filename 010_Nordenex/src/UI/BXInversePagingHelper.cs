@@ -19,11 +19,6 @@ namespace Nordenex.UI
 			this.minRecordsInverse = minRecordsInverse;
 		}
 
-		public int MinRecordsInverse
-		{
-			get { return this.minRecordsInverse; }
-		}
-
 		public override int Count
 		{
 			get

@@ -7,16 +7,8 @@ namespace Nordenex.UI
 	/// </summary>
 	public class BXPageAsDialogButtonClickEventArgs : EventArgs
 	{
-		private BXPageAsDialogButtonEntry buttonEntry;
-
 		public BXPageAsDialogButtonClickEventArgs(BXPageAsDialogButtonEntry buttonEntry)
 		{
-			this.buttonEntry = buttonEntry;
-		}
-
-		public BXPageAsDialogButtonEntry ButtonEntry
-		{
-			get { return this.buttonEntry; }
 		}
 	}
 }

@@ -25,26 +25,6 @@ namespace Nordenex.UI
 			return List.Add(value);
 		}
 
-		public int IndexOf(BXPageAsDialogWizardNavigationCommand value)
-		{
-			return List.IndexOf(value);
-		}
-
-		public void Insert(int index, BXPageAsDialogWizardNavigationCommand value)
-		{
-			List.Insert(index, value);
-		}
-
-		public void Remove(BXPageAsDialogWizardNavigationCommand value)
-		{
-			List.Remove(value);
-		}
-
-		public bool Contains(BXPageAsDialogWizardNavigationCommand value)
-		{
-			return List.Contains(value);
-		}
-
 		protected override void OnValidate(object value)
 		{
 			if (!(value is BXPageAsDialogWizardNavigationCommand))

@@ -21,16 +21,6 @@ namespace Nordenex.UI
 			this.tag = tag;
 		}
 
-		public string Tag
-		{
-			get { return this.tag; }
-		}
-
-		public IList<KeyValuePair<string, string>> Attributes
-		{
-			get { return this.attributes; }
-		}
-
 		/// <summary>
 		/// Null values are skipped.
 		/// </summary>

@@ -20,21 +20,6 @@ namespace Nordenex.UI
 		{
 		}
 
-		public string Title
-		{
-			get { return this.title; }
-			set { this.title = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Script run when the dialog is closed.
-		/// </summary>
-		public string OnCloseClientScript
-		{
-			get { return this.onCloseClientScript; }
-			set { this.onCloseClientScript = value ?? string.Empty; }
-		}
-
 		/// <summary>
 		/// Name of the client object with Show() and Close().
 		/// </summary>

@@ -82,11 +82,6 @@ namespace Nordenex.UI
 		{
 		}
 
-		public BXTextWriter(TextWriter writer, string tabString)
-			: base(writer, tabString)
-		{
-		}
-
 		protected virtual void OnHeaderReady()
 		{
 			if (this.headerReadyRaised)

@@ -17,23 +17,11 @@ namespace Nordenex.UI
 		/// </summary>
 		public class Dialog
 		{
-			private string type;
 			private BXPopupDialog popup;
 
-			internal Dialog(string type, BXPopupDialog popup)
+			internal Dialog(BXPopupDialog popup)
 			{
-				this.type = type;
 				this.popup = popup;
-			}
-
-			public string Type
-			{
-				get { return this.type; }
-			}
-
-			public BXPopupDialog Popup
-			{
-				get { return this.popup; }
 			}
 
 			public string JSName
@@ -68,7 +56,7 @@ namespace Nordenex.UI
 				BXPopupDialog popup = new BXPopupDialog();
 				popup.ID = type;
 				this.Controls.Add(popup);
-				this.dialogs.Add(type, new Dialog(type, popup));
+				this.dialogs.Add(type, new Dialog(popup));
 			}
 		}
 

@@ -8,17 +8,10 @@ namespace Nordenex.UI.Hermitage
 	/// </summary>
 	public class BXHermitageToolbar
 	{
-		private BXHermitageToolbarSettings settings;
 		private List<BXHermitagePopupMenuItem> items;
 
 		public BXHermitageToolbar(BXHermitageToolbarSettings settings)
 		{
-			this.settings = settings;
-		}
-
-		public BXHermitageToolbarSettings Settings
-		{
-			get { return this.settings; }
 		}
 
 		public IList<BXHermitagePopupMenuItem> Items

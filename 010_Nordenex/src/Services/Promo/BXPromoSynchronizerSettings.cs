@@ -13,19 +13,15 @@ namespace Nordenex.Services.Promo
 	{
 		#region Constructors
 
-		public BXPromoSynchronizerSettings()
-		{
-		}
-
 		public BXPromoSynchronizerSettings(BXPromoSynchronizerMode mode)
 		{
-			this.Mode = mode;
+			this.mode = mode;
 		}
 
 		public BXPromoSynchronizerSettings(int ruleId, BXPromoSynchronizerMode mode)
 		{
-			this.RuleId = ruleId;
-			this.Mode = mode;
+			this.ruleId = ruleId;
+			this.mode = mode;
 		}
 
 		#endregion
@@ -54,19 +50,7 @@ namespace Nordenex.Services.Promo
 
 		private int ruleId = 0;
 
-		public int RuleId
-		{
-			get { return this.ruleId; }
-			set { this.ruleId = value; }
-		}
-
 		private BXPromoSynchronizerMode mode;
-
-		public BXPromoSynchronizerMode Mode
-		{
-			get { return this.mode; }
-			set { this.mode = value; }
-		}
 
 		/// <summary>
 		/// The period is in seconds. Zero or a negative value makes Start fall back to a 5 second

@@ -35,14 +35,8 @@ namespace Nordenex.Services.Promo
 
 			public BXSchemeFieldBase Id { get { return GetField("Id"); } }
 			public BXSchemeFieldBase RuleId { get { return GetField("RuleId"); } }
-			public BXSchemeFieldBase BoundEntityTypeId { get { return GetField("BoundEntityTypeId"); } }
-			public BXSchemeFieldBase BoundEntityId { get { return GetField("BoundEntityId"); } }
-			public BXSchemeFieldBase Result { get { return GetField("Result"); } }
 			public BXSchemeFieldBase IsUpToDate { get { return GetField("IsUpToDate"); } }
 			public BXSchemeFieldBase IsActionTaken { get { return GetField("IsActionTaken"); } }
-			public BXSchemeFieldBase CreatedUtc { get { return GetField("CreatedUtc"); } }
-			public BXSchemeFieldBase LastModifiedUtc { get { return GetField("LastModifiedUtc"); } }
-			public BXSchemeFieldBase LastProcessedUtc { get { return GetField("LastProcessedUtc"); } }
 		}
 
 		#endregion
@@ -61,12 +55,6 @@ namespace Nordenex.Services.Promo
 		{
 			get { return GetValueOrDefault("Id", 0); }
 			set { SetValue("Id", (value > 0) ? value : 0); }
-		}
-
-		public int RuleId
-		{
-			get { return GetValueOrDefault("RuleId", 0); }
-			set { SetValue("RuleId", value); }
 		}
 
 		public string BoundEntityTypeId
@@ -121,8 +109,6 @@ namespace Nordenex.Services.Promo
 			get { return this.GetValue<DateTime>("LastModifiedUtc"); }
 			private set { this.SetValue("LastModifiedUtc", value); }
 		}
-
-		public DateTime? LastProcessedUtc { get { return GetValueOrDefault<DateTime?>("LastProcessedUtc", null); } }
 
 		#endregion
 

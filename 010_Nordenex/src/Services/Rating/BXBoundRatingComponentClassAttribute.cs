@@ -8,16 +8,8 @@ namespace Nordenex.Services.Rating
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
 	public class BXBoundRatingComponentClassAttribute : Attribute
 	{
-		private Type componentType;
-
 		public BXBoundRatingComponentClassAttribute(Type componentType)
 		{
-			this.componentType = componentType;
-		}
-
-		public Type ComponentType
-		{
-			get { return componentType; }
 		}
 	}
 }

@@ -8,16 +8,8 @@ namespace Nordenex.Services.Rating
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
 	public class BXRatingComponentClassAttribute : Attribute
 	{
-		private string name;
-
 		public BXRatingComponentClassAttribute(string name)
 		{
-			this.name = name;
-		}
-
-		public string Name
-		{
-			get { return name; }
 		}
 	}
 }

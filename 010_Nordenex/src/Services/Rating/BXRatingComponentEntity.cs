@@ -82,15 +82,6 @@ namespace Nordenex.Services.Rating
         }
 
         /// <summary>
-        /// Gets or sets unique identifier of the entry.
-        /// </summary>
-        public int Id
-        {
-            get { return GetValueOrDefault<int>("Id", 0); }
-            set { SetValue("Id", value > 0 ? value : 0); }
-        }
-
-        /// <summary>
         /// Gets or sets identifier of the counter the component belongs to.
         /// </summary>
         public int RatingCounterId
@@ -179,10 +170,7 @@ namespace Nordenex.Services.Rating
                 ));
             }
 
-            public BXSchemeFieldBase Id { get { return GetField("Id"); } }
             public BXSchemeFieldBase RatingCounterId { get { return GetField("RatingCounterId"); } }
-            public BXSchemeFieldBase ComponentTypeName { get { return GetField("ComponentTypeName"); } }
-            public BXRatingCounter.Scheme RatingCounter { get { return (BXRatingCounter.Scheme)(((BXSchemeField)GetField("RatingCounter")).Scheme); } }
         }
 
         #endregion

@@ -15,18 +15,9 @@ namespace Nordenex.Services.Syndication
 		private string _domain = String.Empty;
 		private string _name = String.Empty;
 
-		public BXRss20Category()
-			: base()
-		{}
-
 		public BXRss20Category(IBXSyndicationElementFactory producer)
 			: base(producer)
 		{}
-
-		public BXRss20Category(XmlReader reader)
-		{
-			this.ReadFromXml(reader);
-		}
 
 		public static BXXmlUniversalName Rss20ElementUniversalName
 		{
@@ -45,18 +36,6 @@ namespace Nordenex.Services.Syndication
 			set
 			{
 				throw new NotSupportedException();
-			}
-		}
-
-		public string Domain
-		{
-			get
-			{
-				return _domain;
-			}
-			set
-			{
-				_domain = value != null ? value : String.Empty;
 			}
 		}
 

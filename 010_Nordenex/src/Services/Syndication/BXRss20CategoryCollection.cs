@@ -9,21 +9,9 @@ namespace Nordenex.Services.Syndication
 	{
 		protected IBXSyndicationElementFactory _producer;
 
-		public BXRss20CategoryCollection()
-			: base()
-		{}
-
 		public BXRss20CategoryCollection(IBXSyndicationElementFactory producer)
 		{
 			_producer = producer;
-		}
-
-		public IBXSyndicationElementFactory Producer
-		{
-			get
-			{
-				return _producer;
-			}
 		}
 
 		public BXRss20Category Create()

@@ -19,18 +19,9 @@ namespace Nordenex.Services.Syndication
 		private string _registerProcedure = String.Empty;
 		private string _protocol = String.Empty;
 
-		public BXRss20ChannelCloud()
-			: base()
-		{}
-
 		public BXRss20ChannelCloud(IBXSyndicationElementFactory producer)
 			: base(producer)
 		{}
-
-		public BXRss20ChannelCloud(XmlReader reader)
-		{
-			this.ReadFromXml(reader);
-		}
 
 		public static BXXmlUniversalName Rss20ElementUniversalName
 		{
@@ -49,66 +40,6 @@ namespace Nordenex.Services.Syndication
 			set
 			{
 				throw new NotSupportedException();
-			}
-		}
-
-		public string Domain
-		{
-			get
-			{
-				return _domain;
-			}
-			set
-			{
-				_domain = value != null ? value : String.Empty;
-			}
-		}
-
-		public int Port
-		{
-			get
-			{
-				return _port;
-			}
-			set
-			{
-				_port = value > 0 ? value : 0;
-			}
-		}
-
-		public string Path
-		{
-			get
-			{
-				return _path;
-			}
-			set
-			{
-				_path = value != null ? value : String.Empty;
-			}
-		}
-
-		public string RegisterProcedure
-		{
-			get
-			{
-				return _registerProcedure;
-			}
-			set
-			{
-				_registerProcedure = value != null ? value : String.Empty;
-			}
-		}
-
-		public string Protocol
-		{
-			get
-			{
-				return _protocol;
-			}
-			set
-			{
-				_protocol = value != null ? value : String.Empty;
 			}
 		}
 

@@ -17,18 +17,9 @@ namespace Nordenex.Services.Syndication
 		int? _height = null;
 		string _description = String.Empty;
 
-		public BXRss20ChannelImage()
-		{
-		}
-
 		public BXRss20ChannelImage(IBXSyndicationElementFactory producer)
 			: base(producer)
 		{
-		}
-
-		public BXRss20ChannelImage(XmlReader reader)
-		{
-			this.ReadFromXml(reader);
 		}
 
 		public static BXXmlUniversalName Rss20ElementUniversalName
@@ -48,24 +39,6 @@ namespace Nordenex.Services.Syndication
 			}
 		}
 
-		public String Url
-		{
-			get { return _url; }
-			set { _url = ((value != null) ? (value) : (String.Empty)); }
-		}
-
-		public String Title
-		{
-			get { return _title; }
-			set { _title = ((value != null) ? (value) : (String.Empty)); }
-		}
-
-		public String Link
-		{
-			get { return _link; }
-			set { _link = ((value != null) ? (value) : (String.Empty)); }
-		}
-
 		public int? Width
 		{
 			get { return _width; }
@@ -77,12 +50,6 @@ namespace Nordenex.Services.Syndication
 		{
 			get { return _height; }
 			set { _height = ((value == null) || (value.Value < 0)) ? null : value; }
-		}
-
-		public String Description
-		{
-			get { return _description; }
-			set { _description = ((value != null) ? (value) : (String.Empty)); }
 		}
 
 		public override void SaveToXml(XmlWriter writer, BXSyndicationElementXmlSavingOptions options)

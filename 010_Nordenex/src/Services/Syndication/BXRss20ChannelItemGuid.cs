@@ -24,11 +24,6 @@ namespace Nordenex.Services.Syndication
 			: base(producer)
 		{}
 
-		public BXRss20ChannelItemGuid(XmlReader reader)
-		{
-			this.ReadFromXml(reader);
-		}
-
 		public static BXXmlUniversalName Rss20ElementUniversalName
 		{
 			get

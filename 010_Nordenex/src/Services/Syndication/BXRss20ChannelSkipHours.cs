@@ -9,12 +9,8 @@ namespace Nordenex.Services.Syndication
 		List<int> _hours;
 		static readonly BXXmlUniversalName _universalName = new BXXmlUniversalName("skipHours");
 
-		public BXRss20ChannelSkipHours() { }
-
 		public BXRss20ChannelSkipHours(IBXSyndicationElementFactory producer)
 			: base(producer) { }
-
-		public BXRss20ChannelSkipHours(XmlReader reader) { this.ReadFromXml(reader); }
 
 		public static BXXmlUniversalName Rss20ElementUniversalName
 		{
@@ -33,36 +29,12 @@ namespace Nordenex.Services.Syndication
 			}
 		}
 
-		/// <summary>
-		/// Read-only view of the hours (0 to 23); they change only through AddHour and RemoveHour.
-		/// </summary>
-		public IList<int> Hours
-		{
-			get
-			{
-				return new System.Collections.ObjectModel.ReadOnlyCollection<int>(this.InternalHours);
-			}
-		}
-
 		IList<int> InternalHours
 		{
 			get
 			{
 				return this._hours ?? (this._hours = new List<int>());
 			}
-		}
-
-		public void AddHour(int hour)
-		{
-			if (hour < 0 || hour > 23)
-				throw new ArgumentOutOfRangeException("hour");
-			if (!this.InternalHours.Contains(hour))
-				this.InternalHours.Add(hour);
-		}
-
-		public void RemoveHour(int hour)
-		{
-			this.InternalHours.Remove(hour);
 		}
 
 		public override void SaveToXml(XmlWriter writer, BXSyndicationElementXmlSavingOptions options)

@@ -1,4 +1,3 @@
-using System;
 using System.Web.Script.Serialization;
 
 namespace Nordenex.Services.TypeInfo
@@ -56,20 +55,5 @@ namespace Nordenex.Services.TypeInfo
 		/// Creates the converter of the editor.
 		/// </summary>
 		protected abstract JavaScriptConverter CreateJsonConverter();
-
-		/// <summary>
-		/// Creates the converters, needed to serialize the editor: the ones of the configuration,
-		/// then the type information converter and the editor converter.
-		/// </summary>
-		public JavaScriptConverter[] CreateJsonConverters()
-		{
-			JavaScriptConverter[] convs = Config != null ? Config.CreateJsonConverters() : null;
-			if (convs == null || convs.Length == 0)
-				return new JavaScriptConverter[] { CreateInfoJsonConverter(), CreateJsonConverter() };
-			Array.Resize<JavaScriptConverter>(ref convs, convs.Length + 2);
-			convs[convs.Length - 2] = CreateInfoJsonConverter();
-			convs[convs.Length - 1] = CreateJsonConverter();
-			return convs;
-		}
 	}
 }

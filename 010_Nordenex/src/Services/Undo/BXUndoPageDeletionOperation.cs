@@ -27,42 +27,6 @@ namespace Nordenex.Services.Undo
 		private string fileContent = string.Empty;
 
 		/// <summary>
-		/// Gets or sets the site id.
-		/// </summary>
-		public string SiteId
-		{
-			get { return siteId; }
-			set { siteId = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Gets or sets the virtual path of the deleted file.
-		/// </summary>
-		public string FileVirtualPath
-		{
-			get { return filePath; }
-			set { filePath = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Gets or sets the name of the encoding of the deleted file.
-		/// </summary>
-		public string FileEncodingName
-		{
-			get { return fileEncodingName; }
-			set { fileEncodingName = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Gets or sets the content of the deleted file.
-		/// </summary>
-		public string FileContent
-		{
-			get { return fileContent; }
-			set { fileContent = value ?? string.Empty; }
-		}
-
-		/// <summary>
 		/// Processes the undo operation: the file is written again, unless a file with the same
 		/// path exists by now.
 		/// </summary>

@@ -22,33 +22,6 @@ namespace Nordenex.Services.Undo
 		private string menuTypeId = string.Empty;
 
 		/// <summary>
-		/// Gets or sets the site id.
-		/// </summary>
-		public string SiteId
-		{
-			get { return siteId; }
-			set { siteId = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Gets or sets the virtual path of the created folder.
-		/// </summary>
-		public string DirectoryVirtualPath
-		{
-			get { return directoryPath; }
-			set { directoryPath = value ?? string.Empty; }
-		}
-
-		/// <summary>
-		/// Gets or sets the menu type id.
-		/// </summary>
-		public string MenuTypeId
-		{
-			get { return menuTypeId; }
-			set { menuTypeId = value ?? string.Empty; }
-		}
-
-		/// <summary>
 		/// Processes the undo operation.
 		/// </summary>
 		public override BXUndoOperationResult Process(BXUndoOperationContext context)

@@ -26,16 +26,6 @@ namespace Nordenex.Services.Xml
 			this.val = value ?? String.Empty;
 		}
 
-		public BXXmlUniversalName XmlUniversalName
-		{
-			get { return xmlUniversalName; }
-		}
-
-		public string Prefix
-		{
-			get { return prefix; }
-		}
-
 		/// <summary>
 		/// Полное имя атрибута: "префикс:имя" или просто имя, если префикса нет.
 		/// </summary>

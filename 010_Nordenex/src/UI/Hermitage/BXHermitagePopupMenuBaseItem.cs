@@ -24,12 +24,6 @@ namespace Nordenex.UI.Hermitage
 			set { this.sort = value; }
 		}
 
-		public BXHermitagePopupMenuLayoutFlag LayoutFlags
-		{
-			get { return this.layoutFlags; }
-			set { this.layoutFlags = value; }
-		}
-
 		public abstract string Title { get; set; }
 
 		public abstract string Text { get; set; }

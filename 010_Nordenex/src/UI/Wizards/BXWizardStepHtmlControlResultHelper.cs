@@ -5,11 +5,8 @@ namespace Nordenex.UI.Wizards
 	/// </summary>
 	public sealed class BXWizardStepHtmlControlResultHelper
 	{
-		private BXWizardStepHtmlControl control;
-
 		internal BXWizardStepHtmlControlResultHelper(BXWizardStepHtmlControl control)
 		{
-			this.control = control;
 		}
 
 		public BXWizardResult Next()

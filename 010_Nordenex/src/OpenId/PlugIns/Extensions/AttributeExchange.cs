@@ -13,7 +13,6 @@ namespace Nordenex.OpenId.PlugIns.Extensions
 	public class AttributeExchange : IExtension
 	{
 		private StateContainer parent;
-		private AttributeExchangeMode mode = AttributeExchangeMode.Fetch;
 
 		public AttributeExchange(ClientCore client)
 		{
@@ -37,11 +36,6 @@ namespace Nordenex.OpenId.PlugIns.Extensions
 		public Uri NamespaceUri
 		{
 			get { return ProtocolUri.AttributeExchange1Dot0; }
-		}
-
-		public AttributeExchangeMode Mode
-		{
-			get { return mode; }
 		}
 
 		/// <summary>
