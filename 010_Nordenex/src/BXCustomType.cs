@@ -39,7 +39,10 @@ namespace Nordenex
 		/// <summary>
 		/// Control that edits one value in the control panel.
 		/// </summary>
-		public abstract Control Edit { get; }
+		public Control Edit
+		{
+			get { return new BXCustomTypeEditControl(this); }
+		}
 
 		public abstract BXCustomTypePublicEdit CreatePublicEditor();
 

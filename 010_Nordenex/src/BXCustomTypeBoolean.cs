@@ -24,11 +24,6 @@ namespace Nordenex
 			get { return SqlDbType.Bit; }
 		}
 
-		public override Control Edit
-		{
-			get { return new BXCustomTypeEditControl(this); }
-		}
-
 		public override BXCustomTypePublicEdit CreatePublicEditor()
 		{
 			return new PublicEdit(this);

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.SqlTypes;
 using System.Globalization;
-using System.Web.UI;
 
 namespace Nordenex
 {
@@ -20,11 +19,6 @@ namespace Nordenex
 		public override SqlDbType DbType
 		{
 			get { return SqlDbType.DateTime; }
-		}
-
-		public override Control Edit
-		{
-			get { return new BXCustomTypeEditControl(this); }
 		}
 
 		public override BXCustomTypePublicEdit CreatePublicEditor()

@@ -29,11 +29,6 @@ namespace Nordenex
 			get { return true; }
 		}
 
-		public override Control Edit
-		{
-			get { return new BXCustomTypeEditControl(this); }
-		}
-
 		public override BXCustomTypePublicEdit CreatePublicEditor()
 		{
 			return new PublicEdit(this);

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Globalization;
-using System.Web.UI;
 
 namespace Nordenex
 {
@@ -18,11 +17,6 @@ namespace Nordenex
 		public override SqlDbType DbType
 		{
 			get { return SqlDbType.Int; }
-		}
-
-		public override Control Edit
-		{
-			get { return new BXCustomTypeEditControl(this); }
 		}
 
 		public override BXCustomTypePublicEdit CreatePublicEditor()

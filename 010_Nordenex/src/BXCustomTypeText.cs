@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Web.UI;
 
 namespace Nordenex
 {
@@ -17,11 +16,6 @@ namespace Nordenex
 		public override SqlDbType DbType
 		{
 			get { return SqlDbType.NVarChar; }
-		}
-
-		public override Control Edit
-		{
-			get { return new BXCustomTypeEditControl(this); }
 		}
 
 		public override BXCustomTypePublicEdit CreatePublicEditor()

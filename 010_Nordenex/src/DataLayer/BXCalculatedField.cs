@@ -23,24 +23,11 @@ namespace Nordenex.DataLayer
 			Func<BXSqlFilterOperators, object, KeyValuePair<string, SqlParameter[]>> filter,
 			Func<BXOrderByDirection, KeyValuePair<string, SqlParameter[]>> orderBy = null,
 			Func<KeyValuePair<string, SqlParameter[]>> select = null)
+			: base(name, type, filter != null, orderBy != null, select != null)
 		{
-			if (string.IsNullOrEmpty(name))
-				throw new ArgumentNullException("name");
-
-			Name = name;
-			Type = type;
 			this.filter = filter;
 			this.orderBy = orderBy;
 			this.select = select;
-
-			BXSchemeFieldUsing usage = 0;
-			if (select != null)
-				usage |= BXSchemeFieldUsing.UsableInSelect;
-			if (filter != null)
-				usage |= BXSchemeFieldUsing.UsableInWhere;
-			if (orderBy != null)
-				usage |= BXSchemeFieldUsing.UsableInOrderBy;
-			FieldUsing = usage;
 		}
 
 		internal override bool DoFilter(BXSqlFilterOperators operation, object value, out KeyValuePair<string, SqlParameter[]> p)
@@ -78,15 +65,7 @@ namespace Nordenex.DataLayer
 
 		internal override BXSchemeFieldBase Clone(BXAssignField[] assignTo)
 		{
-			BXCalculatedField field = new BXCalculatedField(Name, Type, filter, orderBy, select);
-			field.Key = Key;
-			field.Table = Table;
-			field.TableAlias = TableAlias;
-			field.FieldUsing = FieldUsing;
-			field.AssignTo.AddRange(AssignTo);
-			if (assignTo != null)
-				field.AssignTo.AddRange(assignTo);
-			return field;
+			return CopyTo(new BXCalculatedField(Name, Type, filter, orderBy, select), assignTo);
 		}
 	}
 }

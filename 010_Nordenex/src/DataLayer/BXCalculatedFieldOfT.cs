@@ -16,24 +16,11 @@ namespace Nordenex.DataLayer
 		private BXCalculatedFieldSelect<T> select;
 
 		public BXCalculatedField(string name, SqlDbType? type, BXCalculatedFieldFilter<T> filter, BXCalculatedFieldOrderBy<T> orderBy, BXCalculatedFieldSelect<T> select)
+			: base(name, type, filter != null, orderBy != null, select != null)
 		{
-			if (string.IsNullOrEmpty(name))
-				throw new ArgumentNullException("name");
-
-			Name = name;
-			Type = type;
 			this.filter = filter;
 			this.orderBy = orderBy;
 			this.select = select;
-
-			BXSchemeFieldUsing usage = 0;
-			if (select != null)
-				usage |= BXSchemeFieldUsing.UsableInSelect;
-			if (filter != null)
-				usage |= BXSchemeFieldUsing.UsableInWhere;
-			if (orderBy != null)
-				usage |= BXSchemeFieldUsing.UsableInOrderBy;
-			FieldUsing = usage;
 		}
 
 		/// <summary>
@@ -82,15 +69,7 @@ namespace Nordenex.DataLayer
 
 		internal override BXSchemeFieldBase Clone(BXAssignField[] assignTo)
 		{
-			BXCalculatedField<T> field = new BXCalculatedField<T>(Name, Type, filter, orderBy, select);
-			field.Key = Key;
-			field.Table = Table;
-			field.TableAlias = TableAlias;
-			field.FieldUsing = FieldUsing;
-			field.AssignTo.AddRange(AssignTo);
-			if (assignTo != null)
-				field.AssignTo.AddRange(assignTo);
-			return field;
+			return CopyTo(new BXCalculatedField<T>(Name, Type, filter, orderBy, select), assignTo);
 		}
 	}
 }

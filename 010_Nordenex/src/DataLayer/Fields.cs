@@ -481,6 +481,42 @@ namespace Nordenex.DataLayer
 
 		internal BXCalculatedFieldBase() { }
 
+		/// <summary>
+		/// The field is usable in each section it has a function for.
+		/// </summary>
+		internal BXCalculatedFieldBase(string name, SqlDbType? type, bool filter, bool orderBy, bool select)
+		{
+			if (string.IsNullOrEmpty(name))
+				throw new ArgumentNullException("name");
+
+			Name = name;
+			Type = type;
+
+			BXSchemeFieldUsing usage = 0;
+			if (select)
+				usage |= BXSchemeFieldUsing.UsableInSelect;
+			if (filter)
+				usage |= BXSchemeFieldUsing.UsableInWhere;
+			if (orderBy)
+				usage |= BXSchemeFieldUsing.UsableInOrderBy;
+			FieldUsing = usage;
+		}
+
+		/// <summary>
+		/// Gives the copy this field's key, table, usage and joins, then the joins passed in.
+		/// </summary>
+		internal BXSchemeFieldBase CopyTo(BXCalculatedFieldBase field, BXAssignField[] assignTo)
+		{
+			field.Key = Key;
+			field.Table = Table;
+			field.TableAlias = TableAlias;
+			field.FieldUsing = FieldUsing;
+			field.AssignTo.AddRange(AssignTo);
+			if (assignTo != null)
+				field.AssignTo.AddRange(assignTo);
+			return field;
+		}
+
 		public override bool IsTableField { get { return false; } }
 	}
 
