@@ -283,7 +283,7 @@ namespace Nordenex.Modules
 		protected void ExecuteModuleSql(string relativePath, string searchPattern)
 		{
 			this.InstallerInfo.AddStart("Start SQL");
-			string installPath = Path.Combine(ModulePath, relativePath);
+			string installPath = Path.Combine(ModulePath, relativePath.Replace('\\', Path.DirectorySeparatorChar));
 
 			if (Directory.Exists(installPath))
 			{

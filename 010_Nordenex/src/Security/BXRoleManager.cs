@@ -113,10 +113,10 @@ WITH TaskTree (RootID, TaskID) AS (
 INSERT INTO b_RolesOperationsCache (RoleID, OperationID, ModuleID, ExternalID)
 SELECT RoleID, OperationID, ModuleID, ExternalID FROM b_RolesOperations
 UNION
-SELECT RT.RoleID, TOP.OperationID, RT.ModuleID, RT.ExternalID
+SELECT RT.RoleID, TSO.OperationID, RT.ModuleID, RT.ExternalID
 FROM b_RolesTasks RT
 	INNER JOIN TaskTree TT ON TT.RootID = RT.TaskID
-	INNER JOIN b_TasksOperations TOP ON TOP.TaskID = TT.TaskID;", transaction);
+	INNER JOIN b_TasksOperations TSO ON TSO.TaskID = TT.TaskID;", transaction);
 			BXUserDependency.Reset();
 		}
 

@@ -16,7 +16,7 @@ namespace Nordenex.Security
 	{
 		private const string TaskColumns = @"T.ID, T.TaskName, T.Title, T.Comment,
 	(SELECT COUNT(*) FROM b_TasksInTasks TIT WHERE TIT.ParentID = T.ID) AS TasksCount,
-	(SELECT COUNT(*) FROM b_TasksOperations TOP WHERE TOP.TaskID = T.ID) AS OperationsCount";
+	(SELECT COUNT(*) FROM b_TasksOperations TSO WHERE TSO.TaskID = T.ID) AS OperationsCount";
 
 		private static readonly Dictionary<string, BXFieldDescription> fields = new Dictionary<string, BXFieldDescription>(StringComparer.InvariantCultureIgnoreCase)
 		{
@@ -171,7 +171,7 @@ IF NOT EXISTS (SELECT * FROM b_TasksInTasks WHERE ParentID = @parentId AND TaskI
 		/// </summary>
 		public static void RemoveTaskFromOperations(string taskName)
 		{
-			BXRoleManager.ExecuteNonQuery("DELETE TOP FROM b_TasksOperations TOP INNER JOIN b_Tasks T ON T.ID = TOP.TaskID WHERE T.TaskName = @taskName", null,
+			BXRoleManager.ExecuteNonQuery("DELETE TSO FROM b_TasksOperations TSO INNER JOIN b_Tasks T ON T.ID = TSO.TaskID WHERE T.TaskName = @taskName", null,
 				BXRoleManager.Param("@taskName", SqlDbType.NVarChar, taskName));
 			BXRoleManager.RefreshOperationsCache(null);
 		}

@@ -1,0 +1,2 @@
+DROP TABLE [b_Security_FilterMask]
+GO

@@ -1,0 +1,10 @@
+DROP PROCEDURE [IBlockElement_IncViewsCount]
+GO
+DROP TABLE [b_IBlockElementInSection]
+DROP TABLE [b_IBlockElement]
+DROP TABLE [b_IBlockSection]
+DROP TABLE [b_IBlockInSite]
+DROP TABLE [b_IBlock]
+DROP TABLE [b_IBlockTypeLang]
+DROP TABLE [b_IBlockType]
+GO
