@@ -157,7 +157,7 @@ namespace SiteUpdater
 			get
 			{
                 // Creates the directory on first access, so this getter has a side effect on disk.
-                string updateDirectory = HostingEnvironment.MapPath(VirtualPathUtility.RemoveTrailingSlash(context.Path));
+                string updateDirectory = BXUpdaterHelper.MapPath(VirtualPathUtility.RemoveTrailingSlash(context.Path));
 
                 if (!Directory.Exists(updateDirectory))
                 {
@@ -322,7 +322,7 @@ namespace SiteUpdater
 			// если есть файл-флаг, то удаляем директорию с обновлением, т.к. видимо файл _updater_manifest.config не был подготовлен
 			try
 			{
-                string refreshFlagFile = HostingEnvironment.MapPath("~/nordenex/updates/refresh.flag");
+                string refreshFlagFile = BXUpdaterHelper.MapPath("~/nordenex/updates/refresh.flag");
 				if (File.Exists(refreshFlagFile))
 				{
 					// защита от readonly
@@ -338,7 +338,7 @@ namespace SiteUpdater
 					Config.DownloadOnDetection = false;
 					updaterProcessed = true;
 
-                    BXFileSystemHelper.DeleteDirectory(HostingEnvironment.MapPath("~/nordenex/updates/nordenex"), true);
+                    BXFileSystemHelper.DeleteDirectory(BXUpdaterHelper.MapPath("~/nordenex/updates/nordenex"), true);
 				}
 			}
 			catch (Exception e)
@@ -835,7 +835,7 @@ namespace SiteUpdater
 				// Runs only when at least one module is newer than, or absent from, the configured
 				// module list. A missing entry maps to null, and null means every migration
 				// assembly for that module applies.
-				foreach (string fileName in Directory.GetFiles(HostingEnvironment.MapPath("~/Bin"), "updater.*.dll", SearchOption.AllDirectories))
+				foreach (string fileName in Directory.GetFiles(BXUpdaterHelper.MapPath("~/Bin"), "updater.*.dll", SearchOption.AllDirectories))
 				{
 					string _f = Path.GetFileName(fileName);
 					// Assumes files named "updater.<moduleId>.<version>.dll". For
@@ -957,7 +957,7 @@ namespace SiteUpdater
 
 		private const string ManifestFile = "_updater_manifest.config";
 		
-		internal const string RootUpdateSystemPath = @"~\nordenex\updates\";
+		internal const string RootUpdateSystemPath = "~/nordenex/updates/";
 
 		public static byte[] GetKeyMD5()
 		{

@@ -223,7 +223,7 @@ namespace SiteUpdater
 
 		private static string FilePath
 		{
-			get { return Path.Combine(HostingEnvironment.MapPath(BXSiteUpdater.RootUpdateSystemPath), FileName); }
+			get { return Path.Combine(BXUpdaterHelper.MapPath(BXSiteUpdater.RootUpdateSystemPath), FileName); }
 		}
 
 		/// <summary>

@@ -133,6 +133,19 @@ namespace SiteUpdater
 		#region Files and paths
 
 		/// <summary>
+		/// HostingEnvironment.MapPath for the site's "~/" paths. Mono maps only while a request is
+		/// current, and the updater's jobs run on threads of their own: there the path is mapped from
+		/// the application's root.
+		/// </summary>
+		internal static string MapPath(string virtualPath)
+		{
+			string path = HostingEnvironment.MapPath(virtualPath);
+			if (path == null && virtualPath.StartsWith("~") && System.Web.HttpRuntime.AppDomainAppPath != null)
+				path = Path.Combine(System.Web.HttpRuntime.AppDomainAppPath, NormalizePath(virtualPath.Substring(1), true));
+			return path;
+		}
+
+		/// <summary>
 		/// Turns a path from an update package into a path of this system: both slash kinds become
 		/// the directory separator, and with relative set, leading separators are dropped so that
 		/// Path.Combine keeps it below the target folder.
@@ -388,7 +401,7 @@ namespace SiteUpdater
 
 					updater.Log.AddMessage(string.Format("BXUpdaterHelper.ExecuteCustomCommands, command={0}", line.Trim()));
 
-					string source = HostingEnvironment.MapPath(fields[1]);
+					string source = MapPath(fields[1]);
 					string model = fields.Length > 2 && fields[2].Length > 0 ? Path.Combine(directory, NormalizePath(fields[2], true)) : null;
 
 					if (fields[0].Equals("DeleteDirectory", StringComparison.OrdinalIgnoreCase))

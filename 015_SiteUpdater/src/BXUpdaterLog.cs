@@ -34,7 +34,7 @@ namespace SiteUpdater
 		{
 			this.updater = updater;
 			// The log file is always placed directly inside the updater's update directory.
-			logFilePath = String.Format("{0}\\{1}", this.updater.UpdateDirectory, logFileName);
+			logFilePath = Path.Combine(this.updater.UpdateDirectory, logFileName);
 		}
 
 		/// <summary>Добавление сообщения об успешном выполнении этапа обновления в лог-файл.</summary>

@@ -386,7 +386,7 @@ namespace SiteUpdater
 				if (updater.Config.SafeUpdating && Directory.Exists(Path.Combine(this.updater.UpdateDirectory, "__update_backup")))
 				{
                     updater.Log.AddMessage("BXUpdaterModifier.Update, Try restore from backup");
-                    BXUpdaterHelper.CopyDirectory(Path.Combine(this.updater.UpdateDirectory, "__update_backup"), HostingEnvironment.MapPath("~"), BXUpdaterHelper.BXCopyType.Recursive, BXUpdaterHelper.BXCopyMode.MoveWithOverwrite, null, null, true);
+                    BXUpdaterHelper.CopyDirectory(Path.Combine(this.updater.UpdateDirectory, "__update_backup"), BXUpdaterHelper.MapPath("~"), BXUpdaterHelper.BXCopyType.Recursive, BXUpdaterHelper.BXCopyMode.MoveWithOverwrite, null, null, true);
 				}
 
 				throw;

@@ -148,17 +148,17 @@ namespace SiteUpdater
 
 		public static string ModulesPath
 		{
-			get { return HostingEnvironment.MapPath(modulesPath); }
+			get { return BXUpdaterHelper.MapPath(modulesPath); }
 		}
 
 		public static string RootPath
 		{
-			get { return HostingEnvironment.MapPath(rootPath); }
+			get { return BXUpdaterHelper.MapPath(rootPath); }
 		}
 
 		public static string NordenexPath
 		{
-			get { return HostingEnvironment.MapPath(nordenexPath); }
+			get { return BXUpdaterHelper.MapPath(nordenexPath); }
 		}
 
 
@@ -169,7 +169,7 @@ namespace SiteUpdater
 		public static bool IsTrialVersion()
 		{
 			bool result = false;
-			string moduleDir = Path.Combine(HostingEnvironment.MapPath(modulesPath), "main");
+			string moduleDir = Path.Combine(BXUpdaterHelper.MapPath(modulesPath), "main");
 			string fileName = Path.Combine(moduleDir, licenseFile);
 			if (File.Exists(fileName))
 			{
@@ -211,7 +211,7 @@ namespace SiteUpdater
 
 		private static bool IsTrialVersionOld()
 		{
-			string moduleDir = Path.Combine(HostingEnvironment.MapPath(modulesPath), "main");
+			string moduleDir = Path.Combine(BXUpdaterHelper.MapPath(modulesPath), "main");
 			string fileName = Path.Combine(moduleDir, moduleConfigFile);
 			if (File.Exists(fileName))
 			{
@@ -230,7 +230,7 @@ namespace SiteUpdater
 		public static Dictionary<string, BXUpdaterVersion> GetCurrentVersions()
 		{
 			Dictionary<string, BXUpdaterVersion> result = new Dictionary<string, BXUpdaterVersion>();
-			string localModulesPath = HostingEnvironment.MapPath(modulesPath);
+			string localModulesPath = BXUpdaterHelper.MapPath(modulesPath);
 			string[] modules = Directory.GetDirectories(localModulesPath);
 
 			foreach (string path in modules)
@@ -276,7 +276,7 @@ namespace SiteUpdater
 		public static Dictionary<string, BXUpdaterVersion> GetCurrentLangVersions()
 		{
 			Dictionary<string, BXUpdaterVersion> result = new Dictionary<string, BXUpdaterVersion>();
-			string localLanguagesPath = HostingEnvironment.MapPath(langsPath);
+			string localLanguagesPath = BXUpdaterHelper.MapPath(langsPath);
 			string[] languages = Directory.GetDirectories(localLanguagesPath);
 
 			foreach (string path in languages)
@@ -382,7 +382,7 @@ namespace SiteUpdater
 		{
 			try
 			{
-				string fileName = HostingEnvironment.MapPath("~/_test.tmp");
+				string fileName = BXUpdaterHelper.MapPath("~/_test.tmp");
 
 				FileStream fs = null;
 				FileInfo myFile = new FileInfo(fileName);

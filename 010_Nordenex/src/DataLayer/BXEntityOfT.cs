@@ -354,7 +354,8 @@ namespace Nordenex.DataLayer
 
 		/// <summary>
 		/// The collection of the linked field with the given key: kept under the key once read,
-		/// otherwise read through the field (an empty collection for a new entity).
+		/// otherwise read through the field (an empty collection for a new entity). Callers fill
+		/// it in place, so it is saved with the entity.
 		/// </summary>
 		protected T GetLinkedValue<T>(string key) where T : class, new()
 		{
@@ -369,6 +370,7 @@ namespace Nordenex.DataLayer
 			if (result == null)
 				result = new T();
 			values[key] = result;
+			modifiedKeys.Add(key);
 			return result;
 		}
 

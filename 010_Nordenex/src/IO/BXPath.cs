@@ -752,7 +752,33 @@ namespace Nordenex.IO
 				throw new ArgumentNullException("path");
 			}
 
-			return HostingEnvironment.MapPath(path);
+			return MatchCase(HostingEnvironment.MapPath(path));
+		}
+
+		/// <summary>
+		/// The code writes paths with the casing of a case-insensitive file system (the module Main
+		/// lies in the folder main). Where the file system tells case apart, a path that doesn't exist
+		/// as written takes the casing of the entries that do.
+		/// </summary>
+		private static string MatchCase(string physical)
+		{
+			if (physical == null || directorySeparatorChar == '\\' || File.Exists(physical) || Directory.Exists(physical))
+				return physical;
+			string[] parts = physical.Split(directorySeparatorChar);
+			string current = parts[0] + directorySeparatorString;
+			for (int i = 1; i < parts.Length; i++)
+			{
+				if (parts[i].Length == 0)
+					continue;
+				string next = Path.Combine(current, parts[i]);
+				if (!File.Exists(next) && !Directory.Exists(next) && Directory.Exists(current))
+				{
+					string name = parts[i];
+					next = Array.Find(Directory.GetFileSystemEntries(current), e => string.Equals(Path.GetFileName(e), name, StringComparison.OrdinalIgnoreCase)) ?? next;
+				}
+				current = next;
+			}
+			return physical.EndsWith(directorySeparatorString) && !current.EndsWith(directorySeparatorString) ? current + directorySeparatorString : current;
 		}
 
 		#endregion

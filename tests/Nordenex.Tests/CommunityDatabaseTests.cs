@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.SessionState;
+using Nordenex.CommunicationUtility;
+using Nordenex.CommunicationUtility.Handlers;
+using Nordenex.CommunicationUtility.Rating;
+using Nordenex.Services.Rating;
+using Nordenex.DataLayer;
+using Nordenex.Security;
+using Xunit;
+
+namespace Nordenex.Tests
+{
+	// The community modules (009 private messages and ratings, 008 blogs, 011 forums) against the SQL
+	// Server stand-in, on main's, search's and their own install scripts.
+	public class CommunitySite : DatabaseSite
+	{
+		public CommunitySite()
+		{
+			// The main module's id is "Main", its folder "main": on a case-sensitive file system its
+			// installer finds the folder under a link of its id, removed once its scripts ran.
+			string modules = System.IO.Path.Combine(Root, "nordenex/modules");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ln", "-s main Main") { WorkingDirectory = modules, UseShellExecute = false }).WaitForExit();
+			Host.ExecuteModuleSql(typeof(Nordenex.Main.BXMain), "install*.sql");
+			File.Delete(System.IO.Path.Combine(modules, "Main"));
+			foreach (Type module in new[] { typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule),
+				typeof(Nordenex.Blog.BXBlogModule), typeof(Nordenex.Forum.BXForumModule) })
+				Host.ExecuteModuleSql(module, "install*.sql");
+			// The site's start, which hands the licence part its hooks (votes start the rating
+			// synchronizer's agent, whose scheduler asks the licence).
+			Host.Run(() => { BXApplicationHelper.ApplicationStart(new HttpApplication()); return 0; });
+		}
+	}
+
+	public partial class CommunityDatabaseTests : IClassFixture<CommunitySite>
+	{
+		private readonly CommunitySite site;
+
+		public CommunityDatabaseTests(CommunitySite site)
+		{
+			this.site = site;
+		}
+
+		// A site user of the given login, made as the membership step makes one.
+		internal static int NewUser(string name)
+		{
+			BXUser user = new BXUser { UserName = name, ProviderName = "BXSqlMembershipProvider", Email = name + "@example.org", DisplayName = name };
+			user.Create();
+			return user.UserId;
+		}
+
+		[Fact]
+		public void PrivateMessageReachesTheRecipientsInboxAndMovesBetweenFolders()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int from = NewUser("pm-from"), to = NewUser("pm-to");
+				// The topic has no setter of its own for its starter or id: the entity's values are set and read.
+				BXPrivateMessageTopic topic = new BXPrivateMessageTopic();
+				topic.SetValue("StarterId", from);
+				topic.Create();
+				int topicId = topic.GetValue<int>("ID");
+				BXPrivateMessageMapping mine = new BXPrivateMessageMapping { UserId = from, TopicId = topicId, FolderId = 0, ReadDate = DateTime.Now.AddMinutes(1) };
+				mine.Create();
+				BXPrivateMessageMapping theirs = new BXPrivateMessageMapping { UserId = to, TopicId = topicId, FolderId = 0, ReadDate = new DateTime(2000, 1, 1) };
+				theirs.Create();
+				BXPrivateMessage message = new BXPrivateMessage { FromId = from, TopicId = topicId, FromUserName = "pm-from", Body = "Hello", SentDate = DateTime.Now, IsSystem = false };
+				message.Create();
+
+				// The recipient's inbox: the topics of the user that are in no folder and not deleted.
+				BXPrivateMessageMappingCollection inbox = BXPrivateMessageMapping.GetList(new BXFilter(
+					new BXFilterItem(BXPrivateMessageMapping.Fields.GetFieldByKey("UserId"), BXSqlFilterOperators.Equal, to),
+					new BXFilterItem(BXPrivateMessageMapping.Fields.GetFieldByKey("FolderId"), BXSqlFilterOperators.Equal, 0),
+					new BXFilterItem(BXPrivateMessageMapping.Fields.Deleted, BXSqlFilterOperators.Equal, false)), null);
+				BXPrivateMessageCollection messages = BXPrivateMessage.GetList(new BXFilter(
+					new BXFilterItem(BXPrivateMessage.Fields.GetFieldByKey("TopicId"), BXSqlFilterOperators.Equal, inbox[0].TopicId)), null);
+
+				BXPrivateMessageFolder work = new BXPrivateMessageFolder { UserId = to, Title = "Work" };
+				work.Create();
+				BXPrivateMessageFolder home = new BXPrivateMessageFolder { UserId = to, Title = "Home" };
+				home.Create();
+				System.Web.HttpContext.Current.User = new BXPrincipal(new BXIdentity(to, "pm-to", "BXSqlMembershipProvider"));
+				BXPrivateMessageFolder.Move(new[] { home.Id.ToString() }, true);
+				BXPrivateMessageMapping.Move(to, home.Id, new[] { inbox[0].Id });
+
+				List<string> folders = new List<string>();
+				foreach (BXPrivateMessageFolder f in BXPrivateMessageFolder.GetList(new BXFilter(new BXFilterItem(BXPrivateMessageFolder.Fields.GetFieldByKey("UserId"), BXSqlFilterOperators.Equal, to)),
+					new BXOrderBy(new BXOrderByPair(BXPrivateMessageFolder.Fields.Sort, BXOrderByDirection.Asc))))
+					folders.Add(f.Title + ":" + f.TopicsCount);
+				BXPrivateMessageMapping moved = BXPrivateMessageMapping.GetById(theirs.Id);
+				return string.Join(" ", new[] { inbox.Count.ToString(), messages[0].Body, BXPrivateMessageTopic.GetById(topicId).FirstMessageId == message.Id ? "first" : "-",
+					"unread=" + moved.UnreadMessageCount, "folder=" + (moved.FolderId == home.Id ? "home" : moved.FolderId.ToString()),
+					string.Join(",", folders.ToArray()), "count=" + BXPrivateMessageUser.GetById(to).MessageCount });
+			});
+			Assert.Equal("1 Hello first unread=1 folder=home Home:1,Work:0 count=1", result);
+		}
+
+		// A GET request to the voting handler in the given session, as the signed-in user; what it
+		// answers: status and text. Response.End ends the request as the host's pipeline does.
+		internal static string Handle(IHttpHandler handler, string query, HttpSessionStateContainer session, int userId)
+		{
+			StringWriter output = new StringWriter();
+			HttpContext context = new HttpContext(new SimpleWorkerRequest("nordenex/handlers/CommunicationUtility/RatingVoting.ashx", query, output));
+			if (session != null)
+				SessionStateUtility.AddHttpSessionStateToContext(context, session);
+			context.User = new BXPrincipal(new BXIdentity(userId, "u" + userId, "BXSqlMembershipProvider"));
+			HttpContext previous = HttpContext.Current;
+			HttpContext.Current = context;
+			try
+			{
+				typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
+				handler.ProcessRequest(context);
+			}
+			catch (ThreadAbortException)
+			{
+				Thread.ResetAbort();
+			}
+			finally
+			{
+				HttpContext.Current = previous;
+			}
+			context.Response.Flush();
+			return context.Response.StatusCode + " " + output;
+		}
+
+		[Fact]
+		public void RatingVoteThroughTheHandlerIsCountedOnceAUser()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int voter = NewUser("rv-voter");
+				BXRatingVoting voting = BXRatingVoting.CreateIfNeed(new BXRatedItem("BLOGPOST", "101"));
+				HttpSessionStateContainer session = new HttpSessionStateContainer("rvsession0000000000000000", new SessionStateItemCollection(),
+					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+				// The voting component registers the voting in the session and builds the action URL with its token.
+				HttpContext.Current = new HttpContext(new SimpleWorkerRequest("default.aspx", "", TextWriter.Null));
+				SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, session);
+				BXRatingVotingHandler.RegisterVotingPermission("g1", voting.Id, voter, true, HttpContext.Current);
+				string url = BXRatingVotingHandler.GetVotingActionUrl("g1", "~/nordenex/handlers/CommunicationUtility/RatingVoting.ashx", voting.Id, "1");
+				string query = url.Substring(url.IndexOf('?') + 1);
+
+				string noToken = Handle(new BXRatingVotingHandler(), query.Replace(BXCsrfToken.TokenKey, "x"), session, voter);
+				string first = Handle(new BXRatingVotingHandler(), query, session, voter);
+				string second = Handle(new BXRatingVotingHandler(), query, session, voter);
+				BXRatingVoting stored = BXRatingVoting.GetById(voting.Id);
+				return string.Join("|", new[] { noToken, first, second, stored.TotalVotes + " " + stored.TotalValue,
+					BXRatingVote.GetList(null, null).Count.ToString() });
+			});
+			Assert.Equal("400 |200 {'id':'g1', 'totals':{'value':1, 'votes':1, 'posVotes':1, 'negVotes':0, 'hasVoted':true} }|400 |1 1|1", result);
+		}
+	}
+}

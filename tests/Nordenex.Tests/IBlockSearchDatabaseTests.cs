@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using Nordenex.DataLayer;
+using Nordenex.IBlock;
+using Nordenex.Modules;
+using Nordenex.Search;
+using Xunit;
+
+namespace Nordenex.Tests
+{
+	/// <summary>
+	/// Info blocks and search on the SQL Server stand-in: main's, iblock's and search's install
+	/// scripts, the modules registered as installed (what the installer's data step writes), a
+	/// language and a site, and the jobs run through the parts' own API.
+	/// </summary>
+	public class IBlockSearchDatabaseTests : IClassFixture<IBlockSearchDatabaseTests.Site>
+	{
+		public sealed class Site : DatabaseSite
+		{
+			public Site() : base(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(BXSearchModule))
+			{
+				Host.Run(IBlockSearchJobs.Prepare);
+			}
+		}
+
+		private readonly Site site;
+
+		public IBlockSearchDatabaseTests(Site site)
+		{
+			this.site = site;
+		}
+
+		[Fact]
+		public void BlocksSectionsAndElementsAreStoredListedAndCounted()
+		{
+			Assert.Equal(new[]
+			{
+				"sections 2",
+				"page Beta|Sport|2",
+				"total 2",
+				"renamed Gamma2",
+				"links 1",
+				"views 3",
+				"left 1"
+			}, site.Host.Run(IBlockSearchJobs.Blocks));
+		}
+	}
+
+	/// <summary>The jobs, run in the site's application domain.</summary>
+	public static class IBlockSearchJobs
+	{
+		public const string SiteId = "s1";
+
+		public static bool Prepare()
+		{
+			BXModuleManager.RegisterModuleInstallation("main");
+			BXModuleManager.RegisterModuleInstallation("iblock");
+			BXModuleManager.RegisterModuleInstallation("search");
+			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
+			BXSite site = new BXSite { Id = SiteId, Name = "Site", LanguageId = "en", Directory = "/", Active = true, Default = true };
+			site.Save();
+			return true;
+		}
+
+		/// <summary>A type, a block on the site with two sections, and the given elements (name, section index, text).</summary>
+		internal static BXIBlock Block(string name, bool index, params string[] elements)
+		{
+			BXIBlockType type = new BXIBlockType(name, true, 100);
+			type.Save();
+			BXIBlock block = new BXIBlock(type.Id, name);
+			block.IndexContent = index;
+			block.SetSiteIds(new[] { SiteId });
+			block.Save();
+			BXIBlockSection[] sections = { new BXIBlockSection(block.Id, 0, "Sport"), new BXIBlockSection(block.Id, 0, "Music") };
+			foreach (BXIBlockSection section in sections)
+				section.Save();
+			foreach (string element in elements)
+			{
+				string[] parts = element.Split('|');
+				BXIBlockElement item = new BXIBlockElement(block.Id, parts[0]);
+				item.Sections.Add(sections[int.Parse(parts[1])].Id);
+				if (parts.Length > 2)
+					item.DetailText = parts[2];
+				if (parts.Length > 3)
+					item.Tags = parts[3];
+				item.Save();
+			}
+			return block;
+		}
+
+		public static string[] Blocks()
+		{
+			List<string> r = new List<string>();
+			BXIBlock block = Block("news", false, "Alpha|0", "Beta|0", "Gamma|1");
+			r.Add("sections " + block.SectionsCount);
+
+			BXIBlockElementCollection page = BXIBlockElement.GetList(
+				new BXFilter(
+					new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
+					new BXFilterItem(BXIBlockElement.Fields.Sections.Section.Name, BXSqlFilterOperators.Equal, "Sport")),
+				new BXOrderBy(new BXOrderByPair(BXIBlockElement.Fields.ID, BXOrderByDirection.Asc)),
+				new BXSelect(BXSelectFieldPreparationMode.Normal, BXIBlockElement.Fields.ID, BXIBlockElement.Fields.Name,
+					BXIBlockElement.Fields.IBlock.Name, BXIBlockElement.Fields.Sections),
+				new BXQueryParams(new BXPagingOptions(1, 1)));
+			BXFilter f1 = new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
+					new BXFilterItem(BXIBlockElement.Fields.Sections.Section.Name, BXSqlFilterOperators.Equal, "Sport"));
+			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_IBlockElementInSection"))
+				r.Add("DBG0 " + c.ExecuteScalar());
+			foreach (BXIBlockElement e in BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXIBlockElement.Fields.ID, BXIBlockElement.Fields.Name,
+					BXIBlockElement.Fields.IBlock.Name, BXIBlockElement.Fields.Sections)))
+				r.Add("DBGe " + e.Name + "|" + e.Sections.Count + "|" + e.GetSections().Count + "|" + e.IBlock.Name);
+			r.Add("DBG1 " + BXIBlockElement.GetList(f1, null).Count);
+			r.Add("DBG2 " + BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null, null, new BXQueryParams(new BXPagingOptions(1, 1))).Count);
+			r.Add("DBG3 " + BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXIBlockElement.Fields.ID, BXIBlockElement.Fields.Name,
+					BXIBlockElement.Fields.IBlock.Name, BXIBlockElement.Fields.Sections)).Count);
+			r.Add("DBG " + page.Count + " " + BXIBlockElement.Count(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id))));
+			foreach (BXIBlockElement e in page)
+				r.Add("DBG " + e.Name + "|" + e.Sections.Count + "|" + e.GetSections().Count);
+			return r.ToArray();
+			r.Add("total " + BXIBlockElement.Count(new BXFilter(
+				new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
+				new BXFilterItem(BXIBlockElement.Fields.Sections.Section.ID, BXSqlFilterOperators.Equal, page[0].Sections[0].SectionId))));
+
+			BXIBlockElement gamma = BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.Name, BXSqlFilterOperators.Equal, "Gamma")), null)[0];
+			gamma.Name = "Gamma2";
+			gamma.Sections.Clear();
+			gamma.Sections.Add(page[0].Sections[0].SectionId);
+			gamma.Save();
+			gamma = BXIBlockElement.GetById(gamma.Id);
+			r.Add("renamed " + gamma.Name);
+			r.Add("links " + gamma.Sections.Count);
+			gamma.IncViewsCount(2);
+			gamma.IncViewsCount(1);
+			r.Add("views " + BXIBlockElement.GetById(gamma.Id).ViewsCount);
+
+			BXIBlockElement.GetById(gamma.Id).Delete();
+			BXIBlockElement.GetById(page[0].Id).Delete();
+			r.Add("left " + BXIBlockElement.Count(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id))));
+			return r.ToArray();
+		}
+	}
+}
