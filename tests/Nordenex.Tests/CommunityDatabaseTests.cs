@@ -11,6 +11,7 @@ using Nordenex.CommunicationUtility.Handlers;
 using Nordenex.CommunicationUtility.Rating;
 using Nordenex.Services.Rating;
 using Nordenex.DataLayer;
+using Nordenex.Services;
 using Nordenex.Security;
 using Xunit;
 
@@ -33,7 +34,18 @@ namespace Nordenex.Tests
 				Host.ExecuteModuleSql(module, "install*.sql");
 			// The site's start, which hands the licence part its hooks (votes start the rating
 			// synchronizer's agent, whose scheduler asks the licence).
-			Host.Run(() => { BXApplicationHelper.ApplicationStart(new HttpApplication()); return 0; });
+			Host.Run(() =>
+			{
+				// What the installers' data steps make in C#: the language, the default site, the
+				// modules' registration.
+				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
+				new BXSite { Id = "default", LanguageId = "en", Culture = "en-US", Name = "Default", SiteName = "Site", Default = true, Active = true, Sort = 100,
+					Directory = "", DocRoot = "", ServerName = "", DomainLimited = false }.Save();
+				foreach (string id in new[] { "main", "search", "CommunicationUtility", "Blog", "forum" })
+					Nordenex.Modules.BXModuleManager.RegisterModuleInstallation(id);
+				BXApplicationHelper.ApplicationStart(new HttpApplication());
+				return 0;
+			});
 		}
 	}
 

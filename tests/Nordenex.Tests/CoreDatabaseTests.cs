@@ -75,28 +75,11 @@ namespace Nordenex.Tests
 				BXUserInfo info = new BXUserInfo(user.UserId);
 				string read = status + " " + user.UserName + " " + user.Email + " " + info.Exists + " " + info.Name + " " + info.IsApproved;
 				bool right = Membership.ValidateUser("anna", "p&ss<w>rd"), wrong = Membership.ValidateUser("anna", "guess");
-				bool changed = Membership.Provider.ChangePassword("anna", "p&ss<w>rd", "second1");
+				string changed = Membership.Provider.ChangePassword("anna", "p&ss<w>rd", "second1") + " " + Membership.ValidateUser("anna", "second1");
 				string reset = Membership.Provider.ResetPassword("anna", null);
-				return new[] { read, right + " " + wrong, changed + " " + Membership.ValidateUser("anna", "second1"),
-					Membership.ValidateUser("anna", "second1") + " " + Membership.ValidateUser("anna", reset) };
+				return new[] { read, right + " " + wrong, changed, Membership.ValidateUser("anna", "second1") + " " + Membership.ValidateUser("anna", reset) };
 			});
 			Assert.Equal(new[] { "Success anna anna@example.org True anna True", "True False", "True True", "False True" }, seen);
-		}
-
-		[Fact]
-		public void DebugChange()
-		{
-			string seen = host.Run(() =>
-			{
-				MembershipCreateStatus status;
-				Membership.CreateUser("dbg", "first11", "dbg@example.org", null, null, true, out status);
-				Func<string> row = () => { using (var c = new BXSqlCommand("SELECT Password + '|' + PasswordSalt + '|' + CAST(PasswordFormat AS varchar(5)) FROM b_Users WHERE UserName = 'dbg'")) return (string)c.ExecuteScalar(); };
-				string a = row();
-				bool ch = Membership.Provider.ChangePassword("dbg", "first11", "second1");
-				string b = row();
-				return a + " / " + ch + " / " + b + " / " + Membership.ValidateUser("dbg", "second1") + " " + Membership.ValidateUser("dbg", "first11");
-			});
-			Assert.Equal("", seen);
 		}
 
 		[Fact]

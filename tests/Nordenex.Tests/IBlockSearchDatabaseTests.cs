@@ -4,6 +4,7 @@ using Nordenex.DataLayer;
 using Nordenex.IBlock;
 using Nordenex.Modules;
 using Nordenex.Search;
+using Nordenex.Services;
 using Xunit;
 
 namespace Nordenex.Tests
@@ -36,13 +37,26 @@ namespace Nordenex.Tests
 			Assert.Equal(new[]
 			{
 				"sections 2",
-				"page Beta|Sport|2",
+				"page Beta|news|Sport|1",
 				"total 2",
 				"renamed Gamma2",
 				"links 1",
 				"views 3",
 				"left 1"
 			}, site.Host.Run(IBlockSearchJobs.Blocks));
+		}
+
+		[Fact]
+		public void TheSynchronizerAgentIndexesTheBlocksElementsWithTheirTags()
+		{
+			Assert.Equal(new[]
+			{
+				"unindexed 0",
+				"built Apple|apple,fruit;Pear|pear",
+				"changed Apple pie",
+				"deleted Apple pie",
+				"removed "
+			}, site.Host.Run(IBlockSearchJobs.Indexing));
 		}
 	}
 
@@ -88,6 +102,70 @@ namespace Nordenex.Tests
 			return block;
 		}
 
+		/// <summary>Runs the block synchronizer's queued agents as the scheduler does, until none is left.</summary>
+		internal static void RunAgents()
+		{
+			for (int pass = 0; pass < 10; pass++)
+			{
+				BXSchedulerAgentCollection agents = BXSchedulerAgent.GetList(
+					new BXFilter(new BXFilterItem(BXSchedulerAgent.Fields.ClassName, BXSqlFilterOperators.Equal, typeof(BXIBlock.IndexSynchronizer).FullName)), null);
+				if (agents.Count == 0)
+					return;
+				foreach (BXSchedulerAgent agent in agents)
+					if (agent.Execute())
+						agent.Save();
+			}
+		}
+
+		/// <summary>The indexed items of a module and group: "title|tag,tag;..." ordered by item id.</summary>
+		internal static string Index(string moduleId, string itemGroup)
+		{
+			List<string> items = new List<string>();
+			using (BXSqlCommand c = new BXSqlCommand(
+				"SELECT c.title, (SELECT t.nameLower + ',' FROM b_Search_ContentTags ct INNER JOIN b_Search_Tags t ON t.id = ct.tagId WHERE ct.contentId = c.id ORDER BY t.nameLower FOR XML PATH('')) " +
+				"FROM b_Search_Content c WHERE c.moduleId = @m AND c.itemGroup = @g ORDER BY c.itemId"))
+			{
+				c.AddParameter("@m", System.Data.SqlDbType.VarChar, moduleId);
+				c.AddParameter("@g", System.Data.SqlDbType.NVarChar, itemGroup);
+				using (BXSqlDataReader r = c.ExecuteReader())
+					while (r.Read())
+						items.Add(r.GetString(0) + (r.IsDBNull(1) ? "" : "|" + r.GetString(1).TrimEnd(',')));
+			}
+			return string.Join(";", items);
+		}
+
+		public static string[] Indexing()
+		{
+			List<string> r = new List<string>();
+			BXIBlock block = Block("catalog", false, "Apple|0|Red apples|apple, fruit", "Pear|1|Green pears|pear");
+			string group = block.Id.ToString();
+			r.Add("unindexed " + Index("iblock", group).Length);
+			block.IndexContent = true;
+			block.Save();
+			RunAgents();
+			BXSchedulerAgent build = new BXSchedulerAgent();
+			build.SetClassNameAndAssembly(typeof(BXIBlock.IndexSynchronizer));
+			build.Parameters.Add("Action", BXIBlock.IndexSynchronizerAction.Build.ToString("G"));
+			build.Parameters.Add("IBlockId", block.Id);
+			build.StartTime = DateTime.Now;
+			build.Save();
+			RunAgents();
+			r.Add("built " + Index("iblock", group));
+
+			BXIBlockElement apple = BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.Name, BXSqlFilterOperators.Equal, "Apple")), null)[0];
+			apple.Name = "Apple pie";
+			apple.Save();
+			r.Add("changed " + Index("iblock", group).Split('|')[0]);
+			BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.Name, BXSqlFilterOperators.Equal, "Pear")), null)[0].Delete();
+			r.Add("deleted " + Index("iblock", group).Split('|')[0]);
+
+			block.IndexContent = false;
+			block.Save();
+			RunAgents();
+			r.Add("removed " + Index("iblock", group));
+			return r.ToArray();
+		}
+
 		public static string[] Blocks()
 		{
 			List<string> r = new List<string>();
@@ -104,19 +182,8 @@ namespace Nordenex.Tests
 				new BXQueryParams(new BXPagingOptions(1, 1)));
 			BXFilter f1 = new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
 					new BXFilterItem(BXIBlockElement.Fields.Sections.Section.Name, BXSqlFilterOperators.Equal, "Sport"));
-			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_IBlockElementInSection"))
-				r.Add("DBG0 " + c.ExecuteScalar());
-			foreach (BXIBlockElement e in BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXIBlockElement.Fields.ID, BXIBlockElement.Fields.Name,
-					BXIBlockElement.Fields.IBlock.Name, BXIBlockElement.Fields.Sections)))
-				r.Add("DBGe " + e.Name + "|" + e.Sections.Count + "|" + e.GetSections().Count + "|" + e.IBlock.Name);
-			r.Add("DBG1 " + BXIBlockElement.GetList(f1, null).Count);
-			r.Add("DBG2 " + BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null, null, new BXQueryParams(new BXPagingOptions(1, 1))).Count);
-			r.Add("DBG3 " + BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null, new BXSelect(BXSelectFieldPreparationMode.Normal, BXIBlockElement.Fields.ID, BXIBlockElement.Fields.Name,
-					BXIBlockElement.Fields.IBlock.Name, BXIBlockElement.Fields.Sections)).Count);
-			r.Add("DBG " + page.Count + " " + BXIBlockElement.Count(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id))));
 			foreach (BXIBlockElement e in page)
-				r.Add("DBG " + e.Name + "|" + e.Sections.Count + "|" + e.GetSections().Count);
-			return r.ToArray();
+				r.Add("page " + e.Name + "|" + e.IBlock.Name + "|" + e.GetSections()[0].Name + "|" + e.Sections.Count);
 			r.Add("total " + BXIBlockElement.Count(new BXFilter(
 				new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
 				new BXFilterItem(BXIBlockElement.Fields.Sections.Section.ID, BXSqlFilterOperators.Equal, page[0].Sections[0].SectionId))));
