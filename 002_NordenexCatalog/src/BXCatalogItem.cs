@@ -351,8 +351,9 @@ namespace Nordenex.Catalog
 
                 AddField("Catalog", new BXSchemeField("Catalog", typeof(BXCatalog),
                     new BXSchemeFieldBase.BXAssignField(SelectField("CatalogId"), "ID", "IC", false)));
+                // Left join: an item without a VAT rate (0) is still found, and counts as 0%.
                 AddField("VATRate", new BXSchemeField("VATRate", typeof(BXCatalogVATRate),
-                    new BXSchemeFieldBase.BXAssignField(SelectField("VATRateId"), "ID", "IR", false)));
+                    new BXSchemeFieldBase.BXAssignField(SelectField("VATRateId"), "ID", "IR", false, BXSchemeJoinType.Left)));
                 // Joins on Id itself, matching the shared key with the IBlock element.
                 AddField("IBlockElement", new BXSchemeField("IBlockElement", typeof(BXIBlockElement),
                     new BXSchemeFieldBase.BXAssignField(SelectField("Id"), "ID", "IE", false)));

@@ -559,7 +559,7 @@ namespace Nordenex.Catalog
 		{
 			get
 			{
-				return this.GetJoinedEntityCollection<BXCatalogPriceType2Role, BXCatalogPriceType2RoleCollection, BXCatalogPriceType2Role.Scheme>("_BX_ORM_JOIN_ROLES", "Roles");
+				return this.GetJoinedEntityCollection<BXCatalogPriceType2Role, BXCatalogPriceType2RoleCollection, BXCatalogPriceType2Role.Scheme>("Roles", "Roles");
 			}
 		}
 

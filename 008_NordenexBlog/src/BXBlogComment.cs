@@ -67,6 +67,17 @@ namespace Nordenex.Blog
 
 
 		#region Synchronization
+		// The post's and the blog's comment counters follow the comments.
+		protected override void CreateAdditionalEntities(BXSqlConnection con, BXSqlTransaction tran)
+		{
+			BXBlogPost.SynchronizePost(this.GetValueOrDefault<int>("PostId", 0), this.BlogId, con, tran);
+		}
+
+		protected override void DeleteAfterSuccess()
+		{
+			BXBlogPost.SynchronizePost(this.GetValueOrDefault<int>("PostId", 0), this.BlogId, null, null);
+		}
+
 		/// <summary>
 		/// Deletes the comments of a post (postId &gt; 0) or, else, of a whole blog.
 		/// </summary>

@@ -868,8 +868,10 @@ namespace Nordenex.Forum
 			Dictionary<long, ForumPostTreeInfo> result = new Dictionary<long, ForumPostTreeInfo>();
 
 			using (BXSqlCommand cmd = connection.CreateCommand())
+			using (BXSqlTransaction transaction = connection.BeginTransaction())
 			{
-				cmd.Transaction = connection.BeginTransaction();
+				// Disposed at the end, so the transaction does not stay the thread's current one.
+				cmd.Transaction = transaction;
 				cmd.CommandType = CommandType.StoredProcedure;
 				cmd.CommandText = "Comments_GetTree";
 				cmd.AddParameter("@firstPostId", SqlDbType.BigInt, firstPostId);
@@ -878,7 +880,7 @@ namespace Nordenex.Forum
 				cmd.AddParameter("@lastNumber", SqlDbType.Int, lastNumber);
 				cmd.AddParameter("@showHidden", SqlDbType.Bit, showHidden);
 				cmd.AddParameter("@rootPostId", SqlDbType.BigInt, rootPostId);
-				BXSqlDataReader reader = cmd.ExecuteReader();
+				using (BXSqlDataReader reader = cmd.ExecuteReader())
 				while (reader.Read())
 				{
 					ForumPostTreeInfo n = new ForumPostTreeInfo();
@@ -916,12 +918,13 @@ namespace Nordenex.Forum
 			connection.Open();
 
 			using (BXSqlCommand cmd = connection.CreateCommand())
+			using (BXSqlTransaction transaction = connection.BeginTransaction())
 			{
-				cmd.Transaction = connection.BeginTransaction();
+				cmd.Transaction = transaction;
 				cmd.CommandType = CommandType.StoredProcedure;
 				cmd.CommandText = "Comments_GetRootPostId";
 				cmd.AddParameter("@postId", SqlDbType.BigInt, postId);
-				BXSqlDataReader reader = cmd.ExecuteReader();
+				using (BXSqlDataReader reader = cmd.ExecuteReader())
 				if (reader.Read())
 				{
 					return reader.GetInt64(0);

@@ -482,7 +482,9 @@ namespace Nordenex.IBlock
 		{
 			get
 			{
-				return GetLinkedValueCollection<BXInfoBlockSite, BXInfoBlockSiteCollection, BXInfoBlockSite.Scheme>("Sites", "Sites");
+				// Joined: a list that selects Sites without ID (the indexing cache) gets them from
+				// the query's own columns.
+				return GetJoinedEntityCollection<BXInfoBlockSite, BXInfoBlockSiteCollection, BXInfoBlockSite.Scheme>("Sites", "Sites");
 			}
 		}
 

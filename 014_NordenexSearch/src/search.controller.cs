@@ -343,9 +343,10 @@ namespace Nordenex.Search
 					}
 					cmd2.CommandText = whereString.ToString();
 					object scalarResult = cmd2.ExecuteScalar();
-					// Result first holds the empty bag and is then overwritten here with the bool.
+					// Result first holds the empty bag and is then overwritten here with the bool;
+					// the askers (the info-block and blog synchronizers) read an Ok answer.
 					cmdResult.Result = scalarResult != null && !Convert.IsDBNull(scalarResult);
-					cmdResult.CommandResult = BXCommandResultType.Changed;
+					cmdResult.CommandResult = BXCommandResultType.Ok;
 				}
 			}
 			catch (Exception ex)

@@ -223,8 +223,34 @@ namespace SqlServerStandIn
 		/// <summary>A SQL batch, or sp_executesql's statement with its typed parameters.</summary>
 		public void ExecuteBatch(string sql, IList<Parameter> parameters, IResultSink sink)
 		{
-			RunWithParameters(sql, parameters, sink);
+			Log(sql, parameters, sink, k => RunWithParameters(sql, parameters, k));
 			SendOutputs(parameters, sink);
+		}
+
+		// STANDIN_SQL_LOG=<file>: every batch and procedure call with its parameters, first rows and error, for debugging.
+		static readonly string LogFile = Environment.GetEnvironmentVariable("STANDIN_SQL_LOG");
+
+		void Log(string sql, IList<Parameter> parameters, IResultSink sink, Action<IResultSink> run)
+		{
+			if (LogFile == null) { run(sink); return; }
+			var log = new LogSink { Inner = sink, Text = new System.Text.StringBuilder("[" + Database + "] " + sql) };
+			if (parameters != null)
+				foreach (var p in parameters) log.Text.Append("\n    " + p.Name + " = " + LogSink.Show(p.Value));
+			try { run(log); }
+			catch (Exception e) { log.Text.Append("\n  ERROR " + e.Message); throw; }
+			finally { lock (LogFile) File.AppendAllText(LogFile, log.Text + "\n"); }
+		}
+
+		sealed class LogSink : IResultSink
+		{
+			public IResultSink Inner; public System.Text.StringBuilder Text; int rows;
+			public static string Show(object v) { return v is DBNull || v == null ? "NULL" : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture); }
+			public void Columns(IList<ResultColumn> c) { rows = 0; Text.Append("\n  -> " + string.Join(", ", c.Select(x => x.Name))); Inner.Columns(c); }
+			public void Row(object[] v) { if (++rows <= 5) Text.Append("\n  ROW " + string.Join(" | ", v.Select(Show))); Inner.Row(v); }
+			public void Done(long? n, bool p) { if (n != null) Text.Append(" (" + n + ")"); Inner.Done(n, p); }
+			public void Info(int n, string m) { Text.Append("\n  INFO " + m); Inner.Info(n, m); }
+			public void ReturnStatus(int v) { Inner.ReturnStatus(v); }
+			public void ReturnValue(Parameter p) { Inner.ReturnValue(p); }
 		}
 
 		void RunWithParameters(string sql, IList<Parameter> parameters, IResultSink sink)
@@ -262,7 +288,7 @@ namespace SqlServerStandIn
 				var rest = new List<Parameter>();
 				string stmt = parameters.Count > 0 ? Convert.ToString(parameters[0].Value) : "";
 				for (int i = 2; i < parameters.Count; i++) rest.Add(parameters[i]);
-				RunWithParameters(stmt, rest, sink);
+				Log(stmt, rest, sink, k => RunWithParameters(stmt, rest, k));
 				sink.ReturnStatus(0);
 				SendOutputs(rest, sink);
 				return;
@@ -270,9 +296,8 @@ namespace SqlServerStandIn
 			var args = new List<Interpreter.Arg>();
 			foreach (var p in parameters)
 				args.Add(new Interpreter.Arg { Name = p.Name, Value = p.Value, Type = ParamType(p), Output = p.IsOutput });
-			var interp = new Interpreter(this, sink);
-			int status;
-			try { status = interp.CallProcedure(StripSchema(name), args, 0); }
+			int status = 0;
+			try { Log("EXEC " + name, parameters, sink, k => status = new Interpreter(this, k).CallProcedure(StripSchema(name), args, 0)); }
 			finally { Functions.PendingError = null; }
 			sink.ReturnStatus(status);
 			for (int i = 0; i < parameters.Count; i++)

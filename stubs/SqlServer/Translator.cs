@@ -1070,21 +1070,35 @@ namespace SqlServerStandIn
 			return " RETURNING " + string.Join(", ", items);
 		}
 
-		/// <summary>Finds the DML target among the FROM sources (by alias or table name).</summary>
+		/// <summary>
+		/// Finds the DML target among the FROM sources (by alias or unaliased table name; else the one
+		/// aliased instance of that table, as in DELETE t FROM t x WHERE x.c = 1).
+		/// </summary>
 		static TableSource FindTargetIn(List<TableSource> from, string name)
 		{
 			foreach (var ts in from)
 			{
-				var r = FindTargetIn(ts, name);
+				var r = FindTargetInSource(ts, name);
 				if (r != null) return r;
 			}
-			return null;
+			var all = new List<TableSource>();
+			foreach (var ts in from) CollectNamed(ts, name, all);
+			if (all.Count > 1) throw new SqlServerException(8154, "The table '" + name + "' is ambiguous.");
+			return all.Count == 1 ? all[0] : null;
 		}
 
-		static TableSource FindTargetIn(TableSource ts, string name)
+		static void CollectNamed(TableSource ts, string name, List<TableSource> found)
 		{
 			var j = ts as JoinSource;
-			if (j != null) return FindTargetIn(j.Left, name) ?? FindTargetIn(j.Right, name);
+			if (j != null) { CollectNamed(j.Left, name, found); CollectNamed(j.Right, name, found); return; }
+			var nt = ts as NamedTable;
+			if (nt != null && string.Equals(nt.Name, name, StringComparison.OrdinalIgnoreCase)) found.Add(ts);
+		}
+
+		static TableSource FindTargetInSource(TableSource ts, string name)
+		{
+			var j = ts as JoinSource;
+			if (j != null) return FindTargetInSource(j.Left, name) ?? FindTargetInSource(j.Right, name);
 			if (ts.Alias != null && string.Equals(ts.Alias, name, StringComparison.OrdinalIgnoreCase)) return ts;
 			var nt = ts as NamedTable;
 			if (nt != null && ts.Alias == null && string.Equals(nt.Name, name, StringComparison.OrdinalIgnoreCase)) return ts;

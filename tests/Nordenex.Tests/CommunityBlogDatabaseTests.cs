@@ -1,7 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
 using Nordenex.Blog;
 using Nordenex.DataLayer;
+using Nordenex.Services;
+using Nordenex.Services.Syndication;
 using Xunit;
 
 namespace Nordenex.Tests
@@ -64,8 +72,118 @@ namespace Nordenex.Tests
 				r.Add("after delete: posts=" + stored.PostCount + " comments=" + stored.CommentCount + " rows=" + BXBlogComment.GetList(null, null).Count);
 				return string.Join("\n", r.ToArray());
 			});
-			System.IO.File.WriteAllText("/tmp/commtests_result.txt", result);
-			Assert.Equal("", result);
+			Assert.Equal("Category first posts=1 comments=1 post.comments=1 views=1 user.posts=1\n"
+				+ "<b>Hi</b> &lt;script&gt;alert(1<wbr/>&shy;)&lt;/script&gt;<br />\n<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex-->\n"
+				+ "published=2 blog.posts=2\nafter delete: posts=1 comments=0 rows=0", result);
+		}
+
+		// The blog's feed: RSS 2.0 with the Atom 1.0 extensions (self link, an item's published
+		// date), written by the core's syndication writers from the blog's published posts.
+		internal static string WriteFeed(BXBlog blog, string selfUrl)
+		{
+			BXRss20Feed feed = BXRss20Feed.Create();
+			BXRss20Channel channel = feed.CreateChannel();
+			channel.Title = blog.Name;
+			channel.Link = "http://127.0.0.1/blogs/" + blog.Slug + "/";
+			channel.Description = blog.Name;
+			BXAtom10Link self = BXAtom10Link.Create();
+			self.Href = selfUrl;
+			self.Rel = BXAtom10LinkRelationType.Self;
+			self.Type = "application/rss+xml";
+			channel.ElementExtensions.Add(self);
+			BXBlogPostChain chain = new BXBlogPostChain();
+			foreach (BXBlogPost post in BXBlogPost.GetList(new BXFilter(new BXFilterItem(BXBlogPost.Fields.Blog.Id, BXSqlFilterOperators.Equal, blog.Id),
+				new BXFilterItem(BXBlogPost.Fields.IsPublished, BXSqlFilterOperators.Equal, true)), new BXOrderBy(new BXOrderByPair(BXBlogPost.Fields.Id, BXOrderByDirection.Desc))))
+			{
+				BXRss20ChannelItem item = channel.Items.Create();
+				item.Title = post.Title;
+				item.Link = channel.Link + post.Id + "/";
+				item.Description = chain.Process(post.Content);
+				item.Guid = new BXRss20ChannelItemGuid { Guid = "post-" + post.Id, IsPermaLink = false };
+				BXAtom10Published published = BXAtom10Published.Create();
+				published.Value = post.DatePublished.ToUniversalTime();
+				item.ElementExtensions.Add(published);
+			}
+			StringWriter text = new StringWriter();
+			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				feed.SaveToXml(writer);
+			return text.ToString();
+		}
+
+		[Fact]
+		public void BlogFeedIsWrittenAndImportedIntoAnotherBlogOnce()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int owner = NewUser("feed-owner");
+				BXBlog source = NewBlog(owner, "feedsource");
+				int older = NewPost(source, owner, "Older", "[i]one[/i]", true).Id;
+				int newer = NewPost(source, owner, "Newer", "two [url=http://example.org/]link[/url]", true).Id;
+
+				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+				probe.Start();
+				string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/feed.xml";
+				probe.Stop();
+				string xml = WriteFeed(source, url);
+				// The feed is served by a listener on the loopback (the importer asks over HTTP).
+				HttpListener listener = new HttpListener();
+				listener.Prefixes.Add(url.Substring(0, url.LastIndexOf('/') + 1));
+				listener.Start();
+				new Thread(() =>
+				{
+					try
+					{
+						while (true)
+						{
+							HttpListenerContext c = listener.GetContext();
+							byte[] body = Encoding.UTF8.GetBytes(xml);
+							c.Response.ContentType = "application/rss+xml; charset=utf-8";
+							c.Response.OutputStream.Write(body, 0, body.Length);
+							c.Response.Close();
+						}
+					}
+					catch (Exception) { }
+				}) { IsBackground = true }.Start();
+
+				try
+				{
+					BXBlog target = NewBlog(owner, "feedtarget");
+					BXBlogSyndication syndication = new BXBlogSyndication(target.Id) { FeedUrl = url, Enabled = true, Updateable = false };
+					syndication.Save();
+					List<string> r = new List<string>();
+					for (int run = 0; run < 2; run++)
+					{
+						BXSchedulerAgent agent = new BXSchedulerAgent("feed");
+						agent.Parameters.Add("BlogId", target.Id);
+						BXBlogSyndicationAgentExecutor executor = new BXBlogSyndicationAgentExecutor();
+						bool again = executor.Execute(agent, agent.Parameters);
+						r.Add(again + " processed=" + executor.ProcessedPosts + " created=" + executor.CreatedPosts);
+					}
+					foreach (BXBlogPost post in BXBlogPost.GetList(new BXFilter(new BXFilterItem(BXBlogPost.Fields.Blog.Id, BXSqlFilterOperators.Equal, target.Id)),
+						new BXOrderBy(new BXOrderByPair(BXBlogPost.Fields.Id, BXOrderByDirection.Asc))))
+						r.Add(post.Title + ": " + post.Content + " " + post.IsPublished + " "
+							+ (BXBlogPostSyndication.Find(target.Id, "post-" + (post.Title == "Older" ? older : newer), null).PostId == post.Id));
+					r.Add("blog.posts=" + Blog(target.Id).PostCount);
+					r.Add(xml.Replace(url, "SELF").Replace("/" + older + "/", "/OLDER/").Replace("/" + newer + "/", "/NEWER/")
+						.Replace("post-" + older, "post-OLDER").Replace("post-" + newer, "post-NEWER"));
+					return string.Join("\n", r.ToArray());
+				}
+				finally
+				{
+					listener.Close();
+				}
+			});
+			string published = "<published xmlns=\"http://www.w3.org/2005/Atom\">";
+			Assert.Equal("True processed=2 created=2\nTrue processed=2 created=0\n"
+				+ "Older: <i>one</i> True True\nNewer: two <a href=\"http://example.org/\" rel=\"nofollow\">link</a> True True\nblog.posts=2\n"
+				+ "<rss version=\"2.0\"><channel><title><![CDATA[Blog feedsource]]></title><link>http://127.0.0.1/blogs/feedsource/</link>"
+				+ "<description><![CDATA[Blog feedsource]]></description><generator><![CDATA[Nordenex ASP.NET CMS]]></generator><docs>http://cyber.law.harvard.edu/rss/rss.html</docs>"
+				+ "<link href=\"SELF\" rel=\"self\" type=\"application/rss+xml\" xmlns=\"http://www.w3.org/2005/Atom\" />"
+				+ "<item><title><![CDATA[Newer]]></title><link>http://127.0.0.1/blogs/feedsource/NEWER/</link>"
+				+ "<description><![CDATA[two <!--noindex--><a href=\"http://example.org/\" rel=\"nofollow\">link</a><!--/noindex-->]]></description>"
+				+ "<guid isPermaLink=\"false\">post-NEWER</guid>" + published,
+				result.Substring(0, result.IndexOf(published) + published.Length));
+			Assert.Contains("<guid isPermaLink=\"false\">post-OLDER</guid>" + published, result);
 		}
 	}
 }

@@ -145,8 +145,8 @@ namespace Nordenex.Tests
 		{
 			string result = site.Host.Run(() =>
 			{
-				int voter = NewUser("rv-voter");
-				BXRatingVoting voting = BXRatingVoting.CreateIfNeed(new BXRatedItem("BLOGPOST", "101"));
+				int voter = NewUser("rv-voter"), rated = NewUser("rv-rated");
+				BXRatingVoting voting = BXRatingVoting.CreateIfNeed(new BXRatedItem("USER", rated.ToString(), "USER"));
 				HttpSessionStateContainer session = new HttpSessionStateContainer("rvsession0000000000000000", new SessionStateItemCollection(),
 					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
 				// The voting component registers the voting in the session and builds the action URL with its token.

@@ -1,37 +1,44 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Web;
+using System.Web.Hosting;
+using System.Web.SessionState;
 using System.Web.Security;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
+using Nordenex.IO;
 using Nordenex.Modules;
 using Nordenex.Security;
+using Nordenex.Services;
+using Nordenex.Services.Undo;
+using Nordenex.UI;
+using Nordenex.UI.Handlers;
 using Xunit;
 
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// The main module's database: its install scripts run on the SQL Server stand-in. The module's id
-	/// is "Main" and its folder "main", which the site's file system (case-blind where the site is
-	/// meant to run) takes as one: a link stands in for that while the installer runs.
+	/// The main module's database: its install scripts run on the SQL Server stand-in, and what main's
+	/// installer makes behind the licence check (its row in b_Modules, the site's language) made
+	/// through the core's own classes.
 	/// </summary>
 	public class CoreDatabaseSite : DatabaseSite
 	{
-		public CoreDatabaseSite()
+		public CoreDatabaseSite() : base(typeof(Nordenex.Main.BXMain))
 		{
-			string link = Path.Combine(Root, "nordenex", "modules", "Main");
-			Shell("ln", "-s main " + link);
-			Host.ExecuteModuleSql(typeof(Nordenex.Main.BXMain), "install*.sql");
-			Shell("rm", link);
-		}
-
-		private static void Shell(string command, string arguments)
-		{
-			using (Process process = Process.Start(new ProcessStartInfo(command, arguments) { UseShellExecute = false }))
-				process.WaitForExit();
+			Host.Run(() =>
+			{
+				BXModuleManager.RegisterModuleInstallation("main");
+				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
+				return true;
+			});
 		}
 	}
 
@@ -53,8 +60,7 @@ namespace Nordenex.Tests
 		{
 			string[] seen = host.Run(() =>
 			{
-				BXModuleManager.RegisterModuleInstallation("main");
-				BXApplicationHelper.ApplicationStart(new HttpApplication());
+				Start();
 				string started = BXApplicationHelper.Started + " " + string.Join(",", BXModuleManager.GetInstalledModules());
 				BXModuleManager.RegisterModuleInstallation("currency");
 				string registered = string.Join(",", BXModuleManager.GetInstalledModules());
@@ -123,7 +129,6 @@ namespace Nordenex.Tests
 		{
 			string[] seen = host.Run(() =>
 			{
-				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
 				new BXSite { Id = "s1", Name = "Main", LanguageId = "en", Default = true, Active = true, Sort = 100, Directory = "" }.Save();
 				new BXSite { Id = "shop", Name = "Shop", LanguageId = "en", Active = true, Sort = 200, Directory = "shop/", DomainLimited = true }.Save();
 				new BXSiteDomain { SiteId = "shop", Domain = "shop.example.org" }.Save();
@@ -152,6 +157,227 @@ namespace Nordenex.Tests
 					BXOptionManager.GetOptionInt("main", "PageSize", 10).ToString(), BXOptionManager.GetOptionString("main", "Missing", "none") };
 			});
 			Assert.Equal(new[] { "<hello & welcome>", "25", "10", "none" }, seen);
+		}
+
+		[Fact]
+		public void AnUploadedFileIsStoredListedByItsModuleAndDeletedWithItsRecord()
+		{
+			string[] seen = host.Run(() =>
+			{
+				// An upload's stream, file name and content type (an HttpPostedFile can only come from a real request).
+				BXFile file = new BXFile(new MemoryStream(Encoding.UTF8.GetBytes("report")), "report.txt", null, "main", "a report", "text/plain");
+				file.Save();
+				new BXFile(new MemoryStream(new byte[] { 1 }), "other.bin", null, "forum", null).Save();
+				BXFile again = new BXFile(new MemoryStream(Encoding.UTF8.GetBytes("second")), "report.txt", null, "main", null, "text/plain");
+				again.Save();
+				string path = BXPath.ToPhysicalPath(file.FileVirtualPath);
+				string listed = string.Join(",", BXFile.GetList(new BXFilter(new BXFilterItem(BXFile.Fields.OwnerModuleId, BXSqlFilterOperators.Equal, "main")), null)
+					.Select(f => f.FileName + ":" + f.FileSize + ":" + f.ContentType));
+				string stored = File.ReadAllText(path);
+				file.Delete();
+				return new[] { listed, stored, File.Exists(path) + " " + (BXFile.GetById(file.Id) == null) + " " + File.Exists(BXPath.ToPhysicalPath(again.FileVirtualPath)) };
+			});
+			Assert.Equal(new[] { "report.txt:6:text/plain,report_1.txt:6:text/plain", "report", "False True True" }, seen);
+		}
+
+		[Fact]
+		public void CustomFieldsOfEachTypeGetColumnsKeepValuesFilterAndAreDropped()
+		{
+			string[] seen = host.Run(() =>
+			{
+				MembershipCreateStatus status;
+				BXUser user = BXUserManager.Create("carla", null, "secret1", "carla@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
+				BXUserManager.Create("dmitri", null, "secret1", "dmitri@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
+				string[] types = { "Int", "Text", "Boolean", "DateTime", "Double", "Enumeration", "File" };
+				foreach (string type in types)
+					new BXCustomField("USER", "UF_" + type.ToUpperInvariant(), "Nordenex.System." + type) { Multiple = type == "Text" }.Save();
+				Func<string, object> column = name => { using (var c = new BXSqlCommand("SELECT COL_LENGTH('b_cts_user', @name)")) { c.AddParameter("@name", SqlDbType.NVarChar, name); return c.ExecuteScalar(); } };
+				string columns = string.Join(",", types.Select(t => column("UF_" + t.ToUpperInvariant()) is DBNull ? "-" : "+"));
+
+				user = BXUser.GetById(user.UserId);
+				user.CustomPublicValues["UF_INT"] = 7;
+				user.CustomPublicValues["UF_TEXT"] = new[] { "red", "green" };
+				user.CustomPublicValues["UF_BOOLEAN"] = true;
+				user.CustomPublicValues["UF_DATETIME"] = new DateTime(2026, 5, 4);
+				user.CustomPublicValues["UF_DOUBLE"] = 2.5;
+				user.CustomPublicValues["UF_ENUMERATION"] = 3;
+				user.CustomPublicValues["UF_FILE"] = 9;
+				user.Save();
+				BXCustomPropertyValueModificator read = BXUser.GetById(user.UserId).CustomPublicValues;
+				string values = string.Join("|", read.GetInt32("UF_INT", 0), read.GetString("UF_TEXT", "", ","), read.GetBoolean("UF_BOOLEAN", false),
+					read.GetDateTime("UF_DATETIME", DateTime.MinValue).ToString("yyyy-MM-dd"), read.GetDouble("UF_DOUBLE", 0), read.GetInt32("UF_ENUMERATION", 0), read.GetInt32("UF_FILE", 0));
+				string found = string.Join(",", BXUser.GetList(new BXFilter(new BXFilterItem(BXUser.Fields.CustomFields.DefaultFields.GetFieldByKey("UF_INT"), BXSqlFilterOperators.Equal, 7)), null)
+					.Select(u => u.UserName));
+
+				BXCustomField doubleField;
+				BXCustomEntityManager.GetFields("USER").TryGetValue("UF_DOUBLE", out doubleField);
+				doubleField.Delete();
+				string afterDelete = (column("UF_DOUBLE") is DBNull) + " " + BXUser.GetById(user.UserId).CustomPublicValues.GetInt32("UF_INT", 0);
+				BXCustomEntityManager.RemoveEntity("USER", null);
+				string dropped;
+				using (var c = new BXSqlCommand("SELECT COUNT(*) FROM b_Custom_Field WHERE OwnerEntityID = 'USER' OR OwnerEntityID = 'user'"))
+					dropped = c.ExecuteScalar() + " " + (column("UF_INT") is DBNull);
+				using (var c = new BXSqlCommand("SELECT CASE WHEN OBJECT_ID('b_cts_user', 'U') IS NULL AND OBJECT_ID('b_ctm_user', 'U') IS NULL THEN 1 ELSE 0 END"))
+					dropped += " " + c.ExecuteScalar();
+				return new[] { columns, values, found, afterDelete, dropped };
+			});
+			Assert.Equal(new[] { "+,+,+,+,+,+,+", "7|red,green|True|2026-05-04|2.5|3|9", "carla", "True 7", "0 True 1" }, seen);
+		}
+
+		[Fact]
+		public void TheSqlLogKeepsEntriesAndTheDisposeAgentKeepsTheNewest()
+		{
+			string[] seen = host.Run(() =>
+			{
+				BXSqlLogProvider log = new BXSqlLogProvider();
+				log.Initialize("BXSqlLogProvider", new NameValueCollection());
+				for (int i = 1; i <= 4; i++)
+					log.LogMessage(new BXLogMessage(i, "Entry " + i, "Text " + i, BXLogMessageType.Warning, "test"));
+				Func<string> entries = () =>
+				{
+					using (var c = new BXSqlCommand("SELECT title, message, type, code FROM b_Log WHERE source LIKE 'test%' ORDER BY id"))
+					using (var r = c.ExecuteReader())
+					{
+						var list = new List<string>();
+						while (r.Read())
+							list.Add(r.GetString(0) + "/" + r.GetString(1) + "/" + r.GetByte(2) + "/" + r.GetInt32(3));
+						return string.Join(",", list);
+					}
+				};
+				string written = entries();
+				Nordenex.DataTypes.BXParamsBag<object> parameters = new Nordenex.DataTypes.BXParamsBag<object>();
+				parameters["Count"] = 1;
+				bool again = new BXDisposeLogRecordsAgent().Execute(null, parameters);
+				return new[] { written, again + " " + entries() };
+			});
+			Assert.Equal(new[] { "Entry 1/Text 1/3/1,Entry 2/Text 2/3/2,Entry 3/Text 3/3/3,Entry 4/Text 4/3/4", "True Entry 3/Text 3/3/3,Entry 4/Text 4/3/4" }, seen);
+		}
+
+		[Fact]
+		public void ALicensedModuleStopsAtTheLicenceItsScriptsMakeItsTablesAndUninstallRemovesThem()
+		{
+			string installed = host.Run(() =>
+			{
+				Start();
+				try
+				{
+					new Nordenex.Currency.BXCurrencyModule().GetInstaller().InstallDB();
+					return "installed";
+				}
+				catch (InvalidOperationException)
+				{
+					return TableCount("b_Currency") + " " + TableCount("b_CurrencyExchRate");
+				}
+			});
+			host.ExecuteModuleSql(typeof(Nordenex.Currency.BXCurrencyModule), "install*.sql");
+			string[] seen = host.Run(() =>
+			{
+				string made = TableCount("b_Currency") + " " + TableCount("b_CurrencyExchRate");
+				new BXFile(new MemoryStream(new byte[] { 1, 2 }), "rates.csv", null, "currency", null).Save();
+				new BXFile(new MemoryStream(new byte[] { 3 }), "kept.csv", null, "main", null).Save();
+				new Nordenex.Currency.BXCurrencyModule().GetInstaller().UninstallDB();
+				string owners = string.Join(",", BXFile.GetList(new BXFilter(new BXFilterItem(BXFile.Fields.OwnerModuleId, BXSqlFilterOperators.In, new[] { "currency", "main" })), null)
+					.Where(f => f.FileName.EndsWith(".csv")).Select(f => f.FileName));
+				return new[] { made, TableCount("b_Currency") + " " + TableCount("b_CurrencyExchRate"), owners };
+			});
+			Assert.Equal("0 0", installed);
+			Assert.Equal(new[] { "1 1", "0 0", "kept.csv" }, seen);
+		}
+
+		[Fact]
+		public void HandlersFindUsersByNameUndoTheUsersOwnActionAndKeepTokens()
+		{
+			string[] seen = host.Run(() =>
+			{
+				Start();
+				MembershipCreateStatus status;
+				for (int i = 1; i <= 22; i++)
+					BXUserManager.Create("walter" + i, null, "secret1", "walter" + i + "@example.org", null, null, true, "Walter", null, "Weiss" + i, null, DateTime.MinValue, null, out status);
+				BXUser owner = BXUserManager.GetByName("walter1", null, false), other = BXUserManager.GetByName("walter2", null, false);
+				string list = Handle(new BXUserListHandler(), "query=alter", 0);
+				string none = Handle(new BXUserListHandler(), "query=nobody", 0);
+
+				// The recorded action is a page creation with no page left, whose undo needs no file rights.
+				BXUndoInfo own = new BXUndoInfo { UserId = owner.UserId, Operation = new BXUndoPageCreationOperation() };
+				own.Save();
+				BXUndoInfo others = new BXUndoInfo { UserId = other.UserId, Operation = new BXUndoPageCreationOperation() };
+				others.Save();
+				string refused = Handle(new BXUndoHandler(), "id=" + others.Id + "&" + BXCsrfToken.TokenKey + "={token}", owner.UserId).Substring(0, 3);
+				refused += " " + (BXUndoInfo.GetById(others.Id) != null);
+				string forged = Handle(new BXUndoHandler(), "id=" + own.Id + "&" + BXCsrfToken.TokenKey + "=0badc0de", owner.UserId);
+				forged += " " + (BXUndoInfo.GetById(own.Id) != null);
+				string undone = Handle(new BXUndoHandler(), "id=" + own.Id + "&" + BXCsrfToken.TokenKey + "={token}", owner.UserId);
+				undone += " " + (BXUndoInfo.GetById(own.Id) == null);
+
+				string token = BXUserToken.RegisterToken(owner.UserId, BXUserTokenType.EmailChange, TimeSpan.FromHours(1), "new@example.org", null);
+				BXUserToken stored = BXUserToken.GetList(new BXFilter(new BXFilterItem(BXUserToken.Fields.Token, BXSqlFilterOperators.Equal, token)), null)[0];
+				return new[]
+				{
+					list.Split(new[] { "'id'" }, StringSplitOptions.None).Length - 1 + " " + list.StartsWith("200 ([") + " " + list.Contains("(walter1)"), none,
+					refused, forged, undone,
+					stored.User.UserName + " " + stored.Type + " " + stored.Info + " " + (stored.DateExpiresUtc - stored.DateCreatedUtc).TotalMinutes
+				};
+			});
+			Assert.Equal(new[] { "20 True True", "200 ()", "200 True", "400  True", "200  True", "walter1 EmailChange new@example.org 60" }, seen);
+		}
+
+		/// <summary>
+		/// Runs the handler on a request of the site with the query (where "{token}" stands for the
+		/// session's CSRF token), signed in as the user (0: a visitor); returns status and body.
+		/// </summary>
+		private static string Handle(IHttpHandler handler, string query, int userId)
+		{
+			StringWriter output = new StringWriter();
+			HttpContext previous = HttpContext.Current;
+			try
+			{
+				// The CSRF token belongs to the session, so it is read in a request of the same session.
+				HttpContext.Current = Request("", output);
+				HttpContext context = Request(query.Replace("{token}", BXCsrfToken.GenerateToken()), output);
+				if (userId > 0)
+					context.User = new BXPrincipal(new BXIdentity(userId, BXUser.GetById(userId).UserName, Membership.Provider.Name));
+				HttpContext.Current = context;
+				// A handler runs inside the host's pipeline, where Response.End ends the request.
+				typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
+				try
+				{
+					handler.ProcessRequest(context);
+				}
+				catch (ThreadAbortException)
+				{
+					Thread.ResetAbort();
+				}
+				context.Response.Flush();
+				return context.Response.StatusCode + " " + output;
+			}
+			finally
+			{
+				HttpContext.Current = previous;
+			}
+		}
+
+		private static HttpContext Request(string query, TextWriter output)
+		{
+			HttpContext context = new HttpContext(new SimpleWorkerRequest("handler.ashx", query, output));
+			SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("session1", new SessionStateItemCollection(),
+				new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+			return context;
+		}
+
+		/// <summary>The site's start, once: it hands the licence part its hooks and loads the event listeners.</summary>
+		private static void Start()
+		{
+			if (!BXApplicationHelper.Started)
+				BXApplicationHelper.ApplicationStart(new HttpApplication());
+		}
+
+		private static int TableCount(string table)
+		{
+			using (BXSqlCommand command = new BXSqlCommand("SELECT CASE WHEN OBJECT_ID(@name, 'U') IS NULL THEN 0 ELSE 1 END"))
+			{
+				command.AddParameter("@name", SqlDbType.NVarChar, table);
+				return Convert.ToInt32(command.ExecuteScalar());
+			}
 		}
 	}
 }

@@ -69,10 +69,16 @@ namespace Nordenex.Tests
 			config.Load(Path.Combine(RepositoryRoot(), "site/web.config"));
 			((XmlElement)config.SelectSingleNode("/configuration/connectionStrings/add[@name='BXConnectionString']"))
 				.SetAttribute("connectionString", StandInServer.ConnectionString(Catalog));
+			Configure(config);
 			config.Save(Path.Combine(root, "web.config"));
 			Host = SiteHostBase.Open<DatabaseSiteHost>(root);
 			foreach (Type module in modules)
 				Host.ExecuteModuleSql(module, "install*.sql");
+		}
+
+		/// <summary>A hook to adjust the site's copied web.config before the site starts.</summary>
+		protected virtual void Configure(XmlDocument config)
+		{
 		}
 
 		public string Root { get { return root; } }

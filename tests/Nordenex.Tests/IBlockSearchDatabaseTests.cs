@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.Web;
+using System.Web.SessionState;
 using Nordenex.DataLayer;
 using Nordenex.IBlock;
+using Nordenex.DataTypes;
+using Nordenex.IO;
 using Nordenex.Modules;
 using Nordenex.Search;
 using Nordenex.Services;
@@ -40,7 +46,7 @@ namespace Nordenex.Tests
 				"page Beta|news|Sport|1",
 				"total 2",
 				"renamed Gamma2",
-				"links 1",
+				"links 1 3",
 				"views 3",
 				"left 1"
 			}, site.Host.Run(IBlockSearchJobs.Blocks));
@@ -58,6 +64,63 @@ namespace Nordenex.Tests
 				"removed "
 			}, site.Host.Run(IBlockSearchJobs.Indexing));
 		}
+
+		[Fact]
+		public void SearchFindsIndexedElementsByRussianAndEnglishWordsRankedAndPaged()
+		{
+			Assert.Equal(new[]
+			{
+				"ru Молоко|молоко",
+				"en Milk|dairy,milk;Bread|",
+				"page Bread|",
+				"count 2",
+				"none 0",
+				"cached 2",
+				"tags Spam",
+			}, site.Host.Run(IBlockSearchJobs.Search));
+		}
+
+		[Fact]
+		public void SearchOperatorsStopWordsRightsAndTagNamesFollowTheirRules()
+		{
+			Assert.Equal(new[]
+			{
+				"not Plum",
+				"or Grape;Plum",
+				"phrase Grape",
+				"stop words 0",
+				"guest 0",
+				"same tag True",
+			}, site.Host.Run(IBlockSearchJobs.SearchRules));
+		}
+
+		[Fact]
+		public void ComparedElementsShowTheirLinkedElementAndSection()
+		{
+			Assert.Equal(new[]
+			{
+				"added True,True,False",
+				"Phone A|Case|Sport",
+				"Phone B|Phone A|Music",
+			}, site.Host.Run(IBlockSearchJobs.Comparison));
+		}
+
+		[Fact]
+		public void ThePageIndexerIndexesTheSitesPagesForSearch()
+		{
+			Assert.Equal(new[]
+			{
+				"indexed ~/about/index.aspx|About us",
+				"found About us|astronomy,company",
+			}, site.Host.Run(IBlockSearchJobs.Pages));
+		}
+
+		[Fact]
+		public void UninstallingSearchRemovesItsContentAndStateFiles()
+		{
+			using (var own = new DatabaseSite(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(BXSearchModule)))
+				Assert.Equal(new[] { "before 1 True", "after 208 False False", "iblock 0" }, own.Host.Run(IBlockSearchJobs.Uninstall));
+		}
 	}
 
 	/// <summary>The jobs, run in the site's application domain.</summary>
@@ -70,6 +133,7 @@ namespace Nordenex.Tests
 			BXModuleManager.RegisterModuleInstallation("main");
 			BXModuleManager.RegisterModuleInstallation("iblock");
 			BXModuleManager.RegisterModuleInstallation("search");
+			BXApplicationHelper.ApplicationStart(new System.Web.HttpApplication());
 			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
 			BXSite site = new BXSite { Id = SiteId, Name = "Site", LanguageId = "en", Directory = "/", Active = true, Default = true };
 			site.Save();
@@ -166,6 +230,192 @@ namespace Nordenex.Tests
 			return r.ToArray();
 		}
 
+		/// <summary>"title|tag,tag" of each result, joined with ";".</summary>
+		internal static string Found(BXSearchResultCollection results)
+		{
+			List<string> found = new List<string>();
+			foreach (BXSearchResult result in results)
+				found.Add(result.Title + "|" + string.Join(",", result.Tags ?? new List<string>()));
+			return string.Join(";", found);
+		}
+
+		internal static BXSearchQuery Query(string language, string text, BXPagingOptions paging)
+		{
+			BXSearchQuery query = new BXSearchQuery();
+			query.Language = language;
+			query.Text = text;
+			query.SiteId = SiteId;
+			query.CheckPermissions = false;
+			query.SelectTags = BXSearchQuerySelectTagsMode.All;
+			query.PagingOptions = paging;
+			return query;
+		}
+
+		public static string[] Search()
+		{
+			List<string> r = new List<string>();
+			BXSearchModule.Options.UseSimplifiedRanking = true;
+			Block("goods", true, "Молоко|0|Свежее молоко|молоко", "Milk|1|Fresh milk, milk and more milk|milk, dairy", "Bread|1|Bread with milk");
+			r.Add("ru " + Found(Query("ru", "молоко", null).Execute()));
+			r.Add("en " + Found(Query("en", "milk", null).Execute()));
+			r.Add("page " + Found(Query("en", "milk", new BXPagingOptions(1, 1)).Execute()));
+			r.Add("count " + Query("en", "milk", null).ExecuteCount());
+			r.Add("none " + Query("en", "cheese", null).Execute().Count);
+			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_Search_StemFrequencyCache WHERE languageId = 'en'"))
+				r.Add("cached " + c.ExecuteScalar());
+
+			BXContentTag spam = new BXContentTag();
+			spam.Name = "spam";
+			spam.Status = BXContentTagStatus.Rejected;
+			spam.Create();
+			BXContentTag fine = new BXContentTag();
+			fine.Name = "fine";
+			fine.Create();
+			BXCommand check = new BXCommand("Nordenex.Search.GetInvalidTags");
+			check.Parameters["tags"] = new[] { "Spam", "fine", "new" };
+			check.Send();
+			foreach (BXCommandResult result in check.CommandResultDictionary.Values)
+				if (result.Result is List<string>)
+					r.Add("tags " + string.Join(",", (List<string>)result.Result));
+			return r.ToArray();
+		}
+
+		/// <summary>Operators, a phrase, a text of stop words only, a guest's rights and a tag's normalized name.</summary>
+		public static string[] SearchRules()
+		{
+			List<string> r = new List<string>();
+			Block("fruit", true, "Grape|0|Sweet grape juice", "Plum|1|Sweet plum jam");
+			BXSearchQuery query = Query("en", "sweet NOT grape", null);
+			query.Filter = new BXSearchContentFilterItem(BXSearchField.Param1, BXSqlFilterOperators.Equal, BXIBlock.GetList(
+				new BXFilter(new BXFilterItem(BXIBlock.Fields.Name, BXSqlFilterOperators.Equal, "fruit")), null)[0].TypeId.ToString());
+			r.Add("not " + string.Join(";", Titles(query.Execute())));
+			query.Text = "juice | jam";
+			r.Add("or " + string.Join(";", Titles(query.Execute())));
+			query.Text = "\"grape juice\"";
+			r.Add("phrase " + string.Join(";", Titles(query.Execute())));
+			query.Text = "and the of";
+			r.Add("stop words " + query.Execute().Count);
+			query.Text = "sweet";
+			query.CheckPermissions = true;
+			r.Add("guest " + query.Execute().Count);
+
+			BXContentTag first = new BXContentTag();
+			first.Name = "Red  Fruit";
+			first.Create();
+			BXContentTag again = new BXContentTag();
+			again.Name = " red fruit ";
+			again.Create();
+			r.Add("same tag " + (first.Id == again.Id && first.Id > 0));
+			return r.ToArray();
+		}
+
+		private static List<string> Titles(BXSearchResultCollection results)
+		{
+			List<string> titles = new List<string>();
+			foreach (BXSearchResult result in results)
+				titles.Add(result.Title);
+			titles.Sort(StringComparer.Ordinal);
+			return titles;
+		}
+
+		/// <summary>
+		/// Two phones put into the comparison kept in the session, compared by their custom fields:
+		/// a link to another element and to a section.
+		/// </summary>
+		public static string[] Comparison()
+		{
+			List<string> r = new List<string>();
+			BXIBlock block = Block("phones", false, "Phone A|0", "Phone B|1", "Case|0");
+			BXIBlockElementCollection items = BXIBlockElement.GetList(
+				new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)),
+				new BXOrderBy(new BXOrderByPair(BXIBlockElement.Fields.ID, BXOrderByDirection.Asc)));
+			BXIBlockElement.CreateCustomFieldIfNeed(block.Id, "Accessory", "Nordenex.IBlock.ElementId");
+			BXIBlockElement.CreateCustomFieldIfNeed(block.Id, "Shelf", "Nordenex.IBlock.SectionId");
+			BXIBlockElement[] phones = { BXIBlockElement.GetById(items[0].Id), BXIBlockElement.GetById(items[1].Id) };
+			for (int i = 0; i < 2; i++)
+			{
+				phones[i].CustomPublicValues.Set("Accessory", items[i == 0 ? 2 : 0].Id);
+				phones[i].CustomPublicValues.Set("Shelf", phones[i].Sections[0].SectionId);
+			}
+			foreach (BXIBlockElement phone in phones)
+				phone.Save();
+
+			SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("s", new SessionStateItemCollection(),
+				new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+			BXIBlockComparisonSettings settings = new BXIBlockComparisonSettings();
+			BXIBlockComparisonBlockSettings compared = new BXIBlockComparisonBlockSettings(block.Id);
+			compared.IdList.Add(items[0].Id);
+			compared.IdList.Add(items[1].Id);
+			settings.IBlockDataList.Add(compared);
+			HttpContext.Current.Session[BXIBlockComparisonHelper.SettingsKey] = settings;
+			r.Add("added " + string.Join(",", Array.ConvertAll(new[] { items[0], items[1], items[2] },
+				e => BXIBlockComparisonHelper.IsAdded(e.Id, block.Id, HttpContext.Current.Session).ToString())));
+
+			List<int> ids = new List<int>(BXIBlockComparisonHelper.GetCurrentIBlockSettings(block.Id, HttpContext.Current.Session).IdList);
+			foreach (BXIBlockElement e in BXIBlockElement.GetList(
+				new BXFilter(new BXFilterItem(BXIBlockElement.Fields.ID, BXSqlFilterOperators.In, ids.ToArray())),
+				new BXOrderBy(new BXOrderByPair(BXIBlockElement.Fields.ID, BXOrderByDirection.Asc))))
+				r.Add(e.Name + "|" + e.CustomPublicValues.GetHtml("Accessory") + "|" + e.CustomPublicValues.GetHtml("Shelf"));
+			HttpContext.Current.Items.Remove("AspSession");
+			return r.ToArray();
+		}
+
+		/// <summary>A page and a text file in a folder of the site, run through the page indexer as the search admin runs it.</summary>
+		public static string[] Pages()
+		{
+			List<string> r = new List<string>();
+			BXSearchModule.Options.PageTagsKeyword[SiteId] = "keywords";
+			Directory.CreateDirectory(BXPath.MapPath("~/about"));
+			File.WriteAllText(BXPath.MapPath("~/about/index.aspx"), "<%@ Page Language=\"C#\" Title=\"About us\" %>\n" +
+				"<html><head><meta name=\"keywords\" content=\"company, astronomy\" /></head><body><p>We make telescopes.</p></body></html>");
+			File.WriteAllText(BXPath.MapPath("~/about/notes.txt"), "telescopes");
+			BXCommand run = new BXCommand("Nordenex.Search.RunIndexers");
+			run.Parameters["indexers"] = new[] { "nordenex_staticfiles" };
+			BXParamsBag<object> state = new BXParamsBag<object>();
+			run.Parameters["state"] = state;
+			run.Parameters["shouldClear"] = true;
+			run.Send();
+
+			List<string> items = new List<string>();
+			using (BXSqlCommand c = new BXSqlCommand("SELECT itemId, title FROM b_Search_Content WHERE moduleId = 'main' ORDER BY itemId"))
+			using (BXSqlDataReader reader = c.ExecuteReader())
+				while (reader.Read())
+					items.Add(reader.GetString(0) + "|" + reader.GetString(1));
+			r.Add("indexed " + string.Join(";", items));
+			r.Add("found " + Found(Query("en", "telescope", null).Execute()));
+			return r.ToArray();
+		}
+
+		/// <summary>Content and state files of the search module, then its installer's uninstall steps.</summary>
+		public static string[] Uninstall()
+		{
+			List<string> r = new List<string>();
+			Prepare();
+			Block("news", true, "Comet|0|A bright comet");
+			string state = BXPath.MapPath("~/nordenex/modules/search/state.temp");
+			File.WriteAllText(state, "");
+			File.WriteAllText(BXPath.MapPath("~/nordenex/modules/search/state2.temp"), "");
+			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_Search_Content"))
+				r.Add("before " + c.ExecuteScalar() + " " + File.Exists(state));
+
+			BXModuleInstaller installer = new BXSearchModule().GetInstaller();
+			installer.UninstallFiles();
+			installer.UninstallDB();
+			try
+			{
+				using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_Search_Content"))
+					c.ExecuteScalar();
+				r.Add("after table kept");
+			}
+			catch (SqlException ex)
+			{
+				r.Add("after " + ex.Number + " " + File.Exists(state) + " " + File.Exists(BXPath.MapPath("~/nordenex/modules/search/state2.temp")));
+			}
+			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_IBlockType WHERE Name = 'x'"))
+				r.Add("iblock " + c.ExecuteScalar());
+			return r.ToArray();
+		}
+
 		public static string[] Blocks()
 		{
 			List<string> r = new List<string>();
@@ -195,7 +445,8 @@ namespace Nordenex.Tests
 			gamma.Save();
 			gamma = BXIBlockElement.GetById(gamma.Id);
 			r.Add("renamed " + gamma.Name);
-			r.Add("links " + gamma.Sections.Count);
+			r.Add("links " + gamma.Sections.Count + " " + BXIBlockElement.Count(new BXFilter(
+				new BXFilterItem(BXIBlockElement.Fields.Sections.Section.ID, BXSqlFilterOperators.Equal, page[0].Sections[0].SectionId))));
 			gamma.IncViewsCount(2);
 			gamma.IncViewsCount(1);
 			r.Add("views " + BXIBlockElement.GetById(gamma.Id).ViewsCount);

@@ -10,10 +10,16 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Caching;
+using System.Web.Hosting;
+using System.Xml;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
 using Nordenex.Modules;
+using Nordenex.CommunicationUtility.Rating;
+using Nordenex.Security;
 using Nordenex.Services;
+using Nordenex.Services.Promo;
+using Nordenex.Services.Rating;
 using Xunit;
 
 namespace Nordenex.Tests
@@ -30,12 +36,34 @@ namespace Nordenex.Tests
 		{
 			public Site()
 			{
-				// Main's id is "Main" and its folder "main": on a case-sensitive file system the installer
-				// finds the folder only under its id.
-				Process.Start("ln", "-s main " + Path.Combine(Root, "nordenex/modules/Main")).WaitForExit();
 				foreach (Type module in new[] { typeof(Nordenex.Main.BXMain), typeof(Nordenex.CommunicationUtility.BXCommunicationUtilityModule), typeof(Nordenex.Security.BXSecurityModule) })
 					Host.ExecuteModuleSql(module, "install*.sql");
 				Host.Run(ServicesJobs.Prepare);
+			}
+
+			/// <summary>
+			/// The request modules that run without a licence (the core's authentication and the security
+			/// filter, in the site's order) and a page that echoes its query. The site's Global.asax, not
+			/// copied, keeps the role manager from replacing the request's user; here it is off.
+			/// </summary>
+			protected override void Configure(XmlDocument config)
+			{
+				((XmlElement)config.SelectSingleNode("/configuration/system.web/roleManager")).SetAttribute("enabled", "false");
+				foreach (XmlElement module in config.SelectNodes("/configuration/system.web/httpModules/add"))
+					if (module.GetAttribute("name") != "BXSecurityHttpModule" && module.GetAttribute("name") != "BXAuthentication")
+						module.ParentNode.RemoveChild(module);
+				config.SelectSingleNode("/configuration/system.web/httpHandlers").InnerXml =
+					"<add verb=\"*\" path=\"*.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
+			}
+		}
+
+		public class EchoHandler : IHttpHandler
+		{
+			public bool IsReusable { get { return true; } }
+
+			public void ProcessRequest(HttpContext context)
+			{
+				context.Response.Write(context.Request.QueryString["q"]);
 			}
 		}
 
@@ -51,7 +79,8 @@ namespace Nordenex.Tests
 		{
 			using (SmtpServer smtp = new SmtpServer())
 			{
-				Assert.Equal("Y", site.Host.Run(ServicesJobs.SendMail, smtp.Port));
+				// An event whose template doesn't exist is marked as such and sends nothing.
+				Assert.Equal("Y O", site.Host.Run(ServicesJobs.SendMail, smtp.Port));
 				string mail = smtp.WaitForMessage();
 				Assert.Contains("To: anna@example.test", mail);
 				Assert.Contains("Subject: Order 42 at Test shop", mail);
@@ -67,6 +96,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void AgentWhoseExecutorFailsIsDeactivatedWhenItHasNoPeriod()
+		{
+			Assert.Equal(new[] { "Normal", "False", "True" }, site.Host.Run(ServicesJobs.RunMissingAgent));
+		}
+
+		[Fact]
 		public void FileCacheEntriesAreDroppedByTheirTags()
 		{
 			Assert.Equal(new[] { "news", "forum", "", "forum", "forum_2" }, site.Host.Run(ServicesJobs.CacheByTags));
@@ -76,6 +111,36 @@ namespace Nordenex.Tests
 		public void ComponentEventListenersAreStoredAndReadBack()
 		{
 			Assert.Equal(new[] { "1", "s1|/about/Default.aspx|nordenex:menu|top", "s1|/about/Default.aspx|nordenex:menu|top", "0" }, site.Host.Run(ServicesJobs.ComponentEvents));
+		}
+
+		[Fact]
+		public void SavedFilterMaskLetsItsRequestsPassTheSecurityFilter()
+		{
+			Assert.Equal(new[] { "s1 /open-*", " /static/*.aspx", "<script>x</script>", "<sc ript>x</script>" }, site.Host.Run(ServicesJobs.FilterRequests));
+		}
+
+		[Fact]
+		public void ChangedMaskIsUpdatedAndEmptiedMaskIsDeleted()
+		{
+			Assert.Equal(new[] { "<script>x</script>", "/temp2-*", "<sc ript>x</script>", "" }, site.Host.Run(ServicesJobs.ChangeMasks));
+		}
+
+		[Fact]
+		public void RatingCountsTheVotesOfEachUserThroughItsSynchronizer()
+		{
+			Assert.Equal(new[] { "2", "-1" }, site.Host.Run(ServicesJobs.RateUsers, "r"));
+		}
+
+		[Fact]
+		public void PromoRuleGivesItsRoleOnlyToTheUserWhoMeetsItsCondition()
+		{
+			Assert.Equal(new[] { "True True", "False False" }, site.Host.Run(ServicesJobs.Promote));
+		}
+
+		[Fact]
+		public void RatingUnderCalculationByOneAgentIsRefusedToAnother()
+		{
+			Assert.Equal(new[] { "True", "False", "True", "False" }, site.Host.Run(ServicesJobs.CalculationLock));
 		}
 
 		/// <summary>Debian's aiosmtpd on a free port of 127.0.0.1, printing what it receives.</summary>
@@ -211,15 +276,16 @@ namespace Nordenex.Tests
 			template.Sites.Add(SiteId);
 			template.Save();
 			int id = QueueMail("Order_Shipped", "Anna");
+			int lost = QueueMail("no_such_template", "Lost");
 
 			object mailer = typeof(BXMailer).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			Thread thread = new Thread((ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart), mailer, "ThreadFunc"));
 			thread.Start();
-			string status = "N";
-			for (int i = 0; i < 300 && status == "N"; i++)
+			string status = "N N";
+			for (int i = 0; i < 300 && status.Contains("N"); i++)
 			{
 				Thread.Sleep(100);
-				status = (string)Scalar("SELECT status FROM b_MailerEvents WHERE id = @id", "@id", id);
+				status = Scalar("SELECT status FROM b_MailerEvents WHERE id = @id", "@id", id) + " " + Scalar("SELECT status FROM b_MailerEvents WHERE id = @id", "@id", lost);
 			}
 			thread.Abort();
 			thread.Join(10000);
@@ -246,18 +312,199 @@ namespace Nordenex.Tests
 				command.ExecuteNonQuery();
 			}
 			DateTime before = DateTime.Now;
-			object state = typeof(BXScheduler).GetMethod("ThreadSafeExecuteAgent", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { agent });
+			string state = Step(agent);
 			BXSchedulerAgent saved = BXSchedulerAgent.GetByName("dispose_mailer_events");
 			return new[]
 			{
 				saved.ClassName,
 				saved.Assembly,
 				saved.Parameters.Get<int>("Days").ToString(),
-				state.ToString(),
+				state,
 				(saved.StartTime >= before.AddDays(1).AddSeconds(-1)).ToString(),
 				Scalar("SELECT COUNT(*) FROM b_MailerEvents WHERE id IN (@old, @recent)", "@old", old, "@recent", recent).ToString(),
 				BXSchedulerAgent.GetByName("dispose_log_records").ClassName
 			};
+		}
+
+		private static int NewUser(string name)
+		{
+			BXUser user = new BXUser { UserName = name, ProviderName = "BXSqlMembershipProvider", Email = name + "@example.test", DisplayName = name };
+			user.Create();
+			return user.UserId;
+		}
+
+		/// <summary>A vote cast for a user as the voting handler casts it.</summary>
+		private static void Vote(int userId, int voterId, int value)
+		{
+			BXRatingVoting voting = BXRatingVoting.CreateIfNeed(new BXRatedItem("USER", userId.ToString()));
+			new BXRatingVote { Active = true, RatingVotingId = voting.Id, Value = value, UserId = voterId, UserIP = "127.0.0.1" }.Create();
+		}
+
+		/// <summary>The scheduler's step for one agent: its executor run, its next run time set.</summary>
+		private static string Step(BXSchedulerAgent agent)
+		{
+			return typeof(BXScheduler).GetMethod("ThreadSafeExecuteAgent", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { agent }).ToString();
+		}
+
+		/// <summary>
+		/// The scheduler's step run on the agents of the given executor that are due within a minute,
+		/// until none is.
+		/// </summary>
+		private static void RunAgents(Type executor)
+		{
+			BXFilter due = new BXFilter(new BXFilterItem(BXSchedulerAgent.Fields.ClassName, BXSqlFilterOperators.Equal, executor.FullName), new BXFilterItem(BXSchedulerAgent.Fields.StartTime, BXSqlFilterOperators.LessOrEqual, DateTime.Now.AddMinutes(1)));
+			BXSchedulerAgentCollection agents;
+			for (int runs = 0; runs < 200 && (agents = BXSchedulerAgent.GetList(due, null)).Count > 0; runs++)
+				foreach (BXSchedulerAgent agent in agents)
+					Step(agent);
+		}
+
+		/// <summary>
+		/// Two users voted for (two votes for, one against), a user rating counting the votings, made
+		/// active; its synchronizer's steps engage the users and calculate their counters.
+		/// </summary>
+		public static string[] RateUsers(string prefix)
+		{
+			int anna = NewUser(prefix + "anna"), boris = NewUser(prefix + "boris"), voter1 = NewUser(prefix + "voter1"), voter2 = NewUser(prefix + "voter2");
+			Vote(anna, voter1, 1);
+			Vote(anna, voter2, 1);
+			Vote(boris, voter1, -1);
+
+			BXRating rating = new BXRating();
+			rating.Active = true;
+			rating.Name = prefix + "votes";
+			rating.BoundEntityTypeId = "USER";
+			rating.CustomPropertyEntityId = BXRatingManager.GetRatableEntityTypeInfo("USER").CustomPropertyEntityId;
+			rating.CurValCustomFieldName = "Rating_#RatingId#_CurVal";
+			rating.CalculationMethod = BXRatingCalculationMethod.Sum;
+			rating.RefreshMethod = BXRatingRefreshMethod.Instant;
+			rating.AddComponentConfig(new BXRatingVotingConfig { Coefficient = 1 });
+			rating.Save();
+			RunAgents(typeof(BXRatingSynchronizer));
+
+			List<string> values = new List<string>();
+			foreach (int user in new[] { anna, boris })
+				values.Add(new BXRatingTotalInfo(new BXRatedItem("USER", user.ToString()), rating.Id).CurrentValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			return values.ToArray();
+		}
+
+		/// <summary>
+		/// A rule giving a role to users whose rating reaches 1: its synchronizer makes the users'
+		/// vettings, locks the rule, applies it and unlocks it.
+		/// </summary>
+		public static string[] Promote()
+		{
+			RateUsers("p");
+			int ratingId = BXRating.GetList(new BXFilter(new BXFilterItem(BXRating.Fields.Name, BXSqlFilterOperators.Equal, "pvotes")), null)[0].Id;
+			BXRoleManager.Create("Active voters");
+			BXPromoRule rule = new BXPromoRule();
+			rule.Name = "Voted up";
+			rule.Active = true;
+			rule.BoundEntityTypeId = "USER";
+			rule.SetConditionTypeFullName(typeof(BXRatingPromoCondition).FullName);
+			rule.SetConditionConfig(new BXRatingPromoConditionConfig { RatingId = ratingId, Threshold = 1 });
+			rule.SetActionTypeFullName(typeof(BXRolePromoAction).FullName);
+			rule.SetActionConfig(new BXRolePromoActionConfig { RoleName = "Active voters", Policy = BXPromoActionPolicy.Promotion });
+			rule.Save();
+			RunAgents(typeof(BXPromoSynchronizer));
+
+			List<string> result = new List<string>();
+			foreach (string name in new[] { "panna", "pboris" })
+			{
+				BXUser user = BXUser.GetList(new BXFilter(new BXFilterItem(BXUser.Fields.UserName, BXSqlFilterOperators.Equal, name)), null)[0];
+				BXPromoVetting vetting = BXPromoVetting.GetList(new BXFilter(new BXFilterItem(BXPromoVetting.Fields.RuleId, BXSqlFilterOperators.Equal, rule.Id)), null).Find(v => v.BoundEntityId == user.UserId.ToString());
+				result.Add(vetting.Result + " " + new BXUserInfo(user.UserId).BelongsToRole("Active voters"));
+			}
+			return result.ToArray();
+		}
+
+		/// <summary>
+		/// Masks saved as the module's settings page saves them and read back; then the same request
+		/// to a path that a mask exempts and to one that none does, through the site's request modules.
+		/// </summary>
+		public static string[] FilterRequests()
+		{
+			BXSecurityModuleConfiguration.IsSecurityEnabled = true;
+			List<BXSecurityFilterMask> masks = new List<BXSecurityFilterMask> { new BXSecurityFilterMask(0, SiteId, "/open-*"), new BXSecurityFilterMask(0, "", "/static/*.aspx") };
+			BXSecurityModuleConfiguration.SetFilterMasks(masks);
+			List<string> result = new List<string>();
+			foreach (BXSecurityFilterMask mask in BXSecurityModuleConfiguration.GetFilterMasks())
+				result.Add((masks.Exists(m => m.Id == mask.Id) ? mask.SiteId : "?") + " " + mask.Mask);
+			result.Add(Get("open-page.aspx"));
+			result.Add(Get("closed-page.aspx"));
+			return result.ToArray();
+		}
+
+		/// <summary>A request with a script in its query, as the page shows the query it got.</summary>
+		private static string Get(string page)
+		{
+			StringWriter output = new StringWriter();
+			Request request = new Request(page, "q=%3Cscript%3Ex%3C%2Fscript%3E", output);
+			HttpRuntime.ProcessRequest(request);
+			request.Ended.WaitOne(30000);
+			return output.ToString();
+		}
+
+		/// <summary>A mask saved, changed (no longer exempting its path) and emptied (removed).</summary>
+		public static string[] ChangeMasks()
+		{
+			BXSecurityModuleConfiguration.IsSecurityEnabled = true;
+			BXSecurityFilterMask mask = new BXSecurityFilterMask(0, "", "/temp-*");
+			List<BXSecurityFilterMask> masks = new List<BXSecurityFilterMask> { mask };
+			BXSecurityModuleConfiguration.SetFilterMasks(masks);
+			string exempt = Get("temp-page.aspx");
+			mask.Mask = "/temp2-*";
+			BXSecurityModuleConfiguration.SetFilterMasks(masks);
+			string changed = BXSecurityModuleConfiguration.GetFilterMasks().Find(m => m.Id == mask.Id).Mask;
+			string filtered = Get("temp-page.aspx");
+			mask.Mask = "";
+			BXSecurityModuleConfiguration.SetFilterMasks(masks);
+			return new[] { exempt, changed, filtered, BXSecurityModuleConfiguration.GetFilterMasks().Exists(m => m.Id == mask.Id) ? "kept" : "" };
+		}
+
+		private class Request : SimpleWorkerRequest
+		{
+			public readonly ManualResetEvent Ended = new ManualResetEvent(false);
+			public Request(string page, string query, TextWriter output) : base(page, query, output) { }
+			public override void EndOfRequest() { base.EndOfRequest(); Ended.Set(); }
+		}
+
+		/// <summary>
+		/// An agent whose executor can't be made, run once by the scheduler's step: with no period it is
+		/// switched off and keeps its start time.
+		/// </summary>
+		public static string[] RunMissingAgent()
+		{
+			BXSchedulerAgent agent = new BXSchedulerAgent("missing_executor");
+			agent.ClassName = "Nordenex.Services.NoSuchAgent";
+			agent.Assembly = "Nordenex";
+			agent.StartTime = DateTime.Now.AddMinutes(-1);
+			agent.Save();
+			DateTime start = BXSchedulerAgent.GetByName("missing_executor").StartTime;
+			string state = Step(agent);
+			BXSchedulerAgent saved = BXSchedulerAgent.GetByName("missing_executor");
+			return new[] { state, saved.Active.ToString(), (saved.StartTime == start).ToString() };
+		}
+
+		/// <summary>
+		/// A rating recalculated by one synchronizer agent, which takes the rating's calculation lock on
+		/// its first step; another agent's step for the same rating is refused and ends that agent; the
+		/// first one's last step releases the lock.
+		/// </summary>
+		public static string[] CalculationLock()
+		{
+			RateUsers("l");
+			int ratingId = BXRating.GetList(new BXFilter(new BXFilterItem(BXRating.Fields.Name, BXSqlFilterOperators.Equal, "lvotes")), null)[0].Id;
+			BXRating.Recalculate(ratingId);
+			BXSchedulerAgent holder = BXSchedulerAgent.GetByName(new BXRatingSynchronizerSettings(ratingId, BXRatingSynchronizerMode.CalculateRating).GetDefaultName());
+			Step(holder);
+			BXRatingSynchronizer.Start(new BXRatingSynchronizerSettings(ratingId, BXRatingSynchronizerMode.CalculateRating) { Name = "other_synchronizer" });
+			Step(BXSchedulerAgent.GetByName("other_synchronizer"));
+			string[] result = new[] { BXRating.GetById(ratingId).IsUnderCalculation.ToString(), (BXSchedulerAgent.GetByName("other_synchronizer") != null).ToString(), null, null };
+			RunAgents(typeof(BXRatingSynchronizer));
+			result[2] = (BXSchedulerAgent.GetByName(holder.Name) == null).ToString();
+			result[3] = BXRating.GetById(ratingId).IsUnderCalculation.ToString();
+			return result;
 		}
 
 		/// <summary>

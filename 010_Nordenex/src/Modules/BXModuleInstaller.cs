@@ -270,10 +270,8 @@ namespace Nordenex.Modules
 		}
 		public virtual void UninstallDB()
 		{
-			this.ExecuteModuleSql(@"install\db", "uninstall*.sql");
-
-			// Removes the file records whose owner is this module, after the module's own
-			// uninstall scripts have run.
+			// Removes the file records whose owner is this module, before the module's own
+			// uninstall scripts run (main's scripts drop b_File itself).
 			using (BXSqlCommand command = new BXSqlCommand(
 				String.Format("DELETE FROM [{0}] WHERE [{1}] = @moduleId", 
 					BXEntity<BXFile, BXFileCollection, BXFile.Scheme>.Fields.FieldsTable,
@@ -284,6 +282,7 @@ namespace Nordenex.Modules
 				command.ExecuteNonQuery();
 			}
 
+			this.ExecuteModuleSql(@"install\db", "uninstall*.sql");
 		}
 
 		protected void ExecuteModuleSql(string relativePath, string searchPattern)

@@ -10,13 +10,14 @@ namespace Nordenex.Security
 	/// Runs after forms authentication and replaces the request's user with a BXPrincipal: the
 	/// user named in the forms ticket (the ticket's user data holds the provider name, the site's
 	/// provider when empty) when he exists, is approved and not locked out, otherwise an anonymous
-	/// visitor.
+	/// visitor. It does so while the request is authenticated, so the modules that read the
+	/// BXPrincipal after authentication (the security filter is registered first) find it.
 	/// </summary>
 	public class BXAuthenticationModule : IHttpModule
 	{
 		public void Init(HttpApplication context)
 		{
-			context.PostAuthenticateRequest += HandlePostAuthenticateRequest;
+			context.AuthenticateRequest += HandlePostAuthenticateRequest;
 		}
 
 		public void Dispose()

@@ -298,7 +298,8 @@ namespace Nordenex.Security
 			// Accounts created through the membership API always get empty optional profile fields
 			// and the minimum date. providerUserKey is not used.
 			BXUser user = BXUserManager.Create(username, null, password, email, passwordQuestion, passwordAnswer, isApproved, null, null, null, null, DateTime.MinValue, null, out status);
-			return user.MembershipUser;
+			// A refused user comes back as null, with the reason in status.
+			return (user == null) ? null : user.MembershipUser;
 		}
 
 		public override bool DeleteUser(string username, bool deleteAllRelatedData)

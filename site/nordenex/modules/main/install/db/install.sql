@@ -195,7 +195,6 @@ BEGIN
 	END
 END
 GO
-GO
 -- Mailer events, scheduler agents, component event listeners
 CREATE TABLE [b_MailerEvents] (
 	[id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,

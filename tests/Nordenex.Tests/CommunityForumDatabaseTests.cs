@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using Nordenex.DataLayer;
+using Nordenex.Forum;
+using Nordenex.Services;
+using Xunit;
+
+namespace Nordenex.Tests
+{
+	// Forums on the stand-in: topics and posts, the reply tree, moves, subscriptions and their mail.
+	public partial class CommunityDatabaseTests
+	{
+		internal static BXForum NewForum(string name, int categoryId)
+		{
+			BXForum forum = new BXForum { Name = name, CategoryId = categoryId, Active = true };
+			forum.Create();
+			return forum;
+		}
+
+		internal static BXForumPost NewForumPost(BXForumTopic topic, int authorId, string text, long parentId)
+		{
+			BXForumPost post = new BXForumPost { TopicId = topic.Id, ForumId = topic.ForumId, AuthorId = authorId, AuthorName = "u" + authorId, Post = text, ParentPostId = parentId };
+			post.Create();
+			return post;
+		}
+
+		// The forum's topics as the database holds them: name, replies, links (MovedTo).
+		internal static string Counters(int forumId)
+		{
+			List<string> topics = new List<string>();
+			foreach (BXForumTopic t in BXForumTopic.GetList(new BXFilter(new BXFilterItem(BXForumTopic.Fields.Forum.Id, BXSqlFilterOperators.Equal, forumId)), null))
+				topics.Add(t.Name + ":" + t.Replies + (t.MovedTo > 0 ? ">" : ""));
+			return "[" + string.Join(",", topics.ToArray()) + "]";
+		}
+
+		[Fact]
+		public void ForumTopicWithARepliesTreeMovesAndIsDeletedWithItsPosts()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int author = NewUser("forum-author"), replier = NewUser("forum-replier");
+				BXForumCategory category = new BXForumCategory { Name = "General", Sort = 10 };
+				category.Create();
+				BXForum first = NewForum("First", category.Id), second = NewForum("Second", category.Id);
+				BXForumTopic topic = new BXForumTopic("Hello", first.Id, "forum-author") { AuthorId = author };
+				topic.Create();
+				BXForumPost opening = NewForumPost(topic, author, "Opening [b]post[/b]", 0);
+				BXForumPost reply = NewForumPost(topic, replier, "Reply", opening.Id);
+				BXForumPost nested = NewForumPost(topic, author, "Nested", reply.Id);
+
+				List<string> r = new List<string>();
+				BXForumTopic stored = BXForumTopic.GetById(topic.Id);
+				r.Add("first=" + stored.FirstPost.Post + " replies=" + stored.Replies + " last=" + (stored.LastPostId == nested.Id) + " forum=" + Counters(first.Id)
+					+ " user=" + BXForumUser.GetById(author).Posts);
+				List<string> tree = new List<string>();
+				foreach (ForumPostTreeInfo node in BXForumPost.GetCommentsTree(topic.Id, opening.Id, 0, true, 0, 0).Values)
+					tree.Add((node.PostId - opening.Id) + "<" + (node.ParentPostId == 0 ? "-" : (node.ParentPostId - opening.Id).ToString()) + "@" + node.Depth);
+				tree.Sort();
+				r.Add("tree " + string.Join(" ", tree.ToArray()) + " root=" + (BXForumPost.GetRootPostId(nested.Id) == reply.Id));
+
+				// Moved to the second forum, with a link left in the first.
+				stored.ForumId = second.Id;
+				stored.Update();
+				stored.CreateLink(first.Id).Save();
+				r.Add("moved " + Counters(first.Id) + " " + Counters(second.Id) + " posts in second=" + BXForumPost.GetList(new BXFilter(
+					new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.Equal, second.Id)), null).Count);
+
+				// Deleting the topic synchronizes the link's forum while the reader of the links is open.
+				BXForumTopic.GetById(topic.Id).Delete();
+				r.Add("deleted " + Counters(first.Id) + " " + Counters(second.Id) + " posts=" + BXForumPost.GetList(new BXFilter(
+					new BXFilterItem(BXForumPost.Fields.Topic.Id, BXSqlFilterOperators.Equal, topic.Id)), null).Count + " user=" + BXForumUser.GetById(author).Posts);
+				return string.Join("\n", r.ToArray());
+			});
+			Assert.Equal("first=Opening [b]post[/b] replies=2 last=True forum=[Hello:2] user=2\ntree 1<0@0 2<1@1 root=True\n"
+				+ "moved [Hello:0>] [Hello:2] posts in second=3\ndeleted [] [] posts=0 user=0", result);
+		}
+
+		[Fact]
+		public void ForumSubscribersGetTheNewPostQueuedAsMailBatchByBatch()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int author = NewUser("mail-author"), topicReader = NewUser("mail-topic"), forumReader = NewUser("mail-forum");
+				BXForum forum = NewForum("Mail", 0);
+				BXForumTopic topic = new BXForumTopic("Mailed", forum.Id, "mail-author") { AuthorId = author };
+				topic.Create();
+				NewForumPost(topic, author, "Start", 0);
+				new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "default" }.Create();
+				new BXForumSubscription { SubscriberId = forumReader, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
+				new BXForumSubscription { SubscriberId = author, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
+				BXForumPost reply = NewForumPost(topic, author, "A [b]new[/b] post", 0);
+
+				// One e-mail a step: the rest goes to an agent, whose executor runs the next step.
+				BXForumNewPostEmail email = new BXForumNewPostEmail((int)reply.Id) { PostUrl = "http://127.0.0.1/forum/" + reply.Id, MaxEmailsPerStep = 1 };
+				email.Send();
+				BXSchedulerAgent agent = BXSchedulerAgent.GetByName("BXForumNewEmail-" + reply.Id + "-" + email.LastSubscriptionId);
+				bool again = new BXForumNewPostEmail.SendEmailExecutor().Execute(agent, agent.Parameters);
+
+				List<string> r = new List<string>();
+				r.Add("again=" + again + " agent gone=" + (BXSchedulerAgent.GetByName(agent.Name) == null));
+				using (BXSqlCommand cmd = new BXSqlCommand("SELECT [template], [site], [parameters], [status] FROM [b_MailerEvents] ORDER BY [id]"))
+				using (BXSqlDataReader reader = cmd.ExecuteReader())
+					while (reader.Read())
+					{
+						string parameters = reader.GetString(2);
+						r.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + reader.GetString(3) + " "
+							+ (parameters.Contains("mail-topic@example.org") ? "topic" : parameters.Contains("mail-forum@example.org") ? "forum" : "?")
+							+ (parameters.Contains("A <b>new</b> post") ? " html" : "") + (parameters.Contains("Mailed") ? " topicname" : ""));
+					}
+				return string.Join("\n", r.ToArray());
+			});
+			System.IO.File.WriteAllText("/tmp/commtests_result.txt", result);
+			Assert.Equal("", result);
+		}
+	}
+}
