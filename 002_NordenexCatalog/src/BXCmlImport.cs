@@ -681,6 +681,8 @@ namespace Nordenex.Catalog
 				{
 					iBlock.Sites.Add(BXSite.DefaultSite.Id);
 				}
+				// The sites were changed in place, which alone does not mark the block for saving them.
+				iBlock.IsDirty = true;
 
 				// The content language follows the first site of the block and is used for all
 				// labels created during the import.
@@ -1111,6 +1113,8 @@ namespace Nordenex.Catalog
 				{
 					skuBlock.Sites.Add(BXSite.DefaultSite.Id);
 				}
+				// The sites were changed in place, which alone does not mark the block for saving them.
+				skuBlock.IsDirty = true;
 
 				BXSite site = BXSite.GetById(skuBlock.Sites[0].SiteId);
 				context.LanguageId = (null != site) ? site.LanguageId : BXSite.DefaultSite.LanguageId;

@@ -116,7 +116,11 @@ namespace SqlServerStandIn
 	sealed class RaiserrorStmt : Stmt { public List<Expr> Args = new List<Expr>(); public bool Throw; }
 	sealed class TranStmt : Stmt { public string Kind; public string Name; }
 	sealed class ProcParam { public string Name; public SqlType Type; public Expr Default; public bool Output; }
-	sealed class CreateProcStmt : Stmt { public string Name; public bool Alter; public List<ProcParam> Params = new List<ProcParam>(); public List<Stmt> Body; public string Text; }
+	sealed class CreateProcStmt : Stmt
+	{
+		public string Name; public bool Alter; public List<ProcParam> Params = new List<ProcParam>(); public List<Stmt> Body; public string Text;
+		public string TriggerTable; public List<string> Events;   // a trigger: its table and INSERT/UPDATE/DELETE
+	}
 	sealed class CreateTableStmt : Stmt { public NamedTable Table; public TableDef Def; }
 	sealed class AlterTableStmt : Stmt
 	{

@@ -68,6 +68,8 @@ namespace SqlServerStandIn
 			public string Database;
 			public int Version = -1;
 			public Dictionary<string, TableInfo> Tables = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
+			public ILookup<string, CreateProcStmt> Triggers;
+			public int TriggerVersion = -1;
 		}
 
 		internal Session(Engine engine, string database)
@@ -111,9 +113,19 @@ namespace SqlServerStandIn
 			return c;
 		}
 
+		/// <summary>In a trigger's body: the temp tables standing for inserted and deleted.</summary>
+		internal Dictionary<string, string> TriggerTables;
+
 		internal TableInfo FindTable(string name)
 		{
 			var c = Connection();
+			string pseudo;
+			if (TriggerTables != null && TriggerTables.TryGetValue(name, out pseudo))
+			{
+				var pt = LoadTable(c, "temp", pseudo);
+				pt.DisplayName = name;
+				return pt;
+			}
 			if (c.Version != _engine.SchemaVersion) { c.Tables.Clear(); c.Version = _engine.SchemaVersion; }
 			TableInfo ti;
 			if (c.Tables.TryGetValue(name, out ti)) return ti;

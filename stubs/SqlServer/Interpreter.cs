@@ -80,7 +80,7 @@ namespace SqlServerStandIn
 			switch (name.ToUpperInvariant())
 			{
 				case "@@IDENTITY": case "@@SCOPE_IDENTITY": return Types.Numeric38;
-				case "@@ROWCOUNT": case "@@TRANCOUNT": case "@@ERROR": case "@@FETCH_STATUS": case "@@NESTLEVEL": case "@@DATEFIRST": return Types.Int;
+				case "@@ROWCOUNT": case "@@TRANCOUNT": case "@@ERROR": case "@@FETCH_STATUS": case "@@NESTLEVEL": case "@@DATEFIRST": case "@@TRIGGER_NESTLEVEL": return Types.Int;
 				case "@@SPID": return new SqlType(SqlDbType.SmallInt);
 				case "@@VERSION": return new SqlType(SqlDbType.NVarChar, 300);
 				case "@@SERVERNAME": case "@@SERVICENAME": case "@@LANGUAGE": return new SqlType(SqlDbType.NVarChar, 128);
@@ -98,6 +98,7 @@ namespace SqlServerStandIn
 				case "@@ERROR": return 0;
 				case "@@FETCH_STATUS": return -1;
 				case "@@NESTLEVEL": return f.Depth;
+				case "@@TRIGGER_NESTLEVEL": return _s.TriggerTables != null ? 1 : 0;
 				case "@@DATEFIRST": return 7;
 				case "@@SPID": return (short)51;
 				case "@@VERSION": return "SQL Server stand-in over SQLite";
@@ -532,24 +533,26 @@ namespace SqlServerStandIn
 				ExecExec(s.Exec, f, cap);
 				var cols = s.Columns != null ? s.Columns.Select(x => ti.Find(x)).ToList() : ti.Columns.Where(x => !x.Identity).ToList();
 				int n = 0;
-				foreach (var row in cap.Rows)
+				Fire(ti, "INSERT", () =>
 				{
-					var sql = "INSERT INTO " + ti.Qualified + " (" + string.Join(", ", cols.Select(x => Translator.Q(x.Name))) + ") VALUES (" + string.Join(", ", cols.Select((x, i) => "@p" + i)) + ")";
-					using (var cmd = new SqliteCommand(sql, _s.Connection().Cn))
+					foreach (var row in cap.Rows)
 					{
-						for (int i = 0; i < cols.Count; i++) cmd.Parameters.Add(new SqliteParameter("@p" + i, Types.ToStorage(i < row.Length ? row[i] : null)));
-						try { n += cmd.ExecuteNonQuery(); } catch (SqliteException ex) { throw MapError(ex, ti, "INSERT"); }
+						var sql = "INSERT INTO " + ti.Qualified + " (" + string.Join(", ", cols.Select(x => Translator.Q(x.Name))) + ") VALUES (" + string.Join(", ", cols.Select((x, i) => "@p" + i)) + ")";
+						using (var cmd = new SqliteCommand(sql, _s.Connection().Cn))
+						{
+							for (int i = 0; i < cols.Count; i++) cmd.Parameters.Add(new SqliteParameter("@p" + i, Types.ToStorage(i < row.Length ? row[i] : null)));
+							try { n += cmd.ExecuteNonQuery(); } catch (SqliteException ex) { throw MapError(ex, ti, "INSERT"); }
+						}
 					}
-				}
-				TrackIdentity(ti);
-				_s.RowCount = n;
+					_s.RowCount = n;
+					TrackIdentity(ti);
+				});
 				Done(n, f);
 				return;
 			}
 			var outCols = new List<ResultColumn>();
 			var c = tr.Insert(s, ti, outCols);
-			RunDml(c, s.Output, outCols, ti, f, "INSERT");
-			TrackIdentity(ti);
+			Fire(ti, "INSERT", () => { RunDml(c, s.Output, outCols, ti, f, "INSERT"); TrackIdentity(ti); });
 		}
 
 		void TrackIdentity(TableInfo ti)
@@ -608,7 +611,7 @@ namespace SqlServerStandIn
 			var outCols = new List<ResultColumn>();
 			TableInfo ti;
 			var c = NewTranslator(f).Update(s, outCols, out ti);
-			RunDml(c, s.Output, outCols, ti, f, "UPDATE");
+			Fire(ti, "UPDATE", () => RunDml(c, s.Output, outCols, ti, f, "UPDATE"));
 		}
 
 		void ExecDelete(DeleteStmt s, Frame f)
@@ -616,7 +619,7 @@ namespace SqlServerStandIn
 			var outCols = new List<ResultColumn>();
 			TableInfo ti;
 			var c = NewTranslator(f).Delete(s, outCols, out ti);
-			RunDml(c, s.Output, outCols, ti, f, "DELETE");
+			Fire(ti, "DELETE", () => RunDml(c, s.Output, outCols, ti, f, "DELETE"));
 		}
 
 		string Materialize(Frame f, List<string> fragments)

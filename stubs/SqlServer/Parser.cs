@@ -495,6 +495,7 @@ namespace SqlServerStandIn
 			Expect("CREATE");
 			if (Accept("OR")) { Expect("ALTER"); }
 			if (Cur.Is("PROCEDURE") || Cur.Is("PROC")) { Next(); return ParseProcedure(start, false); }
+			if (Accept("TRIGGER")) return ParseProcedure(start, false, true);
 			if (Accept("TABLE"))
 			{
 				var s = new CreateTableStmt { Table = TableName() };
@@ -550,6 +551,7 @@ namespace SqlServerStandIn
 			int start = Cur.Pos;
 			Expect("ALTER");
 			if (Cur.Is("PROCEDURE") || Cur.Is("PROC")) { Next(); return ParseProcedure(start, true); }
+			if (Accept("TRIGGER")) return ParseProcedure(start, true, true);
 			if (Accept("TABLE"))
 			{
 				var s = new AlterTableStmt { Table = TableName() };
@@ -605,10 +607,20 @@ namespace SqlServerStandIn
 			return s;
 		}
 
-		Stmt ParseProcedure(int start, bool alter)
+		Stmt ParseProcedure(int start, bool alter, bool trigger = false)
 		{
 			var parts = MultiName();
 			var s = new CreateProcStmt { Name = parts[parts.Count - 1], Alter = alter };
+			if (trigger)
+			{
+				// CREATE TRIGGER name ON table {AFTER | FOR} INSERT, UPDATE, DELETE AS ...
+				Expect("ON");
+				s.TriggerTable = TableName().Name;
+				if (Cur.Is("INSTEAD")) throw new SqlServerException(102, "Incorrect syntax near 'INSTEAD': the stand-in runs AFTER triggers only.");
+				if (!Accept("AFTER")) Expect("FOR");
+				s.Events = new List<string>();
+				do s.Events.Add(Next().Text.ToUpperInvariant()); while (AcceptSym(","));
+			}
 			if (Cur.IsSymbol(";") && Cur.Kind == TokenKind.Number) Next();
 			bool paren = AcceptSym("(");
 			while (Cur.Kind == TokenKind.Variable)

@@ -70,7 +70,7 @@ namespace SqlServerStandIn
 				var v = RawScalar("SELECT rowid FROM sqlite_master WHERE type IN ('table','view') AND name = @p0 COLLATE NOCASE", n);
 				if (v != null && !(v is DBNull)) return Convert.ToInt64(v);
 			}
-			if (type == "" || type == "P")
+			if (type == "" || type == "P" || type == "TR")
 			{
 				var v = RawScalar("SELECT rowid FROM __nx_procs WHERE name = @p0", n);
 				if (v != null && !(v is DBNull)) return Convert.ToInt64(v) + 2000000;
@@ -150,12 +150,14 @@ namespace SqlServerStandIn
 				bool exists = ProcExists(cp.Name);
 				if (!cp.Alter && exists) throw new SqlServerException(2714, "There is already an object named '" + cp.Name + "' in the database.");
 				if (cp.Alter && !exists) throw new SqlServerException(208, "Invalid object name '" + cp.Name + "'.");
+				if (cp.TriggerTable != null && _s.FindTable(cp.TriggerTable) == null) throw new SqlServerException(8197, "The object '" + cp.TriggerTable + "' does not exist or is invalid for this operation.");
 				using (var cmd = new SqliteCommand("INSERT OR REPLACE INTO __nx_procs (name, text) VALUES (@n, @t)", _s.Connection().Cn))
 				{
 					cmd.Parameters.AddWithValue("@n", cp.Name);
 					cmd.Parameters.AddWithValue("@t", cp.Text);
 					cmd.ExecuteNonQuery();
 				}
+				if (cp.TriggerTable != null) _s.Engine.SchemaChanged();
 				return;
 			}
 			var cd = s as CreateDatabaseStmt;
@@ -294,13 +296,14 @@ namespace SqlServerStandIn
 							_s.Engine.SchemaChanged();
 							break;
 						}
-					case "PROCEDURE":
+					case "PROCEDURE": case "TRIGGER":
 						if (!ProcExists(n.Name))
 						{
 							if (dr.IfExists) continue;
-							throw new SqlServerException(3701, "Cannot drop the procedure '" + n.Name + "', because it does not exist or you do not have permission.");
+							throw new SqlServerException(3701, "Cannot drop the " + dr.Kind.ToLowerInvariant() + " '" + n.Name + "', because it does not exist or you do not have permission.");
 						}
 						RawExec("DELETE FROM __nx_procs WHERE name = " + Translator.Lit(n.Name));
+						_s.Engine.SchemaChanged();
 						break;
 					case "INDEX":
 						{
@@ -429,7 +432,13 @@ namespace SqlServerStandIn
 		CreateProcStmt LoadProcedure(string name)
 		{
 			var text = RawScalar("SELECT text FROM __nx_procs WHERE name = @p0", name) as string;
-			if (text == null) throw new SqlServerException(2812, "Could not find stored procedure '" + name + "'.");
+			var p = text == null ? null : Parsed(text);
+			if (p == null || p.TriggerTable != null) throw new SqlServerException(2812, "Could not find stored procedure '" + name + "'.");
+			return p;
+		}
+
+		static CreateProcStmt Parsed(string text)
+		{
 			lock (ProcCache)
 			{
 				CreateProcStmt p;
@@ -437,6 +446,56 @@ namespace SqlServerStandIn
 				p = (CreateProcStmt)Parser.ParseBatch(text)[0];
 				ProcCache[text] = p;
 				return p;
+			}
+		}
+
+		/// <summary>
+		/// Runs an INSERT/UPDATE/DELETE on a table and then its AFTER triggers, once, with the statement's rows
+		/// in inserted/deleted (temp tables filled by SQLite temp triggers). Triggers do not fire from a trigger.
+		/// </summary>
+		void Fire(TableInfo ti, string verb, Action run)
+		{
+			var c = _s.Connection();
+			if (c.TriggerVersion != _s.Engine.SchemaVersion)
+			{
+				var all = new List<CreateProcStmt>();
+				using (var cmd = new SqliteCommand("SELECT text FROM __nx_procs WHERE text LIKE '%TRIGGER%'", c.Cn))
+				using (var r = cmd.ExecuteReader())
+					while (r.Read()) all.Add(Parsed(r.GetString(0)));
+				c.Triggers = all.Where(p => p.TriggerTable != null).ToLookup(p => p.TriggerTable, StringComparer.OrdinalIgnoreCase);
+				c.TriggerVersion = _s.Engine.SchemaVersion;
+			}
+			var triggers = ti.Schema == "main" && _s.TriggerTables == null ? c.Triggers[ti.Name].Where(p => p.Events.Contains(verb)).ToList() : null;
+			if (triggers == null || triggers.Count == 0) { run(); return; }
+			var def = new TableDef();
+			foreach (var col in ti.Columns) def.Columns.Add(new ColumnDef { Name = col.Name, Type = col.Type, Nullable = true });
+			string ins = _s.NewTempName("__inserted"), del = _s.NewTempName("__deleted"), tg = _s.NewTempName("__trigger");
+			Func<string, string, string> copy = (to, row) => "INSERT INTO " + Translator.Q(to) + " VALUES (" + string.Join(", ", ti.Columns.Select(x => row + "." + Translator.Q(x.Name))) + ");";
+			try
+			{
+				RawExec(CreateTableSql("temp", ins, def));
+				RawExec(CreateTableSql("temp", del, def));
+				RawExec("CREATE TEMP TRIGGER " + Translator.Q(tg) + " AFTER " + verb + " ON " + ti.Qualified + " BEGIN "
+					+ (verb != "DELETE" ? copy(ins, "new") : "") + (verb != "INSERT" ? copy(del, "old") : "") + " END");
+				try { run(); }
+				finally { RawExec("DROP TRIGGER temp." + Translator.Q(tg)); }
+				int rowCount = _s.RowCount; object identity = _s.ScopeIdentity; bool noCount = _s.NoCount;
+				_s.TriggerTables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "inserted", ins }, { "deleted", del } };
+				try
+				{
+					foreach (var p in triggers)
+					{
+						var frame = new Frame { InProc = true, ProcName = p.Name, Depth = 1 };
+						var body = new Interpreter(_s, new CaptureSink());
+						try { body.Run(p.Body, frame); } finally { body.DropTableVars(frame); }
+					}
+				}
+				finally { _s.TriggerTables = null; _s.RowCount = rowCount; _s.ScopeIdentity = identity; _s.NoCount = noCount; }
+			}
+			finally
+			{
+				RawExec("DROP TABLE IF EXISTS temp." + Translator.Q(ins));
+				RawExec("DROP TABLE IF EXISTS temp." + Translator.Q(del));
 			}
 		}
 

@@ -159,7 +159,7 @@ namespace SqlServerStandIn
 			var core = q.Body as SelectCore;
 			sb.Append(EmitQueryExpr(q.Body, scope, out cols, out coreScope, topLevel));
 			if (q.OrderBy != null && q.OrderBy.Count > 0)
-				sb.Append(" ORDER BY ").Append(EmitOrder(q.OrderBy, coreScope ?? new Scope { Parent = scope, SelectAliases = cols }, cols, core == null));
+				sb.Append(" ORDER BY ").Append(EmitOrder(q.OrderBy, coreScope ?? new Scope { Parent = scope, SelectAliases = cols }, cols, core == null, q.Body));
 			string limit = null;
 			if (core != null && core.Top != null && !core.TopPercent)
 			{
@@ -176,8 +176,11 @@ namespace SqlServerStandIn
 			return sb.ToString();
 		}
 
-		string EmitOrder(List<OrderItem> items, Scope scope, List<ResultColumn> cols, bool aliasesOnly)
+		string EmitOrder(List<OrderItem> items, Scope scope, List<ResultColumn> cols, bool aliasesOnly, QueryExpr setOp = null)
 		{
+			// a UNION's ORDER BY names its columns, or repeats an expression of the first query's select list
+			while (setOp is SetOpQuery) setOp = ((SetOpQuery)setOp).Left;
+			var first = setOp as SelectCore;
 			var parts = new List<string>();
 			foreach (var o in items)
 			{
@@ -187,11 +190,13 @@ namespace SqlServerStandIn
 				ResultColumn alias = ce != null && ce.Parts.Length == 1 ? cols.FirstOrDefault(c => string.Equals(c.Name, ce.Name, StringComparison.OrdinalIgnoreCase)) : null;
 				if (lit != null && lit.Value is long) { s = lit.Value.ToString(); t = cols[(int)(long)lit.Value - 1].Type; }
 				else if (alias != null) { s = Q(alias.Name); t = alias.Type; }
-				else if (aliasesOnly && ce != null)
+				else if (aliasesOnly)
 				{
-					alias = cols.FirstOrDefault(c => string.Equals(c.Name, ce.Name, StringComparison.OrdinalIgnoreCase));
-					if (alias == null) throw InvalidColumn(ce.Name);
-					s = Q(alias.Name); t = alias.Type;
+					int i = first == null ? -1 : first.Items.FindIndex(it => SameTree(it.Expr, o.Expr));
+					if (i < 0 && ce != null) i = cols.FindIndex(c => string.Equals(c.Name, ce.Parts[ce.Parts.Length - 1], StringComparison.OrdinalIgnoreCase));
+					if (i < 0 && ce != null) throw InvalidColumn(ce.Name);
+					if (i < 0) throw new SqlServerException(104, "ORDER BY items must appear in the select list if the statement contains a UNION, INTERSECT or EXCEPT operator.");
+					s = (i + 1).ToString(CultureInfo.InvariantCulture); t = cols[i].Type;
 				}
 				else s = E(o.Expr, scope, out t);
 				if (Types.IsString(t) || (t != null && t.DbType == SqlDbType.UniqueIdentifier)) s += " COLLATE " + Collation;
@@ -200,14 +205,41 @@ namespace SqlServerStandIn
 			return string.Join(", ", parts);
 		}
 
+		/// <summary>A member of a UNION with its own TOP n: a subquery (SQLite takes LIMIT only at the end).</summary>
+		string Member(QueryExpr qe, string sql, Scope scope)
+		{
+			var c = qe as SelectCore;
+			if (c == null || c.Top == null || c.TopPercent) return sql;
+			SqlType t;
+			return "SELECT * FROM (" + sql + " LIMIT " + E(c.Top, scope, out t) + ")";
+		}
+
+		/// <summary>Two syntax trees alike (names compared case-insensitively).</summary>
+		static bool SameTree(object a, object b)
+		{
+			if (a == null || b == null) return a == b;
+			if (a.GetType() != b.GetType()) return false;
+			if (a is string) return string.Equals((string)a, (string)b, StringComparison.OrdinalIgnoreCase);
+			if (a.GetType().IsValueType) return a.Equals(b);
+			var la = a as System.Collections.IList;
+			if (la != null)
+			{
+				var lb = (System.Collections.IList)b;
+				if (la.Count != lb.Count) return false;
+				for (int i = 0; i < la.Count; i++) if (!SameTree(la[i], lb[i])) return false;
+				return true;
+			}
+			return a.GetType().GetFields().All(f => SameTree(f.GetValue(a), f.GetValue(b)));
+		}
+
 		string EmitQueryExpr(QueryExpr qe, Scope scope, out List<ResultColumn> cols, out Scope coreScope, bool topLevel)
 		{
 			var core = qe as SelectCore;
 			if (core != null) return EmitCore(core, scope, out cols, out coreScope, topLevel);
 			var so = (SetOpQuery)qe;
 			List<ResultColumn> rc; Scope dummy;
-			string l = EmitQueryExpr(so.Left, scope, out cols, out dummy, topLevel);
-			string r = EmitQueryExpr(so.Right, scope, out rc, out dummy, topLevel);
+			string l = Member(so.Left, EmitQueryExpr(so.Left, scope, out cols, out dummy, topLevel), scope);
+			string r = Member(so.Right, EmitQueryExpr(so.Right, scope, out rc, out dummy, topLevel), scope);
 			if (rc.Count != cols.Count)
 				throw new SqlServerException(205, "All queries combined using a UNION, INTERSECT or EXCEPT operator must have an equal number of expressions in their target lists.");
 			for (int i = 0; i < cols.Count; i++)
@@ -912,6 +944,7 @@ namespace SqlServerStandIn
 				case "ISNUMERIC": Need(f, 1); type = Types.Int; return "nx('isnumeric', " + a[0] + ")";
 				case "ISDATE": Need(f, 1); type = Types.Int; return "nx('isdate', " + a[0] + ")";
 				case "SCOPE_IDENTITY": return Var("@@SCOPE_IDENTITY", out type);
+				case "TRIGGER_NESTLEVEL": return Var("@@TRIGGER_NESTLEVEL", out type);
 				case "IDENT_CURRENT":
 					{
 						Need(f, 1); type = Types.Numeric38;

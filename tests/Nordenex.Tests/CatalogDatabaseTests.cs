@@ -65,7 +65,7 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void CommerceMlImportBringsSectionsElementsAndPricesAndHandlesOmittedElements()
+		public void CommerceMlImportBringsSectionsElementsAndPricesAndDeactivatesOmittedElements()
 		{
 			Assert.Equal(new[]
 			{
@@ -75,8 +75,7 @@ namespace Nordenex.Tests
 				"sells 200",
 				"types Bulk,Retail",
 				"run deleted True",
-				"deactivated Green tea,Mocha(off)",
-				"deleted Green tea"
+				"deactivated Green tea,Mocha(off)"
 			}, site.Host.Run(CatalogJobs.CommerceMl));
 		}
 		[Fact]
@@ -88,6 +87,30 @@ namespace Nordenex.Tests
 				"removed True|'7'|True",
 				"menu CommerceSiteCreateCatalog"
 			}, site.Host.Run(CatalogJobs.CommerceSiteSettings));
+		}
+		[Fact]
+		public void ACurrencyWithoutRateCountsAsTheBaseUntilARateIsSet()
+		{
+			Assert.Equal(new[] { "10", "1100" }, site.Host.Run(CatalogJobs.RateFallback));
+			Assert.Throws<ArgumentException>(() => site.Host.Run(() => BXExchangeRate.GetCurrentExchangeRate(-1).Value));
+		}
+
+		[Fact]
+		public void OnlyOnePriceTypeIsTheBaseAndItCannotBeDeleted()
+		{
+			Assert.Equal(new[] { "base SECOND, first False", "base kept", "deleted True, roles 0" }, site.Host.Run(CatalogJobs.BasePriceType));
+		}
+
+		[Fact]
+		public void SkusAreCountedOnTheirProductAndSalesTakeStockWhereThereIsEnough()
+		{
+			Assert.Equal(new[] { "skus 2: red,blue", "after delete 1", "sold True, again False, stock 6, errors 2" }, site.Host.Run(CatalogJobs.SkusAndStock));
+		}
+
+		[Fact]
+		public void CommerceMlImportDeletesOmittedElementsByDefault()
+		{
+			Assert.Equal("Green tea", site.Host.Run(CatalogJobs.CommerceMlDelete));
 		}
 	}
 
@@ -257,18 +280,16 @@ namespace Nordenex.Tests
 			new BXCatalogDiscount { Name = "Elsewhere", SiteId = "s2", IsPercent = true, Value = 50m, CurrencyId = national }.Save();
 			BXCatalogDiscountManager.FlushCache();
 
+			// Black tea on the shop's site, the cup there and on the other site.
+			string[] names = { "tea", "cup", "other site" }, sites = { SiteId, SiteId, "s2" };
 			List<string> r = new List<string>();
-			foreach (string siteId in new[] { SiteId, SiteId, "s2" })
+			for (int i = 0; i < names.Length; i++)
 			{
-				BXIBlockElement good = goods[r.Count == 0 ? 0 : 1];
-				BXCatalogClientPriceSet dset = new BXCatalogClientPriceSet(good.Id, 1, 0, 0, true, null, BXCatalogClientPriceSetMode.SellingOnly);
-				BXCatalogClientPrice price = dset.GetCurrentSellingPrice();
-				if (price == null) return new[] { "DEBUG " + (dset.User == null) + string.Join(";", Array.ConvertAll(BXCatalogPriceType.GetAll(), t => t.Code + ":" + string.Join(",", t.GetAssignedToRoleNames()) + t.IsUserAuthorizedToBuy(dset.User))) + dset.Count + " " + string.Join(",", dset.PriceTypeIds) + " " + type.Id + " " + BXCatalogPrice.GetList(null, null).Count };
+				BXIBlockElement good = goods[Math.Min(i, 1)];
+				BXCatalogClientPrice price = new BXCatalogClientPriceSet(good.Id, 1, 0, 0, true, null, BXCatalogClientPriceSetMode.SellingOnly).GetCurrentSellingPrice();
 				BXCatalogDiscountFindResult found = BXCatalogDiscountManager.FindSuitableDiscount(new BXCatalogFindDiscountInfo(
-					0, new[] { 2 }, BXCatalogItem.GetById(good.Id), price.PriceTypeId, price.SellingPrice, 1, new[] { section.Id }, siteId, national));
-				if (price == null || found == null || found.Discount == null) { r.Add("DEBUG " + (price == null) + (found == null) + BXCatalogDiscount.GetList(null, null).Count + "|" + (found == null ? 0 : found.Value)); continue; }
-				string name = r.Count == 0 ? "tea " : r.Count == 1 ? "cup " : "other site ";
-				r.Add(name + (found == null ? "none" : found.Discount.Name + " " + Money(found.Value) + " of " + Money(price.SellingPrice)));
+					0, new[] { 2 }, BXCatalogItem.GetById(good.Id), price.PriceTypeId, price.SellingPrice, 1, new[] { section.Id }, sites[i], national));
+				r.Add(names[i] + " " + (found == null ? "none" : found.Discount.Name + " " + Money(found.Value) + " of " + Money(price.SellingPrice)));
 			}
 			return r.ToArray();
 		}
@@ -284,7 +305,7 @@ namespace Nordenex.Tests
 		</Группы>
 	</Классификатор>
 	<Каталог>
-		<Ид>cat-1</Ид>
+		<Ид>{1}</Ид>
 		<ИдКлассификатора>cls-1</ИдКлассификатора>
 		<Наименование>Shop catalog</Наименование>
 		<Товары>
@@ -344,15 +365,13 @@ namespace Nordenex.Tests
 
 		/// <summary>
 		/// A catalog file and an offers file imported, each file stage by stage, then the catalog
-		/// file again without one product: first with omitted elements deactivated, then deleted.
+		/// file again without one product, with omitted elements deactivated.
 		/// </summary>
 		public static string[] CommerceMl()
 		{
-			string folder = System.Web.Hosting.HostingEnvironment.MapPath("~/upload/cml/");
-			System.IO.Directory.CreateDirectory(folder);
-			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "import.xml"), string.Format(CatalogFile, Mocha));
-			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "import2.xml"), string.Format(CatalogFile, ""));
-			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "offers.xml"), OffersFile);
+			WriteCml("import.xml", string.Format(CatalogFile, Mocha, "cat-1"));
+			WriteCml("import2.xml", string.Format(CatalogFile, "", "cat-1"));
+			WriteCml("offers.xml", OffersFile);
 			BXIBlockType type = new BXIBlockType("cml", true, 100);
 			type.Save();
 
@@ -380,11 +399,88 @@ namespace Nordenex.Tests
 			}
 
 			BXCmlImportContext dbg = Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Deactivate, "import2.xml");
-			r.Add("DEBUG " + blockId + " " + dbg.BlockId + " " + dbg.ImportId + " " + dbg.Progress.Stage + dbg.Progress.IsStageCompleted);
+			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Deactivate, "import2.xml");
 			r.Add("deactivated " + Names(Elements(blockId), e => e.Name + (e.Active ? "" : "(off)")));
-			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "import2.xml");
-			r.Add("deleted " + Names(Elements(blockId), e => e.Name));
 			return r.ToArray();
+		}
+
+		public static string[] RateFallback()
+		{
+			BXCurrency gbp = new BXCurrency { Iso4217AlphaCode = "GBP" };
+			gbp.Save();
+			string before = Money(BXCurrency.ConvertMoney(10m, gbp.Id, 0));
+			new BXExchangeRate(gbp.Id, 110m) { Issued = DateTime.Today }.Save();
+			return new[] { before, Money(BXCurrency.ConvertMoney(10m, gbp.Id, 0)) };
+		}
+
+		/// <summary>Two price types made base one after the other; the base one refuses deletion, the other goes with its roles.</summary>
+		public static string[] BasePriceType()
+		{
+			BXRole guest = BXRoleManager.GetByName("Guest");
+			BXCatalogPriceType first = PriceType("FIRST", guest, 0), second = PriceType("SECOND", guest, 0);
+			foreach (BXCatalogPriceType type in new[] { first, second })
+			{
+				type.IsBase = true;
+				type.Save();
+			}
+			List<string> r = new List<string>();
+			r.Add("base " + BXCatalogPriceType.BasePriceType.Code + ", first " + BXCatalogPriceType.GetById(first.Id).IsBase);
+			try
+			{
+				second.Delete();
+				r.Add("base deleted");
+			}
+			catch (InvalidOperationException)
+			{
+				r.Add("base kept");
+			}
+			first.Delete();
+			r.Add("deleted " + (BXCatalogPriceType.GetById(first.Id) == null) + ", roles "
+				+ BXCatalogPriceType2Role.Count(new BXFilter(new BXFilterItem(BXCatalogPriceType2Role.Fields.PriceTypeId, BXSqlFilterOperators.Equal, first.Id))));
+			return r.ToArray();
+		}
+
+		/// <summary>A product with two SKUs, one deleted; then stock taken off a SKU as an order does, once more than it has.</summary>
+		public static string[] SkusAndStock()
+		{
+			BXIBlockSection section;
+			BXIBlockElement[] e = Catalog("stock", 0, out section, "Teapot", "red", "blue");
+			foreach (BXIBlockElement sku in new[] { e[1], e[2] })
+				BXCatalogItem.GetById(sku.Id).SetProductId(e[0].Id, null);
+			List<string> r = new List<string>();
+			r.Add("skus " + BXCatalogItem.GetById(e[0].Id).SKUQuantity + ": " + string.Join(",", Array.ConvertAll(BXCatalogItem.GetSKUs(e[0].Id).ToArray(), i => i.GetName())));
+			BXCatalogItem.GetById(e[2].Id).Delete();
+			r.Add("after delete " + BXCatalogItem.GetById(e[0].Id).SKUQuantity);
+
+			List<string> errors = new List<string>();
+			bool sold, again;
+			using (BXSqlTransactionHelper helper = new BXSqlTransactionHelper(null, null))
+			{
+				sold = BXCatalog.UpdateBalance(new[] { new BalanceInfo { ElementId = e[1].Id, Quantity = 4 } }, helper, errors);
+				again = BXCatalog.UpdateBalance(new[] { new BalanceInfo { ElementId = e[1].Id, Quantity = 7 }, new BalanceInfo { ElementId = e[2].Id, Quantity = 1 } }, helper, errors);
+				helper.Commit();
+			}
+			r.Add("sold " + sold + ", again " + again + ", stock " + BXCatalogItem.GetById(e[1].Id).Quantity + ", errors " + errors.Count);
+			return r.ToArray();
+		}
+
+		/// <summary>A catalog imported, then imported again without one product under the default settings.</summary>
+		public static string CommerceMlDelete()
+		{
+			BXIBlockType type = new BXIBlockType("cml2", true, 100);
+			type.Save();
+			WriteCml("full.xml", string.Format(CatalogFile, Mocha, "cat-2"));
+			WriteCml("less.xml", string.Format(CatalogFile, "", "cat-2"));
+			int blockId = Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "full.xml").BlockId;
+			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "less.xml");
+			return Names(Elements(blockId), e => e.Name);
+		}
+
+		private static void WriteCml(string name, string content)
+		{
+			string folder = System.Web.Hosting.HostingEnvironment.MapPath("~/upload/cml/");
+			System.IO.Directory.CreateDirectory(folder);
+			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name), content);
 		}
 
 		/// <summary>The shop's Wizards menu after the commerce site's panel handler has seen the request.</summary>

@@ -36,13 +36,13 @@ namespace Nordenex.Tests
 			// synchronizer's agent, whose scheduler asks the licence).
 			Host.Run(() =>
 			{
-				// What the installers' data steps make in C#: the language, the default site, the
-				// modules' registration.
+				// What the installers' data steps make in C#: the modules' registration (before
+				// anything reads the installed modules), the language, the default site.
+				foreach (string id in new[] { "main", "search", "CommunicationUtility", "Blog", "forum" })
+					Nordenex.Modules.BXModuleManager.RegisterModuleInstallation(id);
 				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
 				new BXSite { Id = "default", LanguageId = "en", Culture = "en-US", Name = "Default", SiteName = "Site", Default = true, Active = true, Sort = 100,
 					Directory = "", DocRoot = "", ServerName = "", DomainLimited = false }.Save();
-				foreach (string id in new[] { "main", "search", "CommunicationUtility", "Blog", "forum" })
-					Nordenex.Modules.BXModuleManager.RegisterModuleInstallation(id);
 				BXApplicationHelper.ApplicationStart(new HttpApplication());
 				return 0;
 			});

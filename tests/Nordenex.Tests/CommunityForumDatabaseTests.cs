@@ -102,10 +102,9 @@ namespace Nordenex.Tests
 				using (BXSqlDataReader reader = cmd.ExecuteReader())
 					while (reader.Read())
 					{
-						string parameters = reader.GetString(2);
-						r.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + reader.GetString(3) + " "
-							+ (parameters.Contains("mail-topic@example.org") ? "topic" : parameters.Contains("mail-forum@example.org") ? "forum" : "?")
-							+ (parameters.Contains("A <b>new</b> post") ? " html" : "") + (parameters.Contains("Mailed") ? " topicname" : ""));
+						System.Collections.IDictionary parameters = (System.Collections.IDictionary)BXSerializer.Deserialize(reader.GetStringRaw(2));
+						r.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + reader.GetString(3) + " " + parameters["EmailTo"] + " "
+							+ parameters["TopicName"] + " " + parameters["PostContentHtml"] + " " + parameters["PostUrl"].Equals("http://127.0.0.1/forum/" + reply.Id));
 					}
 				return string.Join("\n", r.ToArray());
 			});

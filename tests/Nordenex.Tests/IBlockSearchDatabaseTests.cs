@@ -10,6 +10,7 @@ using Nordenex.DataTypes;
 using Nordenex.IO;
 using Nordenex.Modules;
 using Nordenex.Search;
+using Nordenex.Security;
 using Nordenex.Services;
 using Xunit;
 
@@ -181,13 +182,13 @@ namespace Nordenex.Tests
 			}
 		}
 
-		/// <summary>The indexed items of a module and group: "title|tag,tag;..." ordered by item id.</summary>
+		/// <summary>The indexed items of a module and group: "title|tag,tag;..." ordered by title.</summary>
 		internal static string Index(string moduleId, string itemGroup)
 		{
 			List<string> items = new List<string>();
 			using (BXSqlCommand c = new BXSqlCommand(
 				"SELECT c.title, (SELECT t.nameLower + ',' FROM b_Search_ContentTags ct INNER JOIN b_Search_Tags t ON t.id = ct.tagId WHERE ct.contentId = c.id ORDER BY t.nameLower FOR XML PATH('')) " +
-				"FROM b_Search_Content c WHERE c.moduleId = @m AND c.itemGroup = @g ORDER BY c.itemId"))
+				"FROM b_Search_Content c WHERE c.moduleId = @m AND c.itemGroup = @g ORDER BY c.title"))
 			{
 				c.AddParameter("@m", System.Data.SqlDbType.VarChar, moduleId);
 				c.AddParameter("@g", System.Data.SqlDbType.NVarChar, itemGroup);
@@ -297,6 +298,7 @@ namespace Nordenex.Tests
 			r.Add("stop words " + query.Execute().Count);
 			query.Text = "sweet";
 			query.CheckPermissions = true;
+			HttpContext.Current.User = new BXPrincipal(new BXIdentity(0, null, null));
 			r.Add("guest " + query.Execute().Count);
 
 			BXContentTag first = new BXContentTag();

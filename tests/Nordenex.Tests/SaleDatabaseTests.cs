@@ -71,7 +71,7 @@ namespace Nordenex.Tests
 			{
 				"variants Assist (Cards),Cash ()",
 				"config Nordenex.Sale.Assist shop 123 check True",
-				"remote Web paid False",
+				"remote TimeZoneNotFoundException paid False",
 				"parsed AS000 150 RUB ok True AS000;OK;14.12.2026;150.00;RUB"
 			}, shop.Host.Run(SaleJobs.Payment));
 		}
@@ -81,9 +81,9 @@ namespace Nordenex.Tests
 		{
 			Assert.Equal(new[]
 			{
-				"light Courier",
+				"light Courier,Russian Post,EMS Russian Post",
 				"BXCSTM$COURIER 300 Courier",
-				"heavy Freight",
+				"heavy Freight,Russian Post,EMS Russian Post",
 				"BXCSTM$FREIGHT 900 Freight",
 				"described True By van"
 			}, shop.Host.Run(SaleJobs.Delivery));
@@ -108,6 +108,46 @@ namespace Nordenex.Tests
 				"exported 1 Anna|anna@example.org|Tea|2.00|200.00",
 				"imported errors 0 paid True doc PAY-7 comment Checked quantity 5 sum 500"
 			}, shop.Host.Run(SaleJobs.ExportImport));
+		}
+
+		[Fact]
+		public void CartRulesAddingByCodeQuantitiesOfOthersAndCartsOfSignedInUsers()
+		{
+			Assert.Equal(new[]
+			{
+				"by code 1 item x3 code tea",
+				"other user 2, zero removes 0",
+				"guest sees owned cart 0"
+			}, shop.Host.Run(SaleJobs.CartRules));
+		}
+
+		[Fact]
+		public void PaymentCheckStopsAtEachMissingPiece()
+		{
+			Assert.Equal(new[] { "OrderNotFound", "ConfigNotFound", "NotSupported supported False", "AlreadyPaid" }, shop.Host.Run(SaleJobs.PaymentCheckErrors));
+		}
+
+		[Fact]
+		public void CustomDeliveryServiceRefusesOrdersOutsideItsLimits()
+		{
+			Assert.Equal(new[]
+			{
+				"weight True site False variants 0",
+				"weight True site True",
+				"cost True",
+				"off NotEnabled"
+			}, shop.Host.Run(SaleJobs.DeliveryRules));
+		}
+
+		[Fact]
+		public void ImportRefusesFinalOrdersAndUnknownOnesCancelsMarkedOnesAndDeletingAnOrderTakesItsLinesAndValues()
+		{
+			Assert.Equal(new[]
+			{
+				"errors 2 quantity 1 comment Late",
+				"marked cancelled True AnotherReasons",
+				"deleted lines 0 values 0"
+			}, shop.Host.Run(SaleJobs.ImportRules));
 		}
 	}
 
@@ -325,10 +365,20 @@ namespace Nordenex.Tests
 			order.PaymentSystemId = context.Response.Variants[0].Id;
 			order.Save();
 			BXSalePaymentSystemConfig saved = BXSalePaymentManager.GetPaymentSystemConfig(order);
+			saved.ControllerSettings.Order = order;
 			r.Add("config " + saved.ControllerTypeId + " shop " + saved.ControllerSettings.GetString("shopIdp", "") + " check " + BXSalePaymentManager.IsPaymentCheckSupported(order.Id));
 
-			// The check asks the gateway's own fixed address, which can't be reached from here.
-			BXSalePaymentCheckError error = BXSalePaymentManager.ProcessPaymentCheck(order.Id);
+			// The check asks the gateway's own fixed address for the last days of Moscow time; on this
+			// runtime the Windows zone id it names is not known, and the check stops there, the order unpaid.
+			string error;
+			try
+			{
+				error = BXSalePaymentManager.ProcessPaymentCheck(order.Id).ToString();
+			}
+			catch (TimeZoneNotFoundException ex)
+			{
+				error = ex.GetType().Name;
+			}
 			r.Add("remote " + error + " paid " + BXSaleOrder.GetById(order.Id).Paid);
 
 			// The gateway's answer as the order keeps it, read back through the controller that owns its tag.
@@ -459,6 +509,143 @@ namespace Nordenex.Tests
 			BXSaleProduct product = BXSaleProduct.GetList(new BXFilter(new BXFilterItem(BXSaleProduct.Fields.OrderId, BXSqlFilterOperators.Equal, order.Id)), null)[0];
 			r.Add("imported errors " + errors.Count + " paid " + order.Paid + " doc " + order.PaymentDocument + " comment " + order.EmployeeComments + " quantity " + product.Quantity + " sum " + Money(order.Sum));
 			return r.ToArray();
+		}
+
+		public static string[] CartRules()
+		{
+			List<string> r = new List<string>();
+			int buyer = SignIn("rules-buyer");
+			string resolver = BXCatalogSaleCartItemResolver.ResolverId;
+			string guid = BXSaleCartItemManager.AddToCartByCode(buyer, null, "tea", resolver, 1, "/p/tea");
+			BXSaleCartItemManager.AddToCartByCode(buyer, guid, "tea", resolver, 2, "/p/tea");
+			BXSaleCart cart = BXSaleCart.GetByUserId(buyer);
+			BXSaleCartItemCollection items = BXSaleCartItem.GetList(new BXFilter(new BXFilterItem(BXSaleCartItem.Fields.CartId, BXSqlFilterOperators.Equal, cart.Id)), null);
+			r.Add("by code " + items.Count + " item x" + items[0].Quantity + " code " + items[0].ElementCode);
+
+			// Another user's quantities don't touch the cart; a quantity of 0 takes the item out.
+			int tea = BXSaleCartItem.GetList(null, null).Count;
+			string teaCart = BXSaleCartItemManager.AddToCartByElementId(buyer, guid, Good("Tea"), resolver, 2, "/p/tea");
+			BXSaleCartItem byId = BXSaleCartItem.GetList(new BXFilter(new BXFilterItem(BXSaleCartItem.Fields.ElementId, BXSqlFilterOperators.Equal, Good("Tea")),
+				new BXFilterItem(BXSaleCartItem.Fields.CartId, BXSqlFilterOperators.Equal, cart.Id)), null)[0];
+			BXSaleCartItemManager.UpdateQuantityInCart(cart.Id, new Dictionary<int, int> { { byId.Id, 9 } }, buyer + 1000);
+			string other = "other user " + BXSaleCartItem.GetById(byId.Id).Quantity;
+			BXSaleCartItemManager.UpdateQuantityInCart(cart.Id, new Dictionary<int, int> { { byId.Id, 0 } }, buyer);
+			r.Add(other + ", zero removes " + (BXSaleCartItem.GetById(byId.Id) == null ? 0 : 1));
+
+			// A signed-out visitor holding the cookie of a signed-in user's cart gets no cart.
+			r.Add("guest sees owned cart " + BXSaleCartItemManager.GetQuantity(teaCart, 0, SiteId));
+			return r.ToArray();
+		}
+
+		public static string[] PaymentCheckErrors()
+		{
+			List<string> r = new List<string>();
+			int buyer = SignIn("check-buyer");
+			r.Add(BXSalePaymentManager.ProcessPaymentCheck(int.MaxValue).ToString());
+			BXSaleOrder order = Order(buyer, "Tea 1");
+			order.PaymentSystemId = int.MaxValue;
+			order.Save();
+			r.Add(BXSalePaymentManager.ProcessPaymentCheck(order.Id).ToString());
+			BXSalePaymentSystem cash = new BXSalePaymentSystem { SiteId = SiteId, Active = true, Name = "Cash on delivery", Description = "", Sort = 1 };
+			cash.Save();
+			BXSalePaymentSystemConfig config = new BXSalePaymentSystemConfig { PaymentSystemId = cash.Id, ControllerTypeId = new BXCashPaymentControllerInfo().ControllerTypeId };
+			config.SetValue("CustomerTypeId", Person + 1);
+			config.Save();
+			order.PaymentSystemId = cash.Id;
+			order.Save();
+			r.Add(BXSalePaymentManager.ProcessPaymentCheck(order.Id) + " supported " + BXSalePaymentManager.IsPaymentCheckSupported(order.Id));
+			order.SumPaid = order.Sum;
+			order.Save();
+			r.Add(BXSalePaymentManager.ProcessPaymentCheck(order.Id).ToString());
+			return r.ToArray();
+		}
+
+		public static string[] DeliveryRules()
+		{
+			List<string> r = new List<string>();
+			BXCustomizableDeliveryService service = new BXCustomizableDeliveryService
+			{
+				Code = "LOCAL", DisplayName = "Local", Description = "", SiteId = SiteId, Active = true,
+				WeightFrom = 100, WeightTo = 2000, CostFrom = 0, CostTo = 1000, DeliveryCost = 50, CurrencyId = BXCurrency.NationalCurrencyId
+			};
+			service.Save();
+			service = BXCustomizableDeliveryService.GetById(service.Id);
+			foreach (string order in new[] { "s1|3000|100", "s2|50|100", "s1|500|5000" })
+			{
+				string[] parts = order.Split('|');
+				BXSaleDeliveryContext context = new BXSaleDeliveryContext { SiteId = parts[0] };
+				context.Request.WeightInGrams = int.Parse(parts[1]);
+				context.Request.Cost = decimal.Parse(parts[2]);
+				context.Request.Currency = BXCurrency.NationalCurrency;
+				bool enabled = service.IsEnabled(context);
+				BXSaleDeliveryResponseError error = context.Response.Error;
+				string weight = "weight " + ((error & BXSaleDeliveryResponseError.WeightOutOfRange) != 0), site = " site " + ((error & BXSaleDeliveryResponseError.SiteOutOfRange) != 0);
+				if (parts[2] == "5000")
+					r.Add("cost " + (!enabled && (error & BXSaleDeliveryResponseError.CostOutOfRange) != 0));
+				else if (parts[0] == "s1")
+				{
+					service.ProcessRequest(context);
+					r.Add(weight + site + " variants " + context.Response.Variants.Count);
+				}
+				else
+					r.Add(weight + site);
+			}
+			service.Active = false;
+			BXSaleDeliveryContext off = new BXSaleDeliveryContext { SiteId = SiteId };
+			off.Request.WeightInGrams = 500;
+			service.ProcessRequest(off);
+			r.Add("off " + off.Response.Error);
+			return r.ToArray();
+		}
+
+		public static string[] ImportRules()
+		{
+			List<string> r = new List<string>();
+			int buyer = SignIn("import-buyer");
+			BXSaleOrder final = Order(buyer, "Tea 1");
+			final.StatusId = Status("F");
+			final.Save();
+			System.Text.StringBuilder text = new System.Text.StringBuilder();
+			using (System.Xml.XmlWriter xml = System.Xml.XmlWriter.Create(text))
+				BXSaleOrderExport.WriteCml(xml, new BXFilter(new BXFilterItem(BXSaleOrder.Fields.Id, BXSqlFilterOperators.Equal, final.Id)), null);
+			System.Xml.Linq.XDocument cml = System.Xml.Linq.XDocument.Parse(text.ToString());
+			System.Xml.Linq.XElement doc = cml.Root.Element("Документ");
+			// A final order keeps its lines (the comment is still taken); an order that isn't there is reported.
+			doc.Element("Товары").Element("Товар").Element("Количество").Value = "4";
+			doc.Element("Комментарий").Value = "Late";
+			System.Xml.Linq.XElement unknown = new System.Xml.Linq.XElement(doc);
+			unknown.Element("Номер").Value = int.MaxValue.ToString(CultureInfo.InvariantCulture);
+			cml.Root.Add(unknown);
+			List<string> errors = Import(cml);
+			final = BXSaleOrder.GetById(final.Id);
+			BXSaleProductCollection lines = BXSaleProduct.GetList(new BXFilter(new BXFilterItem(BXSaleProduct.Fields.OrderId, BXSqlFilterOperators.Equal, final.Id)), null);
+			r.Add("errors " + errors.Count + " quantity " + lines[0].Quantity + " comment " + final.EmployeeComments);
+
+			BXSaleOrder marked = Order(buyer, "Coffee 1");
+			doc.Element("Номер").Value = marked.Id.ToString(CultureInfo.InvariantCulture);
+			unknown.Remove();
+			doc.Element("ЗначенияРеквизитов").Add(new System.Xml.Linq.XElement("ЗначениеРеквизита",
+				new System.Xml.Linq.XElement("Наименование", "ПометкаУдаления"), new System.Xml.Linq.XElement("Значение", "true")));
+			Import(cml);
+			marked = BXSaleOrder.GetById(marked.Id);
+			r.Add("marked cancelled " + marked.Cancelled + " " + marked.ReasonCancelled);
+
+			BXSaleOrderValueManager.SetValues(marked.Id, BXSaleOrderField.GetCustomerFields(Person), Values("NAME=Boris"), null);
+			marked.Delete();
+			r.Add("deleted lines " + BXSaleProduct.GetList(new BXFilter(new BXFilterItem(BXSaleProduct.Fields.OrderId, BXSqlFilterOperators.Equal, marked.Id)), null).Count
+				+ " values " + BXSaleOrderValueManager.GetValues(marked.Id, BXSaleOrderField.GetCustomerFields(Person), null).Count);
+			return r.ToArray();
+		}
+
+		private static List<string> Import(System.Xml.Linq.XDocument cml)
+		{
+			List<string> errors = new List<string>();
+			using (System.Xml.XmlReader xml = System.Xml.XmlReader.Create(new System.IO.StringReader(cml.ToString())))
+			{
+				xml.MoveToContent();
+				BXSaleOrderImport.ProcessCml(xml, new Uri("http://localhost/"), null, errors);
+			}
+			return errors;
 		}
 
 		public static string[] Cart()

@@ -218,6 +218,8 @@ namespace Nordenex.Sale.SaleCart
 
 				if (elementId > 0)
 					item.ElementId = elementId;
+				else
+					item.ElementCode = elementCode;
 
 				item.Quantity = quantity;
 				item.DetailUrl = detailUrl;

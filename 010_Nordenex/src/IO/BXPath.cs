@@ -760,7 +760,7 @@ namespace Nordenex.IO
 		/// lies in the folder main). Where the file system tells case apart, a path that doesn't exist
 		/// as written takes the casing of the entries that do.
 		/// </summary>
-		private static string MatchCase(string physical)
+		internal static string MatchCase(string physical)
 		{
 			if (physical == null || directorySeparatorChar == '\\' || File.Exists(physical) || Directory.Exists(physical))
 				return physical;

@@ -565,7 +565,7 @@ namespace Nordenex.Services
 						path = Path.Combine(path, pathToks[i - 1]);
 						string fileName = string.Join(separator, pathToks, i, pathToks.Length - i);
 						string langPath = Path.Combine(Path.Combine(path, locale.physicalSubPath), fileName);
-						using (BXResourceFile resFile = new BXResourceFile(langPath))
+						using (BXResourceFile resFile = new BXResourceFile(Nordenex.IO.BXPath.MatchCase(langPath)))
 						{
 							if (resFile.Count == 0)
 								continue;
