@@ -51,7 +51,7 @@ http {
 	}
 }
 CONF
-MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi \
+nohup fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi \
 	/logfile="$run/fastcgi.log" > "$run/fastcgi.out" 2>&1 &
 echo $! > "$run/fastcgi.pid"
 sleep 2

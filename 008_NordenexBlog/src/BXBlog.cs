@@ -471,13 +471,13 @@ namespace Nordenex.Blog
 
 						// A missing blog is cached as a plain object placeholder, so the cached
 						// item is never null. The `as BXBlog` cast on read turns the placeholder
-						// back into null. The entry depends on the tag made from the id, so
-						// invalidating that tag evicts it.
+						// back into null. The entry depends on the blog's tag ("blog:<id>"), so
+						// the blog's changes, which invalidate that tag, evict it.
 						BXCacheManager.MemoryCache.Application.Insert
 						(
 							cacheKey,
 							result ?? new object(),
-							new BXTagCachingDependency(new[] { id.ToString() }),
+							new BXTagCachingDependency(new[] { CreateTagById(id) }),
 							System.Web.Caching.Cache.NoAbsoluteExpiration,
 							System.Web.Caching.Cache.NoSlidingExpiration,
 							System.Web.Caching.CacheItemPriority.Low,

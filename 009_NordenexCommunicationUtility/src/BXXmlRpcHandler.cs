@@ -18,7 +18,7 @@ namespace Nordenex.CommunicationUtility
 			ValidateRequest(context.Request);
 
 			context.Response.StatusCode = 200;
-			context.Response.Status = "OK";
+			context.Response.Status = "200 OK";
 
 			// Response.End raises ThreadAbortException under ASP.NET, so nothing after it runs.
 			ProcessStream(context.Request.InputStream, context.Response.OutputStream, context.Response.HeaderEncoding);

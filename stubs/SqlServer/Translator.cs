@@ -554,10 +554,14 @@ namespace SqlServerStandIn
 		bool TryResolve(ColumnExpr ce, Scope scope, out Source src, out ColInfo col)
 		{
 			string name = ce.Name;
+			// a qualifier is an alias (or an unaliased table's name) of this scope or an outer one; an aliased
+			// table's own name is tried only when nothing else matches
+			for (int pass = 0; pass < 2; pass++)
 			for (var s = scope; s != null; s = s.Parent)
 			{
 				if (ce.Parts.Length == 1)
 				{
+					if (pass > 0) break;
 					Source found = null; ColInfo fc = null;
 					foreach (var x in s.Sources)
 					{
@@ -574,8 +578,8 @@ namespace SqlServerStandIn
 				else
 				{
 					string q = ce.Parts[ce.Parts.Length - 2];
-					var x = s.Sources.FirstOrDefault(k => string.Equals(k.Alias, q, StringComparison.OrdinalIgnoreCase))
-						?? s.Sources.FirstOrDefault(k => k.TableName != null && string.Equals(k.TableName, q, StringComparison.OrdinalIgnoreCase));
+					var x = pass == 0 ? s.Sources.FirstOrDefault(k => string.Equals(k.Alias, q, StringComparison.OrdinalIgnoreCase))
+						: s.Sources.FirstOrDefault(k => k.TableName != null && string.Equals(k.TableName, q, StringComparison.OrdinalIgnoreCase));
 					if (x != null)
 					{
 						src = x;

@@ -16,7 +16,8 @@ namespace Nordenex.Tests
 {
 	/// <summary>
 	/// Currencies, the trade catalog and its CommerceML import, and the commerce site's settings on
-	/// the SQL Server stand-in: main's, iblock's, currency's and catalog's install scripts, the
+	/// the SQL Server stand-in: main's, iblock's, search's (which indexes the blocks), currency's and
+	/// catalog's install scripts, the
 	/// modules registered as installed, a language, a site and the national currency (what the
 	/// installers' data steps write), and the jobs run through the parts' own API.
 	/// </summary>
@@ -24,7 +25,7 @@ namespace Nordenex.Tests
 	{
 		public sealed class Site : DatabaseSite
 		{
-			public Site() : base(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(BXCurrencyModule), typeof(BXCatalogModule))
+			public Site() : base(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(Nordenex.Search.BXSearchModule), typeof(BXCurrencyModule), typeof(BXCatalogModule))
 			{
 				Host.Run(CatalogJobs.Prepare);
 			}
@@ -123,6 +124,7 @@ namespace Nordenex.Tests
 		{
 			BXModuleManager.RegisterModuleInstallation("main");
 			BXModuleManager.RegisterModuleInstallation("iblock");
+			BXModuleManager.RegisterModuleInstallation("search");
 			BXModuleManager.RegisterModuleInstallation("currency");
 			BXModuleManager.RegisterModuleInstallation("catalog");
 			BXApplicationHelper.ApplicationStart(new System.Web.HttpApplication());

@@ -11,6 +11,8 @@ using Nordenex.CommunicationUtility.Handlers;
 using Nordenex.CommunicationUtility.Rating;
 using Nordenex.Services.Rating;
 using Nordenex.DataLayer;
+using Nordenex.DataTypes;
+using Nordenex.Modules;
 using Nordenex.Services;
 using Nordenex.Security;
 using Xunit;
@@ -164,6 +166,63 @@ namespace Nordenex.Tests
 					BXRatingVote.GetList(null, null).Count.ToString() });
 			});
 			Assert.Equal("400 |200 {'id':'g1', 'totals':{'value':1, 'votes':1, 'posVotes':1, 'negVotes':0, 'hasVoted':true} }|400 |1 1|1", result);
+		}
+
+		// The search index's entries of a module's item group: "itemId:title" in id order.
+		internal static string Index(string moduleId, int itemGroup)
+		{
+			List<string> items = new List<string>();
+			using (BXSqlCommand cmd = new BXSqlCommand("SELECT [itemId], [title] FROM [b_Search_Content] WHERE [moduleId] = @m AND [itemGroup] = @g ORDER BY [id]"))
+			{
+				cmd.AddParameter("@m", System.Data.SqlDbType.VarChar, moduleId);
+				cmd.AddParameter("@g", System.Data.SqlDbType.NVarChar, itemGroup.ToString());
+				using (BXSqlDataReader reader = cmd.ExecuteReader())
+					while (reader.Read())
+						items.Add(reader.GetStringRaw(0) + ":" + reader.GetStringRaw(1));
+			}
+			return "[" + string.Join(",", items.ToArray()) + "]";
+		}
+
+		[Fact]
+		public void BlogAndForumIndexersPutPostsIntoTheSearchIndex()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int author = NewUser("index-author");
+				Nordenex.Blog.BXBlog blog = NewBlog(author, "indexed");
+				Nordenex.Blog.BXBlogPost post = NewPost(blog, author, "Indexed post", "Searchable [b]words[/b]", true);
+				NewPost(blog, author, "Draft", "hidden", false);
+				Nordenex.Forum.BXForum forum = NewForum("Indexed forum", 0);
+				Nordenex.Forum.BXForumTopic topic = new Nordenex.Forum.BXForumTopic("Indexed topic", forum.Id, "index-author") { AuthorId = author };
+				topic.Create();
+				long forumPost = NewForumPost(topic, author, "Forum words", 0).Id;
+				List<string> r = new List<string>();
+				r.Add("on create " + Index("blog", blog.Id) + " " + Index("forum", forum.Id).Replace(forumPost + ":", "P:"));
+
+				// The blog's index synchronizer: the agent its update queues, run once content
+				// indexing is off (the entries go) and once it is on again (they come back).
+				foreach (Nordenex.Blog.BXBlogIndexContentMode mode in new[] { Nordenex.Blog.BXBlogIndexContentMode.Nothing, Nordenex.Blog.BXBlogIndexContentMode.All })
+				{
+					Nordenex.Blog.BXBlog stored = Blog(blog.Id);
+					stored.IndexContent = mode;
+					stored.Update();
+					foreach (BXSchedulerAgent agent in BXSchedulerAgent.GetList())
+						if (agent.ClassName.Contains("BlogIndexSynchronizer") && agent.Parameters.GetInt("BlogId") == blog.Id)
+							new Nordenex.Blog.BXBlog.BlogIndexSynchronizer().Execute(agent, agent.Parameters);
+					r.Add(mode + " " + Index("blog", blog.Id));
+				}
+
+				// The forum's indexer, run by the search module's reindexing command.
+				new BXCommand("Nordenex.Search.DeleteContent").AddP("moduleId", "forum").AddP("itemGroup", forum.Id.ToString()).Send();
+				r.Add("deleted " + Index("forum", forum.Id));
+				BXCommand reindex = new BXCommand("Nordenex.Search.RunIndexers");
+				reindex.Parameters["indexers"] = new[] { "nordenex_forum" };
+				reindex.Parameters["state"] = new BXParamsBag<object>();
+				reindex.Send();
+				r.Add("reindexed " + Index("forum", forum.Id).Replace(forumPost + ":", "P:") + " " + reindex.Parameters.Get<BXParamsBag<object>>("state").Get<BXParamsBag<object>>("nordenex_forum").GetBool("finished"));
+				return string.Join("\n", r.ToArray()).Replace(":p" + post.Id, ":pPOST").Replace("p" + post.Id + ":", "pPOST:");
+			});
+			Assert.Equal("on create [pPOST:Indexed post] [P:Indexed topic]\nNothing []\nAll [pPOST:Indexed post]\ndeleted []\nreindexed [P:Indexed topic] True", result);
 		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Nordenex.DataLayer;
 using Nordenex.Forum;
+using Nordenex.DataTypes;
 using Nordenex.Services;
 using Xunit;
 
@@ -85,8 +86,8 @@ namespace Nordenex.Tests
 				BXForumTopic topic = new BXForumTopic("Mailed", forum.Id, "mail-author") { AuthorId = author };
 				topic.Create();
 				NewForumPost(topic, author, "Start", 0);
-				new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "default" }.Create();
 				new BXForumSubscription { SubscriberId = forumReader, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
+				new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "default" }.Create();
 				new BXForumSubscription { SubscriberId = author, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
 				BXForumPost reply = NewForumPost(topic, author, "A [b]new[/b] post", 0);
 
@@ -108,8 +109,58 @@ namespace Nordenex.Tests
 					}
 				return string.Join("\n", r.ToArray());
 			});
-			System.IO.File.WriteAllText("/tmp/commtests_result.txt", result);
-			Assert.Equal("", result);
+			// Queued for the mailer (its send step delivers them): the forum's subscriber, then the
+			// topic's; the author's own subscription is left out.
+			Assert.Equal("again=False agent gone=True\nforumnewpost default N mail-forum@example.org Mailed A <b>new</b> post True\n"
+				+ "forumnewpost default N mail-topic@example.org Mailed A <b>new</b> post True", result);
+		}
+
+		[Fact]
+		public void ActivityRatingsAreEngagedAndCalculatedFromTheUsersPosts()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int writer = NewUser("activity-writer"), idle = NewUser("activity-idle");
+				BXForum forum = NewForum("Activity", 0);
+				BXForumTopic topic = new BXForumTopic("Active topic", forum.Id, "activity-writer") { AuthorId = writer };
+				topic.Create();
+				NewForumPost(topic, writer, "Topic's first post", 0);
+				NewForumPost(topic, writer, "Reply one", 0);
+				NewForumPost(topic, writer, "Reply two", 0);
+				Nordenex.Blog.BXBlog blog = NewBlog(writer, "activity");
+				NewPost(blog, writer, "Today", "text", true);
+
+				// A rating of users made of the forum's and the blogs' activity components.
+				Nordenex.Services.Rating.BXRating rating = new Nordenex.Services.Rating.BXRating { Name = "Activity", Active = true, BoundEntityTypeId = "USER" };
+				rating.AddComponentConfig(new Nordenex.Forum.Rating.BXForumActivityConfig());
+				rating.AddComponentConfig(new Nordenex.Blog.Rating.BXBloggingActivityConfig());
+				rating.Create();
+
+				List<string> r = new List<string>();
+				foreach (Nordenex.Services.Rating.BXRatingComponentSynchronizer synchronizer in new Nordenex.Services.Rating.BXRatingComponentSynchronizer[] {
+					new Nordenex.Forum.Rating.BXForumActivitySynchronizer(), new Nordenex.Blog.Rating.BXBloggingActivitySynchronizer() })
+				{
+					BXParamsBag<object> parameters = new BXParamsBag<object>();
+					parameters["RatingId"] = rating.Id;
+					while (!synchronizer.Engage(parameters)) { }
+					while (!synchronizer.Calculate(parameters)) { }
+				}
+				Nordenex.Services.Rating.BXRatedItem writerItem = new Nordenex.Services.Rating.BXRatedItem("USER", writer.ToString(), "USER");
+				r.Add("forum: " + new Nordenex.Forum.Rating.BXForumActivityComponent(rating.Id, writerItem).GetValue()
+					+ " idle " + new Nordenex.Forum.Rating.BXForumActivityComponent(rating.Id, new Nordenex.Services.Rating.BXRatedItem("USER", idle.ToString(), "USER")).GetValue());
+				r.Add("blog: " + new Nordenex.Blog.Rating.BXBloggingActivityComponent(rating.Id, writerItem).GetValue());
+				// A new reply, then the component's own calculation, read back by a fresh component.
+				NewForumPost(topic, writer, "Reply three", 0);
+				new Nordenex.Forum.Rating.BXForumActivityComponent(rating.Id, writerItem).Calculate(true);
+				r.Add("recalculated: " + new Nordenex.Forum.Rating.BXForumActivityComponent(rating.Id, writerItem).GetValue());
+				r.Add("counter " + (Nordenex.Services.Rating.BXRatingCounter.GetList(new BXFilter(
+					new BXFilterItem(Nordenex.Services.Rating.BXRatingCounter.Fields.RatingId, BXSqlFilterOperators.Equal, rating.Id),
+					new BXFilterItem(Nordenex.Services.Rating.BXRatingCounter.Fields.BoundEntityId, BXSqlFilterOperators.Equal, writer.ToString())), null).Count));
+				return string.Join("\n", r.ToArray());
+			});
+			// A topic today weighs 20, a reply today 0.4 (the topic's first post is the topic's); a
+			// blog post today 20.
+			Assert.Equal("forum: 20.8 idle 0\nblog: 20\nrecalculated: 21.2\ncounter 1", result);
 		}
 	}
 }

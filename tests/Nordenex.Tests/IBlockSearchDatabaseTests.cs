@@ -119,8 +119,10 @@ namespace Nordenex.Tests
 		[Fact]
 		public void UninstallingSearchRemovesItsContentAndStateFiles()
 		{
-			using (var own = new DatabaseSite(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(BXSearchModule)))
-				Assert.Equal(new[] { "before 1 True", "after 208 False False", "iblock 0" }, own.Host.Run(IBlockSearchJobs.Uninstall));
+			string[] seen = site.Host.Run(IBlockSearchJobs.Uninstall);
+			// The other jobs of the class search again.
+			site.Host.ExecuteModuleSql(typeof(BXSearchModule), "install*.sql");
+			Assert.Equal(new[] { "before True True", "after 208 False False", "iblock 0" }, seen);
 		}
 	}
 
@@ -392,13 +394,12 @@ namespace Nordenex.Tests
 		public static string[] Uninstall()
 		{
 			List<string> r = new List<string>();
-			Prepare();
 			Block("news", true, "Comet|0|A bright comet");
 			string state = BXPath.MapPath("~/nordenex/modules/search/state.temp");
 			File.WriteAllText(state, "");
 			File.WriteAllText(BXPath.MapPath("~/nordenex/modules/search/state2.temp"), "");
 			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_Search_Content"))
-				r.Add("before " + c.ExecuteScalar() + " " + File.Exists(state));
+				r.Add("before " + ((int)c.ExecuteScalar() > 0) + " " + File.Exists(state));
 
 			BXModuleInstaller installer = new BXSearchModule().GetInstaller();
 			installer.UninstallFiles();

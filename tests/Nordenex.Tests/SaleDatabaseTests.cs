@@ -140,6 +140,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void SaleDiscountsKeepToTheirRolesPeriodAndSite()
+		{
+			Assert.Equal(new[] { "in role: cart 50;item 60", "not in role: cart 50" }, shop.Host.Run(SaleJobs.DiscountRules));
+		}
+
+		[Fact]
 		public void ImportRefusesFinalOrdersAndUnknownOnesCancelsMarkedOnesAndDeletingAnOrderTakesItsLinesAndValues()
 		{
 			Assert.Equal(new[]
@@ -163,7 +169,10 @@ namespace Nordenex.Tests
 			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
 			new BXSite { Id = SiteId, Name = "Shop", LanguageId = "en", Directory = "/", Active = true, Default = true }.Save();
 			new BXCurrency { Iso4217AlphaCode = "RUB", IsNational = true }.Save();
+			// The main installer's roles, in its order: Guest and User are the common roles 2 and 3.
+			BXRoleManager.Create("Admin");
 			BXRole[] guest = { BXRoleManager.Create("Guest") };
+			BXRoleManager.Create("User");
 			BXCatalogPriceType priceType = new BXCatalogPriceType { IsBase = true, Code = "BASE", CurrencyId = BXCurrency.NationalCurrencyId };
 			priceType.SetAllowedToViewRoles(guest);
 			priceType.SetAssignedToRoles(guest);
@@ -461,6 +470,29 @@ namespace Nordenex.Tests
 			return r.ToArray();
 		}
 
+		public static string[] DiscountRules()
+		{
+			BXRole wholesale = BXRoleManager.Create("Wholesale");
+			BXSaleDiscount forRole = new BXSaleDiscount { Active = true, SiteId = SiteId, Type = BXSaleDiscountType.PercentFromProductPrice, Value = 20m, CurrencyId = BXCurrency.NationalCurrencyId };
+			forRole.UserRolesList.Add(wholesale.RoleId);
+			forRole.Save();
+			new BXSaleDiscount { Active = true, SiteId = SiteId, Type = BXSaleDiscountType.PercentFromProductPrice, Value = 30m, CurrencyId = BXCurrency.NationalCurrencyId, ActiveTo = DateTime.Now.AddDays(-5) }.Save();
+			new BXSaleDiscount { Active = true, SiteId = "s2", Type = BXSaleDiscountType.PercentFromProductPrice, Value = 40m, CurrencyId = BXCurrency.NationalCurrencyId }.Save();
+			new BXSaleDiscount { Active = true, SiteId = SiteId, Type = BXSaleDiscountType.FixedSumFromWholeCart, Value = 50m, CurrencyId = BXCurrency.NationalCurrencyId }.Save();
+			BXSaleDiscountManager.FlushCache();
+			List<string> r = new List<string>();
+			foreach (string name in new[] { "wholesale-buyer", "retail-buyer" })
+			{
+				int buyer = SignIn(name);
+				if (name == "wholesale-buyer")
+					BXRoleManager.AddUserToRole(name, "BXSqlMembershipProvider", "Wholesale");
+				List<BXSaleCartProduct> products = new List<BXSaleCartProduct>(FillCart(buyer, "Tea 3"));
+				List<int> roles = BXRoleManager.GetAllRolesForUser(buyer).ConvertAll<int>(x => x.RoleId);
+				r.Add((roles.Contains(wholesale.RoleId) ? "in role: " : "not in role: ") + Found(new BXSaleFindDiscountInfo(buyer, roles, products, SiteId, BXCurrency.NationalCurrencyId, new string[0])));
+			}
+			return r.ToArray();
+		}
+
 		private static string Found(BXSaleFindDiscountInfo info)
 		{
 			List<string> r = new List<string>();
@@ -523,7 +555,6 @@ namespace Nordenex.Tests
 			r.Add("by code " + items.Count + " item x" + items[0].Quantity + " code " + items[0].ElementCode);
 
 			// Another user's quantities don't touch the cart; a quantity of 0 takes the item out.
-			int tea = BXSaleCartItem.GetList(null, null).Count;
 			string teaCart = BXSaleCartItemManager.AddToCartByElementId(buyer, guid, Good("Tea"), resolver, 2, "/p/tea");
 			BXSaleCartItem byId = BXSaleCartItem.GetList(new BXFilter(new BXFilterItem(BXSaleCartItem.Fields.ElementId, BXSqlFilterOperators.Equal, Good("Tea")),
 				new BXFilterItem(BXSaleCartItem.Fields.CartId, BXSqlFilterOperators.Equal, cart.Id)), null)[0];

@@ -680,7 +680,8 @@ namespace Nordenex.DataLayer
 			BXSchemeBase setScheme = GetFields().CustomFields.GetPropertySetScheme(key, true);
 			if (setScheme == null)
 				return;
-			BXCustomPropertySet stored = BXCustomPropertySet.GetById(id, TextEncoder, setScheme);
+			// Read on the set's own table: the scheme as given is joined to the owner's.
+			BXCustomPropertySet stored = BXCustomPropertySet.GetById(id, TextEncoder, setScheme.Clone(true));
 			if (stored == null)
 				return;
 			stored.OwnerEntity = this;
