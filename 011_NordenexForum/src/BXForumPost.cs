@@ -686,11 +686,11 @@ namespace Nordenex.Forum
 			}
 
 
-			// indexContent is set only when ForumId changed. An in-place edit of an approved post
-			// therefore reaches DeleteSearchIndex below, the same as an unapproved post.
+			// indexContent is read only when ForumId changed; in the same forum IndexContent checks
+			// the forum's flag itself, so an approved post edited in place stays indexed.
 			if (Approved)
 			{
-				if (indexContent)
+				if (indexContent || ForumId == _oldPost.ForumId)
 				{
 					BXForumPost.IndexContent(this, null, cache, null, sql.Transaction);
 					return;

@@ -17,9 +17,9 @@ namespace Nordenex.Tests
 	/// <summary>
 	/// Currencies, the trade catalog and its CommerceML import, and the commerce site's settings on
 	/// the SQL Server stand-in: main's, iblock's, search's (which indexes the blocks), currency's and
-	/// catalog's install scripts, the
-	/// modules registered as installed, a language, a site and the national currency (what the
-	/// installers' data steps write), and the jobs run through the parts' own API.
+	/// catalog's install scripts, the modules registered as installed, a language, a site, the system
+	/// roles and the national currency (what the installers' data steps write), and the jobs run
+	/// through the parts' own API.
 	/// </summary>
 	public class CatalogDatabaseTests : IClassFixture<CatalogDatabaseTests.Site>
 	{
@@ -45,7 +45,7 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void ClientPricesFollowTheUsersRolesVatAndQuantity()
+		public void ClientPricesFollowTheUsersRolesAndVat()
 		{
 			Assert.Equal(new[]
 			{
@@ -79,6 +79,7 @@ namespace Nordenex.Tests
 				"deactivated Green tea,Mocha(off)"
 			}, site.Host.Run(CatalogJobs.CommerceMl));
 		}
+
 		[Fact]
 		public void CommerceSiteSettingsRuleThePanelAndTheDemoCatalogsRemoval()
 		{
@@ -89,6 +90,7 @@ namespace Nordenex.Tests
 				"menu CommerceSiteCreateCatalog"
 			}, site.Host.Run(CatalogJobs.CommerceSiteSettings));
 		}
+
 		[Fact]
 		public void ACurrencyWithoutRateCountsAsTheBaseUntilARateIsSet()
 		{
@@ -400,7 +402,6 @@ namespace Nordenex.Tests
 				r.Add("run deleted " + (Convert.ToInt32(count.ExecuteScalar()) == 0));
 			}
 
-			BXCmlImportContext dbg = Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Deactivate, "import2.xml");
 			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Deactivate, "import2.xml");
 			r.Add("deactivated " + Names(Elements(blockId), e => e.Name + (e.Active ? "" : "(off)")));
 			return r.ToArray();

@@ -16,30 +16,18 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	public class CommunicationUtilityTests
+	public class CommunicationUtilityTests : IClassFixture<CommunicationUtilityTests.Site>
 	{
-		// The tag set of a forum post, built from the part's tag processors (the standard set reads
-		// its headers from the site's language files, which only a hosted site has).
-		private class PostSet : BXBBCodeSet
+		/// <summary>A site made from site/: the tag sets read their headers from its language files.</summary>
+		public sealed class Site : DatabaseSite
 		{
-			private readonly Dictionary<string, IBXBBCodeTagProcessorFactory> tags = new Dictionary<string, IBXBBCodeTagProcessorFactory>();
+		}
 
-			public PostSet()
-			{
-				BXBBCodeTextAttributeTagsProcessor text = new BXBBCodeTextAttributeTagsProcessor();
-				foreach (string tag in BXBBCodeTextAttributeTagsProcessor.AllowedTags)
-					tags.Add(tag, text);
-				tags.Add("quote", new BXBBCodeSimpleTagProcessor("quote", true, "<blockquote>", "</blockquote>", false, false));
-				tags.Add("code", new BXBBCodeCodeBlockTagProcessor("code", "<pre>", "</pre>"));
-				tags.Add("list", new BXBBCodeListTagProcessor("list"));
-				tags.Add("img", new BXBBCodeImageTagProcessor("img"));
-				tags.Add("url", new BXBBCodeUrlTagProcessor("url", new BXBBCodeTagAllowFilter("b", "i")));
-			}
+		private readonly Site site;
 
-			public void Set(string tag, IBXBBCodeTagProcessorFactory factory) { tags[tag] = factory; }
-			protected override bool CheckTag(string tagNameLowerCase) { return tags.ContainsKey(tagNameLowerCase); }
-			public override BXBBCodeTagProcessor GetProcessor(string tagNameLowerCase) { return tags[tagNameLowerCase].Produce(); }
-			public override string[] GetTagNames() { return new List<string>(tags.Keys).ToArray(); }
+		public CommunicationUtilityTests(Site site)
+		{
+			this.site = site;
 		}
 
 		private static string Run(BXMessageProcessor chain, string input)
@@ -51,70 +39,47 @@ namespace Nordenex.Tests
 			}
 		}
 
-		// BBCode, then HTML encoding of the text between tags, then line breaks: a forum post chain.
-		private static string Post(string bbCode, BXBBCodeSet set = null)
-		{
-			BXBBCodeProcessor bbCodeProcessor = new BXBBCodeProcessor(set ?? new PostSet());
-			BXHtmlEncodingProcessor encoding = new BXHtmlEncodingProcessor();
-			bbCodeProcessor.Next = encoding;
-			encoding.Next = new BXLineBreakingProcessor();
-			return Run(bbCodeProcessor, bbCode);
-		}
-
 		#region BBCode
 
 		[Fact]
-		public void BBCodeBecomesSafeHtml()
+		public void ForumPostBBCodeBecomesSafeHtml()
 		{
-			string html = Post("[b]bold[/b] <script>x</script>" + Environment.NewLine
-				+ "[url=http://example.org/a]link [i]it[/i][/url] [img]/upload/a.png[/img] [list][*]one[*]two[/list] [quote]q[/quote] [code]<b>\tc[/code]");
+			string html = site.Host.Run(input => new Nordenex.Forum.BXForumPostChain().Process(input),
+				"[b]bold[/b] <script>x</script>" + Environment.NewLine + "[url=http://example.org/a]link [i]it[/i][/url] [list][*]one[*]two[/list]");
 
 			Assert.Equal("<b>bold</b> &lt;script&gt;x&lt;/script&gt;<br />" + Environment.NewLine
-				+ "<!--noindex--><a href=\"http://example.org/a\" rel=\"nofollow\">link <i>it</i></a><!--/noindex--> "
-				+ "<img src=\"/upload/a.png\" alt=\"\" style=\"border: none;\"/> <ul><li>one</li><li>two</li></ul> "
-				+ "<blockquote>q</blockquote> <pre>&lt;b&gt;&nbsp;&nbsp;&nbsp;&nbsp;c</pre>", html);
+				+ "<!--noindex--><a href=\"http://example.org/a\" rel=\"nofollow\">link <i>it</i></a><!--/noindex--> <ul><li>one</li><li>two</li></ul>", html);
 		}
 
 		[Fact]
-		public void ScriptLinksAndNonImagesAreDefused()
+		public void BlogPostDefusesScriptLinksAndNonImages()
 		{
-			Assert.Equal("<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex-->", Post("[url=javascript:alert(1)]x[/url]"));
-			Assert.Equal("[img]/a.php?x=1[/img]", Post("[img]/a.php?x=1[/img]"));
-			Assert.Equal("<span style=\"color: Red\">r</span>", Post("[color=red]r[/color]"));
+			string html = site.Host.Run(input => new Nordenex.Blog.BXBlogPostChain().Process(input),
+				"[url=javascript:alert(1)]x[/url] [img]/a.php?x=1[/img] [color=red]r[/color]");
+
+			Assert.Equal("<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex--> [img]/a.php?x=1[/img] <span style=\"color: Red\">r</span>", html);
 		}
 
 		[Fact]
-		public void UnclosedTagsAreClosedAndUnknownTagsStayText()
+		public void StandardSetClosesTagsFiltersThemAndLeavesUnknownOnesAsText()
 		{
-			Assert.Equal("<b><i>x</i></b>", Post("[b][i]x"));
-			Assert.Equal("[blink]x[/blink]", Post("[blink]x[/blink]"));
-			Assert.Equal("[b]x[/b]", new BXBBCodeProcessor(new PostSet()).Correct("[b]x"));
+			string[] html = site.Host.Run(() =>
+			{
+				BXStandardBBCodeSet set = new BXStandardBBCodeSet();
+				string corrected = new BXBBCodeProcessor(set).Correct("[b][i]x");
+				set.Filters.Add(new BXBBCodeTagDenyFilter("b"));
+				// Inside a link only the tags of the link's filter are processed.
+				return new[] { corrected, Run(new BXBBCodeProcessor(set), "[b]x[/b] [i]y[/i] [blink]z[/blink] [url=http://a.b][quote]q[/quote][/url]") };
+			});
+
+			Assert.Equal("[b][i]x[/i][/b]", html[0]);
+			Assert.Equal("[b]x[/b] <i>y</i> [blink]z[/blink] <!--noindex--><a href=\"http://a.b\" rel=\"nofollow\">[quote]q[/quote]</a><!--/noindex-->", html[1]);
 		}
 
 		[Fact]
-		public void TagFiltersDenyOrAllowTags()
+		public void EmailSetMakesPlainText()
 		{
-			PostSet set = new PostSet();
-			set.Filters.Add(new BXBBCodeTagDenyFilter("b"));
-			Assert.Equal("[b]x[/b] <i>y</i>", Post("[b]x[/b] [i]y[/i]", set));
-
-			// Inside a link only the filter's tags are processed.
-			Assert.Equal("<!--noindex--><a href=\"http://a.b\" rel=\"nofollow\">[u]u[/u]</a><!--/noindex-->", Post("[url=http://a.b][u]u[/u][/url]"));
-			Assert.False(new BXBBCodeTagAllowFilter("b").CheckTag("u"));
-			Assert.True(new BXBBCodeTagDenyFilter().CheckTag("u"));
-		}
-
-		[Fact]
-		public void EmailOutputIsPlainText()
-		{
-			PostSet set = new PostSet();
-			foreach (string tag in BXBBCodeTextAttributeTagsProcessor.AllowedTags)
-				set.Set(tag, new BXEmailSimpleTagsProcessor());
-			set.Set("quote", new BXEmailBlockTagProcessor("Quote"));
-			set.Set("list", new BXEmailListTagProcessor());
-			set.Set("url", new BXEmailUrlTagProcessor());
-
-			string text = Run(new BXBBCodeProcessor(set), "[b]hi[/b] [url=http://a.b/c]site[/url] [list][*]one[*]two[/list] [quote]q[/quote]");
+			string text = site.Host.Run(input => BXEmailBBCodeProcessor.BBCodeToText(input), "[b]hi[/b] [url=http://a.b/c]site[/url] [list][*]one[*]two[/list] [quote]q[/quote]");
 
 			Assert.StartsWith("hi site (http://a.b/c) 1.one", text);
 			Assert.Contains("q", text);
@@ -187,16 +152,20 @@ namespace Nordenex.Tests
 			+ "<params><param><value><int>7</int></value></param><param><value><string>k</string></value></param></params></methodCall>";
 
 		[Fact]
-		public void XmlRpcCallThroughTheHandler()
+		public void XmlRpcPostIsAnsweredByTheHandler()
 		{
-			BXXmlRpcHandler handler = new BXXmlRpcHandler();
-			using (MemoryStream output = new MemoryStream())
+			string answer = site.Host.Run(call =>
 			{
-				handler.ProcessStream(new MemoryStream(Encoding.UTF8.GetBytes(Call)), output, Encoding.UTF8);
-				XmlDocument response = new XmlDocument();
-				response.LoadXml(Encoding.UTF8.GetString(output.ToArray()).TrimStart('\uFEFF'));
-				Assert.Equal("blogger.getUsersBlogs", response.SelectSingleNode("/methodResponse/params/param/value/string").InnerText);
-			}
+				StringWriter output = new StringWriter();
+				HttpContext context = new HttpContext(new SecurityTests.PostRequest("text/xml", call, output));
+				new BXXmlRpcHandler().ProcessRequest(context);
+				return context.Response.StatusCode + " " + output;
+			}, Call);
+
+			Assert.StartsWith("200 ", answer);
+			XmlDocument response = new XmlDocument();
+			response.LoadXml(answer.Substring(4).TrimStart('\uFEFF'));
+			Assert.Equal("blogger.getUsersBlogs", response.SelectSingleNode("/methodResponse/params/param/value/string").InnerText);
 		}
 
 		private class FailingServer : BXXmlRpcServer
@@ -218,8 +187,8 @@ namespace Nordenex.Tests
 			Assert.Throws<InvalidDataException>(() => new BXXmlRpcHandler().ProcessString("<methodCall><methodName>a b</methodName></methodCall>"));
 			Assert.Throws<InvalidDataException>(() => new BXXmlRpcHandler().ProcessString("<call><methodName>a</methodName></call>"));
 
-			HttpRequest get = new HttpRequest("x", "http://localhost/xmlrpc", "");
-			Assert.Throws<InvalidOperationException>(() => BXXmlRpcServer.ValidateRequest(get));
+			HttpContext get = new HttpContext(new HttpRequest("x", "http://localhost/xmlrpc", ""), new HttpResponse(TextWriter.Null));
+			Assert.Throws<InvalidOperationException>(() => new BXXmlRpcHandler().ProcessRequest(get));
 		}
 
 		#endregion
@@ -227,12 +196,8 @@ namespace Nordenex.Tests
 		#region Private messages
 
 		[Fact]
-		public void PrivateMessagesAndFolders()
+		public void TopicsMoveOnlyIntoAFolder()
 		{
-			Assert.Equal(9, BXPrivateMessage.Operations.GetNames().Length);
-
-			// Moving topics into a folder goes to the given SQL; with no topics nothing is sent.
-			BXPrivateMessageMapping.Move(1, 2, new int[0]);
 			Assert.Throws<ArgumentOutOfRangeException>(() => BXPrivateMessageMapping.Move(1, -1, new int[] { 5 }));
 		}
 

@@ -185,5 +185,42 @@ namespace Nordenex.Tests
 				result.Substring(0, result.IndexOf(published) + published.Length));
 			Assert.Contains("<guid isPermaLink=\"false\">post-OLDER</guid>" + published, result);
 		}
+
+		[Fact]
+		public void BlogSyndicationBacksOffOnAnUnreachableFeedAndStopsForAnInactiveBlog()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int owner = NewUser("synd-owner");
+				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+				probe.Start();
+				string nowhere = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/feed.xml";
+				probe.Stop();
+				List<string> r = new List<string>();
+				foreach (bool active in new[] { true, false })
+				{
+					BXBlog blog = NewBlog(owner, active ? "syndactive" : "syndinactive");
+					new BXBlogSyndication(blog.Id) { FeedUrl = nowhere, Enabled = true }.Save();
+					if (!active)
+					{
+						BXBlog stored = Blog(blog.Id);
+						stored.Active = false;
+						stored.Update();
+					}
+					// The agent the syndication's start saved, run twice as the scheduler would.
+					BXSchedulerAgent agent = BXSchedulerAgent.GetByName("BXBlogSyndication{BlogId=" + blog.Id + "}");
+					string runs = "";
+					for (int run = 0; run < 2 && agent != null; run++)
+					{
+						runs += new BXBlogSyndicationAgentExecutor().Execute(agent, agent.Parameters) + " " + agent.Period.TotalMinutes + "; ";
+						agent = BXSchedulerAgent.GetByName(agent.Name) != null ? agent : null;
+					}
+					r.Add(runs + "enabled=" + BXBlogSyndication.Find(blog.Id, null).Enabled + " posts=" + Blog(blog.Id).PostCount);
+				}
+				return string.Join("\n", r.ToArray());
+			});
+			// An unreachable feed doubles the period from the hour; an inactive blog ends the syndication.
+			Assert.Equal("True 120; True 240; enabled=True posts=0\nFalse 60; enabled=False posts=0", result);
+		}
 	}
 }

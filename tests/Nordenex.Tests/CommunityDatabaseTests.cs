@@ -25,13 +25,7 @@ namespace Nordenex.Tests
 	{
 		public CommunitySite()
 		{
-			// The main module's id is "Main", its folder "main": on a case-sensitive file system its
-			// installer finds the folder under a link of its id, removed once its scripts ran.
-			string modules = System.IO.Path.Combine(Root, "nordenex/modules");
-			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ln", "-s main Main") { WorkingDirectory = modules, UseShellExecute = false }).WaitForExit();
-			Host.ExecuteModuleSql(typeof(Nordenex.Main.BXMain), "install*.sql");
-			File.Delete(System.IO.Path.Combine(modules, "Main"));
-			foreach (Type module in new[] { typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule),
+			foreach (Type module in new[] { typeof(Nordenex.Main.BXMain), typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule),
 				typeof(Nordenex.Blog.BXBlogModule), typeof(Nordenex.Forum.BXForumModule) })
 				Host.ExecuteModuleSql(module, "install*.sql");
 			// The site's start, which hands the licence part its hooks (votes start the rating
@@ -223,6 +217,47 @@ namespace Nordenex.Tests
 				return string.Join("\n", r.ToArray()).Replace(":p" + post.Id, ":pPOST").Replace("p" + post.Id + ":", "pPOST:");
 			});
 			Assert.Equal("on create [pPOST:Indexed post] [P:Indexed topic]\nNothing []\nAll [pPOST:Indexed post]\ndeleted []\nreindexed [P:Indexed topic] True", result);
+		}
+
+		// The message of what the job throws, or "saved".
+		internal static string Refusal(Action job)
+		{
+			try
+			{
+				job();
+				return "saved";
+			}
+			catch (Exception ex)
+			{
+				return ex.Message;
+			}
+		}
+
+		[Fact]
+		public void EntitiesRefuseWhatTheirRulesForbid()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int owner = NewUser("rules-owner"), other = NewUser("rules-other");
+				BXPrivateMessageFolder othersFolder = new BXPrivateMessageFolder { UserId = other, Title = "Other's" };
+				othersFolder.Create();
+				BXPrivateMessageTopic topic = new BXPrivateMessageTopic();
+				topic.SetValue("StarterId", owner);
+				topic.Create();
+				int topicId = topic.GetValue<int>("ID");
+				return string.Join("\n", new[]
+				{
+					Refusal(() => new BXPrivateMessage { FromId = owner, TopicId = 999999, FromUserName = "x", Body = "lost", SentDate = DateTime.Now, IsSystem = false }.Create()),
+					Refusal(() => new BXPrivateMessageMapping { UserId = owner, TopicId = topicId, FolderId = othersFolder.Id }.Create()),
+					Refusal(() => new BXPrivateMessageFolder { UserId = 999999, Title = "Nobody's" }.Create()),
+					Refusal(() => new Nordenex.Blog.BXBlog { Name = "No owner", Slug = "noowner" }.Create()),
+					Refusal(() => new Nordenex.Blog.BXBlog { Slug = "bad slug!" }),
+					Refusal(() => new Nordenex.Blog.BXBlogPost { BlogId = NewBlog(owner, "rules").Id, Title = "No author", Content = "x", IsPublished = true, DatePublished = DateTime.Now }.Create()),
+					Refusal(() => { Nordenex.Forum.BXForumTopic gone = new Nordenex.Forum.BXForumTopic("Gone", NewForum("Rules", 0).Id, "x") { AuthorId = owner }; gone.Create(); gone.Delete(); gone.Update(); }),
+				});
+			});
+			Assert.Equal("The topic was not found.\nThe folder belongs to another user.\nUser does not exists\nThe blog has no owner.\n"
+				+ "Value 'bad slug!' contains not allowed characters!\nThe post has no author.\nThe topic is not found.", result);
 		}
 	}
 }

@@ -162,5 +162,31 @@ namespace Nordenex.Tests
 			// blog post today 20.
 			Assert.Equal("forum: 20.8 idle 0\nblog: 20\nrecalculated: 21.2\ncounter 1", result);
 		}
+
+		[Fact]
+		public void UnapprovedForumPostCountsAndIsIndexedOnlyOnceApproved()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int author = NewUser("moderated-author");
+				BXForum forum = NewForum("Moderated", 0);
+				BXForumTopic topic = new BXForumTopic("Moderated topic", forum.Id, "moderated-author") { AuthorId = author };
+				topic.Create();
+				NewForumPost(topic, author, "Opening", 0);
+				BXForumPost queued = new BXForumPost { TopicId = topic.Id, ForumId = forum.Id, AuthorId = author, AuthorName = "a", Post = "Queued reply", Approved = false };
+				queued.Create();
+				List<string> r = new List<string>();
+				for (int step = 0; step < 2; step++)
+				{
+					BXForumTopic stored = BXForumTopic.GetById(topic.Id);
+					r.Add("replies=" + stored.Replies + " last=" + (stored.LastPostId == queued.Id) + " user=" + BXForumUser.GetById(author).Posts
+						+ " index=" + Index("forum", forum.Id).Split(',').Length);
+					queued.Approved = true;
+					queued.Update();
+				}
+				return string.Join("\n", r.ToArray());
+			});
+			Assert.Equal("replies=0 last=False user=1 index=1\nreplies=1 last=True user=2 index=2", result);
+		}
 	}
 }

@@ -1,93 +1,103 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Xml;
+using Nordenex.Modules;
+using Nordenex.Services;
 using Xunit;
 
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// Runs requests through an ASP.NET application domain whose web.config joins the core's
-	/// installer modules and expression builders the way the site's web.config does.
+	/// A site made from site/ as main's installer leaves it: main's install scripts and the given
+	/// modules' run on a database of its own, the modules registered, the English language and a
+	/// default site saved, and the application started by BXApplicationHelper as site/Global.asax
+	/// starts it.
 	/// </summary>
-	public sealed class CoreHostedSite : IDisposable
+	public class InstalledSite : DatabaseSite
 	{
-		private const string WebConfig = @"<?xml version=""1.0""?>
-<configuration>
-  <system.web>
-    <compilation debug=""false"">
-      <expressionBuilders>
-        <add expressionPrefix=""Request"" type=""Nordenex.Components.RequestExpressionBuilder, Nordenex"" />
-      </expressionBuilders>
-    </compilation>
-    <httpModules>
-      <add name=""BXInstaller"" type=""Nordenex.Install.BXInstallerHttpModule, Nordenex"" />
-      <add name=""BXInstallerIMChecker"" type=""Nordenex.Install.BXInstallerIMCheckerHttpModule, Nordenex"" />
-    </httpModules>
-    <httpHandlers>
-      <add verb=""*"" path=""mark.axd"" type=""Nordenex.Tests.CoreRequestMarkProbe, Nordenex.Tests"" />
-    </httpHandlers>
-  </system.web>
-</configuration>";
-
-		private readonly string root;
-		private readonly CoreSiteHost host;
-
-		public CoreHostedSite()
+		public InstalledSite(params Type[] modules)
+			: base(WithMain(modules))
 		{
-			root = Path.Combine(Path.GetTempPath(), "nordenex-core-site-" + Guid.NewGuid().ToString("N"));
-			string bin = Path.Combine(root, "bin");
-			Directory.CreateDirectory(bin);
-			string output = Path.GetDirectoryName(new Uri(typeof(CoreHostedSite).Assembly.CodeBase).LocalPath);
-			foreach (string dll in Directory.GetFiles(output, "*.dll"))
-				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
-			File.WriteAllText(Path.Combine(root, "web.config"), WebConfig);
-			File.WriteAllText(Path.Combine(root, "expr.aspx"), "<%@ Page Language=\"C#\" %><asp:Literal runat=\"server\" Text=\"<%$ Request:q %>\" />");
-			host = SiteHostBase.Open<CoreSiteHost>(root);
+			Host.Run(Start, WithMain(modules));
 		}
 
-		public string Get(string path, string query)
+		private static Type[] WithMain(Type[] modules)
 		{
-			return host.Get(path, query);
+			List<Type> all = new List<Type> { typeof(Nordenex.Main.BXMain) };
+			all.AddRange(modules);
+			return all.ToArray();
 		}
 
-		public void Dispose()
+		private static bool Start(Type[] modules)
 		{
-			SiteHostBase.Close(host, root);
+			foreach (Type module in modules)
+				BXModuleManager.RegisterModuleInstallation(((BXModule)Activator.CreateInstance(module)).GetInstaller().ModuleId);
+			new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
+			new BXSite { Id = "s1", Name = "Site", SiteName = "Site", Default = true, Active = true, LanguageId = "en", Directory = "/", ServerName = "localhost" }.Save();
+			BXApplicationHelper.ApplicationStart(new HttpApplication());
+			return true;
 		}
 	}
 
 	/// <summary>
-	/// Lives in the site's application domain and hands it requests.
+	/// The site's web.config and files in a site of its own, with a page that uses a request
+	/// expression and a handler that shows whether the installer's checker module marked the request.
 	/// </summary>
-	public class CoreSiteHost : SiteHostBase
+	public sealed class CoreHostedSite : DatabaseSite
 	{
+		public CoreHostedSite()
+		{
+			File.WriteAllText(Path.Combine(Root, "expr.aspx"), "<%@ Page Language=\"C#\" %><asp:Literal runat=\"server\" Text=\"<%$ Request:q %>\" />");
+		}
+
+		protected override void Configure(XmlDocument config)
+		{
+			XmlElement probe = config.CreateElement("add");
+			probe.SetAttribute("verb", "*");
+			probe.SetAttribute("path", "mark.axd");
+			probe.SetAttribute("type", typeof(CoreRequestMarkProbe).FullName + ", " + typeof(CoreRequestMarkProbe).Assembly.GetName().Name);
+			config.SelectSingleNode("/configuration/system.web/httpHandlers").AppendChild(probe);
+		}
+
 		public string Get(string path, string query)
 		{
-			var output = new StringWriter();
-			HttpRuntime.ProcessRequest(new WholePathRequest(path, query, output));
+			return Host.Run(CoreSiteRequest.Get, new[] { path, query });
+		}
+	}
+
+	/// <summary>
+	/// A request handed to the site in its application domain, as a web server hands it: the whole
+	/// path (SimpleWorkerRequest takes only the first segment as the file).
+	/// </summary>
+	public sealed class CoreSiteRequest : SimpleWorkerRequest
+	{
+		private readonly string path;
+		private readonly ManualResetEvent ended = new ManualResetEvent(false);
+
+		private CoreSiteRequest(string path, string query, TextWriter output)
+			: base(path, query, output)
+		{
+			this.path = "/" + path;
+		}
+
+		public static string Get(string[] pathAndQuery)
+		{
+			StringWriter output = new StringWriter();
+			CoreSiteRequest request = new CoreSiteRequest(pathAndQuery[0], pathAndQuery[1], output);
+			HttpRuntime.ProcessRequest(request);
+			request.ended.WaitOne(30000);
 			return output.ToString();
 		}
 
-		/// <summary>
-		/// SimpleWorkerRequest takes only the first segment as the file; a web server passes the
-		/// whole path.
-		/// </summary>
-		private sealed class WholePathRequest : SimpleWorkerRequest
-		{
-			private readonly string path;
-
-			public WholePathRequest(string path, string query, TextWriter output)
-				: base(path, query, output)
-			{
-				this.path = "/" + path;
-			}
-
-			public override string GetUriPath() { return path; }
-			public override string GetFilePath() { return path; }
-			public override string GetPathInfo() { return ""; }
-			public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
-		}
+		public override string GetUriPath() { return path; }
+		public override string GetFilePath() { return path; }
+		public override string GetPathInfo() { return ""; }
+		public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1)); }
+		public override void EndOfRequest() { base.EndOfRequest(); ended.Set(); }
 	}
 
 	/// <summary>

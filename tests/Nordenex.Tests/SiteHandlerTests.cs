@@ -1,20 +1,24 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Security;
+using System.Web.SessionState;
+using Nordenex.Activation;
 using Nordenex.Modules;
 using Nordenex.Security;
+using Nordenex.UI;
 using Xunit;
 
 namespace Nordenex.Tests
 {
 	/// <summary>
 	/// The site's own files (web.config, Global.asax, the 404 page, the nordenex folder) on main's
-	/// database, with main registered and a language, as main's installer would leave them behind
-	/// the licence check.
+	/// database, with main registered, a language, a site and the administrator, as main's installer
+	/// would leave them behind the licence check.
 	/// </summary>
 	public class SiteHandlerSite : DatabaseSite
 	{
@@ -26,6 +30,10 @@ namespace Nordenex.Tests
 			{
 				BXModuleManager.RegisterModuleInstallation("main");
 				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
+				new BXSite { Id = "s1", Name = "Main", LanguageId = "en", Default = true, Active = true, Sort = 100, Directory = "" }.Save();
+				// The first user, whom the core takes for the administrator (user id 1).
+				MembershipCreateStatus status;
+				BXUserManager.Create("admin", null, "secret1", "admin@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
 				return true;
 			});
 		}
@@ -88,6 +96,8 @@ namespace Nordenex.Tests
 			public override void SendResponseFromMemory(byte[] data, int length) { output.Write(data, 0, length); }
 			public override void EndOfRequest() { ended.Set(); }
 
+			public string Body { get { return Encoding.GetEncoding(28591).GetString(output.ToArray()); } }
+
 			/// <summary>Runs the request through the site's pipeline: "status\nheaders\nbody" (the body in Latin-1).</summary>
 			public string Send()
 			{
@@ -96,7 +106,7 @@ namespace Nordenex.Tests
 				HttpRuntime.ProcessRequest(this);
 				ended.WaitOne(30000);
 				HttpContext.Current = current;
-				return status + "\n" + headers + "\n" + Encoding.GetEncoding(28591).GetString(output.ToArray());
+				return status + "\n" + headers + "\n" + Body;
 			}
 		}
 
@@ -105,20 +115,65 @@ namespace Nordenex.Tests
 			return new SiteRequest(r[0], r[1], r[2], r[3], r[4]).Send();
 		}
 
-		[Fact]
-		public void Probe()
+		/// <summary>Where the licence check sends a request for the path when there is no licence (LicenseManager.VerifyError).</summary>
+		private static string LicencePage(string path)
 		{
-			string cookie = host.Run(() =>
+			HttpContext context = new HttpContext(new SiteRequest("GET", path, "", null, null));
+			LicenseManager.VerifyError(new InvalidLicenseException(), context);
+			return context.Response.RedirectLocation;
+		}
+
+		/// <summary>Runs a handler on a request of its own (with a session when asked) as the pipeline would: "status content-type body".</summary>
+		private static string Handle(IHttpHandler handler, string verb, string path, string query, string body, string session)
+		{
+			SiteRequest request = new SiteRequest(verb, path, query, body, null);
+			HttpContext context = new HttpContext(request), previous = HttpContext.Current;
+			if (session != null)
+				SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(session, new SessionStateItemCollection(),
+					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+			context.User = previous.User;
+			HttpContext.Current = context;
+			// Inside the host's pipeline Response.End ends the request.
+			typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
+			try
 			{
-				MembershipCreateStatus status;
-				BXUserManager.Create("admin", null, "secret1", "admin@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
-				return FormsAuthentication.FormsCookieName + "=" + FormsAuthentication.GetAuthCookie("admin", false).Value;
+				handler.ProcessRequest(context);
+			}
+			catch (ThreadAbortException)
+			{
+				Thread.ResetAbort();
+			}
+			finally
+			{
+				HttpContext.Current = previous;
+			}
+			string cookies = "";
+			foreach (string name in context.Response.Cookies)
+				cookies += name + "=" + context.Response.Cookies[name].Value + ";" + context.Response.Cookies[name].Domain + " ";
+			context.Response.Flush();
+			return context.Response.StatusCode + " " + context.Response.ContentType + " " + cookies + request.Body;
+		}
+
+		private static void Start()
+		{
+			if (!BXApplicationHelper.Started)
+				BXApplicationHelper.ApplicationStart(new HttpApplication());
+		}
+
+		[Fact]
+		public void CaptchaImageHandlerWritesAStoredCaptchaAsJpegBehindTheLicence()
+		{
+			string[] seen = host.Run(() =>
+			{
+				string url = BXCaptchaEngine.Create(BXCaptchaEngineStorage.HttpRuntime).Store();
+				string guid = url.Substring(url.IndexOf("guid=") + 5);
+				string image = Handle(new CaptchaImageHandler(), "GET", "CaptchaImage.aspx", "guid=" + guid, null, null);
+				string missing = Handle(new CaptchaImageHandler(), "GET", "CaptchaImage.aspx", "guid=" + Guid.NewGuid(), null, null);
+				string served = new SiteRequest("GET", "CaptchaImage.aspx", "guid=" + guid, null, null).Send();
+				return new[] { url.Substring(0, url.IndexOf('?')), BXCaptchaImage.CurrentLibraryType.ToString(), image.Substring(0, 14) + (image.Length > 1000 ? " big" : " small"),
+					missing, served.Split('\n')[0] + " " + (served.Contains("Location: " + LicencePage("CaptchaImage.aspx") + "\n")) };
 			});
-			string a = host.Run(r => Send(r), new[] { "GET", "missing.aspx", "", null, cookie });
-			string b = host.Run(r => Send(r), new[] { "GET", "nordenex/handlers/Main/Spread.ashx", "d=AA==&s=AA==", null, cookie });
-			string c = host.Run(r => Send(r), new[] { "GET", "nordenex/admin/Login.aspx", "", null, null });
-			string d = host.Run(r => Send(r), new[] { "GET", "404.aspx", "", null, cookie });
-			File.WriteAllText("/tmp/handlers_probe.txt", a + "\n=====\n" + b + "\n=====\n" + c + "\n=====\n" + d);
+			Assert.Equal(new[] { "/CaptchaImage.aspx", "GDIPlus", "200 image/jpeg ÿØ big", "404 text/html ", "302 True" }, seen);
 		}
 	}
 }
