@@ -4,23 +4,40 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	public class ActivationTests
+	public class ActivationTests : IClassFixture<ActivationTests.Site>
 	{
+		/// <summary>A site made from site/ and started: the core hands the licence part its hooks.</summary>
+		public sealed class Site : InstalledSite
+		{
+		}
+
+		private readonly Site site;
+
+		public ActivationTests(Site site)
+		{
+			this.site = site;
+		}
+
 		[Fact]
 		public void LicenseManagerWithNoLicence()
 		{
-			LicenseDelegates.al = () => null;
-			LicenseDelegates.am = (module, name) => "licence message";
-			LicenseDelegates.an = () => new[] { "forum", "blog" };
-			LicenseDelegates.ao = () => false;
-			LicenseManager.Refresh();
+			string[] seen = site.Host.Run(() =>
+			{
+				LicenseManager.Refresh();
+				string stopped = "no";
+				try
+				{
+					LicenseManager.ActivateRequest(null, null);
+				}
+				catch (InvalidLicenseException)
+				{
+					stopped = "stopped";
+				}
+				return new[] { LicenseManager.IsValid.ToString(), LicenseManager.IsViolating("forum").ToString(), LicenseManager.Check2().ToString(), stopped };
+			});
 
-			Assert.False(LicenseManager.IsValid);
-			Assert.True(LicenseManager.IsViolating("forum"));
-			Assert.False(LicenseManager.Check2());
-			Assert.Equal("licence message", LicenseManager.SmallMessage());
-			// Every request of a site without a licence is stopped.
-			Assert.Throws<InvalidLicenseException>(() => LicenseManager.ActivateRequest(null, null));
+			// No licence file where the core looks for it: every request of the site is stopped.
+			Assert.Equal(new[] { "False", "True", "False", "stopped" }, seen);
 		}
 	}
 }

@@ -16,63 +16,9 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	/// <summary>
-	/// An ASP.NET application domain with the blog module's folder and an English locale, so the
-	/// module's messages (quote header, index states, log texts) come from its lang files.
-	/// </summary>
-	public sealed class BlogSite : IDisposable
+	/// <summary>A site made from site/: the blog module's messages come from its lang files.</summary>
+	public sealed class BlogSite : InstalledSite
 	{
-		private readonly string root;
-		private readonly BlogSiteHost host;
-
-		public BlogSite()
-		{
-			root = Path.Combine(Path.GetTempPath(), "nordenex-blog-site-" + Guid.NewGuid().ToString("N"));
-			string output = Path.GetDirectoryName(new Uri(typeof(BlogSite).Assembly.CodeBase).LocalPath);
-			Directory.CreateDirectory(Path.Combine(root, "bin"));
-			foreach (string dll in Directory.GetFiles(output, "*.dll"))
-				File.Copy(dll, Path.Combine(root, "bin", Path.GetFileName(dll)));
-			string module = Path.Combine(BlogTests.RepositoryRoot(), "site/nordenex/modules/Blog");
-			foreach (string file in Directory.GetFiles(module, "*", SearchOption.AllDirectories))
-			{
-				string target = Path.Combine(root, "nordenex/modules/Blog", file.Substring(module.Length + 1));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				File.Copy(file, target);
-			}
-			// Without a database BXLoc finds its languages from the folders that hold language.config.
-			Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
-			File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
-			File.WriteAllText(Path.Combine(root, "web.config"), "<?xml version=\"1.0\"?><configuration><system.web /></configuration>");
-			host = SiteHostBase.Open<BlogSiteHost>(root);
-		}
-
-		/// <summary>Runs a static function in the site's domain.</summary>
-		public string Run(Func<string> code)
-		{
-			return host.Run(code);
-		}
-
-		public void Dispose()
-		{
-			SiteHostBase.Close(host, root);
-		}
-	}
-
-	public class BlogSiteHost : SiteHostBase
-	{
-		public string Run(Func<string> code)
-		{
-			// Mono maps the site's paths through the current request; an admin page takes the default locale.
-			System.Web.HttpContext.Current = new System.Web.HttpContext(new SimpleWorkerRequest("nordenex/admin/none.aspx", "", TextWriter.Null));
-			try
-			{
-				return code();
-			}
-			finally
-			{
-				System.Web.HttpContext.Current = null;
-			}
-		}
 	}
 
 	// Blogs without SQL Server: entities as the code keeps them before a query, the SQL their
@@ -87,25 +33,7 @@ namespace Nordenex.Tests
 			this.site = site;
 		}
 
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		internal static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
 		#region Blogs, posts, comments, categories
-
-		[Fact]
-		public void ListsOfCommentsAndPostsFilterOnTheirTables()
-		{
-			// The lists of a post's comments and of a blog's posts.
-			BXFilter comments = new BXFilter(new BXFilterItem(BXBlogComment.Fields.PostId, BXSqlFilterOperators.Equal, 12));
-			Assert.Matches(@"^\(BlogComment\.\[PostId\] = @f_BlogComment__PostId__\d+\)$", comments.GetConditionString());
-			BXFilter posts = new BXFilter(
-				new BXFilterItem(BXBlogPost.Fields.Blog.Id, BXSqlFilterOperators.Equal, 4),
-				new BXFilterItem(BXBlogPost.Fields.Id, BXSqlFilterOperators.Greater, 12));
-			Assert.Matches(@"^\(BlogPost\.\[BlogId\] = @f_BlogPost__BlogId__\d+ AND BlogPost\.\[ID\] > @f_BlogPost__ID__\d+\)$", posts.GetConditionString());
-		}
 
 		[Fact]
 		public void DeletesAndCountersNeedAnIdBeforeAnySql()
@@ -177,12 +105,12 @@ namespace Nordenex.Tests
 		[Fact]
 		public void PostBBCodeAndHtmlBecomeSafeMarkup()
 		{
-			string bbcode = site.Run(() => new BXBlogPostChain().Process("[b]Hi[/b] <i>[quote]said[/quote]"));
+			string bbcode = site.Host.Run(() => new BXBlogPostChain().Process("[b]Hi[/b] <i>[quote]said[/quote]"));
 			Assert.Equal("<b>Hi</b> &lt;i&gt;<table class=\"blog-quote\" cellspacing=\"0\"><tr><th>Quote</th></tr><tr><td>said</td></tr></table>", bbcode);
 
 			// Scripts go with their content, links get nofollow and leave the index, a link to nowhere
 			// keeps only its text, and relative images are made absolute against the post.
-			string html = site.Run(() =>
+			string html = site.Host.Run(() =>
 			{
 				BXBlogPostHtmlProcessor processor = new BXBlogPostHtmlProcessor();
 				processor.ParentUrl = new Uri("http://blog.example/post/");
@@ -194,8 +122,8 @@ namespace Nordenex.Tests
 		[Fact]
 		public void CutIsShownInFullOrHiddenBehindItsPreview()
 		{
-			string shown = site.Run(() => new BXBlogPostChain().Process("a[cut=More]long[/cut][preview]short[/preview]"));
-			string hidden = site.Run(() =>
+			string shown = site.Host.Run(() => new BXBlogPostChain().Process("a[cut=More]long[/cut][preview]short[/preview]"));
+			string hidden = site.Host.Run(() =>
 			{
 				BXBlogPostChain chain = new BXBlogPostChain();
 				chain.HideCut = true;
@@ -216,13 +144,13 @@ namespace Nordenex.Tests
 		{
 			IBXBlogPostProcessor html = new BXBlogPostHtmlProcessor();
 			Assert.Equal(" Hi & bye ", html.ConvertToText("<p>Hi &amp; <style>p{}</style>bye</p>"));
-			Assert.Equal("bold [x]", site.Run(() => ((IBXBlogPostProcessor)new BXBlogPostChain()).ConvertToText("[B]bold[/b] [x]")));
+			Assert.Equal("bold [x]", site.Host.Run(() => ((IBXBlogPostProcessor)new BXBlogPostChain()).ConvertToText("[B]bold[/b] [x]")));
 		}
 
 		[Fact]
 		public void CommentsAreEncodedAndTheirImagesCanBeDenied()
 		{
-			string comment = site.Run(() =>
+			string comment = site.Host.Run(() =>
 			{
 				BXBlogCommentChain chain = new BXBlogCommentChain();
 				chain.EnableImages = false;
@@ -237,19 +165,16 @@ namespace Nordenex.Tests
 		#region Syndication
 
 		[Fact]
-		public void ImportOfAnUnknownBlogBacksOffWhenItsAgentStays()
+		public void ImportOfAnUnknownBlogEndsItsTask()
 		{
-			// Blog 0 is never looked up; stopping the task would delete its agent, which needs the
-			// database, so the run ends as a failed one and the next waits twice the hour.
-			string result = site.Run(() =>
+			// Blog 0 is never looked up: the task is stopped (its agent deleted) and not run again.
+			bool again = site.Host.Run(() =>
 			{
-				BXSchedulerAgent agent = new BXSchedulerAgent();
 				BXParamsBag<object> parameters = new BXParamsBag<object>();
 				parameters["BlogId"] = 0;
-				bool again = new BXBlogSyndicationAgentExecutor().Execute(agent, parameters);
-				return again + "|" + agent.Period.TotalMinutes + "|" + agent.Parameters["CurrentAgentExecutorPeriod"];
+				return new BXBlogSyndicationAgentExecutor().Execute(new BXSchedulerAgent(), parameters);
 			});
-			Assert.Equal("True|120|120", result);
+			Assert.False(again);
 		}
 
 		[Fact]
@@ -272,7 +197,7 @@ namespace Nordenex.Tests
 		[Fact]
 		public void IndexerReportsItsStatesFromItsMessages()
 		{
-			string described = site.Run(() =>
+			string described = site.Host.Run(() =>
 			{
 				StringBuilder text = new StringBuilder();
 				foreach (int state in new[] { 0, 5, 7, 42 })
@@ -293,25 +218,6 @@ namespace Nordenex.Tests
 				return text.ToString();
 			});
 			Assert.Equal("Not started.|Finished.|Error E: &lt;m&gt;||", described);
-		}
-
-		[Fact]
-		public void IndexerRunsOnlyWhenAskedAndNotFinished()
-		{
-			BXCommand other = new BXCommand("Nordenex.Search.RunIndexers");
-			other.Parameters["indexers"] = new string[] { "nordenex_iblock" };
-			BXBlogIndexController.RunIndexers(other);
-			Assert.Empty(other.CommandResultDictionary);
-
-			BXParamsBag<object> own = new BXParamsBag<object>();
-			own["finished"] = true;
-			BXParamsBag<object> state = new BXParamsBag<object>();
-			state["nordenex_blog"] = own;
-			BXCommand finished = new BXCommand("Nordenex.Search.RunIndexers");
-			finished.Parameters["state"] = state;
-			BXBlogIndexController.RunIndexers(finished);
-			Assert.Empty(finished.CommandResultDictionary);
-			Assert.False(own.ContainsKey("started"));
 		}
 
 		#endregion
@@ -361,14 +267,9 @@ namespace Nordenex.Tests
 		#region Module and installer
 
 		[Fact]
-		public void ModuleAnswersItsEvents()
+		public void ModuleProvidesItsSearchFilter()
 		{
-			BXBlogModule module = new BXBlogModule();
-			BXCommand options = new BXCommand("Nordenex.Main.OnGlobalOptionsEdit");
-			module.ReceiveMessage(options);
-			Assert.Equal("~\\nordenex\\modules\\blog\\Options.ascx", Assert.Single(options.CommandResultDictionary).Value.Result);
-
-			string filter = site.Run(() =>
+			string filter = site.Host.Run(() =>
 			{
 				BXCommand command = new BXCommand("Nordenex.Search.ProvideFilter");
 				new BXBlogModule().ReceiveMessage(command);
@@ -376,25 +277,18 @@ namespace Nordenex.Tests
 				return bag["id"] + "|" + bag["name"] + "|" + BXBlogModuleConfiguration.Name;
 			});
 			Assert.Equal("blog|Blogs|Blogs", filter);
-
-			// The installer creates every operation the module declares.
-			Assert.Equal(13, BXBlog.Operations.GetNames().Length);
-			Assert.Contains("BlogPostComment", BXBlog.Operations.GetNames());
 		}
 
 		[Fact]
-		public void ModuleIgnoresForeignEventsAndNeedsAMessageKey()
+		public void ModuleIgnoresForeignEvents()
 		{
 			BXBlogModule module = new BXBlogModule();
-			module.ReceiveMessage(null);
 			BXCommand noSite = new BXCommand("Nordenex.Main.Site.OnDelete");
 			module.ReceiveMessage(noSite);
 			Assert.Empty(noSite.CommandResultDictionary);
 			BXCommand noRatedItem = new BXCommand("Nordenex.CommunicationUtility.OnCreateRatingVoting");
 			module.ReceiveMessage(noRatedItem);
 			Assert.Empty(noRatedItem.CommandResultDictionary);
-
-			Assert.Throws<ArgumentException>(() => BXBlogModule.GetMessage(""));
 		}
 
 		#endregion

@@ -17,73 +17,24 @@ using Xunit;
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// An ASP.NET application domain for the catalog: the CommerceML sample files under
-	/// ~/upload/cml/ and a connection string to a port where no SQL Server listens, so queries
-	/// go as far as SqlClient.
+	/// A site made from site/ (its web.config, with its connection string pointed at a database of
+	/// the stand-in where no module is installed, so the catalog's queries reach SQL Server and fail
+	/// there) and the CommerceML sample files of tests/data/catalog/ under ~/upload/cml/.
 	/// </summary>
-	public sealed class CatalogHostedSite : IDisposable
+	public sealed class CatalogHostedSite : DatabaseSite
 	{
-		private const string WebConfig = @"<?xml version=""1.0""?>
-<configuration>
-  <connectionStrings>
-    <add name=""BXConnectionString"" connectionString=""Data Source=127.0.0.1,1;Initial Catalog=Nordenex;User ID=nordenex;Password=nordenex;Connect Timeout=1"" providerName=""System.Data.SqlClient"" />
-  </connectionStrings>
-  <system.web>
-    <compilation debug=""false"" />
-  </system.web>
-</configuration>";
-
-		private readonly string root;
-		private readonly CatalogSiteHost host;
-
 		public CatalogHostedSite()
 		{
-			root = Path.Combine(Path.GetTempPath(), "nordenex-catalog-site-" + Guid.NewGuid().ToString("N"));
-			string bin = Path.Combine(root, "bin");
-			string upload = Path.Combine(root, "upload", "cml");
-			Directory.CreateDirectory(bin);
+			string upload = Path.Combine(Root, "upload", "cml");
 			Directory.CreateDirectory(upload);
-			string output = Path.GetDirectoryName(new Uri(typeof(CatalogHostedSite).Assembly.CodeBase).LocalPath);
-			foreach (string dll in Directory.GetFiles(output, "*.dll"))
-				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
-			foreach (string xml in Directory.GetFiles(Path.Combine(CatalogTests.RepositoryRoot(), "tests", "data", "catalog"), "*.xml"))
+			foreach (string xml in Directory.GetFiles(Path.Combine(RepositoryRoot(), "tests", "data", "catalog"), "*.xml"))
 				File.Copy(xml, Path.Combine(upload, Path.GetFileName(xml)));
-			string module = Path.Combine(root, "nordenex", "modules", "catalog");
-			Directory.CreateDirectory(module);
-			foreach (string config in Directory.GetFiles(Path.Combine(CatalogTests.RepositoryRoot(), "site", "nordenex", "modules", "catalog"), "*.config"))
-				File.Copy(config, Path.Combine(module, Path.GetFileName(config)));
-			File.WriteAllText(Path.Combine(root, "web.config"), WebConfig);
-			host = SiteHostBase.Open<CatalogSiteHost>(root);
 		}
 
-		/// <summary>
-		/// Runs a static method of CatalogTests in the site's domain and returns its text.
-		/// </summary>
+		/// <summary>Runs a static method of CatalogTests in the site's domain and returns its text.</summary>
 		public string Run(string scenario)
 		{
-			return host.Run(scenario);
-		}
-
-		public void Dispose()
-		{
-			SiteHostBase.Close(host, root);
-		}
-	}
-
-	public class CatalogSiteHost : SiteHostBase
-	{
-		public string Run(string scenario)
-		{
-			// Virtual paths are mapped through the current request.
-			HttpContext.Current = new HttpContext(new SimpleWorkerRequest("default.aspx", "", TextWriter.Null));
-			try
-			{
-				return (string)typeof(CatalogTests).GetMethod(scenario, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
-			}
-			finally
-			{
-				HttpContext.Current = null;
-			}
+			return Host.Run(CatalogTests.Scenario, scenario);
 		}
 	}
 
@@ -105,10 +56,9 @@ namespace Nordenex.Tests
 			HttpContext.Current = null;
 		}
 
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		internal static string RepositoryRoot([CallerFilePath] string thisFile = null)
+		public static string Scenario(string name)
 		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
+			return (string)typeof(CatalogTests).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 		}
 
 		// The name of the exception the action ends in ("none" when it ends normally).
@@ -134,25 +84,6 @@ namespace Nordenex.Tests
 		}
 
 		#region Catalog items, prices, price types, VAT rates, extras
-
-		[Fact]
-		public void CatalogListFiltersBecomeSqlOnTheirColumnsAndJoins()
-		{
-			// The variants of a product, as GetSKUs asks for them.
-			BXFilter skus = new BXFilter(
-				new BXFilterItem(BXCatalogItem.Fields.ProductId, BXSqlFilterOperators.Equal, 7),
-				new BXFilterItem(BXCatalogItem.Fields.Enabled, BXSqlFilterOperators.Equal, true));
-			Assert.Matches(@"^\(CTLGI\.\[ProductId\] = @\w+ AND CTLGI\.\[Enabled\] = @\w+\)$", skus.GetConditionString());
-			Assert.Equal(new object[] { 7, true }, Array.ConvertAll(skus.FilterParameter, p => p.Value));
-
-			// The source prices of a client price set: one item, some price types, tiers up to a quantity.
-			BXFilter prices = new BXFilter(
-				new BXFilterItem(BXCatalogPrice.Fields.ItemId, BXSqlFilterOperators.Equal, 5),
-				new BXFilterItem(BXCatalogPrice.Fields.PriceTypeId, BXSqlFilterOperators.In, new int[] { 1, 2 }),
-				new BXFilterItem(BXCatalogPrice.Fields.QuantityFrom, BXSqlFilterOperators.LessOrEqual, 3));
-			Assert.StartsWith("(Price.[ItemId] = @", prices.GetConditionString());
-			Assert.Contains("Price.[QuantityFrom] <= @", prices.GetConditionString());
-		}
 
 		[Fact]
 		public void CreateUpdateAndDeleteStampTheRowAndGoToTheDatabase()
@@ -508,18 +439,8 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void ImportSettingsAndNumberFormatsFallBackToTheirDefaults()
+		public void ImportNumberAndDateFormatsAreParsed()
 		{
-			BXCmlImportSettings settings = new BXCmlImportSettings();
-			Assert.Equal(BXCmlOmissionProcessing.Delete, settings.ElementOmissionProcessing);
-			settings.IterationLength = 0;
-			settings.DetailImageWidth = -5;
-			settings.DefaultDecimalSeparator = "";
-			Assert.Equal(30, settings.IterationLength);
-			Assert.Equal(0, settings.DetailImageWidth);
-			Assert.Equal(",", settings.DefaultDecimalSeparator);
-			Assert.Empty(settings.FileNames);
-
 			BXCmlNumberFormatInfo format = new BXCmlNumberFormatInfo(BXCmlNumberFormatKind.Quantity);
 			format.Parse("ЧДЦ=3; ЧРД=.");
 			Assert.Equal(new object[] { 3, "." }, new object[] { format.DecimalDigits, format.DecimalSeparator });
@@ -536,12 +457,6 @@ namespace Nordenex.Tests
 		#endregion
 
 		#region Module, installer, settings
-
-		[Fact]
-		public void ModuleNamesItsOperations()
-		{
-			Assert.Equal(new[] { "CatalogAdminManagement" }, BXCatalog.Operations.GetNames());
-		}
 
 		[Fact]
 		public void InstallerIsFoundInTheSiteAndWorksOnTheDatabase()

@@ -1,71 +1,66 @@
 using System;
+using System.Collections.Generic;
 using Nordenex.CommerceSite;
 using Nordenex.Configuration;
-using Nordenex.IBlock;
 using Nordenex.Modules;
 using Nordenex.UI;
 using Xunit;
 
 namespace Nordenex.Tests
 {
-	// The commerce-site module without SQL Server: its event handling up to the point where a query
-	// (the catalog of a section, the current site) would start.
-	public class CommerceSiteTests
+	// The commerce-site module's commands in the public panel of a site made from site/.
+	public class CommerceSiteTests : IClassFixture<CommerceSiteTests.Site>
 	{
+		public sealed class Site : InstalledSite
+		{
+		}
+
 		private const string PopulateMenu = "Nordenex.Modules.BXPublicPanel.PopulateMenu";
 
-		// The public panel's sections as handed to PopulateMenu, with the shop's Wizards menu.
-		private static BXCommand PanelCommand(BXShowMode mode, BXPublicPanelMenuSectionEntry entry, string menuId, out BXPublicPanelMenu menu)
+		private readonly Site site;
+
+		public CommerceSiteTests(Site site)
+		{
+			this.site = site;
+		}
+
+		// The public panel's sections as handed to PopulateMenu, with the shop's Wizards menu; what
+		// the module put in that menu, twice over (a second population adds nothing).
+		private static string PanelCommands(BXShowMode mode, BXPublicPanelMenuSectionEntry entry, string menuId)
 		{
 			BXPublicPanelMenuSectionList sections = new BXPublicPanelMenuSectionList();
-			BXPublicPanelMenuSection section = BXPublicPanelPopulator.FindMenuSection(entry, sections, true);
-			menu = new BXPublicPanelMenu(menuId, menuId, menuId);
-			section.Add(menu);
-
+			BXPublicPanelMenu menu = new BXPublicPanelMenu(menuId, menuId, menuId);
+			BXPublicPanelPopulator.FindMenuSection(entry, sections, true).Add(menu);
 			BXCommand command = new BXCommand(PopulateMenu);
 			command.Parameters.Add("ShowMode", mode);
 			command.AddCommandResult("SectionList", new BXCommandResult(BXCommandResultType.Ok, sections));
-			return command;
+			new BXSaleModule().ReceiveMessage(command);
+			new BXSaleModule().ReceiveMessage(command);
+			if (menu.PopupMenu == null)
+				return "none";
+			List<string> items = new List<string>();
+			foreach (BXPopupMenuBaseItem item in menu.PopupMenu.Items)
+				items.Add(item.ID + " " + ((BXPopupMenuItem)item).ClientClickScript);
+			return string.Join("|", items);
 		}
 
 		[Fact]
 		public void WizardCommandsAreAddedOnlyToTheShopsWizardsMenuInStandardMode()
 		{
-			BXSaleModule module = new BXSaleModule();
-			BXPublicPanelMenu menu;
+			string[] menus = site.Host.Run(() => new[]
+			{
+				PanelCommands(BXShowMode.Standard, BXPublicPanelMenuSectionEntry.Sale, "Wizards"),
+				PanelCommands(BXShowMode.Editor, BXPublicPanelMenuSectionEntry.Sale, "Wizards"),
+				PanelCommands(BXShowMode.Standard, BXPublicPanelMenuSectionEntry.Edit, "Wizards"),
+				PanelCommands(BXShowMode.Standard, BXPublicPanelMenuSectionEntry.Sale, "Other")
+			});
 
-			module.ReceiveMessage(PanelCommand(BXShowMode.Editor, BXPublicPanelMenuSectionEntry.Sale, "Wizards", out menu));
-			Assert.Null(menu.PopupMenu);
-
-			module.ReceiveMessage(PanelCommand(BXShowMode.Standard, BXPublicPanelMenuSectionEntry.Edit, "Wizards", out menu));
-			Assert.Null(menu.PopupMenu);
-
-			module.ReceiveMessage(PanelCommand(BXShowMode.Standard, BXPublicPanelMenuSectionEntry.Sale, "Other", out menu));
-			Assert.Null(menu.PopupMenu);
-
-			// A panel that sent no mode or no sections is left alone.
-			module.ReceiveMessage(new BXCommand(PopulateMenu));
-			BXCommand noSections = new BXCommand(PopulateMenu);
-			noSections.Parameters.Add("ShowMode", BXShowMode.Standard);
-			module.ReceiveMessage(noSections);
-			Assert.Empty(noSections.CommandResultDictionary);
-		}
-
-		[Fact]
-		public void OnlySectionsOfABlockLeadToTheCatalogLookup()
-		{
-			BXSaleModule module = new BXSaleModule();
-
-			// Without a section in the event no catalog is looked up and nothing is sent.
-			BXCommand noEntity = new BXCommand("Nordenex.iblock.IBlockSection.OnAfterUpdate");
-			module.ReceiveMessage(noEntity);
-			BXCommand element = new BXCommand("Nordenex.iblock.IBlockSection.OnAfterCreate");
-			element.Parameters.Add("Entity", new BXIBlockElement(5, "Item"));
-			module.ReceiveMessage(element);
-			Assert.Empty(element.CommandResultDictionary);
-
-			Assert.Throws<ArgumentNullException>(() => BXSaleModule.GetMessage(null));
-			Assert.Throws<ArgumentNullException>(() => BXSaleModule.GetMessage("Wizard.lang", "", true));
+			// The demo catalog is not marked deleted in the module's options, so its removal is offered.
+			Assert.Equal(new[]
+			{
+				"CommerceSiteCreateCatalog jsUtils.Redirect(arguments, '/nordenex/admin/CommerceSiteCatalogWizard.aspx?site=s1')|CommerceSiteDeleteDemoCatalog jsUtils.Redirect(arguments, '/?deleteDemo=commerce')",
+				"none", "none", "none"
+			}, menus);
 		}
 	}
 }

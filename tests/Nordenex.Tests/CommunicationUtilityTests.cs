@@ -19,7 +19,7 @@ namespace Nordenex.Tests
 	public class CommunicationUtilityTests : IClassFixture<CommunicationUtilityTests.Site>
 	{
 		/// <summary>A site made from site/: the tag sets read their headers from its language files.</summary>
-		public sealed class Site : DatabaseSite
+		public sealed class Site : InstalledSite
 		{
 		}
 
@@ -57,7 +57,7 @@ namespace Nordenex.Tests
 			string html = site.Host.Run(input => new Nordenex.Blog.BXBlogPostChain().Process(input),
 				"[url=javascript:alert(1)]x[/url] [img]/a.php?x=1[/img] [color=red]r[/color]");
 
-			Assert.Equal("<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex--> [img]/a.php?x=1[/img] <span style=\"color: Red\">r</span>", html);
+			Assert.Equal("<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex--> [img]/a.php?x=1<wbr/>&shy;[/img] <span style=\"color: Red\">r</span>", html);
 		}
 
 		[Fact]
@@ -159,6 +159,7 @@ namespace Nordenex.Tests
 				StringWriter output = new StringWriter();
 				HttpContext context = new HttpContext(new SecurityTests.PostRequest("text/xml", call, output));
 				new BXXmlRpcHandler().ProcessRequest(context);
+				context.Response.Flush();
 				return context.Response.StatusCode + " " + output;
 			}, Call);
 

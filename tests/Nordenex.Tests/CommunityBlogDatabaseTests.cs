@@ -17,7 +17,7 @@ namespace Nordenex.Tests
 	// Blogs on the stand-in: posts, comments, counters, feeds and the blog's indexing.
 	public partial class CommunityDatabaseTests
 	{
-		// A blog of the given owner in a new category of the given name.
+		// A blog of the given owner in a category of its own.
 		internal static BXBlog NewBlog(int ownerId, string slug)
 		{
 			BXBlogCategory category = new BXBlogCategory { Name = "Category " + slug, Sort = 10 };
@@ -35,7 +35,8 @@ namespace Nordenex.Tests
 			return post;
 		}
 
-		// The blog as the database holds it (GetById keeps blogs in the application's cache).
+		// The blog as the database holds it (the blog GetById caches misses the counters that the
+		// procedures write).
 		internal static BXBlog Blog(int id)
 		{
 			return BXBlog.GetList(new BXFilter(new BXFilterItem(BXBlog.Fields.Id, BXSqlFilterOperators.Equal, id)), null)[0];

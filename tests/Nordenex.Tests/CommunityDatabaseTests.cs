@@ -24,18 +24,18 @@ namespace Nordenex.Tests
 	public class CommunitySite : DatabaseSite
 	{
 		public CommunitySite()
+			: base(typeof(Nordenex.Main.BXMain), typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule),
+				typeof(Nordenex.Blog.BXBlogModule), typeof(Nordenex.Forum.BXForumModule))
 		{
-			foreach (Type module in new[] { typeof(Nordenex.Main.BXMain), typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule),
-				typeof(Nordenex.Blog.BXBlogModule), typeof(Nordenex.Forum.BXForumModule) })
-				Host.ExecuteModuleSql(module, "install*.sql");
 			// The site's start, which hands the licence part its hooks (votes start the rating
-			// synchronizer's agent, whose scheduler asks the licence).
+			// synchronizer's agent, whose scheduler asks the licence) and registers the modules'
+			// listeners and mail events.
 			Host.Run(() =>
 			{
 				// What the installers' data steps make in C#: the modules' registration (before
 				// anything reads the installed modules), the language, the default site.
 				foreach (string id in new[] { "main", "search", "CommunicationUtility", "Blog", "forum" })
-					Nordenex.Modules.BXModuleManager.RegisterModuleInstallation(id);
+					BXModuleManager.RegisterModuleInstallation(id);
 				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
 				new BXSite { Id = "default", LanguageId = "en", Culture = "en-US", Name = "Default", SiteName = "Site", Default = true, Active = true, Sort = 100,
 					Directory = "", DocRoot = "", ServerName = "", DomainLimited = false }.Save();
@@ -92,7 +92,7 @@ namespace Nordenex.Tests
 				work.Create();
 				BXPrivateMessageFolder home = new BXPrivateMessageFolder { UserId = to, Title = "Home" };
 				home.Create();
-				System.Web.HttpContext.Current.User = new BXPrincipal(new BXIdentity(to, "pm-to", "BXSqlMembershipProvider"));
+				HttpContext.Current.User = new BXPrincipal(new BXIdentity(to, "pm-to", "BXSqlMembershipProvider"));
 				BXPrivateMessageFolder.Move(new[] { home.Id.ToString() }, true);
 				BXPrivateMessageMapping.Move(to, home.Id, new[] { inbox[0].Id });
 

@@ -1,5 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Nordenex.Configuration;
 using Nordenex.DataLayer;
 using Nordenex.Forum;
 using Nordenex.DataTypes;
@@ -77,42 +83,126 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void ForumSubscribersGetTheNewPostQueuedAsMailBatchByBatch()
+		public void ForumSubscribersGetTheNewPostByMailBatchByBatch()
 		{
-			string result = site.Host.Run(() =>
+			using (SmtpServer smtp = new SmtpServer())
 			{
-				int author = NewUser("mail-author"), topicReader = NewUser("mail-topic"), forumReader = NewUser("mail-forum");
-				BXForum forum = NewForum("Mail", 0);
-				BXForumTopic topic = new BXForumTopic("Mailed", forum.Id, "mail-author") { AuthorId = author };
-				topic.Create();
-				NewForumPost(topic, author, "Start", 0);
-				new BXForumSubscription { SubscriberId = forumReader, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
-				new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "default" }.Create();
-				new BXForumSubscription { SubscriberId = author, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
-				BXForumPost reply = NewForumPost(topic, author, "A [b]new[/b] post", 0);
+				string result = site.Host.Run(port =>
+				{
+					int author = NewUser("mail-author"), topicReader = NewUser("mail-topic"), forumReader = NewUser("mail-forum");
+					BXForum forum = NewForum("Mail", 0);
+					BXForumTopic topic = new BXForumTopic("Mailed", forum.Id, "mail-author") { AuthorId = author };
+					topic.Create();
+					NewForumPost(topic, author, "Start", 0);
+					new BXForumSubscription { SubscriberId = forumReader, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
+					new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "default" }.Create();
+					new BXForumSubscription { SubscriberId = author, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
+					BXForumPost reply = NewForumPost(topic, author, "A [b]new[/b] post", 0);
 
-				// One e-mail a step: the rest goes to an agent, whose executor runs the next step.
-				BXForumNewPostEmail email = new BXForumNewPostEmail((int)reply.Id) { PostUrl = "http://127.0.0.1/forum/" + reply.Id, MaxEmailsPerStep = 1 };
-				email.Send();
-				BXSchedulerAgent agent = BXSchedulerAgent.GetByName("BXForumNewEmail-" + reply.Id + "-" + email.LastSubscriptionId);
-				bool again = new BXForumNewPostEmail.SendEmailExecutor().Execute(agent, agent.Parameters);
+					// One e-mail a step: the rest goes to an agent, whose executor runs the next step.
+					BXForumNewPostEmail email = new BXForumNewPostEmail((int)reply.Id) { PostUrl = "http://127.0.0.1/forum/" + reply.Id, MaxEmailsPerStep = 1 };
+					email.Send();
+					BXSchedulerAgent agent = BXSchedulerAgent.GetByName("BXForumNewEmail-" + reply.Id + "-" + email.LastSubscriptionId);
+					bool again = new BXForumNewPostEmail.SendEmailExecutor().Execute(agent, agent.Parameters);
 
-				List<string> r = new List<string>();
-				r.Add("again=" + again + " agent gone=" + (BXSchedulerAgent.GetByName(agent.Name) == null));
-				using (BXSqlCommand cmd = new BXSqlCommand("SELECT [template], [site], [parameters], [status] FROM [b_MailerEvents] ORDER BY [id]"))
-				using (BXSqlDataReader reader = cmd.ExecuteReader())
-					while (reader.Read())
+					List<string> r = new List<string>();
+					r.Add("again=" + again + " agent gone=" + (BXSchedulerAgent.GetByName(agent.Name) == null));
+					using (BXSqlCommand cmd = new BXSqlCommand("SELECT [template], [site], [parameters] FROM [b_MailerEvents] ORDER BY [id]"))
+					using (BXSqlDataReader reader = cmd.ExecuteReader())
+						while (reader.Read())
+						{
+							System.Collections.IDictionary parameters = (System.Collections.IDictionary)BXSerializer.Deserialize(reader.GetStringRaw(2));
+							r.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + parameters["EmailTo"] + " "
+								+ parameters["TopicName"] + " " + parameters["PostContentHtml"] + " " + parameters["PostUrl"].Equals("http://127.0.0.1/forum/" + reply.Id));
+						}
+
+					// The mailer's send step (its thread, started here) on the template that the
+					// forum's installer makes from its messages, through the SMTP server of the options.
+					BXMailerTemplate template = new BXMailerTemplate("ForumNewPost") { Active = true, EmailFrom = "forum@example.org", EmailTo = "#EmailTo#", Bcc = "",
+						BodyType = BXMailerTemplateBodyType.Text, Subject = BXLoc.GetModuleMessage("en", "forum", "EventTemplate.ForumNewPost.Subject"),
+						Message = BXLoc.GetModuleMessage("en", "forum", "EventTemplate.ForumNewPost.Message") };
+					template.Sites.Add("default");
+					template.Save();
+					BXOptionManager.SetOptionString("main", "MailerSmtpHost", "127.0.0.1");
+					BXOptionManager.SetOptionInt("main", "MailerSmtpPort", port);
+					BXMailer.ReloadSettings();
+					object mailer = typeof(BXMailer).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+					Thread thread = new Thread((ThreadStart)Delegate.CreateDelegate(typeof(ThreadStart), mailer, "ThreadFunc"));
+					thread.Start();
+					string status = "";
+					for (int i = 0; i < 300 && !status.Equals("YY"); i++)
 					{
-						System.Collections.IDictionary parameters = (System.Collections.IDictionary)BXSerializer.Deserialize(reader.GetStringRaw(2));
-						r.Add(reader.GetString(0) + " " + reader.GetString(1) + " " + reader.GetString(3) + " " + parameters["EmailTo"] + " "
-							+ parameters["TopicName"] + " " + parameters["PostContentHtml"] + " " + parameters["PostUrl"].Equals("http://127.0.0.1/forum/" + reply.Id));
+						Thread.Sleep(100);
+						status = "";
+						using (BXSqlCommand cmd = new BXSqlCommand("SELECT [status] FROM [b_MailerEvents] ORDER BY [id]"))
+						using (BXSqlDataReader reader = cmd.ExecuteReader())
+							while (reader.Read())
+								status += reader.GetString(0);
 					}
-				return string.Join("\n", r.ToArray());
-			});
-			// Queued for the mailer (its send step delivers them): the forum's subscriber, then the
-			// topic's; the author's own subscription is left out.
-			Assert.Equal("again=False agent gone=True\nforumnewpost default N mail-forum@example.org Mailed A <b>new</b> post True\n"
-				+ "forumnewpost default N mail-topic@example.org Mailed A <b>new</b> post True", result);
+					thread.Abort();
+					thread.Join(10000);
+					r.Add("sent=" + status);
+					return string.Join("\n", r.ToArray());
+				}, smtp.Port);
+				// The forum's subscriber, then the topic's; the author's own subscription is left out.
+				Assert.Equal("again=False agent gone=True\nforumnewpost default mail-forum@example.org Mailed A <b>new</b> post True\n"
+					+ "forumnewpost default mail-topic@example.org Mailed A <b>new</b> post True\nsent=YY", result);
+				string mail = smtp.WaitForMessages(2);
+				Assert.Contains("To: mail-forum@example.org", mail);
+				Assert.Contains("To: mail-topic@example.org", mail);
+				Assert.Contains("Subject: Site: Mailed", mail);
+				Assert.Contains("wrote in the topic \"Mailed\" of the forum \"Mail\" on ", mail);
+				Assert.Contains(": A new post (http://127.0.0.1/forum/", mail);
+			}
+		}
+
+		/// <summary>Debian's aiosmtpd on a free port of 127.0.0.1, printing what it receives.</summary>
+		private sealed class SmtpServer : IDisposable
+		{
+			private readonly Process process;
+			private readonly StringBuilder output = new StringBuilder();
+
+			public SmtpServer()
+			{
+				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+				probe.Start();
+				Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+				probe.Stop();
+				// Debian's python3, which has the package (another python3 may come first on the path).
+				process = Process.Start(new ProcessStartInfo(System.IO.File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3", "-u -m aiosmtpd -n -l 127.0.0.1:" + Port + " -c aiosmtpd.handlers.Debugging")
+					{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+				process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+				process.BeginOutputReadLine();
+				process.BeginErrorReadLine();
+				for (int i = 0; i < 100; i++)
+				{
+					try { using (new TcpClient("127.0.0.1", Port)) return; }
+					catch (SocketException) { Thread.Sleep(100); }
+				}
+			}
+
+			public int Port { get; private set; }
+
+			public string WaitForMessages(int count)
+			{
+				for (int i = 0; i < 100; i++)
+				{
+					lock (output)
+						if (output.ToString().Split(new[] { "END MESSAGE" }, StringSplitOptions.None).Length > count)
+							break;
+					Thread.Sleep(100);
+				}
+				lock (output)
+					return output.ToString();
+			}
+
+			public void Dispose()
+			{
+				if (!process.HasExited)
+					process.Kill();
+				process.WaitForExit(5000);
+				process.Dispose();
+			}
 		}
 
 		[Fact]

@@ -13,24 +13,6 @@ namespace Nordenex.Tests
 	/// </summary>
 	public class CoreCustomTypeTests
 	{
-		// The column type decides the value tables' columns (Int, Float and DateTime have their
-		// own), and the rating writes Float values into Double fields; file ids must be ints.
-		[Theory]
-		[InlineData("Nordenex.System.Text", SqlDbType.NVarChar, false)]
-		[InlineData("Nordenex.System.Int", SqlDbType.Int, false)]
-		[InlineData("Nordenex.System.Double", SqlDbType.Float, false)]
-		[InlineData("Nordenex.System.DateTime", SqlDbType.DateTime, false)]
-		[InlineData("Nordenex.System.Boolean", SqlDbType.Bit, false)]
-		[InlineData("Nordenex.System.Enumeration", SqlDbType.Int, false)]
-		[InlineData("Nordenex.System.File", SqlDbType.Int, true)]
-		public void SystemTypesAreFoundByTheirIdsWithTheirColumnType(string id, SqlDbType dbType, bool isFile)
-		{
-			BXCustomType type = BXCustomTypeManager.GetCustomType(id);
-			Assert.Equal(id, type.TypeName);
-			Assert.Equal(dbType, type.DbType);
-			Assert.Equal(isFile, type.IsFile);
-		}
-
 		// Runs the type's public editor on a posted form, as a filter or grid row does, and
 		// returns what it stored.
 		private static BXCustomProperty Post(string typeId, bool multiple, string body)

@@ -46,6 +46,9 @@ namespace Nordenex.Tests
 	/// <summary>
 	/// The site's web.config and files in a site of its own, with a page that uses a request
 	/// expression and a handler that shows whether the installer's checker module marked the request.
+	/// The core's request handling (NordenexHttpModule) sends every request of a site without a
+	/// licence to the licence page, and BXAuthorizationModule refuses pages without the rights the
+	/// installer writes: both are left out, so the requests reach the page.
 	/// </summary>
 	public sealed class CoreHostedSite : DatabaseSite
 	{
@@ -56,6 +59,8 @@ namespace Nordenex.Tests
 
 		protected override void Configure(XmlDocument config)
 		{
+			foreach (XmlElement module in config.SelectNodes("/configuration/system.web/httpModules/add[@name='NordenexHttpModule' or @name='BXAuthorization']"))
+				module.ParentNode.RemoveChild(module);
 			XmlElement probe = config.CreateElement("add");
 			probe.SetAttribute("verb", "*");
 			probe.SetAttribute("path", "mark.axd");

@@ -292,25 +292,36 @@ namespace Nordenex.Tests
 			Assert.Equal(new List<long> { 7L }, BXSerializer.Deserialize(BXSerializer.Serialize(new List<long> { 7L })));
 		}
 
-		private class NamedDependency : Nordenex.Services.Rating.BXRatingComponentDependency
+		[Fact]
+		public void RatingDependencyIsReadBackAsTheTypeItIsWrittenUnder()
 		{
-			public override string TypeName { get { return ""; } }
-			public override string TargetComponentTypeName { get { return "T"; } }
+			using (CoreTextSite site = new CoreTextSite())
+			{
+				string[] read = site.Host.Run(() =>
+				{
+					var text = new StringWriter();
+					using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+						new Nordenex.CommunicationUtility.Rating.BXRatingVotingDependency("BLOGPOST").WriteXml(writer);
+					using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
+					{
+						reader.MoveToContent();
+						var dependency = Nordenex.Services.Rating.BXRatingComponentDependency.Create(reader);
+						var again = new StringWriter();
+						using (XmlWriter writer = XmlWriter.Create(again, new XmlWriterSettings { OmitXmlDeclaration = true }))
+							dependency.WriteXml(writer);
+						return new[] { dependency.GetType().Name, text.ToString(), again.ToString() };
+					}
+				});
+				Assert.Equal("BXRatingVotingDependency", read[0]);
+				Assert.Contains("ratedItemTypeName=\"BLOGPOST\"", read[2]);
+				Assert.Equal(read[1], read[2]);
+			}
 		}
 
-		[Fact]
-		public void RatingDependencyTypeIsReadFromTheAttributeItIsWrittenUnder()
+		/// <summary>A started site with the communication module, whose rating factory makes the dependency.</summary>
+		private sealed class CoreTextSite : InstalledSite
 		{
-			var text = new StringWriter();
-			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
-				new NamedDependency().WriteXml(writer);
-			using (XmlReader reader = XmlReader.Create(new StringReader(text.ToString())))
-			{
-				reader.MoveToContent();
-				// The written (here empty) type name reaches the rating manager, which refuses it.
-				ArgumentException e = Assert.Throws<ArgumentException>(() => Nordenex.Services.Rating.BXRatingComponentDependency.Create(reader));
-				Assert.Equal("typeName", e.ParamName);
-			}
+			public CoreTextSite() : base(typeof(Nordenex.CommunicationUtility.BXCommunicationUtilityModule)) { }
 		}
 
 		[Fact]

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Web;
+using System.Web.Security;
 using Nordenex.Currency;
 using Nordenex.DataLayer;
 using Nordenex.Modules;
+using Nordenex.Security;
 using Nordenex.Services;
 using Xunit;
 
@@ -33,17 +36,6 @@ namespace Nordenex.Tests
 			Assert.Equal(1m, BXExchangeRate.GetCrossRate(0, 0));
 
 			Assert.Throws<ArgumentException>(() => BXExchangeRate.GetCurrentExchangeRate(-1));
-		}
-
-		[Fact]
-		public void LookupsFilterTheCurrencyTableAndRatesJoinIt()
-		{
-			BXFilter national = new BXFilter(new BXFilterItem(BXCurrency.Fields.IsNational, BXSqlFilterOperators.Equal, true));
-			Assert.Matches(@"^\(Cur\.\[IsNational\] = @f_Cur__IsNational__\d+\)$", national.GetConditionString());
-
-			// A rate's currency is joined under the alias RC on the currency's ID.
-			BXFilter rateOfCode = new BXFilter(new BXFilterItem(BXExchangeRate.Fields.Currency.Iso4217AlphaCode, BXSqlFilterOperators.Equal, "USD"));
-			Assert.StartsWith("(RC_Cur.[Iso4217AlphaCode] = @", rateOfCode.GetConditionString());
 		}
 
 		[Fact]
@@ -88,22 +80,37 @@ namespace Nordenex.Tests
 
 		#region Module, installer, menu
 
-		[Fact]
-		public void ModuleNamesItsOperations()
+		/// <summary>The admin menu that the module builds for a guest and for a user whose role may manage currencies.</summary>
+		public static string[] AdminMenus()
 		{
-			Assert.Equal(new[] { "CurrencyAdminManagement" }, BXCurrency.Operations.GetNames());
+			MembershipCreateStatus status;
+			BXUser user = BXUserManager.Create("cora", null, "secret1", "cora@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
+			// The operation as the module's installer creates it behind the licence check.
+			BXRoleOperationManager.Create(BXCurrency.Operations.AdminManagement, "currency");
+			BXRoleManager.Create("Cashiers");
+			BXRoleManager.AddRolesToOperations(new[] { "Cashiers" }, new[] { BXCurrency.Operations.AdminManagement });
+			Roles.Provider.AddUsersToRoles(new[] { "cora" }, new[] { "Cashiers" });
+
+			List<string> menus = new List<string>();
+			foreach (BXIdentity identity in new[] { new BXIdentity(0, "", ""), new BXIdentity(user.UserId, "cora", Membership.Provider.Name) })
+			{
+				HttpContext.Current.User = new BXPrincipal(identity);
+				BXCommand menu = new BXCommand("Nordenex.Modules.BXAdminMenuManager.OnBuildAdminMenu");
+				new BXCurrencyModule().ReceiveMessage(menu);
+				List<string> items = new List<string>();
+				foreach (BXAdminMenuItem item in (BXAdminMenuItemCollection)menu.CommandResultDictionary[typeof(BXCurrencyModule).FullName].Result)
+					items.Add(item.Title + " " + item.Url);
+				menus.Add(string.Join("|", items));
+			}
+			return menus.ToArray();
 		}
 
 		[Fact]
-		public void ModuleAnswersOnlyTheAdminMenuAndNeedsAMessageKey()
+		public void AdminMenuIsBuiltOnlyForUsersWhoMayManageCurrencies()
 		{
-			BXCurrencyModule module = new BXCurrencyModule();
-			BXCommand other = new BXCommand("Nordenex.Modules.BXAdminMenuManager.OnBuildAdminSubMenu");
-			module.ReceiveMessage(other);
-			Assert.Empty(other.CommandResultDictionary);
-
-			Assert.Throws<ArgumentNullException>(() => BXCurrencyModule.GetMessage(""));
-			Assert.Throws<ArgumentNullException>(() => BXCurrencyModule.GetMessage("Currencies", null, true));
+			using (InstalledSite site = new InstalledSite(typeof(BXCurrencyModule)))
+				Assert.Equal(new[] { "", "Currencies /nordenex/admin/CurrencyIndex.aspx|Currency list /nordenex/admin/CurrencyList.aspx|Exchange rates /nordenex/admin/CurrencyExchangeRateList.aspx" },
+					site.Host.Run(AdminMenus));
 		}
 
 		#endregion

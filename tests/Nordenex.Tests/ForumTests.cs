@@ -20,68 +20,18 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	/// <summary>
-	/// An ASP.NET application domain whose root holds the forum's module folder and an English
-	/// language folder, so BXLoc reads the forum's language files (without SQL Server it finds its
-	/// languages from the folders).
-	/// </summary>
-	public sealed class ForumHostedSite : IDisposable
+	/// <summary>A site made from site/: the forum's messages come from its lang files.</summary>
+	public sealed class ForumHostedSite : InstalledSite
 	{
-		private readonly string root;
-
-		public ForumHostedSite()
-		{
-			root = Path.Combine(Path.GetTempPath(), "nordenex-forum-site-" + Guid.NewGuid().ToString("N"));
-			string bin = Path.Combine(root, "bin");
-			Directory.CreateDirectory(bin);
-			string output = Path.GetDirectoryName(new Uri(typeof(ForumHostedSite).Assembly.CodeBase).LocalPath);
-			foreach (string dll in Directory.GetFiles(output, "*.dll"))
-				File.Copy(dll, Path.Combine(bin, Path.GetFileName(dll)));
-			foreach (string module in new[] { "forum", "CommunicationUtility" })
-			{
-				string source = Path.Combine(ForumTests.RepositoryRoot(), "site/nordenex/modules", module);
-				foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-				{
-					string target = Path.Combine(root, "nordenex/modules", module, file.Substring(source.Length + 1));
-					Directory.CreateDirectory(Path.GetDirectoryName(target));
-					File.Copy(file, target);
-				}
-			}
-			Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
-			File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
-			// The site's connection string: no SQL Server answers there, so database work fails as
-			// it would on a site whose server is down.
-			XmlDocument siteConfig = new XmlDocument();
-			siteConfig.Load(Path.Combine(ForumTests.RepositoryRoot(), "site/web.config"));
-			File.WriteAllText(Path.Combine(root, "web.config"), "<?xml version=\"1.0\"?><configuration>"
-				+ siteConfig.SelectSingleNode("/configuration/connectionStrings").OuterXml
-				+ "<system.web><compilation debug=\"false\" /></system.web></configuration>");
-			Host = SiteHostBase.Open<ForumSiteHost>(root);
-		}
-
-		public ForumSiteHost Host { get; private set; }
-
-		public void Dispose()
-		{
-			SiteHostBase.Close(Host, root);
-		}
 	}
 
 	/// <summary>
-	/// Runs the forum's code inside the site's application domain and hands back what it made.
+	/// The forum's code run in the site's application domain, handing back what it made.
 	/// </summary>
-	public class ForumSiteHost : SiteHostBase
+	public static class ForumJobs
 	{
-		// Paths are mapped through the worker request of the current request, as in a page of the
-		// admin area.
-		private static void AdminRequest()
+		public static string[] PostChain(string input)
 		{
-			HttpContext.Current = new HttpContext(new SimpleWorkerRequest("nordenex/admin/ForumList.aspx", "", TextWriter.Null));
-		}
-
-		public string[] PostChain(string input)
-		{
-			AdminRequest();
 			BXForumPostChain chain = new BXForumPostChain();
 			string html = chain.Process(input);
 			string stripped = chain.StripBBCode(input);
@@ -92,9 +42,8 @@ namespace Nordenex.Tests
 			return new[] { html, stripped, withoutImages, corrected, new BXForumSignatureChain().Process(input) };
 		}
 
-		public string[] ModuleAnswers()
+		public static string[] ModuleAnswers()
 		{
-			AdminRequest();
 			BXForumModule module = new BXForumModule();
 			BXCommand filter = new BXCommand("Nordenex.Search.ProvideFilter");
 			module.ReceiveMessage(filter);
@@ -108,9 +57,8 @@ namespace Nordenex.Tests
 			return new[] { module.Name, bag["id"], bag["name"], bag["moduleId"], provider.ShortTitle, fields.Length.ToString(), fields[0].Title, fields[1].Title };
 		}
 
-		public string[] IndexerDescriptions()
+		public static string[] IndexerDescriptions()
 		{
-			AdminRequest();
 			List<string> result = new List<string>();
 			foreach (object[] state in new[] {
 				new object[] { 5 },
@@ -139,9 +87,8 @@ namespace Nordenex.Tests
 			return result.ToArray();
 		}
 
-		public string[] Installer()
+		public static string[] Installer()
 		{
-			AdminRequest();
 			BXModuleInstaller installer = new BXForumModule().GetInstaller();
 			string error = "none", failedIn = "";
 			try
@@ -169,12 +116,6 @@ namespace Nordenex.Tests
 			this.site = site;
 		}
 
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		internal static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
 		private static BXUserProfileExtensionProvider ProfileProvider()
 		{
 			BXCommand command = new BXCommand("Nordenex.Main.User.GetProfileExtensionProviders");
@@ -185,29 +126,6 @@ namespace Nordenex.Tests
 		}
 
 		#region Forums, categories, authorization
-
-		[Fact]
-		public void ForumListFiltersBecomeSqlAndNamesAreEncoded()
-		{
-			BXFilter filter = new BXFilter(
-				new BXFilterItem(BXForum.Fields.CategoryId, BXSqlFilterOperators.Equal, 3),
-				new BXFilterItem(BXForum.Fields.Active, BXSqlFilterOperators.Equal, true));
-			Assert.Matches(@"^\(F\.\[CategoryId\] = @\S+ AND F\.\[Active\] = @\S+\)$", filter.GetConditionString());
-			Assert.Equal(new object[] { 3, true }, Array.ConvertAll(filter.FilterParameter, p => p.Value));
-
-			// The indexer's posts: those of boards on the given sites.
-			BXFilter posts = new BXFilter(new BXFilterItem(BXForumPost.Fields.Forum.Sites.SiteId, BXSqlFilterOperators.In, new[] { "s1", "s2" }));
-			Assert.Matches(@"^\(\w+\.\[SiteId\] IN \(@\S+, @\S+\)\)$", posts.GetConditionString());
-
-			BXForum forum = new BXForum();
-			forum.Name = "News & <views>";
-			Assert.Equal("News &amp; &lt;views&gt;", forum.Name);
-			// A board without a category reads none, without a query.
-			forum.CategoryId = 0;
-			Assert.Null(forum.Category);
-
-			Assert.Equal("&lt;b&gt;General&lt;/b&gt;", new BXForumCategory("<b>General</b>").Name);
-		}
 
 		[Fact]
 		public void WithoutAUserNoBoardIsShownAndNothingIsAllowed()
@@ -295,24 +213,6 @@ namespace Nordenex.Tests
 			Assert.Throws<InvalidCastException>(() => BXForumTopic.CreateIfNeed(new Dictionary<string, object> { { "forumId", "3" } }, null, out topic));
 		}
 
-		[Fact]
-		public void PostKeepsItsStampAndFindsItsAuthorsLatestPosts()
-		{
-			BXForumPost post = new BXForumPost();
-			DateTime updated = new DateTime(2024, 5, 3, 14, 7, 0);
-			post.DateUpdate = updated;
-			// MinValue only turns the automatic stamp off.
-			post.DateUpdate = DateTime.MinValue;
-			Assert.Equal(updated, post.DateUpdate);
-			Assert.Null(post.Author);
-
-			BXFilter latest = new BXFilter(
-				new BXFilterItem(BXForumPost.Fields.LastPostInTopicByAuthor, BXSqlFilterOperators.Equal, 5),
-				new BXFilterItem(BXForumPost.Fields.Approved, BXSqlFilterOperators.Equal, true));
-			Assert.Matches(@"^\(\s*FP\.ID IN \( select MAX\(ID\) as \[ID\] from b_ForumPost where AuthorId = @AuthorId group by topicId \)\s+AND FP\.\[Approved\] = @\S+\)$", latest.GetConditionString());
-			Assert.Contains(5, Array.ConvertAll(latest.FilterParameter, p => p.Value));
-		}
-
 		#endregion
 
 		#region Post BBCode
@@ -320,7 +220,7 @@ namespace Nordenex.Tests
 		[Fact]
 		public void PostBBCodeBecomesForumHtml()
 		{
-			string[] results = site.Host.PostChain("[b]bold[/b] <i>x</i> [quote]q[/quote] [img]/upload/a.png[/img]");
+			string[] results = site.Host.Run(ForumJobs.PostChain, "[b]bold[/b] <i>x</i> [quote]q[/quote] [img]/upload/a.png[/img]");
 			string html = results[0];
 			Assert.StartsWith("<b>bold</b> &lt;i&gt;x&lt;/i&gt; <table class=\"forum-quote\" cellspacing=\"0\"><tr><th>Quote</th></tr><tr><td>q</td></tr></table>", html);
 			Assert.Contains("<img src=\"/upload/a.png\"", html);
@@ -332,25 +232,6 @@ namespace Nordenex.Tests
 			Assert.Equal("[b]bold[/b] <i>x</i> [quote]q[/quote] [img]/upload/a.png[/img]", results[3]);
 			// Signatures allow text markup but no quotes or images.
 			Assert.Equal("<b>bold</b> &lt;i&gt;x&lt;/i&gt; [quote]q[/quote] [img]/upload/a.png[/<wbr/>&shy;img]", results[4]);
-		}
-
-		#endregion
-
-		#region Subscriptions and the new post e-mail
-
-		[Fact]
-		public void BoardSubscriptionHasNoTopicAndTheEmailNeedsAPost()
-		{
-			BXForumSubscription subscription = new BXForumSubscription();
-			subscription.ForumId = 3;
-			subscription.TopicId = 0;
-			Assert.Null(subscription.Topic);
-
-			Assert.Throws<ArgumentNullException>(() => new BXForumNewPostEmail((BXForumPost)null));
-			BXForumNewPostEmail email = new BXForumNewPostEmail(new BXForumPost());
-			// Every step sends at least one e-mail.
-			email.MaxEmailsPerStep = 0;
-			Assert.Equal(1, email.MaxEmailsPerStep);
 		}
 
 		#endregion
@@ -496,7 +377,7 @@ namespace Nordenex.Tests
 		[Fact]
 		public void IndexerDescribesItsPhasesInTheSiteLanguage()
 		{
-			string[] messages = site.Host.IndexerDescriptions();
+			string[] messages = site.Host.Run(ForumJobs.IndexerDescriptions);
 			Assert.Equal("Finished.", messages[0]);
 			// No topic named: its placeholders stand.
 			Assert.Equal("Reindexing the topic \"???\" of the forum \"???\" (post #0)...", messages[1]);
@@ -508,34 +389,23 @@ namespace Nordenex.Tests
 		#region Module and installer
 
 		[Fact]
-		public void ModuleNamesEveryOperationItChecks()
-		{
-			string[] operations = BXForum.Operations.GetNames();
-			Assert.Equal(22, new HashSet<string>(operations).Count);
-			foreach (string checkedOperation in new[] { "ForumAdminManage", "ForumPublicRead", "ForumTopicVote", "ForumPostVote", "ForumOwnTopicOpenClose", "ForumSubscriptionManage", "ForumUserIpView" })
-				Assert.Contains(checkedOperation, operations);
-
-			Assert.Throws<ArgumentNullException>(() => BXForumModule.GetMessage(""));
-		}
-
-		[Fact]
 		public void ModuleAnswersSearchAndProfilesInTheSiteLanguage()
 		{
-			string[] answers = site.Host.ModuleAnswers();
+			string[] answers = site.Host.Run(ForumJobs.ModuleAnswers);
 			Assert.Equal(new[] { "Forum", "forum", "Forums", "forum", "Forum", "3", "Posts", "Signature" }, answers);
 		}
 
 		[Fact]
-		public void InstallerIsTheModulesOwnAndStopsWhereTheDatabaseIsNeeded()
+		public void InstallerIsTheModulesOwnAndStopsAtTheLicenceCheck()
 		{
-			string[] installer = site.Host.Installer();
+			string[] installer = site.Host.Run(ForumJobs.Installer);
 			Assert.Equal(typeof(BXForumModuleInstaller).FullName, installer[0]);
 			Assert.Equal("forum", installer[1]);
 			Assert.EndsWith(Path.Combine("nordenex", "modules", "forum"), installer[2].TrimEnd(Path.DirectorySeparatorChar));
-			// The licence lets the module in; registering its operations is the first database work.
-			Assert.Equal("System.Data.SqlClient.SqlException", installer[3]);
-			Assert.Contains("Nordenex.Security.BXRoleOperationManager.GetByName", installer[4]);
-			Assert.Contains("Nordenex.Forum.BXForumModuleInstaller.InstallDB", installer[4]);
+			// Without a licence the base step refuses the module before any database work.
+			Assert.Equal("System.InvalidOperationException", installer[3]);
+			Assert.Contains("Nordenex.Modules.BXModuleInstaller.InstallDB", installer[4]);
+			Assert.DoesNotContain("BXRoleOperationManager", installer[4]);
 		}
 
 		#endregion

@@ -54,6 +54,17 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void SectionsFormATreeThatTheBlocksDeletionTakesAway()
+		{
+			Assert.Equal(new[]
+			{
+				"tree Sport 1 1-2;Music 1 3-6;Jazz 2 4-5",
+				"chain Music/Jazz",
+				"deleted 0 0 0",
+			}, site.Host.Run(IBlockSearchJobs.Tree));
+		}
+
+		[Fact]
 		public void TheSynchronizerAgentIndexesTheBlocksElementsWithTheirTags()
 		{
 			Assert.Equal(new[]
@@ -143,7 +154,7 @@ namespace Nordenex.Tests
 			return true;
 		}
 
-		/// <summary>A type, a block on the site with two sections, and the given elements (name, section index, text).</summary>
+		/// <summary>A type, a block on the site with the sections Sport and Music, and elements given as "name|section index|text|tags".</summary>
 		internal static BXIBlock Block(string name, bool index, params string[] elements)
 		{
 			BXIBlockType type = new BXIBlockType(name, true, 100);
@@ -167,6 +178,39 @@ namespace Nordenex.Tests
 				item.Save();
 			}
 			return block;
+		}
+
+		/// <summary>A section below Music; the block's tree and a section's chain; then the block deleted.</summary>
+		public static string[] Tree()
+		{
+			List<string> r = new List<string>();
+			BXIBlock block = Block("music", false, "Song|1");
+			BXIBlockSection music = BXIBlockSection.GetList(new BXFilter(
+				new BXFilterItem(BXIBlockSection.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
+				new BXFilterItem(BXIBlockSection.Fields.Name, BXSqlFilterOperators.Equal, "Music")), null)[0];
+			BXIBlockSection jazz = new BXIBlockSection(block.Id, music.Id, "Jazz");
+			jazz.Save();
+			List<string> tree = new List<string>();
+			foreach (BXIBlockSection section in block.GetTree(0))
+				tree.Add(section.Name + " " + section.DepthLevel + " " + section.LeftMargin + "-" + section.RightMargin);
+			r.Add("tree " + string.Join(";", tree));
+			List<string> chain = new List<string>();
+			foreach (BXIBlockSection section in BXIBlockSection.GetNavChain(jazz.Id))
+				chain.Add(section.Name);
+			r.Add("chain " + string.Join("/", chain));
+
+			BXIBlock.GetById(block.Id).Delete();
+			using (BXSqlCommand c = new BXSqlCommand("SELECT (SELECT COUNT(*) FROM b_IBlockSection WHERE IBlockId = @id), " +
+				"(SELECT COUNT(*) FROM b_IBlockElement WHERE IBlockID = @id), (SELECT COUNT(*) FROM b_IBlockElementInSection WHERE ElementId NOT IN (SELECT ID FROM b_IBlockElement))"))
+			{
+				c.AddParameter("@id", System.Data.SqlDbType.Int, block.Id);
+				using (BXSqlDataReader reader = c.ExecuteReader())
+				{
+					reader.Read();
+					r.Add("deleted " + reader.GetInt32(0) + " " + reader.GetInt32(1) + " " + reader.GetInt32(2));
+				}
+			}
+			return r.ToArray();
 		}
 
 		/// <summary>Runs the block synchronizer's queued agents as the scheduler does, until none is left.</summary>

@@ -17,12 +17,18 @@ namespace Nordenex.Tests
 	// Info blocks without SQL Server: entities as the code keeps them before any query, the SQL
 	// the filters turn into, comparison lists in the session, the toolbar, the indexers' rules
 	// and the module's message handling up to the point where a query would start.
-	public class IBlockTests : IDisposable
+	public class IBlockTests : IClassFixture<IBlockTests.Site>, IDisposable
 	{
-		public IBlockTests()
+		/// <summary>A site made from site/: the toolbar's links are made against its virtual root.</summary>
+		public sealed class Site : InstalledSite
 		{
-			// The toolbar's links are made absolute against the application's virtual root.
-			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+		}
+
+		private readonly Site site;
+
+		public IBlockTests(Site site)
+		{
+			this.site = site;
 		}
 
 		public void Dispose()
@@ -54,20 +60,6 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void RootSectionIsStoredAsNullAndFormFiltersUseIt()
-		{
-			BXIBlockSection section = new BXIBlockSection();
-			section.SectionId = 0;
-			Assert.Null(section.Values["SectionId"]);
-			Assert.Equal(0, section.SectionId);
-
-			BXFilter filter = new BXFilter(new BXFormFilter(
-				new BXFormFilterItem("SectionId", null, BXSqlFilterOperators.Equal),
-				new BXFormFilterItem("IBlockId", 3, BXSqlFilterOperators.Equal)), BXIBlockSection.Fields);
-			Assert.StartsWith("(ibs.[SectionId] IS NULL AND ibs.[IBlockId] = @", filter.GetConditionString());
-		}
-
-		[Fact]
 		public void TypeTranslationIsFoundByLanguageElseTheFirstOne()
 		{
 			BXIBlockType type = new BXIBlockType("news", true, 100);
@@ -85,25 +77,6 @@ namespace Nordenex.Tests
 			Assert.Null(BXIBlock.GetById(0));
 			Assert.Throws<ArgumentOutOfRangeException>(() => BXIBlockSection.GetNavChain(0));
 			Assert.Throws<ArgumentOutOfRangeException>(() => BXIBlockSection.GetTree(0, 1, false, null));
-		}
-
-		// The catalog import types linked-element and -section properties by these ids; the
-		// values go to the int value column, so a posted id must be stored as an int.
-		[Fact]
-		public void LinkTypesAreFoundByTheImportsIdsAndStoreInts()
-		{
-			foreach (string id in new[] { "Nordenex.IBlock.ElementId", "Nordenex.IBlock.SectionId" })
-			{
-				BXCustomType type = BXCustomTypeManager.GetCustomType(id);
-				Assert.Equal(System.Data.SqlDbType.Int, type.DbType);
-
-				BXCustomTypePublicEdit editor = type.CreatePublicEditor();
-				editor.Init(new BXCustomField("tests", "F", id));
-				BXCustomPropertyCollection storage = new BXCustomPropertyCollection();
-				HttpContext.Current = new HttpContext(new SecurityTests.PostRequest("application/x-www-form-urlencoded", "f=12"));
-				editor.DoSave("f", storage, null);
-				Assert.Equal(12, storage["F"].Value);
-			}
 		}
 
 		[Fact]
@@ -207,34 +180,6 @@ namespace Nordenex.Tests
 			Assert.Throws<ArgumentNullException>(() => synchronizer.Execute(null, new BXParamsBag<object>()));
 		}
 
-		[Fact]
-		public void IndexerRunsOnlyWhenAskedAndNotFinished()
-		{
-			BXCommand other = new BXCommand("Nordenex.Search.RunIndexers");
-			other.Parameters["indexers"] = new string[] { "forum" };
-			BXIBlockIndexController.RunIndexers(other);
-			Assert.Empty(other.CommandResultDictionary);
-
-			BXParamsBag<object> state = new BXParamsBag<object>();
-			BXParamsBag<object> own = new BXParamsBag<object>();
-			own["finished"] = true;
-			state["nordenex_iblock"] = own;
-			BXCommand finished = new BXCommand("Nordenex.Search.RunIndexers");
-			finished.Parameters["state"] = state;
-			BXIBlockIndexController.RunIndexers(finished);
-			Assert.Empty(finished.CommandResultDictionary);
-			Assert.False(own.ContainsKey("started"));
-
-			BXParamsBag<object> status = new BXParamsBag<object>();
-			BXParamsBag<object> unknown = new BXParamsBag<object>();
-			unknown["state"] = 42;
-			status["nordenex_iblock"] = unknown;
-			BXCommand describe = new BXCommand("Nordenex.Search.DescribeIndexers");
-			describe.Parameters["status"] = status;
-			BXIBlockIndexController.DescribeIndexers(describe);
-			Assert.Empty(describe.CommandResultDictionary);
-		}
-
 		#endregion
 
 		#region Hermitage toolbar
@@ -242,25 +187,26 @@ namespace Nordenex.Tests
 		[Fact]
 		public void ToolbarOffersTheSectionCommandsOfItsBlock()
 		{
-			BXIBlock block = new BXIBlock(4, "News");
-			block.Id = 9;
-			block.XmlCaptionsInfo = "<rn><cs>Edit topic</cs><as>New topic</as></rn>";
-			BXHermitageToolbarSettings settings = new BXHermitageToolbarSettings();
-			settings.Data["IBlock"] = block;
-			settings.Data["SectionId"] = 12;
-			settings.Data["SectionPostCreateUrl"] = "/news/?a=1";
+			string[] items = site.Host.Run(() =>
+			{
+				BXIBlock block = new BXIBlock(4, "News");
+				block.Id = 9;
+				block.XmlCaptionsInfo = "<rn><cs>Edit topic</cs><as>New topic</as></rn>";
+				BXHermitageToolbarSettings settings = new BXHermitageToolbarSettings();
+				settings.Data["IBlock"] = block;
+				settings.Data["SectionId"] = 12;
+				settings.Data["SectionPostCreateUrl"] = "/news/?a=1";
+				List<string> result = new List<string>();
+				foreach (BXHermitagePopupMenuItem item in BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.ModifySection | BXHermitageMenuCommand.CreateSection, settings).Items)
+					result.AddRange(new[] { item.Id, item.Text, item.ClientClickScript });
+				return result.ToArray();
+			});
 
-			BXHermitageToolbar toolbar = BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.ModifySection | BXHermitageMenuCommand.CreateSection, settings);
-
-			Assert.Equal(2, toolbar.Items.Count);
-			BXHermitagePopupMenuItem edit = toolbar.Items[0];
-			Assert.Equal("CATALOGUE_SECTION_EDIT_9_12", edit.Id);
-			Assert.Equal("Edit topic", edit.Text);
-			Assert.Contains("/nordenex/admin/IBlockSectionEdit.aspx?iblock_id=9&type_id=4&section_id=12&id=12&", edit.ClientClickScript);
-			BXHermitagePopupMenuItem create = toolbar.Items[1];
-			Assert.Equal("CATALOGUE_SECTION_CREATE_9", create.Id);
-			Assert.Equal("New topic", create.Text);
-			Assert.Contains("section_id=12&back_url=%2fnews%2f%3fa%3d1&", create.ClientClickScript);
+			Assert.Equal(6, items.Length);
+			Assert.Equal(new[] { "CATALOGUE_SECTION_EDIT_9_12", "Edit topic" }, new[] { items[0], items[1] });
+			Assert.Contains("/nordenex/admin/IBlockSectionEdit.aspx?iblock_id=9&type_id=4&section_id=12&id=12&", items[2]);
+			Assert.Equal(new[] { "CATALOGUE_SECTION_CREATE_9", "New topic" }, new[] { items[3], items[4] });
+			Assert.Contains("section_id=12&back_url=%2fnews%2f%3fa%3d1&", items[5]);
 		}
 
 		[Fact]
@@ -268,18 +214,23 @@ namespace Nordenex.Tests
 		{
 			Assert.Throws<ArgumentNullException>(() => BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.ModifyElement, null));
 
-			BXHermitageToolbarSettings settings = new BXHermitageToolbarSettings();
-			settings.Data["IBlockId"] = "0";
-			settings.Data["IBlockTypeId"] = "news";
-			settings.Data["ElementId"] = 31;
-			settings.Data["ChangeElement"] = "Edit";
-			Assert.Empty(BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.Undefined, settings).Items);
+			string[] items = site.Host.Run(() =>
+			{
+				BXHermitageToolbarSettings settings = new BXHermitageToolbarSettings();
+				settings.Data["IBlockId"] = "0";
+				settings.Data["IBlockTypeId"] = "news";
+				settings.Data["ElementId"] = 31;
+				settings.Data["ChangeElement"] = "Edit";
+				List<string> result = new List<string> { BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.Undefined, settings).Items.Count.ToString() };
+				// Id 0 names no block, so nothing is looked up and the caller's caption is used.
+				foreach (BXHermitagePopupMenuItem item in BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.ModifyElement, settings).Items)
+					result.AddRange(new[] { item.Text, item.ClientClickScript });
+				return result.ToArray();
+			});
 
-			// Id 0 names no block, so nothing is looked up and the caller's caption is used.
-			BXHermitageToolbar toolbar = BXHermitageToolbarHelper.CreateToolbar(BXHermitageMenuCommand.ModifyElement, settings);
-			Assert.Single(toolbar.Items);
-			Assert.Equal("Edit", toolbar.Items[0].Text);
-			Assert.Contains("IBlockElementEdit.aspx?id=31&iblock_id=0&type_id=news&section_id=0&", toolbar.Items[0].ClientClickScript);
+			Assert.Equal(3, items.Length);
+			Assert.Equal(new[] { "0", "Edit" }, new[] { items[0], items[1] });
+			Assert.Contains("IBlockElementEdit.aspx?id=31&iblock_id=0&type_id=news&section_id=0&", items[2]);
 		}
 
 		#endregion

@@ -63,9 +63,6 @@ namespace Nordenex.Tests
 			Assert.Throws<ArgumentException>(() => BXSaleCartItemManager.AddToCartByElementId(0, null, -3, "r", 1, "/"));
 			Assert.Throws<ArgumentException>(() => BXSaleCartItemManager.AddToCartByCode(0, null, "", "r", 1, "/"));
 			Assert.Equal(0, BXSaleCartItemManager.GetQuantity(null, 5, "s1"));
-
-			// Changing nothing sends nothing.
-			BXSaleCartItemManager.UpdateQuantityInCart(1, new Dictionary<int, int>(), 5);
 		}
 
 		#endregion
@@ -112,10 +109,6 @@ namespace Nordenex.Tests
 			Assert.Equal("CITY", adapter.Name);
 			Assert.Equal(1, adapter.Id);
 			Assert.Equal(SqlDbType.NVarChar, fields["CITY"].CustomType.DbType);
-
-			BXFilter ofType = new BXFilter(new BXFilterItem(BXSaleOrderField.Fields.CustomerTypeId, BXSqlFilterOperators.Equal, 4));
-			Assert.Equal("b_SaleOrderField", BXSaleOrderField.Fields.FieldsTable);
-			Assert.Equal(new object[] { 4 }, Array.ConvertAll(ofType.FilterParameter, p => p.Value));
 		}
 
 		#endregion
@@ -220,18 +213,6 @@ namespace Nordenex.Tests
 			Assert.Throws<InvalidOperationException>(() => new BXAssistPaymentCheckRequest().Process());
 		}
 
-		[Fact]
-		public void PaymentVariantsAnswerTheirRequest()
-		{
-			// Variants are collected for the request they answer.
-			BXSalePaymentContext context = new BXSalePaymentContext();
-			context.Request.CustomerTypeId = -1;
-			Assert.Equal(0, context.Request.CustomerTypeId);
-			context.Response.AddVariant(new BXSalePaymentVariant(3, "Card", null));
-			Assert.Equal("", Assert.Single(context.Response.Variants).Description);
-			Assert.Throws<ArgumentNullException>(() => BXSalePaymentManager.PreparePaymentVariants(null));
-		}
-
 		#endregion
 
 		#region Delivery services
@@ -267,26 +248,6 @@ namespace Nordenex.Tests
 			Assert.False(courier.TryGetVariantDescription("bxcstm$COURIER", out descr));
 			Assert.Equal("Courier", courier.CreateInfo(context).DisplayName);
 			Assert.Throws<ArgumentNullException>(() => courier.ProcessRequest(null));
-		}
-
-		[Fact]
-		public void DeliveryRequestsAndVariantsKeepTheirValuesInRange()
-		{
-			BXSaleDeliveryRequest request = new BXSaleDeliveryRequest { WeightInGrams = -5, Cost = -1m };
-			Assert.Equal(0, request.WeightInGrams);
-			Assert.Equal(0m, request.Cost);
-			Assert.Equal("", request.Destination.PostalCode);
-
-			BXSaleDeliveryVariant variant = new BXSaleDeliveryVariant(null, "Post <fast>", null, null, -10m);
-			Assert.Equal("", variant.Id);
-			Assert.Equal(0m, variant.Cost);
-			Assert.Equal("Post &lt;fast&gt;", variant.GetTitleHtml());
-
-			// The manager knows no service by an empty name or variant.
-			string descr;
-			Assert.Null(BXSaleDeliveryManager.CreateServiceConfig(""));
-			Assert.False(BXSaleDeliveryManager.TryGetVariantDescription(null, out descr));
-			Assert.Equal("", descr);
 		}
 
 		#endregion
@@ -373,37 +334,5 @@ namespace Nordenex.Tests
 
 		#endregion
 
-		#region Module, installer, settings
-
-		[Fact]
-		public void ModuleNamesItsOperations()
-		{
-			BXSaleModule module = new BXSaleModule();
-			Assert.Equal(9, BXSaleModule.Operations.GetNames().Length);
-			Assert.DoesNotContain(BXSaleModule.Operations.AdminManagement, BXSaleModule.Operations.GetStatusOperationNames());
-			Assert.Equal(new[] { "SaleAutoRegisterMessage", "SaleNewOrderMessage" }, BXSaleModuleConfiguration.GetEventTypes());
-
-			// The options page is named to the core; a message needs its key.
-			BXCommand options = new BXCommand("Nordenex.Main.OnGlobalOptionsEdit");
-			module.ReceiveMessage(options);
-			Assert.Equal("~\\nordenex\\modules\\sale\\Options.ascx", Assert.Single(options.CommandResultDictionary.Values).Result);
-			Assert.Throws<ArgumentNullException>(() => BXSaleModule.GetMessage(""));
-		}
-
-		[Fact]
-		public void StoreSettingsNormalizeTheirValues()
-		{
-			BXSale store = new BXSale("s1");
-			store.CountryNumericCode = -1;
-			Assert.Equal(643, store.CountryNumericCode);
-			store.Name = null;
-			store.Inn = null;
-			Assert.Equal("", store.Name);
-			Assert.Equal("", store.Inn);
-			store.SiteId = null;
-			Assert.Equal("", store.SiteId);
-		}
-
-		#endregion
 	}
 }

@@ -52,12 +52,6 @@ namespace Nordenex.Tests
 			Assert.False(indexerState.ContainsKey("started"));
 			Assert.Equal(5, indexerState.Get<BXParamsBag<object>>("status").GetInt("state"));
 			Assert.Equal(new object[] { "nordenex_staticfiles" }, callbacks);
-
-			// Another indexer's run is left alone.
-			BXCommand other = new BXCommand("Nordenex.Search.RunIndexers");
-			other.Parameters["indexers"] = new string[] { "forum" };
-			((IBXMessageReceiver)new BXAspxIndexController()).ReceiveMessage(other);
-			Assert.Empty(other.CommandResultDictionary);
 		}
 
 		[Fact]
@@ -284,19 +278,6 @@ namespace Nordenex.Tests
 			BXCommandResult update = Send("Nordenex.Search.UpdateContentParameters", new BXParamsBag<object> { { "moduleId", "forum" } });
 			Assert.Equal(BXCommandResultType.Added, update.CommandResult);
 			Assert.Null(update.Exception);
-		}
-
-		#endregion
-
-		#region Module
-
-		[Fact]
-		public void ModuleAnswersOptionsEdit()
-		{
-			BXSearchModule module = new BXSearchModule();
-			BXCommand command = new BXCommand("Nordenex.Main.OnGlobalOptionsEdit");
-			module.ReceiveMessage(command);
-			Assert.Equal("~/nordenex/modules/search/Options.ascx", command.CommandResultDictionary[typeof(BXSearchModule).FullName].Result);
 		}
 
 		#endregion

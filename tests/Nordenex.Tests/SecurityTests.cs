@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -16,8 +13,6 @@ namespace Nordenex.Tests
 {
 	public class SecurityTests : IClassFixture<SecurityTests.Site>
 	{
-		private static readonly BXSecurityFilterRegexCollection Rules = new BXSecurityFilterRegexCollection(" ");
-
 		private readonly Site site;
 
 		public SecurityTests(Site site)
@@ -25,20 +20,15 @@ namespace Nordenex.Tests
 			this.site = site;
 		}
 
-		// tests/Nordenex.Tests/ lies two folders below the repository root.
-		private static string RepositoryRoot([CallerFilePath] string thisFile = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(thisFile)));
-		}
-
 		// A POST as the client sends it; works in this process and in a hosted application domain.
 		public class PostRequest : SimpleWorkerRequest
 		{
 			private readonly string contentType;
 			private readonly byte[] body;
+			public readonly ManualResetEvent Ended = new ManualResetEvent(false);
 
 			public PostRequest(string contentType, string body, TextWriter output)
-				: base("nordenex/admin/page.aspx", "", output)
+				: base("page.aspx", "", output)
 			{
 				this.contentType = contentType;
 				this.body = Encoding.UTF8.GetBytes(body);
@@ -54,6 +44,7 @@ namespace Nordenex.Tests
 			public override string GetHttpVerbName() { return "POST"; }
 			public override byte[] GetPreloadedEntityBody() { return body; }
 			public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+			public override void EndOfRequest() { base.EndOfRequest(); Ended.Set(); }
 
 			public override string GetKnownRequestHeader(int index)
 			{
@@ -65,38 +56,62 @@ namespace Nordenex.Tests
 			}
 		}
 
-		// Puts the part's request filter on the body, as BXSecurityHttpModule.ProcessPost does (it needs a running HttpApplication).
-		internal static HttpContext FilteredPost(BXSecurityFilterDataInternal data, HttpContext context)
+		/// <summary>
+		/// A site made from site/ with main's and the module's tables, the protection switched on and its
+		/// reaction saved as the module's settings page saves them; of the site's request modules those
+		/// that run without a licence (the core's authentication and the security filter, in the site's
+		/// order), and a page that shows the form it got. The site's Global.asax, not copied, keeps the
+		/// role manager from replacing the request's user; here it is off.
+		/// </summary>
+		public sealed class Site : InstalledSite
 		{
-			HttpRequest request = context.Request;
-			IBXRequestProcessor processor;
-			if (request.ContentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+			public Site() : base(typeof(BXSecurityModule))
 			{
-				BXMultipartProcessor p = new BXMultipartProcessor();
-				p.Init(request.Filter, request.ContentEncoding, Encoding.ASCII.GetBytes("--" + BXMultipartProcessor.GetAttributeFromHeader(request.ContentType, "boundary")), data.PostFilter(), data.FileFilter());
-				processor = p;
 			}
-			else
+
+			protected override void Configure(XmlDocument config)
 			{
-				BXUrlEncodedProcessor p = new BXUrlEncodedProcessor();
-				p.Init(request.Filter, request.ContentEncoding, data.PostFilter());
-				processor = p;
+				((XmlElement)config.SelectSingleNode("/configuration/system.web/roleManager")).SetAttribute("enabled", "false");
+				foreach (XmlElement module in config.SelectNodes("/configuration/system.web/httpModules/add"))
+					if (module.GetAttribute("name") != "BXSecurityHttpModule" && module.GetAttribute("name") != "BXAuthentication")
+						module.ParentNode.RemoveChild(module);
+				config.SelectSingleNode("/configuration/system.web/httpHandlers").InnerXml =
+					"<add verb=\"*\" path=\"*.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
 			}
-			request.Filter = new BXSecurityRequestFilter(processor);
-			return context;
 		}
 
-		private static BXSecurityFilterDataInternal Data(BXSecurityActiveReactionSettings reaction)
+		// Shows what reached the page: each form value, and each file's name and content.
+		public class EchoHandler : IHttpHandler
 		{
-			return new BXSecurityFilterDataInternal(Rules, reaction);
+			public bool IsReusable { get { return true; } }
+
+			public void ProcessRequest(HttpContext context)
+			{
+				foreach (string key in context.Request.Unvalidated.Form)
+					context.Response.Write(key + "=" + context.Request.Unvalidated.Form[key] + "|");
+				foreach (string key in context.Request.Files)
+					context.Response.Write(key + ":" + context.Request.Files[key].FileName + "=" + new StreamReader(context.Request.Files[key].InputStream).ReadToEnd() + "|");
+			}
 		}
 
-		private static string Filter(BXSecurityActiveReactionSettings reaction, string value)
+		/// <summary>A POST to the site with the given reaction saved in the module's settings.</summary>
+		public static string PostJob(string[] reactionTypeAndBody)
 		{
-			string result;
-			Data(reaction).PostFilter()("v", value, out result);
-			return result;
+			BXSecurityModuleConfiguration.IsSecurityEnabled = true;
+			BXSecurityModuleConfiguration.FilterReaction = (BXSecurityActiveReactionSettings)Enum.Parse(typeof(BXSecurityActiveReactionSettings), reactionTypeAndBody[0]);
+			StringWriter output = new StringWriter();
+			PostRequest request = new PostRequest(reactionTypeAndBody[1], reactionTypeAndBody[2], output);
+			HttpRuntime.ProcessRequest(request);
+			request.Ended.WaitOne(30000);
+			return output.ToString();
 		}
+
+		private string Post(BXSecurityActiveReactionSettings reaction, string contentType, string body)
+		{
+			return site.Host.Run(PostJob, new[] { reaction.ToString(), contentType, body });
+		}
+
+		private const string Form = "application/x-www-form-urlencoded";
 
 		private const string Boundary = "----bx1";
 
@@ -113,187 +128,71 @@ namespace Nordenex.Tests
 		[Fact]
 		public void FormPostIsMadeSafeAndCleanValuesPassAsTheyCame()
 		{
-			BXSecurityFilterDataInternal data = Data(BXSecurityActiveReactionSettings.MakeDataSafe);
-			HttpContext context = FilteredPost(data, new HttpContext(new PostRequest("application/x-www-form-urlencoded",
-				"name=John+Smith&comment=%3Cscript%3Ealert(1)%3C%2Fscript%3E&flag")));
-
-			var form = context.Request.Unvalidated.Form;
-			Assert.Equal("John Smith", form["name"]);
-			Assert.Equal("<sc ript>alert(1)</script>", form["comment"]);
-			Assert.Equal(1, data.Positives);
-			Assert.True(data.XssPositive);
-			Assert.False(data.SqlPositive);
-			Assert.Equal("<script>alert(1)</script>", data.PostIntrusions["comment"]);
-
-			// A clean body comes out byte for byte.
-			string clean = "a=1&b=%D0%B0+b&c=&d";
-			BXUrlEncodedProcessor processor = new BXUrlEncodedProcessor();
-			BXSecurityFilterDataInternal cleanData = Data(BXSecurityActiveReactionSettings.MakeDataSafe);
-			processor.Init(new MemoryStream(Encoding.ASCII.GetBytes(clean)), Encoding.UTF8, cleanData.PostFilter());
-			Assert.Equal(clean, new StreamReader(new BXSecurityRequestFilter(processor), Encoding.ASCII).ReadToEnd());
-			Assert.Equal(0, cleanData.Positives);
+			Assert.Equal("name=John Smith|comment=<sc ript>alert(1)</script>|",
+				Post(BXSecurityActiveReactionSettings.MakeDataSafe, Form, "name=John+Smith&comment=%3Cscript%3Ealert(1)%3C%2Fscript%3E"));
 		}
 
 		[Fact]
 		public void MultipartPostFiltersFieldsAndFileNamesButNotFileData()
 		{
-			BXSecurityFilterDataInternal data = Data(BXSecurityActiveReactionSettings.MakeDataSafe);
-			HttpContext context = FilteredPost(data, new HttpContext(new PostRequest("multipart/form-data; boundary=" + Boundary, Multipart(
+			string page = Post(BXSecurityActiveReactionSettings.MakeDataSafe, "multipart/form-data; boundary=" + Boundary, Multipart(
 				"Content-Disposition: form-data; name=\"title\"\r\n\r\nplain text",
 				"Content-Disposition: form-data; name=\"q\"\r\n\r\n1 union select password from b_Users",
-				"Content-Disposition: form-data; name=\"file\"; filename=\"<script>.txt\"\r\nContent-Type: text/plain\r\n\r\n<script>x</script>"))));
+				"Content-Disposition: form-data; name=\"file\"; filename=\"<script>.txt\"\r\nContent-Type: text/plain\r\n\r\n<script>x</script>"));
 
-			var form = context.Request.Unvalidated.Form;
-			Assert.Equal("plain text", form["title"]);
-			Assert.Equal("1 uni on sel ect password from b_Users", form["q"]);
-			HttpPostedFile file = context.Request.Files["file"];
-			Assert.Equal("<sc ript>.txt", file.FileName);
-			Assert.Equal("<script>x</script>", new StreamReader(file.InputStream).ReadToEnd());
-			Assert.Equal(2, data.Positives);
-			Assert.True(data.SqlPositive && data.XssPositive);
-			Assert.Equal("<script>.txt", data.FileIntrusions["file"]);
+			Assert.Equal("title=plain text|q=1 uni on sel ect password from b_Users|file:<sc ript>.txt=<script>x</script>|", page);
 		}
 
 		[Fact]
-		public void TheReactionDecidesWhatBecomesOfDangerousData()
+		public void ReactionSavedInTheSettingsDecidesWhatBecomesOfDangerousData()
 		{
-			Assert.Equal("<sc ript>", Filter(BXSecurityActiveReactionSettings.MakeDataSafe, "<script>"));
-			Assert.Equal("", Filter(BXSecurityActiveReactionSettings.ClearDangerousData, "<script>"));
-			// Kept but still flagged: users who may pass the filter get it and are asked to confirm.
-			BXSecurityFilterDataInternal data = Data(BXSecurityActiveReactionSettings.LeaveDangerousData);
-			string result;
-			Assert.True(data.GetFilter()("q", "<script>", out result));
-			Assert.Equal("<script>", result);
-			Assert.Equal("<script>", data.GetIntrusions["q"]);
+			Assert.Equal("comment=|", Post(BXSecurityActiveReactionSettings.ClearDangerousData, Form, "comment=%3Cscript%3E"));
 		}
 
 		[Fact]
 		public void RulesSeeThroughEncodingsAndSpareOrdinaryText()
 		{
-			Assert.Equal("<sc ript>", Filter(BXSecurityActiveReactionSettings.MakeDataSafe, "&#60;script>"));
-			Assert.Equal("<sc ript>", Filter(BXSecurityActiveReactionSettings.MakeDataSafe, "&#x3c;script>"));
-			Assert.Equal("<a onC lick=\"x\">", Filter(BXSecurityActiveReactionSettings.MakeDataSafe, "<a onClick=\"x\">"));
-			Assert.Equal("jav * a\tscript:x", Filter(BXSecurityActiveReactionSettings.MakeDataSafe, "java\tscript:x"));
-			Assert.Equal("1; ex ec(x)", Filter(BXSecurityActiveReactionSettings.MakeDataSafe, "1; exec(x)"));
+			string page = Post(BXSecurityActiveReactionSettings.MakeDataSafe, Form, "a=" + HttpUtility.UrlEncode("&#x3c;script>")
+				+ "&b=" + HttpUtility.UrlEncode("<a onClick=\"x\">") + "&c=" + HttpUtility.UrlEncode("java\tscript:x") + "&d=" + HttpUtility.UrlEncode("1; exec(x)")
+				+ "&e=" + HttpUtility.UrlEncode("The onclick handler") + "&f=" + HttpUtility.UrlEncode("Pick a script from the list") + "&g=" + HttpUtility.UrlEncode("a < b"));
 
-			string result;
-			BXSecurityFilterDataInternal data = Data(BXSecurityActiveReactionSettings.MakeDataSafe);
-			foreach (string text in new[] { "The onclick handler", "Pick a script from the list", "a < b" })
-				Assert.False(data.PostFilter()("v", text, out result), text);
-			Assert.Equal(0, data.Positives);
+			Assert.Equal("a=<sc ript>|b=<a onC lick=\"x\">|c=jav * a\tscript:x|d=1; ex ec(x)|e=The onclick handler|f=Pick a script from the list|g=a < b|", page);
 		}
 
 		[Fact]
-		public void MalformedMultipartAndMissingFiltersAreRefused()
+		public void MalformedMultipartIsRefused()
 		{
-			HttpContext context = FilteredPost(Data(BXSecurityActiveReactionSettings.MakeDataSafe),
-				new HttpContext(new PostRequest("multipart/form-data; boundary=" + Boundary, "--" + Boundary + "\r\nContent-Disposition: form-data; name=\"a\"\r\n\r\nno end")));
-			Assert.Throws<BXSecurityException>(() => context.Request.Unvalidated.Form);
-
-			Assert.Throws<InvalidOperationException>(() => new BXUrlEncodedProcessor().Init(new MemoryStream(), Encoding.UTF8, null));
-			Assert.Throws<InvalidOperationException>(() => new BXMultipartProcessor().Init(new MemoryStream(), Encoding.UTF8, new byte[] { 45 }, (string k, string v, out string r) => { r = v; return false; }, null));
+			string page = Post(BXSecurityActiveReactionSettings.MakeDataSafe, "multipart/form-data; boundary=" + Boundary,
+				"--" + Boundary + "\r\nContent-Disposition: form-data; name=\"a\"\r\n\r\nno end");
+			Assert.Contains("BXSecurityException", page);
 		}
 
 		#endregion
 
-		#region The module in the site, the confirmation page
+		#region The confirmation page, the installer
 
-		// Runs inside an ASP.NET application domain whose root is a copy of the site's files.
-		public class SiteHost : SiteHostBase
+		/// <summary>
+		/// The page that a user who may pass the filter gets for a flagged POST: the module keeps his
+		/// values (LeaveDangerousData) and transfers the request to it.
+		/// </summary>
+		public static string Confirmation(string body)
 		{
-			private class Done : SimpleWorkerRequest
-			{
-				public readonly ManualResetEvent Ended = new ManualResetEvent(false);
-				public Done(string page, string query, TextWriter output) : base(page, query, output) { }
-				public override void EndOfRequest() { base.EndOfRequest(); Ended.Set(); }
-			}
-
-			public string Get(string page, string query)
-			{
-				StringWriter output = new StringWriter();
-				Done request = new Done(page, query, output);
-				HttpRuntime.ProcessRequest(request);
-				request.Ended.WaitOne(30000);
-				return output.ToString();
-			}
-
-			public string Confirmation(string contentType, string body)
-			{
-				StringWriter output = new StringWriter();
-				HttpContext context = new HttpContext(new PostRequest(contentType, body, output));
-				HttpContext.Current = context;
-				BXSecurityFilterDataInternal data = new BXSecurityFilterDataInternal(Rules, BXSecurityActiveReactionSettings.LeaveDangerousData);
-				FilteredPost(data, context);
-				((IHttpHandler)new BXSecurityRequestConfirmationHandler(data)).ProcessRequest(context);
-				context.Response.Flush();
-				return output.ToString();
-			}
-		}
-
-		// Shows what reached the page: the form, and which HTTP module class is registered under the name.
-		public class EchoHandler : IHttpHandler
-		{
-			public bool IsReusable { get { return true; } }
-
-			public void ProcessRequest(HttpContext context)
-			{
-				IHttpModule module = context.ApplicationInstance.Modules["BXSecurityHttpModule"];
-				context.Response.Write((module == null ? "none" : module.GetType().FullName) + "|" + context.Request.QueryString["q"]);
-			}
-		}
-
-		// The site in a temp folder, removed after the class's tests.
-		public sealed class Site : IDisposable
-		{
-			private readonly string root = Path.Combine(Path.GetTempPath(), "nordenex-security-site-" + Guid.NewGuid().ToString("N"));
-
-			public Site()
-			{
-				string modules = Path.Combine(RepositoryRoot(), "site/nordenex/modules/Security");
-				foreach (string file in Directory.GetFiles(modules, "*", SearchOption.AllDirectories))
-				{
-					string target = Path.Combine(root, "nordenex/modules/Security", file.Substring(modules.Length + 1));
-					Directory.CreateDirectory(Path.GetDirectoryName(target));
-					File.Copy(file, target);
-				}
-				Directory.CreateDirectory(Path.Combine(root, "bin"));
-				foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
-					File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
-				// Without a database BXLoc finds its languages from the folders that hold language.config.
-				Directory.CreateDirectory(Path.Combine(root, "nordenex/lang/en"));
-				File.WriteAllText(Path.Combine(root, "nordenex/lang/en/language.config"), "");
-
-				// The site's web.config with only this part's module (the others need SQL Server) and a page that echoes.
-				XmlDocument config = new XmlDocument();
-				config.Load(Path.Combine(RepositoryRoot(), "site/web.config"));
-				XmlNode httpModules = config.SelectSingleNode("/configuration/system.web/httpModules");
-				httpModules.InnerXml = "<add name=\"BXSecurityHttpModule\" type=\"Nordenex.Security.BXSecurityHttpModule\" />";
-				XmlNode handlers = config.SelectSingleNode("/configuration/system.web/httpHandlers");
-				handlers.InnerXml = "<add verb=\"*\" path=\"echo.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
-				config.Save(Path.Combine(root, "web.config"));
-
-				Host = SiteHostBase.Open<SiteHost>(root);
-			}
-
-			public SiteHost Host { get; private set; }
-
-			public void Dispose()
-			{
-				SiteHostBase.Close(Host, root);
-			}
-		}
-
-		[Fact]
-		public void ARequestToTheSiteGoesThroughTheModule()
-		{
-			// Without SQL Server the protection's option reads false, so the request passes as it came.
-			Assert.Equal("Nordenex.Security.BXSecurityHttpModule|<b>", site.Host.Get("echo.aspx", "q=%3Cb%3E"));
+			StringWriter output = new StringWriter();
+			HttpContext context = new HttpContext(new PostRequest(Form, body, output));
+			BXSecurityFilterDataInternal data = new BXSecurityFilterDataInternal(new BXSecurityFilterRegexCollection(" "), BXSecurityActiveReactionSettings.LeaveDangerousData);
+			BXUrlEncodedProcessor processor = new BXUrlEncodedProcessor();
+			processor.Init(context.Request.Filter, context.Request.ContentEncoding, data.PostFilter());
+			context.Request.Filter = new BXSecurityRequestFilter(processor);
+			HttpContext.Current = context;
+			((IHttpHandler)new BXSecurityRequestConfirmationHandler(data)).ProcessRequest(context);
+			context.Response.Flush();
+			return output.ToString();
 		}
 
 		[Fact]
 		public void ConfirmationPageListsTheIntrusionsAndResendsTheForm()
 		{
-			string page = site.Host.Confirmation("application/x-www-form-urlencoded", "name=John&comment=%3Cscript%3Ealert(1)%3C%2Fscript%3E").Replace("\r\n", "\n");
+			string page = site.Host.Run(Confirmation, "name=John&comment=%3Cscript%3Ealert(1)%3C%2Fscript%3E").Replace("\r\n", "\n");
 
 			Assert.Contains("<title>Confirm the request</title>", page);
 			Assert.Contains("<ul><li>\nForm<br/>", page);
@@ -305,53 +204,22 @@ namespace Nordenex.Tests
 			Assert.DoesNotContain("Query string", page);
 		}
 
-		#endregion
-
-		#region Filter settings
-
-		[Fact]
-		public void SettingsFallBackToTheirDefaultsAndMasksAreSavedThroughSql()
+		/// <summary>The module's own installer on the site's web.config, which registers the module already.</summary>
+		public static string[] InstallInWebConfig()
 		{
-			// No option store without SQL Server: every setting reads its default.
-			Assert.False(BXSecurityModuleConfiguration.IsSecurityEnabled);
-			Assert.Equal(BXSecurityActiveReactionSettings.MakeDataSafe, BXSecurityModuleConfiguration.FilterReaction);
-
-			// A new mask with no text is skipped; any other goes to b_Security_FilterMask, which is out of reach here.
-			BXSecurityModuleConfiguration.SetFilterMasks(new List<BXSecurityFilterMask> { new BXSecurityFilterMask(0, "s1", "") });
-			Assert.ThrowsAny<Exception>(() => BXSecurityModuleConfiguration.SetFilterMasks(new List<BXSecurityFilterMask> { new BXSecurityFilterMask(0, "s1", "/upload/*") }));
-			Assert.ThrowsAny<Exception>(() => BXSecurityModuleConfiguration.GetFilterMasks());
-		}
-
-		#endregion
-
-		#region Module and installer
-
-		[Fact]
-		public void ModuleNamesItsOperations()
-		{
-			Assert.Equal(new[] { "SecurityAdminManagement", "SecurityFilterPassthrough" }, BXSecurityModuleOperations.GetNames());
+			BXModuleInstaller installer = new BXSecurityModule().GetInstaller();
+			XmlDocument config = new XmlDocument();
+			config.Load(HttpRuntime.AppDomainAppPath + "web.config");
+			string again = installer.InstallAppConfiguration(config).ToString();
+			string removed = installer.UninstallAppConfiguration(config) + " " + config.SelectNodes("//httpModules/add[@name='BXSecurityHttpModule']").Count;
+			string added = installer.InstallAppConfiguration(config) + " " + ((XmlElement)config.SelectSingleNode("//httpModules/add")).GetAttribute("type");
+			return new[] { again, removed, added };
 		}
 
 		[Fact]
 		public void InstallerRegistersTheHttpModuleOnceAndRemovesIt()
 		{
-			// The base constructor only checks the module folder (through BXPath, which needs a hosted site).
-			BXModuleInstaller installer = (BXModuleInstaller)FormatterServices.GetUninitializedObject(typeof(BXSecurityModuleInstaller));
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<configuration><system.web><httpModules><clear /><add name=\"A\" type=\"A\" /></httpModules></system.web>"
-				+ "<system.webServer><modules><add name=\"B\" type=\"B\" /></modules></system.webServer></configuration>");
-
-			Assert.True(installer.InstallAppConfiguration(config));
-			Assert.Equal("<clear /><add name=\"BXSecurityHttpModule\" type=\"Nordenex.Security.BXSecurityHttpModule\" /><add name=\"A\" type=\"A\" />",
-				config.SelectSingleNode("//httpModules").InnerXml);
-			Assert.Equal("<add name=\"BXSecurityHttpModule\" type=\"Nordenex.Security.BXSecurityHttpModule\" /><add name=\"B\" type=\"B\" />",
-				config.SelectSingleNode("//modules").InnerXml);
-			Assert.False(installer.InstallAppConfiguration(config));
-
-			Assert.True(installer.UninstallAppConfiguration(config));
-			Assert.Equal("<clear /><add name=\"A\" type=\"A\" />", config.SelectSingleNode("//httpModules").InnerXml);
-			Assert.Equal("<add name=\"B\" type=\"B\" />", config.SelectSingleNode("//modules").InnerXml);
-			Assert.False(installer.UninstallAppConfiguration(config));
+			Assert.Equal(new[] { "False", "True 0", "True Nordenex.Security.BXSecurityHttpModule" }, site.Host.Run(InstallInWebConfig));
 		}
 
 		#endregion

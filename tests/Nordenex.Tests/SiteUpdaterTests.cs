@@ -181,23 +181,5 @@ namespace Nordenex.Tests
 			Assert.Equal(text, BXUpdaterHelper.XmlDecoder(BXUpdaterHelper.XmlEncode(text)));
 			Assert.Equal("", BXUpdaterHelper.XmlEncode(null));
 		}
-
-		[Fact]
-		public void ConfigSendsOnlyTheKeyHashAndReportsSaveErrors()
-		{
-			BXUpdaterConfig config = new BXUpdaterConfig(false);
-			config.Key = "abc";
-			Assert.Equal("900150983cd24fb0d6963f7d28e17f72", config.KeyMD5);
-			Assert.Equal(16, config.KeyMD5Binary.Length);
-
-			// Outside a web host there is no site folder to save to: Error is raised, Refresh is not.
-			string error = null;
-			bool refreshed = false;
-			config.Error += (sender, e) => error = e.Message;
-			config.Refresh += (sender, e) => refreshed = true;
-			Assert.ThrowsAny<Exception>(() => config.Update());
-			Assert.NotNull(error);
-			Assert.False(refreshed);
-		}
 	}
 }

@@ -26,7 +26,6 @@ namespace Nordenex.Modules
 		private string sitePath;
 		private BXModule module;
 		private string moduleId;
-		private string modulePath;
 		private BXModuleInstallerInfo installerInfo;
 		private bool installError;
 
@@ -38,18 +37,13 @@ namespace Nordenex.Modules
 			this.moduleId = module.ModuleId;
 			installerInfo = new BXModuleInstallerInfo();
 			string pathToCheck = BXPath.ToPhysicalPath(String.Format("~/nordenex/modules/{0}/",moduleId));
-			// A module's folder may be named in lower case ("main" for the "Main" module), which
-			// only a case-insensitive file system finds under the module's id.
-			if (!Directory.Exists(pathToCheck))
-				pathToCheck = BXPath.ToPhysicalPath(String.Format("~/nordenex/modules/{0}/", moduleId.ToLowerInvariant()));
-			modulePath = pathToCheck;
 			if (!Directory.Exists(pathToCheck))
 				throw new ArgumentException(String.Format("'{0}' module is not found", moduleId));
 		}
 
 		public string ModulePath
 		{
-			get { return modulePath; }
+			get { return BXPath.ToPhysicalPath(String.Format("~/nordenex/modules/{0}/", this.ModuleId)); }
 		}
 
 		public string ModuleId

@@ -67,6 +67,38 @@ CREATE TABLE [b_IBlockSection] (
 	CONSTRAINT [PK_b_IBlockSection] PRIMARY KEY ([ID])
 )
 GO
+-- Keeps the nested set of a block's sections (LeftMargin, RightMargin, DepthLevel), which the code reads
+-- (trees, chains, a block's top sections) and never writes: siblings in order of Sort, then ID
+CREATE TRIGGER [b_IBlockSection_Tree] ON [b_IBlockSection]
+AFTER INSERT, UPDATE, DELETE
+AS
+BEGIN
+	SET NOCOUNT ON
+	IF TRIGGER_NESTLEVEL() > 1 RETURN
+	;WITH [tree] ([ID], [IBlockId], [Depth], [Path]) AS (
+		SELECT s.[ID], s.[IBlockId], 1,
+			CAST(RIGHT('0000000000' + CAST(s.[Sort] AS varchar(10)), 10) + RIGHT('0000000000' + CAST(s.[ID] AS varchar(10)), 10) AS varchar(900))
+		FROM [b_IBlockSection] s
+		WHERE s.[SectionId] IS NULL
+			AND s.[IBlockId] IN (SELECT [IBlockId] FROM inserted UNION SELECT [IBlockId] FROM deleted)
+		UNION ALL
+		SELECT c.[ID], c.[IBlockId], t.[Depth] + 1,
+			CAST(t.[Path] + RIGHT('0000000000' + CAST(c.[Sort] AS varchar(10)), 10) + RIGHT('0000000000' + CAST(c.[ID] AS varchar(10)), 10) AS varchar(900))
+		FROM [b_IBlockSection] c
+		INNER JOIN [tree] t ON c.[SectionId] = t.[ID]
+	), [numbered] AS (
+		SELECT [ID], [IBlockId], [Depth], [Path], ROW_NUMBER() OVER (PARTITION BY [IBlockId] ORDER BY [Path]) AS [N]
+		FROM [tree]
+	)
+	UPDATE s SET
+		[DepthLevel] = n.[Depth],
+		[LeftMargin] = 2 * n.[N] - n.[Depth],
+		[RightMargin] = 2 * n.[N] - n.[Depth] + 1
+			+ 2 * (SELECT COUNT(*) FROM [numbered] d WHERE d.[IBlockId] = n.[IBlockId] AND d.[Path] LIKE n.[Path] + '_%')
+	FROM [b_IBlockSection] s
+	INNER JOIN [numbered] n ON n.[ID] = s.[ID]
+END
+GO
 -- Elements and their links to sections
 CREATE TABLE [b_IBlockElement] (
 	[ID] int IDENTITY(1,1) NOT NULL,

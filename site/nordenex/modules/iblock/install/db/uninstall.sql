@@ -1,4 +1,5 @@
 DROP PROCEDURE [IBlockElement_IncViewsCount]
+DROP TRIGGER [b_IBlockSection_Tree]
 GO
 DROP TABLE [b_IBlockElementInSection]
 DROP TABLE [b_IBlockElement]
