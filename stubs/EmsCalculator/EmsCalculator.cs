@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace EmsCalculatorStandIn
@@ -20,7 +18,7 @@ namespace EmsCalculatorStandIn
 	/// service sends the ids of its city list, which comes from EMS itself at a fixed address and
 	/// is not served here); an international one names the country by its two-letter code.
 	/// </summary>
-	public sealed class EmsCalculator : IDisposable
+	public sealed class EmsCalculator : StandIns.HttpStandIn
 	{
 		/// <summary>A zone's tariff: the price of the first 0.5 kg (goods, documents), each further 0.5 kg, the term in days.</summary>
 		private sealed class Zone
@@ -53,77 +51,30 @@ namespace EmsCalculatorStandIn
 			{ "LV", Europe }, { "NL", Europe }, { "NO", Europe }, { "PL", Europe }, { "SE", Europe }
 		};
 
-		private readonly HttpListener listener = new HttpListener();
-		private Thread thread;
-
 		/// <param name="port">0 takes a free port.</param>
 		public EmsCalculator(int port)
+			: base(port)
 		{
-			if (port == 0)
-			{
-				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				port = ((IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
-			}
-			Port = port;
 		}
-
-		public int Port { get; private set; }
 
 		/// <summary>What the EMS settings' ServiceUrl is set to.</summary>
 		public string Url
 		{
-			get { return "http://127.0.0.1:" + Port.ToString(CultureInfo.InvariantCulture) + "/api/rest/"; }
+			get { return Root + "/api/rest/"; }
 		}
 
-		public void Start()
+		protected override string Prefix
 		{
-			listener.Prefixes.Add(Url);
-			listener.Start();
-			thread = new Thread(Serve) { IsBackground = true, Name = "EMS calculator stand-in" };
-			thread.Start();
+			get { return Url; }
 		}
 
-		public void Dispose()
+		protected override void Answer(HttpListenerContext context)
 		{
-			listener.Close();
-			if (thread != null)
-				thread.Join(5000);
-		}
-
-		private void Serve()
-		{
-			while (true)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
-				{
-					return;
-				}
-
-				try
-				{
-					object reply = context.Request.HttpMethod == "GET" ? Answer(context.Request.QueryString) : Fail("method", "Only GET is served");
-					byte[] body = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "rsp", reply } }));
-					context.Response.ContentType = "application/json; charset=utf-8";
-					context.Response.ContentLength64 = body.Length;
-					context.Response.OutputStream.Write(body, 0, body.Length);
-				}
-				catch (Exception e)
-				{
-					Console.Error.WriteLine(e);
-					context.Response.StatusCode = 500;
-				}
-				finally
-				{
-					context.Response.Close();
-				}
-			}
+			object reply = context.Request.HttpMethod == "GET" ? Answer(context.Request.QueryString) : Fail("method", "Only GET is served");
+			byte[] body = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "rsp", reply } }));
+			context.Response.ContentType = "application/json; charset=utf-8";
+			context.Response.ContentLength64 = body.Length;
+			context.Response.OutputStream.Write(body, 0, body.Length);
 		}
 
 		private static object Answer(NameValueCollection query)

@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Web;
 
 namespace RussianPostCalculatorStandIn
@@ -19,7 +17,7 @@ namespace RussianPostCalculatorStandIn
 	/// &lt;span id="TarifValue"&gt;price&lt;/span&gt;; a request it can't price gets a page with the reason
 	/// and no such span.
 	/// </summary>
-	public sealed class RussianPostCalculator : IDisposable
+	public sealed class RussianPostCalculator : StandIns.HttpStandIn
 	{
 		/// <summary>A posting type: its price before weight, its weight limit, whether the declared value is insured.</summary>
 		private sealed class Posting
@@ -54,83 +52,36 @@ namespace RussianPostCalculatorStandIn
 		/// <summary>Declared value fee, in percent.</summary>
 		private const decimal InsuranceRate = 4m;
 
-		private readonly HttpListener listener = new HttpListener();
-		private Thread thread;
-
 		/// <param name="port">0 takes a free port.</param>
 		public RussianPostCalculator(int port)
+			: base(port)
 		{
-			if (port == 0)
-			{
-				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				port = ((IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
-			}
-			Port = port;
 		}
-
-		public int Port { get; private set; }
 
 		/// <summary>What the Russian Post settings' ServiceUrl is set to.</summary>
 		public string Url
 		{
-			get { return "http://127.0.0.1:" + Port.ToString(CultureInfo.InvariantCulture) + "/autotarif/Autotarif.aspx"; }
+			get { return Root + "/autotarif/Autotarif.aspx"; }
 		}
 
-		public void Start()
+		protected override string Prefix
 		{
-			listener.Prefixes.Add("http://127.0.0.1:" + Port.ToString(CultureInfo.InvariantCulture) + "/autotarif/");
-			listener.Start();
-			thread = new Thread(Serve) { IsBackground = true, Name = "Russian Post calculator stand-in" };
-			thread.Start();
+			get { return Root + "/autotarif/"; }
 		}
 
-		public void Dispose()
+		protected override void Answer(HttpListenerContext context)
 		{
-			listener.Close();
-			if (thread != null)
-				thread.Join(5000);
-		}
-
-		private void Serve()
-		{
-			while (true)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
-				{
-					return;
-				}
-
-				try
-				{
-					string text;
-					decimal price = 0;
-					string error = context.Request.HttpMethod == "GET" ? Price(context.Request.QueryString, out price) : "Only GET is served";
-					if (error == null)
-						text = "<span id=\"TarifValue\">" + price.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',') + "</span>";
-					else
-						text = "<span id=\"ErrorText\">" + HttpUtility.HtmlEncode(error) + "</span>";
-					byte[] body = Encoding.UTF8.GetBytes("<html><body>" + text + "</body></html>");
-					context.Response.ContentType = "text/html; charset=utf-8";
-					context.Response.ContentLength64 = body.Length;
-					context.Response.OutputStream.Write(body, 0, body.Length);
-				}
-				catch (Exception e)
-				{
-					Console.Error.WriteLine(e);
-					context.Response.StatusCode = 500;
-				}
-				finally
-				{
-					context.Response.Close();
-				}
-			}
+			string text;
+			decimal price = 0;
+			string error = context.Request.HttpMethod == "GET" ? Price(context.Request.QueryString, out price) : "Only GET is served";
+			if (error == null)
+				text = "<span id=\"TarifValue\">" + price.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',') + "</span>";
+			else
+				text = "<span id=\"ErrorText\">" + HttpUtility.HtmlEncode(error) + "</span>";
+			byte[] body = Encoding.UTF8.GetBytes("<html><body>" + text + "</body></html>");
+			context.Response.ContentType = "text/html; charset=utf-8";
+			context.Response.ContentLength64 = body.Length;
+			context.Response.OutputStream.Write(body, 0, body.Length);
 		}
 
 		/// <summary>The price of the request, or the reason it has none.</summary>

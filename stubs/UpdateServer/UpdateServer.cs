@@ -7,9 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Web;
 using System.Xml;
 
@@ -26,83 +24,31 @@ namespace UpdateServerStandIn
 	/// format: a gzip of entries (5 character stamp length, stamp "size|name|crc", content), whose
 	/// "/update_info.xml" entry says what the package holds.
 	/// </summary>
-	public sealed class UpdateServer : IDisposable
+	public sealed class UpdateServer : StandIns.HttpStandIn
 	{
 		private const string ListPage = "net_updater_list.php";
 		private const string DescriptionEntry = "/update_info.xml";
 
 		private readonly string packageFolder;
-		private readonly HttpListener listener = new HttpListener();
-		private Thread thread;
-
 		/// <param name="port">0 takes a free port.</param>
 		public UpdateServer(string packageFolder, int port)
+			: base(port)
 		{
 			this.packageFolder = Path.GetFullPath(packageFolder);
-			if (port == 0)
-			{
-				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				port = ((IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
-			}
-			Port = port;
 		}
-
-		public int Port { get; private set; }
 
 		/// <summary>What the updater config's updateUrl is set to (no trailing "/").</summary>
 		public string Url
 		{
-			get { return "http://127.0.0.1:" + Port.ToString(CultureInfo.InvariantCulture); }
+			get { return Root; }
 		}
 
-		public void Start()
+		protected override string Prefix
 		{
-			listener.Prefixes.Add(Url + "/");
-			listener.Start();
-			thread = new Thread(Serve) { IsBackground = true, Name = "update server stand-in" };
-			thread.Start();
+			get { return Root + "/"; }
 		}
 
-		public void Dispose()
-		{
-			listener.Close();
-			if (thread != null)
-				thread.Join(5000);
-		}
-
-		private void Serve()
-		{
-			while (true)
-			{
-				HttpListenerContext context;
-				try
-				{
-					context = listener.GetContext();
-				}
-				catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
-				{
-					return;
-				}
-
-				try
-				{
-					Answer(context);
-				}
-				catch (Exception e)
-				{
-					Console.Error.WriteLine(e);
-					context.Response.StatusCode = 500;
-				}
-				finally
-				{
-					context.Response.Close();
-				}
-			}
-		}
-
-		private void Answer(HttpListenerContext context)
+		protected override void Answer(HttpListenerContext context)
 		{
 			NameValueCollection form;
 			using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web.Hosting;
 using System.Web.Script.Serialization;
@@ -21,9 +20,9 @@ namespace Nordenex.Tests
 	{
 	}
 
-	// Blogs without SQL Server: entities as the code keeps them before a query, the SQL their
-	// lists filter with, the rules checked before any SQL runs, post and comment markup, the
-	// syndication agent, the search indexer, the rating components and the module.
+	// Blogs in a site made from site/ (main installed, no blog tables): the rules checked before
+	// any SQL runs, post and comment markup, the syndication agent, the search indexer, the rating
+	// components and the module.
 	public class BlogTests : IClassFixture<BlogSite>
 	{
 		private readonly BlogSite site;

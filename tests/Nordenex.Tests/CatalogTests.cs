@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
@@ -38,10 +37,9 @@ namespace Nordenex.Tests
 		}
 	}
 
-	// The trade catalog without SQL Server: entities as the code keeps them before a query, the
-	// SQL their filters turn into, prices and VAT, discount rules, the CommerceML import of the
-	// sample files in tests/data/catalog/ stage by stage, and the module. Work that needs the
-	// database runs in CatalogHostedSite up to SqlClient.
+	// The trade catalog: prices and VAT, discount rules, the CommerceML import of the sample files
+	// in tests/data/catalog/ stage by stage, and the installer. Work that needs the catalog's
+	// tables runs in CatalogHostedSite up to the database, which has none of them.
 	public class CatalogTests : IClassFixture<CatalogHostedSite>, IDisposable
 	{
 		private readonly CatalogHostedSite site;

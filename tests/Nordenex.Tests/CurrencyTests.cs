@@ -12,9 +12,8 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	// Currencies without SQL Server: conversions that need no stored rate, the SQL the lookups
-	// filter with, currencies as read back from their localization XML, and the module up to the
-	// point where a query would start.
+	// Currencies: conversions that need no stored rate, currencies as read back from their
+	// localization XML, and the module's admin menu in a site made from site/.
 	public class CurrencyTests
 	{
 		#region Currencies and exchange rates

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Script.Serialization;
@@ -104,9 +103,9 @@ namespace Nordenex.Tests
 		}
 	}
 
-	// The forum without SQL Server: entities as the code keeps them before any query, the SQL that
-	// their filters become, the rules checked before a query starts, the post and signature chains
-	// and the module's messages in a hosted site, the rating components and the search indexer.
+	// The forum in a site made from site/ (main installed, no forum tables): the rules checked
+	// before a query starts, the post and signature chains, the module's messages, the rating
+	// components, the search indexer and the installer.
 	public class ForumTests : IClassFixture<ForumHostedSite>
 	{
 		private readonly ForumHostedSite site;

@@ -14,9 +14,9 @@ using Xunit;
 
 namespace Nordenex.Tests
 {
-	// Info blocks without SQL Server: entities as the code keeps them before any query, the SQL
-	// the filters turn into, comparison lists in the session, the toolbar, the indexers' rules
-	// and the module's message handling up to the point where a query would start.
+	// Info blocks: the SQL the filters turn into, comparison lists in the session, the toolbar in a
+	// site made from site/, and the module's message handling up to the point where a query would
+	// start.
 	public class IBlockTests : IClassFixture<IBlockTests.Site>, IDisposable
 	{
 		/// <summary>A site made from site/: the toolbar's links are made against its virtual root.</summary>
