@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.Security;
 using System.Xml;
 using Nordenex.Modules;
 using Nordenex.Security;
@@ -26,6 +27,7 @@ namespace Nordenex.Tests
 			private readonly string contentType;
 			private readonly byte[] body;
 			public readonly ManualResetEvent Ended = new ManualResetEvent(false);
+			public string Cookie;
 
 			public PostRequest(string contentType, string body, TextWriter output)
 				: base("page.aspx", "", output)
@@ -52,6 +54,8 @@ namespace Nordenex.Tests
 					return contentType;
 				if (index == HeaderContentLength)
 					return body.Length.ToString();
+				if (index == HeaderCookie)
+					return Cookie;
 				return base.GetKnownRequestHeader(index);
 			}
 		}
@@ -172,20 +176,25 @@ namespace Nordenex.Tests
 		#region The confirmation page, the installer
 
 		/// <summary>
-		/// The page that a user who may pass the filter gets for a flagged POST: the module keeps his
-		/// values (LeaveDangerousData) and transfers the request to it.
+		/// A flagged POST of a signed-in user whose role may pass the filter: the module keeps his
+		/// values and, as the form has no CSRF token, transfers the request to its confirmation page.
 		/// </summary>
 		public static string Confirmation(string body)
 		{
+			BXSecurityModuleConfiguration.IsSecurityEnabled = true;
+			MembershipCreateStatus status;
+			BXUserManager.Create("sam", null, "secret1", "sam@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
+			// The operation as the module's installer creates it behind the licence check.
+			BXRoleOperationManager.Create(BXSecurityModuleOperations.FilterPassthrough, "Security");
+			BXRoleManager.Create("Moderators");
+			BXRoleManager.AddRolesToOperations(new[] { "Moderators" }, new[] { BXSecurityModuleOperations.FilterPassthrough });
+			BXRoleManager.AddUserToRole("sam", Membership.Provider.Name, "Moderators");
+			HttpCookie cookie = FormsAuthentication.GetAuthCookie("sam", false);
+
 			StringWriter output = new StringWriter();
-			HttpContext context = new HttpContext(new PostRequest(Form, body, output));
-			BXSecurityFilterDataInternal data = new BXSecurityFilterDataInternal(new BXSecurityFilterRegexCollection(" "), BXSecurityActiveReactionSettings.LeaveDangerousData);
-			BXUrlEncodedProcessor processor = new BXUrlEncodedProcessor();
-			processor.Init(context.Request.Filter, context.Request.ContentEncoding, data.PostFilter());
-			context.Request.Filter = new BXSecurityRequestFilter(processor);
-			HttpContext.Current = context;
-			((IHttpHandler)new BXSecurityRequestConfirmationHandler(data)).ProcessRequest(context);
-			context.Response.Flush();
+			PostRequest request = new PostRequest(Form, body, output) { Cookie = cookie.Name + "=" + cookie.Value };
+			HttpRuntime.ProcessRequest(request);
+			request.Ended.WaitOne(30000);
 			return output.ToString();
 		}
 
