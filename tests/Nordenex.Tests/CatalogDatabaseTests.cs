@@ -16,16 +16,16 @@ namespace Nordenex.Tests
 {
 	/// <summary>
 	/// Currencies, the trade catalog and its CommerceML import, and the commerce site's settings on
-	/// the SQL Server stand-in: main's, iblock's, search's (which indexes the blocks), currency's and
-	/// catalog's install scripts, the modules registered as installed, a language, a site, the system
-	/// roles and the national currency (what the installers' data steps write), and the jobs run
-	/// through the parts' own API.
+	/// the SQL Server stand-in, in a site as main's installer leaves it (InstalledSite) with iblock's,
+	/// search's (which indexes the blocks), currency's and catalog's install scripts, the system roles
+	/// and the national currency (what the installers' data steps write), and the jobs run through
+	/// the parts' own API.
 	/// </summary>
 	public class CatalogDatabaseTests : IClassFixture<CatalogDatabaseTests.Site>
 	{
-		public sealed class Site : DatabaseSite
+		public sealed class Site : InstalledSite
 		{
-			public Site() : base(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(Nordenex.Search.BXSearchModule), typeof(BXCurrencyModule), typeof(BXCatalogModule))
+			public Site() : base(typeof(BXIBlockModule), typeof(Nordenex.Search.BXSearchModule), typeof(BXCurrencyModule), typeof(BXCatalogModule))
 			{
 				Host.Run(CatalogJobs.Prepare);
 			}
@@ -124,14 +124,6 @@ namespace Nordenex.Tests
 
 		public static bool Prepare()
 		{
-			BXModuleManager.RegisterModuleInstallation("main");
-			BXModuleManager.RegisterModuleInstallation("iblock");
-			BXModuleManager.RegisterModuleInstallation("search");
-			BXModuleManager.RegisterModuleInstallation("currency");
-			BXModuleManager.RegisterModuleInstallation("catalog");
-			BXApplicationHelper.ApplicationStart(new System.Web.HttpApplication());
-			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
-			new BXSite { Id = SiteId, Name = "Shop", LanguageId = "en", Directory = "/", Active = true, Default = true }.Save();
 			// The system roles, with the ids main's installer gives them.
 			foreach (string role in new[] { "Admin", "Guest", "User" })
 				BXRoleManager.Create(role);

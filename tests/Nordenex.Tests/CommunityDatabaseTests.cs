@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
@@ -20,28 +18,15 @@ using Xunit;
 namespace Nordenex.Tests
 {
 	// The community modules (009 private messages and ratings, 008 blogs, 011 forums) against the SQL
-	// Server stand-in, on main's, search's and their own install scripts.
-	public class CommunitySite : DatabaseSite
+	// Server stand-in, in a site as main's installer leaves it, on search's and their own install
+	// scripts. The site's start hands the licence part its hooks (votes start the rating
+	// synchronizer's agent, whose scheduler asks the licence) and registers the modules' listeners
+	// and mail events.
+	public class CommunitySite : InstalledSite
 	{
 		public CommunitySite()
-			: base(typeof(Nordenex.Main.BXMain), typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule),
-				typeof(Nordenex.Blog.BXBlogModule), typeof(Nordenex.Forum.BXForumModule))
+			: base(typeof(Nordenex.Search.BXSearchModule), typeof(BXCommunicationUtilityModule), typeof(Nordenex.Blog.BXBlogModule), typeof(Nordenex.Forum.BXForumModule))
 		{
-			// The site's start, which hands the licence part its hooks (votes start the rating
-			// synchronizer's agent, whose scheduler asks the licence) and registers the modules'
-			// listeners and mail events.
-			Host.Run(() =>
-			{
-				// What the installers' data steps make in C#: the modules' registration (before
-				// anything reads the installed modules), the language, the default site.
-				foreach (string id in new[] { "main", "search", "CommunicationUtility", "Blog", "forum" })
-					BXModuleManager.RegisterModuleInstallation(id);
-				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
-				new BXSite { Id = "default", LanguageId = "en", Culture = "en-US", Name = "Default", SiteName = "Site", Default = true, Active = true, Sort = 100,
-					Directory = "", DocRoot = "", ServerName = "", DomainLimited = false }.Save();
-				BXApplicationHelper.ApplicationStart(new HttpApplication());
-				return 0;
-			});
 		}
 	}
 
@@ -117,21 +102,7 @@ namespace Nordenex.Tests
 			if (session != null)
 				SessionStateUtility.AddHttpSessionStateToContext(context, session);
 			context.User = new BXPrincipal(new BXIdentity(userId, "u" + userId, "BXSqlMembershipProvider"));
-			HttpContext previous = HttpContext.Current;
-			HttpContext.Current = context;
-			try
-			{
-				typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
-				handler.ProcessRequest(context);
-			}
-			catch (ThreadAbortException)
-			{
-				Thread.ResetAbort();
-			}
-			finally
-			{
-				HttpContext.Current = previous;
-			}
+			DatabaseSiteHost.ProcessRequest(handler, context);
 			context.Response.Flush();
 			return context.Response.StatusCode + " " + output;
 		}
@@ -143,8 +114,7 @@ namespace Nordenex.Tests
 			{
 				int voter = NewUser("rv-voter"), rated = NewUser("rv-rated");
 				BXRatingVoting voting = BXRatingVoting.CreateIfNeed(new BXRatedItem("USER", rated.ToString(), "USER"));
-				HttpSessionStateContainer session = new HttpSessionStateContainer("rvsession0000000000000000", new SessionStateItemCollection(),
-					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+				HttpSessionStateContainer session = DatabaseSiteHost.Session("rvsession0000000000000000");
 				// The voting component registers the voting in the session and builds the action URL with its token.
 				HttpContext.Current = new HttpContext(new SimpleWorkerRequest("default.aspx", "", TextWriter.Null));
 				SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, session);

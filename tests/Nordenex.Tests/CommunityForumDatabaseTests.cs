@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
@@ -94,9 +90,9 @@ namespace Nordenex.Tests
 					BXForumTopic topic = new BXForumTopic("Mailed", forum.Id, "mail-author") { AuthorId = author };
 					topic.Create();
 					NewForumPost(topic, author, "Start", 0);
-					new BXForumSubscription { SubscriberId = forumReader, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
-					new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "default" }.Create();
-					new BXForumSubscription { SubscriberId = author, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "default" }.Create();
+					new BXForumSubscription { SubscriberId = forumReader, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "s1" }.Create();
+					new BXForumSubscription { SubscriberId = topicReader, ForumId = forum.Id, TopicId = topic.Id, OnlyTopic = false, SiteId = "s1" }.Create();
+					new BXForumSubscription { SubscriberId = author, ForumId = forum.Id, TopicId = 0, OnlyTopic = false, SiteId = "s1" }.Create();
 					BXForumPost reply = NewForumPost(topic, author, "A [b]new[/b] post", 0);
 
 					// One e-mail a step: the rest goes to an agent, whose executor runs the next step.
@@ -121,7 +117,7 @@ namespace Nordenex.Tests
 					BXMailerTemplate template = new BXMailerTemplate("ForumNewPost") { Active = true, EmailFrom = "forum@example.org", EmailTo = "#EmailTo#", Bcc = "",
 						BodyType = BXMailerTemplateBodyType.Text, Subject = BXLoc.GetModuleMessage("en", "forum", "EventTemplate.ForumNewPost.Subject"),
 						Message = BXLoc.GetModuleMessage("en", "forum", "EventTemplate.ForumNewPost.Message") };
-					template.Sites.Add("default");
+					template.Sites.Add("s1");
 					template.Save();
 					BXOptionManager.SetOptionString("main", "MailerSmtpHost", "127.0.0.1");
 					BXOptionManager.SetOptionInt("main", "MailerSmtpPort", port);
@@ -145,63 +141,14 @@ namespace Nordenex.Tests
 					return string.Join("\n", r.ToArray());
 				}, smtp.Port);
 				// The forum's subscriber, then the topic's; the author's own subscription is left out.
-				Assert.Equal("again=False agent gone=True\nforumnewpost default mail-forum@example.org Mailed A <b>new</b> post True\n"
-					+ "forumnewpost default mail-topic@example.org Mailed A <b>new</b> post True\nsent=YY", result);
+				Assert.Equal("again=False agent gone=True\nforumnewpost s1 mail-forum@example.org Mailed A <b>new</b> post True\n"
+					+ "forumnewpost s1 mail-topic@example.org Mailed A <b>new</b> post True\nsent=YY", result);
 				string mail = smtp.WaitForMessages(2);
 				Assert.Contains("To: mail-forum@example.org", mail);
 				Assert.Contains("To: mail-topic@example.org", mail);
 				Assert.Contains("Subject: Site: Mailed", mail);
 				Assert.Contains("wrote in the topic \"Mailed\" of the forum \"Mail\" on ", mail);
 				Assert.Contains(": A new post (http://127.0.0.1/forum/", mail);
-			}
-		}
-
-		/// <summary>Debian's aiosmtpd on a free port of 127.0.0.1, printing what it receives.</summary>
-		private sealed class SmtpServer : IDisposable
-		{
-			private readonly Process process;
-			private readonly StringBuilder output = new StringBuilder();
-
-			public SmtpServer()
-			{
-				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
-				// Debian's python3, which has the package (another python3 may come first on the path).
-				process = Process.Start(new ProcessStartInfo(System.IO.File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3", "-u -m aiosmtpd -n -l 127.0.0.1:" + Port + " -c aiosmtpd.handlers.Debugging")
-					{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-				process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
-				process.BeginOutputReadLine();
-				process.BeginErrorReadLine();
-				for (int i = 0; i < 100; i++)
-				{
-					try { using (new TcpClient("127.0.0.1", Port)) return; }
-					catch (SocketException) { Thread.Sleep(100); }
-				}
-			}
-
-			public int Port { get; private set; }
-
-			public string WaitForMessages(int count)
-			{
-				for (int i = 0; i < 100; i++)
-				{
-					lock (output)
-						if (output.ToString().Split(new[] { "END MESSAGE" }, StringSplitOptions.None).Length > count)
-							break;
-					Thread.Sleep(100);
-				}
-				lock (output)
-					return output.ToString();
-			}
-
-			public void Dispose()
-			{
-				if (!process.HasExited)
-					process.Kill();
-				process.WaitForExit(5000);
-				process.Dispose();
 			}
 		}
 

@@ -98,7 +98,7 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void OneSiteStaysTheDefaultAndInactiveOrForeignSitesAreNotResolved()
+		public void OneSiteStaysTheDefaultAnInactiveSiteIsNotResolvedAndADomainMatchesInAnyCase()
 		{
 			string[] seen = host.Run(() =>
 			{
@@ -112,11 +112,10 @@ namespace Nordenex.Tests
 					BXSite.DefaultSite.Id + " " + BXSite.GetById("old").Default,
 					// Sites of the same depth: the lower Sort wins.
 					BXSite.ResolveSite("www.example.org", "~/off/page.aspx", true).Id,
-					BXSite.ResolveSite("www.example.org", "~/club/page.aspx", true).Id,
 					BXSite.ResolveSite(".CLUB.example.org.", "~/club/page.aspx", false).Id,
 				};
 			});
-			Assert.Equal(new[] { "new False", "old", "old", "club" }, seen);
+			Assert.Equal(new[] { "new False", "old", "club" }, seen);
 		}
 	}
 

@@ -4,9 +4,7 @@ using System.Collections.Specialized;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
@@ -328,39 +326,28 @@ namespace Nordenex.Tests
 		private static string Handle(IHttpHandler handler, string query, int userId)
 		{
 			StringWriter output = new StringWriter();
-			HttpContext previous = HttpContext.Current;
+			HttpContext previous = HttpContext.Current, context;
 			try
 			{
 				// The CSRF token belongs to the session, so it is read in a request of the same session.
 				HttpContext.Current = Request("", output);
-				HttpContext context = Request(query.Replace("{token}", BXCsrfToken.GenerateToken()), output);
+				context = Request(query.Replace("{token}", BXCsrfToken.GenerateToken()), output);
 				if (userId > 0)
 					context.User = new BXPrincipal(new BXIdentity(userId, BXUser.GetById(userId).UserName, Membership.Provider.Name));
-				HttpContext.Current = context;
-				// A handler runs inside the host's pipeline, where Response.End ends the request.
-				typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
-				try
-				{
-					handler.ProcessRequest(context);
-				}
-				catch (ThreadAbortException)
-				{
-					Thread.ResetAbort();
-				}
-				context.Response.Flush();
-				return context.Response.StatusCode + " " + output;
 			}
 			finally
 			{
 				HttpContext.Current = previous;
 			}
+			DatabaseSiteHost.ProcessRequest(handler, context);
+			context.Response.Flush();
+			return context.Response.StatusCode + " " + output;
 		}
 
 		private static HttpContext Request(string query, TextWriter output)
 		{
 			HttpContext context = new HttpContext(new SimpleWorkerRequest("handler.ashx", query, output));
-			SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("session1", new SessionStateItemCollection(),
-				new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+			SessionStateUtility.AddHttpSessionStateToContext(context, DatabaseSiteHost.Session("session1"));
 			return context;
 		}
 

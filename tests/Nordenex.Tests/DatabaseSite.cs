@@ -1,9 +1,15 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 using System.Xml;
 using Nordenex.Modules;
 
@@ -123,6 +129,36 @@ namespace Nordenex.Tests
 				HttpContext.Current = new HttpContext(new SimpleWorkerRequest("default.aspx", "", TextWriter.Null));
 		}
 
+		/// <summary>A session of the given id, as the session state module gives a request one.</summary>
+		public static HttpSessionStateContainer Session(string id)
+		{
+			return new HttpSessionStateContainer(id, new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
+				HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+		}
+
+		/// <summary>
+		/// Runs a handler on a request as the host's pipeline does (there Response.End ends the
+		/// request), the request being the current one meanwhile.
+		/// </summary>
+		public static void ProcessRequest(IHttpHandler handler, HttpContext context)
+		{
+			HttpContext previous = HttpContext.Current;
+			HttpContext.Current = context;
+			typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
+			try
+			{
+				handler.ProcessRequest(context);
+			}
+			catch (ThreadAbortException)
+			{
+				Thread.ResetAbort();
+			}
+			finally
+			{
+				HttpContext.Current = previous;
+			}
+		}
+
 		/// <summary>The module installer's own step that runs the scripts of its install\db folder.</summary>
 		public void ExecuteModuleSql(Type moduleType, string searchPattern)
 		{
@@ -137,6 +173,57 @@ namespace Nordenex.Tests
 			{
 				throw new InvalidOperationException(ex.InnerException.Message + " (" + moduleType.Name + ")", ex.InnerException);
 			}
+		}
+	}
+
+	/// <summary>Debian's aiosmtpd on a free port of 127.0.0.1, printing what it receives.</summary>
+	public sealed class SmtpServer : IDisposable
+	{
+		private readonly Process process;
+		private readonly StringBuilder output = new StringBuilder();
+
+		public SmtpServer()
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			// Debian's python3, which has the package (another python3 may come first on the path).
+			string python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
+			process = Process.Start(new ProcessStartInfo(python, "-u -m aiosmtpd -n -l 127.0.0.1:" + Port + " -c aiosmtpd.handlers.Debugging")
+				{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+			process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
+			for (int i = 0; i < 100; i++)
+			{
+				try { using (new TcpClient("127.0.0.1", Port)) return; }
+				catch (SocketException) { Thread.Sleep(100); }
+			}
+		}
+
+		public int Port { get; private set; }
+
+		/// <summary>What the server printed once it has received the given number of messages (or after 10 seconds).</summary>
+		public string WaitForMessages(int count)
+		{
+			for (int i = 0; i < 100; i++)
+			{
+				lock (output)
+					if (output.ToString().Split(new[] { "END MESSAGE" }, StringSplitOptions.None).Length > count)
+						break;
+				Thread.Sleep(100);
+			}
+			lock (output)
+				return output.ToString();
+		}
+
+		public void Dispose()
+		{
+			if (!process.HasExited)
+				process.Kill();
+			process.WaitForExit(5000);
+			process.Dispose();
 		}
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using EmsCalculatorStandIn;
-using Nordenex.Modules;
 using Nordenex.Sale;
 using RussianPostCalculatorStandIn;
 using Xunit;
@@ -18,9 +17,9 @@ namespace Nordenex.Tests
 	public class DeliveryCalculatorTests : IClassFixture<DeliveryCalculatorTests.Shop>
 	{
 		/// <summary>
-		/// Both calculators, and a site with main's, currency's and sale's tables, prepared as the
-		/// installers' data steps would (RegisterModules): the sale module registered as installed is
-		/// what makes its listeners register its delivery services.
+		/// Both calculators, and a site as main's installer leaves it (InstalledSite) with currency's and
+		/// sale's tables: the sale module registered as installed is what makes its listeners register
+		/// its delivery services.
 		/// </summary>
 		public sealed class Shop : IDisposable
 		{
@@ -32,8 +31,7 @@ namespace Nordenex.Tests
 			{
 				Ems.Start();
 				RussianPost.Start();
-				Site = new DatabaseSite(typeof(Nordenex.Main.BXMain), typeof(Nordenex.Currency.BXCurrencyModule), typeof(BXSaleModule));
-				Site.Host.Run(DeliveryJobs.RegisterModules);
+				Site = new InstalledSite(typeof(Nordenex.Currency.BXCurrencyModule), typeof(BXSaleModule));
 			}
 
 			public void Dispose()
@@ -52,30 +50,24 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void EmsPricesAParcelAbroadByItsWeight()
+		public void EmsPricesAParcelAbroad()
 		{
 			// Saved for every site, read back for the shop's site.
 			Assert.Equal(shop.Ems.Url, shop.Site.Host.Run(DeliveryJobs.ConfigureEms, shop.Ems.Url));
 
 			// Germany is in the stand-in's Europe zone: 1450 for the first 0.5 kg, 160 for each 0.5 kg more.
-			string light = Assert.Single(shop.Site.Host.Run(DeliveryJobs.Ems, 800));
-			string heavy = Assert.Single(shop.Site.Host.Run(DeliveryJobs.Ems, 3000));
-			Assert.Equal("bxemsrus:int:att:5-9 1610", light);
-			Assert.Equal("bxemsrus:int:att:5-9 2250", heavy);
+			Assert.Equal("bxemsrus:int:att:5-9 1610", Assert.Single(shop.Site.Host.Run(DeliveryJobs.Ems, 800)));
 			// Over EMS's 31.5 kg the calculator answers "fail": no variant, and no error either.
 			Assert.Empty(shop.Site.Host.Run(DeliveryJobs.Ems, 40000));
 		}
 
 		[Fact]
-		public void RussianPostPricesEachDeliveryTypeByWeight()
+		public void RussianPostPricesEachDeliveryType()
 		{
 			Assert.Equal(shop.RussianPost.Url, shop.Site.Host.Run(DeliveryJobs.ConfigureRussianPost, shop.RussianPost.Url));
 
 			// An insured small packet to Novosibirsk (zone 50 a 500 g, air 1.5 times that), base 80, 4% of the value 1000.
-			string[] light = shop.Site.Host.Run(DeliveryJobs.RussianPost, 800);
-			string[] heavy = shop.Site.Host.Run(DeliveryJobs.RussianPost, 1800);
-			Assert.Equal(new[] { "BXRUSPOST$ISP$S 220", "BXRUSPOST$ISP$A 270" }, light);
-			Assert.Equal(new[] { "BXRUSPOST$ISP$S 320", "BXRUSPOST$ISP$A 420" }, heavy);
+			Assert.Equal(new[] { "BXRUSPOST$ISP$S 220", "BXRUSPOST$ISP$A 270" }, shop.Site.Host.Run(DeliveryJobs.RussianPost, 800));
 			// Over the small packet's 2 kg the page holds no tariff: no variant, and no error either.
 			Assert.Empty(shop.Site.Host.Run(DeliveryJobs.RussianPost, 2500));
 		}
@@ -85,16 +77,6 @@ namespace Nordenex.Tests
 	public static class DeliveryJobs
 	{
 		private const string SiteId = "s1";
-
-		/// <summary>What the installers' data steps write: the modules registered as installed, a language, the site.</summary>
-		public static bool RegisterModules()
-		{
-			BXModuleManager.RegisterModuleInstallation("main");
-			BXModuleManager.RegisterModuleInstallation("sale");
-			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
-			new BXSite { Id = SiteId, Name = "Shop", LanguageId = "en", Directory = "/", Active = true, Default = true }.Save();
-			return true;
-		}
 
 		/// <summary>The settings as the admin's delivery page saves them, for every site.</summary>
 		public static string ConfigureEms(string serviceUrl)

@@ -17,17 +17,16 @@ using Xunit;
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// Info blocks and search on the SQL Server stand-in: main's, iblock's and search's install
-	/// scripts, the modules registered as installed (what the installer's data step writes), a
-	/// language and a site, and the jobs run through the parts' own API.
+	/// Info blocks and search on the SQL Server stand-in, in a site as main's installer leaves it
+	/// (InstalledSite) with iblock's and search's install scripts, and the jobs run through the parts'
+	/// own API.
 	/// </summary>
 	public class IBlockSearchDatabaseTests : IClassFixture<IBlockSearchDatabaseTests.Site>
 	{
-		public sealed class Site : DatabaseSite
+		public sealed class Site : InstalledSite
 		{
-			public Site() : base(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(BXSearchModule))
+			public Site() : base(typeof(BXIBlockModule), typeof(BXSearchModule))
 			{
-				Host.Run(IBlockSearchJobs.Prepare);
 			}
 		}
 
@@ -141,18 +140,6 @@ namespace Nordenex.Tests
 	public static class IBlockSearchJobs
 	{
 		public const string SiteId = "s1";
-
-		public static bool Prepare()
-		{
-			BXModuleManager.RegisterModuleInstallation("main");
-			BXModuleManager.RegisterModuleInstallation("iblock");
-			BXModuleManager.RegisterModuleInstallation("search");
-			BXApplicationHelper.ApplicationStart(new System.Web.HttpApplication());
-			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
-			BXSite site = new BXSite { Id = SiteId, Name = "Site", LanguageId = "en", Directory = "/", Active = true, Default = true };
-			site.Save();
-			return true;
-		}
 
 		/// <summary>A type, a block on the site with the sections Sport and Music, and elements given as "name|section index|text|tags".</summary>
 		internal static BXIBlock Block(string name, bool index, params string[] elements)
@@ -388,8 +375,7 @@ namespace Nordenex.Tests
 			foreach (BXIBlockElement phone in phones)
 				phone.Save();
 
-			SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("s", new SessionStateItemCollection(),
-				new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+			SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, DatabaseSiteHost.Session("s"));
 			BXIBlockComparisonSettings settings = new BXIBlockComparisonSettings();
 			BXIBlockComparisonBlockSettings compared = new BXIBlockComparisonBlockSettings(block.Id);
 			compared.IdList.Add(items[0].Id);
@@ -477,8 +463,6 @@ namespace Nordenex.Tests
 				new BXSelect(BXSelectFieldPreparationMode.Normal, BXIBlockElement.Fields.ID, BXIBlockElement.Fields.Name,
 					BXIBlockElement.Fields.IBlock.Name, BXIBlockElement.Fields.Sections),
 				new BXQueryParams(new BXPagingOptions(1, 1)));
-			BXFilter f1 = new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
-					new BXFilterItem(BXIBlockElement.Fields.Sections.Section.Name, BXSqlFilterOperators.Equal, "Sport"));
 			foreach (BXIBlockElement e in page)
 				r.Add("page " + e.Name + "|" + e.IBlock.Name + "|" + e.GetSections()[0].Name + "|" + e.Sections.Count);
 			r.Add("total " + BXIBlockElement.Count(new BXFilter(

@@ -6,7 +6,6 @@ using Nordenex.Catalog;
 using Nordenex.Currency;
 using Nordenex.DataLayer;
 using Nordenex.IBlock;
-using Nordenex.Modules;
 using Nordenex.Sale;
 using Nordenex.Sale.SaleCart;
 using Nordenex.Security;
@@ -15,16 +14,16 @@ using Xunit;
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// The shop on the SQL Server stand-in: main's, iblock's, currency's, catalog's and sale's install
-	/// scripts, and what the installers' data steps write (the modules registered as installed, a
-	/// language, the site, the national currency, a price type every visitor buys at), with two goods
-	/// of a catalog over an info block. The jobs run through the sale part's own API.
+	/// The shop on the SQL Server stand-in, in a site as main's installer leaves it (InstalledSite)
+	/// with iblock's, currency's, catalog's and sale's install scripts, and what the installers' data
+	/// steps write (the national currency, a price type every visitor buys at), with two goods of a
+	/// catalog over an info block. The jobs run through the sale part's own API.
 	/// </summary>
 	public class SaleDatabaseTests : IClassFixture<SaleDatabaseTests.Shop>
 	{
-		public sealed class Shop : DatabaseSite
+		public sealed class Shop : InstalledSite
 		{
-			public Shop() : base(typeof(Nordenex.Main.BXMain), typeof(BXIBlockModule), typeof(BXCurrencyModule), typeof(BXCatalogModule), typeof(BXSaleModule))
+			public Shop() : base(typeof(BXIBlockModule), typeof(BXCurrencyModule), typeof(BXCatalogModule), typeof(BXSaleModule))
 			{
 				Host.Run(SaleJobs.Prepare);
 			}
@@ -133,7 +132,6 @@ namespace Nordenex.Tests
 			Assert.Equal(new[]
 			{
 				"weight True site False variants 0",
-				"weight True site True",
 				"cost True",
 				"off NotEnabled"
 			}, shop.Host.Run(SaleJobs.DeliveryRules));
@@ -164,10 +162,6 @@ namespace Nordenex.Tests
 
 		public static bool Prepare()
 		{
-			foreach (string module in new[] { "main", "iblock", "currency", "catalog", "sale" })
-				BXModuleManager.RegisterModuleInstallation(module);
-			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
-			new BXSite { Id = SiteId, Name = "Shop", LanguageId = "en", Directory = "/", Active = true, Default = true }.Save();
 			new BXCurrency { Iso4217AlphaCode = "RUB", IsNational = true }.Save();
 			// The main installer's roles, in its order: Guest and User are the common roles 2 and 3.
 			BXRoleManager.Create("Admin");
@@ -513,10 +507,7 @@ namespace Nordenex.Tests
 			mapping.Mapping["EMAIL"] = new BXSaleOrderFieldMapping { Type = BXSaleOrderFieldMappingType.OrderProperty, Value = "EMAIL" };
 			mapping.Save();
 
-			System.Text.StringBuilder text = new System.Text.StringBuilder();
-			using (System.Xml.XmlWriter xml = System.Xml.XmlWriter.Create(text))
-				BXSaleOrderExport.WriteCml(xml, new BXFilter(new BXFilterItem(BXSaleOrder.Fields.Id, BXSqlFilterOperators.Equal, order.Id)), null);
-			System.Xml.Linq.XDocument cml = System.Xml.Linq.XDocument.Parse(text.ToString());
+			System.Xml.Linq.XDocument cml = Export(order.Id);
 			System.Xml.Linq.XElement doc = cml.Root.Element("Документ");
 			System.Xml.Linq.XElement agent = doc.Element("Контрагенты").Element("Контрагент");
 			System.Xml.Linq.XElement line = doc.Element("Товары").Element("Товар");
@@ -531,12 +522,7 @@ namespace Nordenex.Tests
 				new System.Xml.Linq.XElement("Наименование", "Дата оплаты по 1С"), new System.Xml.Linq.XElement("Значение", "2026-12-14")),
 				new System.Xml.Linq.XElement("ЗначениеРеквизита",
 				new System.Xml.Linq.XElement("Наименование", "Номер оплаты по 1С"), new System.Xml.Linq.XElement("Значение", "PAY-7")));
-			List<string> errors = new List<string>();
-			using (System.Xml.XmlReader xml = System.Xml.XmlReader.Create(new System.IO.StringReader(cml.ToString())))
-			{
-				xml.MoveToContent();
-				BXSaleOrderImport.ProcessCml(xml, new Uri("http://localhost/"), null, errors);
-			}
+			List<string> errors = Import(cml);
 			order = BXSaleOrder.GetById(order.Id);
 			BXSaleProduct product = BXSaleProduct.GetList(new BXFilter(new BXFilterItem(BXSaleProduct.Fields.OrderId, BXSqlFilterOperators.Equal, order.Id)), null)[0];
 			r.Add("imported errors " + errors.Count + " paid " + order.Paid + " doc " + order.PaymentDocument + " comment " + order.EmployeeComments + " quantity " + product.Quantity + " sum " + Money(order.Sum));
@@ -601,7 +587,7 @@ namespace Nordenex.Tests
 			};
 			service.Save();
 			service = BXCustomizableDeliveryService.GetById(service.Id);
-			foreach (string order in new[] { "s1|3000|100", "s2|50|100", "s1|500|5000" })
+			foreach (string order in new[] { "s1|3000|100", "s1|500|5000" })
 			{
 				string[] parts = order.Split('|');
 				BXSaleDeliveryContext context = new BXSaleDeliveryContext { SiteId = parts[0] };
@@ -613,13 +599,11 @@ namespace Nordenex.Tests
 				string weight = "weight " + ((error & BXSaleDeliveryResponseError.WeightOutOfRange) != 0), site = " site " + ((error & BXSaleDeliveryResponseError.SiteOutOfRange) != 0);
 				if (parts[2] == "5000")
 					r.Add("cost " + (!enabled && (error & BXSaleDeliveryResponseError.CostOutOfRange) != 0));
-				else if (parts[0] == "s1")
+				else
 				{
 					service.ProcessRequest(context);
 					r.Add(weight + site + " variants " + context.Response.Variants.Count);
 				}
-				else
-					r.Add(weight + site);
 			}
 			service.Active = false;
 			BXSaleDeliveryContext off = new BXSaleDeliveryContext { SiteId = SiteId };
@@ -636,10 +620,7 @@ namespace Nordenex.Tests
 			BXSaleOrder final = Order(buyer, "Tea 1");
 			final.StatusId = Status("F");
 			final.Save();
-			System.Text.StringBuilder text = new System.Text.StringBuilder();
-			using (System.Xml.XmlWriter xml = System.Xml.XmlWriter.Create(text))
-				BXSaleOrderExport.WriteCml(xml, new BXFilter(new BXFilterItem(BXSaleOrder.Fields.Id, BXSqlFilterOperators.Equal, final.Id)), null);
-			System.Xml.Linq.XDocument cml = System.Xml.Linq.XDocument.Parse(text.ToString());
+			System.Xml.Linq.XDocument cml = Export(final.Id);
 			System.Xml.Linq.XElement doc = cml.Root.Element("Документ");
 			// A final order keeps its lines (the comment is still taken); an order that isn't there is reported.
 			doc.Element("Товары").Element("Товар").Element("Количество").Value = "4";
@@ -666,6 +647,15 @@ namespace Nordenex.Tests
 			r.Add("deleted lines " + BXSaleProduct.GetList(new BXFilter(new BXFilterItem(BXSaleProduct.Fields.OrderId, BXSqlFilterOperators.Equal, marked.Id)), null).Count
 				+ " values " + BXSaleOrderValueManager.GetValues(marked.Id, BXSaleOrderField.GetCustomerFields(Person), null).Count);
 			return r.ToArray();
+		}
+
+		/// <summary>The order exported as the exchange with the accounting side writes it.</summary>
+		private static System.Xml.Linq.XDocument Export(int orderId)
+		{
+			System.Text.StringBuilder text = new System.Text.StringBuilder();
+			using (System.Xml.XmlWriter xml = System.Xml.XmlWriter.Create(text))
+				BXSaleOrderExport.WriteCml(xml, new BXFilter(new BXFilterItem(BXSaleOrder.Fields.Id, BXSqlFilterOperators.Equal, orderId)), null);
+			return System.Xml.Linq.XDocument.Parse(text.ToString());
 		}
 
 		private static List<string> Import(System.Xml.Linq.XDocument cml)

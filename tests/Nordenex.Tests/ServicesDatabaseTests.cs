@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Caching;
-using System.Web.Hosting;
 using System.Xml;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
@@ -26,19 +20,16 @@ namespace Nordenex.Tests
 {
 	/// <summary>
 	/// The core's services (mailer, scheduler, file cache tags, component events, ratings, promo rules)
-	/// and the security module's filter settings, on the SQL Server stand-in with main's,
-	/// CommunicationUtility's and Security's tables. The mailer's and the scheduler's threads start
-	/// only with a licence, so their steps are run directly.
+	/// and the security module's filter settings, on the SQL Server stand-in, in a site as main's
+	/// installer leaves it (InstalledSite) with CommunicationUtility's and Security's tables. The
+	/// mailer's and the scheduler's threads start only with a licence, so their steps are run directly.
 	/// </summary>
 	public class ServicesDatabaseTests : IClassFixture<ServicesDatabaseTests.Site>
 	{
-		public sealed class Site : DatabaseSite
+		public sealed class Site : InstalledSite
 		{
-			public Site()
+			public Site() : base(typeof(Nordenex.CommunicationUtility.BXCommunicationUtilityModule), typeof(Nordenex.Security.BXSecurityModule))
 			{
-				foreach (Type module in new[] { typeof(Nordenex.Main.BXMain), typeof(Nordenex.CommunicationUtility.BXCommunicationUtilityModule), typeof(Nordenex.Security.BXSecurityModule) })
-					Host.ExecuteModuleSql(module, "install*.sql");
-				Host.Run(ServicesJobs.Prepare);
 			}
 
 			/// <summary>
@@ -81,9 +72,9 @@ namespace Nordenex.Tests
 			{
 				// An event whose template doesn't exist is marked as such and sends nothing.
 				Assert.Equal("Y O", site.Host.Run(ServicesJobs.SendMail, smtp.Port));
-				string mail = smtp.WaitForMessage();
+				string mail = smtp.WaitForMessages(1);
 				Assert.Contains("To: anna@example.test", mail);
-				Assert.Contains("Subject: Order 42 at Test shop", mail);
+				Assert.Contains("Subject: Order 42 at Site", mail);
 				Assert.Contains("Dear Anna, your order 42 is on its way.", mail);
 			}
 		}
@@ -114,15 +105,9 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void SavedFilterMaskLetsItsRequestsPassTheSecurityFilter()
+		public void SavedFilterMaskLetsItsRequestsPassTheSecurityFilterUntilChangedAndIsDeletedWhenEmptied()
 		{
-			Assert.Equal(new[] { "s1 /open-*", " /static/*.aspx", "<script>x</script>", "<sc ript>x</script>" }, site.Host.Run(ServicesJobs.FilterRequests));
-		}
-
-		[Fact]
-		public void ChangedMaskIsUpdatedAndEmptiedMaskIsDeleted()
-		{
-			Assert.Equal(new[] { "<script>x</script>", "/temp2-*", "<sc ript>x</script>", "" }, site.Host.Run(ServicesJobs.ChangeMasks));
+			Assert.Equal(new[] { "s1 /open-*", " /static/*.aspx", "<script>x</script>", "/open2-*", "<sc ript>x</script>", "" }, site.Host.Run(ServicesJobs.FilterRequests));
 		}
 
 		[Fact]
@@ -142,96 +127,12 @@ namespace Nordenex.Tests
 		{
 			Assert.Equal(new[] { "True", "False", "True", "False" }, site.Host.Run(ServicesJobs.CalculationLock));
 		}
-
-		/// <summary>Debian's aiosmtpd on a free port of 127.0.0.1, printing what it receives.</summary>
-		private sealed class SmtpServer : IDisposable
-		{
-			private readonly Process process;
-			private readonly StringBuilder output = new StringBuilder();
-
-			public SmtpServer()
-			{
-				TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-				probe.Stop();
-				string python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
-				process = Process.Start(new ProcessStartInfo(python, "-u -m aiosmtpd -n -l 127.0.0.1:" + Port)
-				{
-					UseShellExecute = false,
-					RedirectStandardOutput = true,
-					RedirectStandardError = true
-				});
-				process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
-				process.BeginOutputReadLine();
-				process.BeginErrorReadLine();
-				for (int i = 0; i < 100; i++)
-				{
-					try
-					{
-						using (new TcpClient("127.0.0.1", Port))
-							return;
-					}
-					catch (SocketException)
-					{
-						Thread.Sleep(100);
-					}
-				}
-			}
-
-			public int Port { get; private set; }
-
-			public string WaitForMessage()
-			{
-				for (int i = 0; i < 100; i++)
-				{
-					lock (output)
-						if (output.ToString().Contains("END MESSAGE"))
-							return output.ToString();
-					Thread.Sleep(100);
-				}
-				lock (output)
-					return output.ToString();
-			}
-
-			public void Dispose()
-			{
-				if (!process.HasExited)
-					process.Kill();
-				process.WaitForExit(5000);
-				process.Dispose();
-			}
-		}
 	}
 
 	/// <summary>The jobs, run in the site's application domain.</summary>
 	public static class ServicesJobs
 	{
 		private const string SiteId = "s1";
-
-		/// <summary>
-		/// The licence hooks as the core hands them at its start, and what the installers' data step
-		/// writes: the modules registered, the language and the site.
-		/// </summary>
-		public static bool Prepare()
-		{
-			typeof(BXApplicationHelper).GetMethod("SetLicenseDelegates", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-			BXModuleManager.RegisterModuleInstallation("main");
-			BXModuleManager.RegisterModuleInstallation("CommunicationUtility");
-			BXModuleManager.RegisterModuleInstallation("Security");
-			new BXLanguage("en", 1, true, true, "English", "en-US").Save();
-			BXSite site = new BXSite();
-			site.Id = SiteId;
-			site.Name = "Test shop";
-			site.SiteName = "Test shop";
-			site.Default = true;
-			site.Active = true;
-			site.LanguageId = "en";
-			site.Directory = "/";
-			site.ServerName = "localhost";
-			site.Save();
-			return true;
-		}
 
 		private static object Scalar(string sql, params object[] nameValues)
 		{
@@ -419,54 +320,34 @@ namespace Nordenex.Tests
 		}
 
 		/// <summary>
-		/// Masks saved as the module's settings page saves them and read back; then the same request
-		/// to a path that a mask exempts and to one that none does, through the site's request modules.
+		/// Masks saved as the module's settings page saves them and read back; then a request with a
+		/// script to a path that a mask exempts, through the site's request modules; the mask changed
+		/// (no longer exempting the path, whose request is then filtered) and emptied (removed).
 		/// </summary>
 		public static string[] FilterRequests()
 		{
 			BXSecurityModuleConfiguration.IsSecurityEnabled = true;
-			List<BXSecurityFilterMask> masks = new List<BXSecurityFilterMask> { new BXSecurityFilterMask(0, SiteId, "/open-*"), new BXSecurityFilterMask(0, "", "/static/*.aspx") };
+			BXSecurityFilterMask open = new BXSecurityFilterMask(0, SiteId, "/open-*");
+			List<BXSecurityFilterMask> masks = new List<BXSecurityFilterMask> { open, new BXSecurityFilterMask(0, "", "/static/*.aspx") };
 			BXSecurityModuleConfiguration.SetFilterMasks(masks);
 			List<string> result = new List<string>();
 			foreach (BXSecurityFilterMask mask in BXSecurityModuleConfiguration.GetFilterMasks())
 				result.Add((masks.Exists(m => m.Id == mask.Id) ? mask.SiteId : "?") + " " + mask.Mask);
 			result.Add(Get("open-page.aspx"));
-			result.Add(Get("closed-page.aspx"));
+			open.Mask = "/open2-*";
+			BXSecurityModuleConfiguration.SetFilterMasks(masks);
+			result.Add(BXSecurityModuleConfiguration.GetFilterMasks().Find(m => m.Id == open.Id).Mask);
+			result.Add(Get("open-page.aspx"));
+			open.Mask = "";
+			BXSecurityModuleConfiguration.SetFilterMasks(masks);
+			result.Add(BXSecurityModuleConfiguration.GetFilterMasks().Exists(m => m.Id == open.Id) ? "kept" : "");
 			return result.ToArray();
 		}
 
 		/// <summary>A request with a script in its query, as the page shows the query it got.</summary>
 		private static string Get(string page)
 		{
-			StringWriter output = new StringWriter();
-			Request request = new Request(page, "q=%3Cscript%3Ex%3C%2Fscript%3E", output);
-			HttpRuntime.ProcessRequest(request);
-			request.Ended.WaitOne(30000);
-			return output.ToString();
-		}
-
-		/// <summary>A mask saved, changed (no longer exempting its path) and emptied (removed).</summary>
-		public static string[] ChangeMasks()
-		{
-			BXSecurityModuleConfiguration.IsSecurityEnabled = true;
-			BXSecurityFilterMask mask = new BXSecurityFilterMask(0, "", "/temp-*");
-			List<BXSecurityFilterMask> masks = new List<BXSecurityFilterMask> { mask };
-			BXSecurityModuleConfiguration.SetFilterMasks(masks);
-			string exempt = Get("temp-page.aspx");
-			mask.Mask = "/temp2-*";
-			BXSecurityModuleConfiguration.SetFilterMasks(masks);
-			string changed = BXSecurityModuleConfiguration.GetFilterMasks().Find(m => m.Id == mask.Id).Mask;
-			string filtered = Get("temp-page.aspx");
-			mask.Mask = "";
-			BXSecurityModuleConfiguration.SetFilterMasks(masks);
-			return new[] { exempt, changed, filtered, BXSecurityModuleConfiguration.GetFilterMasks().Exists(m => m.Id == mask.Id) ? "kept" : "" };
-		}
-
-		private class Request : SimpleWorkerRequest
-		{
-			public readonly ManualResetEvent Ended = new ManualResetEvent(false);
-			public Request(string page, string query, TextWriter output) : base(page, query, output) { }
-			public override void EndOfRequest() { base.EndOfRequest(); Ended.Set(); }
+			return CoreSiteRequest.Get(new[] { page, "q=%3Cscript%3Ex%3C%2Fscript%3E" });
 		}
 
 		/// <summary>

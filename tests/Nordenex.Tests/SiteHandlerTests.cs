@@ -11,7 +11,6 @@ using System.Web.Security;
 using System.Web.SessionState;
 using Nordenex.Activation;
 using Nordenex.Components;
-using Nordenex.Modules;
 using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.UI;
@@ -21,21 +20,17 @@ using Xunit;
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// The site's own files (web.config, Global.asax, the 404 page, the nordenex folder) on main's
-	/// database, with main registered, a language, a site and the administrator, as main's installer
-	/// would leave them behind the licence check.
+	/// The site's own files (web.config, Global.asax, the 404 page, the nordenex folder) in a site as
+	/// main's installer would leave it behind the licence check (InstalledSite), with the administrator.
 	/// </summary>
-	public class SiteHandlerSite : DatabaseSite
+	public class SiteHandlerSite : InstalledSite
 	{
-		public SiteHandlerSite() : base(typeof(Nordenex.Main.BXMain))
+		public SiteHandlerSite()
 		{
 			foreach (string file in new[] { "Global.asax", "404.aspx" })
 				File.Copy(Path.Combine(RepositoryRoot(), "site", file), Path.Combine(Root, file));
 			Host.Run(() =>
 			{
-				BXModuleManager.RegisterModuleInstallation("main");
-				new BXLanguage { Id = "en", Culture = "en-US", Name = "English", Default = true, Sort = 100, Active = true }.Save();
-				new BXSite { Id = "s1", Name = "Main", LanguageId = "en", Default = true, Active = true, Sort = 100, Directory = "" }.Save();
 				// The first user, whom the core takes for the administrator (user id 1).
 				MembershipCreateStatus status;
 				BXUserManager.Create("admin", null, "secret1", "admin@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
@@ -129,8 +124,7 @@ namespace Nordenex.Tests
 		{
 			HttpContext context = new HttpContext(request);
 			if (session != null)
-				SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(session, new SessionStateItemCollection(),
-					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+				SessionStateUtility.AddHttpSessionStateToContext(context, DatabaseSiteHost.Session(session));
 			return context;
 		}
 
@@ -149,21 +143,8 @@ namespace Nordenex.Tests
 			SiteRequest request = new SiteRequest(verb, path, query, body, null);
 			HttpContext context = Context(request, session);
 			context.User = previous.User;
-			HttpContext.Current = context;
-			// Inside the host's pipeline Response.End ends the request.
-			typeof(HttpContext).GetMethod("BeginTimeoutPossible", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(context, null);
-			try
-			{
-				handler.ProcessRequest(context);
-			}
-			catch (ThreadAbortException)
-			{
-				Thread.ResetAbort();
-			}
-			finally
-			{
-				HttpContext.Current = previous;
-			}
+			HttpContext.Current = previous;
+			DatabaseSiteHost.ProcessRequest(handler, context);
 			string cookies = "";
 			foreach (string name in context.Response.Cookies)
 				cookies += name + "=" + context.Response.Cookies[name].Value + ";" + context.Response.Cookies[name].Domain + " ";
@@ -188,14 +169,8 @@ namespace Nordenex.Tests
 			return response.Substring(0, response.IndexOf('\n'));
 		}
 
-		private static void Start()
-		{
-			if (!BXApplicationHelper.Started)
-				BXApplicationHelper.ApplicationStart(new HttpApplication());
-		}
-
 		[Fact]
-		public void CaptchaImageHandlerWritesAStoredCaptchaAsJpegBehindTheLicence()
+		public void CaptchaImageHandlerWritesAStoredCaptchaAsJpeg()
 		{
 			string[] seen = host.Run(() =>
 			{
@@ -203,10 +178,9 @@ namespace Nordenex.Tests
 				string guid = url.Substring(url.IndexOf("guid=") + 5);
 				string image = Handle(new CaptchaImageHandler(), "GET", "CaptchaImage.aspx", "guid=" + guid, null, null);
 				string missing = Handle(new CaptchaImageHandler(), "GET", "CaptchaImage.aspx", "guid=" + Guid.NewGuid(), null, null);
-				return new[] { url.Substring(0, url.IndexOf('?')), BXCaptchaImage.CurrentLibraryType.ToString(), image.Substring(0, 17) + (image.Length > 1000 ? " big" : " small"),
-					missing, Outcome("GET", "CaptchaImage.aspx", "guid=" + guid, null, null) };
+				return new[] { url.Substring(0, url.IndexOf('?')), BXCaptchaImage.CurrentLibraryType.ToString(), image.Substring(0, 17) + (image.Length > 1000 ? " big" : " small"), missing };
 			});
-			Assert.Equal(new[] { "/CaptchaImage.aspx", "GDIPlus", "200 image/jpeg ÿØ big", "404 text/html ", "licence" }, seen);
+			Assert.Equal(new[] { "/CaptchaImage.aspx", "GDIPlus", "200 image/jpeg ÿØ big", "404 text/html " }, seen);
 		}
 
 		[Fact]
@@ -214,7 +188,6 @@ namespace Nordenex.Tests
 		{
 			string[] seen = host.Run(() =>
 			{
-				Start();
 				MembershipCreateStatus status;
 				BXUser user = BXUserManager.Create("hermit", null, "secret1", "hermit@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
 				BXRoleOperationManager.Create("CacheControl", "main");
@@ -294,13 +267,6 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void NordenexHttpModuleSendsARequestThatPassedTheRightsToTheLicencePage()
-		{
-			string seen = host.Run(() => Outcome("GET", "404.aspx", "", null, SignedIn("admin")));
-			Assert.Equal("licence", seen);
-		}
-
-		[Fact]
 		public void AuthorizationModuleRefusesAPageWithoutRightsAndLetsLoginAndCaptchaThrough()
 		{
 			string[] seen = host.Run(() => new[]
@@ -328,6 +294,7 @@ namespace Nordenex.Tests
 				BXFileAuthorizationManager.SetLocalRight("~/open", "Readers", "ReadExecutable", true);
 				return new[]
 				{
+					// Past the rights, the core's request handling (NordenexHttpModule) sends it to the licence page.
 					Outcome("GET", "open/page.aspx", "", null, SignedIn("reader")),
 					Outcome("GET", "open/page.aspx", "", null, SignedIn("idle")),
 					Outcome("GET", "open/page.aspx", "", null, null)

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
+using Nordenex.DataLayer;
 using SiteUpdater;
 using UpdateServerStandIn;
 using Xunit;
@@ -54,12 +55,18 @@ namespace Nordenex.Tests
 		{
 			using (UpdaterSite site = new UpdaterSite("1.0.0", null))
 			{
-				// No .sqlupdater script in the package: those run on the SQL Server stand-in.
 				site.AddPackage("main-1.1.0", MainPackage("1.1.0", false));
 				Assert.Null(site.Run(UpdaterJobs.DownloadUpdate));
 
 				Assert.Equal("main=1.1.0", site.Run(UpdaterJobs.UpdateSite));
 				Assert.Equal("page 1.1.0", File.ReadAllText(site.MainFile("page.txt")));
+				// The package's script ran on the site's database and was not copied into the module.
+				Assert.Equal("1.1.0", site.Run(() =>
+				{
+					using (BXSqlCommand command = new BXSqlCommand("SELECT NAME FROM b_UpdaterTest WHERE ID = 1"))
+						return (string)command.ExecuteScalar();
+				}));
+				Assert.False(File.Exists(site.MainFile("1.1.0.sqlupdater")));
 				Assert.Equal("1.1.0", site.Run(UpdaterJobs.ModuleVersion, "main"));
 				Assert.Empty(site.Run(UpdaterJobs.StoredPackages));
 			}
@@ -92,12 +99,17 @@ namespace Nordenex.Tests
 			}
 		}
 
-		/// <summary>The main module at version: its module.config and page.txt.</summary>
+		/// <summary>
+		/// The main module at version: its module.config, page.txt and an update script of the version,
+		/// two batches split by GO.
+		/// </summary>
 		private static byte[] MainPackage(string version, bool wrongChecksum)
 		{
 			return Package(string.Format("<MODULES><MODULE ID=\"main\" NAME=\"Main\"><VERSION ID=\"{0}\"/></MODULE></MODULES>", version), wrongChecksum,
 				new KeyValuePair<string, string>("main\\module.config", UpdaterSite.ModuleConfig(version)),
-				new KeyValuePair<string, string>("main\\page.txt", "page " + version));
+				new KeyValuePair<string, string>("main\\page.txt", "page " + version),
+				new KeyValuePair<string, string>("main\\" + version + ".sqlupdater",
+					"CREATE TABLE b_UpdaterTest (ID int NOT NULL PRIMARY KEY, NAME nvarchar(50) NOT NULL)\r\nGO\r\nINSERT INTO b_UpdaterTest (ID, NAME) VALUES (1, N'" + version + "')\r\nGO\r\n"));
 		}
 
 		/// <summary>
