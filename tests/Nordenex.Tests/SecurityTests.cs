@@ -75,12 +75,18 @@ namespace Nordenex.Tests
 
 			protected override void Configure(XmlDocument config)
 			{
+				KeepFilterModules(config, typeof(EchoHandler));
+			}
+
+			/// <summary>The request modules that run without a licence, the role manager off, and the page.</summary>
+			internal static void KeepFilterModules(XmlDocument config, Type page)
+			{
 				((XmlElement)config.SelectSingleNode("/configuration/system.web/roleManager")).SetAttribute("enabled", "false");
 				foreach (XmlElement module in config.SelectNodes("/configuration/system.web/httpModules/add"))
 					if (module.GetAttribute("name") != "BXSecurityHttpModule" && module.GetAttribute("name") != "BXAuthentication")
 						module.ParentNode.RemoveChild(module);
 				config.SelectSingleNode("/configuration/system.web/httpHandlers").InnerXml =
-					"<add verb=\"*\" path=\"*.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
+					"<add verb=\"*\" path=\"*.aspx\" type=\"" + page.FullName + ", " + page.Assembly.GetName().Name + "\" />";
 			}
 		}
 

@@ -39,12 +39,7 @@ namespace Nordenex.Tests
 			/// </summary>
 			protected override void Configure(XmlDocument config)
 			{
-				((XmlElement)config.SelectSingleNode("/configuration/system.web/roleManager")).SetAttribute("enabled", "false");
-				foreach (XmlElement module in config.SelectNodes("/configuration/system.web/httpModules/add"))
-					if (module.GetAttribute("name") != "BXSecurityHttpModule" && module.GetAttribute("name") != "BXAuthentication")
-						module.ParentNode.RemoveChild(module);
-				config.SelectSingleNode("/configuration/system.web/httpHandlers").InnerXml =
-					"<add verb=\"*\" path=\"*.aspx\" type=\"" + typeof(EchoHandler).FullName + ", " + typeof(EchoHandler).Assembly.GetName().Name + "\" />";
+				SecurityTests.Site.KeepFilterModules(config, typeof(EchoHandler));
 			}
 		}
 
