@@ -600,7 +600,7 @@ namespace SiteUpdater
 			// installed.
 			if (updateInstallation)
 			{
-				string installFilesDirectory = Path.Combine(moduleFilesDirectory, "install\\system");
+				string installFilesDirectory = Path.Combine(moduleFilesDirectory, "install/system");
 				if (Directory.Exists(installFilesDirectory))
 				{
 					updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + installFilesDirectory + ", " + BXUpdaterModuleManager.NordenexPath + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", new string[] { @\"\\d\\.sqlupdater\" }, " + updater.Config.SafeUpdating.ToString() + ", false);");
@@ -614,7 +614,7 @@ namespace SiteUpdater
 						false);
 				}
 
-				string binFilesDirectory = Path.Combine(moduleFilesDirectory, "install\\bin");
+				string binFilesDirectory = Path.Combine(moduleFilesDirectory, "install/bin");
 				if (Directory.Exists(binFilesDirectory))
 				{
                     updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + binFilesDirectory + ", " + Path.Combine(BXUpdaterModuleManager.RootPath, "bin") + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", null, " + updater.Config.SafeUpdating.ToString() + ", false);");

@@ -55,11 +55,17 @@ namespace Nordenex.Tests
 		{
 			using (UpdaterSite site = new UpdaterSite("1.0.0", null))
 			{
+				// Main is installed (its row in b_Modules, which main's installer makes behind the licence
+				// check), so the updater copies its install files too.
+				site.Run(() => { Nordenex.Modules.BXModuleManager.RegisterModuleInstallation("main"); return true; });
 				site.AddPackage("main-1.1.0", MainPackage("1.1.0", false));
 				Assert.Null(site.Run(UpdaterJobs.DownloadUpdate));
 
 				Assert.Equal("main=1.1.0", site.Run(UpdaterJobs.UpdateSite));
 				Assert.Equal("page 1.1.0", File.ReadAllText(site.MainFile("page.txt")));
+				// The module's install\system files go to the site's nordenex folder, its install\bin ones to bin.
+				Assert.Equal("handler 1.1.0", File.ReadAllText(Path.Combine(site.Root, "nordenex", "handlers", "main.txt")));
+				Assert.Equal("bin 1.1.0", File.ReadAllText(Path.Combine(site.Root, "bin", "main.txt")));
 				// The package's script ran on the site's database and was not copied into the module.
 				Assert.Equal("1.1.0", site.Run(() =>
 				{
@@ -100,14 +106,16 @@ namespace Nordenex.Tests
 		}
 
 		/// <summary>
-		/// The main module at version: its module.config, page.txt and an update script of the version,
-		/// two batches split by GO.
+		/// The main module at version: its module.config, page.txt, an install\system and an install\bin
+		/// file and an update script of the version, two batches split by GO.
 		/// </summary>
 		private static byte[] MainPackage(string version, bool wrongChecksum)
 		{
 			return Package(string.Format("<MODULES><MODULE ID=\"main\" NAME=\"Main\"><VERSION ID=\"{0}\"/></MODULE></MODULES>", version), wrongChecksum,
 				new KeyValuePair<string, string>("main\\module.config", UpdaterSite.ModuleConfig(version)),
 				new KeyValuePair<string, string>("main\\page.txt", "page " + version),
+				new KeyValuePair<string, string>("main\\install\\system\\handlers\\main.txt", "handler " + version),
+				new KeyValuePair<string, string>("main\\install\\bin\\main.txt", "bin " + version),
 				new KeyValuePair<string, string>("main\\" + version + ".sqlupdater",
 					"CREATE TABLE b_UpdaterTest (ID int NOT NULL PRIMARY KEY, NAME nvarchar(50) NOT NULL)\r\nGO\r\nINSERT INTO b_UpdaterTest (ID, NAME) VALUES (1, N'" + version + "')\r\nGO\r\n"));
 		}
