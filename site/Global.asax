@@ -18,7 +18,8 @@
 
 	void Application_End(object sender, EventArgs e)
 	{
-		BXApplicationHelper.ApplicationEnd((HttpApplication)sender);
+		// Mono's host ends the application with a sender that is no HttpApplication.
+		BXApplicationHelper.ApplicationEnd(sender as HttpApplication);
 	}
 
 	void Application_Error(object sender, EventArgs e)

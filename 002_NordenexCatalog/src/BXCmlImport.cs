@@ -681,8 +681,6 @@ namespace Nordenex.Catalog
 				{
 					iBlock.Sites.Add(BXSite.DefaultSite.Id);
 				}
-				// The sites were changed in place, which alone does not mark the block for saving them.
-				iBlock.IsDirty = true;
 
 				// The content language follows the first site of the block and is used for all
 				// labels created during the import.
@@ -1017,7 +1015,7 @@ namespace Nordenex.Catalog
 				if (context.OfferPack.CatalogGuid.Length > 0)
 				{
 					BXFilter filter = new BXFilter(new BXFilterItem(BXIBlock.Fields.XmlId, BXSqlFilterOperators.Equal, (object)context.OfferPack.CatalogGuid));
-					if (context.BlockTypeId >= 0)
+					if ((context.BlockTypeId = settings.BlockTypeId) > 0)
 						filter.Add(new BXFilterItem(BXIBlock.Fields.Type.ID, BXSqlFilterOperators.Equal, context.BlockTypeId));
 
 					BXIBlockCollection iBlocks = BXIBlock.GetList(filter, null, new BXSelect(BXIBlock.Fields.ID, BXIBlock.Fields.Type.ID), new BXQueryParams(BXPagingOptions.Top(1)));
@@ -1113,8 +1111,6 @@ namespace Nordenex.Catalog
 				{
 					skuBlock.Sites.Add(BXSite.DefaultSite.Id);
 				}
-				// The sites were changed in place, which alone does not mark the block for saving them.
-				skuBlock.IsDirty = true;
 
 				BXSite site = BXSite.GetById(skuBlock.Sites[0].SiteId);
 				context.LanguageId = (null != site) ? site.LanguageId : BXSite.DefaultSite.LanguageId;

@@ -499,9 +499,8 @@ namespace Nordenex.Sale
                 cost += extra * (currency != null ? currency.ConvertMoney(cost, currency.Id) : cost) / 100;
             }
 
-            // The variant takes request.Currency as is, which may be null even though the
-            // conversion above used the national currency.
-            response.AddVariant(new BXSaleDeliveryVariant(this.BuildVariantId(postingType, deliveryType), this.BuildVariantTitle(postingType, deliveryType, cfg), this.BuildVariantDescription(postingType, deliveryType), request.Currency, cost));
+            // The calculator's tariff is in rubles.
+            response.AddVariant(new BXSaleDeliveryVariant(this.BuildVariantId(postingType, deliveryType), this.BuildVariantTitle(postingType, deliveryType, cfg), this.BuildVariantDescription(postingType, deliveryType), BXCurrency.Rub, cost));
             return true;
         }
 

@@ -62,8 +62,7 @@ namespace Nordenex.Sale
         public virtual BXCurrency Currency
         {
             get { return currency; }
-            // Currency may be null; the Russian Post service passes request.Currency through as
-            // is.
+            // Currency may be null, e.g. RUB when no such currency exists.
             protected internal set { currency = value; }
         }
 

@@ -490,10 +490,9 @@ namespace Nordenex.Sale
 					res.Price = tmpDecimal;
 				}
 
-				int tmpInt;
-				if (int.TryParse(e.El("Количество").Val(), NumberStyles.Integer, context.CultureInfo, out tmpInt))
+				if (decimal.TryParse(e.El("Количество").Val(), NumberStyles.Number, context.CultureInfo, out tmpDecimal))
 				{
-					res.Quantity = tmpInt;
+					res.Quantity = (int)tmpDecimal;
 				}
 
 				// Type is null when the requisites or the nomenclature-type entry are missing.

@@ -285,6 +285,7 @@ namespace Nordenex.Blog
 				cmd.CommandText = string.Format("DELETE FROM [{0}] WHERE [{1}] = {2};",
 					Fields.FieldsTable, Fields.BlogId.Name, blogId.ToString());
 				cmd.ExecuteNonQuery();
+				BXBlog.SynchronizeBlog(blogId, con, tran);
 
 				// delete index
 				new BXCommand("Nordenex.Search.DeleteContent")

@@ -46,7 +46,7 @@ namespace Nordenex
 		public string Name
 		{
 			get { return GetValue<string>("Name"); }
-			set { SetValue("Name", value); }
+			set { SetValue("Name", CorrectName(value)); }
 		}
 
 		/// <summary>

@@ -493,12 +493,15 @@ UPDATE b_ForumSubscription SET ForumId = @ForumId WHERE TopicId = @TopicId;
 			if (unindex == true)
 			{
 				//moved to forum with indexation disabled. Remove index
-				BXForumTopic.DeleteSearchIndex(Id, ForumId, sql.Transaction);
+				BXForumTopic.DeleteSearchIndex(Id, oldTopic.ForumId, sql.Transaction);
 			}
 			else if ((this.ForumId != oldTopic.ForumId) || (this.Approved != oldTopic.Approved)
 				|| (String.Equals(this.Name, oldTopic.Name, StringComparison.CurrentCulture) == false))
 			{
 				//topic name is stored in post index. Re-index
+				// The entries of a moved topic are kept under the board it left: they go first.
+				if (this.ForumId != oldTopic.ForumId)
+					BXForumTopic.DeleteSearchIndex(Id, oldTopic.ForumId, sql.Transaction);
 				BXForumTopic.IndexTopic(this, sql.Transaction);
 			}
 			else if (String.Equals(this.Description, oldTopic.Description, StringComparison.CurrentCulture) == false)

@@ -876,8 +876,8 @@ namespace Nordenex.IBlock
 						item = coll.Count > 0 ? coll[0] : null;
 						// A miss is cached as a plain object, so the "as BXIBlock" cast above
 						// turns it back into null without querying again. Invalidation depends
-						// only on the tag built from the id.
-						BXCacheManager.MemoryCache.Application.Insert(cacheItemKey, item ?? (object)new object(), new BXTagCachingDependency(id.ToString()), System.Web.Caching.Cache.NoAbsoluteExpiration,
+						// only on the block's tag "iblock:<id>".
+						BXCacheManager.MemoryCache.Application.Insert(cacheItemKey, item ?? (object)new object(), new BXTagCachingDependency("iblock:" + id.ToString()), System.Web.Caching.Cache.NoAbsoluteExpiration,
 							System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Low, null);
 					}
 				}

@@ -380,9 +380,6 @@ namespace Nordenex.IBlock
 		{
 			get
 			{
-				// Callers change the links through this collection (Clear, Add) and then save the
-				// element, so the links are written with it, as GetLinkedValue does for its key.
-				modifiedKeys.Add("Sections");
 				return
 				    GetJoinedEntityCollection
 						<BXInfoBlockElementSection, BXInfoBlockElementSectionCollection, BXInfoBlockElementSection.Scheme>("Sections", "Sections");

@@ -449,7 +449,7 @@ namespace Nordenex.IBlock
             BXFilter subsectionsFilter = new BXFilter(new BXFilterItem(Fields.SectionId, BXSqlFilterOperators.Equal, Id));
             // Subsections are deleted one by one through Delete, so each of them in turn removes
             // its own elements and subsections.
-            BXIBlockSectionCollection subsections = GetList(subsectionsFilter, null, new BXSelect(Fields.ID), null);
+            BXIBlockSectionCollection subsections = GetList(subsectionsFilter, null, null, null);
             foreach (BXIBlockSection subsection in subsections)
                 subsection.Delete();
 

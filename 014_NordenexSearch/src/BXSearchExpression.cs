@@ -686,7 +686,7 @@ namespace Nordenex.Search
 				BXSearchWordInfo bAdd;
 				double stemLimit;
 
-				foreach (string stem in (IEnumerable<string>)this.FillStems(n, this.flatPhrasesTemp))
+				foreach (string stem in System.Linq.Enumerable.Distinct(this.FillStems(n, this.flatPhrasesTemp)))
 				{
 					if (numClauses == 0)
 					{

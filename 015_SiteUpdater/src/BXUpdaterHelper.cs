@@ -146,6 +146,18 @@ namespace SiteUpdater
 		}
 
 		/// <summary>
+		/// The folder's subfolder named name in whatever casing it has (module ids are lower-cased, a
+		/// module's folder or a package's entries may have capitals), else the path as written.
+		/// </summary>
+		internal static string MatchCase(string folder, string name)
+		{
+			string path = Path.Combine(folder, name);
+			if (Directory.Exists(path) || !Directory.Exists(folder))
+				return path;
+			return Array.Find(Directory.GetDirectories(folder), d => string.Equals(Path.GetFileName(d), name, StringComparison.OrdinalIgnoreCase)) ?? path;
+		}
+
+		/// <summary>
 		/// Turns a path from an update package into a path of this system: both slash kinds become
 		/// the directory separator, and with relative set, leading separators are dropped so that
 		/// Path.Combine keeps it below the target folder.

@@ -495,7 +495,7 @@ namespace SiteUpdater
 		{
             updater.Log.AddMessage("BXUpdaterModifier.ExecuteSql, module=" + module);
 
-			string moduleFilesDirectory = Path.Combine(updater.manifest.State.DownloadDestination, module);
+			string moduleFilesDirectory = BXUpdaterHelper.MatchCase(updater.manifest.State.DownloadDestination, module);
 			string[] sqlFiles = Directory.GetFiles(moduleFilesDirectory, "*.sqlupdater");
 
 			if (sqlFiles.Length > 0)
@@ -540,7 +540,7 @@ namespace SiteUpdater
 		{
             updater.Log.AddMessage("BXUpdaterModifier.ExecuteCustomCommand, module=" + module);
 
-			string moduleFilesDirectory = Path.Combine(updater.manifest.State.DownloadDestination, module);
+			string moduleFilesDirectory = BXUpdaterHelper.MatchCase(updater.manifest.State.DownloadDestination, module);
 			string[] commandFiles = Directory.GetFiles(moduleFilesDirectory, "*.command");
 
 			if (commandFiles.Length > 0)
@@ -581,15 +581,15 @@ namespace SiteUpdater
 		private void UpdateModuleFiles(string module, bool updateInstallation)
 		{
             updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, module=" + module);
-			string moduleFilesDirectory = Path.Combine(updater.manifest.State.DownloadDestination, module);
+			string moduleFilesDirectory = BXUpdaterHelper.MatchCase(updater.manifest.State.DownloadDestination, module);
 			
-            updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + moduleFilesDirectory + ", " + Path.Combine(BXUpdaterModuleManager.ModulesPath, module) + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", new string[] { @\"\\d\\.sqlupdater\" }, " + updater.Config.SafeUpdating.ToString() + ", false);");
+            updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + moduleFilesDirectory + ", " + BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, module) + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", new string[] { @\"\\d\\.sqlupdater\" }, " + updater.Config.SafeUpdating.ToString() + ", false);");
 			// Copies everything except versioned scripts, which are run rather than deployed. When
 			// SafeUpdating is on, overwritten files go to __update_backup so Update can restore
 			// them.
 			BXUpdaterHelper.CopyDirectory(
 				moduleFilesDirectory,
-				Path.Combine(BXUpdaterModuleManager.ModulesPath, module),
+				BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, module),
 				BXUpdaterHelper.BXCopyType.Recursive,
 				BXUpdaterHelper.BXCopyMode.CopyWithOverwrite,
 				new string[] { @"\d\.sqlupdater", @"\d\.command" },
@@ -617,10 +617,10 @@ namespace SiteUpdater
 				string binFilesDirectory = Path.Combine(moduleFilesDirectory, "install/bin");
 				if (Directory.Exists(binFilesDirectory))
 				{
-                    updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + binFilesDirectory + ", " + Path.Combine(BXUpdaterModuleManager.RootPath, "bin") + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", null, " + updater.Config.SafeUpdating.ToString() + ", false);");
+                    updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + binFilesDirectory + ", " + Path.Combine(BXUpdaterModuleManager.RootPath, "Bin") + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", null, " + updater.Config.SafeUpdating.ToString() + ", false);");
 					BXUpdaterHelper.CopyDirectory(
 						binFilesDirectory,
-						Path.Combine(BXUpdaterModuleManager.RootPath, "bin"),
+						Path.Combine(BXUpdaterModuleManager.RootPath, "Bin"),
 						BXUpdaterHelper.BXCopyType.Recursive,
 						BXUpdaterHelper.BXCopyMode.CopyWithOverwrite,
 						null,

@@ -360,10 +360,10 @@ namespace SiteUpdater
             string binFolder = Path.Combine(this.updater.manifest.State.DownloadDestination, "bin");
             if (Directory.Exists(binFolder))
             {
-                this.updater.Log.AddMessage("BXUpdaterRegister.Updating, CopyDirectory(" + binFolder + ", " + Path.Combine(BXUpdaterModuleManager.RootPath, "bin") + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString() + ", null);");
+                this.updater.Log.AddMessage("BXUpdaterRegister.Updating, CopyDirectory(" + binFolder + ", " + Path.Combine(BXUpdaterModuleManager.RootPath, "Bin") + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString() + ", null);");
                 BXUpdaterHelper.CopyDirectory(
                     binFolder,
-                    Path.Combine(BXUpdaterModuleManager.RootPath, "bin"),
+                    Path.Combine(BXUpdaterModuleManager.RootPath, "Bin"),
                     BXUpdaterHelper.BXCopyType.Recursive,
                     BXUpdaterHelper.BXCopyMode.MoveWithOverwrite,
                     null

@@ -71,11 +71,12 @@ namespace Nordenex.Tests
 			Assert.Equal(new[]
 			{
 				"sections Coffee,Tea",
-				"elements Green tea@Tea,Mocha@Coffee",
+				"elements Green tea@Tea 2 years,Mocha@Coffee ",
 				"prices Green tea 200/250.5 x12,Mocha 300 x3",
 				"sells 200",
 				"types Bulk,Retail",
 				"run deleted True",
+				"offers alone True",
 				"deactivated Green tea,Mocha(off)"
 			}, site.Host.Run(CatalogJobs.CommerceMl));
 		}
@@ -299,13 +300,15 @@ namespace Nordenex.Tests
 			<Группа><Ид>grp-tea</Ид><Наименование>Tea</Наименование></Группа>
 			<Группа><Ид>grp-coffee</Ид><Наименование>Coffee</Наименование></Группа>
 		</Группы>
+		<Свойства><Свойство><Ид>prop-warranty</Ид><Наименование>Warranty</Наименование></Свойство></Свойства>
 	</Классификатор>
 	<Каталог>
 		<Ид>{1}</Ид>
 		<ИдКлассификатора>cls-1</ИдКлассификатора>
 		<Наименование>Shop catalog</Наименование>
 		<Товары>
-			<Товар><Ид>p-green</Ид><Наименование>Green tea</Наименование><Группы><Ид>grp-tea</Ид></Группы></Товар>
+			<Товар><Ид>p-green</Ид><Наименование>Green tea</Наименование><Группы><Ид>grp-tea</Ид></Группы>
+				<ЗначенияСвойств><ЗначенияСвойства><Ид>prop-warranty</Ид><Значение>2 years</Значение></ЗначенияСвойства></ЗначенияСвойств></Товар>
 			{0}
 		</Товары>
 	</Каталог>
@@ -376,7 +379,8 @@ namespace Nordenex.Tests
 			int blockId = context.BlockId;
 			BXIBlockSectionCollection sections = BXIBlockSection.GetList(new BXFilter(new BXFilterItem(BXIBlockSection.Fields.IBlock.ID, BXSqlFilterOperators.Equal, blockId)), null);
 			r.Add("sections " + Names(sections, s => s.Name));
-			r.Add("elements " + Names(Elements(blockId), e => e.Name + "@" + sections.Find(s => s.Id == e.Sections[0].SectionId).Name));
+			// A property without a code is named by its Ид (PROP_WARRANTY).
+			r.Add("elements " + Names(Elements(blockId), e => e.Name + "@" + sections.Find(s => s.Id == e.Sections[0].SectionId).Name + " " + e.CustomPublicValues.GetString("PROP_WARRANTY")));
 
 			Import(context, type.Id, BXCmlOmissionProcessing.Delete, "offers.xml");
 			r.Add("prices " + Names(Elements(blockId), e => e.Name + " " + Names(BXCatalogPrice.GetList(
@@ -393,6 +397,8 @@ namespace Nordenex.Tests
 				count.AddParameter("@id", System.Data.SqlDbType.Int, context.ImportId);
 				r.Add("run deleted " + (Convert.ToInt32(count.ExecuteScalar()) == 0));
 			}
+			// The offers file again, alone, in a run of its own.
+			r.Add("offers alone " + Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "offers.xml").Progress.IsSuccessful);
 
 			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Deactivate, "import2.xml");
 			r.Add("deactivated " + Names(Elements(blockId), e => e.Name + (e.Active ? "" : "(off)")));

@@ -17,10 +17,11 @@ namespace Nordenex.Tests
 	// Blogs on the stand-in: posts, comments, counters, feeds and the blog's indexing.
 	public partial class CommunityDatabaseTests
 	{
-		// A blog of the given owner in a category of its own.
+		// A blog of the given owner in a category of its own, on site s1.
 		internal static BXBlog NewBlog(int ownerId, string slug)
 		{
 			BXBlogCategory category = new BXBlogCategory { Name = "Category " + slug, Sort = 10 };
+			category.SetSiteIds(new[] { "s1" });
 			category.Create();
 			BXBlog blog = new BXBlog { Name = "Blog " + slug, Slug = slug, OwnerId = ownerId, Active = true };
 			blog.SetCategoryIds(new[] { category.Id });
@@ -66,16 +67,20 @@ namespace Nordenex.Tests
 				draft.IsPublished = true;
 				draft.Update();
 				r.Add("published=" + BXBlogPost.GetList(new BXFilter(new BXFilterItem(BXBlogPost.Fields.Blog.Id, BXSqlFilterOperators.Equal, blog.Id),
-					new BXFilterItem(BXBlogPost.Fields.IsPublished, BXSqlFilterOperators.Equal, true)), null).Count + " blog.posts=" + Blog(blog.Id).PostCount);
+					new BXFilterItem(BXBlogPost.Fields.IsPublished, BXSqlFilterOperators.Equal, true)), null).Count + " blog.posts=" + Blog(blog.Id).PostCount
+					+ " user.posts=" + BXBlogUser.GetById(owner).PostCount);
 
 				first.Delete();
 				stored = Blog(blog.Id);
-				r.Add("after delete: posts=" + stored.PostCount + " comments=" + stored.CommentCount + " rows=" + BXBlogComment.GetList(null, null).Count);
+				r.Add("after delete: posts=" + stored.PostCount + " comments=" + stored.CommentCount + " rows=" + BXBlogComment.GetList(null, null).Count
+					+ " user.posts=" + BXBlogUser.GetById(owner).PostCount);
+				stored.Delete();
+				r.Add("blog deleted: user.posts=" + BXBlogUser.GetById(owner).PostCount);
 				return string.Join("\n", r.ToArray());
 			});
 			Assert.Equal("Category first posts=1 comments=1 post.comments=1 views=1 user.posts=1\n"
 				+ "<b>Hi</b> &lt;script&gt;alert(1<wbr/>&shy;)&lt;/script&gt;<br />\n<!--noindex--><a href=\"http://alert(1)\" rel=\"nofollow\">x</a><!--/noindex-->\n"
-				+ "published=2 blog.posts=2\nafter delete: posts=1 comments=0 rows=0", result);
+				+ "published=2 blog.posts=2 user.posts=2\nafter delete: posts=1 comments=0 rows=0 user.posts=1\nblog deleted: user.posts=0", result);
 		}
 
 		// The blog's feed: RSS 2.0 with the Atom 1.0 extensions (self link, an item's published
@@ -164,7 +169,7 @@ namespace Nordenex.Tests
 						new BXOrderBy(new BXOrderByPair(BXBlogPost.Fields.Id, BXOrderByDirection.Asc))))
 						r.Add(post.Title + ": " + post.Content + " " + post.IsPublished + " "
 							+ (BXBlogPostSyndication.Find(target.Id, "post-" + (post.Title == "Older" ? older : newer), null).PostId == post.Id));
-					r.Add("blog.posts=" + Blog(target.Id).PostCount);
+					r.Add("blog.posts=" + Blog(target.Id).PostCount + " " + BXBlogPostSyndication.Find(target.Id, "post-" + older, null).PostUrl.Replace("/" + older + "/", "/OLDER/"));
 					r.Add(xml.Replace(url, "SELF").Replace("/" + older + "/", "/OLDER/").Replace("/" + newer + "/", "/NEWER/")
 						.Replace("post-" + older, "post-OLDER").Replace("post-" + newer, "post-NEWER"));
 					return string.Join("\n", r.ToArray());
@@ -176,7 +181,7 @@ namespace Nordenex.Tests
 			});
 			string published = "<published xmlns=\"http://www.w3.org/2005/Atom\">";
 			Assert.Equal("True processed=2 created=2\nTrue processed=2 created=0\n"
-				+ "Older: <i>one</i> True True\nNewer: two <a href=\"http://example.org/\" rel=\"nofollow\">link</a> True True\nblog.posts=2\n"
+				+ "Older: <i>one</i> True True\nNewer: two <a href=\"http://example.org/\" rel=\"nofollow\">link</a> True True\nblog.posts=2 http://127.0.0.1/blogs/feedsource/OLDER/\n"
 				+ "<rss version=\"2.0\"><channel><title><![CDATA[Blog feedsource]]></title><link>http://127.0.0.1/blogs/feedsource/</link>"
 				+ "<description><![CDATA[Blog feedsource]]></description><generator><![CDATA[Nordenex ASP.NET CMS]]></generator><docs>http://cyber.law.harvard.edu/rss/rss.html</docs>"
 				+ "<link href=\"SELF\" rel=\"self\" type=\"application/rss+xml\" xmlns=\"http://www.w3.org/2005/Atom\" />"
@@ -198,11 +203,11 @@ namespace Nordenex.Tests
 				string nowhere = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/feed.xml";
 				probe.Stop();
 				List<string> r = new List<string>();
-				foreach (bool active in new[] { true, false })
+				foreach (string kind in new[] { "active", "inactive", "empty" })
 				{
-					BXBlog blog = NewBlog(owner, active ? "syndactive" : "syndinactive");
-					new BXBlogSyndication(blog.Id) { FeedUrl = nowhere, Enabled = true }.Save();
-					if (!active)
+					BXBlog blog = NewBlog(owner, "synd" + kind);
+					new BXBlogSyndication(blog.Id) { FeedUrl = kind == "empty" ? "" : nowhere, Enabled = true }.Save();
+					if (kind == "inactive")
 					{
 						BXBlog stored = Blog(blog.Id);
 						stored.Active = false;
@@ -220,8 +225,8 @@ namespace Nordenex.Tests
 				}
 				return string.Join("\n", r.ToArray());
 			});
-			// An unreachable feed doubles the period from the hour; an inactive blog ends the syndication.
-			Assert.Equal("True 120; True 240; enabled=True posts=0\nFalse 60; enabled=False posts=0", result);
+			// An unreachable feed doubles the period from the hour; an inactive blog or an empty address ends the syndication.
+			Assert.Equal("True 120; True 240; enabled=True posts=0\nFalse 60; enabled=False posts=0\nFalse 60; enabled=False posts=0", result);
 		}
 	}
 }

@@ -161,7 +161,8 @@ namespace Nordenex.Tests
 				topic.Create();
 				long forumPost = NewForumPost(topic, author, "Forum words", 0).Id;
 				List<string> r = new List<string>();
-				r.Add("on create " + Index("blog", blog.Id) + " " + Index("forum", forum.Id).Replace(forumPost + ":", "P:"));
+				r.Add("on create " + Index("blog", blog.Id) + " " + Index("forum", forum.Id).Replace(forumPost + ":", "P:")
+					+ " on s1 " + IBlockSearchJobs.Query("en", "searchable", null).Execute().Count);
 
 				// The blog's index synchronizer: the agent its update queues, run once content
 				// indexing is off (the entries go) and once it is on again (they come back).
@@ -184,9 +185,16 @@ namespace Nordenex.Tests
 				reindex.Parameters["state"] = new BXParamsBag<object>();
 				reindex.Send();
 				r.Add("reindexed " + Index("forum", forum.Id).Replace(forumPost + ":", "P:") + " " + reindex.Parameters.Get<BXParamsBag<object>>("state").Get<BXParamsBag<object>>("nordenex_forum").GetBool("finished"));
+
+				// Moved to a forum that isn't indexed, the topic leaves the index.
+				Nordenex.Forum.BXForum quiet = new Nordenex.Forum.BXForum { Name = "Quiet forum", Active = true, IndexContent = false };
+				quiet.Create();
+				topic.ForumId = quiet.Id;
+				topic.Update();
+				r.Add("moved " + Index("forum", forum.Id) + " " + Index("forum", quiet.Id));
 				return string.Join("\n", r.ToArray()).Replace(":p" + post.Id, ":pPOST").Replace("p" + post.Id + ":", "pPOST:");
 			});
-			Assert.Equal("on create [pPOST:Indexed post] [P:Indexed topic]\nNothing []\nAll [pPOST:Indexed post]\ndeleted []\nreindexed [P:Indexed topic] True", result);
+			Assert.Equal("on create [pPOST:Indexed post] [P:Indexed topic] on s1 1\nNothing []\nAll [pPOST:Indexed post]\ndeleted []\nreindexed [P:Indexed topic] True\nmoved [] []", result);
 		}
 
 		// The message of what the job throws, or "saved".

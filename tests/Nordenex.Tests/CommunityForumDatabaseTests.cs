@@ -44,7 +44,12 @@ namespace Nordenex.Tests
 				int author = NewUser("forum-author"), replier = NewUser("forum-replier");
 				BXForumCategory category = new BXForumCategory { Name = "General", Sort = 10 };
 				category.Create();
-				BXForum first = NewForum("First", category.Id), second = NewForum("Second", category.Id);
+				BXForum first = NewForum("First", category.Id), second = new BXForum { Name = "Second", CategoryId = category.Id, Active = true };
+				// Sites added in place are saved with the forum, by an update and by a create.
+				first.Sites.Add(new BXForum.BXForumSite { SiteId = "s1" });
+				first.Update();
+				second.Sites.Add(new BXForum.BXForumSite { SiteId = "s1" });
+				second.Create();
 				BXForumTopic topic = new BXForumTopic("Hello", first.Id, "forum-author") { AuthorId = author };
 				topic.Create();
 				BXForumPost opening = NewForumPost(topic, author, "Opening [b]post[/b]", 0);
@@ -54,7 +59,7 @@ namespace Nordenex.Tests
 				List<string> r = new List<string>();
 				BXForumTopic stored = BXForumTopic.GetById(topic.Id);
 				r.Add("first=" + stored.FirstPost.Post + " replies=" + stored.Replies + " last=" + (stored.LastPostId == nested.Id) + " forum=" + Counters(first.Id)
-					+ " user=" + BXForumUser.GetById(author).Posts);
+					+ " user=" + BXForumUser.GetById(author).Posts + " sites=" + BXForum.GetById(first.Id).Sites.Count + BXForum.GetById(second.Id).Sites.Count);
 				List<string> tree = new List<string>();
 				foreach (ForumPostTreeInfo node in BXForumPost.GetCommentsTree(topic.Id, opening.Id, 0, true, 0, 0).Values)
 					tree.Add((node.PostId - opening.Id) + "<" + (node.ParentPostId == 0 ? "-" : (node.ParentPostId - opening.Id).ToString()) + "@" + node.Depth);
@@ -66,7 +71,8 @@ namespace Nordenex.Tests
 				stored.Update();
 				stored.CreateLink(first.Id).Save();
 				r.Add("moved " + Counters(first.Id) + " " + Counters(second.Id) + " posts in second=" + BXForumPost.GetList(new BXFilter(
-					new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.Equal, second.Id)), null).Count);
+					new BXFilterItem(BXForumPost.Fields.Forum.Id, BXSqlFilterOperators.Equal, second.Id)), null).Count
+					+ " index " + Index("forum", first.Id) + " " + Index("forum", second.Id).Split(',').Length);
 
 				// Deleting the topic synchronizes the link's forum while the reader of the links is open.
 				BXForumTopic.GetById(topic.Id).Delete();
@@ -74,8 +80,8 @@ namespace Nordenex.Tests
 					new BXFilterItem(BXForumPost.Fields.Topic.Id, BXSqlFilterOperators.Equal, topic.Id)), null).Count + " user=" + BXForumUser.GetById(author).Posts);
 				return string.Join("\n", r.ToArray());
 			});
-			Assert.Equal("first=Opening [b]post[/b] replies=2 last=True forum=[Hello:2] user=2\ntree 1<0@0 2<1@1 root=True\n"
-				+ "moved [Hello:0>] [Hello:2] posts in second=3\ndeleted [] [] posts=0 user=0", result);
+			Assert.Equal("first=Opening [b]post[/b] replies=2 last=True forum=[Hello:2] user=2 sites=11\ntree 1<0@0 2<1@1 root=True\n"
+				+ "moved [Hello:0>] [Hello:2] posts in second=3 index [] 3\ndeleted [] [] posts=0 user=0", result);
 		}
 
 		[Fact]
@@ -169,8 +175,8 @@ namespace Nordenex.Tests
 
 				// A rating of users made of the forum's and the blogs' activity components.
 				Nordenex.Services.Rating.BXRating rating = new Nordenex.Services.Rating.BXRating { Name = "Activity", Active = true, BoundEntityTypeId = "USER" };
-				rating.AddComponentConfig(new Nordenex.Forum.Rating.BXForumActivityConfig());
-				rating.AddComponentConfig(new Nordenex.Blog.Rating.BXBloggingActivityConfig());
+				rating.AddComponentConfig(new Nordenex.Forum.Rating.BXForumActivityConfig { TodayTopicCoef = 50 });
+				rating.AddComponentConfig(new Nordenex.Blog.Rating.BXBloggingActivityConfig { TodayPostCoef = 30 });
 				rating.Create();
 
 				List<string> r = new List<string>();
@@ -195,9 +201,9 @@ namespace Nordenex.Tests
 					new BXFilterItem(Nordenex.Services.Rating.BXRatingCounter.Fields.BoundEntityId, BXSqlFilterOperators.Equal, writer.ToString())), null).Count));
 				return string.Join("\n", r.ToArray());
 			});
-			// A topic today weighs 20, a reply today 0.4 (the topic's first post is the topic's); a
-			// blog post today 20.
-			Assert.Equal("forum: 20.8 idle 0\nblog: 20\nrecalculated: 21.2\ncounter 1", result);
+			// A topic today weighs the configured 50, a reply today 0.4 (the topic's first post is the
+			// topic's); a blog post today the configured 30.
+			Assert.Equal("forum: 50.8 idle 0\nblog: 30\nrecalculated: 51.2\ncounter 1", result);
 		}
 
 		[Fact]

@@ -187,8 +187,9 @@ namespace Nordenex.Tests
 				BXUser user = BXUserManager.Create("carla", null, "secret1", "carla@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
 				BXUserManager.Create("dmitri", null, "secret1", "dmitri@example.org", null, null, true, null, null, null, null, DateTime.MinValue, null, out status);
 				string[] types = { "Int", "Text", "Boolean", "DateTime", "Double", "Enumeration", "File" };
+				// Named as a user may type them: the columns and values take the corrected names (UF_INT, ...).
 				foreach (string type in types)
-					new BXCustomField("USER", "UF_" + type.ToUpperInvariant(), "Nordenex.System." + type) { Multiple = type == "Text" }.Save();
+					new BXCustomField("USER", "uf-" + type.ToLowerInvariant(), "Nordenex.System." + type) { Multiple = type == "Text" }.Save();
 				Func<string, object> column = name => { using (var c = new BXSqlCommand("SELECT COL_LENGTH('b_cts_user', @name)")) { c.AddParameter("@name", SqlDbType.NVarChar, name); return c.ExecuteScalar(); } };
 				string columns = string.Join(",", types.Select(t => column("UF_" + t.ToUpperInvariant()) is DBNull ? "-" : "+"));
 

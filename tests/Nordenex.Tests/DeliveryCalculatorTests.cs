@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using EmsCalculatorStandIn;
+using Nordenex.Currency;
 using Nordenex.Sale;
 using RussianPostCalculatorStandIn;
 using Xunit;
@@ -56,7 +57,7 @@ namespace Nordenex.Tests
 			Assert.Equal(shop.Ems.Url, shop.Site.Host.Run(DeliveryJobs.ConfigureEms, shop.Ems.Url));
 
 			// Germany is in the stand-in's Europe zone: 1450 for the first 0.5 kg, 160 for each 0.5 kg more.
-			Assert.Equal("bxemsrus:int:att:5-9 1610", Assert.Single(shop.Site.Host.Run(DeliveryJobs.Ems, 800)));
+			Assert.Equal("bxemsrus:int:att:5-9 1610 RUB", Assert.Single(shop.Site.Host.Run(DeliveryJobs.Ems, 800)));
 			// Over EMS's 31.5 kg the calculator answers "fail": no variant, and no error either.
 			Assert.Empty(shop.Site.Host.Run(DeliveryJobs.Ems, 40000));
 		}
@@ -67,7 +68,7 @@ namespace Nordenex.Tests
 			Assert.Equal(shop.RussianPost.Url, shop.Site.Host.Run(DeliveryJobs.ConfigureRussianPost, shop.RussianPost.Url));
 
 			// An insured small packet to Novosibirsk (zone 50 a 500 g, air 1.5 times that), base 80, 4% of the value 1000.
-			Assert.Equal(new[] { "BXRUSPOST$ISP$S 220", "BXRUSPOST$ISP$A 270" }, shop.Site.Host.Run(DeliveryJobs.RussianPost, 800));
+			Assert.Equal(new[] { "BXRUSPOST$ISP$S 220 RUB", "BXRUSPOST$ISP$A 270 RUB" }, shop.Site.Host.Run(DeliveryJobs.RussianPost, 800));
 			// Over the small packet's 2 kg the page holds no tariff: no variant, and no error either.
 			Assert.Empty(shop.Site.Host.Run(DeliveryJobs.RussianPost, 2500));
 		}
@@ -126,10 +127,15 @@ namespace Nordenex.Tests
 			context.Request.CargoType = BXSaleDeliveryCargoType.Commodity;
 			context.Request.WeightInGrams = grams;
 			context.Request.Cost = 1000m;
+			// Asked in US dollars; the calculators answer in rubles.
+			foreach (string code in new[] { "RUB", "USD" })
+				if (BXCurrency.GetByAlphaCode(code) == null)
+					new BXCurrency { Iso4217AlphaCode = code }.Save();
+			context.Request.Currency = BXCurrency.GetByAlphaCode("USD");
 			return context;
 		}
 
-		/// <summary>Each variant as "id cost", or the response's error.</summary>
+		/// <summary>Each variant as "id cost currency", or the response's error.</summary>
 		private static string[] Variants(IBXSaleDeliveryService service, BXSaleDeliveryContext context)
 		{
 			service.ProcessRequest(context);
@@ -137,7 +143,7 @@ namespace Nordenex.Tests
 				return new[] { context.Response.Error.ToString() };
 			List<string> variants = new List<string>();
 			foreach (BXSaleDeliveryVariant variant in context.Response.Variants)
-				variants.Add(variant.Id + " " + variant.Cost.ToString("0.##", CultureInfo.InvariantCulture));
+				variants.Add(variant.Id + " " + variant.Cost.ToString("0.##", CultureInfo.InvariantCulture) + " " + variant.Currency.Iso4217AlphaCode);
 			return variants.ToArray();
 		}
 	}

@@ -57,9 +57,10 @@ namespace Nordenex.Tests
 		{
 			Assert.Equal(new[]
 			{
-				"tree Sport 1 1-2;Music 1 3-6;Jazz 2 4-5",
+				"tree Sport 1 1-2;Music 1 3-8;Blues 2 4-5;Jazz 2 6-7",
 				"chain Music/Jazz",
-				"deleted 0 0 0",
+				"section deleted 0",
+				"deleted 0 0 0 True",
 			}, site.Host.Run(IBlockSearchJobs.Tree));
 		}
 
@@ -123,16 +124,26 @@ namespace Nordenex.Tests
 			{
 				"indexed ~/about/index.aspx|About us",
 				"found About us|astronomy,company",
+				"reindexed ~/about/index.aspx|About us Nebula",
+				"update-only 0",
 			}, site.Host.Run(IBlockSearchJobs.Pages));
 		}
 
 		[Fact]
 		public void UninstallingSearchRemovesItsContentAndStateFiles()
 		{
-			string[] seen = site.Host.Run(IBlockSearchJobs.Uninstall);
-			// The other jobs of the class search again.
-			site.Host.ExecuteModuleSql(typeof(BXSearchModule), "install*.sql");
-			Assert.Equal(new[] { "before True True", "after 208 False False", "iblock 0" }, seen);
+			string[] seen;
+			try
+			{
+				seen = site.Host.Run(IBlockSearchJobs.Uninstall);
+			}
+			finally
+			{
+				// The other jobs of the class search again.
+				site.Host.ExecuteModuleSql(typeof(BXSearchModule), "install*.sql");
+				site.Host.Run(() => { BXModuleManager.RegisterModuleInstallation("search"); return 0; });
+			}
+			Assert.Equal(new[] { "before True True", "after 208 False False", "installed False", "iblock 0" }, seen);
 		}
 	}
 
@@ -167,7 +178,7 @@ namespace Nordenex.Tests
 			return block;
 		}
 
-		/// <summary>A section below Music; the block's tree and a section's chain; then the block deleted.</summary>
+		/// <summary>Sections below Music, sorted below zero, one with an element; the block's tree and a section's chain; Music deleted, then the block.</summary>
 		public static string[] Tree()
 		{
 			List<string> r = new List<string>();
@@ -176,7 +187,14 @@ namespace Nordenex.Tests
 				new BXFilterItem(BXIBlockSection.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
 				new BXFilterItem(BXIBlockSection.Fields.Name, BXSqlFilterOperators.Equal, "Music")), null)[0];
 			BXIBlockSection jazz = new BXIBlockSection(block.Id, music.Id, "Jazz");
+			jazz.Sort = -12;
 			jazz.Save();
+			BXIBlockSection blues = new BXIBlockSection(block.Id, music.Id, "Blues");
+			blues.Sort = -15;
+			blues.Save();
+			BXIBlockElement take5 = new BXIBlockElement(block.Id, "Take Five");
+			take5.Sections.Add(jazz.Id);
+			take5.Save();
 			List<string> tree = new List<string>();
 			foreach (BXIBlockSection section in block.GetTree(0))
 				tree.Add(section.Name + " " + section.DepthLevel + " " + section.LeftMargin + "-" + section.RightMargin);
@@ -185,6 +203,8 @@ namespace Nordenex.Tests
 			foreach (BXIBlockSection section in BXIBlockSection.GetNavChain(jazz.Id))
 				chain.Add(section.Name);
 			r.Add("chain " + string.Join("/", chain));
+			music.Delete();
+			r.Add("section deleted " + BXIBlockElement.Count(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id))));
 
 			BXIBlock.GetById(block.Id).Delete();
 			using (BXSqlCommand c = new BXSqlCommand("SELECT (SELECT COUNT(*) FROM b_IBlockSection WHERE IBlockId = @id), " +
@@ -194,7 +214,7 @@ namespace Nordenex.Tests
 				using (BXSqlDataReader reader = c.ExecuteReader())
 				{
 					reader.Read();
-					r.Add("deleted " + reader.GetInt32(0) + " " + reader.GetInt32(1) + " " + reader.GetInt32(2));
+					r.Add("deleted " + reader.GetInt32(0) + " " + reader.GetInt32(1) + " " + reader.GetInt32(2) + " " + (BXIBlock.GetById(block.Id) == null));
 				}
 			}
 			return r.ToArray();
@@ -325,7 +345,7 @@ namespace Nordenex.Tests
 			r.Add("not " + string.Join(";", Titles(query.Execute())));
 			query.Text = "juice | jam";
 			r.Add("or " + string.Join(";", Titles(query.Execute())));
-			query.Text = "\"grape juice\"";
+			query.Text = "juice \"grape juice\"";
 			r.Add("phrase " + string.Join(";", Titles(query.Execute())));
 			query.Text = "and the of";
 			r.Add("stop words " + query.Execute().Count);
@@ -394,7 +414,7 @@ namespace Nordenex.Tests
 			return r.ToArray();
 		}
 
-		/// <summary>A page and a text file in a folder of the site, run through the page indexer as the search admin runs it.</summary>
+		/// <summary>A page and a text file in a folder of the site, run through the page indexer as the search admin runs it, then the full reindex; then the page deleted and an update-only run.</summary>
 		public static string[] Pages()
 		{
 			List<string> r = new List<string>();
@@ -409,22 +429,42 @@ namespace Nordenex.Tests
 			run.Parameters["state"] = state;
 			run.Parameters["shouldClear"] = true;
 			run.Send();
+			r.Add("indexed " + PageIndex());
+			r.Add("found " + Found(Query("en", "telescope", null).Execute()));
 
+			// The full reindex, on the indexer's own thread: the pages and the blocks.
+			BXIBlock block = Block("stars", true, "Nebula|0");
+			BXSearchContentIndexer2.Launch(new BXSearchIndexingOptions());
+			for (int i = 0; i < 300 && BXSearchContentIndexer2.IsRunning; i++)
+				System.Threading.Thread.Sleep(100);
+			r.Add("reindexed " + PageIndex() + " " + Index("iblock", block.Id.ToString()));
+			File.Delete(BXPath.MapPath("~/about/index.aspx"));
+			run = new BXCommand("Nordenex.Search.RunIndexers");
+			run.Parameters["indexers"] = new[] { "nordenex_staticfiles" };
+			run.Parameters["state"] = new BXParamsBag<object>();
+			run.Parameters["updateOnly"] = true;
+			run.Parameters["updateSessionId"] = 7;
+			run.Send();
+			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_Search_Content WHERE moduleId = 'main'"))
+				r.Add("update-only " + c.ExecuteScalar());
+			return r.ToArray();
+		}
+
+		private static string PageIndex()
+		{
 			List<string> items = new List<string>();
 			using (BXSqlCommand c = new BXSqlCommand("SELECT itemId, title FROM b_Search_Content WHERE moduleId = 'main' ORDER BY itemId"))
 			using (BXSqlDataReader reader = c.ExecuteReader())
 				while (reader.Read())
 					items.Add(reader.GetString(0) + "|" + reader.GetString(1));
-			r.Add("indexed " + string.Join(";", items));
-			r.Add("found " + Found(Query("en", "telescope", null).Execute()));
-			return r.ToArray();
+			return string.Join(";", items);
 		}
 
-		/// <summary>Content and state files of the search module, then its installer's uninstall steps.</summary>
+		/// <summary>Content and state files of the search module, then its uninstall through the module manager.</summary>
 		public static string[] Uninstall()
 		{
 			List<string> r = new List<string>();
-			Block("news", true, "Comet|0|A bright comet");
+			BXIBlock block = Block("news", true, "Comet|0|A bright comet");
 			string state = BXPath.MapPath("~/nordenex/modules/search/state.temp");
 			File.WriteAllText(state, "");
 			File.WriteAllText(BXPath.MapPath("~/nordenex/modules/search/state2.temp"), "");
@@ -432,8 +472,7 @@ namespace Nordenex.Tests
 				r.Add("before " + ((int)c.ExecuteScalar() > 0) + " " + File.Exists(state));
 
 			BXModuleInstaller installer = new BXSearchModule().GetInstaller();
-			installer.UninstallFiles();
-			installer.UninstallDB();
+			BXModuleManager.Uninstall(installer, BXModuleInstallOptions.Files | BXModuleInstallOptions.Database);
 			try
 			{
 				using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_Search_Content"))
@@ -444,8 +483,14 @@ namespace Nordenex.Tests
 			{
 				r.Add("after " + ex.Number + " " + File.Exists(state) + " " + File.Exists(BXPath.MapPath("~/nordenex/modules/search/state2.temp")));
 			}
-			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_IBlockType WHERE Name = 'x'"))
+			// The module no longer answers: an indexed block's element is deleted without it.
+			r.Add("installed " + BXModuleManager.IsModuleInstalled("search"));
+			BXIBlockElement.GetList(new BXFilter(new BXFilterItem(BXIBlockElement.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id)), null)[0].Delete();
+			using (BXSqlCommand c = new BXSqlCommand("SELECT COUNT(*) FROM b_IBlockElement WHERE IBlockID = @id"))
+			{
+				c.AddParameter("@id", System.Data.SqlDbType.Int, block.Id);
 				r.Add("iblock " + c.ExecuteScalar());
+			}
 			return r.ToArray();
 		}
 

@@ -516,7 +516,7 @@ namespace Nordenex.Tests
 
 			// Sent back as the accounting side does: the payment noted, a comment, the quantity and total changed.
 			doc.Element("Комментарий").Value = "Checked";
-			line.Element("Количество").Value = "5";
+			line.Element("Количество").Value = "5.00";
 			doc.Element("Сумма").Value = "500.00";
 			doc.Element("ЗначенияРеквизитов").Add(new System.Xml.Linq.XElement("ЗначениеРеквизита",
 				new System.Xml.Linq.XElement("Наименование", "Дата оплаты по 1С"), new System.Xml.Linq.XElement("Значение", "2026-12-14")),

@@ -26,9 +26,17 @@ namespace Nordenex.Tests
 			};
 		}
 
+		/// <summary>
+		/// Unloads the site a moment after this call has returned: the unload aborts the threads that
+		/// are still in the site's domain, the caller's among them.
+		/// </summary>
 		public void Unload()
 		{
-			HttpRuntime.UnloadAppDomain();
+			System.Threading.ThreadPool.QueueUserWorkItem(delegate
+			{
+				System.Threading.Thread.Sleep(200);
+				HttpRuntime.UnloadAppDomain();
+			});
 		}
 
 		public override object InitializeLifetimeService()

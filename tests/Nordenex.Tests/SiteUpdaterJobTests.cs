@@ -1,10 +1,12 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
+using Microsoft.CSharp;
 using Nordenex.DataLayer;
 using SiteUpdater;
 using UpdateServerStandIn;
@@ -63,9 +65,11 @@ namespace Nordenex.Tests
 
 				Assert.Equal("main=1.1.0", site.Run(UpdaterJobs.UpdateSite));
 				Assert.Equal("page 1.1.0", File.ReadAllText(site.MainFile("page.txt")));
-				// The module's install\system files go to the site's nordenex folder, its install\bin ones to bin.
+				// The module's install\system files go to the site's nordenex folder, its install\bin ones to Bin,
+				// whose updater assembly the site's start runs and deletes.
 				Assert.Equal("handler 1.1.0", File.ReadAllText(Path.Combine(site.Root, "nordenex", "handlers", "main.txt")));
-				Assert.Equal("bin 1.1.0", File.ReadAllText(Path.Combine(site.Root, "bin", "main.txt")));
+				Assert.Equal("main 1.1.0", site.Run(() => { BXSiteUpdater.GetUpdater().CheckUpdateComplete(); return AppDomain.CurrentDomain.GetData("updater"); }));
+				Assert.False(File.Exists(Path.Combine(site.Root, "Bin", "updater.main.1.1.0.dll")));
 				// The package's script ran on the site's database and was not copied into the module.
 				Assert.Equal("1.1.0", site.Run(() =>
 				{
@@ -75,6 +79,24 @@ namespace Nordenex.Tests
 				Assert.False(File.Exists(site.MainFile("1.1.0.sqlupdater")));
 				Assert.Equal("1.1.0", site.Run(UpdaterJobs.ModuleVersion, "main"));
 				Assert.Empty(site.Run(UpdaterJobs.StoredPackages));
+			}
+		}
+
+		[Fact]
+		public void UpdateSiteUpdatesAModuleWhoseFolderHasCapitalsFromEitherCasingOfThePackage()
+		{
+			using (UpdaterSite site = new UpdaterSite("1.0.0", null))
+			{
+				foreach (string version in new[] { "1.1.0", "1.2.0" })
+				{
+					site.AddPackage("blog-" + version, Package("<MODULES><MODULE ID=\"blog\" NAME=\"Blog\"><VERSION ID=\"" + version + "\"/></MODULE></MODULES>", false,
+						new KeyValuePair<string, string>((version == "1.1.0" ? "Blog" : "blog") + "\\module.config", "<module><name>Blog</name><version>" + version + "</version></module>")));
+					Assert.Null(site.Run(UpdaterJobs.DownloadUpdate));
+					Assert.Equal("blog=" + version, site.Run(UpdaterJobs.UpdateSite));
+				}
+				Assert.Equal("Blog", Path.GetFileName(Assert.Single(Directory.GetDirectories(Path.Combine(site.Root, "nordenex", "modules"), "?log"))));
+				Assert.Equal("1.2.0", site.Run(UpdaterJobs.ModuleVersion, "blog"));
+				Assert.False(site.Run(UpdaterJobs.CheckForUpdates));
 			}
 		}
 
@@ -106,16 +128,20 @@ namespace Nordenex.Tests
 		}
 
 		/// <summary>
-		/// The main module at version: its module.config, page.txt, an install\system and an install\bin
-		/// file and an update script of the version, two batches split by GO.
+		/// The main module at version: its module.config, page.txt, an install\system file, an updater
+		/// assembly in install\bin and an update script of the version, two batches split by GO.
 		/// </summary>
 		private static byte[] MainPackage(string version, bool wrongChecksum)
 		{
+			string dll = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(),
+				"public static class Updater { public static void ExecuteUpdater(string connection) { System.AppDomain.CurrentDomain.SetData(\"updater\", \"main " + version + "\"); } }").PathToAssembly;
+			string updater = Latin1.GetString(File.ReadAllBytes(dll));
+			File.Delete(dll);
 			return Package(string.Format("<MODULES><MODULE ID=\"main\" NAME=\"Main\"><VERSION ID=\"{0}\"/></MODULE></MODULES>", version), wrongChecksum,
 				new KeyValuePair<string, string>("main\\module.config", UpdaterSite.ModuleConfig(version)),
 				new KeyValuePair<string, string>("main\\page.txt", "page " + version),
 				new KeyValuePair<string, string>("main\\install\\system\\handlers\\main.txt", "handler " + version),
-				new KeyValuePair<string, string>("main\\install\\bin\\main.txt", "bin " + version),
+				new KeyValuePair<string, string>("main\\install\\bin\\updater.main." + version + ".dll", updater),
 				new KeyValuePair<string, string>("main\\" + version + ".sqlupdater",
 					"CREATE TABLE b_UpdaterTest (ID int NOT NULL PRIMARY KEY, NAME nvarchar(50) NOT NULL)\r\nGO\r\nINSERT INTO b_UpdaterTest (ID, NAME) VALUES (1, N'" + version + "')\r\nGO\r\n"));
 		}
@@ -124,6 +150,7 @@ namespace Nordenex.Tests
 		/// An update package as the downloader validates it and BXUpdaterModifier.ExtractUpdateFromStorage
 		/// reads it: a gzip of entries (5 character stamp length, stamp "size|name|crc", content), the
 		/// description "/update_info.xml" last, naming what the package holds and its files' count and size.
+		/// A file's text is written in Latin-1, which keeps an assembly's bytes.
 		/// </summary>
 		private static byte[] Package(string contents, bool wrongChecksum, params KeyValuePair<string, string>[] files)
 		{
@@ -133,7 +160,7 @@ namespace Nordenex.Tests
 				int size = 0;
 				foreach (KeyValuePair<string, string> file in files)
 				{
-					byte[] content = Encoding.UTF8.GetBytes(file.Value);
+					byte[] content = Latin1.GetBytes(file.Value);
 					WriteEntry(gzip, file.Key, content, wrongChecksum);
 					size += content.Length;
 				}
@@ -142,6 +169,8 @@ namespace Nordenex.Tests
 			}
 			return result.ToArray();
 		}
+
+		private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 
 		private static void WriteEntry(Stream stream, string name, byte[] content, bool wrongChecksum)
 		{

@@ -375,13 +375,15 @@ namespace Nordenex.DataLayer
 		}
 
 		/// <summary>
-		/// The link entities of the linked field fieldKey, kept under valueKey once read.
+		/// The link entities of the linked field fieldKey, kept under valueKey once read. Callers
+		/// fill it in place, so it is saved with the entity.
 		/// </summary>
 		protected LCollection GetLinkedValueCollection<LEntity, LCollection, LScheme>(string valueKey, string fieldKey)
 			where LEntity : BXEntity<LEntity, LCollection, LScheme>, new()
 			where LCollection : BXEntityCollection<LEntity, LCollection, LScheme>, new()
 			where LScheme : BXScheme<LScheme>, new()
 		{
+			modifiedKeys.Add(valueKey);
 			object current;
 			if (values.TryGetValue(valueKey, out current) && current is LCollection)
 				return (LCollection)current;
@@ -475,13 +477,15 @@ namespace Nordenex.DataLayer
 
 		/// <summary>
 		/// The entities linked through joinPath: kept under valueKey once read, taken from the
-		/// list query when they were selected, otherwise read through the linked field.
+		/// list query when they were selected, otherwise read through the linked field. Callers
+		/// fill it in place, so it is saved with the entity.
 		/// </summary>
 		protected JCollection GetJoinedEntityCollection<JEntity, JCollection, JScheme>(string valueKey, string joinPath)
 			where JEntity : BXEntity<JEntity, JCollection, JScheme>, new()
 			where JCollection : BXEntityCollection<JEntity, JCollection, JScheme>, new()
 			where JScheme : BXScheme<JScheme>, new()
 		{
+			modifiedKeys.Add(valueKey);
 			object current;
 			if (!string.IsNullOrEmpty(valueKey) && values.TryGetValue(valueKey, out current) && current is JCollection)
 				return (JCollection)current;
@@ -536,11 +540,13 @@ namespace Nordenex.DataLayer
 				throw new ArgumentException("Is not defined!", "joinPath");
 
 			JCollection result = null;
-			if (joinedEntityMap != null && joinedEntityMap.FindByPath(joinPath) != null)
+			if (joinedEntityMap != null)
 			{
-				IBXJoinedEntityAdapter adapter = new BXJoinedEntityStateAdapter<JEntity, JCollection, JScheme>(joinPath);
+				// The adapters walk the joined link entities to their joined targets; when the
+				// query selected no target, the links are read below.
+				IBXJoinedEntityAdapter adapter = GetFields().CreateJoinStateAdapter(joinPath);
 				adapter.Parent = this;
-				if (adapter.Execute())
+				if (adapter.Execute() && adapter.GetResult<JEntity>().Length > 0)
 				{
 					result = new JCollection();
 					foreach (JEntity e in adapter.GetResult<JEntity>())
@@ -1229,8 +1235,8 @@ namespace Nordenex.DataLayer
 			using (BXSqlTransactionHelper sql = new BXSqlTransactionHelper(conn, trans))
 			{
 				SendOnActionCommand("Update", sql.Transaction);
-				DoUpdate(sql);
 				UpdateAdditionalEntities(sql.Connection, sql.Transaction);
+				DoUpdate(sql);
 				SaveEntityLinks(sql.Connection, sql.Transaction, true);
 				SaveCustomValues(sql.Transaction);
 				sql.Commit();

@@ -752,7 +752,12 @@ namespace Nordenex.IO
 				throw new ArgumentNullException("path");
 			}
 
-			return MatchCase(HostingEnvironment.MapPath(path));
+			string physical = HostingEnvironment.MapPath(path);
+			// Without a request (a worker thread) Mono maps nothing: the path from the
+			// application's root is put under the application's folder.
+			if (physical == null && path.StartsWith("~"))
+				physical = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, path.Substring(1).TrimStart('/', '\\'));
+			return MatchCase(physical);
 		}
 
 		/// <summary>

@@ -10,7 +10,8 @@ using Nordenex;
 namespace Nordenex.Modules
 {
 	/// <summary>
-	/// Process-wide registry of event listeners, built once from installed module assemblies.
+	/// Process-wide registry of event listeners, built from installed module assemblies (again
+	/// after the installed list is re-read).
 	/// </summary>
 	public static class BXEventManager
 	{
@@ -129,6 +130,14 @@ namespace Nordenex.Modules
 			}
 
 			return _cache;
+		}
+
+		/// <summary>
+		/// Drops the listeners; the next lookup gathers them from the modules installed then.
+		/// </summary>
+		internal static void ResetEventHandlers()
+		{
+			_cache = null;
 		}
 
 		private static void CheckMessageReceiver(Type t, BXEventListenerCache cache)

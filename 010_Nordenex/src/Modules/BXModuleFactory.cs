@@ -116,6 +116,8 @@ namespace Nordenex.Modules
 					this.installedModules.Add(reader[0].ToString());
 				}
 			}
+			// The listeners come from the installed modules, so they are gathered again.
+			BXEventManager.ResetEventHandlers();
 		}
 		/// <summary>
 		/// <para>Получить модуль по его идентификатору.</para>

@@ -477,6 +477,8 @@ namespace Nordenex.Modules
                     connection = null;
                 }
             }
+
+			BXModuleFactory.GetFactory().Remove(moduleId);
 		}
 
 		/// <summary>
@@ -560,6 +562,7 @@ namespace Nordenex.Modules
                 }
             }
 
+			BXModuleFactory.GetFactory().Remove(moduleId);
 			BXModuleFactory.GetFactory().Init();
 		}
 		#endregion

@@ -98,7 +98,7 @@ GO
 CREATE TABLE [b_BlogSyndication] (
 	[BlogId] int NOT NULL,
 	[Enabled] bit NOT NULL,
-	[FeedUrl] nchar(2083) NOT NULL,
+	[FeedUrl] nvarchar(2083) NOT NULL,
 	[Updateable] bit NOT NULL,
 	[RedirectToComments] bit NOT NULL,
 	CONSTRAINT [PK_b_BlogSyndication] PRIMARY KEY ([BlogId])
@@ -110,8 +110,8 @@ CREATE TABLE [b_BlogPostSyndication] (
 	[Hash] int NOT NULL,
 	[Guid] nvarchar(max) NOT NULL,
 	[IsPermaLinkGuid] bit NOT NULL,
-	[PostUrl] nchar(2083) NOT NULL,
-	[CommentsUrl] nchar(2083) NOT NULL,
+	[PostUrl] nvarchar(2083) NOT NULL,
+	[CommentsUrl] nvarchar(2083) NOT NULL,
 	CONSTRAINT [PK_b_BlogPostSyndication] PRIMARY KEY ([PostId])
 )
 GO
@@ -168,6 +168,8 @@ BEGIN
 		[CommentCount] = (SELECT COUNT(*) FROM [b_BlogComment] c WHERE c.[BlogId] = @BlogId),
 		[DateLastPosted] = ISNULL((SELECT MAX(p.[DatePublished]) FROM [b_BlogPost] p WHERE p.[BlogId] = @BlogId AND p.[IsPublished] = 1), [DateLastPosted])
 	WHERE [ID] = @BlogId
+	UPDATE [b_BlogUser]
+	SET [PostCount] = (SELECT COUNT(*) FROM [b_BlogPost] p WHERE p.[AuthorId] = [b_BlogUser].[ID] AND p.[IsPublished] = 1)
 END
 GO
 CREATE PROCEDURE [BlogPost_SynchronizePost]
@@ -490,15 +492,22 @@ CREATE PROCEDURE [BloggingActivity_Engage]
 AS
 BEGIN
 	SET NOCOUNT ON
+	DECLARE @Config xml = (SELECT [ComponentConfigXml] FROM [b_Rating] WHERE [ID] = @RatingId)
+	DECLARE @TodayPost float = ISNULL(@Config.value('(/bloggingActivityConfig/@todayPostCoef)[1]', 'float'), 20),
+		@WeekPost float = ISNULL(@Config.value('(/bloggingActivityConfig/@weekPostCoef)[1]', 'float'), 10),
+		@MonthPost float = ISNULL(@Config.value('(/bloggingActivityConfig/@monthPostCoef)[1]', 'float'), 5),
+		@TodayComment float = ISNULL(@Config.value('(/bloggingActivityConfig/@todayCommentCoef)[1]', 'float'), 0.4),
+		@WeekComment float = ISNULL(@Config.value('(/bloggingActivityConfig/@weekCommentCoef)[1]', 'float'), 0.2),
+		@MonthComment float = ISNULL(@Config.value('(/bloggingActivityConfig/@monthCommentCoef)[1]', 'float'), 0.1)
 	INSERT INTO [b_BloggingActivity] ([RatingId], [Active], [UserId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value], [PostValue], [CommentValue],
 		[TodayPostCoef], [WeekPostCoef], [MonthPostCoef], [TodayCommentCoef], [WeekCommentCoef], [MonthCommentCoef])
-	SELECT @RatingId, 1, p.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, 20, 10, 5, 0.4, 0.2, 0.1
+	SELECT @RatingId, 1, p.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, @TodayPost, @WeekPost, @MonthPost, @TodayComment, @WeekComment, @MonthComment
 	FROM [b_BlogPost] p
 	WHERE p.[AuthorId] > 0 AND NOT EXISTS (SELECT 1 FROM [b_BloggingActivity] a WHERE a.[RatingId] = @RatingId AND a.[UserId] = p.[AuthorId])
 	GROUP BY p.[AuthorId]
 	INSERT INTO [b_BloggingActivity] ([RatingId], [Active], [UserId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value], [PostValue], [CommentValue],
 		[TodayPostCoef], [WeekPostCoef], [MonthPostCoef], [TodayCommentCoef], [WeekCommentCoef], [MonthCommentCoef])
-	SELECT @RatingId, 1, c.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, 20, 10, 5, 0.4, 0.2, 0.1
+	SELECT @RatingId, 1, c.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, @TodayPost, @WeekPost, @MonthPost, @TodayComment, @WeekComment, @MonthComment
 	FROM [b_BlogComment] c
 	WHERE c.[AuthorId] > 0 AND NOT EXISTS (SELECT 1 FROM [b_BloggingActivity] a WHERE a.[RatingId] = @RatingId AND a.[UserId] = c.[AuthorId])
 	GROUP BY c.[AuthorId]
@@ -513,7 +522,13 @@ BEGIN
 	DECLARE @Now datetime = GETDATE()
 	INSERT INTO [b_BloggingActivity] ([RatingId], [Active], [UserId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value], [PostValue], [CommentValue],
 		[TodayPostCoef], [WeekPostCoef], [MonthPostCoef], [TodayCommentCoef], [WeekCommentCoef], [MonthCommentCoef])
-	SELECT r.[ID], 1, @UserId, @Now, @Now, 0, 0, 0, 0, 20, 10, 5, 0.4, 0.2, 0.1
+	SELECT r.[ID], 1, @UserId, @Now, @Now, 0, 0, 0, 0,
+		ISNULL(r.[ComponentConfigXml].value('(/bloggingActivityConfig/@todayPostCoef)[1]', 'float'), 20),
+		ISNULL(r.[ComponentConfigXml].value('(/bloggingActivityConfig/@weekPostCoef)[1]', 'float'), 10),
+		ISNULL(r.[ComponentConfigXml].value('(/bloggingActivityConfig/@monthPostCoef)[1]', 'float'), 5),
+		ISNULL(r.[ComponentConfigXml].value('(/bloggingActivityConfig/@todayCommentCoef)[1]', 'float'), 0.4),
+		ISNULL(r.[ComponentConfigXml].value('(/bloggingActivityConfig/@weekCommentCoef)[1]', 'float'), 0.2),
+		ISNULL(r.[ComponentConfigXml].value('(/bloggingActivityConfig/@monthCommentCoef)[1]', 'float'), 0.1)
 	FROM [b_Rating] r
 	WHERE r.[Active] = 1 AND CAST(r.[ComponentConfigXml] AS nvarchar(max)) LIKE '%<bloggingActivityConfig%'
 		AND NOT EXISTS (SELECT 1 FROM [b_BloggingActivity] a WHERE a.[RatingId] = r.[ID] AND a.[UserId] = @UserId)

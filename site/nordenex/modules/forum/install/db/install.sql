@@ -371,15 +371,22 @@ CREATE PROCEDURE [ForumActivity_Engage]
 AS
 BEGIN
 	SET NOCOUNT ON
+	DECLARE @Config xml = (SELECT [ComponentConfigXml] FROM [b_Rating] WHERE [ID] = @RatingId)
+	DECLARE @TodayTopic float = ISNULL(@Config.value('(/forumActivityConfig/@todayTopicCoef)[1]', 'float'), 20),
+		@WeekTopic float = ISNULL(@Config.value('(/forumActivityConfig/@weekTopicCoef)[1]', 'float'), 10),
+		@MonthTopic float = ISNULL(@Config.value('(/forumActivityConfig/@monthTopicCoef)[1]', 'float'), 5),
+		@TodayPost float = ISNULL(@Config.value('(/forumActivityConfig/@todayPostCoef)[1]', 'float'), 0.4),
+		@WeekPost float = ISNULL(@Config.value('(/forumActivityConfig/@weekPostCoef)[1]', 'float'), 0.2),
+		@MonthPost float = ISNULL(@Config.value('(/forumActivityConfig/@monthPostCoef)[1]', 'float'), 0.1)
 	INSERT INTO [b_ForumActivity] ([RatingId], [Active], [UserId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value], [TopicValue], [PostValue],
 		[TodayTopicCoef], [WeekTopicCoef], [MonthTopicCoef], [TodayPostCoef], [WeekPostCoef], [MonthPostCoef])
-	SELECT @RatingId, 1, t.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, 20, 10, 5, 0.4, 0.2, 0.1
+	SELECT @RatingId, 1, t.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, @TodayTopic, @WeekTopic, @MonthTopic, @TodayPost, @WeekPost, @MonthPost
 	FROM [b_ForumTopic] t
 	WHERE t.[AuthorId] > 0 AND NOT EXISTS (SELECT 1 FROM [b_ForumActivity] a WHERE a.[RatingId] = @RatingId AND a.[UserId] = t.[AuthorId])
 	GROUP BY t.[AuthorId]
 	INSERT INTO [b_ForumActivity] ([RatingId], [Active], [UserId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value], [TopicValue], [PostValue],
 		[TodayTopicCoef], [WeekTopicCoef], [MonthTopicCoef], [TodayPostCoef], [WeekPostCoef], [MonthPostCoef])
-	SELECT @RatingId, 1, p.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, 20, 10, 5, 0.4, 0.2, 0.1
+	SELECT @RatingId, 1, p.[AuthorId], GETDATE(), GETDATE(), 0, 0, 0, 0, @TodayTopic, @WeekTopic, @MonthTopic, @TodayPost, @WeekPost, @MonthPost
 	FROM [b_ForumPost] p
 	WHERE p.[AuthorId] > 0 AND NOT EXISTS (SELECT 1 FROM [b_ForumActivity] a WHERE a.[RatingId] = @RatingId AND a.[UserId] = p.[AuthorId])
 	GROUP BY p.[AuthorId]
@@ -394,7 +401,13 @@ BEGIN
 	DECLARE @Now datetime = GETDATE()
 	INSERT INTO [b_ForumActivity] ([RatingId], [Active], [UserId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value], [TopicValue], [PostValue],
 		[TodayTopicCoef], [WeekTopicCoef], [MonthTopicCoef], [TodayPostCoef], [WeekPostCoef], [MonthPostCoef])
-	SELECT r.[ID], 1, @UserId, @Now, @Now, 0, 0, 0, 0, 20, 10, 5, 0.4, 0.2, 0.1
+	SELECT r.[ID], 1, @UserId, @Now, @Now, 0, 0, 0, 0,
+		ISNULL(r.[ComponentConfigXml].value('(/forumActivityConfig/@todayTopicCoef)[1]', 'float'), 20),
+		ISNULL(r.[ComponentConfigXml].value('(/forumActivityConfig/@weekTopicCoef)[1]', 'float'), 10),
+		ISNULL(r.[ComponentConfigXml].value('(/forumActivityConfig/@monthTopicCoef)[1]', 'float'), 5),
+		ISNULL(r.[ComponentConfigXml].value('(/forumActivityConfig/@todayPostCoef)[1]', 'float'), 0.4),
+		ISNULL(r.[ComponentConfigXml].value('(/forumActivityConfig/@weekPostCoef)[1]', 'float'), 0.2),
+		ISNULL(r.[ComponentConfigXml].value('(/forumActivityConfig/@monthPostCoef)[1]', 'float'), 0.1)
 	FROM [b_Rating] r
 	WHERE r.[Active] = 1 AND CAST(r.[ComponentConfigXml] AS nvarchar(max)) LIKE '%<forumActivityConfig%'
 		AND NOT EXISTS (SELECT 1 FROM [b_ForumActivity] a WHERE a.[RatingId] = r.[ID] AND a.[UserId] = @UserId)

@@ -77,13 +77,13 @@ BEGIN
 	IF TRIGGER_NESTLEVEL() > 1 RETURN
 	;WITH [tree] ([ID], [IBlockId], [Depth], [Path]) AS (
 		SELECT s.[ID], s.[IBlockId], 1,
-			CAST(RIGHT('0000000000' + CAST(s.[Sort] AS varchar(10)), 10) + RIGHT('0000000000' + CAST(s.[ID] AS varchar(10)), 10) AS varchar(900))
+			CAST(RIGHT('0000000000' + CAST(s.[Sort] + 2147483648 AS varchar(10)), 10) + RIGHT('0000000000' + CAST(s.[ID] AS varchar(10)), 10) AS varchar(900))
 		FROM [b_IBlockSection] s
 		WHERE s.[SectionId] IS NULL
 			AND s.[IBlockId] IN (SELECT [IBlockId] FROM inserted UNION SELECT [IBlockId] FROM deleted)
 		UNION ALL
 		SELECT c.[ID], c.[IBlockId], t.[Depth] + 1,
-			CAST(t.[Path] + RIGHT('0000000000' + CAST(c.[Sort] AS varchar(10)), 10) + RIGHT('0000000000' + CAST(c.[ID] AS varchar(10)), 10) AS varchar(900))
+			CAST(t.[Path] + RIGHT('0000000000' + CAST(c.[Sort] + 2147483648 AS varchar(10)), 10) + RIGHT('0000000000' + CAST(c.[ID] AS varchar(10)), 10) AS varchar(900))
 		FROM [b_IBlockSection] c
 		INNER JOIN [tree] t ON c.[SectionId] = t.[ID]
 	), [numbered] AS (

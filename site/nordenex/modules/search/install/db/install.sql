@@ -16,7 +16,7 @@ CREATE TABLE [b_Search_Content] (
 	[operationModuleId] varchar(50) NULL,
 	[operationExternalId] nvarchar(255) NULL,
 	[filePermission] nvarchar(max) NULL,
-	[updateSessionId] int NULL,
+	[updateSessionId] int NOT NULL DEFAULT (0),
 	CONSTRAINT [PK_b_Search_Content] PRIMARY KEY ([id])
 )
 CREATE UNIQUE INDEX [IX_b_Search_Content_Item] ON [b_Search_Content]([moduleId], [itemGroup], [itemId])
