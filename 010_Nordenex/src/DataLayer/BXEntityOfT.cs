@@ -546,10 +546,11 @@ namespace Nordenex.DataLayer
 				// query selected no target, the links are read below.
 				IBXJoinedEntityAdapter adapter = GetFields().CreateJoinStateAdapter(joinPath);
 				adapter.Parent = this;
-				if (adapter.Execute() && adapter.GetResult<JEntity>().Length > 0)
+				JEntity[] joined = adapter.Execute() ? adapter.GetResult<JEntity>() : null;
+				if (joined != null && joined.Length > 0)
 				{
 					result = new JCollection();
-					foreach (JEntity e in adapter.GetResult<JEntity>())
+					foreach (JEntity e in joined)
 					{
 						e.EntityOriginContext = BXEntityOriginContext.StateInjection;
 						result.Add(e);
