@@ -466,10 +466,10 @@ namespace SiteUpdater
 							{
 								if (modules.ContainsKey(Path.GetFileName(subdirectory).ToLowerInvariant()))
 								{
-                                    updater.Log.AddMessage("BXUpdaterModifier.UpdateLanguageFiles, BXUpdaterHelper.CopyDirectory(" + subdirectory + ", " + Path.Combine(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory)) + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString() + ", null);");
+                                    updater.Log.AddMessage("BXUpdaterModifier.UpdateLanguageFiles, BXUpdaterHelper.CopyDirectory(" + subdirectory + ", " + BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory)) + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString() + ", null);");
 									BXUpdaterHelper.CopyDirectory(
 										subdirectory,
-										Path.Combine(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory)),
+										BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory)),
 										BXUpdaterHelper.BXCopyType.Recursive,
 										BXUpdaterHelper.BXCopyMode.MoveWithOverwrite,
 										null);

@@ -7,8 +7,11 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Nordenex.Blog;
+using Nordenex.Blog.Rating;
 using Nordenex.DataLayer;
+using Nordenex.DataTypes;
 using Nordenex.Services;
+using Nordenex.Services.Rating;
 using Nordenex.Services.Syndication;
 using Xunit;
 
@@ -227,6 +230,42 @@ namespace Nordenex.Tests
 			});
 			// An unreachable feed doubles the period from the hour; an inactive blog or an empty address ends the syndication.
 			Assert.Equal("True 120; True 240; enabled=True posts=0\nFalse 60; enabled=False posts=0\nFalse 60; enabled=False posts=0", result);
+		}
+
+		[Fact]
+		public void BlogPostingActivityWeighsThePostsByTheRatingsCoefficients()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int owner = NewUser("posting-owner");
+				BXBlog busy = NewBlog(owner, "postingbusy"), quiet = NewBlog(owner, "postingquiet");
+				NewPost(busy, owner, "Today", "text", true);
+				NewPost(busy, owner, "Today too", "text", true);
+				new BXBlogPost { BlogId = busy.Id, AuthorId = owner, Title = "Week", Content = "text", IsPublished = true, DatePublished = DateTime.Now.AddDays(-3) }.Create();
+				new BXBlogPost { BlogId = quiet.Id, AuthorId = owner, Title = "Month", Content = "text", IsPublished = true, DatePublished = DateTime.Now.AddDays(-12) }.Create();
+
+				// A rating of blogs made of the posting activity, engaged and calculated by its synchronizer.
+				BXRating rating = new BXRating { Name = "Posting", Active = true, BoundEntityTypeId = "BLOG" };
+				rating.AddComponentConfig(new BXBlogPostingActivityConfig { TodayPostCoef = 100, WeekPostCoef = 7, MonthPostCoef = 1 });
+				rating.Create();
+				BXParamsBag<object> parameters = new BXParamsBag<object>();
+				parameters["RatingId"] = rating.Id;
+				BXBlogPostingActivitySynchronizer synchronizer = new BXBlogPostingActivitySynchronizer();
+				while (!synchronizer.Engage(parameters)) { }
+				while (!synchronizer.Calculate(parameters)) { }
+				Func<BXBlog, double> value = b => new BXBlogPostingActivityComponent(rating.Id, new BXRatedItem("BLOG", b.Id.ToString(), "BLOG")).GetValue();
+				string r = value(busy) + " " + value(quiet);
+
+				// A third post today: its save queues the rating synchronizer's agent of the blog's
+				// actions (SyncByBlog recounts the blog), run here as the scheduler would.
+				NewPost(busy, owner, "Today three", "text", true);
+				foreach (BXSchedulerAgent agent in BXSchedulerAgent.GetList())
+					if (agent.Name.StartsWith("RatingSync:{Act:[BlogSync.", StringComparison.Ordinal))
+						while (new BXRatingSynchronizer().Execute(agent, agent.Parameters)) { }
+				return r + "\n" + value(busy);
+			});
+			// Two posts today and one this week weigh 2 * 100 + 7, one this month 1; a third post today 100 more.
+			Assert.Equal("207 1\n307", result);
 		}
 	}
 }

@@ -94,6 +94,14 @@ namespace Nordenex.Tests
 					Assert.Null(site.Run(UpdaterJobs.DownloadUpdate));
 					Assert.Equal("blog=" + version, site.Run(UpdaterJobs.UpdateSite));
 				}
+				// A language package names the module's folder by its id in lower case; its files go to the
+				// module's folder of whatever case, and its language.config records the language's version.
+				site.AddPackage("lang-en-1.1.0", Package("<LANGS><LANG ID=\"en\" NAME=\"English\" VERSION=\"1.1.0\"/></LANGS>", false,
+					new KeyValuePair<string, string>("__lang\\en\\modules\\blog\\lang\\en\\include.lang", "Module.Name=Blogs 1.1.0"),
+					new KeyValuePair<string, string>("__lang\\en\\lang\\en\\language.config", "<language><name>en</name><version>1.1.0</version></language>")));
+				Assert.Null(site.Run(UpdaterJobs.DownloadUpdate));
+				Assert.Equal("", site.Run(UpdaterJobs.UpdateSite));
+				Assert.Equal("Module.Name=Blogs 1.1.0", File.ReadAllText(Path.Combine(site.Root, "nordenex", "modules", "Blog", "lang", "en", "include.lang")));
 				Assert.Equal("Blog", Path.GetFileName(Assert.Single(Directory.GetDirectories(Path.Combine(site.Root, "nordenex", "modules"), "?log"))));
 				Assert.Equal("1.2.0", site.Run(UpdaterJobs.ModuleVersion, "blog"));
 				Assert.False(site.Run(UpdaterJobs.CheckForUpdates));

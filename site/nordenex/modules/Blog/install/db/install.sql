@@ -632,9 +632,13 @@ CREATE PROCEDURE [BlogPostingActivity_Engage]
 AS
 BEGIN
 	SET NOCOUNT ON
+	DECLARE @Config xml = (SELECT [ComponentConfigXml] FROM [b_Rating] WHERE [ID] = @RatingId)
+	DECLARE @TodayPost float = ISNULL(@Config.value('(/blogPostingActivityConfig/@todayPostCoef)[1]', 'float'), 20),
+		@WeekPost float = ISNULL(@Config.value('(/blogPostingActivityConfig/@weekPostCoef)[1]', 'float'), 10),
+		@MonthPost float = ISNULL(@Config.value('(/blogPostingActivityConfig/@monthPostCoef)[1]', 'float'), 5)
 	INSERT INTO [b_BlogPostingActivity] ([RatingId], [Active], [BlogId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value],
 		[TodayPostCoef], [WeekPostCoef], [MonthPostCoef])
-	SELECT @RatingId, 1, b.[ID], GETDATE(), GETDATE(), 0, 0, 20, 10, 5
+	SELECT @RatingId, 1, b.[ID], GETDATE(), GETDATE(), 0, 0, @TodayPost, @WeekPost, @MonthPost
 	FROM [b_Blog] b
 	WHERE NOT EXISTS (SELECT 1 FROM [b_BlogPostingActivity] a WHERE a.[RatingId] = @RatingId AND a.[BlogId] = b.[ID])
 	UPDATE [b_BlogPostingActivity] SET [IsCalculated] = 0 WHERE [RatingId] = @RatingId
@@ -648,7 +652,10 @@ BEGIN
 	DECLARE @Now datetime = GETDATE()
 	INSERT INTO [b_BlogPostingActivity] ([RatingId], [Active], [BlogId], [CreatedUtc], [LastCalculatedUtc], [IsCalculated], [Value],
 		[TodayPostCoef], [WeekPostCoef], [MonthPostCoef])
-	SELECT r.[ID], 1, @BlogId, @Now, @Now, 0, 0, 20, 10, 5
+	SELECT r.[ID], 1, @BlogId, @Now, @Now, 0, 0,
+		ISNULL(r.[ComponentConfigXml].value('(/blogPostingActivityConfig/@todayPostCoef)[1]', 'float'), 20),
+		ISNULL(r.[ComponentConfigXml].value('(/blogPostingActivityConfig/@weekPostCoef)[1]', 'float'), 10),
+		ISNULL(r.[ComponentConfigXml].value('(/blogPostingActivityConfig/@monthPostCoef)[1]', 'float'), 5)
 	FROM [b_Rating] r
 	WHERE r.[Active] = 1 AND CAST(r.[ComponentConfigXml] AS nvarchar(max)) LIKE '%<blogPostingActivityConfig%'
 		AND NOT EXISTS (SELECT 1 FROM [b_BlogPostingActivity] a WHERE a.[RatingId] = r.[ID] AND a.[BlogId] = @BlogId)
