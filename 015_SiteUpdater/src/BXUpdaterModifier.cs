@@ -466,10 +466,11 @@ namespace SiteUpdater
 							{
 								if (modules.ContainsKey(Path.GetFileName(subdirectory).ToLowerInvariant()))
 								{
-                                    updater.Log.AddMessage("BXUpdaterModifier.UpdateLanguageFiles, BXUpdaterHelper.CopyDirectory(" + subdirectory + ", " + BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory)) + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString() + ", null);");
+									string moduleDirectory = BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory));
+                                    updater.Log.AddMessage("BXUpdaterModifier.UpdateLanguageFiles, BXUpdaterHelper.CopyDirectory(" + subdirectory + ", " + moduleDirectory + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.MoveWithOverwrite.ToString() + ", null);");
 									BXUpdaterHelper.CopyDirectory(
 										subdirectory,
-										BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, Path.GetFileName(subdirectory)),
+										moduleDirectory,
 										BXUpdaterHelper.BXCopyType.Recursive,
 										BXUpdaterHelper.BXCopyMode.MoveWithOverwrite,
 										null);
@@ -582,14 +583,15 @@ namespace SiteUpdater
 		{
             updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, module=" + module);
 			string moduleFilesDirectory = BXUpdaterHelper.MatchCase(updater.manifest.State.DownloadDestination, module);
+			string moduleDirectory = BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, module);
 			
-            updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + moduleFilesDirectory + ", " + BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, module) + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", new string[] { @\"\\d\\.sqlupdater\" }, " + updater.Config.SafeUpdating.ToString() + ", false);");
+            updater.Log.AddMessage("BXUpdaterModifier.UpdateModuleFiles, BXUpdaterHelper.CopyDirectory(" + moduleFilesDirectory + ", " + moduleDirectory + ", " + BXUpdaterHelper.BXCopyType.Recursive.ToString() + ", " + BXUpdaterHelper.BXCopyMode.CopyWithOverwrite.ToString() + ", new string[] { @\"\\d\\.sqlupdater\" }, " + updater.Config.SafeUpdating.ToString() + ", false);");
 			// Copies everything except versioned scripts, which are run rather than deployed. When
 			// SafeUpdating is on, overwritten files go to __update_backup so Update can restore
 			// them.
 			BXUpdaterHelper.CopyDirectory(
 				moduleFilesDirectory,
-				BXUpdaterHelper.MatchCase(BXUpdaterModuleManager.ModulesPath, module),
+				moduleDirectory,
 				BXUpdaterHelper.BXCopyType.Recursive,
 				BXUpdaterHelper.BXCopyMode.CopyWithOverwrite,
 				new string[] { @"\d\.sqlupdater", @"\d\.command" },

@@ -9,7 +9,6 @@ using System.Xml;
 using Nordenex.Blog;
 using Nordenex.Blog.Rating;
 using Nordenex.DataLayer;
-using Nordenex.DataTypes;
 using Nordenex.Services;
 using Nordenex.Services.Rating;
 using Nordenex.Services.Syndication;
@@ -248,11 +247,7 @@ namespace Nordenex.Tests
 				BXRating rating = new BXRating { Name = "Posting", Active = true, BoundEntityTypeId = "BLOG" };
 				rating.AddComponentConfig(new BXBlogPostingActivityConfig { TodayPostCoef = 100, WeekPostCoef = 7, MonthPostCoef = 1 });
 				rating.Create();
-				BXParamsBag<object> parameters = new BXParamsBag<object>();
-				parameters["RatingId"] = rating.Id;
-				BXBlogPostingActivitySynchronizer synchronizer = new BXBlogPostingActivitySynchronizer();
-				while (!synchronizer.Engage(parameters)) { }
-				while (!synchronizer.Calculate(parameters)) { }
+				EngageAndCalculate(new BXBlogPostingActivitySynchronizer(), rating.Id);
 				Func<BXBlog, double> value = b => new BXBlogPostingActivityComponent(rating.Id, new BXRatedItem("BLOG", b.Id.ToString(), "BLOG")).GetValue();
 				string r = value(busy) + " " + value(quiet);
 

@@ -132,6 +132,15 @@ namespace Nordenex.Tests
 			Assert.Equal("400 |200 {'id':'g1', 'totals':{'value':1, 'votes':1, 'posVotes':1, 'negVotes':0, 'hasVoted':true} }|400 |1 1|1", result);
 		}
 
+		// The rating's component engaged and calculated through its synchronizer, step by step as the rating's agent runs it.
+		internal static void EngageAndCalculate(BXRatingComponentSynchronizer synchronizer, int ratingId)
+		{
+			BXParamsBag<object> parameters = new BXParamsBag<object>();
+			parameters["RatingId"] = ratingId;
+			while (!synchronizer.Engage(parameters)) { }
+			while (!synchronizer.Calculate(parameters)) { }
+		}
+
 		// The search index's entries of a module's item group: "itemId:title" in id order.
 		internal static string Index(string moduleId, int itemGroup)
 		{

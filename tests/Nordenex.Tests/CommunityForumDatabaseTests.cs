@@ -4,7 +4,6 @@ using System.Threading;
 using Nordenex.Configuration;
 using Nordenex.DataLayer;
 using Nordenex.Forum;
-using Nordenex.DataTypes;
 using Nordenex.Services;
 using Xunit;
 
@@ -182,12 +181,7 @@ namespace Nordenex.Tests
 				List<string> r = new List<string>();
 				foreach (Nordenex.Services.Rating.BXRatingComponentSynchronizer synchronizer in new Nordenex.Services.Rating.BXRatingComponentSynchronizer[] {
 					new Nordenex.Forum.Rating.BXForumActivitySynchronizer(), new Nordenex.Blog.Rating.BXBloggingActivitySynchronizer() })
-				{
-					BXParamsBag<object> parameters = new BXParamsBag<object>();
-					parameters["RatingId"] = rating.Id;
-					while (!synchronizer.Engage(parameters)) { }
-					while (!synchronizer.Calculate(parameters)) { }
-				}
+					EngageAndCalculate(synchronizer, rating.Id);
 				Nordenex.Services.Rating.BXRatedItem writerItem = new Nordenex.Services.Rating.BXRatedItem("USER", writer.ToString(), "USER");
 				r.Add("forum: " + new Nordenex.Forum.Rating.BXForumActivityComponent(rating.Id, writerItem).GetValue()
 					+ " idle " + new Nordenex.Forum.Rating.BXForumActivityComponent(rating.Id, new Nordenex.Services.Rating.BXRatedItem("USER", idle.ToString(), "USER")).GetValue());
