@@ -119,16 +119,14 @@ namespace Nordenex.Catalog
 		{
 			lock (lockObj)
 			{
-				if (discounts == null)
-					discounts = new List<BXCatalogDiscountInfo>();
-				else
-					discounts.Clear();
+				List<BXCatalogDiscountInfo> list = new List<BXCatalogDiscountInfo>();
 
 				var items = BXCatalogDiscount.GetList(new BXFilter(new BXFilterItem(BXCatalogDiscount.Fields.Active, BXSqlFilterOperators.Equal, true)), null);
 				foreach (var item in items)
 				{
-					discounts.Add(new BXCatalogDiscountInfo { Discount = item, CheckDiscount = (item.Filter.Length > 0 ? BXDiscountFilterParser.GetDelegateFromString(item.Filter) : null) });
+					list.Add(new BXCatalogDiscountInfo { Discount = item, CheckDiscount = (item.Filter.Length > 0 ? BXDiscountFilterParser.GetDelegateFromString(item.Filter) : null) });
 				}
+				discounts = list;
 			}
 		}
 
@@ -138,7 +136,10 @@ namespace Nordenex.Catalog
 		public static void FlushCache()
 		{
 			// Only drops the reference; the next FindSuitableDiscount call rebuilds the list.
-			discounts = null;
+			lock (lockObj)
+			{
+				discounts = null;
+			}
 		}
 
 		/// <summary>
@@ -176,10 +177,18 @@ namespace Nordenex.Catalog
 		{
 			// Discount selection narrows in stages: date and site, then user roles, then price
 			// type, then the product filter; an empty stage returns null.
-			if (discounts == null)
-				RefreshDiscounts();
+			List<BXCatalogDiscountInfo> current = discounts;
+			if (current == null)
+			{
+				lock (lockObj)
+				{
+					if (discounts == null)
+						RefreshDiscounts();
+					current = discounts;
+				}
+			}
 
-			List<BXCatalogDiscountInfo> discountsByActivity = discounts.FindAll(
+			List<BXCatalogDiscountInfo> discountsByActivity = current.FindAll(
 				delegate(BXCatalogDiscountInfo x)
 				{
 					return (x.Discount.Active &&
@@ -242,14 +251,16 @@ namespace Nordenex.Catalog
 				discountValue = CalculateDiscountValue(d.Discount, info);
 
 				// Picks the largest discount not exceeding the price; strict comparison keeps the
-				// first of equal values. If none fits, Discount is null, Value is -1 and the shown
-				// price is Price + 1.
+				// first of equal values. If none fits, null is returned.
 				if (targetDiscountValue < discountValue && discountValue <= info.Price)
 				{
 					targetDiscountValue = discountValue;
 					targetDiscount = d.Discount;
 				}
 			}
+
+			if (targetDiscount == null)
+				return null;
 
 			return new BXCatalogDiscountFindResult()
 			{
