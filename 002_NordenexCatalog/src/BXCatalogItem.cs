@@ -52,7 +52,12 @@ namespace Nordenex.Catalog
         /// </summary>
         protected override void DeleteAdditionalEntities(BXSqlConnection con, BXSqlTransaction tran)
         {
-            foreach (BXCatalogItem sku in GetSKUs(Id, tran))
+            var skuFilter = new BXFilter(
+                new BXFilterItem(Fields.ProductId, BXSqlFilterOperators.Equal, Id));
+            var skuOrderBy = new BXOrderBy(new BXOrderByPair(Fields.Id, BXOrderByDirection.Asc));
+            var skuParams = new BXQueryParams();
+            skuParams.Transaction = tran;
+            foreach (BXCatalogItem sku in GetList(skuFilter, skuOrderBy, null, skuParams))
                 sku.Delete(con, tran);
 
             // Zero for the catalog id here selects prices by item id only.
