@@ -1917,7 +1917,7 @@ namespace Nordenex.Catalog
 				throw new ArgumentNullException("settings");
 			#endregion
 
-			if (settings.SectionOmissionProcessing == BXCmlOmissionProcessing.None)
+			if (settings.SectionOmissionProcessing == BXCmlOmissionProcessing.None || context.Catalog.Differential)
 				return;
 
 			using (BXSqlTransactionHelper dbHelper = new BXSqlTransactionHelper(null, null))
@@ -2497,7 +2497,7 @@ namespace Nordenex.Catalog
 				throw new ArgumentNullException("settings");
 			#endregion
 
-			if (settings.ElementOmissionProcessing == BXCmlOmissionProcessing.None)
+			if (settings.ElementOmissionProcessing == BXCmlOmissionProcessing.None || context.Catalog.Differential)
 				return;
 
 			using (BXSqlTransactionHelper dbHelper = new BXSqlTransactionHelper(null, null))
