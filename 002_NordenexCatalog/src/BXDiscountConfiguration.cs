@@ -84,7 +84,7 @@ namespace Nordenex.Catalog
 			{
 				BXDicountConditionVariant variant = variants[i];
 
-				sb.AppendFormat("{{ name:'{0}', group:{1}, label:'{2}', defaultSelectLabel:'{3}', showInTypes:{4}", variant.TypeId, variant.IsGroup ? "true" : "false", variant.Name, variant.DefaultSelectLabel ?? "", variant.ShowInTypes ?? "{}");
+				sb.AppendFormat("{{ name:'{0}', group:{1}, label:'{2}', defaultSelectLabel:'{3}', showInTypes:{4}", variant.TypeId, variant.IsGroup ? "true" : "false", JsEscape(variant.Name), JsEscape(variant.DefaultSelectLabel), variant.ShowInTypes ?? "{}");
 				
 				sb.Append(", control:[");
 
@@ -99,7 +99,7 @@ namespace Nordenex.Catalog
 					foreach (var value in control.Values.Keys)
 					{
 						selVal.Append("'").Append(value).Append("',");
-						selLbl.Append("'").Append(control.Values[value]).Append("',");
+						selLbl.Append("'").Append(JsEscape(control.Values[value])).Append("',");
 					}
 					// Drops the trailing comma after the last value. Without the guard an empty
 					// Values would remove nothing, and the arrays stay "[]".
@@ -111,7 +111,7 @@ namespace Nordenex.Catalog
 
 					if (control.TypeId.Equals("string", StringComparison.OrdinalIgnoreCase))
 					{
-						sb.Append("'").Append(control.StringValue).Append("'");
+						sb.Append("'").Append(JsEscape(control.StringValue)).Append("'");
 					}
 					else
 					{
@@ -136,6 +136,11 @@ namespace Nordenex.Catalog
 			sb.Append("]");
 
 			return sb.ToString();
+		}
+
+		private static string JsEscape(string s)
+		{
+			return s == null ? "" : s.Replace("\\", "\\\\").Replace("'", "\\'");
 		}
 
 		/// <summary>
@@ -310,9 +315,9 @@ namespace Nordenex.Catalog
 			int pos = match.Captures.Count > 0 ? match.Captures[0].Index : controlTemplate.Length;
 			// The loop alternates between a text slice (buf..token start) and a token slice (token
 			// start..token end), and re-matches on the rest of the template after each token.
-			while (rr.IsMatch(template))
+			while (rr.IsMatch(controlTemplate))
 			{
-				Capture cap = match.Captures[0];
+				Capture cap = match.Success ? match.Captures[0] : null;
 
 				// On the first pass of each pair this is the text before the token, which may be
 				// empty. On the second pass it is the whole token including its '#' delimiters,
