@@ -196,7 +196,8 @@ namespace Nordenex.Catalog
 									break;
 								case "decimal":
 									decimal decValue;
-									if (!decimal.TryParse(paramName, out decValue))
+									// Invariant first; a rule saved in the admin's culture, such as "1,5", still reads.
+									if (!decimal.TryParse(paramName, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decValue) && !decimal.TryParse(paramName, out decValue))
 										throw new ArgumentException("parameter is of wrong type", "d");
 									value = decValue;
 									break;
@@ -254,7 +255,7 @@ namespace Nordenex.Catalog
 			doc.Load(path);
 			// From a file, the rule is the first child of the root element; from a string, it is
 			// the root element itself.
-			return Expr::Expression.Lambda<CheckDiscountDelegate>(BuildRule(doc.ChildNodes[0].ChildNodes[0]), new Expr::ParameterExpression[] { contextParam }).Compile();
+			return Expr::Expression.Lambda<CheckDiscountDelegate>(BuildRule(doc.DocumentElement.ChildNodes[0]), new Expr::ParameterExpression[] { contextParam }).Compile();
 		}
 
 		public static CheckDiscountDelegate GetDelegateFromString(string input)
@@ -262,7 +263,7 @@ namespace Nordenex.Catalog
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
 			doc.Load(new StringReader(input));
-			return Expr::Expression.Lambda<CheckDiscountDelegate>(BuildRule(doc.ChildNodes[0]), new Expr::ParameterExpression[] { contextParam }).Compile();
+			return Expr::Expression.Lambda<CheckDiscountDelegate>(BuildRule(doc.DocumentElement), new Expr::ParameterExpression[] { contextParam }).Compile();
 		}
 	}
 }
