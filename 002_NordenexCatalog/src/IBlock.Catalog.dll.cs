@@ -202,7 +202,7 @@ namespace Nordenex.Catalog
             using (reader = XmlReader.Create(new StringReader(rule), settings))
             {
                 reader.MoveToContent();
-                while (reader.Read())
+                do
                 {
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -275,7 +275,7 @@ namespace Nordenex.Catalog
                         }
                         list2.Add(element);
                     }
-                }
+                } while (reader.Read());
             }
             // Prune from the deepest level up. A group whose children were all removed at a deeper
             // level is then already empty when its own level is reached, so it is removed too.
@@ -343,9 +343,9 @@ namespace Nordenex.Catalog
             string str2 = "";
             string str3 = "";
             XmlAttribute attribute = node2.Attributes["kind"];
-            // A left operand of kind paramProp stores its operator under LogicalIs; all others use
-            // NumberOperators. These are the keys WriteNode reads.
-            if ((attribute != null) && (attribute.Value == "paramProp"))
+            // A left operand of kind paramProp or paramGroupProp stores its operator under
+            // LogicalIs; all others use NumberOperators. These are the keys WriteNode reads.
+            if ((attribute != null) && ((attribute.Value == "paramProp") || (attribute.Value == "paramGroupProp")))
             {
                 str3 = "LogicalIs";
             }
