@@ -210,7 +210,7 @@ namespace Nordenex.Catalog
 
 		#region Base price type
 		private static readonly object basePriceTypeSync = new object();
-		private static bool basePriceTypeIsLoaded = false;
+		private static volatile bool basePriceTypeIsLoaded = false;
 		private static volatile BXCatalogPriceType basePriceType = null;
 		public static BXCatalogPriceType BasePriceType
 		{
@@ -230,9 +230,8 @@ namespace Nordenex.Catalog
 					{
 						return basePriceType;
 					}
-					// The flag is set before the query runs, so if GetList throws, later reads
-					// return null without retrying until ResetBasePriceType is called.
-					basePriceTypeIsLoaded = true;
+					// The flag is set only after the result is stored, so if GetList throws, the
+					// next read runs the query again.
 
 					BXCatalogPriceTypeCollection items = BXCatalogPriceType.GetList(
 						new BXFilter(new BXFilterItem(Fields.IsBase, BXSqlFilterOperators.Equal, true)),
@@ -243,7 +242,9 @@ namespace Nordenex.Catalog
 
 					// Paging takes at most one row, so if several types are marked IsBase, the one
 					// returned depends on the query's default order.
-					return basePriceType = (items.Count > 0 ? items[0] : null);
+					basePriceType = (items.Count > 0 ? items[0] : null);
+					basePriceTypeIsLoaded = true;
+					return basePriceType;
 				}
 			}
 		}
