@@ -119,7 +119,7 @@ namespace Nordenex.Currency
 
 			// Reading stops without changing any field when the reader is not positioned where a
 			// localization element is expected.
-			if (reader.NodeType != XmlNodeType.Element && !String.Equals("localization", reader.Name, StringComparison.Ordinal))
+			if (reader.NodeType != XmlNodeType.Element || !String.Equals("localization", reader.Name, StringComparison.Ordinal))
 				return;
 
 			localeName = String.Empty;
