@@ -186,10 +186,10 @@ namespace Nordenex.Currency
                     }
                 }
 
-                // Not found in the cache, so read from the database: only the newest record by
-                // CreatedUtc, not by Issued, is taken as current.
+                // Not found in the cache, so read from the database: the record with the latest
+                // Issued date, newest by CreatedUtc within that date, is taken as current.
                 var flt = new BXFilter(new BXFilterItem(Fields.CurrencyId, BXSqlFilterOperators.Equal, currencyId));
-                var col = GetList(flt, new BXOrderBy(new BXOrderByPair(Fields.CreatedUtc, BXOrderByDirection.Desc)), null, new BXQueryParams(new BXPagingOptions(0, 1)));
+                var col = GetList(flt, new BXOrderBy(new BXOrderByPair(Fields.Issued, BXOrderByDirection.Desc), new BXOrderByPair(Fields.CreatedUtc, BXOrderByDirection.Desc)), null, new BXQueryParams(new BXPagingOptions(0, 1)));
 
                 // The list is created empty and filled one currency at a time; it lapses after 30
                 // minutes without access (sliding expiration) and has low priority, so it may be
