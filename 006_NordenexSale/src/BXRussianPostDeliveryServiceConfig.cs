@@ -185,9 +185,9 @@ namespace Nordenex.Sale
                 {
                     xmlWriter.WriteStartElement("russianPost");
                     xmlWriter.WriteAttributeString("serviceUrl", this.serviceUrl);
-                    // The raw field is written here, so a null posting type writes an empty
-                    // attribute; the delivery types go through the property and get their default.
-                    xmlWriter.WriteAttributeString("postingType", this.postingType);
+                    // The posting type and delivery types go through their properties and get
+                    // their defaults.
+                    xmlWriter.WriteAttributeString("postingType", this.PostingType);
                     xmlWriter.WriteAttributeString("deliveryTypes", String.Join(",", this.DeliveryTypes));
                     xmlWriter.WriteEndElement();
                 }
