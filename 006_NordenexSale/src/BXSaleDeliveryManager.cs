@@ -252,9 +252,8 @@ namespace Nordenex.Sale
                     if (persistentServiceLst != null)
                         return (persistentServiceLst);
 
-                    // The list is assigned before it is filled, so a reader outside the lock may
-                    // see it while it is still being filled.
-                    persistentServiceLst = new List<IBXSaleDeliveryService>();
+                    // The list is filled first and assigned only afterwards.
+                    List<IBXSaleDeliveryService> lst = new List<IBXSaleDeliveryService>();
 
                     BXCommand commandInfo = new BXCommand("Nordenex.Sale.OnBuildPersistentDeliveryServices").Send();
 
@@ -265,10 +264,11 @@ namespace Nordenex.Sale
                         {
                             IBXSaleDeliveryService service = commandResultInfo.Result as IBXSaleDeliveryService;
                             if (service != null)
-                                persistentServiceLst.Add(service);
+                                lst.Add(service);
                         }
                     }
 
+                    persistentServiceLst = lst;
                     return (persistentServiceLst);
                 }
             }
