@@ -23,20 +23,20 @@ namespace Nordenex.Sale
     {
       lock (lockObj)
       {
-        if (discounts == null)
-          discounts = new List<BXSaleDiscountInfo>();
-        discounts.Clear();
+        // Filled first and assigned afterwards, so a reader never sees a half-built list.
+        List<BXSaleDiscountInfo> refreshed = new List<BXSaleDiscountInfo>();
 
         var list = BXSaleDiscount.GetList(new BXFilter(new BXFilterItem(BXSaleDiscount.Fields.Active, BXSqlFilterOperators.Equal, true)), null);
         foreach (var i in list)
         {
-          discounts.Add(new BXSaleDiscountInfo()
+          refreshed.Add(new BXSaleDiscountInfo()
           {
             Discount = i,
             CheckDiscount = (i.Filter.Length > 0) ? BXDiscountFilterParser.GetDelegateFromString(i.Filter) : null,
             CheckDiscountTarget = (i.FilterApply.Length > 0) ? BXDiscountFilterParser.GetDelegateFromString(i.FilterApply) : null
           });
         }
+        discounts = refreshed;
       }
     }
 
@@ -259,7 +259,7 @@ namespace Nordenex.Sale
                 ItemId = el.Item.Id,
                 Value = el.Value,
                 Discounts = ls,
-                DiscountedPriceDisplayHtml = BXCurrency.NationalCurrency.MoneyToString(el.Item.Price - el.Value)
+                DiscountedPriceDisplayHtml = (BXCurrency.GetById(el.Item.CurrencyId) ?? BXCurrency.NationalCurrency).MoneyToString(el.Item.Price - el.Value)
             });
 
             if (currentDiscountCount.ContainsKey(el.Item.Id))
@@ -425,9 +425,7 @@ namespace Nordenex.Sale
     {
       get
       {
-        // Every type except a fixed sum per product is shown as a percent of Value.
-        if (Type != BXSaleDiscountType.FixedSumFromProductPrice)
-          return Value.ToString("##.##") + "%";
+        // Value is a money amount, so every type is shown as money.
         return BXCurrency.NationalCurrency.MoneyToString(Value);
       }
     }
