@@ -342,7 +342,7 @@ namespace Nordenex.Sale
 					settings.ConformanceLevel = ConformanceLevel.Fragment;
 					settings.OmitXmlDeclaration = true;
 					settings.Indent = false;
-					using (XmlWriter xw = XmlWriter.Create(sw))
+					using (XmlWriter xw = XmlWriter.Create(sw, settings))
 					{
 						paySysResponse.WriteXml(xw);
 					}
