@@ -251,10 +251,12 @@ namespace Nordenex.Sale
 			{
 				return ((SqlGuid)value).Value.ToString("N");
 			}
+			else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
+			{
+				return Convert.ToString(value, CultureInfo.InvariantCulture.NumberFormat);
+			}
 
-			// float, double and decimal reach this line and use the current culture, so on a
-			// comma-decimal culture 1.5 becomes "1,5", which the invariant parse in
-			// ConvertFromString rejects.
+			// Any other type reaches this line and uses its own ToString.
 			return value.ToString();
 		}
 	}
