@@ -42,7 +42,7 @@ namespace Nordenex.Sale
     
     #region ControllerInfo
 
-    private static List<BXSalePaymentControllerInfo> controllerInfos = null;
+    private static volatile List<BXSalePaymentControllerInfo> controllerInfos = null;
     private static object controllerInfoSync = new object();
 
     private static List<BXSalePaymentControllerInfo> ControllerInfos
@@ -63,14 +63,14 @@ namespace Nordenex.Sale
             return controllerInfos;
           }
 
-          controllerInfos = new List<BXSalePaymentControllerInfo>();
-          controllerInfos.Add(new BXSberbankPaymentControllerInfo());
+          List<BXSalePaymentControllerInfo> infos = new List<BXSalePaymentControllerInfo>();
+          infos.Add(new BXSberbankPaymentControllerInfo());
           // Built-in controllers are added first, so GetControllerInfo and
           // CreatePaymentCheckResponseByTagName try them before any extension supplying the same
           // type id or tag.
-          controllerInfos.Add(new BXBillPaymentControllerInfo());
-          controllerInfos.Add(new BXAssistPaymentControllerInfo());
-          controllerInfos.Add(new BXCashPaymentControllerInfo());
+          infos.Add(new BXBillPaymentControllerInfo());
+          infos.Add(new BXAssistPaymentControllerInfo());
+          infos.Add(new BXCashPaymentControllerInfo());
 
           // Поиск расширений в сапмых модулях
           Nordenex.Modules.BXCommand commands = new Nordenex.Modules.BXCommand("Nordenex.Sale.OnBuildPaymentControllerInfos").Send();
@@ -87,11 +87,12 @@ namespace Nordenex.Sale
               continue;
             }
 
-            controllerInfos.Add(controllerInfo);
+            infos.Add(controllerInfo);
           }
 
-          // The list is stored in the field before it is filled. A reader on another thread
-          // passing the unlocked check can therefore see it half-built.
+          // The list is stored in the field only after it is filled, so a reader on another
+          // thread passing the unlocked check sees it complete.
+          controllerInfos = infos;
           return controllerInfos;
         }
       }
