@@ -244,7 +244,7 @@ namespace Nordenex.Sale.SaleCart
     /// </summary>
     public BXSite Site
     {
-      get { return GetJoinedEntity<BXSite, BXSiteCollection, BXSite.Scheme>("Site", "Site", "ID"); }
+      get { return GetJoinedEntity<BXSite, BXSiteCollection, BXSite.Scheme>("Site", "Site", "SiteId"); }
     }
 
     /// <summary>
