@@ -27,7 +27,7 @@ namespace Nordenex.Sale.SaleCart
 				if (resolvers != null)
 					return;
 
-				resolvers = new Dictionary<string, IBXSaleCartItemResolver>();
+				Dictionary<string, IBXSaleCartItemResolver> newResolvers = new Dictionary<string, IBXSaleCartItemResolver>();
 
 				BXCommand cmd = new BXCommand("Nordenex.Modules.Sale.SaleCart.ProvideResolvers");
 				cmd.Send();
@@ -39,13 +39,15 @@ namespace Nordenex.Sale.SaleCart
 						IBXSaleCartItemResolver resolver = res.Value.Result as IBXSaleCartItemResolver;
 						if (resolver != null)
 						{
-							if (resolvers.ContainsKey(resolver.Id))
+							if (newResolvers.ContainsKey(resolver.Id))
 								throw new ArgumentException("Duplicate sale cart resolver identifier!");
 
-							resolvers.Add(resolver.Id, resolver);
+							newResolvers.Add(resolver.Id, resolver);
 						}
 					}
 				}
+
+				resolvers = newResolvers;
 			}
 		}
 
