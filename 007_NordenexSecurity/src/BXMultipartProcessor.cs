@@ -131,8 +131,8 @@ namespace Nordenex.Security
 
 			while (stop < end)
 			{
-				// An unquoted value ends at a space or comma, so "a=b;c" returns "b;c".
-				if (headerValue[stop] == ' ' || headerValue[stop] == ',')
+				// An unquoted value ends at a space, comma or semicolon, so "a=b;c" returns "b".
+				if (headerValue[stop] == ' ' || headerValue[stop] == ',' || headerValue[stop] == ';')
 					break;
 
 				stop++;
@@ -229,6 +229,9 @@ namespace Nordenex.Security
 			string prefix = attrName + "=\"";
 
 			startIndex = CultureInfo.InvariantCulture.CompareInfo.IndexOf(value, prefix, startIndex, CompareOptions.IgnoreCase);
+
+			while (startIndex > 0 && char.IsLetterOrDigit(value[startIndex - 1]))
+				startIndex = CultureInfo.InvariantCulture.CompareInfo.IndexOf(value, prefix, startIndex + prefix.Length, CompareOptions.IgnoreCase);
 
 			if (startIndex < 0)
 				return null;
