@@ -655,7 +655,11 @@ namespace Nordenex.Security
 			{
 				return m.Value;
 			}
-			// The cast to char keeps only the low 16 bits of the code.
+			// Codes above U+FFFF become a surrogate pair; codes beyond U+10FFFF are left as text.
+			if (code > 0xFFFF)
+			{
+				return code <= 0x10FFFF ? char.ConvertFromUtf32(code) + text : m.Value;
+			}
 			return ((char)code) + text;
 		}
 		/// <summary>
@@ -673,6 +677,10 @@ namespace Nordenex.Security
 			if (!int.TryParse(m.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
 			{
 				return m.Value;
+			}
+			if (code > 0xFFFF || code < 0)
+			{
+				return code > 0 && code <= 0x10FFFF ? char.ConvertFromUtf32(code) + text : m.Value;
 			}
 			return ((char)code) + text;
 		}
