@@ -188,13 +188,19 @@ namespace Nordenex.Security
 				return;
 			disposed = true;
 
-			foreach (BXUrlEncodedProcessor i in urlEncodedProcessors)
-				i.Dispose();
-			urlEncodedProcessors.Clear();
+			lock (urlEncodedProcessors)
+			{
+				foreach (BXUrlEncodedProcessor i in urlEncodedProcessors)
+					i.Dispose();
+				urlEncodedProcessors.Clear();
+			}
 
-			foreach (BXMultipartProcessor i in multipartProcessors)
-				i.Dispose();
-			multipartProcessors.Clear();
+			lock (multipartProcessors)
+			{
+				foreach (BXMultipartProcessor i in multipartProcessors)
+					i.Dispose();
+				multipartProcessors.Clear();
+			}
 		}
 
 		public void Init(HttpApplication context)
@@ -442,14 +448,14 @@ namespace Nordenex.Security
 				IBXRequestProcessor processor;
 				if (context.Request.ContentType.StartsWith("application/x-www-form-urlencoded", StringComparison.InvariantCultureIgnoreCase))
 				{
-					BXUrlEncodedProcessor p = new BXUrlEncodedProcessor();
+					BXUrlEncodedProcessor p = GetUrlEncodedProcessor();
 					p.Init(context.Request.Filter, context.Request.ContentEncoding, data.PostFilter());
 					processor = p;
 					data.UrlEncodedProcessor = p;
 				}
 				else if (context.Request.ContentType.StartsWith("multipart/form-data", StringComparison.InvariantCultureIgnoreCase))
 				{
-					BXMultipartProcessor p = new BXMultipartProcessor();
+					BXMultipartProcessor p = GetMultipartProcessor();
 					p.Init(context.Request.Filter, context.Request.ContentEncoding, Encoding.ASCII.GetBytes("--" + BXMultipartProcessor.GetAttributeFromHeader(context.Request.ContentType, "boundary")), data.PostFilter(), data.FileFilter());
 					processor = p;
 					data.MultipartProcessor = p;
@@ -483,18 +489,24 @@ namespace Nordenex.Security
 		#endregion
 
 		#region Parsers management
-		BXUrlEncodedProcessor GetUrlEncodedProcessor()
+		static BXUrlEncodedProcessor GetUrlEncodedProcessor()
 		{
-			if (urlEncodedProcessors.Count == 0)
-				return new BXUrlEncodedProcessor();
-			return urlEncodedProcessors.Dequeue();
+			lock (urlEncodedProcessors)
+			{
+				if (urlEncodedProcessors.Count == 0)
+					return new BXUrlEncodedProcessor();
+				return urlEncodedProcessors.Dequeue();
+			}
 		}
 
-		BXMultipartProcessor GetMultipartProcessor()
+		static BXMultipartProcessor GetMultipartProcessor()
 		{
-			if (multipartProcessors.Count == 0)
-				return new BXMultipartProcessor();
-			return multipartProcessors.Dequeue();
+			lock (multipartProcessors)
+			{
+				if (multipartProcessors.Count == 0)
+					return new BXMultipartProcessor();
+				return multipartProcessors.Dequeue();
+			}
 		}
 
 		void ReleaseUrlEncodedProcessor(BXUrlEncodedProcessor processor)
@@ -508,7 +520,8 @@ namespace Nordenex.Security
 			}
 
 			processor.Cleanup();
-			urlEncodedProcessors.Enqueue(processor);
+			lock (urlEncodedProcessors)
+				urlEncodedProcessors.Enqueue(processor);
 		}
 
 		void ReleaseMultipartProcessor(BXMultipartProcessor processor)
@@ -520,7 +533,8 @@ namespace Nordenex.Security
 			}
 
 			processor.Cleanup();
-			multipartProcessors.Enqueue(processor);
+			lock (multipartProcessors)
+				multipartProcessors.Enqueue(processor);
 		}
 		#endregion
 
