@@ -59,8 +59,8 @@ namespace Nordenex.Security
         static bool? logAttacks;
 
         /// <summary>
-        /// Clears every cached site pattern list first, so the next GetRegexCache call for any site
-        /// reloads the masks from the database.
+        /// Clears every cached site pattern list before and after saving, so the next GetRegexCache
+        /// call for any site reloads the masks from the database.
         /// </summary>
         public static void SetFilterMasks(List<BXSecurityFilterMask> masks)
         {
@@ -107,6 +107,11 @@ namespace Nordenex.Security
                         cmd.ExecuteNonQuery();
                     }
                 }
+            }
+
+            lock (cacheLock)
+            {
+                regexCache.Clear();
             }
         }
 
@@ -190,16 +195,10 @@ namespace Nordenex.Security
         internal static IEnumerable<Regex> GetRegexCache(string siteId)
         {
             List<Regex> cachedRegexes;
-            // First lookup is done without the lock; the lock is taken only on a cache miss.
-            if (regexCache.TryGetValue(siteId, out cachedRegexes))
-            {
-                return cachedRegexes;
-            }
-
             lock (cacheLock)
             {
-                // Checked again under the lock so that two threads missing at the same time do not
-                // both query the database.
+                // Looked up under the lock, which every write to the cache takes too; the database
+                // is queried only on a cache miss.
                 if (regexCache.TryGetValue(siteId, out cachedRegexes))
                 {
                     return cachedRegexes;
