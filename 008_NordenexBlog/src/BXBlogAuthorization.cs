@@ -128,8 +128,7 @@ namespace Nordenex.Blog
 			{
 				return (
 					this.CanOwnManage ||
-					this.User.IsCanOperate(BXBlog.Operations.PostEdit) ||
-					this.UserId == 1
+					this.User.IsCanOperate(BXBlog.Operations.PostEdit)
 					);
 			}
 		}
