@@ -49,7 +49,7 @@ namespace Nordenex.Blog
             string path = filePath;
 
             // Приводим путь к виду относительно приложения
-            if (VirtualPathUtility.IsAppRelative(path))
+            if (!String.IsNullOrEmpty(rootFolderPath) && VirtualPathUtility.IsAbsolute(path))
                 path = VirtualPathUtility.ToAppRelative(path);
 
             // Начинаем подсчитывать от корня сайта, поэтому убираем корневую папку
@@ -58,7 +58,7 @@ namespace Nordenex.Blog
                 string root = rootFolderPath;
 
                 // Приводим путь к виду относительно приложения
-                if (VirtualPathUtility.IsAppRelative(root))
+                if (VirtualPathUtility.IsAbsolute(root))
                     root = VirtualPathUtility.ToAppRelative(root);
 
                 // Пропускаем все что после корневой папки
