@@ -195,8 +195,8 @@ namespace Nordenex.Blog
         AddField("Guid", new BXTableField("Guid", SqlDbType.NVarChar, false));
         AddField("IsPermaLinkGuid", new BXTableField("IsPermaLinkGuid", SqlDbType.Bit, false, false));
         // Both URL columns are limited to 2083 characters.
-        AddField("PostUrl", new BXTableField("PostUrl", SqlDbType.NChar, 2083, false));
-        AddField("CommentsUrl", new BXTableField("CommentsUrl", SqlDbType.NChar, 2083, false));
+        AddField("PostUrl", new BXTableField("PostUrl", SqlDbType.NVarChar, 2083, false));
+        AddField("CommentsUrl", new BXTableField("CommentsUrl", SqlDbType.NVarChar, 2083, false));
         // "SP" and "SB" are the aliases of the joined post and blog tables; the property getters
         // above join on these same field names.
         AddField("Post", new BXSchemeField("Post", typeof(BXBlogPost), new BXSchemeFieldBase.BXAssignField(SelectField("PostId"), "ID", "SP", false)));
