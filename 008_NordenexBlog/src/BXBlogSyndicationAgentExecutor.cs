@@ -394,13 +394,13 @@ namespace Nordenex.Blog
 								errSavePost++;
 							}
 
-							if (postSyndication != null)
+							if (postSyndication != null && !post.IsNew)
 							{
 								try
 								{
 									postSyndication.PostUrl = channelItem.Link;
 									postSyndication.CommentsUrl = channelItem.Comments;
-									// Also runs when the post save failed, so the record is kept
+									// Also runs when saving an existing post failed, so the record is kept
 									// in sync with whatever id the post has at this point.
 									if (postSyndication.PostId != post.Id)
 										postSyndication.PostId = post.Id;
