@@ -19,9 +19,9 @@ namespace Nordenex.Blog
 
 	            AddField("BlogId", new BXTableField("BlogId", SqlDbType.Int, 0, false, true, false));
                 AddField("Enabled", new BXTableField("Enabled", SqlDbType.Bit, false));
-                // FeedUrl is stored in a fixed 2083-character column, so longer addresses do not
-                // fit.
-                AddField("FeedUrl", new BXTableField("FeedUrl", SqlDbType.NChar, 2083, false));
+                // FeedUrl is stored in a variable-length column of up to 2083 characters, so longer
+                // addresses do not fit.
+                AddField("FeedUrl", new BXTableField("FeedUrl", SqlDbType.NVarChar, 2083, false));
                 // Updateable and RedirectToComments carry one more flag than Enabled; the entity
                 // getters default both to true.
                 AddField("Updateable", new BXTableField("Updateable", SqlDbType.Bit, false, true));
