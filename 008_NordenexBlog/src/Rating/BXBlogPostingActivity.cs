@@ -25,12 +25,13 @@ namespace Nordenex.Blog.Rating
 
         public BXBlogPostingActivity()
         {
-            // Only the parameterless constructor stamps both times; the (ratingId, blogId)
-            // overload leaves CreatedUtc and LastCalculatedUtc unset.
+            // Stamps both times; the (ratingId, blogId) overload chains to this constructor
+            // so CreatedUtc and LastCalculatedUtc are set there too.
             CreatedUtc = LastCalculatedUtc = DateTime.UtcNow;
         }
 
         public BXBlogPostingActivity(int ratingId, int blogId)
+            : this()
         {
             RatingId = ratingId;
             BlogId = blogId;
