@@ -32,9 +32,8 @@ namespace Nordenex.Blog.Rating
         #region Constructor
 
         /// <summary>
-        /// Only this constructor stamps CreatedUtc and LastCalculatedUtc; the (ratingId, userId)
-        /// overload leaves both unset, so their getters read whatever the base entity yields for an
-        /// absent value until they are assigned.
+        /// This constructor stamps CreatedUtc and LastCalculatedUtc; the (ratingId, userId)
+        /// overload chains to it, so both are set for every new entity.
         /// </summary>
         public BXBloggingActivity()
 		{
@@ -42,10 +41,10 @@ namespace Nordenex.Blog.Rating
 		}
 
         /// <summary>
-        /// Used by Create when no stored row matches the pair. It does not chain to the
-        /// parameterless constructor, so CreatedUtc and LastCalculatedUtc stay unassigned here.
+        /// Used by Create when no stored row matches the pair. It chains to the
+        /// parameterless constructor, so CreatedUtc and LastCalculatedUtc are stamped here too.
         /// </summary>
-        public BXBloggingActivity(int ratingId, int userId)
+        public BXBloggingActivity(int ratingId, int userId) : this()
         {
             this.RatingId = ratingId;
             this.UserId = userId;
@@ -183,10 +182,10 @@ namespace Nordenex.Blog.Rating
             {
                 return new BXBloggingActivity();
             }
-            // The type name is compared ordinally and case-sensitively against "USER". The
-            // RatedItem property on this class builds items typed "User", and those items do not
+            // The type name is compared ordinally and case-insensitively against "USER". The
+            // RatedItem property on this class builds items typed "User", and those items
             // pass this check.
-            if (!String.Equals(ratedItem.TypeName, "USER", StringComparison.Ordinal))
+            if (!String.Equals(ratedItem.TypeName, "USER", StringComparison.OrdinalIgnoreCase))
             {
                 throw new ArgumentException("RatedItem type must be 'User'", "ratedItem");
             }
