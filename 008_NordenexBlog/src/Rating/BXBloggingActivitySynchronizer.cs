@@ -103,8 +103,7 @@ namespace Nordenex.Blog.Rating
 			if(!parameters.TryGetValue<int>("RatingId", out ratingId))
 				throw new InvalidOperationException("Could not find ratingId!");
 
-			// Stays 0 when the procedure throws, since the catch swallows the error and the step
-			// then reports success.
+			// When the procedure throws, the error is passed on and the transaction is not committed.
 			int errors = 0;
 			using(BXSqlConnection connection = new BXSqlConnection())
 			{
@@ -130,6 +129,7 @@ namespace Nordenex.Blog.Rating
 						}
 						catch
 						{
+							throw;
 						}
 					}
 					transaction.Commit();
