@@ -164,6 +164,13 @@ namespace Nordenex.CommunicationUtility
 			}
 
 			if (votingAdminRole != null
+				&& votingAdmintask != null
+				&& !votingAdminRole.GetTasks().Exists(delegate(BXRoleTask overtask) { return System.String.Equals(overtask.TaskName, votingAdminTaskName); }))
+			{
+				BXRoleManager.AddRolesToTasks(new string[] { votingAdminRole.RoleName }, new string[] { votingAdminTaskName });
+			}
+
+			if (votingAdminRole != null
 				&& identity != null
 				&& identity.User != null
 				&& !identity.User.GetRoles().Exists(delegate(BXRole nextRole) { return System.String.Equals(nextRole.RoleName, votingAdminRole.RoleName, System.StringComparison.Ordinal); }))
