@@ -55,7 +55,7 @@ namespace Nordenex.CommunicationUtility
 					Transfer(input, hl.Start, hlLength, writer);
 
 					writer.Write(highlightingEndHtml);
-					lastSegment = hl;
+					lastSegment = new BXSegment(hl.Start, hlLength);
 				}
 
 				if (!highlighted)
