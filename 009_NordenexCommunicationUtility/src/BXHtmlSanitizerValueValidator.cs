@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Web.UI.WebControls;
 using System.Drawing;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 namespace Nordenex.CommunicationUtility
 {
@@ -113,7 +114,7 @@ namespace Nordenex.CommunicationUtility
         public override bool Validate(ref string value, out string error)
         {
             Unit unit;
-            try { unit = Unit.Parse(value); }
+            try { unit = Unit.Parse(value, CultureInfo.InvariantCulture); }
             catch { unit = Unit.Empty; }
 
             if (unit.IsEmpty)
@@ -122,7 +123,7 @@ namespace Nordenex.CommunicationUtility
                 return false;
             }
 
-            value = unit.ToString();
+            value = unit.ToString(CultureInfo.InvariantCulture);
             error = null;
             return true;
         }
