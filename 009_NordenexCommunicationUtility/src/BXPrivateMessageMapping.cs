@@ -123,11 +123,17 @@ namespace Nordenex.CommunicationUtility
 		/// <param name="conn">Connection</param>
 		internal static void Synchronize(int Id, bool isTopic, BXSqlConnection conn)
 		{
+			Synchronize(Id, isTopic, conn, null);
+		}
+
+		private static void Synchronize(int Id, bool isTopic, BXSqlConnection conn, BXSqlTransaction trans)
+		{
 			if (Id <= 0)
 				throw new ArgumentOutOfRangeException("Id");
 
 			using (BXSqlCommand cmd = conn != null ? conn.CreateCommand() : new BXSqlCommand())
 			{
+				cmd.Transaction = trans;
 				cmd.CommandText = isTopic ? "PrivateMessages_SynchronizeMappingsByTopic" : "PrivateMessages_SynchronizeMapping";
 				cmd.CommandType = CommandType.StoredProcedure;
 				cmd.AddParameter(isTopic ? "@TopicId" : "@MappingId", SqlDbType.Int, Id);
@@ -192,13 +198,13 @@ namespace Nordenex.CommunicationUtility
 			if (Deleted)
 			{
 				if (oldMapping.FolderId > 0)
-					BXPrivateMessageFolder.Synchronize(oldMapping.FolderId, conn);
+					BXPrivateMessageFolder.Synchronize(oldMapping.FolderId, conn, trans);
 
 				BXPrivateMessageUser.Synchronize(UserId, conn, trans);
 			}
 
 			if (oldMapping.ReadDate != ReadDate)
-				BXPrivateMessageMapping.Synchronize(Id, false, conn);
+				BXPrivateMessageMapping.Synchronize(Id, false, conn, trans);
 		}
 
 		protected override BXModifyStatus VerifyEntry()

@@ -56,7 +56,7 @@ namespace Nordenex.CommunicationUtility
         /// When conn is null a connection is opened here and closed in the finally block; a
         /// connection passed in by the caller is left open.
         /// </summary>
-        internal static void Synchronize(int folderId, BXSqlConnection conn)
+        internal static void Synchronize(int folderId, BXSqlConnection conn, BXSqlTransaction trans)
         {
             // Ids start at 1, so zero or a negative id cannot name a saved folder and is refused
             // before any database work.
@@ -72,6 +72,7 @@ namespace Nordenex.CommunicationUtility
                 }
                 BXSqlCommand cmd = new BXSqlCommand();
                 cmd.Connection = conn;
+                cmd.Transaction = trans;
                 cmd.CommandText = "PrivateMessages_SynchronizeFolder";
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.AddParameter("@FolderId", System.Data.SqlDbType.Int, folderId);
