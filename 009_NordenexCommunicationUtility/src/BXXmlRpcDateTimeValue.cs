@@ -35,7 +35,7 @@ namespace Nordenex.CommunicationUtility
 		{
 			xml.WriteStartElement("dateTime.iso8601");
 			// No time-zone conversion is made; the DateTime Kind is dropped on output.
-			xml.WriteRaw(this.Value.ToString(dateTimeFormats[0]));
+			xml.WriteRaw(this.Value.ToString(dateTimeFormats[0], DateTimeFormatInfo.InvariantInfo));
 			xml.WriteEndElement();
 		}
 	}
