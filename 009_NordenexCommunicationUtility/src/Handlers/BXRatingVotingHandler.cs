@@ -136,7 +136,7 @@ namespace Nordenex.CommunicationUtility.Handlers
                 voting.RatedItem.Identity, userId);
             {
                 string scriptContent = string.Format("{{'id':'{0}', 'totals':{{'value':{1}, 'votes':{2}, 'posVotes':{3}, 'negVotes':{4}, 'hasVoted':{5}}} }}",
-                    BXJSUtility.Encode(componentGuid), totals.Value.ToString("N0", CultureInfo.InvariantCulture), totals.TotalVotes.ToString(),
+                    BXJSUtility.Encode(componentGuid), totals.Value.ToString("F0", CultureInfo.InvariantCulture), totals.TotalVotes.ToString(),
                     totals.TotalPositiveVotes.ToString(), totals.TotalNegativeVotes.ToString(), totals.UserHasVoted.ToString().ToLowerInvariant());
                 CompleteResponse(HttpStatusCode.OK, "text/plain", new string[] { scriptContent }, response);
             }
