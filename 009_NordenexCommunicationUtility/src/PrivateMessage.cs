@@ -215,8 +215,7 @@ namespace Nordenex.CommunicationUtility
 				AddField("ID", new BXTableField("ID", SqlDbType.BigInt, 0, false, true, true));
 				AddField("FromId", new BXTableField("FromId", SqlDbType.Int, false));
 				AddField("TopicId", new BXTableField("TopicId", SqlDbType.Int, false));
-				// FileId is the only nullable foreign key; the File join has no field registered
-				// here.
+				// FileId is the only nullable foreign key; the File join is registered below.
 				AddField("FileId", new BXTableField("FileId", SqlDbType.Int, true));
 				AddField("FromUserName", new BXTableField("FromUserName", SqlDbType.NVarChar, 256, false));
 				AddField("Body", new BXTableField("Body", SqlDbType.NVarChar, false));
@@ -227,6 +226,8 @@ namespace Nordenex.CommunicationUtility
 				// The sender is left-joined, so a message still loads when its user row is
 				// missing; the topic join is inner.
 				AddField("FromUser", new BXSchemeField("FromUser", typeof(BXPrivateMessageUser),  new BXSchemeField.BXAssignField(SelectField("FromId"), "ID", "PMU", false, BXSchemeJoinType.Left)));
+				// The file is left-joined because FileId may be null.
+				AddField("File", new BXSchemeField("File", typeof(BXFile),  new BXSchemeField.BXAssignField(SelectField("FileId"), "ID", "PMF", false, BXSchemeJoinType.Left)));
 				
 			}
 
