@@ -693,7 +693,7 @@ namespace Nordenex
 					{
 						// Multi-valued rows are replaced wholesale: delete all rows for this value
 						// and field, then insert each current value.
-						using (BXSqlCommand cmd = new BXSqlCommand(String.Format("DELETE FROM b_ctm_{0} WHERE ValueId=@valueId AND FieldId=@fieldId", entityId)).InTransaction(tran))
+						using (BXSqlCommand cmd = sql.CreateCommand(String.Format("DELETE FROM b_ctm_{0} WHERE ValueId=@valueId AND FieldId=@fieldId", entityId)))
 						{
 							cmd.Parameters.Add("@valueId", System.Data.SqlDbType.Int).Value = valueId;
 							cmd.Parameters.Add("@fieldId", System.Data.SqlDbType.Int).Value = entry.Value.FieldId;
@@ -702,7 +702,7 @@ namespace Nordenex
 
 						foreach (object value in entry.Value.Values)
 						{
-							using (BXSqlCommand cmd = new BXSqlCommand(String.Format("INSERT INTO b_ctm_{0} (ValueId,FieldId,{1}) VALUES (@valueId, @fieldId, @{1})", entityId, ctmColumnName)).InTransaction(tran))
+							using (BXSqlCommand cmd = sql.CreateCommand(String.Format("INSERT INTO b_ctm_{0} (ValueId,FieldId,{1}) VALUES (@valueId, @fieldId, @{1})", entityId, ctmColumnName)))
 							{
 								cmd.Parameters.Add("@valueId", System.Data.SqlDbType.Int).Value = valueId;
 								cmd.Parameters.Add("@fieldId", System.Data.SqlDbType.Int).Value = entry.Value.FieldId;
