@@ -211,7 +211,7 @@ namespace Nordenex
 				return status;
 			}
 
-			if (String.IsNullOrEmpty(ownerEntityId))
+			if (ownerEntity == null || String.IsNullOrEmpty(this.OwnerEntityId))
 			{
 				AddVerificationError(
 						ref status
