@@ -124,8 +124,8 @@ namespace Nordenex
 
         public virtual void Save(string filePath)
         {
-            // An empty list is never written, so an existing file keeps its old items.
-            if (String.IsNullOrEmpty(filePath) || this.Count == 0)
+            // Nothing is written when no path is known.
+            if (String.IsNullOrEmpty(filePath))
             {
                 return;
             }
