@@ -127,7 +127,10 @@ namespace Nordenex
                 if (cache == null)
                     return false;
 
-                return cache.TryGetValue(obj, out code);
+                lock (_hashCodeCacheLock)
+                {
+                    return cache.TryGetValue(obj, out code);
+                }
             }
 
             /// <summary>
@@ -742,10 +745,15 @@ namespace Nordenex
 		public string[] GetSiteMapMenuTypes(string siteId)
 		{
 			string[] result;
-			// With no explicit setting, it returns a clone of the inherited configuration value,
-			// so callers cannot change the cached one.
+			// With no explicit setting, it returns a new array holding the top-level type of each
+			// inherited configuration entry, so callers cannot change the cached one.
 			if (!siteMapMenuTypes.TryGetValue(siteId, out result) || result == null)
-				result = (string[])BXConfigurationUtility.Options.Site[siteId].GetCachedInheretedSiteMapMenuTypes().Clone();
+			{
+				string[][] inherited = BXConfigurationUtility.Options.Site[siteId].GetCachedInheretedSiteMapMenuTypes();
+				result = new string[inherited.Length];
+				for (int i = 0; i < inherited.Length; i++)
+					result[i] = inherited[i][0];
+			}
 			return result;
 		}
 
