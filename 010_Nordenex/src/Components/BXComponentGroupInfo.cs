@@ -207,7 +207,8 @@ namespace Nordenex.Components
 				xr.MoveToElement();
 			
 			int flags = 0;
-			while (xr.Read())
+			bool isEmptyGroup = xr.IsEmptyElement;
+			while (!isEmptyGroup && xr.Read())
 			{
 				if (xr.NodeType == XmlNodeType.Element)
 				{
