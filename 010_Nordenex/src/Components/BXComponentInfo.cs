@@ -288,7 +288,7 @@ namespace Nordenex.Components
 
 		/// <summary>
 		/// "a/b/name" gives namespace ["a","b"] and name "name"; a path without a slash yields an
-		/// empty namespace and an empty name.
+		/// empty namespace and the whole path as the name.
 		/// </summary>
 		private void PrepareNamespaceAndName()
 		{
@@ -301,7 +301,7 @@ namespace Nordenex.Components
 			else
 			{
 				_namespaceParts = new string[] { };
-				_name = string.Empty;
+				_name = this.DirectoryPath;
 			}
 		}
 
@@ -565,9 +565,6 @@ namespace Nordenex.Components
 			this.Reset(false);
 			this.IsPersistent = true;
 
-			if (xr.IsEmptyElement)
-				return;
-
 			// A failed TryParse writes 0 into the field, not the default sort index.
 			if (xr.MoveToAttribute("sortIndex") && !string.IsNullOrEmpty(xr.Value))
 				Int32.TryParse(xr.Value, out _sortIndex);
@@ -578,6 +575,9 @@ namespace Nordenex.Components
 			// Return to the element so the following Read walks the child nodes.
 			if (xr.NodeType == XmlNodeType.Attribute)
 				xr.MoveToElement();
+
+			if (xr.IsEmptyElement)
+				return;
 
 			// Bits 1, 2, 4, 8 mark title, description, group and iconPath as read; later
 			// duplicates are skipped.
