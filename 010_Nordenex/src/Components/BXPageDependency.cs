@@ -84,9 +84,9 @@ namespace Nordenex.Components
             if(String.IsNullOrEmpty(tagName) || String.IsNullOrEmpty(tagPrefix))
                 return false;
 
-            // A match on either the tag name or the prefix alone is enough; case is ignored.
-            return tagName.Equals(TagName, StringComparison.OrdinalIgnoreCase)
-                || tagPrefix.Equals(TagPrefix, StringComparison.OrdinalIgnoreCase);
+            // The tag name and the prefix must each match when set; case is ignored.
+            return (String.IsNullOrEmpty(TagName) || tagName.Equals(TagName, StringComparison.OrdinalIgnoreCase))
+                && (String.IsNullOrEmpty(TagPrefix) || tagPrefix.Equals(TagPrefix, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
