@@ -131,6 +131,8 @@ namespace Nordenex.Configuration
 						string h;
 						if (g.TryGetValue(siteId, out h))
 						{
+							lock (lockObject)
+							{
 							// Проверяем наличие справочника
 							Dictionary<string, Dictionary<string, Dictionary<string, object>>> r = 
 								BXCacheManager.MemoryCache["BX_MAIN_B_OPTIONS_R"] as Dictionary<string, Dictionary<string, Dictionary<string, object>>>;
@@ -165,6 +167,7 @@ namespace Nordenex.Configuration
 							// If T differs from the type first used for this key, the cached
 							// object fails the cast and the default is returned.
 							return (T) k;
+							}
 						}
 					}
 				}
