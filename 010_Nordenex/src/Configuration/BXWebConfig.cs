@@ -59,7 +59,7 @@ namespace Nordenex.Configuration
             // system.web.
             this.webServerModules = new BXHttpModules(this.helper.EnsureNodeByPath(@"configuration\system.webServer\modules", this.config));
             this.compilationAssemblies = new BXCompilationAssemblies(this.helper.EnsureNodeByPath(@"configuration\system.web\compilation\assemblies", this.config));
-            return false;
+            return true;
         }
 
         public void Save(string path)
