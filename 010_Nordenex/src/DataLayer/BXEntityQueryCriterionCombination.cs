@@ -81,8 +81,7 @@ namespace Nordenex.DataLayer
             string concatenationString = (_operator == BXEntityQueryCriterionCombinationOperator.Or) ? " OR " : " AND ";
             StringBuilder sb = new StringBuilder();
             // Children that yield empty SQL are skipped so no dangling AND or OR appears. Child
-            // output is not parenthesised, so nesting an OR inside an AND relies on operator
-            // precedence.
+            // output is parenthesised, so nesting an OR inside an AND keeps its grouping.
             for (int index = 0; index < _itemsList.Count; index++)
             {
                 string itemString = _itemsList[index].GenerateSql(parameterCol);
@@ -93,7 +92,7 @@ namespace Nordenex.DataLayer
                         sb.Append(concatenationString);
                     }
 
-                    sb.Append(itemString);
+                    sb.Append("(").Append(itemString).Append(")");
                 }
             }
 
