@@ -211,8 +211,8 @@ namespace Nordenex.DataLayer
 			IDictionary<string, object> parentData = parent.GetValues();
 			IDictionary<string, object> childData = child.GetValues();
 
-			// Only the parent's values are copied, under the parent key, into the child's value
-			// dictionary. The item key is not used here.
+			// Only the parent's values are copied, under the child field key, into the child's value
+			// dictionary.
 			foreach (KeyValuePair<string, string> item in Items)
 			{
 				string parentValueKey = item.Value;
@@ -221,7 +221,7 @@ namespace Nordenex.DataLayer
 				{
 					// This writes into the dictionary returned by child.GetValues. It affects the
 					// child only if that dictionary is the child's own store.
-					childData[parentValueKey] = val;
+					childData[item.Key] = val;
 				}
 			}
 		}
@@ -248,6 +248,9 @@ namespace Nordenex.DataLayer
 					return;
 				}
 
+				// A scheme set before any root, as a dynamic join's, is kept.
+				if (_rootScheme != null)
+					_scheme = null;
 				_rootScheme = value;
 
 				// A new root invalidates the join constraints. They are rebuilt at once, which
@@ -273,7 +276,7 @@ namespace Nordenex.DataLayer
 				throw new InvalidOperationException("Could not find path!");
 			}
 
-			// The resolved nested scheme is cached until Path or Parent changes.
+			// The resolved nested scheme is cached until Path, Parent or RootScheme changes.
 			_scheme = _rootScheme.GetNestedScheme(_path);
 
 			return _scheme;
@@ -439,6 +442,11 @@ namespace Nordenex.DataLayer
 		{
 			BXJoinedEntityStateInjectionMapper clone = new BXJoinedEntityStateInjectionMapper(_path);
 			CopyTo(clone);
+			if (_fields != null)
+			{
+				clone._fields = new Dictionary<string, BXSchemeFieldBase>(_fields);
+			}
+			clone._mappedValueCount = _mappedValueCount;
 			return clone;
 		}
 
