@@ -399,7 +399,7 @@ namespace Nordenex.DataLayer
 
 		public override object Clone()
 		{
-			BXJoinedEntityStateXmlMapper clone = new BXJoinedEntityStateXmlMapper(this._path);
+			BXJoinedEntityStateXmlMapper clone = new BXJoinedEntityStateXmlMapper(this._path, this._relationship);
 			CopyTo(clone);
 			return clone;
 		}
