@@ -281,7 +281,7 @@ namespace Nordenex.DataLayer
 					string prefix = idx >= 0 ? k.Substring(1, idx - 1) : null;
 					string suffix = idx >= 0 ? k.Substring(idx + 1) : k.Substring(1);
 
-					return CustomFields.GetField(new BXCustomFieldIdentifier(prefix, suffix));
+					return scheme.CustomFields.GetField(new BXCustomFieldIdentifier(prefix, suffix));
 				}
 
 				// Segments missing from the current scheme are skipped, not reported, so the
