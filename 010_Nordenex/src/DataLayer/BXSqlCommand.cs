@@ -255,8 +255,6 @@ namespace Nordenex.DataLayer
 
         public virtual void WantConnectionNow()
         {
-            _openedForSingleOperation = false;
-
             if (this.Connection == null)
             {
                 this.Connection = new BXSqlConnection();
@@ -287,7 +285,7 @@ namespace Nordenex.DataLayer
             {
                 this.Transaction = this.Connection.BeginTransaction(this._transIsoLevel, this._transName);
                 _sqlCommand.Transaction = this.Transaction.Transaction;
-                this._openedForSingleOperation = false;
+                this._wantStartInTransaction = false;
             }
             return result;
         }
@@ -624,7 +622,7 @@ namespace Nordenex.DataLayer
             {
                 if (_sqlCommand != null)
                 {
-                    if (this._openedForSingleOperation || this._wantStartInTransaction)
+                    if (this._openedForSingleOperation)
                     {
                         if (this._connection != null && this._sqlCommand.Connection != null)
                         {
