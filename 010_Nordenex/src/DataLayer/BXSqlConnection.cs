@@ -205,13 +205,12 @@ namespace Nordenex.DataLayer
 
 		#region public override void Close()
 		/// <summary>
-		/// Sets the inner connection to null, so later use of this wrapper, including State, throws
-		/// NullReferenceException. Calling Close twice also throws.
+		/// Closes the inner connection but keeps it, so this wrapper can be opened again.
+		/// Calling Close twice does nothing more.
 		/// </summary>
 		public override void Close()
 		{
 			this._connection.Close();
-			this._connection = null;
 		}
 		#endregion
 
