@@ -371,7 +371,7 @@ namespace Nordenex.DataLayer
             // Numbers go in unquoted, dates between # marks in invariant culture, and all other
             // types as quoted text.
             if (this.filterValue is int || this.filterValue is float || this.filterValue is double || this.filterValue is byte)
-                return column + op + this.filterValue;
+                return column + op + Convert.ToString(this.filterValue, CultureInfo.InvariantCulture);
             else if (this.filterValue is DateTime)
                 return column + op + "#" + ((DateTime)this.filterValue).ToString(CultureInfo.InvariantCulture) + "#";
             else
@@ -716,7 +716,7 @@ namespace Nordenex.DataLayer
                 {
                     this.filterString = "";
                     // Values are integers written straight into the text, so no parameters are
-                    // needed; an empty list gives an empty string.
+                    // needed; an empty list gives a condition that is never true.
                     if (this.filterValue.Count > 0)
                     {
                         for (int i = 0; i < this.filterValue.Count - 1; i++)
@@ -724,6 +724,8 @@ namespace Nordenex.DataLayer
                         this.filterString += this.filterValue[this.filterValue.Count - 1].ToString();
                         this.filterString = this.filterName + " IN (" + this.filterString + ")";
                     }
+                    else
+                        this.filterString = "1 = 2";
                 }
                 return this.filterString;
             }
