@@ -303,7 +303,7 @@ namespace Nordenex.DataLayer
 			// 1. Выбираем поля из таблиц зависимых схем
             JoinedEntityMapInternal.Clear();
             ValueMapInternal.Clear();
-            IsValueMappingEnabled = true;
+            IsValueMappingEnabled = resultStr.Length == 0;
 
             BXSelectList _selectList = new BXSelectList();
             foreach (object _item in items)
@@ -444,8 +444,8 @@ namespace Nordenex.DataLayer
 
 				// Формируем строку запроса
 				_items = _otherItems.ToArray();
-				// Custom expressions come first in the string, so in this branch the positions of
-				// mapped columns are shifted by the number of custom columns.
+				// Custom expressions come first in the string, so when any was written, value
+				// mapping is turned off, as mapped column positions would be shifted.
 				BuildSelectSetString(_items, _resultStr, _resultParams);
 
 				// Проверяем сопоставленные результату пользовательского формирования свойства
