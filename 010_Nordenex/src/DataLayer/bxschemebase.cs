@@ -194,14 +194,14 @@ namespace Nordenex.DataLayer
 
 		/// <summary>
 		/// Returns an empty string for non-custom paths. The prefix is cut from the start of the
-		/// whole path, while IsCustomEntityPath checks only the tail of the path.
+		/// tail of the path, which is the part IsCustomEntityPath checks.
 		/// </summary>
 		internal static string ResolveOwnerEntityId(string path)
 		{
 			if (!IsCustomEntityPath(path))
 				return string.Empty;
 			else
-				return path.Substring(customEntityPathSuffix.Length);
+				return BXJoinedEntityPath.Parse(path).Tail.Substring(customEntityPathSuffix.Length);
 		}
 
 		internal static bool IsCustomEntityPath(string path)
