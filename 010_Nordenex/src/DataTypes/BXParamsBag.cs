@@ -608,7 +608,9 @@ namespace Nordenex.DataTypes
                         while (reader.NodeType == XmlNodeType.Whitespace)
                             reader.Read();
                         
-                        Type valueType = string.IsNullOrEmpty(type) ? commonValueType : Type.GetType(type);
+                        Type valueType = string.IsNullOrEmpty(type) ? commonValueType : Type.GetType(type, false);
+                        if (valueType == null || !commonValueType.IsAssignableFrom(valueType))
+                            throw new XmlException("Unsupported value type in BXParamsBag: " + type);
                         XmlSerializer serializer;
                         if (!serializers.TryGetValue(valueType, out serializer))
                             serializers[valueType] = serializer = new XmlSerializer(valueType);
