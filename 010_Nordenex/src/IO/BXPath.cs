@@ -281,7 +281,7 @@ namespace Nordenex.IO
 					{
 						virtualRelativePath = sourcePath;
 					}
-					else if (sourcePath.StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
+					else if (StartsWithPath(sourcePath, applicationPhysicalPath))
 					{
 						virtualRelativePath = string.Format("~{0}", sourcePath.Substring(applicationPhysicalPath.Length));
 					}
@@ -818,7 +818,8 @@ namespace Nordenex.IO
 
 		public override int GetHashCode()
 		{
-			return sourcePath.GetHashCode();
+			string p = ToPhysicalPath(sourcePath);
+			return p == null ? 0 : StringComparer.InvariantCultureIgnoreCase.GetHashCode(p);
 		}
 
 		public static bool operator ==(BXPath a, BXPath b)
@@ -1161,7 +1162,7 @@ namespace Nordenex.IO
 			{
 				// A physical result under C:\site, such as C:\site\a.aspx, becomes ~/a.aspx after
 				// the separator swap below.
-				if (p.StartsWith(applicationPhysicalPath, StringComparison.InvariantCultureIgnoreCase))
+				if (StartsWithPath(p, applicationPhysicalPath))
 				{
 					res = string.Format("~{0}", p.Substring(applicationPhysicalPath.Length));
 				}
