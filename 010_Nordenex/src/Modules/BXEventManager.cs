@@ -231,7 +231,8 @@ namespace Nordenex.Modules
 			BXEventListenerCache cache = LoadEventHandlers();
 			// The cache is never null after loading, so these return a collection and not null.
 			if (cache != null)
-				return cache.FindEventHandlers(inEvent);
+				lock (_syncLock)
+					return cache.FindEventHandlers(inEvent);
 
 			return null;
 		}
@@ -240,7 +241,8 @@ namespace Nordenex.Modules
 		{
 			BXEventListenerCache cache = LoadEventHandlers();
 			if (cache != null)
-				return cache.FindEventHandlers(inEvent, filter);
+				lock (_syncLock)
+					return cache.FindEventHandlers(inEvent, filter);
 
 			return null;
 		}
