@@ -18,7 +18,7 @@ namespace Nordenex.Modules
 		/// Guards the one-time creation of the shared factory in GetFactory.
 		/// </summary>
 		private static object syncLock = new Object();
-		private static BXModuleFactory factory;
+		private static volatile BXModuleFactory factory;
 		private List<Type> appDomainModules;
 		private List<string> installedModules;
 		/// <summary>
@@ -65,8 +65,9 @@ namespace Nordenex.Modules
 					{
 						// Init runs inside the lock before the factory is returned, so no caller
 						// sees a factory whose lists are still null.
-						factory = new BXModuleFactory();
-						factory.Init();
+						BXModuleFactory newFactory = new BXModuleFactory();
+						newFactory.Init();
+						factory = newFactory;
 					}
 				}
 			}
@@ -80,7 +81,11 @@ namespace Nordenex.Modules
 		/// </param>
 		internal void Remove(string moduleID)
 		{
-			this.moduleDictionary.Remove(moduleID);
+			lock (this.moduleDictionary)
+			{
+				this.moduleDictionary.Remove(moduleID);
+				this.installedModules.RemoveAll(x => string.Equals(x, moduleID, StringComparison.InvariantCultureIgnoreCase));
+			}
 		}
 		/// <summary>
 		/// <para>Добавить модуль.</para>
@@ -92,8 +97,11 @@ namespace Nordenex.Modules
 		{
 			// Dictionary.Add throws on a duplicate id before the installed list changes. A
 			// successful call records the module in both places and marks it installed.
-			this.moduleDictionary.Add(module.ModuleId, module);
-			this.installedModules.Add(module.ModuleId);
+			lock (this.moduleDictionary)
+			{
+				this.moduleDictionary.Add(module.ModuleId, module);
+				this.installedModules.Add(module.ModuleId);
+			}
 			module.IsInstalled = true;
 		}
 		/// <summary>
@@ -133,9 +141,12 @@ namespace Nordenex.Modules
 			BXModule module;
 			// Cached modules are returned first, so each id is created at most once while it stays
 			// in the dictionary.
-			if (this.moduleDictionary.TryGetValue(moduleId, out module))
+			lock (this.moduleDictionary)
 			{
-				return module;
+				if (this.moduleDictionary.TryGetValue(moduleId, out module))
+				{
+					return module;
+				}
 			}
             // Ids missing from b_Modules return null even if a matching type exists. The
             // comparison ignores case, like the dictionary.
@@ -152,7 +163,10 @@ namespace Nordenex.Modules
 				if (string.Equals(module.ModuleId, moduleId, StringComparison.InvariantCultureIgnoreCase))
 				{
 					module.IsInstalled = true;
-					this.moduleDictionary[moduleId] = module;
+					lock (this.moduleDictionary)
+					{
+						this.moduleDictionary[moduleId] = module;
+					}
 					return module;
 				}
 			}
@@ -171,7 +185,10 @@ namespace Nordenex.Modules
             {
                 module = new BXAssemblylessModule(moduleConfig);
                 module.IsInstalled = true;
-                this.moduleDictionary[moduleId] = module;
+                lock (this.moduleDictionary)
+                {
+                    this.moduleDictionary[moduleId] = module;
+                }
                 return module;
             }
             
