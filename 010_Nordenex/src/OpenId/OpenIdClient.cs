@@ -143,8 +143,7 @@ namespace Nordenex.OpenId
 		{
 			// Discovery is repeated for the identity taken from the response arguments in Init.
 			this.LastDiscoveryResult = Utility.GetProviderUrl(this.Identity, this.StateContainer.DiscoveryPlugIns);
-			// When discovery finds nothing, the identity check is skipped and only the base
-			// validation applies.
+			// When discovery finds nothing for a claimed identity, the response is not accepted.
 			if (this.LastDiscoveryResult != null)
 			{
 				// before we can validate what the OP sent back, we need to ensure that the 
@@ -158,6 +157,10 @@ namespace Nordenex.OpenId
 					// not acting in our favor.
 					return false;
 				}
+			}
+			else if (!String.IsNullOrEmpty(this.Identity))
+			{
+				return false;
 			}
 			return base.ValidateResponse();
 		}
