@@ -133,6 +133,8 @@ namespace Nordenex.Security
 
 		public void Set(int index, BXAuthorizationConfigElement elem)
 		{
+			if (index >= 0 && index < this.Count)
+				BaseRemoveAt(index);
 			BaseAdd(index, elem);
 		}
 		public void RemoveAt(int index)
