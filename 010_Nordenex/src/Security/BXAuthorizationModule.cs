@@ -88,7 +88,7 @@ namespace Nordenex.Security
 				if (relativePath.StartsWith("~/nordenex/admin/", StringComparison.InvariantCultureIgnoreCase))
 				{
 					BXPrincipal current = context.User as BXPrincipal;
-					if (!current.IsCanOperate("AccessAdminSystem"))
+					if (current == null || !current.IsCanOperate("AccessAdminSystem"))
 					{
 						context.Response.StatusCode = (int)System.Net.HttpStatusCode.Unauthorized;
 						application.CompleteRequest();
