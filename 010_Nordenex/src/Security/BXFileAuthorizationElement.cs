@@ -103,6 +103,7 @@ namespace Nordenex.Security
 			{
 				_rolesString = value;
 				_roles = null;
+				_dataReady = false;
 			}
 		}
 
@@ -151,6 +152,7 @@ namespace Nordenex.Security
 			{
 				_usersString = value;
 				_users = null;
+				_dataReady = false;
 			}
 		}
 
@@ -197,6 +199,7 @@ namespace Nordenex.Security
 			{
 				_verbsString = value;
 				_verbs = null;
+				_dataReady = false;
 			}
 		}
 
@@ -215,6 +218,9 @@ namespace Nordenex.Security
 		{
 			if (_dataReady)
 				return;
+
+			_allUsersSpecified = false;
+			_anonUserSpecified = false;
 
 			//
 			// Iterate the users looking for the '*' or '?' wildcards
