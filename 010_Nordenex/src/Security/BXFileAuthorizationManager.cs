@@ -182,7 +182,9 @@ namespace Nordenex.Security
 				// with no config there it stores an empty rule set.
 				LoadFile(vPath, physPath);
 
-				var rulesItem = rules[vPath];
+				SortedDictionary<string, List<BXFileAuthorizationElement>> rulesItem;
+				lock (lockObject)
+					rulesItem = rules[vPath];
 				foreach (KeyValuePair<string, List<BXFileAuthorizationElement>> item in rulesItem)
 				{
 					// A rule applies when its location is empty (the whole folder), equals the
@@ -252,7 +254,9 @@ namespace Nordenex.Security
 
 				LoadFile(vPath, physPath);
 
-				var rulesItem = rules[vPath];
+				SortedDictionary<string, List<BXFileAuthorizationElement>> rulesItem;
+				lock (lockObject)
+					rulesItem = rules[vPath];
 				foreach (KeyValuePair<string, List<BXFileAuthorizationElement>> item in rulesItem)
 				{
 					if (string.IsNullOrEmpty(item.Key)
@@ -373,22 +377,25 @@ namespace Nordenex.Security
 		private static void LoadFile(string path, string physicalPath)
 		{
 			string authConfigPath = physicalPath + BXPath.DirectorySeparatorChar + "authorization.config";
-			//это кеширование - чтобы не делать Monitor.Enter при проверке прав
+			//это кеширование - чтобы не перечитывать файл при проверке прав
 			BXPathWatcher depFile = null;
-			// These reads happen without the lock, so concurrent callers may both reload; each
-			// reload rewrites the same entries.
-			if (cacheDependencies.ContainsKey(authConfigPath))
+			// These reads happen under the lock, but concurrent callers may still both reload;
+			// each reload rewrites the same entries.
+			lock (lockObject)
 			{
-				depFile = cacheDependencies[authConfigPath];
-			}
-
-			// The cache is reused only while the watcher reports no change. With no watcher (a
-			// missing file) the folder is reread on every call.
-			if (depFile != null && !depFile.HasChanged)//файл не изменен
-			{
-				if (rules.ContainsKey(path))
+				if (cacheDependencies.ContainsKey(authConfigPath))
 				{
-					return;
+					depFile = cacheDependencies[authConfigPath];
+				}
+
+				// The cache is reused only while the watcher reports no change. With no watcher (a
+				// missing file) the folder is reread on every call.
+				if (depFile != null && !depFile.HasChanged)//файл не изменен
+				{
+					if (rules.ContainsKey(path))
+					{
+						return;
+					}
 				}
 			}
 			//конец
