@@ -59,7 +59,8 @@ namespace Nordenex.Security
 			isLoaded = true;
 			var cmd = new BXSqlCommand("UserInfo_SelectById", CommandType.StoredProcedure);
 			cmd.AddParameter("@Id", SqlDbType.Int, id);
-			BXSqlDataReader reader = cmd.ExecuteReader();
+			using (cmd)
+			using (BXSqlDataReader reader = cmd.ExecuteReader())
 			// When no row is returned, the defaults above are kept. Columns 1 to 5 are read by
 			// position.
 			if (this.exists = reader.Read())
