@@ -70,8 +70,8 @@ namespace Nordenex.Security
 		#region Initialization
 
 		/// <summary>
-		/// Shared by the two public constructors; the serialization constructor does not call it,
-		/// so _roles and _operations stay null on a deserialized instance.
+		/// Shared by all constructors, including the serialization constructor, so _roles and
+		/// _operations are never null.
 		/// </summary>
 		private void Init()
 		{
@@ -131,6 +131,8 @@ namespace Nordenex.Security
 			catch (Exception)
 			{
 			}
+
+			Init();
 		}
 		#endregion
 
