@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.Compilation;
 using System.Web.UI;
@@ -34,7 +35,7 @@ namespace Nordenex.Services
 
 		private static readonly Regex AxdTest = new Regex(@"\.axd(?:$|\?|/|\\)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-		private static bool handlersAttached;
+		private static readonly ConditionalWeakTable<HttpApplication, object> attachedApplications = new ConditionalWeakTable<HttpApplication, object>();
 
 		/// <summary>
 		/// Gets or sets a value indicating whether the 404 request event is fired.
@@ -115,17 +116,18 @@ namespace Nordenex.Services
 
 		internal static void EnsureEventHandlers(HttpApplication context)
 		{
-			// Double-checked so the lock is taken only until handlers are attached once for the
-			// process.
-			if (handlersAttached)
+			// Double-checked so the lock is taken only until handlers are attached once for each
+			// application instance.
+			object attached;
+			if (attachedApplications.TryGetValue(context, out attached))
 				return;
 
 			lock (Sync)
 			{
-				if (handlersAttached)
+				if (attachedApplications.TryGetValue(context, out attached))
 					return;
 
-				// A failure is swallowed, which leaves handlersAttached false, so the next call
+				// A failure is swallowed, which leaves the instance unmarked, so the next call
 				// tries again.
 				try
 				{
@@ -141,7 +143,7 @@ namespace Nordenex.Services
 		internal static void AttachEventHandlersNoSync(HttpApplication context)
 		{
 			GetProcessor(context).AttachHandlers(context);
-			handlersAttached = true;
+			attachedApplications.GetValue(context, app => Sync);
 		}
 
 		private abstract class Error404Processor
