@@ -163,8 +163,8 @@ namespace Nordenex.Services
 		private void ReloadLocales()
 		{
 			// Both collections are cleared before loading, so a reload never mixes old and new
-			// entries. defaultLocale is not cleared here and keeps its old value unless a default
-			// language is found again.
+			// entries. defaultLocale is not cleared here and keeps its old value only while that
+			// locale is still loaded.
 			locales.Clear();
 			localeData.Clear();
 			if (HostingEnvironment.IsHosted)
@@ -194,7 +194,7 @@ namespace Nordenex.Services
 			}
 			// When no language is marked default, the first one loaded is used; with no locales at
 			// all the default stays null.
-			if (defaultLocale == null && locales.Count > 0)
+			if ((defaultLocale == null || !localeData.ContainsKey(defaultLocale)) && locales.Count > 0)
 				defaultLocale = locales[0];
 		}
 
@@ -612,9 +612,12 @@ namespace Nordenex.Services
 			public string GetMessage(string virtualPath, string id)
 			{
 				LocNode leaf;
-				if (!leaves.TryGetValue(virtualPath, out leaf))
+				lock (leaves)
 				{
-					leaf = LoadNode(virtualPath);
+					if (!leaves.TryGetValue(virtualPath, out leaf))
+					{
+						leaf = LoadNode(virtualPath);
+					}
 				}
 				// Walks up through non-empty ancestors until a key is found; the first hit,
 				// nearest the leaf, wins.
@@ -630,9 +633,12 @@ namespace Nordenex.Services
 			public Dictionary<string, string> GetMessages(string virtualPath)
 			{
 				LocNode leaf;
-				if (!leaves.TryGetValue(virtualPath, out leaf))
+				lock (leaves)
 				{
-					leaf = LoadNode(virtualPath);
+					if (!leaves.TryGetValue(virtualPath, out leaf))
+					{
+						leaf = LoadNode(virtualPath);
+					}
 				}
 				// Throws if the leaf has no messages, since GetMessages then returns null; callers
 				// receive null.
@@ -641,8 +647,6 @@ namespace Nordenex.Services
 
 			private LocNode LoadNode(string virtualPath)
 			{
-				// Checked again under the lock because another thread may have built this node
-				// after the unlocked lookup.
 				lock (leaves)
 				{
 					LocNode leaf;
