@@ -627,9 +627,10 @@ namespace Nordenex.Services
 			try
 			{
 				MailMessage message = template.GenerateMessage(defaultParameters, e.Parameters);
-				// This send bypasses mailerSettingsLock and the queue, so it runs on the caller's
-				// thread.
-				instance.smtpClient.Send(message);
+				// This send bypasses the queue, so it runs on the caller's thread, under
+				// mailerSettingsLock.
+				lock (mailerSettingsLock)
+					instance.smtpClient.Send(message);
 			}
 			catch (Exception ex)
 			{
