@@ -300,8 +300,8 @@ namespace Nordenex.Services
         }
 
         /// <summary>
-        /// Tries the assembly-qualified activator first, then falls back to reflection lookup; any
-        /// failure, including the handler's own exception, is wrapped.
+        /// Tries the assembly-qualified activator first, then falls back to reflection lookup when
+        /// that fails; any other failure, including the handler's own exception, is wrapped.
         /// </summary>
         public bool Execute()
         {
@@ -312,7 +312,16 @@ namespace Nordenex.Services
             {
                 IBXAgentExecutor executor = null;
                 if (!string.IsNullOrEmpty(Assembly))
-                    executor = Activator.CreateInstance(Assembly, ClassName).Unwrap() as IBXAgentExecutor;
+                {
+                    try
+                    {
+                        executor = Activator.CreateInstance(Assembly, ClassName).Unwrap() as IBXAgentExecutor;
+                    }
+                    catch
+                    {
+                        executor = null;
+                    }
+                }
 
                 if (executor == null)
                     executor = BXReflector.CreateObject<IBXAgentExecutor>(ClassName, Assembly);
