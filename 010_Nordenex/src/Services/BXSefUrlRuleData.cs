@@ -195,6 +195,8 @@ namespace Nordenex.Services
 			rule.ComponentName = xml.GetAttribute(ComponentNameAttribute);
 			rule.Path = xml.GetAttribute(PathAttribute);
 			rule.HelperId = xml.GetAttribute(HelperIdAttribute);
+			string siteId = xml.GetAttribute(SiteIdAttribute);
+			if (!String.IsNullOrEmpty(siteId)) rule.SiteId = siteId;
 			// A missing or non-numeric sort falls back to 100, matching Write, which omits a sort
 			// of 100.
 			if (!Int32.TryParse(xml.GetAttribute(SortAttribute), out rule.Sort)) rule.Sort = DefaultSort;
@@ -218,6 +220,9 @@ namespace Nordenex.Services
 
 			if (!String.IsNullOrEmpty(this.ReplaceExpression))
 				xml.WriteAttributeString(ReplaceExpressionAttribute, this.ReplaceExpression);
+
+			if (!String.IsNullOrEmpty(this.SiteId))
+				xml.WriteAttributeString(SiteIdAttribute, this.SiteId);
 
 			if (this.Sort != DefaultSort)
 				xml.WriteAttributeString(SortAttribute, this.Sort.ToString());
