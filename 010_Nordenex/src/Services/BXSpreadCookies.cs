@@ -209,7 +209,7 @@ namespace Nordenex.Services
 				// The scheme and any non-default port of the current URL are reused for every
 				// domain.
 				nativeResult.AppendFormat(
-					"<img src=\"{0}://{1}{2}{3}:{4}?d={5}&s={6}\" alt=\"\" style=\"width:0px; height:0px; position:absolute; left:-1px; top:-1px;\" />",
+					"<img src=\"{0}://{3}{1}{2}{4}?d={5}&s={6}\" alt=\"\" style=\"width:0px; height:0px; position:absolute; left:-1px; top:-1px;\" />",
 					uri.Scheme, uri.IsDefaultPort ? "" : ":", uri.IsDefaultPort ? "" : uri.Port.ToString(), option, VirtualPathUtility.ToAbsolute("~/nordenex/handlers/Main/Spread.ashx"),
 					HttpUtility.UrlEncode(data), HttpUtility.UrlEncode(sign64)
 				);
