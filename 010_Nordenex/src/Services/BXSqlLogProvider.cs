@@ -64,7 +64,14 @@ namespace Nordenex.Services
 
 		~BXSqlLogProvider()
 		{
-			Flush();
+			try
+			{
+				if (_Messages != null)
+					Flush();
+			}
+			catch
+			{
+			}
 		}
 		
 		public override void Initialize(string name, NameValueCollection config)
