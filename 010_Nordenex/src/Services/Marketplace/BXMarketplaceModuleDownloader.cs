@@ -33,21 +33,30 @@ namespace Nordenex.Services.Marketplace
 			public BXUpdaterRequest Request;
 			public string Path;
 			public string ModuleId;
+			public object State;
+			private System.Threading.ManualResetEvent failedHandle;
 
 			public object AsyncState
 			{
-				get { return this.Parent.AsyncState; }
+				get { return this.State; }
 			}
 
 			public System.Threading.WaitHandle AsyncWaitHandle
 			{
-				get { return this.Parent.AsyncWaitHandle; }
+				get
+				{
+					if (this.Parent != null)
+						return this.Parent.AsyncWaitHandle;
+					if (this.failedHandle == null)
+						this.failedHandle = new System.Threading.ManualResetEvent(true);
+					return this.failedHandle;
+				}
 			}
 
 			public bool CompletedSynchronously
 			{
-				// An early failure counts as finished synchronously. AsyncState and
-				// AsyncWaitHandle still read Parent, so they throw when only Exception is set.
+				// An early failure counts as finished synchronously. AsyncWaitHandle then
+				// returns an already signalled handle.
 				get { return this.Exception != null || this.Parent.CompletedSynchronously; }
 			}
 
@@ -121,20 +130,33 @@ namespace Nordenex.Services.Marketplace
 				string path;
 				Dictionary<string, string> parameters;
 				BXUpdaterRequest request;
-				// If setup throws here, the callback is never invoked. The caller gets an
-				// already-failed result and sees the exception from EndDownloadPackage.
+				// If setup throws here, the callback is invoked at once with an already-failed
+				// result, and the caller sees the exception from EndDownloadPackage.
 				FirstPart(moduleId, out path, out parameters, out request);
-				return new AsyncResult
+				AsyncResult r = new AsyncResult
 				{
-					Parent = request.BeginRequest(us.Config.UpdateUrl + "/nordenex/updates_partners.net/net_module_downloader.php", us.Config.Language, parameters, callback, state),
 					Request = request,
 					Path = path,
 					ModuleId = moduleId,
+					State = state,
 				};
+				AsyncCallback inner = null;
+				if (callback != null)
+					inner = delegate(IAsyncResult ar)
+					{
+						if (r.Parent == null)
+							r.Parent = ar;
+						callback(r);
+					};
+				r.Parent = request.BeginRequest(us.Config.UpdateUrl + "/nordenex/updates_partners.net/net_module_downloader.php", us.Config.Language, parameters, inner, state);
+				return r;
 			}
 			catch (Exception e)
 			{
-				return new AsyncResult { Exception = e };
+				AsyncResult failed = new AsyncResult { Exception = e, State = state };
+				if (callback != null)
+					callback(failed);
+				return failed;
 			}
 		}
 
