@@ -88,9 +88,9 @@ namespace Nordenex.Services.Promo
 						return factoryLst;
 					}
 
-					// The list is published to the field before it is filled. A thread on the
-					// unlocked fast path may see it while still incomplete.
-					factoryLst = new List<IBXPromoFactory>();
+					// The list is filled locally and published to the field only when complete,
+					// so a thread on the unlocked fast path never sees it while incomplete.
+					List<IBXPromoFactory> list = new List<IBXPromoFactory>();
 					BXCommand dispatcher = new BXCommand("Nordenex.Main.OnBuildPromoFactories").Send();
 
 					foreach (BXCommandResult result in dispatcher.CommandResultDictionary.Values)
@@ -99,11 +99,11 @@ namespace Nordenex.Services.Promo
 						{
 							IBXPromoFactory factory;
 							if ((factory = result.Result as IBXPromoFactory) != null)
-								factoryLst.Add(factory);
+								list.Add(factory);
 						}
 					}
 
-					return factoryLst;
+					return factoryLst = list;
 				}
 			}
 		}
