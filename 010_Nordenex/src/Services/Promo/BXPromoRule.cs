@@ -571,7 +571,7 @@ namespace Nordenex.Services.Promo
 					settings.GetModeParameters(BXPromoSynchronizerMode.DeleteVettings)["BoundEntityTypeId"] = this.previousEntity.BoundEntityTypeId;
 					settings.GetModeParameters(BXPromoSynchronizerMode.CreateVettings)["BoundEntityTypeId"] = this.BoundEntityTypeId;
 				}
-				else if ((!this.Condition.Equals(this.previousEntity.Condition)) || (!this.Action.Equals(this.previousEntity.Action)))
+				else if ((!object.Equals(this.Condition, this.previousEntity.Condition)) || (!object.Equals(this.Action, this.previousEntity.Action)))
 				{
 					settings = new BXPromoSynchronizerSettings(this.Id, BXPromoSynchronizerMode.ApplyRule | BXPromoSynchronizerMode.InvalidateVettings);
 					settings.GetModeParameters(BXPromoSynchronizerMode.InvalidateVettings)["BoundEntityTypeId"] = this.BoundEntityTypeId;
