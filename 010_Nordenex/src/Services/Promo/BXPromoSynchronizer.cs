@@ -585,7 +585,7 @@ namespace Nordenex.Services.Promo
 				{
 					// Unlocking reuses the stored lock time, since ApplyRule may fail before
 					// lockoutDate is assigned in this run.
-					BXPromoRule.TryUnlock(ruleId, DateTime.ParseExact(ruleLockoutString, timeFormat, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeUniversal));
+					BXPromoRule.TryUnlock(ruleId, DateTime.ParseExact(ruleLockoutString, timeFormat, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal));
 					paramBag.Remove("RuleLockoutUtcTime");
 				}
 				paramBag.Remove("RuleId");
