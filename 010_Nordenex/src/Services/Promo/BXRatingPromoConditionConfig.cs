@@ -129,10 +129,9 @@ namespace Nordenex.Services.Promo
 			}
 			writer.WriteStartElement(XmlTagName);
 			writer.WriteAttributeString("ratingId", ratingId.ToString());
-			// The double is written with the current culture, so a comma-decimal culture writes
-			// "50,5". Reading it back under another culture makes TryParse fail, and the value
-			// becomes 0.
-			writer.WriteAttributeString("threshold", threshold.ToString());
+			// The double is written with the invariant culture so it reads back the same under any
+			// server locale.
+			writer.WriteAttributeString("threshold", threshold.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			writer.WriteEndElement();
 		}
 
@@ -165,9 +164,11 @@ namespace Nordenex.Services.Promo
 
 			double thr;
 			// A missing or unparsable threshold reads as 0, not the field default of 50. TryParse
-			// here uses the current culture, while the JSON path parses with the invariant
-			// culture.
-			threshold = (reader.MoveToAttribute("threshold") && Double.TryParse(reader.Value, out thr))
+			// here uses the invariant culture, as the JSON path does, and falls back to the
+			// current culture for values written with it.
+			threshold = (reader.MoveToAttribute("threshold") &&
+						 (Double.TryParse(reader.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out thr) ||
+						  Double.TryParse(reader.Value, out thr)))
 						 ? thr
 						 : 0;
 
