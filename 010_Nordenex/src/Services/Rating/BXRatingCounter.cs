@@ -283,6 +283,8 @@ namespace Nordenex.Services.Rating
                 {
                     tran.Commit();
                 }
+
+                aboutRebuildingOfComponents = false;
             }
             catch
             {
