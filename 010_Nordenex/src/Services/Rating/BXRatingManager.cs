@@ -45,7 +45,7 @@ namespace Nordenex.Services.Rating
                         return componentFactoryLst;
 
                     // create a new list
-                    componentFactoryLst = new List<IBXRatingComponentFactory>();
+                    List<IBXRatingComponentFactory> list = new List<IBXRatingComponentFactory>();
 
                     // request a list of factories that have been added via the command
                     BXCommand command = new BXCommand("Nordenex.Main.OnBuildRatingComponentFactories").Send();
@@ -58,11 +58,12 @@ namespace Nordenex.Services.Rating
                         {
                             IBXRatingComponentFactory factory = resultItem.Result as IBXRatingComponentFactory;
                             if (factory != null)
-                                componentFactoryLst.Add(factory);
+                                list.Add(factory);
                         }
                     }
 
                     // return a new list
+                    componentFactoryLst = list;
                     return componentFactoryLst;
                 }
             }
