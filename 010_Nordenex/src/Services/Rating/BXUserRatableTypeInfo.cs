@@ -115,12 +115,16 @@ namespace Nordenex.Services.Rating
 					new BXSelect(
 						BXSelectFieldPreparationMode.Normal,
 						BXRatingCounter.Fields.Id),
-					new BXQueryParams(BXPagingOptions.Top(1)));
-				BXRatingCounter rc = ratingCounters.Count > 0 ? ratingCounters[0] : null;
-				if (rc != null)
+					null);
+				for (int i = 0; i < ratingCounters.Count; i++)
 				{
-					rc.Delete(transHelper.Connection, transHelper.Transaction);
+					BXRatingCounter rc = ratingCounters[i];
+					if (rc != null)
+					{
+						rc.Delete(transHelper.Connection, transHelper.Transaction);
+					}
 				}
+				transHelper.Commit();
 			}
 		}
 		#endregion
