@@ -51,9 +51,9 @@ namespace Nordenex.Services.Syndication
 				return;
 
 			writer.WriteStartElement(XmlUniversalName.XmlLocalName, XmlUniversalName.XmlNameSpace);
-			// Written in UTC with the sortable "s" pattern, yyyy-MM-ddTHH:mm:ss, with no zone
+			// Written in UTC with the sortable "s" pattern, yyyy-MM-ddTHH:mm:ss, with a "Z" zone
 			// suffix.
-			writer.WriteValue(this.value.Value.ToUniversalTime().ToString("s", CultureInfo.InvariantCulture.DateTimeFormat));
+			writer.WriteValue(this.value.Value.ToUniversalTime().ToString("s", CultureInfo.InvariantCulture.DateTimeFormat) + "Z");
 			writer.WriteEndElement();
 		}
 
