@@ -58,7 +58,7 @@ namespace Nordenex.Services.Syndication {
 
         public string XmlNameSpace {
             get { return _nameSpace ?? string.Empty; }
-            private set { _nameSpace = (value != null ? string.Intern(value) : null); }
+            private set { _nameSpace = (!string.IsNullOrEmpty(value) ? string.Intern(value) : string.Empty); }
         }
 
         public bool Equals(BXXmlUniversalName obj) {
