@@ -268,7 +268,7 @@ namespace Nordenex.Services.Text
 		private static readonly Regex stripOffTags = new Regex("<[^>]*>", RegexOptions.Compiled);
 		private static readonly Regex stripOffServerTags = new Regex(@"<%.*?%>", RegexOptions.Compiled);
 		private static readonly Regex compactWhitespace = new Regex(@"[\s]+", RegexOptions.Compiled);
-		private static readonly Regex escapeRegex = new Regex(@"[\\\.\(\)\[\]\?\:\*\$\^\{\}\+]", RegexOptions.Compiled);
+		private static readonly Regex escapeRegex = new Regex(@"[\\\.\(\)\[\]\?\:\*\$\^\{\}\+\|]", RegexOptions.Compiled);
 		private static readonly Regex escapeWildcard = new Regex(@"[\\_\%\[\]]", RegexOptions.Compiled);
 		private static readonly Regex csvRegex = new Regex(@"'(''|[^'\r\n])*'|[^;\r\n]*", RegexOptions.Compiled);
 
