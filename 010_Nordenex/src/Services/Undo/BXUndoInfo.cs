@@ -47,7 +47,7 @@ namespace Nordenex.Services.Undo
 
 			// The operation is serialized again on every save, so changes made to the operation
 			// object after it was loaded reach the stored XML.
-			if (this.operation != null)
+			if (this.Operation != null)
 			{
 				System.Text.StringBuilder builder = new System.Text.StringBuilder();
 				using (StringWriter stringWriter = new StringWriter(builder))
