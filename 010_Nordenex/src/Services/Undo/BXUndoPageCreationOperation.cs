@@ -69,7 +69,7 @@ namespace Nordenex.Services.Undo
 				string fileName = string.Empty;
 
 				// A directory target means the created page was that directory's default.aspx, and
-				// the whole directory path is deleted below.
+				// that page file is deleted below.
 				if(Directory.Exists(path))
 				{
 					fileName = "default.aspx";
@@ -105,7 +105,7 @@ namespace Nordenex.Services.Undo
 					fetchFile = VirtualPathUtility.Combine(fetchDir, "default.aspx");
 				}
 
-				BXSecureIO.FileDelete(path);
+				BXSecureIO.FileDelete(HostingEnvironment.MapPath(file));
 
 				if (!string.IsNullOrEmpty(menuTypeId))
 				{
