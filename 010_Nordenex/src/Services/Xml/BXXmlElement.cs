@@ -919,12 +919,10 @@ namespace Nordenex.Services.Xml
 					subtreeReader.MoveToContent();
 					while (subtreeReader.Read()) {
 						if (subtreeReader.NodeType == XmlNodeType.Element) {
-							BXXmlElement e = new BXXmlElement();
 							// The nested call uses the same subtree reader and consumes the whole
 							// child, so the loop goes on after the child's end tag. Children are
-							// always plain BXXmlElement instances here; ReadElement is not called.
-							e.ReadFromXml(subtreeReader);
-							Elements.Add(e);
+							// built by ReadElement, which subclasses may override.
+							ReadElement(subtreeReader);
 						} else if (subtreeReader.NodeType == XmlNodeType.Text)
 							val = subtreeReader.Value;
 					}
