@@ -426,16 +426,24 @@ namespace Nordenex.UI
             return sb.ToString();
         }
 
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            // The values post under ValuesFormName, not UniqueID, so ask for LoadPostData anyway.
+            if (Page != null)
+                Page.RegisterRequiresPostBack(this);
+        }
+
         #region IPostBackDataHandler Members
 
         /// <summary>
-        /// Values is refilled from every posted value under the key, with duplicates kept. It
+        /// Values is refilled from every posted value under ValuesFormName, with duplicates kept. It
         /// always returns false, so no change event is raised.
         /// </summary>
         public bool LoadPostData(string postDataKey, NameValueCollection postCollection)
         {
             Values.Clear();
-            string[] vals = postCollection.GetValues(postDataKey);
+            string[] vals = postCollection.GetValues(ValuesFormName);
             if (vals == null || vals.Length == 0)
             {
                 return false;
