@@ -108,7 +108,7 @@ namespace Nordenex.UI
             // 00:01:40 UTC gives 100. The cast drops fractions of a second.
             DateTime nodeNow =DateTime.Now;
             DateTime utcNode = nodeNow.ToUniversalTime();
-            DateTime uTime = new DateTime(1970,1,1);
+            DateTime uTime = new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
             TimeSpan deltaUtcNodeFrom1970 = (utcNode - uTime.ToUniversalTime());
             long longNowTimestamp = (long)(deltaUtcNodeFrom1970.TotalSeconds);
             nowTimestamp = longNowTimestamp.ToString();
@@ -139,7 +139,7 @@ namespace Nordenex.UI
             String nowTimestamp;
             DateTime nodeNow = DateTime.Now;
             DateTime utcNode = nodeNow.ToUniversalTime();
-            DateTime uTime = new DateTime(1970, 1, 1);
+            DateTime uTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             TimeSpan deltaUtcNodeFrom1970 = (utcNode - uTime.ToUniversalTime());
             long longNowTimestamp = (long)(deltaUtcNodeFrom1970.TotalSeconds);
             nowTimestamp = longNowTimestamp.ToString();
