@@ -1196,6 +1196,7 @@ namespace Nordenex.UI
 
 			currentWriter = writer;
 			StringBuilder cacheOutputBuilder = new StringBuilder();
+			bool renderCompleted = false;
 			try
 			{
 				if (shouldBeCached)
@@ -1212,6 +1213,7 @@ namespace Nordenex.UI
 				{
 					container.RenderControl(currentWriter);
 				}
+				renderCompleted = true;
 			}
 			catch (System.Threading.ThreadAbortException)
 			{
@@ -1219,13 +1221,14 @@ namespace Nordenex.UI
 			finally
 			{
 				// This runs even if rendering failed, so partial output captured up to that point
-				// is written and cached.
+				// is written, but it is cached only when rendering completed.
 				if (shouldBeCached)
 				{
 					writer.Write(htmlOutput = cacheOutputBuilder.ToString());
 				}
 				RenderEpilogue(writer);
-				CacheComponent();
+				if (renderCompleted)
+					CacheComponent();
 				currentWriter = null;
 			}
 		}
@@ -1497,14 +1500,7 @@ namespace Nordenex.UI
 
 			if (CacheKey.Equals(BaseCacheKey))
 			{
-				if (parameters == null || parameters.Length == 1)
-				{
-					PrepareCacheKey(parameters);
-				}
-				else
-				{
-					PrepareCacheKey(new object[] { parameters });
-				}
+				PrepareCacheKey(parameters);
 			}
 
 			if (RequiresCacheReset())
