@@ -84,13 +84,14 @@ namespace Nordenex.UI
 		{
 			get
 			{
-				// Unlike the text properties, this reads _prefix without EnsureChildControls, so
-				// it needs the children created already.
+				// Like the text properties, this calls EnsureChildControls before reading _prefix.
+				this.EnsureChildControls();
 				string value = this._prefix.Attributes["class"];
 				return value ?? string.Empty;
 			}
 			set
 			{
+				this.EnsureChildControls();
 				this._prefix.Attributes["class"] = value;
 			}
 		}
@@ -123,11 +124,13 @@ namespace Nordenex.UI
 		{
 			get
 			{
+				this.EnsureChildControls();
 				string value = this._expression.Attributes["class"];
 				return value ?? string.Empty;
 			}
 			set
 			{
+				this.EnsureChildControls();
 				this._expression.Attributes["class"] = value;
 			}
 		}
