@@ -790,8 +790,8 @@ function(options)
 				if (val == value)
 					return false;
 
-				// The posted text is compared as typed but kept in invariant form.
-				val = GetFormattedValueInvariantCulture(value);
+				// The posted text is kept as typed and converted to invariant form on save.
+				val = value;
 				return true;
 			}
 
