@@ -1677,8 +1677,8 @@ namespace Nordenex.UI
                   rowsToEdit.Clear();
                   GridViewEditEventArgs efargs = new GridViewEditEventArgs(eargs.EventRowIndex);
                   OnRowEditing(efargs);
-                  // This checks the popup event's Cancel flag, not the edit event's.
-                  if (!eargs.Cancel)
+                  // This checks the edit event's Cancel flag.
+                  if (!efargs.Cancel)
                   {
                      rowsToEdit.Add(efargs.NewEditIndex);
                   }
@@ -1867,7 +1867,7 @@ namespace Nordenex.UI
             {
                GridViewEditEventArgs args = new GridViewEditEventArgs(ind);
                OnRowEditing(args);
-               if(!e.Cancel)
+               if(!args.Cancel)
                {
                   rowsToEdit.Add(args.NewEditIndex);
                }
@@ -2484,7 +2484,7 @@ namespace Nordenex.UI
             if (currentIndex > 1)
             {
                cmdGoto.ToolTip = GetMessage("PrevPage");
-               cmdGoto.EnableCallback(BuildCallbackArgument(currentIndex - 1));
+               cmdGoto.EnableCallback(BuildCallbackArgument(currentIndex - 2));
                cmdGoto.CommandName = @"Page";
                cmdGoto.CommandArgument = string.Format("{0}", currentIndex - 1);
             }
@@ -2582,7 +2582,7 @@ namespace Nordenex.UI
             if (currentIndex < pageCount)
             {
                cmdGoto.ToolTip = GetMessage("NextPage");
-               cmdGoto.EnableCallback(BuildCallbackArgument(currentIndex + 1));
+               cmdGoto.EnableCallback(BuildCallbackArgument(currentIndex));
                cmdGoto.CommandName = @"Page";
                cmdGoto.CommandArgument = string.Format("{0}", currentIndex + 1);
             }
