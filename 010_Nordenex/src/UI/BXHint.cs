@@ -2,6 +2,7 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web;
+using Nordenex.Services.Js;
 
 namespace Nordenex.UI
 {
@@ -42,7 +43,7 @@ namespace Nordenex.UI
 
 			// Чтобы не конфликтовать с JS функциями имен контролов, содержать которые могут некоторые символы,
 			// будет использоваться ClientID.
-			cs.RegisterStartupScript(this.GetType(), ClientID, string.Format("{0} = new BXHint(\"{1}\", document.getElementById(\"{2}\"), {{width:false}});\r\n", ClientID, mContent, mCharge.ClientID), true);
+			cs.RegisterStartupScript(this.GetType(), ClientID, string.Format("{0} = new BXHint(\"{1}\", document.getElementById(\"{2}\"), {{width:false}});\r\n", ClientID, BXJSUtility.Encode(mContent), mCharge.ClientID), true);
 
 		}
 
