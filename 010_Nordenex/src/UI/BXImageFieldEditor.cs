@@ -675,11 +675,12 @@ namespace Nordenex.UI
 			if (errors.Count > 0)
 				errors.Clear();
 			var validationResult = image.ValidateAsImage(this.maxFileUpload, maxWidth, maxHeight);
-			// Validation failures only add messages here. The method still returns true unless the
-			// upload path check fails, so callers go on to save.
+			// Validation failures add messages and return false, as does a failed upload path
+			// check, so callers do not save.
 			if (validationResult != BXFileValidationResult.None)
 			{
 				this.BuildErrors(validationResult, image.FileNameOriginal, errors);
+				return false;
 			}
 			bool isAccessible = BXSecureIO.CheckUpload(image.FileVirtualPath);
 			if (!isAccessible)
