@@ -55,10 +55,10 @@ namespace Nordenex.UI
 						redirectTo.Append('&');
 					redirectTo.Append(key).Append('=');
 					string value = Request.QueryString[key];
-					// Values are appended as read from the collection, which has already decoded
-					// them, and are not re-encoded. A null or empty value leaves "key=".
+					// Values are read from the collection, which has already decoded them, and are
+					// URL-encoded again. A null or empty value leaves "key=".
 					if (!string.IsNullOrEmpty(value))
-						redirectTo.Append(value);
+						redirectTo.Append(HttpUtility.UrlEncode(value));
 				}
 				if (redirectTo.Length > 0)
 					redirectTo.Insert(0, '?');
@@ -483,10 +483,13 @@ namespace Nordenex.UI
 			if (IsTerminating)
 				return;
 
-			// When this is set, neither the helper script nor head items are rendered, and
-			// base.Render is skipped too.
+			// When this is set, neither the helper script nor head items are rendered; only the
+			// page itself is.
 			if (DisableAjaxHeadModification)
+			{
+				base.Render(writer);
 				return;
+			}
 
 			// The helper functions are emitted only on a full page load. Partial updates later
 			// call them, so pages that start with a partial update depend on an earlier full load.
@@ -586,12 +589,10 @@ namespace Nordenex.UI
 			if (writer == null)
 				throw new InvalidOperationException("Could not find HtmlTextWriter!");
 
-			// With no head items, the method returns before RenderCore. The core scripts and
-			// styles requested through Scripts.RequireCore are then not written either.
-			if (headItems == null || headItems.Count == 0)
-				return;
-
-			headItems.Render(writer);
+			// With no head items, only RenderCore runs. The core scripts and styles requested
+			// through Scripts.RequireCore are still written.
+			if (headItems != null && headItems.Count > 0)
+				headItems.Render(writer);
 
 			// RenderCore runs after the head items, so the core stylesheet and scripts follow any
 			// head links.
