@@ -478,9 +478,8 @@ namespace Nordenex.UI
 							}
 
 
-							// The return value of Replace is not used, so formLiteral.Text stays
-							// the same.
-							formRx.Replace(input, formMatchEval);
+							// The replaced text is written back to formLiteral.Text.
+							formLiteral.Text = formRx.Replace(input, formMatchEval);
 						}
 						else
 						{
