@@ -135,7 +135,7 @@ namespace Nordenex.UI
             clientScript.RegisterStartupScript(
                     GetType()
                 ,   "CloseDialog"
-                ,   "window.setTimeout(function(){" + BXPageAsDialogHelper.GetClientScriptCloseDialog(ClientType) + "}, 3000);"
+                ,   BXPageAsDialogHelper.GetClientScriptCloseDialog(ClientType)
                 ,   true
             );
         }
