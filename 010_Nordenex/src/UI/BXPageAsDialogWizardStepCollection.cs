@@ -52,7 +52,12 @@ namespace Nordenex.UI
 			// Steps without an ID get one built from the current UTC time, for example "Step_"
 			// followed by the DateTime.ToBinary value.
 			if(string.IsNullOrEmpty(value.ID))
-				value.ID = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+			{
+				string baseId = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+				value.ID = baseId;
+				for(int n = 1; FindIndexById(value.ID, false) >= 0; n++)
+					value.ID = baseId + "_" + n.ToString();
+			}
 
 			// A duplicate ID throws before the step is attached, so the collection is left
 			// unchanged.
@@ -80,7 +85,12 @@ namespace Nordenex.UI
 				throw new ArgumentNullException("value");
 
 			if(string.IsNullOrEmpty(value.ID))
-				value.ID = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+			{
+				string baseId = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+				value.ID = baseId;
+				for(int n = 1; FindIndexById(value.ID, false) >= 0; n++)
+					value.ID = baseId + "_" + n.ToString();
+			}
 
 			//Check ID existence
 			if(FindIndexById(value.ID, false) >= 0)
@@ -104,7 +114,7 @@ namespace Nordenex.UI
 			List.Remove(value);
 			value.Collection = null;
 			// Clamps the current index when the removal shrinks the list below it.
-			if(_currentIndex > 0 && _currentIndex >= Count)
+			if(_currentIndex >= Count)
 				_currentIndex = Count - 1;
 		}
 
