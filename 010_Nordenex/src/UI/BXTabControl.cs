@@ -563,9 +563,9 @@ jsUtils.addEvent(window, 'unload', function(){{{0}.Destroy();}});
 				// Matching is by reference, so an equal but different tab instance is not found.
 				if (object.ReferenceEquals(tab, item))
 				{
-					// Other tabs are not deselected here, so a tab that was already selected stays
-					// selected and SelectedIndex then returns the lowest one.
-					tab.Selected = true;
+					// Assigning SelectedIndex deselects every other tab, so only this tab stays
+					// selected.
+					this.SelectedIndex = i;
 					found = true;
 				}
 				if (ShowSelectedOnly)
