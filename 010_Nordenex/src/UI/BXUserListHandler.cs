@@ -187,7 +187,7 @@ namespace Nordenex.UI
 		{
 			get
 			{
-				return true;
+				return false;
 			}
 		}
 	}
