@@ -1412,6 +1412,11 @@ namespace Nordenex.UI
                     }
                     eventArgument = eventArgument.Substring(idx + 1);
                 }
+                string[] lastToks = eventArgument.Split('=');
+                if (lastToks.Length == 2 && !start.ContainsKey(lastToks[0].ToLowerInvariant()))
+                {
+                    start.Add(lastToks[0].ToLowerInvariant(), lastToks[1]);
+                }
             }
             HandleEvent(start);
         }
