@@ -88,7 +88,7 @@ namespace Nordenex.UI
 			}
 
 			if (!String.IsNullOrEmpty(id)) writer.WriteLine(String.Format("\t\t\tid : '{0}',", id));
-			if (!String.IsNullOrEmpty(iconkit)) writer.WriteLine(String.Format("\t\t\tsrc : '{0}',", src));
+			if (!String.IsNullOrEmpty(iconkit)) writer.WriteLine(String.Format("\t\t\ticonkit : '{0}',", iconkit));
 			writer.WriteLine(String.Format("\t\t\tcodeEditorMode : {0},", codeEditorMode.ToString().ToLowerInvariant()));
 			if (!String.IsNullOrEmpty(name)) writer.WriteLine(String.Format("\t\t\tname : '{0}',", name));
 
