@@ -118,9 +118,8 @@ namespace Nordenex.UI.Hermitage
 				return -1;
 			for (int i = 0; i < this.popup.ItemCount; i++)
 			{
-				// This is a hard cast, so an entry of another item type throws here, while
-				// GetPopupDefaultItem skips such an entry.
-				var item = (BXHermitagePopupMenuItem)this.popup.Items[i];
+				// An entry of another item type is skipped here, as in GetPopupDefaultItem.
+				var item = (this.popup.Items[i] as BXHermitagePopupMenuItem);
 				if (item != null && item.IsDefault)
 					return i;
 			}
