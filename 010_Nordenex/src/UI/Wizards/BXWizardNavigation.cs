@@ -154,6 +154,7 @@ namespace Nordenex.UI.Wizards
                     case "AllowActionTransfer": AllowActionTransfer = reader.ReadContentAsBoolean(); break;
                     case "Selected": Selected = reader.ReadContentAsBoolean(); break;
                     case "Visible": Visible = reader.ReadContentAsBoolean(); break;
+                    default: while (reader.NodeType != System.Xml.XmlNodeType.EndElement && !reader.EOF) reader.Skip(); break;
                 }
                 reader.ReadEndElement();
                 while (reader.NodeType == System.Xml.XmlNodeType.Whitespace)
