@@ -163,6 +163,7 @@ namespace Nordenex.UI.Wizards
 			}
 
 			string key;
+			List<string> checkedKeys = new List<string>();
 			foreach (KeyValuePair<string, object> pair in values)
 			{
 				key = pair.Key;
@@ -173,14 +174,15 @@ namespace Nordenex.UI.Wizards
 					// name such as "wizard$step$+" is kept whole as "+" instead of collapsing to
 					// an empty key.
 					int removeEndLength = key.Length - namePrefix.Length;
-					// Posted names may end in a modifier: '?' is appended by CheckBox and '+' by
+					// Posted names may end in a modifier: '?' and '!' (hidden, stores false unless
+					// the same box was posted) are appended by CheckBox and '+' by
 					// CheckBoxList. For example, "wizard$step$agree?" stores Data["agree"] = true,
 					// and "wizard$step$langs+" stores a string array under "langs".
 					char modifier = '\0';
 					if (removeEndLength > 1)
 					{
 						modifier = key[key.Length - 1];
-						if (modifier == '?' || modifier == '+')
+						if (modifier == '?' || modifier == '+' || modifier == '!')
 						{
 							removeEndLength--;
 						}
@@ -203,6 +205,14 @@ namespace Nordenex.UI.Wizards
 					else if (modifier == '?')
 					{
 						Data[key] = true;
+						checkedKeys.Add(key);
+					}
+					else if (modifier == '!')
+					{
+						if (!checkedKeys.Contains(key))
+						{
+							Data[key] = false;
+						}
 					}
 					else
 					{
@@ -409,6 +419,10 @@ namespace Nordenex.UI.Wizards
 		public void CheckBox(string name, string titleHtml, KeyValuePair<string, string>[] attributes)
 		{
 			bool value = Data.GetBool(name);
+			writer.Write("<input type=\"hidden\" name=\"");
+			HttpUtility.HtmlAttributeEncode(namePrefix, writer);
+			HttpUtility.HtmlAttributeEncode(name, writer);
+			writer.Write("!\" value=\"\" />");
 			writer.Write("<input type=\"checkbox\" name=\"");
 			HttpUtility.HtmlAttributeEncode(namePrefix, writer);
 			HttpUtility.HtmlAttributeEncode(name, writer);
