@@ -255,10 +255,10 @@ namespace Nordenex
 					}
 
 					// This item starts after the new span ends, so nothing further can overlap;
-					// the merged span closes at the new span's end.
+					// the merged span closes at the later of its current end and the new span's end.
 					if (item.FromHourOfWeek > span.TillHourOfWeek)
 					{
-						newOuter.TillHourOfWeek = span.TillHourOfWeek;
+						newOuter.TillHourOfWeek = Math.Max(newOuter.TillHourOfWeek, span.TillHourOfWeek);
 						break;
 					}
 					else
@@ -315,6 +315,8 @@ namespace Nordenex
 				// Each pass measures one calendar day; the window ends at the next midnight, or at
 				// finish on the last day.
 				int finishHour = BXWeekScheduleHourSpan.GetHourOfWeek(nextDayDate <= finish ? nextDayDate : finish, out finishMs);
+				if (finishHour < startHour)
+					finishHour = 168;
 
 				foreach (BXWeekScheduleHourSpan span in InternalItems)
 				{
@@ -328,7 +330,7 @@ namespace Nordenex
 
 					// The start moment lies inside the span, so the minutes already gone in its
 					// starting hour are removed, e.g. 9:30 removes 30 minutes.
-					if (startHour >= span.FromHourOfWeek && startMs != 0)
+					if (startHour >= span.FromHourOfWeek && startHour < span.TillHourOfWeek && startMs != 0)
 						result -= TimeSpan.FromMilliseconds(startMs).Ticks;
 
 					// The finish lies inside the span, so the minutes past the whole finish hour
