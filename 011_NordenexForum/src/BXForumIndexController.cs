@@ -130,6 +130,10 @@ namespace Nordenex.Forum
 				}
 
 				BXParamsBag<object> indexerStates = command.Parameters.Get<BXParamsBag<object>>("state");
+				if (indexerStates == null)
+				{
+					command.Parameters["state"] = indexerStates = new BXParamsBag<object>();
+				}
 				// The state bag is created and stored back into the shared "state" dictionary so
 				// everything written below is returned to the caller and passed back in on the
 				// next call.
