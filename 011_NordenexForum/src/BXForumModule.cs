@@ -190,6 +190,7 @@ namespace Nordenex.Forum
 						{
 							forumUser.Delete(helper.Connection, helper.Transaction);
 						}
+						helper.Commit();
 					}
 					// Success is added only after every delete above has finished without an
 					// exception.
