@@ -162,6 +162,7 @@ namespace Nordenex.Forum
 					int sentEmailsCount = MaxEmailsPerStep;
 					while (reader.Read())
 					{
+						sentEmailsCount--;
 						if (reader.IsDBNull(0))
 							continue;
 
@@ -182,7 +183,6 @@ namespace Nordenex.Forum
 						cmdEmail.CommandResultDictionary.Clear();
 
 						cmdEmail.Send();
-						sentEmailsCount--;
 					}
 
 					// A full batch may have been the last one; the next agent run then finds no
@@ -275,7 +275,7 @@ namespace Nordenex.Forum
 			// counted for all members.
 			sb.AppendFormat(@"
 				SELECT 
-					TOP {0} MAX(FS.ID), U.Email, FS.SiteId
+					TOP {0} * FROM (SELECT MAX(FS.ID) AS ID, U.Email, FS.SiteId
 				FROM 
 					b_ForumSubscription FS
 
@@ -354,6 +354,11 @@ namespace Nordenex.Forum
 				WHERE 
 					FS.ForumId = {0} AND FS.SubscriberId = 1", post.ForumId);
 
+				if (lastSubscrId > 0)
+				{
+					sb.AppendFormat(" AND FS.ID > {0}", lastSubscrId);
+				}
+
 				if (type == BXForumNewPostEmailType.NewPost)
 				{
 					sb.AppendFormat(" AND FS.TopicId IN ({0}, 0) AND FS.OnlyTopic = 0", post.TopicId);
@@ -364,7 +369,7 @@ namespace Nordenex.Forum
 				}
 			}
 			// Ascending IDs keep the FS.ID > last-ID resume point correct between batches.
-			sb.Append(" ORDER BY MAX(FS.ID) ASC");
+			sb.Append(") R ORDER BY ID ASC");
 
 			return sb.ToString();
 		}
