@@ -170,7 +170,8 @@ namespace Nordenex.Forum
             public override void Init(BXUserProfilePublicFacade profile, BXParamsBag<object> settings)
             {
                 base.Init(profile, settings);
-                view.Init(((BXForumUser.PublicFacade)profile).ForumUser.GetValue<T>(fieldName), settings);
+                BXForumUser user = ((BXForumUser.PublicFacade)profile).ForumUser;
+                view.Init(user == null ? default(T) : user.GetValue<T>(fieldName), settings);
             }
 
             public override string Render(string uniqueID)
@@ -207,7 +208,7 @@ namespace Nordenex.Forum
                 base.Init(profile, settings);
 
                 BXForumUser user = ((BXForumUser.PublicFacade)profile).ForumUser;
-                content = user.GetValue<string>("Signature");
+                content = user == null ? null : user.GetValue<string>("Signature");
             }
 
             public override string Render(string uniqueID)
