@@ -16,6 +16,7 @@ namespace Nordenex.Forum.Rating
 			this.CreatedUtc = this.LastCalculatedUtc = System.DateTime.UtcNow;
 		}
 		public BXForumActivity(int ratingId, int userId)
+			: this()
 		{
 			this.RatingId = ratingId;
 			this.UserId = userId;
@@ -294,7 +295,7 @@ namespace Nordenex.Forum.Rating
 				), null, null, new BXQueryParams(new BXPagingOptions(0, 1))
 			);
 
-			// Unlike the parameterless constructor, this constructor does not set CreatedUtc or
+			// Like the parameterless constructor, this constructor sets CreatedUtc and
 			// LastCalculatedUtc.
 			if (items.Count <= 0) return new BXForumActivity(ratingId, userId);
 			return items[0];
