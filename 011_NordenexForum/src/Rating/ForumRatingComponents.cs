@@ -277,11 +277,12 @@ namespace Nordenex.Forum.Rating
 						command.AddParameter("@Now", SqlDbType.DateTime, DateTime.Now);
 						command.AddParameter("@Count", SqlDbType.Int, 30);
 
+						object result = command.ExecuteScalar();
 						try
 						{
-							// A non-numeric or failing result leaves updatedCount at zero, which
+							// A non-numeric result leaves updatedCount at zero, which
 							// the return below reads as finished.
-							updatedCount = Convert.ToInt32(command.ExecuteScalar());
+							updatedCount = Convert.ToInt32(result);
 						}
 						catch
 						{
