@@ -310,9 +310,9 @@ namespace Nordenex.IBlock
                             string menuItemText = section.Name;
                             string menuItemLink = string.Format("/nordenex/admin/{0}?type_id={1}&iblock_id={2}&filter_sectionid={3}", sectionsListName, typeId, blockId, section.SectionId);
 
-                            // The parent id is built from the block, the type and the last section
-                            // id only, not the full path.
-                            BXAdminMenuItem menuItem = new BXAdminMenuItem(menuItemId, menuItemText, menuItemLink, string.Format("{0}_{1}_{2}_{3}", BlockMenuItemId, blockId, typeId, sectionId),
+                            // The parent id is built from the block, the type and the full section
+                            // path, matching the id of the expanded item.
+                            BXAdminMenuItem menuItem = new BXAdminMenuItem(menuItemId, menuItemText, menuItemLink, string.Format("{0}_{1}_{2}_{3}", BlockMenuItemId, blockId, typeId, path),
                                 new string[] { string.Format("IBlockSectionEdit.aspx?type_id={0}&iblock_id={1}&section_id={2}", typeId, blockId, section.SectionId),
                                 string.Format("{0}?type_id={1}&iblock_id={2}&section_id={3}", sectionsListName, typeId, blockId, section.SectionId),
                                 string.Format("IBlockElementEdit.aspx?type_id={0}&iblock_id={1}&section_id={2}", typeId, blockId, section.SectionId)
