@@ -703,7 +703,7 @@ namespace Nordenex.IBlock
                     if (ownerEntityRelatedFilds != null) return ownerEntityRelatedFilds;
                     lock (ownerEntityRelatedFildsLock)
                     {
-                        return ownerEntityRelatedFilds ?? (ownerEntityRelatedFilds = new[] { BXIBlockElement.Fields.IBlock.ID });
+                        return ownerEntityRelatedFilds ?? (ownerEntityRelatedFilds = new[] { BXIBlockSection.Fields.IBlock.ID });
                     }
                 }
             }
@@ -907,9 +907,9 @@ namespace Nordenex.IBlock
 
             // Without query parameters both sections and elements are fetched in full; with
             // paging, elements are fetched only while the page still has free room. Query
-            // parameters that do not allow paging leave queryParams2 null, and no elements are
+            // parameters that do not allow paging leave queryParams2 null, and all elements are
             // fetched.
-            if (queryParams == null || (queryParams != null && queryParams.AllowPaging && queryParams2.PagingRecordCount > 0))
+            if (queryParams == null || !queryParams.AllowPaging || queryParams2.PagingRecordCount > 0)
             {
                 var filter2 = new BXFormFilter();
                 foreach (var param in filter)
@@ -960,10 +960,9 @@ namespace Nordenex.IBlock
             }
             result = BXIBlockSection.Count(new BXFilter(filter1, BXIBlockSection.Fields));
 
-            // filter2 starts as a copy of the incoming filter and the loop then appends the
-            // converted items as well, so the original items are included in the element count
-            // too.
-            var filter2 = new BXFormFilter(filter.ToArray());
+            // filter2 starts empty and the loop appends the converted items, matching the element
+            // filter of GetMixedList.
+            var filter2 = new BXFormFilter();
             foreach (var param in filter)
             {
                 switch (param.filterName.ToLowerInvariant())
