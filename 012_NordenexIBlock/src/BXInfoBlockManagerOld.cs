@@ -19,10 +19,14 @@ namespace Nordenex.IBlock
 	public class BXInfoBlockManagerOld
 	{
 		/// <summary>
-		/// Maps lower-case filter and sort keys to SQL columns; "site." and "type." keys point to
+		/// Maps lower-case filter keys to SQL columns; "site." and "type." keys point to
 		/// aliases that exist only inside the subqueries built by MakeSql.
 		/// </summary>
 		private static Dictionary<string, BXFieldDescription> fields;
+		/// <summary>
+		/// Sort keys; "site." and "type." keys are mapped to scalar subqueries usable in ORDER BY.
+		/// </summary>
+		private static Dictionary<string, BXFieldDescription> sortFields;
 
 		static BXInfoBlockManagerOld()
 		{
@@ -48,6 +52,12 @@ namespace Nordenex.IBlock
 			fields.Add("type.name", new BXFieldDescription("t.Name", SqlDbType.VarChar));
 			fields.Add("type.havesections", new BXFieldDescription("t.HaveSections", SqlDbType.Char));
 			fields.Add("type.sort", new BXFieldDescription("t.Sort", SqlDbType.Int));
+
+			sortFields = new Dictionary<string, BXFieldDescription>(fields);
+			sortFields["site.id"] = new BXFieldDescription("(SELECT MIN(bs.SiteId) FROM b_IBlockInSite bs WHERE bs.IBlockId = b.ID)", SqlDbType.VarChar);
+			sortFields["type.name"] = new BXFieldDescription("(SELECT t.Name FROM b_IBlockType t WHERE t.ID = b.TypeId)", SqlDbType.VarChar);
+			sortFields["type.havesections"] = new BXFieldDescription("(SELECT t.HaveSections FROM b_IBlockType t WHERE t.ID = b.TypeId)", SqlDbType.Char);
+			sortFields["type.sort"] = new BXFieldDescription("(SELECT t.Sort FROM b_IBlockType t WHERE t.ID = b.TypeId)", SqlDbType.Int);
 		}
 		
 		private static BXInfoBlockOld FillIBlockFromReader(BXSqlDataReader reader)
@@ -99,7 +109,7 @@ namespace Nordenex.IBlock
 			// MakeFilter resets the FROM clause itself, so the initial values assigned above are
 			// overwritten.
 			MakeFilter(filter, out commandTextFromSite, out commandTextFromType, out commandTextFrom, out commandTextWhereSite, out commandTextWhereType, out commandTextWhere, out commandTextWhereSiteParam, out commandTextWhereTypeParam, out commandTextWhereParam);
-			commandTextOrderBy = BXDatabaseHelper.GetOrderBy(sortOrder, fields);
+			commandTextOrderBy = BXDatabaseHelper.GetOrderBy(sortOrder, sortFields);
 			using (BXSqlCommand qcmd = new BXSqlCommand())
 			{
 				MakeSql(qcmd, numberOfRows, commandTextSelect, commandTextOrderBy, commandTextFrom, commandTextWhere, commandTextWhereParam, commandTextFromSite, commandTextWhereSite, commandTextWhereSiteParam, commandTextFromType, commandTextWhereType, commandTextWhereTypeParam);
