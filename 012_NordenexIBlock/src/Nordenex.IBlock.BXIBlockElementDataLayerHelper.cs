@@ -75,7 +75,7 @@ namespace Nordenex.IBlock
 			else
 			{
 				List<string> processedTables = new List<string>();
-				if (string.IsNullOrEmpty(key))
+				if (!filterTables.Exists(f => f.TableTo.Equals(scheme.FieldsTable, StringComparison.InvariantCultureIgnoreCase)))
 				{
 					foreach (BXFrom bxFrom in filterTables)
 						if (bxFrom.TableFrom.Equals(scheme.FieldsTable, StringComparison.InvariantCultureIgnoreCase))
@@ -360,23 +360,29 @@ namespace Nordenex.IBlock
 
 						}
 					}
-					// In this nested-sections case only the element-section condition is appended
-					// after the margin test.
-					result.AppendLine(string.Format("{0} IN (SELECT elm_{1}\t{2} WHERE {3}{4}) ",
+					// In this nested-sections case the element-section condition and the element
+					// conditions are appended after the margin test.
+					string elementConditions = customCoditions.ContainsKey(Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable) ? customCoditions[Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable] : string.Empty;
+					elementConditions = elementConditions.Replace("elm_ibeis.SectionId", string.Format("{0}.ID", lastSectionsTableAlias));
+					elementConditions = elementConditions.Replace("elm_ibeis.[SectionId]", string.Format("{0}.ID", lastSectionsTableAlias));
+					result.AppendLine(string.Format("{0} IN (SELECT elm_{1}\t{2} WHERE {3}{4}{5}) ",
 						BXIBlockElement.Fields.ID.QueryName, //{0}
 						BXIBlockElement.BXInfoBlockElementSection.Fields.ElementId.QueryName, //{1}
 						innerSectionBody.ToString(), //{2}
 						string.Format("{0}1.LeftMargin >= {0}.LeftMargin AND {0}1.RightMargin <= {0}.RightMargin", lastSectionsTableAlias),//{3}
-						!string.IsNullOrEmpty(customCoditions[SectionEleement]) ? " AND " + customCoditions[SectionEleement] : "" //{4}
+						!string.IsNullOrEmpty(customCoditions[SectionEleement]) ? " AND " + customCoditions[SectionEleement] : "", //{4}
+						!string.IsNullOrEmpty(elementConditions) ? " AND " + elementConditions : string.Empty //{5}
 						));
 				}
 				else
 				{
-					result.AppendLine(string.Format("{0} IN (SELECT elm_{1} {2}\tWHERE {3}) ",
+					string elementConditions = customCoditions.ContainsKey(Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable) ? customCoditions[Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable] : string.Empty;
+					result.AppendLine(string.Format("{0} IN (SELECT elm_{1} {2}\tWHERE {3}{4}) ",
 						BXIBlockElement.Fields.ID.QueryName,
 						BXIBlockElement.BXInfoBlockElementSection.Fields.ElementId.QueryName,
 						BuildFrom(SectionEleement, BXIBlockElement.BXInfoBlockElementSection.Fields, filter),
-						customCoditions[SectionEleement]));
+						customCoditions[SectionEleement],
+						!string.IsNullOrEmpty(elementConditions) ? " AND " + elementConditions : string.Empty));
 				}
 			}
 			else if (customCoditions.ContainsKey(BXIBlockElement.Fields.FieldsTable))
