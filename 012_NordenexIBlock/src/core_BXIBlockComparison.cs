@@ -131,7 +131,7 @@ namespace Nordenex.IBlock
 		{
 			return GetAddElementUrl(
 				elementId.ToString(),
-				!String.IsNullOrEmpty(url) ? new Uri(url, UriKind.RelativeOrAbsolute) : BXSefUrlManager.CurrentUrl,
+				!String.IsNullOrEmpty(url) ? new Uri(BXSefUrlManager.CurrentUrl, url) : BXSefUrlManager.CurrentUrl,
 				jsonResponse
 			);
 		}
@@ -145,7 +145,7 @@ namespace Nordenex.IBlock
 		{
 			return GetAddElementUrl(
 				elementIdStr,
-				!String.IsNullOrEmpty(url) ? new Uri(url, UriKind.RelativeOrAbsolute) : BXSefUrlManager.CurrentUrl,
+				!String.IsNullOrEmpty(url) ? new Uri(BXSefUrlManager.CurrentUrl, url) : BXSefUrlManager.CurrentUrl,
 				jsonResponse
 			);
 		}
@@ -169,7 +169,7 @@ namespace Nordenex.IBlock
 		public static string GetAddElementUrlTemplate(int elementId, string url, string responseTypePlaceHolder, string csrfTokenPairPlaceHolder)
 		{
 			return GetAddElementUrlTemplate(
-				!String.IsNullOrEmpty(url) ? new Uri(url, UriKind.RelativeOrAbsolute) : BXSefUrlManager.CurrentUrl,
+				!String.IsNullOrEmpty(url) ? new Uri(BXSefUrlManager.CurrentUrl, url) : BXSefUrlManager.CurrentUrl,
 				elementId.ToString(),
 				responseTypePlaceHolder,
 				csrfTokenPairPlaceHolder
