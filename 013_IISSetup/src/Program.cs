@@ -97,7 +97,7 @@ namespace IISSetup {
           oNewApp.Properties["EnableDirBrowsing"][0] = false;
           oNewApp.Properties["AccessRead"][0] = true;
           oNewApp.Properties["AccessExecute"][0] = true;
-          oNewApp.Properties["AccessWrite"][0] = true;
+          oNewApp.Properties["AccessWrite"][0] = false;
           oNewApp.Properties["AccessScript"][0] = true;
           oNewApp.Properties["AuthNTLM"][0] = true;
 
@@ -147,9 +147,9 @@ namespace IISSetup {
           Info("Ошибка создания" + e.Message);
           if (bNewDir) {
             Directory.Delete(sPath);
-            Error(e.Message);
-            throw e;
           }
+          Error(e.Message);
+          throw e;
         }
       }
       return false;
