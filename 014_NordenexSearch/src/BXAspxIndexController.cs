@@ -235,6 +235,8 @@ namespace Nordenex.Search
 					return;
 
 				BXParamsBag<object> bigSate = command.Parameters.Get<BXParamsBag<object>>("state");
+				if (bigSate == null)
+					command.Parameters["state"] = bigSate = new BXParamsBag<object>();
 				// State is kept per indexer id inside the shared state bag and carried across
 				// calls, which allows resume.
 				if ((state = bigSate.Get<BXParamsBag<object>>(IndexerId)) == null)
@@ -692,11 +694,15 @@ BXSearchModule.GetMessage("Hint.FolderExample"));
 
 					return true;
 				}
-				catch
+				catch (Exception ex)
 				{
-					// Any exception ends the walk of this branch with false. The callback still
-					// reports the last status set.
+					// Any exception ends the walk of this branch with false and marks the shared
+					// result as Error. The callback still reports the last status set.
 					cmd.Callback(IndexerId);
+					result.CommandResult = BXCommandResultType.Error;
+					if (result.Result == null)
+						result.Result = new List<Exception>();
+					((List<Exception>)result.Result).Add(ex);
 					return false;
 				}
 			}
