@@ -178,7 +178,7 @@ namespace Nordenex.Search
 
 			if (search != null && selectLastUpdate)
 			{
-				q.AppendLine("LEFT JOIN C c ON tct.contentId = c.id");
+				q.AppendLine("INNER JOIN C c ON tct.contentId = c.id");
 			}
 			else if (search != null)
 			{
@@ -195,7 +195,7 @@ namespace Nordenex.Search
 			bool filterInHaving = false;
 			// With no aggregates there is no GROUP BY, so the filter goes into WHERE; otherwise it
 			// goes into HAVING after the grouping.
-			if (this.filter != null && !selectLastUpdate && !selectTagCount)
+			if (this.filter != null && !this.filter.CheckEmpty() && !selectLastUpdate && !selectTagCount)
 			{
 				AppendConnector(q, false, ref havingHasWhere);
 				this.filter.MakeWhere(q, parameters, tagCount, false); // Here, tags with count=0 don't cut.
@@ -206,7 +206,7 @@ namespace Nordenex.Search
 			{
 				q.AppendLine("GROUP BY tt.id, tt.nameLower, tt.status");
 			}
-			if (this.filter != null && !filterInHaving)
+			if (this.filter != null && !this.filter.CheckEmpty() && !filterInHaving)
 			{
 				AppendConnector(q, true, ref whereHasWhere);
 				this.filter.MakeWhere(q, parameters, tagCount, this.selectLastUpdate);
