@@ -65,11 +65,12 @@ namespace Nordenex.Search
 		}
 
 		/// <summary>
-		/// A leaf always counts as non-empty, even if MakeWhere later appends nothing for it.
+		/// A leaf counts as non-empty, except a name condition for which MakeWhere appends nothing.
 		/// </summary>
 		internal override bool CheckEmpty()
 		{
-			return false;
+			return field == BXContentTagField.Name
+				&& (value == null || BXContentTag.NormalizeTag(value.ToString()) == null);
 		}
 	}
 
@@ -99,7 +100,7 @@ namespace Nordenex.Search
 		}
 
 		/// <summary>
-		/// Null items are skipped. The operator goes only between written items, with no spaces,
+		/// Null and empty items are skipped. The operator goes only between written items, with no spaces,
 		/// e.g. "(a)AND(b)". The parentheses keep the tokens apart.
 		/// </summary>
 		internal override void MakeWhere(
@@ -109,7 +110,7 @@ namespace Nordenex.Search
 				return;
 			bool first = true;
 			foreach (var item in items)
-				if (item != null)
+				if (item != null && !item.CheckEmpty())
 				{
 					if (!first)
 					{
