@@ -39,9 +39,9 @@ namespace Nordenex.Search
 					return false;
 
 			// Out-of-range positions are clamped rather than rejected; a position past the end
-			// inserts before the last item, e.g. with 3 items position 7 becomes 2.
+			// appends after the last item, e.g. with 3 items position 7 becomes 3.
 			if (position < 0) position = 0;
-			else if (position > InternalItems.Count) position = InternalItems.Count > 0 ? InternalItems.Count - 1 : 0;
+			else if (position > InternalItems.Count) position = InternalItems.Count;
 
 			InternalItems.Insert(position, item);
 			return true;
