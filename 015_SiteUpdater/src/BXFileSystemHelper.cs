@@ -107,10 +107,13 @@ namespace SiteUpdater
 			var modelFiles = sourceInfo.GetFiles();
 			var modelDirectories = sourceInfo.GetDirectories();
 
-			// An already empty source folder returns here and is left in place rather than
-			// deleted.
+			// An already empty source folder is deleted here directly and nothing else is
+			// examined.
 			if (modelFiles.Length == 0 && modelDirectories.Length == 0)
+			{
+				DeleteDirectoryIfEmpty(sourceFullName, forced, tryCount, intervalInMilliseconds);
 				return;
+			}
 
 			foreach (var modelFileInfo in modelFiles)
 				DeleteFile(modelFileInfo, forced, tryCount, intervalInMilliseconds);
