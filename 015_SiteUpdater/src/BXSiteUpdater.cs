@@ -869,6 +869,7 @@ namespace SiteUpdater
 
 				foreach (KeyValuePair<string, SortedDictionary<BXUpdaterVersion, string>> kv in updaterAssemblies)
 				{
+					int pending = kv.Value.Count;
 					foreach (KeyValuePair<BXUpdaterVersion, string> assembly_kv in kv.Value)
 					{
 						try
@@ -879,6 +880,7 @@ namespace SiteUpdater
 							ExecuteAssembly(assembly_kv.Value);
 							this.Config.CurrentModules[kv.Key] = assembly_kv.Key;
 							this.Config.Update();
+							pending--;
 						}
 						catch (Exception e)
 						{
@@ -891,12 +893,15 @@ namespace SiteUpdater
 						try
 						{
 							File.Delete(assembly_kv.Value);
-							// After the file is deleted, the recorded version is set to the
+							// After the module's last pending file is deleted, the recorded version is set to the
 							// currently installed module version. The next call then sees no
 							// difference and finds nothing to run. If deletion fails, the recorded
 							// version stays at the assembly version and the file remains on disk.
-							this.Config.CurrentModules[kv.Key] = currentModulesVersions[kv.Key];
-							this.Config.Update();
+							if (pending == 0)
+							{
+								this.Config.CurrentModules[kv.Key] = currentModulesVersions[kv.Key];
+								this.Config.Update();
+							}
 						}
 						catch (Exception e)
 						{
