@@ -926,9 +926,12 @@ namespace SiteUpdater
 				while (true)
 				{
 					byte[] header = new byte[5];
-					// A single Read may return fewer than 5 bytes; only a zero-byte read ends the
-					// loop. A short header is passed on to the parse below.
-					int bytesRead = zipStream.Read(header, 0, 5);
+					// The header is read until 5 bytes arrive or a read returns zero bytes. Only an
+					// empty header ends the loop; a short one is passed on to the parse below.
+					int bytesRead = 0;
+					int headerReadTmp;
+					while (bytesRead < 5 && (headerReadTmp = zipStream.Read(header, bytesRead, 5 - bytesRead)) > 0)
+						bytesRead += headerReadTmp;
 					if (bytesRead == 0)
 						break;
 
@@ -948,9 +951,15 @@ namespace SiteUpdater
 					}
 
 					byte[] stamp = new byte[size];
-					// The stamp is read with one Read call. If the decompressor returns fewer than
-					// size bytes, the archive is rejected even when the data is intact.
-					bytesRead = zipStream.Read(stamp, 0, size);
+					// The stamp is read until size bytes arrive or a read returns zero bytes. A
+					// shortfall against size means the archive is truncated.
+					bytesRead = 0;
+					int stampReadTmp = zipStream.Read(stamp, 0, size);
+					while (stampReadTmp > 0)
+					{
+						bytesRead += stampReadTmp;
+						stampReadTmp = zipStream.Read(stamp, bytesRead, size - bytesRead);
+					}
 					if (bytesRead == 0 || bytesRead != size)
 					{
 						throw new Exception("Bad file format [02]");
