@@ -248,7 +248,7 @@ namespace SiteUpdater
                 int bytesRead;
 
                 Stream responseStream = webResponse.GetResponseStream();
-                fs = File.Open(downloadDestination, FileMode.Append, FileAccess.Write);
+                fs = File.Open(downloadDestination, FileMode.Create, FileAccess.Write);
 
                 while ((bytesRead = responseStream.Read(readBuffer, 0, downloadBlockSize)) > 0)
                 {
