@@ -953,7 +953,7 @@ namespace SiteUpdater
 					}
 					else
 					{
-						using (FileStream updateStream = File.Open(downloadDestination, FileMode.Append, FileAccess.Write))
+						using (FileStream updateStream = File.Open(downloadDestination, FileMode.Create, FileAccess.Write))
 						{
 							int bytesRead;
 							byte[] buffer = new byte[downloadBlockSize];
@@ -989,7 +989,10 @@ namespace SiteUpdater
 					while (true)
 					{
 						byte[] itemLengthBuffer = new byte[5]; /* 4 byte int32 file length plus | character */
-						int bytesInLengthBuffer = gzipStream.Read(itemLengthBuffer, 0, 5);
+						int bytesInLengthBuffer = 0;
+						int chunkRead;
+						while (bytesInLengthBuffer < 5 && (chunkRead = gzipStream.Read(itemLengthBuffer, bytesInLengthBuffer, 5 - bytesInLengthBuffer)) > 0)
+							bytesInLengthBuffer += chunkRead;
 						if (bytesInLengthBuffer == 0)    // normal end of stream
 						{
 							break;
@@ -1007,7 +1010,9 @@ namespace SiteUpdater
 						}
 
 						byte[] itemDataBuffer = new byte[itemLength];
-						bytesInLengthBuffer = gzipStream.Read(itemDataBuffer, 0, itemLength);
+						bytesInLengthBuffer = 0;
+						while (bytesInLengthBuffer < itemLength && (chunkRead = gzipStream.Read(itemDataBuffer, bytesInLengthBuffer, itemLength - bytesInLengthBuffer)) > 0)
+							bytesInLengthBuffer += chunkRead;
 						if (bytesInLengthBuffer == 0 || bytesInLengthBuffer != itemLength)    // unexpected end of stream
 						{
 							throw new Exception("Bad file format [02]");
@@ -1049,7 +1054,9 @@ namespace SiteUpdater
 						if (itemFileSize > 0)
 						{
 							byte[] itemFileData = new byte[itemFileSize];
-							bytesInLengthBuffer = gzipStream.Read(itemFileData, 0, itemFileSize);
+							bytesInLengthBuffer = 0;
+							while (bytesInLengthBuffer < itemFileSize && (chunkRead = gzipStream.Read(itemFileData, bytesInLengthBuffer, itemFileSize - bytesInLengthBuffer)) > 0)
+								bytesInLengthBuffer += chunkRead;
 							if (bytesInLengthBuffer == 0 || bytesInLengthBuffer != itemFileSize)    // unexpected end of stream
 							{
 								throw new Exception("Bad file format [05]");
