@@ -426,7 +426,7 @@ public class BXSalePaymentControllerSettings : IXmlSerializable
 			if (reader == null)
 				throw new ArgumentNullException("reader");
 
-			if (reader.NodeType != XmlNodeType.Element && !string.Equals(reader.Name, "settings", StringComparison.Ordinal))
+			if (reader.NodeType != XmlNodeType.Element || !string.Equals(reader.Name, "settings", StringComparison.Ordinal))
 				return;
 
 			// Clearing first makes the read a replacement rather than a merge. Add would otherwise

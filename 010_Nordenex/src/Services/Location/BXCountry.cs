@@ -311,7 +311,7 @@ namespace Nordenex.Services.Location
 			if (reader == null)
 				throw new ArgumentNullException("reader");
 
-			if (reader.NodeType != XmlNodeType.Element && !string.Equals(reader.Name, "country", StringComparison.Ordinal))
+			if (reader.NodeType != XmlNodeType.Element || !string.Equals(reader.Name, "country", StringComparison.Ordinal))
 				return;
 
 			// Text fields are cleared so attributes absent from this element read as empty
