@@ -66,6 +66,13 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void ARuleAsTheDiscountEditorPostsItKeepsItsFirstGroup()
+		{
+			Assert.EndsWith("<All condition=\"True\"><Equal><Entity kind=\"paramProp\" type=\"int\" name=\"Tea\">ProductElementId</Entity><Entity kind=\"constant\" type=\"int\">5</Entity></Equal></All>",
+				site.Host.Run(CatalogJobs.EditorPost));
+		}
+
+		[Fact]
 		public void CommerceMlImportBringsSectionsElementsAndPricesAndDeactivatesOmittedElements()
 		{
 			Assert.Equal(new[]
@@ -100,6 +107,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void TheRateOfTheLatestDayIsCurrentThoughAnEarlierDaysRateIsEnteredAfterIt()
+		{
+			Assert.Equal("90", site.Host.Run(CatalogJobs.RateBackfill));
+		}
+
+		[Fact]
 		public void OnlyOnePriceTypeIsTheBaseAndItCannotBeDeleted()
 		{
 			Assert.Equal(new[] { "base SECOND, first False", "base kept", "deleted True, roles 0" }, site.Host.Run(CatalogJobs.BasePriceType));
@@ -115,6 +128,12 @@ namespace Nordenex.Tests
 		public void CommerceMlImportDeletesOmittedElementsByDefault()
 		{
 			Assert.Equal("Green tea", site.Host.Run(CatalogJobs.CommerceMlDelete));
+		}
+
+		[Fact]
+		public void CommerceMlImportOfChangesOnlyKeepsTheElementsItOmits()
+		{
+			Assert.Equal("Green tea,Mocha", site.Host.Run(CatalogJobs.CommerceMlChanges));
 		}
 	}
 
@@ -291,6 +310,14 @@ namespace Nordenex.Tests
 			return r.ToArray();
 		}
 
+		/// <summary>A rule as the discount editor posts it (product 5 in a group of all), written as the stored rule.</summary>
+		public static string EditorPost()
+		{
+			string post = "<op id=\"0\" parentId=\"\" typeId=\"ConditionGroup\" group=\"true\" /><values><value type=\"All\">All</value><value type=\"True\">True</value></values>"
+				+ "<op id=\"0_1\" parentId=\"0\" typeId=\"ProductElementId\" /><values><value type=\"LogicalIs\">Equal</value><value type=\"ProductElementId\">5</value><value type=\"ProductElementIdName\">Tea</value></values>";
+			return BXDiscountGUIHelper.GUITreeToDiscountTree(BXDiscountGUIHelper.ParseRuleFromClient(post, "en", true));
+		}
+
 		private const string CatalogFile = @"<?xml version=""1.0"" encoding=""UTF-8""?>
 <КоммерческаяИнформация ВерсияСхемы=""2.05"" ФорматСуммы=""ЧДЦ=2; ЧРД=."" ФорматКоличества=""ЧДЦ=0"">
 	<Классификатор>
@@ -414,6 +441,16 @@ namespace Nordenex.Tests
 			return new[] { before, Money(BXCurrency.ConvertMoney(10m, gbp.Id, 0)) };
 		}
 
+		/// <summary>Today's rate, then yesterday's entered after it.</summary>
+		public static string RateBackfill()
+		{
+			BXCurrency chf = new BXCurrency { Iso4217AlphaCode = "CHF" };
+			chf.Save();
+			new BXExchangeRate(chf.Id, 90m) { Issued = DateTime.Today }.Save();
+			new BXExchangeRate(chf.Id, 80m) { Issued = DateTime.Today.AddDays(-1) }.Save();
+			return Money(BXCurrency.ConvertMoney(1m, chf.Id, 0));
+		}
+
 		/// <summary>Two price types made base one after the other; the base one refuses deletion, the other goes with its roles.</summary>
 		public static string[] BasePriceType()
 		{
@@ -474,6 +511,18 @@ namespace Nordenex.Tests
 			WriteCml("less.xml", string.Format(CatalogFile, "", "cat-2"));
 			int blockId = Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "full.xml").BlockId;
 			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "less.xml");
+			return Names(Elements(blockId), e => e.Name);
+		}
+
+		/// <summary>A catalog imported, then a file of changes only without one product, omitted elements to be deleted.</summary>
+		public static string CommerceMlChanges()
+		{
+			BXIBlockType type = new BXIBlockType("cml3", true, 100);
+			type.Save();
+			WriteCml("all.xml", string.Format(CatalogFile, Mocha, "cat-3"));
+			WriteCml("changes.xml", string.Format(CatalogFile, "", "cat-3").Replace("<Каталог>", "<Каталог СодержитТолькоИзменения=\"true\">"));
+			int blockId = Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "all.xml").BlockId;
+			Import(new BXCmlImportContext(), type.Id, BXCmlOmissionProcessing.Delete, "changes.xml");
 			return Names(Elements(blockId), e => e.Name);
 		}
 

@@ -324,6 +324,29 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void DiscountRuleDecimalsReadAlikeOnASiteWhoseCultureWritesAComma()
+		{
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
+			try
+			{
+				// The cart's sum of 5.5 or more, over every product.
+				CheckDiscountDelegate sum = BXDiscountFilterParser.GetDelegateFromString(
+					"<GreaterThanOrEqual><TotalSum condition=\"All\">" +
+					"<NotEqual><Entity kind=\"paramGroupProp\" type=\"int\">ProductElementId</Entity><Entity kind=\"constant\" type=\"int\">0</Entity></NotEqual>" +
+					"</TotalSum><Entity kind=\"constant\" type=\"decimal\">5.5</Entity></GreaterThanOrEqual>");
+				BXDiscountItem tea = new BXDiscountItem { Id = 5, Price = 2.5m, Quantity = 2 };
+				Assert.False(sum(Cart(5, new int[0], tea)));
+				tea.Quantity = 3;
+				Assert.True(sum(Cart(5, new int[0], tea)));
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
 		public void DiscountRulesRejectWrongConstantsAndUnknownNodes()
 		{
 			Assert.Throws<ArgumentException>(() => BXDiscountFilterParser.GetDelegateFromString(
