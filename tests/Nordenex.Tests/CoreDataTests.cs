@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Web;
@@ -126,6 +127,26 @@ namespace Nordenex.Tests
 			buffer.Capacity = 4;
 			Assert.Equal(new byte[] { 0, 7, 0, 0 }, buffer.Buffer);
 			Assert.Throws<InvalidOperationException>(() => buffer.Capacity = 3);
+		}
+
+		[Fact]
+		public void WeekScheduleSpanJoinsTheLongerSpanItOverlaps()
+		{
+			var schedule = new BXWeekScheduleHourSpanSequence()
+				.Add(new BXWeekScheduleHourSpan(4, 10)).Add(new BXWeekScheduleHourSpan(20, 30)).Add(new BXWeekScheduleHourSpan(2, 6));
+			Assert.Equal(2, schedule.Items.Count);
+			Assert.Equal(new[] { 2, 10 }, new[] { schedule.Items[0].FromHourOfWeek, schedule.Items[0].TillHourOfWeek });
+		}
+
+		[Theory]
+		// Hour 0 is Monday 0:00; 2024-01-07 is a Sunday.
+		[InlineData(153, 161, "2024-01-07T00:00:00", "2024-01-08T00:00:00", 480)]
+		[InlineData(8, 17, "2024-01-08T17:30:00", "2024-01-08T20:00:00", 0)]
+		public void WeekScheduleCountsTheWorkingMinutesOfAPeriod(int from, int till, string start, string finish, int minutes)
+		{
+			var schedule = new BXWeekScheduleHourSpanSequence().Add(new BXWeekScheduleHourSpan(from, till));
+			long ticks = schedule.GetDurationInTicks(DateTime.Parse(start, CultureInfo.InvariantCulture), DateTime.Parse(finish, CultureInfo.InvariantCulture));
+			Assert.Equal(minutes, TimeSpan.FromTicks(ticks).TotalMinutes);
 		}
 
 		[Theory]
