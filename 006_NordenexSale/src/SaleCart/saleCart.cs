@@ -115,7 +115,7 @@ namespace Nordenex.Sale.SaleCart
 		/// </summary>
 		public BXUser User
 		{
-			get { return this.GetJoinedEntity<BXUser, BXUserCollection, BXUser.Scheme>("User", "User", "ID"); }
+			get { return this.GetJoinedEntity<BXUser, BXUserCollection, BXUser.Scheme>("User", "User", "UserId"); }
 		}
 
 
