@@ -64,6 +64,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void OrderValueOfANumberFieldKeepsItsFractionOnARussianServer()
+		{
+			Assert.Equal(new[] { "WEIGHT=1.5" }, shop.Host.Run(SaleJobs.NumberValues));
+		}
+
+		[Fact]
 		public void PaymentSystemsAreOfferedForTheOrderAndTheCheckResponseIsParsedAndStored()
 		{
 			Assert.Equal(new[]
@@ -95,7 +101,8 @@ namespace Nordenex.Tests
 			{
 				"without coupon: cart 50",
 				"coupons SAVE10",
-				"with coupon: cart 50;item 30"
+				"with coupon: cart 50;item 30",
+				"shown RUB30.00"
 			}, shop.Host.Run(SaleJobs.Discounts));
 		}
 
@@ -341,6 +348,26 @@ namespace Nordenex.Tests
 			return r.ToArray();
 		}
 
+		public static string[] NumberValues()
+		{
+			BXSaleOrder order = Order(SignIn("weight-buyer"), "Tea 1");
+			BXSaleOrderFieldCollection fields = new BXSaleOrderFieldCollection { new BXSaleOrderField { Code = "WEIGHT", Name = "WEIGHT", CustomTypeId = "Nordenex.System.Double" } };
+			BXCustomPropertyCollection values = new BXCustomPropertyCollection();
+			values["WEIGHT"] = new BXCustomProperty("WEIGHT", 0, System.Data.SqlDbType.Float, false, 1.5);
+			// Saved where the current culture writes a decimal comma.
+			CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
+			try
+			{
+				BXSaleOrderValueManager.SetValues(order.Id, fields, values, null);
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+			return new[] { Text(BXSaleOrderValueManager.GetValues(order.Id, fields, null)) };
+		}
+
 		public static string[] Payment()
 		{
 			List<string> r = new List<string>();
@@ -460,7 +487,10 @@ namespace Nordenex.Tests
 			foreach (BXCouponToCart c in BXSaleCart.GetById(cart.Id).Coupons)
 				coupons.Add(c.CouponString);
 			r.Add("coupons " + string.Join(",", coupons.ToArray()));
-			r.Add("with coupon: " + Found(new BXSaleFindDiscountInfo(buyer, roles, products, SiteId, BXCurrency.NationalCurrencyId, coupons)));
+			BXSaleFindDiscountInfo withCoupon = new BXSaleFindDiscountInfo(buyer, roles, products, SiteId, BXCurrency.NationalCurrencyId, coupons);
+			r.Add("with coupon: " + Found(withCoupon));
+			// The percent discount is shown as the money it takes off the line.
+			r.Add("shown " + BXSaleDiscountManager.FindSuitableDiscounts(withCoupon).Discounts[products[0].ElementId].DiscountDisplayHtml);
 			return r.ToArray();
 		}
 

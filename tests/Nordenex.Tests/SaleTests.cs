@@ -276,9 +276,6 @@ namespace Nordenex.Tests
 
 			// No coupon names no discount.
 			Assert.Empty(BXSaleDiscount.GetAvailableDiscountsForCoupons(new string[0]));
-
-			// A percent discount is shown as a percent.
-			Assert.Equal("12.5%", new BXSaleDiscountFindResultInfo { Value = 12.5m, Type = BXSaleDiscountType.PercentFromProductPrice }.DiscountDisplayHtml.Replace(",", "."));
 		}
 
 		#endregion
