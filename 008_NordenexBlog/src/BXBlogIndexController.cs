@@ -133,6 +133,10 @@ namespace Nordenex.Blog
 					return;
 				}
 				BXParamsBag<object> bag = command.Parameters.Get<BXParamsBag<object>>("state");
+				if (bag == null)
+				{
+					command.Parameters["state"] = bag = new BXParamsBag<object>();
+				}
 				// Each indexer keeps its own settings in the shared state bag under its id, so
 				// they carry over between calls.
 				if ((settings = bag.Get<BXParamsBag<object>>(IndexerId)) == null)

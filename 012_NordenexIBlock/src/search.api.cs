@@ -57,6 +57,8 @@ namespace Nordenex.IBlock
 					return;
 
 				var states = command.Parameters.Get<BXParamsBag<object>>("state");
+				if (states == null)
+					command.Parameters["state"] = states = new BXParamsBag<object>();
 				if ((globalStatus = states.Get<BXParamsBag<object>>(IndexerId)) == null)
 					states[IndexerId] = globalStatus = new BXParamsBag<object>();
 				// Once finished, repeated calls for the same state bag do nothing until a new

@@ -124,9 +124,10 @@ namespace Nordenex.Blog.Rating
 						// of blogs still pending.
 						cmd.AddParameter("@Count", SqlDbType.Int, 30);
 
+						object result = cmd.ExecuteScalar();
 						try
 						{
-							blogsLeft = Convert.ToInt32(cmd.ExecuteScalar());
+							blogsLeft = Convert.ToInt32(result);
 						}
 						catch { }
 					}
