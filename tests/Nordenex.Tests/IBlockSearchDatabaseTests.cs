@@ -65,6 +65,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void TheMixedListOfASectionHoldsItsSectionsThenItsElements()
+		{
+			Assert.Equal(new[] { "mixed Tennis,Ball 2" }, site.Host.Run(IBlockSearchJobs.Mixed));
+		}
+
+		[Fact]
 		public void TheSynchronizerAgentIndexesTheBlocksElementsWithTheirTags()
 		{
 			Assert.Equal(new[]
@@ -492,6 +498,22 @@ namespace Nordenex.Tests
 				r.Add("iblock " + c.ExecuteScalar());
 			}
 			return r.ToArray();
+		}
+
+		/// <summary>Sport's content, without paging: its subsection Tennis, then its element Ball; and its count.</summary>
+		public static string[] Mixed()
+		{
+			BXIBlock block = Block("mixed", false, "Ball|0", "Drum|1");
+			BXIBlockSection sport = BXIBlockSection.GetList(new BXFilter(
+				new BXFilterItem(BXIBlockSection.Fields.IBlock.ID, BXSqlFilterOperators.Equal, block.Id),
+				new BXFilterItem(BXIBlockSection.Fields.Name, BXSqlFilterOperators.Equal, "Sport")), null)[0];
+			new BXIBlockSection(block.Id, sport.Id, "Tennis").Save();
+			BXFormFilter filter = new BXFormFilter(new BXFormFilterItem("IBlockId", block.Id, BXSqlFilterOperators.Equal),
+				new BXFormFilterItem("SectionId", sport.Id, BXSqlFilterOperators.Equal));
+			List<string> names = new List<string>();
+			foreach (BXEntity item in BXIBlockSection.GetMixedList(filter, "Name", new BXQueryParams()))
+				names.Add(item is BXIBlockSection ? ((BXIBlockSection)item).Name : ((BXIBlockElement)item).Name);
+			return new[] { "mixed " + string.Join(",", names) + " " + BXIBlockSection.CountMixed(filter) };
 		}
 
 		public static string[] Blocks()

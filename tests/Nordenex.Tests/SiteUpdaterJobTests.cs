@@ -83,6 +83,31 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void AnUpdaterAssemblyThatFailedRunsAtTheNextCheckAfterTheOnesBeforeIt()
+		{
+			using (UpdaterSite site = new UpdaterSite("1.2.0", null))
+			{
+				// Two updater assemblies of main in Bin; the second fails while "fail" is set.
+				foreach (string version in new[] { "1.1.0", "1.2.0" })
+				{
+					string dll = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(),
+						"public static class Updater { public static void ExecuteUpdater(string connection) { System.AppDomain d = System.AppDomain.CurrentDomain; "
+						+ (version == "1.2.0" ? "if (d.GetData(\"fail\") != null) throw new System.Exception(\"fail\"); " : "")
+						+ "d.SetData(\"updater\", d.GetData(\"updater\") + \"" + version + ";\"); } }").PathToAssembly;
+					File.Move(dll, Path.Combine(site.Root, "Bin", "updater.main." + version + ".dll"));
+				}
+				Assert.Equal("1.1.0;1.2.0;", site.Run(() =>
+				{
+					AppDomain.CurrentDomain.SetData("fail", true);
+					BXSiteUpdater.GetUpdater().CheckUpdateComplete();
+					AppDomain.CurrentDomain.SetData("fail", null);
+					BXSiteUpdater.GetUpdater().CheckUpdateComplete();
+					return AppDomain.CurrentDomain.GetData("updater");
+				}));
+			}
+		}
+
+		[Fact]
 		public void UpdateSiteUpdatesAModuleWhoseFolderHasCapitalsFromEitherCasingOfThePackage()
 		{
 			using (UpdaterSite site = new UpdaterSite("1.0.0", null))
