@@ -69,6 +69,30 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void DeactivatedDefaultLanguageGivesWayToAnActiveOne()
+		{
+			string seen = host.Run(() =>
+			{
+				BXLanguage ru = new BXLanguage { Id = "ru", Culture = "ru-RU", Name = "Russian", Default = false, Sort = 200, Active = true };
+				ru.Save();
+				BXLanguage en = BXLanguage.GetById("en");
+				en.Active = false;
+				en.Save();
+				try
+				{
+					return BXLoc.DefaultLocale + " " + BXLoc.GetModuleMessage("", "main", "Module.Name");
+				}
+				finally
+				{
+					en.Active = true;
+					en.Save();
+					ru.Delete();
+				}
+			});
+			Assert.Equal("ru Главный модуль", seen);
+		}
+
+		[Fact]
 		public void MembershipCreatesValidatesChangesAndResetsAPassword()
 		{
 			string[] seen = host.Run(() =>
