@@ -224,6 +224,8 @@ namespace Nordenex.DataLayer
 		{
 			BXCustomEntityMapper clone = new BXCustomEntityMapper(this._path);
 			CopyTo(clone);
+			if (_fields != null)
+				clone._fields = new Dictionary<string, BXSchemeFieldBase>(_fields);
 			return clone;
 		}
 
