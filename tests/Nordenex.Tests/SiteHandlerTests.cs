@@ -229,6 +229,24 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void ComponentSettingsWithOnlyTheFlagsAreReadBack()
+		{
+			string seen = host.Run(() =>
+			{
+				BXComponentInfo info = BXComponentInfo.Open("demo/news.detail", BXComponentInfoMode.Open, null);
+				info.IsComplex = true;
+				info.SortIndex = 5;
+				string folder = HostingEnvironment.MapPath("~/nordenex/components/demo/news.detail/");
+				Directory.CreateDirectory(folder);
+				using (XmlWriter writer = XmlWriter.Create(Path.Combine(folder, "component.config")))
+					info.WriteXml(writer);
+				BXComponentInfo read = BXComponentInfo.Open("demo/news.detail", BXComponentInfoMode.Open, null);
+				return read.IsComplex + " " + read.SortIndex;
+			});
+			Assert.Equal("True 5", seen);
+		}
+
+		[Fact]
 		public void Error404HandlerRunsTheShipped404Page()
 		{
 			string seen = host.Run(() =>
