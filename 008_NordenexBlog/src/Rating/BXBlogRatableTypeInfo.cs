@@ -108,24 +108,20 @@ namespace Nordenex.Blog.Rating
 			// back with the blog delete.
 			using (BXSqlTransactionHelper transactionHelper = new BXSqlTransactionHelper(command.Parameters.Get<BXSqlTransaction>("Transaction")))
 			{
-				// At most one counter is expected per blog, so only the Id of the first match is
-				// fetched.
+				// The blog has one counter in each rating bound to blogs; all of them are deleted.
 				BXRatingCounterCollection counters = BXRatingCounter.GetList(
 					new BXFilter(new BXFilterItem(BXRatingCounter.Fields.BoundEntityTypeId, BXSqlFilterOperators.Equal, Current.Name),
 						new BXFilterItem(BXRatingCounter.Fields.BoundEntityId, BXSqlFilterOperators.Equal, blog.Id)),
 					null,
 					new BXSelect(BXRatingCounter.Fields.Id),
-					new BXQueryParams(BXPagingOptions.Top(1))
+					null
 				);
 
-				BXRatingCounter counter = counters.Count > 0
-					? counters[0]
-					: null;
-
-				if (counter != null)
+				foreach (BXRatingCounter counter in counters)
 				{
 					counter.Delete(transactionHelper.Connection, transactionHelper.Transaction);
 				}
+				transactionHelper.Commit();
 			}
 		}
 	}
