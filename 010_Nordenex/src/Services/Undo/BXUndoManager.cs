@@ -29,7 +29,7 @@ namespace Nordenex.Services.Undo
 					if (operationFactories != null)
 						return operationFactories;
 
-					operationFactories = new List<IBXUndoOperationFactory>();
+					List<IBXUndoOperationFactory> list = new List<IBXUndoOperationFactory>();
 
 					BXCommand resulter = new BXCommand("Nordenex.Main.OnBuildUndoOperationFactories").Send();
 					foreach (BXCommandResult cmr in resulter.CommandResultDictionary.Values)
@@ -37,10 +37,10 @@ namespace Nordenex.Services.Undo
 						{
 							IBXUndoOperationFactory opFactory = cmr.Result as IBXUndoOperationFactory;
 							if (opFactory != null)
-								operationFactories.Add(opFactory);
+								list.Add(opFactory);
 						}
 
-					return operationFactories;
+					return operationFactories = list;
 				}
 			}
 		}
