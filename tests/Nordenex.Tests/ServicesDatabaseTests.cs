@@ -112,6 +112,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void DeletedUserTakesHisCountersInEveryUserRatingAlong()
+		{
+			Assert.Equal(new[] { "True", "0" }, site.Host.Run(ServicesJobs.DeleteRatedUser));
+		}
+
+		[Fact]
 		public void PromoRuleGivesItsRoleOnlyToTheUserWhoMeetsItsCondition()
 		{
 			Assert.Equal(new[] { "True True", "False False" }, site.Host.Run(ServicesJobs.Promote));
@@ -282,6 +288,22 @@ namespace Nordenex.Tests
 			foreach (int user in new[] { anna, boris })
 				values.Add(new BXRatingTotalInfo(new BXRatedItem("USER", user.ToString()), rating.Id).CurrentValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			return values.ToArray();
+		}
+
+		/// <summary>
+		/// A user counted by two user ratings, deleted as the user manager deletes one: his counters
+		/// (more than one before) are all gone.
+		/// </summary>
+		public static string[] DeleteRatedUser()
+		{
+			RateUsers("d");
+			RateUsers("e");
+			int anna = BXUser.GetList(new BXFilter(new BXFilterItem(BXUser.Fields.UserName, BXSqlFilterOperators.Equal, "danna")), null)[0].UserId;
+			BXFilter counters = new BXFilter(new BXFilterItem(BXRatingCounter.Fields.BoundEntityTypeId, BXSqlFilterOperators.Equal, "USER"),
+				new BXFilterItem(BXRatingCounter.Fields.BoundEntityId, BXSqlFilterOperators.Equal, anna.ToString()));
+			string before = (BXRatingCounter.GetList(counters, null).Count > 1).ToString();
+			BXUserManager.Delete(anna);
+			return new[] { before, BXRatingCounter.GetList(counters, null).Count.ToString() };
 		}
 
 		/// <summary>
