@@ -10,7 +10,7 @@ using Xunit;
 namespace Nordenex.Tests
 {
 	/// <summary>
-	/// The rules and error paths that the core's data jobs (issue 16) rest on, on a database of
+	/// The rules and error paths that the core's data jobs rest on, on a database of
 	/// their own.
 	/// </summary>
 	public class CoreDatabaseRulesTests : IClassFixture<CoreDatabaseSite>

@@ -41,7 +41,7 @@ namespace Nordenex.Tests
 	}
 
 	/// <summary>
-	/// The core's data jobs (issue 16), each through the core's own API in a site of its own whose
+	/// The core's data jobs, each through the core's own API in a site of its own whose
 	/// database holds what main's install scripts make.
 	/// </summary>
 	public class CoreDatabaseTests : IClassFixture<CoreDatabaseSite>

@@ -40,7 +40,7 @@ namespace Nordenex.Tests
 	}
 
 	/// <summary>
-	/// The core's handlers and HTTP modules (issue 22), requests going through the site's pipeline
+	/// The core's handlers and HTTP modules, requests going through the site's pipeline
 	/// (HttpRuntime.ProcessRequest in the site's domain).
 	/// </summary>
 	public class SiteHandlerTests : IClassFixture<SiteHandlerSite>
