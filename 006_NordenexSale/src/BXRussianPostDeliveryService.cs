@@ -151,50 +151,50 @@ namespace Nordenex.Sale
                 return false;
             }
 
-            string strs = variantId.Substring(prefix.Length);
+            string codes = variantId.Substring(prefix.Length);
             string postingType = string.Empty;
             string deliveryType = string.Empty;
-            if (!string.IsNullOrEmpty(strs))
+            if (!string.IsNullOrEmpty(codes))
             {
-                string[] str1 = strs.Split(new string[] { "$" }, StringSplitOptions.None);
-                if (str1.Length > 0)
+                string[] codeParts = codes.Split(new string[] { "$" }, StringSplitOptions.None);
+                if (codeParts.Length > 0)
                 {
                     // Codes are compared case-insensitively. An unknown code leaves the type
                     // empty, and the title then shows the "not available" text.
-                    string upperInvariant = str1[0].ToUpperInvariant();
-                    if (string.Equals(upperInvariant, "RSP", StringComparison.Ordinal))
+                    string postingCode = codeParts[0].ToUpperInvariant();
+                    if (string.Equals(postingCode, "RSP", StringComparison.Ordinal))
                     {
                         postingType = "23";
                     }
-                    else if (string.Equals(upperInvariant, "ISP", StringComparison.Ordinal))
+                    else if (string.Equals(postingCode, "ISP", StringComparison.Ordinal))
                     {
                         postingType = "26";
                     }
-                    else if (string.Equals(upperInvariant, "IP", StringComparison.Ordinal))
+                    else if (string.Equals(postingCode, "IP", StringComparison.Ordinal))
                     {
                         postingType = "36";
                     }
-                    else if (string.Equals(upperInvariant, "RSP1", StringComparison.Ordinal))
+                    else if (string.Equals(postingCode, "RSP1", StringComparison.Ordinal))
                     {
                         postingType = "52";
                     }
-                    else if (string.Equals(upperInvariant, "ISP1", StringComparison.Ordinal))
+                    else if (string.Equals(postingCode, "ISP1", StringComparison.Ordinal))
                     {
                         postingType = "53";
                     }
                 }
 
-                if (str1.Length > 1)
+                if (codeParts.Length > 1)
                 {
-                    string str2 = str1[1].ToUpperInvariant();
+                    string deliveryCode = codeParts[1].ToUpperInvariant();
                     // "S" always maps to "1", so the "4" branch below is never reached.
-                    if (string.Equals(str2, "S", StringComparison.Ordinal))
+                    if (string.Equals(deliveryCode, "S", StringComparison.Ordinal))
                         deliveryType = "1";
-                    else if (string.Equals(str2, "A", StringComparison.Ordinal))
+                    else if (string.Equals(deliveryCode, "A", StringComparison.Ordinal))
                         deliveryType = "2";
-                    else if (string.Equals(str2, "C", StringComparison.Ordinal))
+                    else if (string.Equals(deliveryCode, "C", StringComparison.Ordinal))
                         deliveryType = "3";
-                    else if (string.Equals(str2, "S", StringComparison.Ordinal))
+                    else if (string.Equals(deliveryCode, "S", StringComparison.Ordinal))
                         deliveryType = "4";
                 }
             }

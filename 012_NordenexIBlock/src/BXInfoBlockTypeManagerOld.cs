@@ -35,14 +35,14 @@ namespace Nordenex.IBlock
         /// </summary>
         private static BXInfoBlockTypeOld FillTypeFromReader(BXSqlDataReader reader)
         {
-            int num = reader.GetInt32(0);
+            int id = reader.GetInt32(0);
             // Name goes through ValueRaw rather than GetString, unlike the other columns.
-            string str = reader.ValueRaw<string>(1);
-            string str2 = reader.GetString(2);
-            int num2 = reader.GetInt32(3);
+            string name = reader.ValueRaw<string>(1);
+            string haveSections = reader.GetString(2);
+            int sort = reader.GetInt32(3);
             // HaveSections is stored as a char flag; only "Y", in any case, reads as true, so "N",
             // blank or any other value gives false.
-            return new BXInfoBlockTypeOld(num, str, "Y".Equals(str2, StringComparison.InvariantCultureIgnoreCase), num2);
+            return new BXInfoBlockTypeOld(id, name, "Y".Equals(haveSections, StringComparison.InvariantCultureIgnoreCase), sort);
         }
 
         /// <summary>
@@ -51,12 +51,12 @@ namespace Nordenex.IBlock
         /// </summary>
         public static BXInfoBlockTypeCollectionOld GetList(BXFormFilter filter, BXOrderBy_old sortOrder)
         {
-            BXInfoBlockTypeCollectionOld old = new BXInfoBlockTypeCollectionOld();
+            BXInfoBlockTypeCollectionOld list = new BXInfoBlockTypeCollectionOld();
             string fieldsList = "t.ID, t.Name, t.HaveSections, t.Sort";
             string fromString = "b_IBlockType t";
             string filterString = "";
             SqlParameter[] parameters = null;
-            string str4 = "";
+            string orderBy = "";
             if (filter != null)
             {
                 BXSqlFilterCollection filters = new BXSqlFilterCollection();
@@ -82,7 +82,7 @@ namespace Nordenex.IBlock
             }
             // The sort string is built from the same field map, so only the listed keys can reach
             // ORDER BY.
-            str4 = BXDatabaseHelper.GetOrderBy(sortOrder, fields);
+            orderBy = BXDatabaseHelper.GetOrderBy(sortOrder, fields);
             using (BXSqlCommand command = new BXSqlCommand())
             {
                 command.CommandText = string.Format("SELECT {0} FROM {1} ", fieldsList, fromString);
@@ -90,27 +90,25 @@ namespace Nordenex.IBlock
                 // was unknown, the query returns all rows.
                 if (!string.IsNullOrEmpty(filterString))
                 {
-                    BXSqlCommand command7 = command;
-                    command7.CommandText = command7.CommandText + string.Format("WHERE {0} ", filterString);
+                    command.CommandText += string.Format("WHERE {0} ", filterString);
                     foreach (SqlParameter parameter in parameters)
                     {
                         command.Parameters.Add(parameter);
                     }
                 }
-                if (!string.IsNullOrEmpty(str4))
+                if (!string.IsNullOrEmpty(orderBy))
                 {
-                    BXSqlCommand command8 = command;
-                    command8.CommandText = command8.CommandText + string.Format("ORDER BY {0} ", str4);
+                    command.CommandText += string.Format("ORDER BY {0} ", orderBy);
                 }
                 using (BXSqlDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())
                     {
-                        old.Add(FillTypeFromReader(reader));
+                        list.Add(FillTypeFromReader(reader));
                     }
                 }
             }
-            return old;
+            return list;
         }
 
         /// <summary>
@@ -321,15 +319,15 @@ namespace Nordenex.IBlock
                 // the delete see one state of the data.
                 command.CommandText = "SELECT COUNT(*) FROM b_IBlock WHERE TypeId = @TypeId";
                 command.Parameters.Add(BXDatabaseHelper.CreateInputParam("@TypeId", SqlDbType.Int, typeId));
-                int num = 0;
+                int iblockCount = 0;
                 using (BXSqlDataReader reader = command.ExecuteReader())
                 {
                     if (reader.Read())
                     {
-                        num = reader.GetInt32(0);
+                        iblockCount = reader.GetInt32(0);
                     }
                 }
-                if (num > 0)
+                if (iblockCount > 0)
                 {
                     throw new Exception(BXIBlockModule.GetMessage("Type.ContainsIBlock"));
                 }

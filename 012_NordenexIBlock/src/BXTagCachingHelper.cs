@@ -19,21 +19,21 @@ namespace Nordenex.IBlock
             {
                 foreach (IBXFilterItem item in filter.GetFilterItems())
                 {
-                    BXFilterItem item2 = item as BXFilterItem;
-                    if ((item2 != null) && (item2.filterField != null))
+                    BXFilterItem filterItem = item as BXFilterItem;
+                    if ((filterItem != null) && (filterItem.filterField != null))
                     {
-                        int[] numArray = null;
+                        int[] ids = null;
                         // Only a filter on b_IBlock.ID or on IBlockId of sections or elements
                         // names a block, so only those add tags; other filters add none.
-                        if ((string.Equals(item2.filterField.Table, "b_IBlock", StringComparison.Ordinal) && string.Equals(item2.filterField.Key, "ID", StringComparison.Ordinal)) || ((string.Equals(item2.filterField.Table, "b_IBlockSection", StringComparison.Ordinal) || string.Equals(item2.filterField.Table, "b_IBlockElement", StringComparison.Ordinal)) && string.Equals(item2.filterField.Key, "IBlockId", StringComparison.Ordinal)))
+                        if ((string.Equals(filterItem.filterField.Table, "b_IBlock", StringComparison.Ordinal) && string.Equals(filterItem.filterField.Key, "ID", StringComparison.Ordinal)) || ((string.Equals(filterItem.filterField.Table, "b_IBlockSection", StringComparison.Ordinal) || string.Equals(filterItem.filterField.Table, "b_IBlockElement", StringComparison.Ordinal)) && string.Equals(filterItem.filterField.Key, "IBlockId", StringComparison.Ordinal)))
                         {
-                            numArray = ParseIds(item2.filterValue);
+                            ids = ParseIds(filterItem.filterValue);
                         }
-                        if (numArray != null)
+                        if (ids != null)
                         {
-                            foreach (int num in numArray)
+                            foreach (int iblockId in ids)
                             {
-                                PrepareForTagCachingByIBlockId(scope, num);
+                                PrepareForTagCachingByIBlockId(scope, iblockId);
                             }
                         }
                     }
@@ -77,11 +77,11 @@ namespace Nordenex.IBlock
                 List<int> list = new List<int>();
                 try
                 {
-                    foreach (object obj2 in enumerable)
+                    foreach (object value in enumerable)
                     {
                         // Convert.ToInt32 can also throw FormatException or OverflowException,
                         // which are not caught here.
-                        list.Add(Convert.ToInt32(obj2));
+                        list.Add(Convert.ToInt32(value));
                     }
                 }
                 catch (InvalidCastException)

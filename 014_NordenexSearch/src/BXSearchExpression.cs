@@ -172,7 +172,7 @@ namespace Nordenex.Search
 			var nodes = new List<Node>();
 			Token token;
 
-			bool flag1 = false, flag2 = false;
+			bool pendingNot = false, pendingOr = false;
 			while ((token = this.GetToken(s, ref pos, collector)).Type != TokenType.End)
 			{
 				switch (token.Type)
@@ -190,13 +190,13 @@ namespace Nordenex.Search
 					case TokenType.LeftParenthesis:
 						// An OR seen before this operand closes the current AND run into the OR
 						// group. So "A B | C" becomes (A AND B) OR C.
-						if (flag2)
+						if (pendingOr)
 							this.AppendAndToOr(root, ref nodes, true);
 						var node = new GroupNode(false, null);
-						node.IsNot = flag1;
+						node.IsNot = pendingNot;
 						nodes.Add(node);
-						flag2 = false;
-						flag1 = false;
+						pendingOr = false;
+						pendingNot = false;
 						// True means the input ran out inside the group, so the missing ")" is
 						// treated as closing every open group and parsing stops.
 						if (this.Parse(node, s, ref pos, collector, false))
@@ -227,25 +227,25 @@ namespace Nordenex.Search
 							this.realNodes += phrase.Stems.Count;
 							n = phrase;
 						}
-						n.IsNot = flag1;
+						n.IsNot = pendingNot;
 						// The same OR precedence applies to words and phrases: the AND run before
 						// an OR is closed first.
-						if (flag2)
+						if (pendingOr)
 							this.AppendAndToOr(root, ref nodes, true);
 						nodes.Add(n);
-						flag2 = false;
-						flag1 = false;
+						pendingOr = false;
+						pendingNot = false;
 						break;
 
 					case TokenType.Not:
-						flag1 = true;
+						pendingNot = true;
 						break;
 					case TokenType.And:
-						flag1 = false;
+						pendingNot = false;
 						break;
 					case TokenType.Or:
-						flag2 = true;
-						flag1 = false;
+						pendingOr = true;
+						pendingNot = false;
 						break;
 				}
 			}

@@ -47,11 +47,11 @@ namespace Nordenex.CommunicationUtility.Rating
 		{
 			if (item == null)
 				return false;
-			BXRatingVotingConfig item2 = item as BXRatingVotingConfig;
-			if (item2 == null)
+			BXRatingVotingConfig other = item as BXRatingVotingConfig;
+			if (other == null)
 				return false;
 			// Exact floating-point comparison, so 0.1+0.2 and 0.3 are not equal here.
-			return (this.coefficient == item2.coefficient);
+			return (this.coefficient == other.coefficient);
 		}
 
 		public override void Assign(BXRatingComponentConfig source)

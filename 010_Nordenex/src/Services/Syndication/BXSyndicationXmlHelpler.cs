@@ -119,16 +119,16 @@ namespace Nordenex.Services.Syndication
 
 		public static bool TryReadXmlElementString(IBXSyndicationElement element, string extElementName, out string destination)
 		{
-			IBXSyndicationElement element0 = null;
+			IBXSyndicationElement extension = null;
 			// The assignment inside the condition runs only when element and name are valid, so
 			// the extension lookup is never made on a null element.
-			if (element == null || String.IsNullOrEmpty(extElementName) || (element0 = element.ElementExtensions.FindFirstByName(extElementName)) == null)
+			if (element == null || String.IsNullOrEmpty(extElementName) || (extension = element.ElementExtensions.FindFirstByName(extElementName)) == null)
 			{
 				destination = String.Empty;
 				return false;
 			}
 
-			return TryReadXmlElementString(element0.InnerXml, out destination);
+			return TryReadXmlElementString(extension.InnerXml, out destination);
 		}
 
 		public static bool TryReadXmlElementString(string source, out string destination)
