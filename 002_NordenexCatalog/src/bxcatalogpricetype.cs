@@ -232,7 +232,6 @@ namespace Nordenex.Catalog
 					}
 					// The flag is set only after the result is stored, so if GetList throws, the
 					// next read runs the query again.
-
 					BXCatalogPriceTypeCollection items = BXCatalogPriceType.GetList(
 						new BXFilter(new BXFilterItem(Fields.IsBase, BXSqlFilterOperators.Equal, true)),
 						null,
