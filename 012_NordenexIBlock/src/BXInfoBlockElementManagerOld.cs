@@ -457,9 +457,8 @@ namespace Nordenex.IBlock
                     }
                     else if (!string.IsNullOrEmpty(commandTextWhere))
                     {
-                        // When the user may read no info blocks at all, the IN text comes back
-                        // empty. The "1 = 2" clause then makes the query return no rows instead of
-                        // dropping the limit.
+                        // An empty IN text would drop the limit, so the "1 = 2" clause makes the query
+                        // return no rows instead.
                         commandTextWhere = string.Concat("(", commandTextWhere, ") AND (1 = 2)");
                     }
                     else
