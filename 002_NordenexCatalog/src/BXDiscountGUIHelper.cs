@@ -158,40 +158,40 @@ namespace Nordenex.Catalog
         public static DiscountGUITreeElement ParseRuleFromClient(string rule, string langId, bool isCatalogRule)
         {
             DiscountGUITreeElement element;
-            Dictionary<string, List<BXDicountConditionVariant>> dictionary;
-            List<BXDicountConditionVariant> list;
-            DiscountGUITreeElement element2;
-            List<DiscountGUITreeElement> list2;
-            int num;
+            Dictionary<string, List<BXDicountConditionVariant>> conditionVariants;
+            List<BXDicountConditionVariant> variants;
+            DiscountGUITreeElement firstElement;
+            List<DiscountGUITreeElement> elements;
+            int maxLevel;
             XmlReaderSettings settings;
-            int num2;
-            decimal num3;
+            int intValue;
+            decimal decimalValue;
             XmlReader reader;
-            string str;
-            string str2;
-            string str3;
-            List<DiscountGUITreeElement> list3;
+            string valueType;
+            string valueText;
+            string groupText;
+            List<DiscountGUITreeElement> levelElements;
             BXDicountConditionVariant variant;
-            int num4;
-            Predicate<DiscountGUITreeElement> match = null;
-            Predicate<DiscountGUITreeElement> predicate2 = null;
+            int requiredValueCount;
+            Predicate<DiscountGUITreeElement> parentMatch = null;
+            Predicate<DiscountGUITreeElement> levelMatch = null;
             if (isCatalogRule)
             {
-                dictionary = BXDiscountConfiguration.CatalogConditionVariants;
+                conditionVariants = BXDiscountConfiguration.CatalogConditionVariants;
             }
             else
             {
-                dictionary = BXDiscountConfiguration.SaleConditionVariants;
+                conditionVariants = BXDiscountConfiguration.SaleConditionVariants;
             }
-            if (!dictionary.ContainsKey(langId))
+            if (!conditionVariants.ContainsKey(langId))
             {
                 return null;
             }
-            list = dictionary[langId];
-            element2 = null;
+            variants = conditionVariants[langId];
+            firstElement = null;
             element = null;
-            list2 = new List<DiscountGUITreeElement>();
-            num = 0;
+            elements = new List<DiscountGUITreeElement>();
+            maxLevel = 0;
             // Fragment conformance lets the post hold several top-level elements.
             settings = new XmlReaderSettings {
                 ConformanceLevel = ConformanceLevel.Fragment,
@@ -206,8 +206,8 @@ namespace Nordenex.Catalog
                 {
                     if (reader.NodeType == XmlNodeType.Element)
                     {
-                        string key = reader.Name;
-                        if (key == "op")
+                        string elementName = reader.Name;
+                        if (elementName == "op")
                         {
                             element = new DiscountGUITreeElement();
                             if (reader.MoveToAttribute("typeId"))
@@ -215,42 +215,42 @@ namespace Nordenex.Catalog
                                 element.TypeId = reader.Value;
                                 reader.MoveToElement();
                             }
-                            if (element2 == null)
+                            if (firstElement == null)
                             {
-                                element2 = element;
+                                firstElement = element;
                             }
                             // GetAttribute returns null for a missing attribute, so ToString
                             // throws. This makes parentId and id required on every op, and type
                             // required on every value.
                             element.ParentId = reader.GetAttribute("parentId").ToString();
                             element.Id = reader.GetAttribute("id").ToString();
-                            str3 = reader.GetAttribute("group");
+                            groupText = reader.GetAttribute("group");
                             // A missing group attribute counts as false. The comparison ignores
                             // case, so "TRUE" also counts as true.
-                            element.IsGroup = string.Equals(str3 ?? "false", "true", StringComparison.OrdinalIgnoreCase);
+                            element.IsGroup = string.Equals(groupText ?? "false", "true", StringComparison.OrdinalIgnoreCase);
                         }
-                        else if (key == "value")
+                        else if (elementName == "value")
                         {
-                            str = reader.GetAttribute("type").ToString();
-                            str2 = reader.ReadString();
+                            valueType = reader.GetAttribute("type").ToString();
+                            valueText = reader.ReadString();
                             // Values that fail int or decimal parsing are skipped rather than
                             // stored. The control count check during pruning then removes the
                             // condition.
-                            if ((str == "ProductElementId") || (str == "ProductSectionId") || (str == "ProductCatalogId"))
+                            if ((valueType == "ProductElementId") || (valueType == "ProductSectionId") || (valueType == "ProductCatalogId"))
                             {
-                                if (!int.TryParse(str2, out num2))
+                                if (!int.TryParse(valueText, out intValue))
                                 {
                                     continue;
                                 }
                             }
-                            else if (str == "Input_decimal")
+                            else if (valueType == "Input_decimal")
                             {
-                                if (!decimal.TryParse(str2, out num3))
+                                if (!decimal.TryParse(valueText, out decimalValue))
                                 {
                                     continue;
                                 }
                             }
-                            element.Values.Add(str, str2);
+                            element.Values.Add(valueType, valueText);
                         }
                     }
                     // An op is accepted only when its values block closes holding at least one
@@ -263,71 +263,71 @@ namespace Nordenex.Catalog
                         // up the current element's parent. A parent is found only if it was
                         // accepted earlier in the post; otherwise Parent stays null and the
                         // element is kept with no parent.
-                        DiscountGUITreeElement element4 = list2.Find(match ?? (match = x => x.Id == element.ParentId));
-                        element.Parent = element4;
-                        if (element4 != null)
+                        DiscountGUITreeElement parent = elements.Find(parentMatch ?? (parentMatch = x => x.Id == element.ParentId));
+                        element.Parent = parent;
+                        if (parent != null)
                         {
-                            element4.Children.Add(element);
+                            parent.Children.Add(element);
                         }
-                        if (element.Level > num)
+                        if (element.Level > maxLevel)
                         {
-                            num = element.Level;
+                            maxLevel = element.Level;
                         }
-                        list2.Add(element);
+                        elements.Add(element);
                     }
                 } while (reader.Read());
             }
             // Prune from the deepest level up. A group whose children were all removed at a deeper
             // level is then already empty when its own level is reached, so it is removed too.
-            for (int i = num; i >= 0; i--)
+            for (int i = maxLevel; i >= 0; i--)
             {
                 // The cached predicate reads i when it is called. A for loop has one i shared by
                 // all iterations, so reusing the predicate still matches the current level.
-                list3 = list2.FindAll(predicate2 ?? (predicate2 = x => x.Level == i));
-                foreach (DiscountGUITreeElement element5 in list3)
+                levelElements = elements.FindAll(levelMatch ?? (levelMatch = x => x.Level == i));
+                foreach (DiscountGUITreeElement levelElement in levelElements)
                 {
-                    if (element5.IsGroup && (element5.Children.Count == 0))
+                    if (levelElement.IsGroup && (levelElement.Children.Count == 0))
                     {
-                        if (element5.Parent != null)
+                        if (levelElement.Parent != null)
                         {
-                            element5.Parent.Children.Remove(element5);
+                            levelElement.Parent.Children.Remove(levelElement);
                         }
-                        list2.Remove(element5);
+                        elements.Remove(levelElement);
                     }
                     // Variants are matched by TypeId ignoring case.
-                    variant = list.Find(x => x.TypeId.Equals(element5.TypeId, StringComparison.OrdinalIgnoreCase));
-                    num4 = 0;
-                    if ((variant != null) && !element5.IsGroup)
+                    variant = variants.Find(x => x.TypeId.Equals(levelElement.TypeId, StringComparison.OrdinalIgnoreCase));
+                    requiredValueCount = 0;
+                    if ((variant != null) && !levelElement.IsGroup)
                     {
                         foreach (BXDiscountControl control in variant.Control)
                         {
                             if (!control.TypeId.Equals("String", StringComparison.OrdinalIgnoreCase))
                             {
-                                num4++;
+                                requiredValueCount++;
                             }
                         }
                         // Remove a condition that has fewer values than its variant has non-String
                         // controls. For example, three controls with one String need two values,
                         // so a single value dropped by a failed number parse is enough to remove
                         // it.
-                        if (num4 > element5.Values.Count)
+                        if (requiredValueCount > levelElement.Values.Count)
                         {
-                            if (element5.Parent != null)
+                            if (levelElement.Parent != null)
                             {
-                                element5.Parent.Children.Remove(element5);
+                                levelElement.Parent.Children.Remove(levelElement);
                             }
-                            list2.Remove(element5);
+                            elements.Remove(levelElement);
                         }
                     }
                 }
             }
-            if (list2.Count == 0)
+            if (elements.Count == 0)
             {
                 return null;
             }
             // Returns the first accepted element still in the list. Returns null when everything
             // was pruned.
-            return list2[0];
+            return elements[0];
         }
 
         /// <summary>
@@ -338,33 +338,33 @@ namespace Nordenex.Catalog
         private static string ParseDoubleOperator(XmlNode node)
         {
             Dictionary<string, string> values = new Dictionary<string, string>();
-            string str;
-            XmlNode node2 = node.ChildNodes[0];
-            string str2 = "";
-            string str3 = "";
-            XmlAttribute attribute = node2.Attributes["kind"];
+            string children;
+            XmlNode leftOperand = node.ChildNodes[0];
+            string valueKey = "";
+            string operatorKey = "";
+            XmlAttribute kindAttribute = leftOperand.Attributes["kind"];
             // A left operand of kind paramProp or paramGroupProp stores its operator under
             // LogicalIs; all others use NumberOperators. These are the keys WriteNode reads.
-            if ((attribute != null) && ((attribute.Value == "paramProp") || (attribute.Value == "paramGroupProp")))
+            if ((kindAttribute != null) && ((kindAttribute.Value == "paramProp") || (kindAttribute.Value == "paramGroupProp")))
             {
-                str3 = "LogicalIs";
+                operatorKey = "LogicalIs";
             }
-            if (string.IsNullOrEmpty(str3))
+            if (string.IsNullOrEmpty(operatorKey))
             {
-                str3 = "NumberOperators";
+                operatorKey = "NumberOperators";
             }
-            values.Add(str3, node.Name);
+            values.Add(operatorKey, node.Name);
             // Product id properties key their constant by their own name. Otherwise the key comes
             // from the operator, then from the operand's text, and it stays "" when neither is
             // listed.
-            if (node2.InnerText == "ProductElementId" || node2.InnerText == "ProductSectionId" || node2.InnerText == "ProductCatalogId")
-                str2 = node2.InnerText;
+            if (leftOperand.InnerText == "ProductElementId" || leftOperand.InnerText == "ProductSectionId" || leftOperand.InnerText == "ProductCatalogId")
+                valueKey = leftOperand.InnerText;
             else if (OperatorsToType.ContainsKey(node.Name))
-                str2 = OperatorsToType[node.Name];
-            else if (OperatorsToType.ContainsKey(node2.InnerText))
-                str2 = OperatorsToType[node2.InnerText];
-            ParseConstantEntity(node.ChildNodes[1], values, str2);
-            return ParseTypeEntity(node.ChildNodes[0], false, values, str2, out str);
+                valueKey = OperatorsToType[node.Name];
+            else if (OperatorsToType.ContainsKey(leftOperand.InnerText))
+                valueKey = OperatorsToType[leftOperand.InnerText];
+            ParseConstantEntity(node.ChildNodes[1], values, valueKey);
+            return ParseTypeEntity(node.ChildNodes[0], false, values, valueKey, out children);
         }
 
         /// <summary>
@@ -377,25 +377,25 @@ namespace Nordenex.Catalog
         private static string ParseTypeEntity(XmlNode node, bool isRoot, Dictionary<string, string> values, string key, out string children)
         {
             StringBuilder builder = new StringBuilder();
-            bool flag = false;
+            bool isGroup = false;
             if (node.ChildNodes.Count > 0)
             {
                 if (TagToTypeId.TryGetValue(node.Name, out children))
                 {
-                    flag = children.EndsWith("Group");
+                    isGroup = children.EndsWith("Group");
                 }
-                foreach (XmlNode node2 in node.ChildNodes)
+                foreach (XmlNode childNode in node.ChildNodes)
                 {
-                    if (node2.NodeType == XmlNodeType.Element)
+                    if (childNode.NodeType == XmlNodeType.Element)
                     {
-                        string str;
-                        if (TagToTypeId.TryGetValue(node2.Name, out str))
+                        string childTypeId;
+                        if (TagToTypeId.TryGetValue(childNode.Name, out childTypeId))
                         {
-                            builder.Append(flag ? ParseTypeEntity(node2, false, new Dictionary<string, string>(), "", out children) : ParseDoubleOperator(node2)).Append(",");
+                            builder.Append(isGroup ? ParseTypeEntity(childNode, false, new Dictionary<string, string>(), "", out children) : ParseDoubleOperator(childNode)).Append(",");
                         }
                         else
                         {
-                            builder.Append(ParseDoubleOperator(node2)).Append(",");
+                            builder.Append(ParseDoubleOperator(childNode)).Append(",");
                         }
                     }
                 }
@@ -404,24 +404,24 @@ namespace Nordenex.Catalog
                     builder.Remove(builder.Length - 1, 1);
                 }
             }
-            XmlAttribute attribute = node.Attributes["name"];
-            if (attribute != null)
+            XmlAttribute nameAttribute = node.Attributes["name"];
+            if (nameAttribute != null)
             {
                 // Stored under the value key plus "Name". For example, the ProductSectionId name
                 // goes to "ProductSectionIdName", the key WriteNode reads back.
-                values.Add(key + "Name", attribute.Value);
+                values.Add(key + "Name", nameAttribute.Value);
             }
-            XmlAttribute attribute2 = node.Attributes["condition"];
-            if (attribute2 != null)
+            XmlAttribute conditionAttribute = node.Attributes["condition"];
+            if (conditionAttribute != null)
             {
                 // The condition must be a key of OperatorsToType or the lookup throws. "All" or
                 // "Any" lands under "All", and "True" or "False" under "True". Dictionary.Add
                 // throws if that key is already present.
-                values.Add(OperatorsToType[attribute2.Value], attribute2.Value);
+                values.Add(OperatorsToType[conditionAttribute.Value], conditionAttribute.Value);
             }
             if (OperatorsToType.ContainsKey(node.Name))
             {
-                if (flag)
+                if (isGroup)
                 {
                     values.Add(OperatorsToType[node.Name], node.Name);
                 }
@@ -432,7 +432,7 @@ namespace Nordenex.Catalog
             }
             children = builder.ToString();
             // The TagToTypeId indexer throws for a tag or text it does not list.
-            return string.Format("{{ typeId:'{0}', values:{1}, children:[{2}], showDeleteButton:{3}}}", new object[] { TagToTypeId[flag ? node.Name : node.InnerText], ValuesToJSON(values), children, isRoot ? "false" : "true" });
+            return string.Format("{{ typeId:'{0}', values:{1}, children:[{2}], showDeleteButton:{3}}}", new object[] { TagToTypeId[isGroup ? node.Name : node.InnerText], ValuesToJSON(values), children, isRoot ? "false" : "true" });
         }
 
         private static void ParseConstantEntity(XmlNode node, Dictionary<string, string> values, string key)
@@ -447,23 +447,23 @@ namespace Nordenex.Catalog
                 return string.Empty;
             }
             StringBuilder builder = new StringBuilder();
-            StringBuilder builder2 = new StringBuilder();
+            StringBuilder childrenBuilder = new StringBuilder();
             string name = node.Name;
             switch (name)
             {
                 case "All":
                 case "Any":
-                    foreach (XmlNode node2 in node.ChildNodes)
+                    foreach (XmlNode childNode in node.ChildNodes)
                     {
-                        builder2.Append(RuleNodeToJSON(node2, false, null)).Append(",");
+                        childrenBuilder.Append(RuleNodeToJSON(childNode, false, null)).Append(",");
                     }
-                    if (builder2.Length > 0)
+                    if (childrenBuilder.Length > 0)
                     {
-                        builder2.Remove(builder2.Length - 1, 1);
+                        childrenBuilder.Remove(childrenBuilder.Length - 1, 1);
                     }
                     // The first attribute is taken as the group's condition, so a group element
                     // needs at least one attribute.
-                    builder.AppendFormat("{{ typeId:'ConditionGroup', values:{0}, children:[{1}], showDeleteButton:{2}}}", string.Format("{{All:'{0}', True:'{2}'}}", EncodeJsString(node.Name), node.Attributes[0].Name, EncodeJsString(node.Attributes[0].Value)), builder2.ToString(), isRoot ? "false" : "true");
+                    builder.AppendFormat("{{ typeId:'ConditionGroup', values:{0}, children:[{1}], showDeleteButton:{2}}}", string.Format("{{All:'{0}', True:'{2}'}}", EncodeJsString(node.Name), node.Attributes[0].Name, EncodeJsString(node.Attributes[0].Value)), childrenBuilder.ToString(), isRoot ? "false" : "true");
                     break;
                 case "Equal":
                 case "NotEqual":
@@ -473,10 +473,10 @@ namespace Nordenex.Catalog
                     values.Add("LogicalInt", node.Name);
                     // These operators need two children: the property entity first, then the
                     // constant.
-                    XmlNode node3 = node.ChildNodes[0];
-                    XmlNode namedItem = node3.Attributes.GetNamedItem("name");
-                    XmlNode node5 = node.ChildNodes[1];
-                    builder.AppendFormat("{{ typeId:'{0}', values: {{{1}}}, children:[] }}", EncodeJsString(node3.InnerText), string.Format("LogicalIs:'{0}', '{1}':'{2}' {3}", new object[] { EncodeJsString(node.Name), EncodeJsString(node3.InnerText), EncodeJsString(node5.InnerText), (namedItem != null) ? (",'" + EncodeJsString(node3.InnerText) + "Name':'" + EncodeJsString(namedItem.InnerText) + "'") : "" }));
+                    XmlNode propertyNode = node.ChildNodes[0];
+                    XmlNode nameAttribute = propertyNode.Attributes.GetNamedItem("name");
+                    XmlNode constantNode = node.ChildNodes[1];
+                    builder.AppendFormat("{{ typeId:'{0}', values: {{{1}}}, children:[] }}", EncodeJsString(propertyNode.InnerText), string.Format("LogicalIs:'{0}', '{1}':'{2}' {3}", new object[] { EncodeJsString(node.Name), EncodeJsString(propertyNode.InnerText), EncodeJsString(constantNode.InnerText), (nameAttribute != null) ? (",'" + EncodeJsString(propertyNode.InnerText) + "Name':'" + EncodeJsString(nameAttribute.InnerText) + "'") : "" }));
                     break;
             }
             return builder.ToString();
@@ -488,9 +488,8 @@ namespace Nordenex.Catalog
             {
                 return string.Empty;
             }
-            string str;
-            string str2 = ParseTypeEntity(node, true, new Dictionary<string, string>(), "", out str);
-            return str2;
+            string children;
+            return ParseTypeEntity(node, true, new Dictionary<string, string>(), "", out children);
         }
 
         /// <summary>
@@ -505,9 +504,9 @@ namespace Nordenex.Catalog
             }
             StringBuilder builder = new StringBuilder();
             builder.Append("{");
-            foreach (string text in values.Keys)
+            foreach (string key in values.Keys)
             {
-                builder.AppendFormat("{0}:'{1}',", text, EncodeJsString(values[text]));
+                builder.AppendFormat("{0}:'{1}',", key, EncodeJsString(values[key]));
             }
             if (builder.Length > 1)
             {
@@ -554,9 +553,9 @@ namespace Nordenex.Catalog
                 case "ConditionGroup":
                     writer.WriteStartElement(node.Values["All"]);
                     writer.WriteAttributeString("condition", node.Values["True"]);
-                    foreach (DiscountGUITreeElement element2 in node.Children)
+                    foreach (DiscountGUITreeElement child in node.Children)
                     {
-                        WriteNode(writer, element2, false);
+                        WriteNode(writer, child, false);
                     }
                     writer.WriteEndElement();
                     break;
@@ -567,11 +566,11 @@ namespace Nordenex.Catalog
                     writer.WriteStartElement(node.Values["NumberOperators"]);
                     writer.WriteStartElement("TotalSum");
                     writer.WriteAttributeString("condition", node.Values["All"]);
-                    foreach (DiscountGUITreeElement element3 in node.Children)
+                    foreach (DiscountGUITreeElement child in node.Children)
                     {
                         // Conditions inside a sum or quantity group are written with kind
                         // paramGroupProp instead of paramProp.
-                        WriteNode(writer, element3, true);
+                        WriteNode(writer, child, true);
                     }
                     writer.WriteEndElement();
                     writer.WriteStartElement("Entity");
@@ -585,8 +584,8 @@ namespace Nordenex.Catalog
                     writer.WriteStartElement(node.Values["NumberOperators"]);
                     writer.WriteStartElement("TotalQuantity");
                     writer.WriteAttributeString("condition", node.Values["All"]);
-                    foreach (DiscountGUITreeElement element in node.Children)
-                        WriteNode(writer, element, true);
+                    foreach (DiscountGUITreeElement child in node.Children)
+                        WriteNode(writer, child, true);
                     writer.WriteEndElement();
                     writer.WriteStartElement("Entity");
                     writer.WriteAttributeString("kind", "constant");
