@@ -73,10 +73,10 @@ namespace Nordenex
 						return compare;
 
 					// compare query strings (sort each query expression by the expression itself)
-					string xquery1 = string.IsNullOrEmpty(xquery) ? string.Empty : GetUniformedQueryString(xquery);
-					string yquery1 = string.IsNullOrEmpty(yquery) ? string.Empty : GetUniformedQueryString(yquery);
+					string xUniformQuery = string.IsNullOrEmpty(xquery) ? string.Empty : GetUniformedQueryString(xquery);
+					string yUniformQuery = string.IsNullOrEmpty(yquery) ? string.Empty : GetUniformedQueryString(yquery);
 
-					compare = string.Compare(xquery1, yquery1, StringComparison.InvariantCulture);
+					compare = string.Compare(xUniformQuery, yUniformQuery, StringComparison.InvariantCulture);
 					return compare;
 				}
 			}
@@ -1413,13 +1413,13 @@ namespace Nordenex
 
 								// Keys returned in dictionaries are normalised like request
 								// addresses. A key that is empty after trimming is stored as "".
-								string key2 = BXPath.TrimStart(kvp.Key);
-								if (!string.IsNullOrEmpty(key2))
-									key2 = PrepareUriParameter(siteId, key2);
+								string normalizedKey = BXPath.TrimStart(kvp.Key);
+								if (!string.IsNullOrEmpty(normalizedKey))
+									normalizedKey = PrepareUriParameter(siteId, normalizedKey);
 
-								if (!itemCollection.ContainsKey(key2))
+								if (!itemCollection.ContainsKey(normalizedKey))
 								{
-									itemCollection.Add(key2, new BXUriItemCollection(resultMenuItemCollection, paramValue.VaryByQuery, paramValue.ParentLevelUri));
+									itemCollection.Add(normalizedKey, new BXUriItemCollection(resultMenuItemCollection, paramValue.VaryByQuery, paramValue.ParentLevelUri));
 								}
 							}
 
@@ -1448,25 +1448,25 @@ namespace Nordenex
 		{
 			// A path that is not app-relative falls back to the application root folder.
 			string rv = (!string.IsNullOrEmpty(path) && VirtualPathUtility.IsAppRelative(path)) ? path : VirtualPathUtility.AppendTrailingSlash("~");
-			string str2 = HostingEnvironment.MapPath(rv);
+			string physicalPath = HostingEnvironment.MapPath(rv);
 
-			string str3 = string.Empty;
-			string str4 = string.Empty;
-			if (string.Equals(Path.GetFileName(str2), "default.aspx", StringComparison.InvariantCultureIgnoreCase))
+			string folderVirtualPath = string.Empty;
+			string folderPhysicalPath = string.Empty;
+			if (string.Equals(Path.GetFileName(physicalPath), "default.aspx", StringComparison.InvariantCultureIgnoreCase))
 			{
-				str3 = VirtualPathUtility.GetDirectory(rv);
-				str4 = Path.GetDirectoryName(str2);
+				folderVirtualPath = VirtualPathUtility.GetDirectory(rv);
+				folderPhysicalPath = Path.GetDirectoryName(physicalPath);
 			}
 			else
 			{
-				str3 = rv;
-				str4 = str2;
+				folderVirtualPath = rv;
+				folderPhysicalPath = physicalPath;
 			}
 
-			string dummy = menuType + ".menu";
-			string menuFileNameRelative = VirtualPathUtility.Combine(VirtualPathUtility.AppendTrailingSlash(str3), dummy);
+			string menuFileShortName = menuType + ".menu";
+			string menuFileNameRelative = VirtualPathUtility.Combine(VirtualPathUtility.AppendTrailingSlash(folderVirtualPath), menuFileShortName);
 
-			string menuFileName = Path.Combine(str4, dummy);
+			string menuFileName = Path.Combine(folderPhysicalPath, menuFileShortName);
 
 			if (!File.Exists(menuFileName))
 			{
@@ -1706,7 +1706,7 @@ namespace Nordenex
 				// lock can see the root without children.
 				siteMap[siteId] = result;
 
-				BXPublicMenuItemCollection result1 = null;
+				BXPublicMenuItemCollection mergedCollection = null;
 				BXPublicMenuItemCollection coll = null;
 				BXPublicMenuItemCollection collMenu = null;
 
@@ -1725,13 +1725,13 @@ namespace Nordenex
 							if (collMenu.Count > 0)
 							{
 								// we have to create new collection because current one will be changed
-								if (result1 == null)
+								if (mergedCollection == null)
 								{
-									result1 = new BXPublicMenuItemCollection();
-									result1.AddRange(coll);
+									mergedCollection = new BXPublicMenuItemCollection();
+									mergedCollection.AddRange(coll);
 								}
 
-								result1.AddRange(collMenu);
+								mergedCollection.AddRange(collMenu);
 							}
 						}
 
@@ -1758,7 +1758,7 @@ namespace Nordenex
 
 				}
 
-				item.Children = result1 != null ? result1 : coll;
+				item.Children = mergedCollection != null ? mergedCollection : coll;
 			}
 			return result;
 		}
@@ -1839,7 +1839,7 @@ namespace Nordenex
 				throw new ArgumentOutOfRangeException("uri", BXLoc.GetModuleMessage("main", "PublicMenu.Exception.CouldNotFindSiteForSpecifiedUri"));
 			}
 
-			string filePath1 = BXUri.ToRelativeUri(BXPath.GetDirectory(relativePath));
+			string directoryUri = BXUri.ToRelativeUri(BXPath.GetDirectory(relativePath));
 			string menuType = Path.GetFileNameWithoutExtension(filePath);
 
 			string siteId = site.TextEncoder.Decode(site.Id);
@@ -1862,7 +1862,7 @@ namespace Nordenex
 			{
 					throw new ArgumentOutOfRangeException("menuType", BXLoc.GetModuleMessage("main", "PublicMenu.Exception.CouldNotFindMenuTypeOnSite"));
 			}
-			this.ClearMenu(siteId, menuType, filePath1, false);
+			this.ClearMenu(siteId, menuType, directoryUri, false);
 		}
 
 		/// <summary>
@@ -2404,8 +2404,8 @@ namespace Nordenex
 					return -1;
 				}
 
-				string normalized1 = BXUri.TrimEnd(itemUri.Remove(index));
-				if (!BXPath.EqualsWithSlashAndDefault(normalized1, uriPath))
+				string itemUriPath = BXUri.TrimEnd(itemUri.Remove(index));
+				if (!BXPath.EqualsWithSlashAndDefault(itemUriPath, uriPath))
 				{
 					return -1;
 				}

@@ -427,14 +427,14 @@ namespace SiteUpdater
 		#endregion
 
 		#region Event definitions
-		private DownloadCompleteEventHandler ad;
+		private DownloadCompleteEventHandler downloadCompleteHandler;
 		#region Download complete event details.
 		internal event DownloadCompleteEventHandler OnDownloadComplete
 		{
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			add { ad = (DownloadCompleteEventHandler)Delegate.Combine(ad, value); }
+			add { downloadCompleteHandler = (DownloadCompleteEventHandler)Delegate.Combine(downloadCompleteHandler, value); }
 			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove { ad = (DownloadCompleteEventHandler)Delegate.Remove(ad, value); }
+			remove { downloadCompleteHandler = (DownloadCompleteEventHandler)Delegate.Remove(downloadCompleteHandler, value); }
 		}
 		#endregion
 
@@ -501,7 +501,7 @@ namespace SiteUpdater
 			if (!this.updaterThread.IsAlive)
 			{
 				updater.Log.AddMessage("BXDownloader.Start, Thread Starting");
-				this.updaterThread.Start((object)null);
+				this.updaterThread.Start(null);
 				this.updaterThread.Join();
 			}
 		}
@@ -631,13 +631,13 @@ namespace SiteUpdater
 			{
 			}
 
-			if (this.ad != null)
+			if (this.downloadCompleteHandler != null)
 			{
 				if (this.updateEventArgs.ErrorMessage == "")
 				{
 					this.updateEventArgs.ErrorMessage = "Unknown Error";
 				}
-				this.ad(this, this.updateEventArgs);
+				this.downloadCompleteHandler(this, this.updateEventArgs);
 			}
 
 			this.Stop();
@@ -733,14 +733,14 @@ namespace SiteUpdater
 			XPathNavigator filesNode = nav.SelectSingleNode("/DATA/FILES");
 			if (filesNode != null)
 			{
-				string str1 = filesNode.GetAttribute("COUNT", "");
-				string str2 = filesNode.GetAttribute("SIZE", "");
+				string countText = filesNode.GetAttribute("COUNT", "");
+				string sizeText = filesNode.GetAttribute("SIZE", "");
 
-				if (!int.TryParse(str1, out numberOfFiles))
+				if (!int.TryParse(countText, out numberOfFiles))
 				{
 					throw new Exception("Bad description format [10]");
 				}
-				if (!int.TryParse(str2, out totalSizeOfFiles))
+				if (!int.TryParse(sizeText, out totalSizeOfFiles))
 				{
 					throw new Exception("Bad description format [11]");
 				}
@@ -1023,23 +1023,23 @@ namespace SiteUpdater
 						ASCIIEncoding enc1 = new ASCIIEncoding();
 						itemData = enc1.GetString(itemDataBuffer);
 
-						string[] dd = itemData.Split('|');
+						string[] itemFields = itemData.Split('|');
 
 						int itemFileSize; /* size of the file found in the item data */
-						if (!int.TryParse(dd[0], out itemFileSize))
+						if (!int.TryParse(itemFields[0], out itemFileSize))
 						{
 							throw new Exception("Bad file format [03]");
 						}
 
 						string itemFileName; /* name of the file found in the item data */
-						itemFileName = dd[1];
+						itemFileName = itemFields[1];
 						if (string.IsNullOrEmpty(itemFileName))
 						{
 							throw new Exception("Bad file format [04]");
 						}
 
 						uint itemSourceCRC; /* crc value read from source */
-						if (!uint.TryParse(dd[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out itemSourceCRC))
+						if (!uint.TryParse(itemFields[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out itemSourceCRC))
 						{
 							throw new Exception("Bad file format [04-1]");
 						}

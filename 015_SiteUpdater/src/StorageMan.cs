@@ -156,11 +156,11 @@ namespace SiteUpdater
 				}
 			}
 
-			var files2 = files;
+			var previousFiles = files;
 			files = new BXUpdaterList<BXUpdaterStorageFile>();
-			for (int i = 0; i < files2.Count; i++)
-				if (files2[i] != null)
-					files.Add(files2[i]);
+			for (int i = 0; i < previousFiles.Count; i++)
+				if (previousFiles[i] != null)
+					files.Add(previousFiles[i]);
 
 			Update();
 		}

@@ -228,24 +228,24 @@ namespace Nordenex.DataLayer
                     this._path = new BXJoinedEntityPath();
                 this._path.SetByField(field);
 
-                BXJoinedEntityMapper mapper1 = null;
+                BXJoinedEntityMapper segmentMapper = null;
                 BXJoinedEntityMapper mapperTop = null;
 
                 // Walks the path from its first segment; e.g. for "a/b/c" it looks at "a", "a/b"
                 // and "a/b/c".
                 for (int i = 0; i < this._path.Length; i++)
                 {
-                    string _p = this._path.ToString(i + 1);
+                    string subPath = this._path.ToString(i + 1);
                     // Descending stops at the first one-to-many or many-to-many mapper; deeper
                     // segments are stored under that mapper.
                     if (mapper == null || mapper.Relationship == BXSchemeRelationship.OneToOne)
                     {
                         //запоминается предыдущий маппер
-                        if (mapper1 != null)
-                            mapperTop = mapper1;
+                        if (segmentMapper != null)
+                            mapperTop = segmentMapper;
 
-                        mapper1 = this.FindByPath<BXJoinedEntityMapper>(_p);
-                        if (mapper1 == null)
+                        segmentMapper = this.FindByPath<BXJoinedEntityMapper>(subPath);
+                        if (segmentMapper == null)
                         {
                             BXSchemeRelationship relationship = BXSchemeRelationship.Undefined;
                             if (assignTo.IsDynamic)
@@ -254,7 +254,7 @@ namespace Nordenex.DataLayer
                             }
                             else
                             {
-                                relationship = this._rootScheme.GetRelationship(_p);
+                                relationship = this._rootScheme.GetRelationship(subPath);
                                 // A segment unknown to the root scheme is looked up by its own
                                 // name in the scheme of the mapper above it.
                                 if (relationship == BXSchemeRelationship.Undefined && mapperTop != null && mapperTop.GetScheme() != null)
@@ -265,24 +265,24 @@ namespace Nordenex.DataLayer
                             {
                                 // Custom-entity paths get a BXCustomEntityMapper; other one-to-one
                                 // joins get a state-injection mapper.
-                                mapper1 = (BXSchemeBase.IsCustomEntityPath(_p)) ? (BXJoinedEntityMapper) new BXCustomEntityMapper(_p) : (BXJoinedEntityMapper) new BXJoinedEntityStateInjectionMapper(_p);
+                                segmentMapper = (BXSchemeBase.IsCustomEntityPath(subPath)) ? (BXJoinedEntityMapper) new BXCustomEntityMapper(subPath) : (BXJoinedEntityMapper) new BXJoinedEntityStateInjectionMapper(subPath);
                             }
                             else if (relationship == BXSchemeRelationship.OneToMany || relationship == BXSchemeRelationship.ManyToMany)
                             {
-                                mapper1 = new BXJoinedEntityStateXmlMapper(_p, relationship);
+                                segmentMapper = new BXJoinedEntityStateXmlMapper(subPath, relationship);
                             }
                             else
                                 throw new System.InvalidOperationException(string.Format("Relationship '{0}' is not supported in current context", relationship.ToString("F")));
 
                             if (assignTo.IsDynamic)
-                                mapper1.SetScheme(assignTo.JoinScheme);
+                                segmentMapper.SetScheme(assignTo.JoinScheme);
 
-                            mapper1.TopMapper = mapperTop;
+                            segmentMapper.TopMapper = mapperTop;
                             // Added so later fields on the same path reuse it.
-                            this.Add(mapper1); //cache builded mapper					
+                            this.Add(segmentMapper); //cache builded mapper					
                         }
 
-                        mapper = mapper1;
+                        mapper = segmentMapper;
                     }
                 }
 

@@ -73,14 +73,14 @@ namespace Nordenex.Modules
         /// </summary>
         public static BXAdminMenuItemCollection MakeMenuTree(BXAdminMenuItemCollection menuCollection)
         {
-            BXAdminMenuItemCollection res = new BXAdminMenuItemCollection();
+            BXAdminMenuItemCollection roots = new BXAdminMenuItemCollection();
 
             LinkedList<BXAdminMenuItem> menuList = new LinkedList<BXAdminMenuItem>(menuCollection);
             Dictionary<string, BXAdminMenuItem> items = new Dictionary<string, BXAdminMenuItem>();
 
             // A pass that binds nothing ends the loop. Items whose parent never appears are then
             // left out of the result, and a parent cycle cannot loop forever.
-            bool first = false, was_bind = true;
+            bool isBound = false, was_bind = true;
             while (menuList.Count > 0 && was_bind != false)
             {
                 was_bind = false;
@@ -89,22 +89,22 @@ namespace Nordenex.Modules
                 // listed before its parent is bound in a later pass.
                 do
                 {
-                    first = false;
+                    isBound = false;
                     if (string.IsNullOrEmpty(node.Value.ParentItem))
                     {
-                        res.Add(node.Value);
+                        roots.Add(node.Value);
                         // A repeated ItemId makes Dictionary.Add throw, so item ids must be unique
                         // across all modules.
                         items.Add(node.Value.ItemId, node.Value);
-                        first = true;
+                        isBound = true;
                     }
                     else if (items.ContainsKey(node.Value.ParentItem))
                     {
                         items[node.Value.ParentItem].Children.Add(node.Value);
                         items.Add(node.Value.ItemId, node.Value);
-                        first = true;
+                        isBound = true;
                     }
-                    if (first)
+                    if (isBound)
                     {
                         menuList.Remove(node);
                         was_bind = true;
@@ -116,13 +116,13 @@ namespace Nordenex.Modules
             
             // Only roots that have children are returned. A top-level item without sub-items is
             // dropped from the menu.
-            BXAdminMenuItemCollection res1 = new BXAdminMenuItemCollection();
-            for (int i = 0; i < res.Count; i++)
+            BXAdminMenuItemCollection result = new BXAdminMenuItemCollection();
+            for (int i = 0; i < roots.Count; i++)
             {
-                if (res[i].Children.Count > 0)
-                    res1.Add(res[i]);
+                if (roots[i].Children.Count > 0)
+                    result.Add(roots[i]);
             }
-            return res1;
+            return result;
         }
 
         /// <summary>
@@ -230,19 +230,19 @@ namespace Nordenex.Modules
             if (menuItem.Children.Count > 0)
                 sections.Add(menuItem.ItemId);
 
-            bool res = false;
+            bool isActive = false;
             // An item chosen with SetSelected for this request takes priority over URL matching.
             string selected = HttpContext.Current.Items.Contains(SelectedKey) ? HttpContext.Current.Items[SelectedKey] as string : null;
             if (selected != null && menuItem.ItemId == selected)
             {
-                res = true;
+                isActive = true;
             }
             else
             {
-                List<string> urs = new List<string>();
-                urs.Add(menuItem.Url);
+                List<string> urls = new List<string>();
+                urls.Add(menuItem.Url);
                 foreach (string addUrl in menuItem.AdditionalUrls)
-                    urs.Add(addUrl);
+                    urls.Add(addUrl);
 
                 // The application's virtual path is removed from the request path so it can be
                 // compared with menu URLs. For example, application "/site" and path
@@ -252,7 +252,7 @@ namespace Nordenex.Modules
                     !HttpContext.Current.Request.ApplicationPath.Equals("/", StringComparison.InvariantCultureIgnoreCase))
                     requestPath = HttpContext.Current.Request.Path.Substring(HttpContext.Current.Request.ApplicationPath.Length);
 
-                foreach (string url in urs)
+                foreach (string url in urls)
                 {
                     if (!String.IsNullOrEmpty(url))
                     {
@@ -268,7 +268,7 @@ namespace Nordenex.Modules
                         // the item active.
                         if (requestPath.StartsWith(testUrl, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            res = true;
+                            isActive = true;
                             break;
                         }
 
@@ -325,7 +325,7 @@ namespace Nordenex.Modules
 
                                 if (queryMatch)
                                 {
-                                    res = true;
+                                    isActive = true;
                                     break;
                                 }
                             }
@@ -336,17 +336,17 @@ namespace Nordenex.Modules
 
             // Children are searched even when this item already matched, so the deepest match
             // wins.
-            bool res1 = false;
+            bool childActive = false;
             foreach (BXAdminMenuItem item in menuItem.Children)
                 if (SearchActiveSectionsRecursive(item, sections, ref activeSections, ref activeMenuKey))
                 {
-                    res1 = true;
+                    childActive = true;
                     break;
                 }
 
             // The path is only recorded when no descendant matched. Otherwise the deeper match has
             // already recorded its own, longer path.
-            if (res && !res1)
+            if (isActive && !childActive)
             {
                 //If composite (non dynamic) item is active, the item must be included at activeSections 
                 if (menuItem.Children.Count == 0)
@@ -361,8 +361,8 @@ namespace Nordenex.Modules
             if (menuItem.Children.Count > 0)
                 sections.RemoveAt(sections.Count - 1);
 
-            if (!res)
-                return res1;
+            if (!isActive)
+                return childActive;
             return true;
         }
 

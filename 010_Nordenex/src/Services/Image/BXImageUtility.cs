@@ -366,11 +366,11 @@ namespace Nordenex.Services.Image
 				if (!Directory.Exists(dstDirPath))
 					Directory.CreateDirectory(dstDirPath);
 
-				ImageFormat dummy0 = null;
+				ImageFormat srcFormat = null;
 				int dummy1, dummy2;
 				if (File.Exists(srcFilePath))
 				{
-					using (Image resizedImage = Resize(srcFilePath, resizeWidth, resizeHeight, out dummy0, out dummy1, out dummy2))
+					using (Image resizedImage = Resize(srcFilePath, resizeWidth, resizeHeight, out srcFormat, out dummy1, out dummy2))
 					{
 						try
 						{
@@ -379,7 +379,7 @@ namespace Nordenex.Services.Image
 							// returned anyway.
 							using (FileStream sink = new FileStream(dstFilePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 							{
-								resizedImage.Save(sink, dummy0);
+								resizedImage.Save(sink, srcFormat);
 							}
 						}
 						catch { }

@@ -62,42 +62,41 @@ namespace Nordenex.Services.Text
 			if (String.IsNullOrEmpty(replacement))
 				replacement = "";
 
-			int p = 0;
-			int index1 = p;
-			int index2 = p;
-			int index3 = p;
+			int matchIndex = 0;
+			int outLength = 0;
+			int searchFrom = 0;
 			// Matches are found in the uppercased copies, but the text is copied from original, so
 			// the case of unmatched text is kept. This relies on each uppercased copy having the
 			// same length as its source.
-			string str1 = original.ToUpperInvariant();
-			string str2 = pattern.ToUpperInvariant();
+			string upperOriginal = original.ToUpperInvariant();
+			string upperPattern = pattern.ToUpperInvariant();
 			// The buffer is sized for the worst case, where every pattern-length slice of original
 			// is a match. Example: original 10 chars, pattern 2, replacement 5 gives 10 / 2 * 3 =
 			// 15 extra, so 25 chars. When the replacement is shorter, the growth is negative and
 			// Math.Max keeps the buffer at original.Length.
-			int num1 = original.Length / pattern.Length * (replacement.Length - pattern.Length);
-			char[] chArray = new char[original.Length + Math.Max(0, num1)];
+			int maxGrowth = original.Length / pattern.Length * (replacement.Length - pattern.Length);
+			char[] buffer = new char[original.Length + Math.Max(0, maxGrowth)];
 
-			while ((index1 = str1.IndexOf(str2, index3)) != -1)
+			while ((matchIndex = upperOriginal.IndexOf(upperPattern, searchFrom)) != -1)
 			{
-				for (int k = index3; k < index1; ++k)
-					chArray[index2++] = original[k];
+				for (int k = searchFrom; k < matchIndex; ++k)
+					buffer[outLength++] = original[k];
 
-				for (int index4 = 0; index4 < replacement.Length; ++index4)
-					chArray[index2++] = replacement[index4];
+				for (int j = 0; j < replacement.Length; ++j)
+					buffer[outLength++] = replacement[j];
 
-				index3 = index1 + pattern.Length;
+				searchFrom = matchIndex + pattern.Length;
 			}
 
-			// index3 is still 0 only when nothing matched, because any match moves it to at least
+			// searchFrom is still 0 only when nothing matched, because any match moves it to at least
 			// pattern.Length.
-			if (index3 == 0)
+			if (searchFrom == 0)
 				return original;
 
-			for (int k = index3; k < original.Length; ++k)
-				chArray[index2++] = original[k];
+			for (int k = searchFrom; k < original.Length; ++k)
+				buffer[outLength++] = original[k];
 
-			return new string(chArray, 0, index2);
+			return new string(buffer, 0, outLength);
 		}
 
 		/// <summary>
