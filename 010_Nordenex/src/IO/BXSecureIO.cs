@@ -116,10 +116,10 @@ namespace Nordenex.IO
 			// Normalises before classifying, so the same rights apply whether the caller passes a
 			// physical, absolute or relative form.
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
+			BXFileType fileType = BXFileInfo.GetFileType(path);
 			// A file counts as executable only when every bit of the Executable flag is set. Any
 			// other type falls back to the weaker non-executable right.
-			if ((extension & BXFileType.Executable) == BXFileType.Executable)
+			if ((fileType & BXFileType.Executable) == BXFileType.Executable)
 			{
 				CheckFileOperation(path, "ReadExecutable");
 			}
@@ -159,8 +159,8 @@ namespace Nordenex.IO
 			// Writing an executable needs its own right, so a user allowed to edit plain files
 			// cannot plant a server script.
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
-			if ((extension & BXFileType.Executable) == BXFileType.Executable)
+			BXFileType fileType = BXFileInfo.GetFileType(path);
+			if ((fileType & BXFileType.Executable) == BXFileType.Executable)
 			{
 				CheckFileOperation(path, "WriteExecutable");
 			}
@@ -181,8 +181,8 @@ namespace Nordenex.IO
 			// The content argument is never looked at. Only the path decides which write right is
 			// demanded.
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
-			if ((extension & BXFileType.Executable) == BXFileType.Executable)
+			BXFileType fileType = BXFileInfo.GetFileType(path);
+			if ((fileType & BXFileType.Executable) == BXFileType.Executable)
 			{
 				CheckFileOperation(path, "WriteExecutable");
 			}
@@ -220,8 +220,8 @@ namespace Nordenex.IO
 			// Uploads use separate rights from writes, so the same path can be writable yet closed
 			// to uploads.
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
-			if ((extension & BXFileType.Executable) == BXFileType.Executable)
+			BXFileType fileType = BXFileInfo.GetFileType(path);
+			if ((fileType & BXFileType.Executable) == BXFileType.Executable)
 			{
 				CheckFileOperation(path, "UploadExecutable");
 			}
@@ -293,9 +293,9 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
+			BXFileType fileType = BXFileInfo.GetFileType(path);
 			// Mirrors DemandRead but returns false where DemandRead would throw.
-			if ((extension & BXFileType.Executable) != BXFileType.Executable)
+			if ((fileType & BXFileType.Executable) != BXFileType.Executable)
 			{
 				return User.IsCanOperateFile(path, "ReadNonExecutable");
 			}
@@ -334,8 +334,8 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
-			if ((extension & BXFileType.Executable) != BXFileType.Executable)
+			BXFileType fileType = BXFileInfo.GetFileType(path);
+			if ((fileType & BXFileType.Executable) != BXFileType.Executable)
 			{
 				return User.IsCanOperateFile(path, "WriteNonExecutable");
 			}
@@ -356,8 +356,8 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
-			if ((extension & BXFileType.Executable) != BXFileType.Executable)
+			BXFileType fileType = BXFileInfo.GetFileType(path);
+			if ((fileType & BXFileType.Executable) != BXFileType.Executable)
 			{
 				return User.IsCanOperateFile(path, "WriteNonExecutable");
 			}
@@ -396,8 +396,8 @@ namespace Nordenex.IO
 			if (path == null)
 				throw new ArgumentNullException("path");
 			path = BXPath.ToVirtualRelativePath(path);
-			BXFileType extension = BXFileInfo.GetFileType(path);
-			if ((extension & BXFileType.Executable) != BXFileType.Executable)
+			BXFileType fileType = BXFileInfo.GetFileType(path);
+			if ((fileType & BXFileType.Executable) != BXFileType.Executable)
 			{
 				return User.IsCanOperateFile(path, "UploadNonExecutable");
 			}
@@ -905,7 +905,7 @@ namespace Nordenex.IO
 		/// </remarks>
 		public static DataView DirectoryList(string path, bool listFiles)
 		{
-			return DirectoryList(path, listFiles, null, (string[])null);
+			return DirectoryList(path, listFiles, null, null);
 		}
 		/// <summary>
 		/// Lists files and directories within specified folder.

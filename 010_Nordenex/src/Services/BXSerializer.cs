@@ -121,7 +121,7 @@ namespace Nordenex.Services
 
 		private static StringBuilder SerializeInternal(object obj, ArrayList hashes, bool xmlSafe)
 		{
-			StringBuilder str = new StringBuilder();
+			StringBuilder sb = new StringBuilder();
 
 			string type = (obj == null) ? "n" : GetTypeStr(obj.GetType());
 
@@ -130,11 +130,11 @@ namespace Nordenex.Services
 			switch (type[0])
 			{
 				case 'n':
-					return str.Append("n;");
+					return sb.Append("n;");
 				case 's':
                     if (type == "sqlGuid")
                     {
-                        return str.Append("sqlGuid:" + obj.ToString() + ";");
+                        return sb.Append("sqlGuid:" + obj.ToString() + ";");
                     }
 					string s = (string)obj;
 					if (xmlSafe)
@@ -144,78 +144,78 @@ namespace Nordenex.Services
 					}
 					// Backslash is escaped before the quote, so added escapes are not doubled. For
 					// example a"b becomes s:"a\"b";.
-					return str.Append("s:\"" + s.Replace(@"\", @"\\").Replace(@"""", @"\""") + "\";");
+					return sb.Append("s:\"" + s.Replace(@"\", @"\\").Replace(@"""", @"\""") + "\";");
 				case 'b':
-					return str.Append("b:" + (((bool) obj) == true ? "1" : "0") + ";");
+					return sb.Append("b:" + (((bool) obj) == true ? "1" : "0") + ";");
 				case 'i':
 					if (type == "i64")
-						return str.Append("i64:" + obj.ToString() + ";");
+						return sb.Append("i64:" + obj.ToString() + ";");
 					else
-						return str.Append("i:" + obj.ToString()+";");
+						return sb.Append("i:" + obj.ToString()+";");
 				case 'f':
-					return str.Append("f:" + Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture) + ";");
+					return sb.Append("f:" + Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture) + ";");
 				case 't':
 					// The invariant culture keeps the text parseable on a server with any regional
 					// settings.
 					string time = ((DateTime)obj).ToString(System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat);
-					return str.Append("t:\"" + time + "\";");
+					return sb.Append("t:\"" + time + "\";");
 				case 'a':
 					if (hashes.Contains(obj.GetHashCode()))
-						return str.Append("n;");
+						return sb.Append("n;");
 					hashes.Add(obj.GetHashCode());
-					Array ar = (Array)obj;
+					Array array = (Array)obj;
 					// The full nested tag and element count come before the items, for example
 					// "a:i:2:{i:1;i:2;};", so the reader can allocate the right element type.
-					str.AppendFormat(type + ":{0}:{{", ar.Length);
-					for (int i = 0; i < ar.Length; i++)
+					sb.AppendFormat(type + ":{0}:{{", array.Length);
+					for (int i = 0; i < array.Length; i++)
 					{
-						str.Append(SerializeInternal(ar.GetValue(i), hashes, xmlSafe));
+						sb.Append(SerializeInternal(array.GetValue(i), hashes, xmlSafe));
 					}
-					str.Append("};");
-					return str;
+					sb.Append("};");
+					return sb;
 				case 'l':
 					if (hashes.Contains(obj.GetHashCode()))
-						return str.Append("n;");
+						return sb.Append("n;");
 					hashes.Add(obj.GetHashCode());
 					IList l = ((IList)obj);
-					str.AppendFormat(type + ":{0}:{{", l.Count);
+					sb.AppendFormat(type + ":{0}:{{", l.Count);
 					for (int i = 0; i < l.Count; i++)
 					{
-						str.Append(SerializeInternal(l[i], hashes, xmlSafe));
+						sb.Append(SerializeInternal(l[i], hashes, xmlSafe));
 					}
-					str.Append("};");
-					return str;
+					sb.Append("};");
+					return sb;
 				case 'd':
 					if (hashes.Contains(obj.GetHashCode()))
-						return str.Append("n;");
+						return sb.Append("n;");
 					hashes.Add(obj.GetHashCode());
 					IDictionary d = ((IDictionary)obj);
 					// Plain dictionaries carry no key or value types, so entries are written as
 					// alternating key and value items.
-					str.Append("d:" + d.Count + ":{");
+					sb.Append("d:" + d.Count + ":{");
 					foreach (DictionaryEntry e in d)
 					{
-						str.Append(SerializeInternal(e.Key, hashes, xmlSafe));
-						str.Append(SerializeInternal(e.Value, hashes, xmlSafe));
+						sb.Append(SerializeInternal(e.Key, hashes, xmlSafe));
+						sb.Append(SerializeInternal(e.Value, hashes, xmlSafe));
 					}
-					str.Append("};");
-					return str;
+					sb.Append("};");
+					return sb;
 				case 'p':
 					if (hashes.Contains(obj.GetHashCode()))
-						return str.Append("n;");
+						return sb.Append("n;");
 					hashes.Add(obj.GetHashCode());
 					IDictionary p = (IDictionary)obj;
-					str.Append(type + ":" + p.Count + ":{");
+					sb.Append(type + ":" + p.Count + ":{");
 					foreach (DictionaryEntry e in p)
 					{
-						str.Append(SerializeInternal(e.Key, hashes, xmlSafe));
-						str.Append(SerializeInternal(e.Value, hashes, xmlSafe));
+						sb.Append(SerializeInternal(e.Key, hashes, xmlSafe));
+						sb.Append(SerializeInternal(e.Value, hashes, xmlSafe));
 					}
-					str.Append("};");
-					return str;
+					sb.Append("};");
+					return sb;
 				default:
-					str.Append("n;");
-					return str;
+					sb.Append("n;");
+					return sb;
 			}
 		}
 		public static object Deserialize(string str)
@@ -239,8 +239,8 @@ namespace Nordenex.Services
 			if (str == null || str.Length <= pos)
 				return null;
 
-			int strl, begin, len;
-			string val, slen, c;
+			int end, begin, len;
+			string val, slen, typeTag;
 			switch (str[pos])
 			{
 				case 'n':
@@ -256,8 +256,8 @@ namespace Nordenex.Services
 				case 'i':
 					bool islong = str.Length > pos+2 && str.Substring(pos, 3) == "i64";
 					begin = str.IndexOf(":",pos) + 1;
-					strl = str.IndexOf(";",begin);
-					val = str.Substring(begin, strl-begin);
+					end = str.IndexOf(";",begin);
+					val = str.Substring(begin, end-begin);
 					// Token length is the tag, the colon, the digits and the semicolon: 3 plus the
 					// digits for "i", 5 plus the digits for "i64".
 					pos = pos + (islong ? 5 : 3) + val.Length;
@@ -267,8 +267,8 @@ namespace Nordenex.Services
 						return Int32.Parse(val);
 				case 'f':
 					begin = str.IndexOf(":",pos) + 1;
-					strl = str.IndexOf(";",begin);
-					val = str.Substring(begin, strl-begin);
+					end = str.IndexOf(";",begin);
+					val = str.Substring(begin, end-begin);
 					pos = pos + 3 + val.Length;
 					try
 					{
@@ -284,9 +284,9 @@ namespace Nordenex.Services
                     if (str.Length > pos + 6 && str.Substring(pos, 7) == "sqlGuid")
                     {
                         begin = str.IndexOf(":", pos) + 1;
-                        strl = str.IndexOf(";", begin);
-                        val = str.Substring(begin, strl - begin);
-                        pos = strl + 1;
+                        end = str.IndexOf(";", begin);
+                        val = str.Substring(begin, end - begin);
+                        pos = end + 1;
                         return SqlGuid.Parse(val);
                     }
 					begin = str.IndexOf(":", pos) + 1;
@@ -308,11 +308,11 @@ namespace Nordenex.Services
 					}
 					// An unquoted form "s:LEN:"text";" is also accepted. The text is taken by
 					// length, and pos advances by 6 plus the digits plus the length.
-					strl = str.IndexOf(":", begin);
-					slen = str.Substring(begin, strl - begin);
+					end = str.IndexOf(":", begin);
+					slen = str.Substring(begin, end - begin);
 					len = Int32.Parse(slen);
 					pos = pos + 6 + slen.Length + len;
-					string s = str.Substring(strl + 2, len);
+					string s = str.Substring(end + 2, len);
 					if (xmlSafe)
 					{
 						s = s.Replace("\n", "\r\n");
@@ -320,13 +320,13 @@ namespace Nordenex.Services
 					return s;
 				case 't':
 					begin = str.IndexOf("\"", pos) + 1;
-					strl = str.IndexOf("\"", begin);
-					string time = str.Substring(begin, strl - begin);
+					end = str.IndexOf("\"", begin);
+					string time = str.Substring(begin, end - begin);
 					pos = pos + 5 + time.Length;
 					return DateTime.Parse(time, System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat);
 				case 'a':
 				case 'l':
-					bool list = str[pos] == 'l';
+					bool isList = str[pos] == 'l';
 					begin = pos;
 					while (true)
 					{
@@ -337,37 +337,37 @@ namespace Nordenex.Services
 						begin = begin + 2;
 					}
 					begin = str.IndexOf(":", begin);
-					c = str.Substring(pos, begin - pos);
+					typeTag = str.Substring(pos, begin - pos);
 					begin = str.IndexOf(":", begin) + 1;
-					strl = str.IndexOf(":", begin);
-					slen = str.Substring(begin, strl - begin);
+					end = str.IndexOf(":", begin);
+					slen = str.Substring(begin, end - begin);
 					len = Int32.Parse(slen);
-					Array ar = null;
+					Array array = null;
 					IList lst = null;
-					if (list)
-						lst = (IList)Activator.CreateInstance(GetStrType(c));
+					if (isList)
+						lst = (IList)Activator.CreateInstance(GetStrType(typeTag));
 					else
-						ar = (Array)Activator.CreateInstance(GetStrType(c), new object[] {len});
-					pos = strl + 2;
+						array = (Array)Activator.CreateInstance(GetStrType(typeTag), new object[] {len});
+					pos = end + 2;
 					for (int i = 0; i < len; i++)
 					{
 						object o = DeserializeInternal(str, ref pos, xmlSafe);
-						if (list)
+						if (isList)
 							lst.Add(o);
 						else
-							ar.SetValue(o, i);
+							array.SetValue(o, i);
 					}
 					// Skips '}' and then ';' if it is present, so input that ends right after the
 					// brace is still accepted.
 					pos++;
 					if (pos < str.Length && str[pos] == ';')
 						pos++;
-					return list ? (object)lst : (object)ar;
+					return isList ? (object)lst : (object)array;
 
 				case 'd':
 					begin = str.IndexOf(":", pos) + 1;
-					strl = str.IndexOf(":", begin);
-					slen = str.Substring(begin, strl - begin);
+					end = str.IndexOf(":", begin);
+					slen = str.Substring(begin, end - begin);
 					len = Int32.Parse(slen);
 					// Keys come back as plain objects; a repeated key overwrites the earlier one
 					// instead of throwing.
@@ -393,23 +393,23 @@ namespace Nordenex.Services
 						begin = begin + 2;
 					}
 					begin = str.IndexOf(":", begin);
-					c = str.Substring(pos, begin - pos);
+					typeTag = str.Substring(pos, begin - pos);
 					begin = str.IndexOf(":", begin) + 1;
-					strl = str.IndexOf(":", begin);
-					slen = str.Substring(begin, strl - begin);
+					end = str.IndexOf(":", begin);
+					slen = str.Substring(begin, end - begin);
 					len = Int32.Parse(slen);
-					IDictionary ht = (IDictionary)Activator.CreateInstance(GetStrType(c));
-					pos = strl + 2;
+					IDictionary bag = (IDictionary)Activator.CreateInstance(GetStrType(typeTag));
+					pos = end + 2;
 					for (int i = 0; i < len; i++)
 					{
 						object key = DeserializeInternal(str, ref pos, xmlSafe);
 						object o = DeserializeInternal(str, ref pos, xmlSafe);
-						ht[key] = o;
+						bag[key] = o;
 					}
 					pos++;
 					if (pos < str.Length && str[pos] == ';')
 						pos++;
-					return ht;
+					return bag;
 
 				default:
 					// An unknown leading tag yields an empty string without advancing pos.

@@ -294,16 +294,16 @@ namespace Nordenex.UI
 
         protected virtual string GetTemplatesJSON()
         {
-            var str = new StringBuilder();
+            var json = new StringBuilder();
             foreach (var bxWebEditorTemplate in Templates)
             {
-                if (str.Length > 0)
+                if (json.Length > 0)
                 {
-                    str.Append(", ");
+                    json.Append(", ");
                 }
-                str.AppendFormat("{{'value': '{0}', 'name': '{1}'}}", bxWebEditorTemplate.Value, bxWebEditorTemplate.Name);
+                json.AppendFormat("{{'value': '{0}', 'name': '{1}'}}", bxWebEditorTemplate.Value, bxWebEditorTemplate.Name);
             }
-            return "[" + str + "]";
+            return "[" + json + "]";
         }
 
 
@@ -363,10 +363,10 @@ namespace Nordenex.UI
 
             try
             {
-                var pth = Page.Request.ApplicationPath.Trim();
-                while (pth.EndsWith("/"))
-                    pth = pth.Substring(0, pth.Length - 1);
-                writer.WriteLine("var APPPath = '" + BXJSUtility.Encode(pth) + "';");
+                var appPath = Page.Request.ApplicationPath.Trim();
+                while (appPath.EndsWith("/"))
+                    appPath = appPath.Substring(0, appPath.Length - 1);
+                writer.WriteLine("var APPPath = '" + BXJSUtility.Encode(appPath) + "';");
             }
             catch
             {
@@ -424,8 +424,8 @@ namespace Nordenex.UI
             {
                 try
                 {
-                    var pth = VirtualPathUtility.ToAbsolute(prefix + files[i]);
-                    writer.WriteLine("<script type=\"text/javascript\" src=\"" + pth + "?v=" + BXFile.GetFileTimestamp(Page.MapPath(pth)) + "\"></script>");
+                    var scriptUrl = VirtualPathUtility.ToAbsolute(prefix + files[i]);
+                    writer.WriteLine("<script type=\"text/javascript\" src=\"" + scriptUrl + "?v=" + BXFile.GetFileTimestamp(Page.MapPath(scriptUrl)) + "\"></script>");
                 }
                 catch
                 {
@@ -436,8 +436,8 @@ namespace Nordenex.UI
             {
                 try
                 {
-                    var pth = VirtualPathUtility.ToAbsolute(prefix + styles[i]);
-                    writer.WriteLine("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + pth + "?v=" + BXFile.GetFileTimestamp(Page.MapPath(pth)) + "\"/>");
+                    var styleUrl = VirtualPathUtility.ToAbsolute(prefix + styles[i]);
+                    writer.WriteLine("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + styleUrl + "?v=" + BXFile.GetFileTimestamp(Page.MapPath(styleUrl)) + "\"/>");
                 }
                 catch
                 {
@@ -476,16 +476,16 @@ namespace Nordenex.UI
         protected virtual void RenderScriptAfterScriptsIncluded(HtmlTextWriter writer)
         {
 
-            var rp = Path;
-            if (string.IsNullOrEmpty(rp))
-                rp = "/";
+            var relPath = Path;
+            if (string.IsNullOrEmpty(relPath))
+                relPath = "/";
             else
-                rp = Regex.Replace(rp, "^~/", "/");
-            rp = Regex.Replace(rp, "/[^/]+$", "");
+                relPath = Regex.Replace(relPath, "^~/", "/");
+            relPath = Regex.Replace(relPath, "/[^/]+$", "");
 
 
             writer.WriteLine("<script>");
-            writer.WriteLine(string.Format("var relPath=\"{0}\";", BXJSUtility.Encode(rp)));
+            writer.WriteLine(string.Format("var relPath=\"{0}\";", BXJSUtility.Encode(relPath)));
             writer.WriteLine(string.Format("var ar_{0}_taskbars = [];", ID));
 
             foreach (var taskbar in Taskbars)
@@ -592,48 +592,48 @@ namespace Nordenex.UI
 
         protected virtual string GetConfigTemplateInfo()
         {
-            var str = new StringBuilder();
+            var info = new StringBuilder();
 
-            BXWebEditorTemplate t = null;
+            BXWebEditorTemplate template = null;
             foreach (var bxWebEditorTemplate in Templates)
             {
                 if (bxWebEditorTemplate.Value == TemplateId)
                 {
-                    t = bxWebEditorTemplate;
+                    template = bxWebEditorTemplate;
                     break;
                 }
             }
-            if (t != null)
+            if (template != null)
             {
-                str.Append("{");
-                str.AppendFormat(" 'ID': '{0}'", t.Value);
-                str.AppendFormat(", 'NAME': '{0}'", t.Name);
+                info.Append("{");
+                info.AppendFormat(" 'ID': '{0}'", template.Value);
+                info.AppendFormat(", 'NAME': '{0}'", template.Name);
 
-                var stls = GetConfigTemplateStyles();
-                if (!string.IsNullOrEmpty(stls))
+                var styles = GetConfigTemplateStyles();
+                if (!string.IsNullOrEmpty(styles))
                 {
-                    str.AppendFormat(", 'STYLES': '{0}'", BXJSUtility.Encode(stls));
+                    info.AppendFormat(", 'STYLES': '{0}'", BXJSUtility.Encode(styles));
                 }
-                if (aspxContent != null)
+                if (contentPlaceholders != null)
                 {
-                    str.Append(", 'CPH': [ ");
-                    var cnt = 0;
-                    foreach (var v in aspxContent)
+                    info.Append(", 'CPH': [ ");
+                    var count = 0;
+                    foreach (var placeholder in contentPlaceholders)
                     {
-                        if (cnt > 0)
+                        if (count > 0)
                         {
-                            str.Append(", ");
+                            info.Append(", ");
                         }
-                        str.AppendFormat("'{0}'", v);
-                        cnt++;
+                        info.AppendFormat("'{0}'", placeholder);
+                        count++;
                     }
-                    str.Append("]");
+                    info.Append("]");
                 }
 
-                str.Append("}");
+                info.Append("}");
             }
 
-            return str.ToString();
+            return info.ToString();
         }
 
         #endregion Render
@@ -767,29 +767,29 @@ namespace Nordenex.UI
                 {
                     for (int i = 0; i < toks.Length; i++)
                     {
-                        string t = toks[i];
-                        int idx = t.IndexOf(":");
+                        string rest = toks[i];
+                        int idx = rest.IndexOf(":");
                         if (idx != -1)
                         {
-                            string toolbarName = t.Substring(0, idx);
-                            t = t.Substring(idx + 1);
-                            idx = t.IndexOf(",");
+                            string toolbarName = rest.Substring(0, idx);
+                            rest = rest.Substring(idx + 1);
+                            idx = rest.IndexOf(",");
                             if (idx != -1)
                             {
-                                string visible = t.Substring(0, idx);
-                                t = t.Substring(idx + 1);
-                                idx = t.IndexOf(",");
+                                string visible = rest.Substring(0, idx);
+                                rest = rest.Substring(idx + 1);
+                                idx = rest.IndexOf(",");
                                 if (idx != -1)
                                 {
-                                    string docked = t.Substring(0, idx);
-                                    t = t.Substring(idx + 1);
+                                    string docked = rest.Substring(0, idx);
+                                    rest = rest.Substring(idx + 1);
                                     if (!string.IsNullOrEmpty(toolbarName)
                                         && !string.IsNullOrEmpty(visible)
                                         && !string.IsNullOrEmpty(docked)
-                                        && !string.IsNullOrEmpty(t))
+                                        && !string.IsNullOrEmpty(rest))
                                     {
                                         writer.WriteLine(string.Format("SETTINGS['" + iid + "'].arToolbarSettings[\"{0}\"] = {{show: {1}, docked: {2}, position: {3}}};",
-                                            toolbarName, visible, docked, t));
+                                            toolbarName, visible, docked, rest));
                                     }
                                 }
                             }
@@ -811,12 +811,12 @@ namespace Nordenex.UI
             optionVal = BXOptionManager.GetOptionString(iid, "taskbar_settings_" + iid, string.Empty);
             try
             {
-                BXParamsBag<object> p1 = BXParamsBag<object>.FromString(optionVal);
-                foreach (KeyValuePair<string, object> kvp in p1)
+                BXParamsBag<object> allSettings = BXParamsBag<object>.FromString(optionVal);
+                foreach (KeyValuePair<string, object> kvp in allSettings)
                 {
-                    BXParamsBag<object> p2 = (BXParamsBag<object>)kvp.Value;
+                    BXParamsBag<object> barSettings = (BXParamsBag<object>)kvp.Value;
                     writer.WriteLine("SETTINGS['{0}'].arTaskbarSettings['{1}'] = {{show: {2}, active: {3}}};",
-                        iid, kvp.Key, p2.GetBool("show") ? "true" : "false", p2.GetBool("active") ? "true" : "false");
+                        iid, kvp.Key, barSettings.GetBool("show") ? "true" : "false", barSettings.GetBool("active") ? "true" : "false");
                 }
             }
             catch
@@ -832,12 +832,12 @@ namespace Nordenex.UI
             optionVal = BXOptionManager.GetOptionString(iid, "taskbarset_settings_" + iid, string.Empty);
             try
             {
-                BXParamsBag<object> p1 = BXParamsBag<object>.FromString(optionVal);
-                foreach (KeyValuePair<string, object> kvp in p1)
+                BXParamsBag<object> allSettings = BXParamsBag<object>.FromString(optionVal);
+                foreach (KeyValuePair<string, object> kvp in allSettings)
                 {
-                    BXParamsBag<object> p2 = (BXParamsBag<object>)kvp.Value;
+                    BXParamsBag<object> barSettings = (BXParamsBag<object>)kvp.Value;
                     writer.WriteLine("SETTINGS['{0}'].arTBSetsSettings['{1}'] = {{show: {2}, size: {3}}};",
-                        iid, kvp.Key, p2.GetBool("show") ? "true" : "false", p2.GetInt("size"));
+                        iid, kvp.Key, barSettings.GetBool("show") ? "true" : "false", barSettings.GetInt("size"));
                 }
             }
             catch
@@ -910,7 +910,7 @@ namespace Nordenex.UI
 
             if (FromTextArea)
             {
-                string vs2 = UseHTMLEditor && StartMode == StartModeType.HTMLVisual ? "display:none;" : "";
+                string textareaDisplay = UseHTMLEditor && StartMode == StartModeType.HTMLVisual ? "display:none;" : "";
                 string style = string.Empty;
                 if (!Width.IsEmpty)
                 {
@@ -922,7 +922,7 @@ namespace Nordenex.UI
                 }
                 if (StartModeSelector)
                 {
-                    writer.WriteLine("<textarea id=\"bxed_{0}\" class=\"typearea\" wrap=\"virtual\" name=\"{0}\" style=\"{1}{3}\">{2}</textarea>", ID, style, Content, vs2);
+                    writer.WriteLine("<textarea id=\"bxed_{0}\" class=\"typearea\" wrap=\"virtual\" name=\"{0}\" style=\"{1}{3}\">{2}</textarea>", ID, style, Content, textareaDisplay);
                 }
                 else
                 {
@@ -975,14 +975,14 @@ namespace Nordenex.UI
             writer.WriteLine("{");
             writer.Indent++;
 
-            bool flag = true;
-            foreach (string str in dialogs.DialogTypes)
+            bool isFirst = true;
+            foreach (string dialogType in dialogs.DialogTypes)
             {
-                if (!flag)
+                if (!isFirst)
                     writer.Write("else ");
                 else
-                    flag = false;
-                writer.WriteLine("if (command == '{0}') {{{1}}}", str, dialogs.CallDialogScript(str));
+                    isFirst = false;
+                writer.WriteLine("if (command == '{0}') {{{1}}}", dialogType, dialogs.CallDialogScript(dialogType));
             }
 
             writer.WriteLine("};");
@@ -1115,8 +1115,8 @@ namespace Nordenex.UI
 
                 if (ContentType == VEMode.AspxAlone && AutoDetectCalcErrorTestingAA)
                 {
-                    var removedphIds = BXParser.ParseContentPlaceHoldersID(_content);
-                    if (removedphIds != null && removedphIds.Count > 0)
+                    var placeholderIds = BXParser.ParseContentPlaceHoldersID(_content);
+                    if (placeholderIds != null && placeholderIds.Count > 0)
                     {
                         ContentType = VEMode.MasterContent;
                     }
@@ -1148,8 +1148,8 @@ namespace Nordenex.UI
                         tplSource = BXSecureIO.FileReadAllText(tplName);
 
                         string mainPlaceholder = Options.MainContentPlaceholder;
-                        aspxContent = BXParser.ParseContentPlaceHolders(tplSource);
-                        aspxContent.Sort(delegate(string a, string b)
+                        contentPlaceholders = BXParser.ParseContentPlaceHolders(tplSource);
+                        contentPlaceholders.Sort(delegate(string a, string b)
                         {
                             int result = string.Compare(a, b, true);
                             if (result == 0)
@@ -1214,8 +1214,8 @@ namespace Nordenex.UI
                     }
                     if (j >= Templates.Count || !Templates[j].Value.Equals(templates[i], StringComparison.OrdinalIgnoreCase))
                     {
-                        BXWebEditorTemplate template2 = new BXWebEditorTemplate(templates[i], templates[i]);
-                        Templates.Add(template2);
+                        BXWebEditorTemplate template = new BXWebEditorTemplate(templates[i], templates[i]);
+                        Templates.Add(template);
                     }
                 }
             }
@@ -1247,12 +1247,12 @@ namespace Nordenex.UI
 
             if (!string.IsNullOrEmpty(Path))
             {
-                var s = BXSite.GetCurrentSite(Path, Page.Request.Url.Host);
-                if (s != null)
+                var currentSite = BXSite.GetCurrentSite(Path, Page.Request.Url.Host);
+                if (currentSite != null)
                 {
-                    Site = s.Id;
+                    Site = currentSite.Id;
                 }
-                TemplateId = (s != null) ? BXSite.GetTemplate(Path, s, HttpContext.Current) : BXSite.GetTemplate(Path, Page.Request.Url.Host, HttpContext.Current);
+                TemplateId = (currentSite != null) ? BXSite.GetTemplate(Path, currentSite, HttpContext.Current) : BXSite.GetTemplate(Path, Page.Request.Url.Host, HttpContext.Current);
 
                 if (AutoDetectContent)
                 {
@@ -1292,7 +1292,7 @@ namespace Nordenex.UI
             }
         }
 
-        List<string> aspxContent;
+        List<string> contentPlaceholders;
 
         protected override void Render(HtmlTextWriter writer)
         {
