@@ -457,15 +457,15 @@ namespace Nordenex.Catalog
 					return localizations;
 				}
 
-				string s = this.GetValueOrDefault<string>("LocalizationXml", string.Empty);
-				if(string.IsNullOrEmpty(s))
+				string localizationXml = this.GetValueOrDefault<string>("LocalizationXml", string.Empty);
+				if(string.IsNullOrEmpty(localizationXml))
 				{
 					return localizations = new BXCatalogPriceTypeLocalizationInfo[0];
 				}
 
-				List<BXCatalogPriceTypeLocalizationInfo> lst = new List<BXCatalogPriceTypeLocalizationInfo>();
+				List<BXCatalogPriceTypeLocalizationInfo> infos = new List<BXCatalogPriceTypeLocalizationInfo>();
 				using(StringReader sr = new StringReader
-				(s))
+				(localizationXml))
 				{
 					XmlReaderSettings settings = new XmlReaderSettings();
 					settings.ConformanceLevel = ConformanceLevel.Fragment;
@@ -483,9 +483,9 @@ namespace Nordenex.Catalog
 							if(!liAdded.IsEmpty())
 							{
 								int idx = -1;
-								for(int i = 0; i < lst.Count; i++)
+								for(int i = 0; i < infos.Count; i++)
 								{
-									if(string.Equals(lst[i].LocaleName, liAdded.LocaleName, StringComparison.OrdinalIgnoreCase))
+									if(string.Equals(infos[i].LocaleName, liAdded.LocaleName, StringComparison.OrdinalIgnoreCase))
 									{
 										idx = i;
 										break;
@@ -496,17 +496,17 @@ namespace Nordenex.Catalog
 								// "en" keeps only the second.
 								if(idx >= 0)
 								{
-									lst[idx] = liAdded;
+									infos[idx] = liAdded;
 								}
 								else
 								{
-									lst.Add(liAdded);
+									infos.Add(liAdded);
 								}
 							}
 						}
 					}
 				}
-				return localizations = lst.ToArray();
+				return localizations = infos.ToArray();
 			}
 			set
 			{
@@ -565,15 +565,15 @@ namespace Nordenex.Catalog
 
 		internal string[] GetRoleNames(bool viewOnly)
 		{
-			List<string> lst = new List<string>();
+			List<string> roleNames = new List<string>();
 			for(int i = 0; i < this.RoleLinks.Count; i++)
 			{
 				if(this.RoleLinks[i].ViewOnly == viewOnly)
 				{
-					lst.Add(this.RoleLinks[i].RoleName);
+					roleNames.Add(this.RoleLinks[i].RoleName);
 				}
 			}
-			return lst.ToArray();
+			return roleNames.ToArray();
 		}
 
 		public string[] GetAllowedToViewRoleNames()
@@ -613,10 +613,10 @@ namespace Nordenex.Catalog
 			}
 			// A new entity still has Id 0 here, so links built before the first save carry
 			// PriceTypeId 0.
-			int _id = this.Id;
+			int priceTypeId = this.Id;
 			for(int i = 0; i < roleAry.Length; i++)
 			{
-				links.Add(new BXCatalogPriceType2Role(_id, roleAry[i].RoleId, roleAry[i].RoleName, viewOnly));
+				links.Add(new BXCatalogPriceType2Role(priceTypeId, roleAry[i].RoleId, roleAry[i].RoleName, viewOnly));
 			}
 			base.IsDirty = true;
 		}
@@ -652,10 +652,10 @@ namespace Nordenex.Catalog
 				{
 					// Role names are compared after upper-casing with the invariant culture, so
 					// "Admin" matches "ADMIN".
-					string _roleName = roleName.ToUpperInvariant();
+					string upperRoleName = roleName.ToUpperInvariant();
 					foreach(BXRole role in userRoles)
 					{
-						if(string.Equals(role.RoleName.ToUpperInvariant(), _roleName, StringComparison.Ordinal))
+						if(string.Equals(role.RoleName.ToUpperInvariant(), upperRoleName, StringComparison.Ordinal))
 						{
 							return true;
 						}
@@ -714,23 +714,23 @@ namespace Nordenex.Catalog
 		{
 			// Double-checked read: the unlocked get serves most calls, and the second get inside
 			// the lock keeps concurrent misses from querying the database more than once.
-			object obj = BXCacheManager.MemoryCache.Application.Get(allCacheKey);
-			if(obj != null)
+			object cached = BXCacheManager.MemoryCache.Application.Get(allCacheKey);
+			if(cached != null)
 			{
-				return obj as BXCatalogPriceType[];
+				return cached as BXCatalogPriceType[];
 			}
 			lock(allSync)
 			{
-				obj = BXCacheManager.MemoryCache.Application.Get(allCacheKey);
-				if(obj != null)
+				cached = BXCacheManager.MemoryCache.Application.Get(allCacheKey);
+				if(cached != null)
 				{
-					return obj as BXCatalogPriceType[];
+					return cached as BXCatalogPriceType[];
 				}
-				BXCatalogPriceTypeCollection lst = BXCatalogPriceType.GetList(null, null);
+				BXCatalogPriceTypeCollection items = BXCatalogPriceType.GetList(null, null);
 				// Cached with a fixed five-minute expiry; the insert and the return use separate
 				// ToArray copies, so the caller's array is not the cached one.
-				BXCacheManager.MemoryCache.Application.Insert(allCacheKey, lst.ToArray(), null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Low, null);
-				return lst.ToArray();
+				BXCacheManager.MemoryCache.Application.Insert(allCacheKey, items.ToArray(), null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Low, null);
+				return items.ToArray();
 			}
 		}
 
@@ -751,18 +751,18 @@ namespace Nordenex.Catalog
 			lock(itemSync)
 			{
 				string cacheKey = BXCatalogPriceType.GetItemCacheKey(id);
-				object obj = BXCacheManager.MemoryCache.Application.Get(cacheKey);
-				if(obj != null)
+				object cached = BXCacheManager.MemoryCache.Application.Get(cacheKey);
+				if(cached != null)
 				{
-					return obj as BXCatalogPriceType;
+					return cached as BXCatalogPriceType;
 				}
-				BXCatalogPriceTypeCollection lst = BXCatalogPriceType.GetList(new BXFilter(new BXFilterItem(BXCatalogPriceType.Fields.Id, BXSqlFilterOperators.Equal, id)), null, null, new BXQueryParams(BXPagingOptions.Top(1)));
+				BXCatalogPriceTypeCollection items = BXCatalogPriceType.GetList(new BXFilter(new BXFilterItem(BXCatalogPriceType.Fields.Id, BXSqlFilterOperators.Equal, id)), null, null, new BXQueryParams(BXPagingOptions.Top(1)));
 				// A missing id is cached as a bare object rather than null, so repeated lookups of
 				// an absent price type hit the cache for five minutes instead of querying again;
 				// the "as" cast below turns that marker back into null for callers.
-				obj = ((lst.Count > 0) ? lst[0] : new object());
-				BXCacheManager.MemoryCache.Application.Insert(cacheKey, obj, null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Low, null);
-				return obj as BXCatalogPriceType;
+				cached = ((items.Count > 0) ? items[0] : new object());
+				BXCacheManager.MemoryCache.Application.Insert(cacheKey, cached, null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Low, null);
+				return cached as BXCatalogPriceType;
 			}
 		}
 
@@ -788,21 +788,21 @@ namespace Nordenex.Catalog
 			lock(itemSync)
 			{
 				string cacheKey = BXCatalogPriceType.GetItemCacheKey(xmlId);
-				object obj = BXCacheManager.MemoryCache.Application.Get(cacheKey);
-				if(obj != null)
+				object cached = BXCacheManager.MemoryCache.Application.Get(cacheKey);
+				if(cached != null)
 				{
-					return obj as BXCatalogPriceType;
+					return cached as BXCatalogPriceType;
 				}
 
-				BXCatalogPriceTypeCollection lst = BXCatalogPriceType.GetList(
+				BXCatalogPriceTypeCollection items = BXCatalogPriceType.GetList(
 					new BXFilter(new BXFilterItem(BXCatalogPriceType.Fields.XmlId, BXSqlFilterOperators.Equal, xmlId)), 
 					null, null, new BXQueryParams(BXPagingOptions.Top(1)));
 				// As in GetById, a miss is cached as a plain object so the "as" cast yields null;
 				// this entry uses a 60-second sliding expiry instead of a fixed five minutes, so a
 				// frequently requested missing XmlId can stay cached indefinitely.
-				obj = ((lst.Count > 0) ? lst[0] : new object());
-				BXCacheManager.MemoryCache.Application.Insert(cacheKey, obj, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(60), System.Web.Caching.CacheItemPriority.Low, null);
-				return obj as BXCatalogPriceType;
+				cached = ((items.Count > 0) ? items[0] : new object());
+				BXCacheManager.MemoryCache.Application.Insert(cacheKey, cached, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromSeconds(60), System.Web.Caching.CacheItemPriority.Low, null);
+				return cached as BXCatalogPriceType;
 			}
 		}
 		#endregion

@@ -98,9 +98,9 @@ namespace Nordenex.Blog
 			}
 
 			BXFilterItem filterItem;
-			foreach (IBXFilterItem temp in filterItems)
+			foreach (IBXFilterItem item in filterItems)
 			{
-				filterItem = temp as BXFilterItem;
+				filterItem = item as BXFilterItem;
 				if (filterItem == null || filterItem.filterField == null)
 				{
 					continue;
@@ -159,17 +159,17 @@ namespace Nordenex.Blog
 				}
 				return new int[] { value };
 			}
-			System.Collections.IEnumerable enumerator = source as System.Collections.IEnumerable;
-			if (enumerator != null)
+			System.Collections.IEnumerable enumerable = source as System.Collections.IEnumerable;
+			if (enumerable != null)
 			{
 				List<Int32> integerStorage = new List<int>();
 				try
 				{
 					// Only InvalidCastException is caught; a FormatException or OverflowException
 					// from Convert.ToInt32 propagates to the caller.
-					foreach (object obj in enumerator)
+					foreach (object value in enumerable)
 					{
-						integerStorage.Add(Convert.ToInt32(obj));
+						integerStorage.Add(Convert.ToInt32(value));
 					}
 				}
 				catch (InvalidCastException)
@@ -306,13 +306,13 @@ namespace Nordenex.Blog
 					{
 						operation = BXEntity.BaseOperation.Update;
 					}
-					IEnumerable<string> temp;
+					IEnumerable<string> categoryTags;
 					foreach (BXBlog2Category link in links)
 					{
-						temp = CreateTagsForOperationByCategoryId(operation, link.CategoryId);
-						if (temp != null)
+						categoryTags = CreateTagsForOperationByCategoryId(operation, link.CategoryId);
+						if (categoryTags != null)
 						{
-							tags.AddRange(temp);
+							tags.AddRange(categoryTags);
 						}
 					}
 				}

@@ -23,37 +23,37 @@ namespace Nordenex.IBlock
         /// </summary>
         public override void InstallData()
         {
-            string[] first = BXIBlock.Operations.GetNames();
-            BXRoleTask byName = BXRoleTaskManager.GetByName(this.adminTaskName);
-            if (byName == null)
+            string[] operationNames = BXIBlock.Operations.GetNames();
+            BXRoleTask adminTask = BXRoleTaskManager.GetByName(this.adminTaskName);
+            if (adminTask == null)
             {
-                byName = BXRoleTaskManager.Create(this.adminTaskName, BXIBlockModule.GetMessage("Task." + this.adminTaskName + ".Title"), null);
+                adminTask = BXRoleTaskManager.Create(this.adminTaskName, BXIBlockModule.GetMessage("Task." + this.adminTaskName + ".Title"), null);
             }
             // Operations are attached only when the task has none, so operations already on the
             // task are not replaced.
-            if ((byName != null) && (byName.GetOperations().Count == 0))
+            if ((adminTask != null) && (adminTask.GetOperations().Count == 0))
             {
-                BXRoleTaskManager.AddTasksToOperations(new string[] { this.adminTaskName }, first);
+                BXRoleTaskManager.AddTasksToOperations(new string[] { this.adminTaskName }, operationNames);
             }
-            BXRole iblockAdminRole = BXRoleManager.GetByName(this.editorRoleName);
-            bool flag = false;
-            if (iblockAdminRole == null)
+            BXRole editorRole = BXRoleManager.GetByName(this.editorRoleName);
+            bool addTaskToRole = false;
+            if (editorRole == null)
             {
-                iblockAdminRole = BXRoleManager.Create(this.editorRoleName, BXIBlockModule.GetMessage("Role.Editor.Title"), true, null);
+                editorRole = BXRoleManager.Create(this.editorRoleName, BXIBlockModule.GetMessage("Role.Editor.Title"), true, null);
             }
             BXIdentity identity = BXPrincipal.Current.GetIdentity();
             // The installing user is put into the editor role so they can use the module right
             // after install.
-            if (((iblockAdminRole != null) && (identity != null)) && ((identity.User != null) && !identity.User.GetRoles().Exists(role => role.RoleName == iblockAdminRole.RoleName)))
+            if (((editorRole != null) && (identity != null)) && ((identity.User != null) && !identity.User.GetRoles().Exists(role => role.RoleName == editorRole.RoleName)))
             {
-                identity.User.AddToRole(iblockAdminRole.RoleName, null, null);
+                identity.User.AddToRole(editorRole.RoleName, null, null);
             }
             // A failed role creation leaves the role null, and this line then throws.
-            if (!iblockAdminRole.GetTasks().Exists(task => string.Equals(task.TaskName, this.adminTaskName)))
+            if (!editorRole.GetTasks().Exists(task => string.Equals(task.TaskName, this.adminTaskName)))
             {
-                flag = true;
+                addTaskToRole = true;
             }
-            if (flag)
+            if (addTaskToRole)
             {
                 string[] roleNames = new string[] { this.editorRoleName };
                 BXRoleManager.AddRolesToTasks(roleNames, new string[] { this.adminTaskName });
@@ -66,12 +66,12 @@ namespace Nordenex.IBlock
         /// </summary>
         public override void InstallDB()
         {
-            string[] strArray = BXIBlock.Operations.GetNames();
-            foreach (string str in strArray)
+            string[] operationNames = BXIBlock.Operations.GetNames();
+            foreach (string operationName in operationNames)
             {
-                if (BXRoleOperationManager.GetByName(str) == null)
+                if (BXRoleOperationManager.GetByName(operationName) == null)
                 {
-                    BXRoleOperationManager.Create(str, BXIBlockModuleConfiguration.ModuleId);
+                    BXRoleOperationManager.Create(operationName, BXIBlockModuleConfiguration.ModuleId);
                 }
             }
             base.InstallDB();

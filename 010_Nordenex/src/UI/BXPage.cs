@@ -445,7 +445,7 @@ namespace Nordenex.UI
 			vars.Add("FORMAT_DATETIME", "DD.MM.YYYY HH:MI:SS");
 			vars.Add("opt_context_ctrl", false);
 			vars.Add("cookiePrefix", "NORDENEX_SM");
-			vars.Add("titlePrefix", @titlePrefix);
+			vars.Add("titlePrefix", titlePrefix);
 			vars.Add("messPanelFixOn", BXLoc.GetModuleMessage("main", "Kernel.TopPanel.FixOn"));
 			vars.Add("messPanelFixOff", BXLoc.GetModuleMessage("main", "Kernel.TopPanel.FixOff"));
 			vars.Add("messHideMenu", BXLoc.GetModuleMessage("main", "Page.HideMenu"));
@@ -467,9 +467,9 @@ namespace Nordenex.UI
 			// The client date-time format is the short date pattern plus the long time pattern.
 			// RenderCore uses the short time pattern instead.
 			vars.Add("exFormatDateTime", dateTimeFormat.ShortDatePattern + " " + dateTimeFormat.LongTimePattern);
-			CultureInfo currentCI = CultureInfo.CurrentCulture;
-			vars.Add("currentCultureInfoID", currentCI.LCID.ToString());
-			vars.Add("currentCultureInfoName", currentCI.Name);
+			CultureInfo currentCulture = CultureInfo.CurrentCulture;
+			vars.Add("currentCultureInfoID", currentCulture.LCID.ToString());
+			vars.Add("currentCultureInfoName", currentCulture.Name);
 			vars.Add("securityTokenPair", BXCsrfToken.BuildQueryStringPair());
 			// The same object is exposed under both names, and client code may use either one.
 			ScriptManager.RegisterClientScriptBlock(this.Page, this.GetType(), "nordenexClientScriptVars", string.Format("var dotNetVars = {0}; var phpVars = dotNetVars;", BXJSUtility.BuildJSON(vars)), true);
@@ -550,16 +550,16 @@ namespace Nordenex.UI
 					StringBuilder sb = new StringBuilder();
 					sb.Append("\r\nwindow.setTimeout(function() \r\n{ \r\n\tif (window.bxPageAddHeadItems) \r\n\t{\r\n\t\twindow.bxPageAddHeadItems([");
 
-					bool first = false;
+					bool needsSeparator = false;
 					// The flag starts false and is set after the first item, so a separator goes
 					// before every item but the first; the array stays valid JSON even with a
 					// single item.
 					foreach (KeyValuePair<string, BXPageHeadItem> item in headItems.items)
 					{
-						if (first)
+						if (needsSeparator)
 							sb.Append(", ");
 						else
-							first = true;
+							needsSeparator = true;
 
 						sb.Append(item.Value.ToJson());
 					}
@@ -783,18 +783,18 @@ namespace Nordenex.UI
 
 					foreach (string script in extensions)
 					{
-						bool bFound = false;
+						bool found = false;
 
-						foreach (string scr in coreScriptData.Scripts)
+						foreach (string registeredScript in coreScriptData.Scripts)
 						{
-							if (string.Equals(scr, script, StringComparison.OrdinalIgnoreCase))
+							if (string.Equals(registeredScript, script, StringComparison.OrdinalIgnoreCase))
 							{
-								bFound = true;
+								found = true;
 								break;
 							}
 						}
 
-						if (!bFound)
+						if (!found)
 							coreScriptData.Scripts.Add(script);
 					}
 				}

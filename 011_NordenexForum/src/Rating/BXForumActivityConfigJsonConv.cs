@@ -16,19 +16,19 @@ namespace Nordenex.Forum.Rating
 
         public override IDictionary<string, object> Serialize(object obj, JavaScriptSerializer serializer)
         {
-            BXForumActivityConfig value = obj as BXForumActivityConfig;
+            BXForumActivityConfig config = obj as BXForumActivityConfig;
 
             // Any other object gives an empty dictionary rather than an error.
-            if (value == null)
+            if (config == null)
                 return new Dictionary<string, object>();
 
             return new Dictionary<string, object> {
-                { "todayTopicCoef", value.TodayTopicCoef },
-                { "weekTopicCoef", value.WeekTopicCoef },
-                { "monthTopicCoef", value.MonthTopicCoef },
-                { "todayPostCoef", value.TodayPostCoef },
-                { "weekPostCoef", value.WeekPostCoef },
-                { "monthPostCoef", value.MonthPostCoef },
+                { "todayTopicCoef", config.TodayTopicCoef },
+                { "weekTopicCoef", config.WeekTopicCoef },
+                { "monthTopicCoef", config.MonthTopicCoef },
+                { "todayPostCoef", config.TodayPostCoef },
+                { "weekPostCoef", config.WeekPostCoef },
+                { "monthPostCoef", config.MonthPostCoef },
             };
         }
 
@@ -39,26 +39,26 @@ namespace Nordenex.Forum.Rating
                 return null;
 
             BXForumActivityConfig result = new BXForumActivityConfig();
-            object obj;
+            object value;
 
-            if (dictionary.TryGetValue("todayTopicCoef", out obj))
-                result.TodayTopicCoef = Convert.ToDouble(obj);
+            if (dictionary.TryGetValue("todayTopicCoef", out value))
+                result.TodayTopicCoef = Convert.ToDouble(value);
 
-            if (dictionary.TryGetValue("weekTopicCoef", out obj))
-                result.WeekTopicCoef = Convert.ToDouble(obj);
+            if (dictionary.TryGetValue("weekTopicCoef", out value))
+                result.WeekTopicCoef = Convert.ToDouble(value);
 
-            if (dictionary.TryGetValue("monthTopicCoef", out obj))
-                result.MonthTopicCoef = Convert.ToDouble(obj);
+            if (dictionary.TryGetValue("monthTopicCoef", out value))
+                result.MonthTopicCoef = Convert.ToDouble(value);
 
 
-            if (dictionary.TryGetValue("todayPostCoef", out obj))
-                result.TodayPostCoef = Convert.ToDouble(obj);
+            if (dictionary.TryGetValue("todayPostCoef", out value))
+                result.TodayPostCoef = Convert.ToDouble(value);
 
-            if (dictionary.TryGetValue("weekPostCoef", out obj))
-                result.WeekPostCoef = Convert.ToDouble(obj);
+            if (dictionary.TryGetValue("weekPostCoef", out value))
+                result.WeekPostCoef = Convert.ToDouble(value);
 
-            if (dictionary.TryGetValue("monthPostCoef", out obj))
-                result.MonthPostCoef = Convert.ToDouble(obj);
+            if (dictionary.TryGetValue("monthPostCoef", out value))
+                result.MonthPostCoef = Convert.ToDouble(value);
 
             return result;
         }

@@ -106,17 +106,17 @@ namespace Nordenex.Sale.Delivery.EMS
         return null;
 
       BXEmsRestResponseError err = new BXEmsRestResponseError();
-      object tmp;
+      object value;
 
-      if ( dictionary.TryGetValue( "code", out tmp ) ) {
+      if ( dictionary.TryGetValue( "code", out value ) ) {
         // A non-string "code" or "msg" throws InvalidCastException here, while a JSON null becomes
         // an empty string.
-        err.Code = (string)tmp;
+        err.Code = (string)value;
       }
 
-      if (dictionary.TryGetValue("msg", out tmp))
+      if (dictionary.TryGetValue("msg", out value))
       {
-        err.Msg = (string)tmp;
+        err.Msg = (string)value;
       }
 
       return err;
@@ -183,14 +183,14 @@ namespace Nordenex.Sale.Delivery.EMS
         return null;
 
       BXEmsRestResponseTerm result = new BXEmsRestResponseTerm();
-      object tmp;
+      object value;
 
       // min
-      if (dictionary.TryGetValue("min", out tmp)) {
+      if (dictionary.TryGetValue("min", out value)) {
         try {
           // The serializer yields int only for whole numbers that fit in an int. Any other value,
           // such as a string or a fraction, falls back to 0.
-          result.Min = (int)tmp;          
+          result.Min = (int)value;          
         }
         catch (InvalidCastException) {
           result.Min = 0;
@@ -198,9 +198,9 @@ namespace Nordenex.Sale.Delivery.EMS
       }
 
       // max
-      if (dictionary.TryGetValue("max", out tmp)) {
+      if (dictionary.TryGetValue("max", out value)) {
         try {
-          result.Max = (int)tmp;
+          result.Max = (int)value;
         }
         catch (InvalidCastException) {
           result.Max = 0;
@@ -229,24 +229,24 @@ namespace Nordenex.Sale.Delivery.EMS
       if (type != typeof(BXEmsRestResponse))
         return null;
 
-      object tmp;
+      object value;
       IDictionary<string, object> resp = null;
 
       // A reply must be wrapped in an "rsp" object; without it the converter returns null instead
       // of a response.
-      if (!dictionary.TryGetValue("rsp", out tmp) || (resp = tmp as IDictionary<string,object>) == null)
+      if (!dictionary.TryGetValue("rsp", out value) || (resp = value as IDictionary<string,object>) == null)
         return null;
 
       BXEmsRestResponse result = new BXEmsRestResponse();
 
 
       // Status
-      if (resp.TryGetValue("stat", out tmp)) {
+      if (resp.TryGetValue("stat", out value)) {
         try {
           // Status names are matched case-insensitively. A missing, non-string or unknown "stat"
           // value gives Unknown.
           result.Status = (BXEmsRestResponseStatus)Enum.Parse(
-            typeof(BXEmsRestResponseStatus), (string)tmp, true
+            typeof(BXEmsRestResponseStatus), (string)value, true
           );
         }
         catch { // Unknown if any error/notsupported 
@@ -255,47 +255,47 @@ namespace Nordenex.Sale.Delivery.EMS
       }
 
       // Msg
-      if (dictionary.TryGetValue("msg", out tmp))
+      if (dictionary.TryGetValue("msg", out value))
       {
-        result.Msg = (string)tmp;
+        result.Msg = (string)value;
       }
 
       // Error
-      if (resp.TryGetValue("err", out tmp))
+      if (resp.TryGetValue("err", out value))
       {
         // Nested error objects go through BXEmsRestResponseErrorJsonConv when it is registered.
-        result.Error = serializer.ConvertToType<BXEmsRestResponseError>(tmp);
+        result.Error = serializer.ConvertToType<BXEmsRestResponseError>(value);
       }
 
       // Locations
-      if (resp.TryGetValue("locations", out tmp))
+      if (resp.TryGetValue("locations", out value))
       {
         // Values that differ per request type are stored in Items under the JSON key they came
         // from.
-        result.Items["locations"] = serializer.ConvertToType<BXEmsLocation[]>(tmp);
+        result.Items["locations"] = serializer.ConvertToType<BXEmsLocation[]>(value);
       }
 
       // MaxWeight
-      if (resp.TryGetValue("max_weight", out tmp))
+      if (resp.TryGetValue("max_weight", out value))
       {
         decimal dec;
         // Numbers are parsed with the invariant culture so a decimal point reads the same on any
         // server locale. Unparsable text gives 0.
-        result.Items["max_weight"] = decimal.TryParse(tmp.ToString(), NumberStyles.Number, 
+        result.Items["max_weight"] = decimal.TryParse(value.ToString(), NumberStyles.Number, 
           NumberFormatInfo.InvariantInfo, out dec) ? dec : 0;
       }
 
       // Price
-      if (resp.TryGetValue("price", out tmp))
+      if (resp.TryGetValue("price", out value))
       {
         decimal dec;
-        result.Items["price"] = decimal.TryParse(tmp.ToString(), NumberStyles.Number,
+        result.Items["price"] = decimal.TryParse(value.ToString(), NumberStyles.Number,
           NumberFormatInfo.InvariantInfo, out dec) ? dec : 0;
       }
 
       // Term
-      if (resp.TryGetValue("term", out tmp)) {
-        result.Items["term"] = serializer.ConvertToType<BXEmsRestResponseTerm>(tmp);
+      if (resp.TryGetValue("term", out value)) {
+        result.Items["term"] = serializer.ConvertToType<BXEmsRestResponseTerm>(value);
       }
 
       return result;

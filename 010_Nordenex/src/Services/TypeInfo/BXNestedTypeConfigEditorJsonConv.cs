@@ -65,12 +65,12 @@ namespace Nordenex.Services.TypeInfo
 			if (type != baseType && !type.IsSubclassOf(baseType))
 				return null;
 
-			object obj;
+			object value;
 			string typeName = string.Empty;
 			// A missing, non-string or empty typeName gives null, because the subclass needs a
 			// name to create the editor.
-			if (!dictionary.TryGetValue("typeName", out obj) ||
-				string.IsNullOrEmpty(typeName = obj as string))
+			if (!dictionary.TryGetValue("typeName", out value) ||
+				string.IsNullOrEmpty(typeName = value as string))
 				return null;
 
 
@@ -81,12 +81,12 @@ namespace Nordenex.Services.TypeInfo
 			{
 				// Convert.ToBoolean accepts booleans and strings such as "true"; a value that
 				// cannot be converted throws.
-				if (dictionary.TryGetValue("isSelected", out obj))
-					editor.IsSelected = Convert.ToBoolean(obj);
+				if (dictionary.TryGetValue("isSelected", out value))
+					editor.IsSelected = Convert.ToBoolean(value);
 
-				if (dictionary.TryGetValue("config", out obj))
+				if (dictionary.TryGetValue("config", out value))
 				{
-					IDictionary<string, object> config = obj as IDictionary<string, object>;
+					IDictionary<string, object> config = value as IDictionary<string, object>;
 					// A config that is not a dictionary is skipped, and the editor keeps its
 					// default configuration.
 					if (config != null)

@@ -51,11 +51,11 @@ namespace Nordenex.Services.TypeInfo
 		/// </summary>
 		public override object Deserialize(IDictionary<string, object> dictionary, Type type, JavaScriptSerializer serializer)
 		{
-			object obj;
+			object value;
 			string typeName;
 			if (type != typeof(BXNestedTypeInfo) ||
-				!dictionary.TryGetValue("typeName", out obj) ||
-				string.IsNullOrEmpty(typeName = obj as string))
+				!dictionary.TryGetValue("typeName", out value) ||
+				string.IsNullOrEmpty(typeName = value as string))
 				return null;
 			return this.CreateTypeInfo(typeName);
 		}
