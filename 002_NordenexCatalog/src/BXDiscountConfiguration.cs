@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml.Serialization;
 using Nordenex.DataLayer;
 using Nordenex.Services;
+using Nordenex.Services.Js;
 using System.Text.RegularExpressions;
 
 namespace Nordenex.Catalog
@@ -84,7 +85,7 @@ namespace Nordenex.Catalog
 			{
 				BXDicountConditionVariant variant = variants[i];
 
-				sb.AppendFormat("{{ name:'{0}', group:{1}, label:'{2}', defaultSelectLabel:'{3}', showInTypes:{4}", variant.TypeId, variant.IsGroup ? "true" : "false", JsEscape(variant.Name), JsEscape(variant.DefaultSelectLabel), variant.ShowInTypes ?? "{}");
+				sb.AppendFormat("{{ name:'{0}', group:{1}, label:'{2}', defaultSelectLabel:'{3}', showInTypes:{4}", variant.TypeId, variant.IsGroup ? "true" : "false", BXJSUtility.Encode(variant.Name), BXJSUtility.Encode(variant.DefaultSelectLabel), variant.ShowInTypes ?? "{}");
 				
 				sb.Append(", control:[");
 
@@ -99,7 +100,7 @@ namespace Nordenex.Catalog
 					foreach (var value in control.Values.Keys)
 					{
 						selVal.Append("'").Append(value).Append("',");
-						selLbl.Append("'").Append(JsEscape(control.Values[value])).Append("',");
+						selLbl.Append("'").Append(BXJSUtility.Encode(control.Values[value])).Append("',");
 					}
 					// Drops the trailing comma after the last value. Without the guard an empty
 					// Values would remove nothing, and the arrays stay "[]".
@@ -111,7 +112,7 @@ namespace Nordenex.Catalog
 
 					if (control.TypeId.Equals("string", StringComparison.OrdinalIgnoreCase))
 					{
-						sb.Append("'").Append(JsEscape(control.StringValue)).Append("'");
+						sb.Append("'").Append(BXJSUtility.Encode(control.StringValue)).Append("'");
 					}
 					else
 					{
@@ -136,11 +137,6 @@ namespace Nordenex.Catalog
 			sb.Append("]");
 
 			return sb.ToString();
-		}
-
-		private static string JsEscape(string s)
-		{
-			return s == null ? "" : s.Replace("\\", "\\\\").Replace("'", "\\'");
 		}
 
 		/// <summary>
