@@ -52,12 +52,7 @@ namespace Nordenex.UI
 			// Steps without an ID get one built from the current UTC time, for example "Step_"
 			// followed by the DateTime.ToBinary value.
 			if(string.IsNullOrEmpty(value.ID))
-			{
-				string baseId = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
-				value.ID = baseId;
-				for(int n = 1; FindIndexById(value.ID, false) >= 0; n++)
-					value.ID = baseId + "_" + n.ToString();
-			}
+				value.ID = NewStepId();
 
 			// A duplicate ID throws before the step is attached, so the collection is left
 			// unchanged.
@@ -74,6 +69,19 @@ namespace Nordenex.UI
 			return result;
 		}
 
+		/// <summary>
+		/// An ID built from the current UTC time, for example "Step_" followed by the
+		/// DateTime.ToBinary value, with "_1", "_2", ... added while a step already has it.
+		/// </summary>
+		private string NewStepId()
+		{
+			string baseId = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
+			string id = baseId;
+			for(int n = 1; FindIndexById(id, false) >= 0; n++)
+				id = baseId + "_" + n.ToString();
+			return id;
+		}
+
 		public int IndexOf(BXPageAsDialogWizardStep value)
 		{
 			return List.IndexOf(value);
@@ -85,12 +93,7 @@ namespace Nordenex.UI
 				throw new ArgumentNullException("value");
 
 			if(string.IsNullOrEmpty(value.ID))
-			{
-				string baseId = string.Format("Step_{0}", DateTime.UtcNow.ToBinary().ToString());
-				value.ID = baseId;
-				for(int n = 1; FindIndexById(value.ID, false) >= 0; n++)
-					value.ID = baseId + "_" + n.ToString();
-			}
+				value.ID = NewStepId();
 
 			//Check ID existence
 			if(FindIndexById(value.ID, false) >= 0)
