@@ -611,14 +611,8 @@ namespace Nordenex.Services
 
 			public string GetMessage(string virtualPath, string id)
 			{
-				LocNode leaf;
-				lock (leaves)
-				{
-					if (!leaves.TryGetValue(virtualPath, out leaf))
-					{
-						leaf = LoadNode(virtualPath);
-					}
-				}
+				// LoadNode looks the node up under the lock and builds it only when missing.
+				LocNode leaf = LoadNode(virtualPath);
 				// Walks up through non-empty ancestors until a key is found; the first hit,
 				// nearest the leaf, wins.
 				for (; leaf != null; leaf = leaf.OptimizedParent)
@@ -632,14 +626,8 @@ namespace Nordenex.Services
 
 			public Dictionary<string, string> GetMessages(string virtualPath)
 			{
-				LocNode leaf;
-				lock (leaves)
-				{
-					if (!leaves.TryGetValue(virtualPath, out leaf))
-					{
-						leaf = LoadNode(virtualPath);
-					}
-				}
+				// LoadNode looks the node up under the lock and builds it only when missing.
+				LocNode leaf = LoadNode(virtualPath);
 				// Throws if the leaf has no messages, since GetMessages then returns null; callers
 				// receive null.
 				return leaf.GetMessages();
