@@ -327,6 +327,7 @@ namespace Nordenex.IBlock
 			if (customCoditions.ContainsKey(SectionEleement))
 			{
 				var isIncludeParentSections = filter.SearchItem(BXIBlockElement.Fields.IncludeParentSections);
+				string elementConditions = customCoditions.ContainsKey(Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable) ? customCoditions[Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable] : string.Empty;
 				//Если должны быть включены вложенные разделы
 				if (isIncludeParentSections != null)
 				{
@@ -362,7 +363,6 @@ namespace Nordenex.IBlock
 					}
 					// In this nested-sections case the element-section condition and the element
 					// conditions are appended after the margin test.
-					string elementConditions = customCoditions.ContainsKey(Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable) ? customCoditions[Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable] : string.Empty;
 					elementConditions = elementConditions.Replace("elm_ibeis.SectionId", string.Format("{0}.ID", lastSectionsTableAlias));
 					elementConditions = elementConditions.Replace("elm_ibeis.[SectionId]", string.Format("{0}.ID", lastSectionsTableAlias));
 					result.AppendLine(string.Format("{0} IN (SELECT elm_{1}\t{2} WHERE {3}{4}{5}) ",
@@ -376,7 +376,6 @@ namespace Nordenex.IBlock
 				}
 				else
 				{
-					string elementConditions = customCoditions.ContainsKey(Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable) ? customCoditions[Nordenex.IBlock.BXIBlockElement.Fields.FieldsTable] : string.Empty;
 					result.AppendLine(string.Format("{0} IN (SELECT elm_{1} {2}\tWHERE {3}{4}) ",
 						BXIBlockElement.Fields.ID.QueryName,
 						BXIBlockElement.BXInfoBlockElementSection.Fields.ElementId.QueryName,
