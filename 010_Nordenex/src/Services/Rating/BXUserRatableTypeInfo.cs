@@ -116,13 +116,9 @@ namespace Nordenex.Services.Rating
 						BXSelectFieldPreparationMode.Normal,
 						BXRatingCounter.Fields.Id),
 					null);
-				for (int i = 0; i < ratingCounters.Count; i++)
+				foreach (BXRatingCounter rc in ratingCounters)
 				{
-					BXRatingCounter rc = ratingCounters[i];
-					if (rc != null)
-					{
-						rc.Delete(transHelper.Connection, transHelper.Transaction);
-					}
+					rc.Delete(transHelper.Connection, transHelper.Transaction);
 				}
 				transHelper.Commit();
 			}
