@@ -74,9 +74,9 @@ namespace Nordenex.Catalog
                     var messages = new List<BXCatalogPriceTypeLocalizationInfo>();
                     foreach (string locale in BXLoc.Locales)
                     {
-                        // The same message is fetched for each locale, so every locale gets one
-                        // identical name; empty names are skipped.
-                        string priceTypeName = BXLoc.GetModuleMessage(BXCatalogModuleConfiguration.Id, "BasePriceTypeName", true);
+                        // The message is fetched in each locale, so every locale gets its own
+                        // name; empty names are skipped.
+                        string priceTypeName = BXLoc.GetModuleMessage(locale, BXCatalogModuleConfiguration.Id, "BasePriceTypeName", true);
                         if (!string.IsNullOrEmpty(priceTypeName))
                         {
                             messages.Add(new BXCatalogPriceTypeLocalizationInfo(locale, priceTypeName));

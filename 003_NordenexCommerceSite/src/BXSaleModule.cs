@@ -9,6 +9,7 @@ using Nordenex.DataLayer;
 using Nordenex.Configuration;
 using Nordenex.IBlock;
 using Nordenex.Modules;
+using Nordenex.Security;
 using Nordenex.Services;
 using Nordenex.Services.Text;
 using Nordenex.UI;
@@ -257,15 +258,16 @@ namespace Nordenex.CommerceSite
 					int? catalogId = null;
 
 					// Deletion runs as a side effect of building the panel when the site root is
-					// requested with deleteDemo=commerce, the URL the removal item below redirects
-					// to.
-					if (HttpContext.Current != null && String.Equals(HttpContext.Current.Request["deleteDemo"], "commerce"))
+					// requested with deleteDemo=commerce and the session's CSRF token, the URL the
+					// removal item below redirects to.
+					if (HttpContext.Current != null && String.Equals(HttpContext.Current.Request["deleteDemo"], "commerce")
+						&& BXCsrfToken.CheckTokenFromRequest(HttpContext.Current.Request.QueryString))
 					{
 						catalogId = Configuration.BXOptionManager.GetOptionInt(BXCommerceSiteModuleConfiguration.Id, "DemoCatalogId", 0, BXSite.Current.Id);
 
-						// A stored id of zero means no demo catalog is recorded; nothing is
-						// deleted and the flag stays unset.
-						if (catalogId != null && catalogId > 0)
+						// A stored id of zero, or a user without the right to manage that block,
+						// means nothing is deleted and the flag stays unset.
+						if (catalogId != null && catalogId > 0 && BXIBlock.IsUserCanOperate(catalogId.Value, BXIBlock.Operations.IBlockManageAdmin))
 						{
 							//физическое удаление папки каталога по id для демо пакета
 
@@ -394,7 +396,7 @@ namespace Nordenex.CommerceSite
 					BXPopupMenuItem popupItemRemoveDemo = new BXPopupMenuItem();
 					popupItemRemoveDemo.ID = "CommerceSiteDeleteDemoCatalog";
 					popupItemRemoveDemo.Text = "Удалить демо-каталог";
-					popupItemRemoveDemo.ClientClickScript = String.Format("jsUtils.Redirect(arguments, '{0}?deleteDemo=commerce')", VirtualPathUtility.ToAbsolute(VirtualPathUtility.AppendTrailingSlash(strCatalogFolder)), BXSite.Current.Id);
+					popupItemRemoveDemo.ClientClickScript = String.Format("jsUtils.Redirect(arguments, '{0}?deleteDemo=commerce&{2}')", VirtualPathUtility.ToAbsolute(VirtualPathUtility.AppendTrailingSlash(strCatalogFolder)), BXSite.Current.Id, BXCsrfToken.BuildQueryStringPair());
 
 
 

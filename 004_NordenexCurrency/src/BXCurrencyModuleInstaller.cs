@@ -94,13 +94,13 @@ namespace Nordenex.Currency
                     List<BXCurrencyLocalizationInfo> localizationInfos = new List<BXCurrencyLocalizationInfo>();
                     String cumulativeInfo;
 
-                    // Each site locale gets one entry built from the same message keys, and a
-                    // locale is skipped when the title message is empty.
+                    // Each site locale gets one entry built from the same message keys, read in
+                    // that locale, and a locale is skipped when the title message is empty.
                     foreach (String locale in BXLoc.Locales)
                     {
-                        cumulativeInfo = BXCurrencyModule.GetMessage("Currencies", messagePrefix + "Title");
+                        cumulativeInfo = BXLoc.GetMessage(locale, BXCurrencyModuleConfiguration.Path + "Currencies", messagePrefix + "Title");
                         if (!String.IsNullOrEmpty(cumulativeInfo))
-                            localizationInfos.Add(new BXCurrencyLocalizationInfo(locale, cumulativeInfo, BXCurrencyModule.GetMessage("Currencies", messagePrefix + "Format"), BXCurrencyModule.GetMessage("Currencies", messagePrefix + "Symbol")));
+                            localizationInfos.Add(new BXCurrencyLocalizationInfo(locale, cumulativeInfo, BXLoc.GetMessage(locale, BXCurrencyModuleConfiguration.Path + "Currencies", messagePrefix + "Format"), BXLoc.GetMessage(locale, BXCurrencyModuleConfiguration.Path + "Currencies", messagePrefix + "Symbol")));
                     }
 
                     defaultCurrency.LocalizationInfos = localizationInfos.ToArray();

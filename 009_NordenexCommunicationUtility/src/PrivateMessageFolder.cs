@@ -130,9 +130,9 @@ namespace Nordenex.CommunicationUtility
                 if (values.ContainsKey("User")) values.Remove("User");
             }
         }
-        public BXUser User
+        public BXPrivateMessageUser User
         {
-            get { return GetJoinedEntity<BXUser, BXUserCollection, BXUser.Scheme>("User","User","UserId"); }
+            get { return GetJoinedEntity<BXPrivateMessageUser, BXPrivateMessageUserCollection, BXPrivateMessageUser.Scheme>("User","User","UserId"); }
         }
         /// <summary>
         /// Moves every message of the folder out of it and marks it deleted, then resynchronizes

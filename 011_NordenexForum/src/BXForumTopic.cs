@@ -441,7 +441,7 @@ UPDATE b_ForumSubscription SET ForumId = @ForumId WHERE TopicId = @TopicId;
 				if (String.Equals(this.Name, oldTopic.Name, StringComparison.CurrentCulture) == false)
 				{
 					SqlParameter par = new SqlParameter("@Name", SqlDbType.NVarChar, 255);
-					par.Value = this.Name;
+					par.Value = this.GetValue<string>("Name");
 					cmd.Parameters.Add(par);
 					cmd.CommandText = "UPDATE b_ForumTopic SET Name = @Name WHERE MovedTo = @TopicId";
 					cmd.ExecuteNonQuery();

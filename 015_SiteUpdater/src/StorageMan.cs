@@ -399,20 +399,20 @@ namespace SiteUpdater
 					if (nodeTmp.MoveToChild("moduleId", ""))
 					{
 						module.moduleId = nodeTmp.Value;
+						nodeTmp.MoveToParent();
 					}
-					nodeTmp.MoveToParent();
 
 					if (nodeTmp.MoveToChild("name", ""))
 					{
 						module.name = nodeTmp.Value;
+						nodeTmp.MoveToParent();
 					}
-					nodeTmp.MoveToParent();
 
 					if (nodeTmp.MoveToChild("description", ""))
 					{
 						module.description = nodeTmp.Value;
+						nodeTmp.MoveToParent();
 					}
-					nodeTmp.MoveToParent();
 
 					if (nodeTmp.MoveToChild("versions", ""))
 					{

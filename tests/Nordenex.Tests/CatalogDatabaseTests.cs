@@ -45,6 +45,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void TheCurrencyInstallersDefaultCurrencyIsNamedInEachLocalesOwnWords()
+		{
+			Assert.Equal("en US dollar $;ru Доллар США $", site.Host.Run(CatalogJobs.DefaultCurrency));
+		}
+
+		[Fact]
 		public void ClientPricesFollowTheUsersRolesAndVat()
 		{
 			Assert.Equal(new[]
@@ -94,6 +100,7 @@ namespace Nordenex.Tests
 			Assert.Equal(new[]
 			{
 				"menu CommerceSiteCreateCatalog,CommerceSiteDeleteDemoCatalog",
+				"kept True|False",
 				"removed True|'7'|True",
 				"menu CommerceSiteCreateCatalog"
 			}, site.Host.Run(CatalogJobs.CommerceSiteSettings));
@@ -181,6 +188,32 @@ namespace Nordenex.Tests
 			r.Add("rates " + RateCount(usd.Id) + "|" + RateCount(eur.Id));
 			r.Add("gone " + (BXCurrency.GetByAlphaCode("EUR") == null));
 			return r.ToArray();
+		}
+
+		/// <summary>
+		/// The currency installer's data step in English on a site with Russian as well, which adds
+		/// US dollars; they and the language are deleted again after.
+		/// </summary>
+		public static string DefaultCurrency()
+		{
+			BXCurrency usd = BXCurrency.GetByAlphaCode("USD");
+			if (usd != null)
+				usd.Delete();
+			BXLanguage ru = new BXLanguage { Id = "ru", Culture = "ru-RU", Name = "Russian", Default = false, Sort = 200, Active = true };
+			ru.Save();
+			Nordenex.Services.BXLoc.CurrentLocale = "en";
+			try
+			{
+				new BXCurrencyModule().GetInstaller().InstallData();
+			}
+			catch (InvalidOperationException)
+			{
+				// The licence check that ends the step, after the currency is added.
+			}
+			ru.Delete();
+			usd = BXCurrency.GetByAlphaCode("USD");
+			usd.Delete();
+			return string.Join(";", Array.ConvertAll(usd.LocalizationInfos, li => li.LocaleName + " " + li.Name + " " + li.Symbol));
 		}
 
 		/// <summary>A block with one section and the named elements, and a catalog over it with the given VAT rate.</summary>
@@ -533,10 +566,15 @@ namespace Nordenex.Tests
 			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, name), content);
 		}
 
-		/// <summary>The shop's Wizards menu after the commerce site's panel handler has seen the request.</summary>
-		private static string PanelMenu(string query)
+		/// <summary>
+		/// The shop's Wizards menu after the commerce site's panel handler has seen the request of a
+		/// session, with the query ("{token}" standing for the session's CSRF token), made by the user.
+		/// </summary>
+		private static string PanelMenu(string query, System.Security.Principal.IPrincipal user)
 		{
-			System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("default.aspx", query, System.IO.TextWriter.Null));
+			System.Web.HttpContext.Current = PanelRequest("");
+			System.Web.HttpContext.Current = PanelRequest(query.Replace("{token}", BXCsrfToken.GenerateToken()));
+			System.Web.HttpContext.Current.User = user;
 			BXPublicPanelMenuSectionList sections = new BXPublicPanelMenuSectionList();
 			BXPublicPanelMenu menu = new BXPublicPanelMenu("Wizards", "Wizards", "Wizards");
 			BXPublicPanelPopulator.FindMenuSection(BXPublicPanelMenuSectionEntry.Sale, sections, true).Add(menu);
@@ -547,10 +585,18 @@ namespace Nordenex.Tests
 			return "menu " + string.Join(",", Array.ConvertAll(menu.PopupMenu.Items, i => i.ID));
 		}
 
+		private static System.Web.HttpContext PanelRequest(string query)
+		{
+			System.Web.HttpContext context = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("default.aspx", query, System.IO.TextWriter.Null));
+			System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(context, DatabaseSiteHost.Session("panel"));
+			return context;
+		}
+
 		/// <summary>
 		/// The settings the demo catalog leaves for the site (its block, the catalog blocks), read by
-		/// the public panel, which offers to remove the demo; removing it deletes the block, saves
-		/// the shorter list and marks the demo deleted, after which the panel offers it no more.
+		/// the public panel, which offers to remove the demo; a link without the session's token, or
+		/// followed by a user who may not manage the block, removes nothing; removing it deletes the
+		/// block, saves the shorter list and marks the demo deleted, after which the panel offers it no more.
 		/// </summary>
 		public static string[] CommerceSiteSettings()
 		{
@@ -564,11 +610,19 @@ namespace Nordenex.Tests
 			BXOptionManager.SetOptionInt(module, "DemoCatalogId", demo.Id, SiteId);
 			BXOptionManager.SetOptionString(module, "Catalogue.IBlockIds", BXStringUtility.ListToCsv(new[] { demo.Id, 7 }), SiteId);
 
+			BXRoleOperationManager.Create(BXIBlock.Operations.IBlockManageAdmin, "iblock");
+			BXRoleManager.AddRolesToOperations(new[] { "Admin" }, new[] { BXIBlock.Operations.IBlockManageAdmin });
+			BXPrincipal staff = new BXPrincipal(new BXIdentity(User("staff", "Admin"), "staff", "BXSqlMembershipProvider"));
+			string remove = "deleteDemo=commerce&" + BXCsrfToken.TokenKey + "={token}";
+
 			List<string> r = new List<string>();
-			r.Add(PanelMenu(""));
+			r.Add(PanelMenu("", staff));
+			PanelMenu("deleteDemo=commerce", staff);
+			PanelMenu(remove, new BXPrincipal(new BXIdentity(User("editor", "User"), "editor", "BXSqlMembershipProvider")));
+			r.Add("kept " + (BXIBlock.GetById(demo.Id) != null) + "|" + BXOptionManager.GetOption(module, "DemoDeleted", false, SiteId));
 			try
 			{
-				PanelMenu("deleteDemo=commerce");
+				PanelMenu(remove, staff);
 			}
 			catch (System.Threading.ThreadAbortException)
 			{
@@ -576,7 +630,7 @@ namespace Nordenex.Tests
 			}
 			r.Add("removed " + (BXIBlock.GetById(demo.Id) == null) + "|" + BXOptionManager.GetOptionString(module, "Catalogue.IBlockIds", "", SiteId)
 				+ "|" + BXOptionManager.GetOption(module, "DemoDeleted", false, SiteId));
-			r.Add(PanelMenu(""));
+			r.Add(PanelMenu("", staff));
 			return r.ToArray();
 		}
 	}

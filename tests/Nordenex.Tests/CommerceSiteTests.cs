@@ -55,10 +55,11 @@ namespace Nordenex.Tests
 				PanelCommands(BXShowMode.Standard, BXPublicPanelMenuSectionEntry.Sale, "Other")
 			});
 
-			// The demo catalog is not marked deleted in the module's options, so its removal is offered.
+			// The demo catalog is not marked deleted in the module's options, so its removal is offered,
+			// with the session's CSRF token (empty here, as the request has no session).
 			Assert.Equal(new[]
 			{
-				"CommerceSiteCreateCatalog jsUtils.Redirect(arguments, '/nordenex/admin/CommerceSiteCatalogWizard.aspx?site=s1')|CommerceSiteDeleteDemoCatalog jsUtils.Redirect(arguments, '/?deleteDemo=commerce')",
+				"CommerceSiteCreateCatalog jsUtils.Redirect(arguments, '/nordenex/admin/CommerceSiteCatalogWizard.aspx?site=s1')|CommerceSiteDeleteDemoCatalog jsUtils.Redirect(arguments, '/?deleteDemo=commerce&bxValidationToken=')",
 				"none", "none", "none"
 			}, menus);
 		}

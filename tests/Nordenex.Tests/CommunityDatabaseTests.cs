@@ -93,6 +93,20 @@ namespace Nordenex.Tests
 			Assert.Equal("1 Hello first unread=1 folder=home Home:1,Work:0 count=1", result);
 		}
 
+		[Fact]
+		public void FolderListedWithItsOwnerGivesTheOwnersPrivateMessageRecord()
+		{
+			string result = site.Host.Run(() =>
+			{
+				int owner = NewUser("folder-owner");
+				new BXPrivateMessageFolder { UserId = owner, Title = "Kept" }.Create();
+				BXPrivateMessageUser found = BXPrivateMessageFolder.GetList(new BXFilter(new BXFilterItem(BXPrivateMessageFolder.Fields.GetFieldByKey("UserId"), BXSqlFilterOperators.Equal, owner)),
+					null, new BXSelectAdd { BXPrivateMessageFolder.Fields.User }, null)[0].User;
+				return (found.Id == owner) + " " + found.User.UserName;
+			});
+			Assert.Equal("True folder-owner", result);
+		}
+
 		// A GET request to the voting handler in the given session, as the signed-in user; what it
 		// answers: status and text. Response.End ends the request as the host's pipeline does.
 		internal static string Handle(IHttpHandler handler, string query, HttpSessionStateContainer session, int userId)

@@ -84,6 +84,22 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void RenamedTopicGivesItsLinksTheNameAsEntered()
+		{
+			string result = site.Host.Run(() =>
+			{
+				BXForum from = NewForum("Renamed from", 0), to = NewForum("Renamed to", 0);
+				BXForumTopic topic = new BXForumTopic("Cats", to.Id, "x");
+				topic.Create();
+				topic.CreateLink(from.Id).Save();
+				topic.Name = "Cats & Dogs";
+				topic.Update();
+				return Counters(from.Id) + " " + Counters(to.Id);
+			});
+			Assert.Equal("[Cats &amp; Dogs:0>] [Cats &amp; Dogs:0]", result);
+		}
+
+		[Fact]
 		public void ForumSubscribersGetTheNewPostByMailBatchByBatch()
 		{
 			using (SmtpServer smtp = new SmtpServer())

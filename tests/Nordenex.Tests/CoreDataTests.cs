@@ -9,6 +9,7 @@ using System.Web.SessionState;
 using System.Xml.Serialization;
 using Nordenex.DataTypes;
 using Nordenex.IO;
+using Nordenex.Modules;
 using Nordenex.Security;
 using Xunit;
 
@@ -225,6 +226,19 @@ namespace Nordenex.Tests
 		public void PathPrefixesMatchWholeSegments(string path, string prefix, bool expected)
 		{
 			Assert.Equal(expected, BXPath.StartsWithPath(path, prefix));
+		}
+
+		[Fact]
+		public void AReadOnlyAdminMenuCollectionRefusesClearAndSortAndKeepsItsItems()
+		{
+			var menu = new BXAdminMenuItemCollection();
+			menu.Add(new BXAdminMenuItem("b", "B", "/b", null, null, 20));
+			menu.Add(new BXAdminMenuItem("a", "A", "/a", null, null, 10));
+			menu.SetReadOnly();
+			Assert.Throws<NotSupportedException>(() => menu.Clear());
+			Assert.Throws<NotSupportedException>(() => menu.Sort(new BXAdminMenuItemsComparer()));
+			Assert.Equal(2, menu.Count);
+			Assert.Equal(1, menu.IndexOf("a"));
 		}
 
 		[Fact]

@@ -203,6 +203,53 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void AFolderWhoseOwnRightIsDeniedIsNotDeletedNorAreTheFilesInside()
+		{
+			string seen = host.Run(() =>
+			{
+				Directory.CreateDirectory(HostingEnvironment.MapPath("~/box"));
+				File.WriteAllText(HostingEnvironment.MapPath("~/box/note.txt"), "note");
+				// Every user may write the files in the folder, but not the folder itself.
+				BXFileAuthorizationManager.SetLocalRight("~/box", "*", "WriteNonExecutable", true);
+				HttpContext previous = HttpContext.Current;
+				HttpContext.Current = Request("", TextWriter.Null);
+				HttpContext.Current.User = new BXPrincipal(new BXIdentity(2, "visitor", Membership.Provider.Name));
+				try
+				{
+					BXSecureIO.DirectoryDelete("~/box", true);
+					return "deleted";
+				}
+				catch (BXSecureIOException)
+				{
+					return "refused " + File.Exists(HostingEnvironment.MapPath("~/box/note.txt"));
+				}
+				finally
+				{
+					HttpContext.Current = previous;
+				}
+			});
+			Assert.Equal("refused True", seen);
+		}
+
+		[Fact]
+		public void AReaderGivesANullSqlStringForANullColumnAndMayBeClosedTwice()
+		{
+			string seen = host.Run(() =>
+			{
+				using (BXSqlCommand command = new BXSqlCommand("SELECT CAST(NULL AS nvarchar(10)), N'a<b'"))
+				using (BXSqlDataReader reader = command.ExecuteReader())
+				{
+					reader.Read();
+					string read = reader.GetSqlString(0).IsNull + " " + reader.GetSqlString(1).Value;
+					reader.Close();
+					// The using block closes the reader once more.
+					return read + " " + reader.IsClosed;
+				}
+			});
+			Assert.Equal("True a&lt;b True", seen);
+		}
+
+		[Fact]
 		public void CustomFieldsOfEachTypeGetColumnsKeepValuesFilterAndAreDropped()
 		{
 			string[] seen = host.Run(() =>

@@ -135,6 +135,7 @@ namespace Nordenex.Tests
 		[Theory]
 		[InlineData("Sat, 01 May 2010 12:30:00 GMT", "2010-05-01T12:30:00")]
 		[InlineData("1 May 10 12:30 +0200", "2010-05-01T10:30:00")]
+		[InlineData("1 May 99 12:30 GMT", "1999-05-01T12:30:00")]
 		[InlineData("Sat, 01 May 2010 12:30:00 EST", "2010-05-01T17:30:00")]
 		[InlineData("Sat, 01 May 2010 12:30:00 A", "2010-05-01T11:30:00")]
 		[InlineData("Sat, 01 May 2010 12:30:00 N", "2010-05-01T13:30:00")]

@@ -94,6 +94,12 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void FileCacheAddStoresItsValueWhereARemovedEntryLeftItsFolder()
+		{
+			Assert.Equal(new[] { "", "new", "new" }, site.Host.Run(ServicesJobs.AddAfterRemove));
+		}
+
+		[Fact]
 		public void ComponentEventListenersAreStoredAndReadBack()
 		{
 			Assert.Equal(new[] { "1", "s1|/about/Default.aspx|nordenex:menu|top", "s1|/about/Default.aspx|nordenex:menu|top", "0" }, site.Host.Run(ServicesJobs.ComponentEvents));
@@ -430,6 +436,18 @@ namespace Nordenex.Tests
 				(string)Scalar("SELECT MAX([Path]) FROM b_FileCacheTag") == cache.GetTagCachingScopeKey("svc.forum") ? "forum" : "?",
 				(string)Scalar("SELECT MAX([Tag]) FROM b_FileCacheTag")
 			};
+		}
+
+		/// <summary>
+		/// Add on a key whose entry was removed (its folder stays), then Add on the entry it stored.
+		/// </summary>
+		public static string[] AddAfterRemove()
+		{
+			BXFileCache cache = new BXFileCache(typeof(ServicesJobs));
+			cache.Insert("svc.added", "old");
+			cache.Remove("svc.added");
+			object added = cache.Add("svc.added", "new", null, BXFileCache.NoAbsoluteExpiration, BXFileCache.NoSlidingExpiration, CacheItemPriority.Normal, null);
+			return new[] { (string)added ?? "", (string)cache.Get("svc.added"), (string)cache.Add("svc.added", "newer", null, BXFileCache.NoAbsoluteExpiration, BXFileCache.NoSlidingExpiration, CacheItemPriority.Normal, null) };
 		}
 
 		/// <summary>

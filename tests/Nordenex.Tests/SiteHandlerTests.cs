@@ -258,7 +258,7 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
-		public void SpreadHandlerSetsTheCookiesThatFlushSignedForTheOtherDomains()
+		public void SpreadHandlerSetsTheCookiesThatFlushSignedForTheOtherDomainsButNoHttpOnlyOne()
 		{
 			string[] seen = host.Run(() =>
 			{
@@ -266,6 +266,7 @@ namespace Nordenex.Tests
 				HttpContext previous = HttpContext.Current;
 				HttpContext.Current = Context(new SiteRequest("GET", "default.aspx", "", null, null), "spread-session");
 				BXSpreadCookies.AddCookie(new HttpCookie("theme", "dark") { Path = "/" });
+				BXSpreadCookies.AddCookie(new HttpCookie("auth", "secret") { Path = "/", HttpOnly = true });
 				string html = BXSpreadCookies.Flush();
 				HttpContext.Current = previous;
 				Uri src = new Uri(html.Substring(html.IndexOf("src=\"") + 5).Split('"')[0]);

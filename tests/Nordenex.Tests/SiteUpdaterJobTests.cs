@@ -150,6 +150,19 @@ namespace Nordenex.Tests
 		}
 
 		[Fact]
+		public void AnOlderStorageRecordKeepsTheDescriptionAndVersionsOfAModuleWithoutAName()
+		{
+			using (UpdaterSite site = new UpdaterSite("1.0.0", null))
+			{
+				string updates = Directory.CreateDirectory(Path.Combine(site.Root, "nordenex", "updates", "nordenex")).FullName;
+				File.WriteAllText(Path.Combine(updates, "storage.config"), "<BXUpdaterStorage><BXUpdaterStorage><BXUpdaterListOfBXUpdaterStorageFile><List><Item><BXUpdaterStorageFile>" +
+					"<fileName>main-1.1.0</fileName><modules><List><Item><BXUpdaterModule><moduleId>main</moduleId><description>Main</description><versions><List><Key><BXUpdaterVersion><BXUpdaterVersion><string>1.1.0</string></BXUpdaterVersion></BXUpdaterVersion></Key>" +
+					"<Value><BXVersion><description>Fixes</description></BXVersion></Value></List></versions></BXUpdaterModule></Item></List></modules></BXUpdaterStorageFile></Item></List></BXUpdaterListOfBXUpdaterStorageFile></BXUpdaterStorage></BXUpdaterStorage>");
+				Assert.Equal(new[] { "main Main 1.1.0" }, site.Run(UpdaterJobs.StoredModules));
+			}
+		}
+
+		[Fact]
 		public void RegisterActivateAndCouponAreRefused()
 		{
 			using (UpdaterSite site = new UpdaterSite("1.0.0", null))
@@ -388,6 +401,20 @@ namespace Nordenex.Tests
 				foreach (BXUpdaterStorageFile file in Updater.Storage.Files)
 					files.Add(Path.Combine(Updater.UpdateDirectory, file.fileName));
 				return files.ToArray();
+			});
+		}
+
+		/// <summary>Each stored module as "id description versions", storage.config read afresh.</summary>
+		public static string[] StoredModules()
+		{
+			return InRequest(() =>
+			{
+				Updater.Storage.ReadXml();
+				List<string> modules = new List<string>();
+				foreach (BXUpdaterStorageFile file in Updater.Storage.Files)
+					foreach (BXUpdaterModule module in file.modules)
+						modules.Add(module.moduleId + " " + module.description + " " + (module.versions == null ? "none" : string.Join(",", module.versions.Keys)));
+				return modules.ToArray();
 			});
 		}
 

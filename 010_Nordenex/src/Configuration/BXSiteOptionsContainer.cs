@@ -39,16 +39,13 @@ namespace Nordenex.Configuration
 				}
 
 				BXSiteOptions value;
-				if (!this.options.TryGetValue(siteId, out value)) 
+				lock (this.options) 
 				{
-					lock (this.options) 
+					if (!this.options.TryGetValue(siteId, out value)) 
 					{
-						if (!this.options.TryGetValue(siteId, out value)) 
-						{
-							// Second lookup under the lock keeps two threads that both missed from
-							// each creating settings for the same site code.
-							this.options[siteId] = value = new BXSiteOptions(siteId);
-						}
+						// The lookup is under the lock too, so it never reads the map while another
+						// thread adds to it, and two threads that both miss create one settings object.
+						this.options[siteId] = value = new BXSiteOptions(siteId);
 					}
 				}
 				return value; 

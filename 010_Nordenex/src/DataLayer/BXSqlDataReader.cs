@@ -15,7 +15,8 @@ namespace Nordenex.DataLayer
     {
         /// <summary>
         /// Every public member forwards to this reader; Close sets it to null, so any call after
-        /// Close throws NullReferenceException instead of the usual closed-reader error.
+        /// Close, other than Close and IsClosed, throws NullReferenceException instead of the
+        /// usual closed-reader error.
         /// </summary>
         protected SqlDataReader _reader;
         private static int _objectTypeCount;
@@ -34,12 +35,12 @@ namespace Nordenex.DataLayer
         }
 
         /// <summary>
-        /// Calling Close twice throws, because the second call dereferences the field that the
-        /// first call set to null.
+        /// A second Close, such as the Dispose at the end of a using block, does nothing.
         /// </summary>
         public override void Close()
         {
-            _reader.Close();
+            if (_reader != null)
+                _reader.Close();
             _reader = null;
         }
 
@@ -263,9 +264,10 @@ namespace Nordenex.DataLayer
 
         public virtual SqlString GetSqlString(int i)
         {
-            // Reading Value on a NULL SqlString throws, so callers must check IsNull or IsDBNull
-            // before using this method.
+            // Reading Value on a NULL SqlString throws, so a NULL column is returned as it is.
             SqlString raw = _reader.GetSqlString(i);
+            if (raw.IsNull)
+                return raw;
             // The encoded text keeps the original locale and compare options, so comparisons on
             // the result still follow the column's collation.
             return new SqlString(BXStringUtility.HtmlEncodeEx(raw.Value), raw.LCID, raw.SqlCompareOptions);
@@ -423,7 +425,7 @@ namespace Nordenex.DataLayer
 
         public override bool IsClosed
         {
-            get { return _reader.IsClosed; }
+            get { return _reader == null || _reader.IsClosed; }
         }
 
         /// <summary>

@@ -863,6 +863,9 @@ namespace Nordenex.IO
 				throw new ArgumentNullException("srcPath");
 			srcPath = BXPath.ToVirtualRelativePath(srcPath);
 			string pPath = BXPath.ToPhysicalPath(srcPath);
+			// The folder's own right is checked before its contents are touched, so when it is
+			// denied nothing inside is deleted.
+			DemandWriteDirectory(srcPath);
 			// Contents are removed first through FileDelete and the recursive call, so every file
 			// is checked and announced. Directory.Delete then sees an empty folder.
 			if (recursive)
@@ -873,9 +876,6 @@ namespace Nordenex.IO
 				foreach (DirectoryInfo subDir in dir.GetDirectories())
 					DirectoryDelete(BXPath.Combine(srcPath, subDir.Name), true);
 			}
-			// The folder's own right is checked only after its contents are gone. If it is denied
-			// here, the files are already deleted.
-			DemandWriteDirectory(srcPath);
 			Directory.Delete(pPath, false);
 		}
 		/// <summary>

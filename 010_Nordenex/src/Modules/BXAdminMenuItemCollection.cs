@@ -41,7 +41,8 @@ namespace Nordenex.Modules
 		public void Sort(IComparer<BXAdminMenuItem> comparer)
 		{
 			// The items are copied out, cleared and re-added, so the index is rebuilt from the
-			// sorted order. With a null comparer, Array.Sort uses the items' own comparison.
+			// sorted order. With a null comparer, Array.Sort uses the items' own comparison. On a
+			// read-only collection Clear throws, so nothing is removed.
 			BXAdminMenuItem[] buf = new BXAdminMenuItem[this.Count];
 			this.CopyTo(buf, 0);
 			Array.Sort(buf, 0, buf.Length, comparer);
@@ -133,6 +134,10 @@ namespace Nordenex.Modules
 		///	</exception>
 		public void Clear()
 		{
+			if (this._readOnly)
+			{
+				throw new NotSupportedException();
+			}
 			this._items.Clear();
 			this._index.Clear();
 		}

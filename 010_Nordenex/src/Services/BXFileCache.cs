@@ -60,12 +60,13 @@ namespace Nordenex.Services
         {
             string callerName = null;
 
-            // First read without the lock; most calls find the name here and never wait.
             Dictionary<Type, string> callerCache = BXCacheManager.MemoryCache.Application.Get( "BX_MAIN_FILE_CACHE_CALLER_TYPES" ) as Dictionary<Type, string>;
 
             if( callerCache != null )
             {
-                callerCache.TryGetValue( caller, out callerName );
+                // Read under the lock, since another thread may be adding to the map.
+                lock( callerSync )
+                    callerCache.TryGetValue( caller, out callerName );
             }
 
             if( callerName == null )
@@ -92,7 +93,6 @@ namespace Nordenex.Services
                             // evicted it is rebuilt on the next miss.
                             BXCacheManager.MemoryCache.Application.Insert("BX_MAIN_FILE_CACHE_CALLER_TYPES", callerCache, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes( 5 ), System.Web.Caching.CacheItemPriority.Low, null );
                         }
-                        // Writes into a dictionary that other threads may read outside the lock.
                         callerCache[caller] = callerName;
                     }
                 }
@@ -375,8 +375,8 @@ namespace Nordenex.Services
 
 
         /// <summary>
-        /// Returns the existing value if the key's folder exists, even if it is empty or expired;
-        /// otherwise inserts and returns null.
+        /// Returns the existing value if the key holds a valid entry; otherwise inserts and returns
+        /// null.
         /// </summary>
         public object Add( string key, object value, CacheDependency dependencies, DateTime absoluteExpiration, TimeSpan slidingExpiration, CacheItemPriority priority, CacheItemRemovedCallback onRemoveCallback )
         {
@@ -386,9 +386,10 @@ namespace Nordenex.Services
 
             if( dir.Exists )
             {
-                // Get may remove an expired entry here and return null without inserting the new
-                // value.
-                return Get( key );
+                // A folder left without a valid entry (removed or expired) takes the new value.
+                object existing = Get( key );
+                if( existing != null )
+                    return existing;
             }
             Insert( key, value, dependencies, absoluteExpiration, slidingExpiration, priority, onRemoveCallback );
             return null;

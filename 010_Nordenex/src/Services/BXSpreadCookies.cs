@@ -84,6 +84,10 @@ namespace Nordenex.Services
 			// A cookie with the same name replaces the earlier one, so the last value set is the
 			// one sent.
 			Current.cookies.RemoveAll(x => (x.Name == cookie.Name));
+			// An HttpOnly cookie is not spread: its value would travel in the page's markup and in
+			// the image URLs, where scripts and logs can read it.
+			if (cookie.HttpOnly)
+				return;
 			Current.cookies.Add(new CookieInfo{
 				Path = cookie.Path,
 				Value = cookie.Value,

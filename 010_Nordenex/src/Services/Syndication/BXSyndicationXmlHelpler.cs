@@ -249,7 +249,7 @@ namespace Nordenex.Services.Syndication
 						// This is probably two-digit year, so we have to
 						// return year to full format.
 						if (year < 100)
-							year += (year > CultureInfo.InvariantCulture.Calendar.TwoDigitYearMax ? 1900 : 2000);
+							year = CultureInfo.InvariantCulture.Calendar.ToFourDigitYear(year);
 
 						int hour = -1;
 						int min = -1;
