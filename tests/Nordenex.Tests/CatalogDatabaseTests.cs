@@ -572,8 +572,8 @@ namespace Nordenex.Tests
 		/// </summary>
 		private static string PanelMenu(string query, System.Security.Principal.IPrincipal user)
 		{
-			System.Web.HttpContext.Current = PanelRequest("");
-			System.Web.HttpContext.Current = PanelRequest(query.Replace("{token}", BXCsrfToken.GenerateToken()));
+			System.Web.HttpContext.Current = CoreDatabaseTests.Request("", System.IO.TextWriter.Null);
+			System.Web.HttpContext.Current = CoreDatabaseTests.Request(query.Replace("{token}", BXCsrfToken.GenerateToken()), System.IO.TextWriter.Null);
 			System.Web.HttpContext.Current.User = user;
 			BXPublicPanelMenuSectionList sections = new BXPublicPanelMenuSectionList();
 			BXPublicPanelMenu menu = new BXPublicPanelMenu("Wizards", "Wizards", "Wizards");
@@ -583,13 +583,6 @@ namespace Nordenex.Tests
 			command.AddCommandResult("SectionList", new BXCommandResult(BXCommandResultType.Ok, sections));
 			new Nordenex.CommerceSite.BXSaleModule().ReceiveMessage(command);
 			return "menu " + string.Join(",", Array.ConvertAll(menu.PopupMenu.Items, i => i.ID));
-		}
-
-		private static System.Web.HttpContext PanelRequest(string query)
-		{
-			System.Web.HttpContext context = new System.Web.HttpContext(new System.Web.Hosting.SimpleWorkerRequest("default.aspx", query, System.IO.TextWriter.Null));
-			System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(context, DatabaseSiteHost.Session("panel"));
-			return context;
 		}
 
 		/// <summary>

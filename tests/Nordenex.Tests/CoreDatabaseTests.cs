@@ -416,7 +416,7 @@ namespace Nordenex.Tests
 			return context.Response.StatusCode + " " + output;
 		}
 
-		private static HttpContext Request(string query, TextWriter output)
+		internal static HttpContext Request(string query, TextWriter output)
 		{
 			HttpContext context = new HttpContext(new SimpleWorkerRequest("handler.ashx", query, output));
 			SessionStateUtility.AddHttpSessionStateToContext(context, DatabaseSiteHost.Session("session1"));
